@@ -1,0 +1,9 @@
+namespace RenteVo.Celestial;
+
+public enum DayPhase
+{
+    Night,
+    Dawn,
+    Day,
+    Dusk,
+}

@@ -1,0 +1,70 @@
+using RenteVo.Shipwright.Util;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+
+namespace RenteVo.Shipwright;
+
+/// <summary>Mini-dimension and ship-entity factory. <see cref="SpawnEmptyShipAt"/> lets the engine
+/// allocate the sub-dimension id; the launch path instead pre-mints the id via
+/// <see cref="CreateMiniDimensionWithId"/>, stamps the hull, and calls
+/// <see cref="SpawnShipForDimension"/>.</summary>
+public static class MiniDimensionFactory
+{
+    /// <summary>
+    /// Creates an empty mini-dimension at <paramref name="worldPos"/>, registers it through the engine's
+    /// allocator and spawns a ship entity for it. Returns null when the allocator has no id left.
+    /// </summary>
+    public static EntityChunkyShip SpawnEmptyShipAt(ICoreServerAPI sapi, Vec3d worldPos)
+    {
+        var dim = sapi.World.BlockAccessor.CreateMiniDimension(worldPos);
+        // A negative return means the allocator refused; the created dimension is then left
+        // unregistered and no entity is spawned.
+        int subDimensionId = sapi.Server.LoadMiniDimension(dim);
+        if (subDimensionId < 0)
+        {
+            sapi.Logger.Warning("[Shipwright] LoadMiniDimension returned -1 -- MiniDimensionsCreated cap (16777216) reached.");
+            return null;
+        }
+        // The id must be set on the dimension before Create, so that the entity's binding picks it
+        // up.
+        dim.SetSubDimensionId(subDimensionId);
+
+        var entity = EntityChunkyShip.Create(sapi, dim);
+        sapi.World.SpawnEntity(entity);
+        ShipLifecycleLog.EmitShipSpawn(entity, "test_command");
+        ShipPositionIndex.Record(entity.EntityId, entity.Pos.X, entity.Pos.Y, entity.Pos.Z, subDimensionId);
+        return entity;
+    }
+
+    /// <summary>Creates a mini-dimension and registers it directly at the given
+    /// <paramref name="subDimensionId"/> via <c>SetMiniDimension</c>, bypassing the engine's
+    /// <c>LoadMiniDimension</c> allocator. The caller spawns the ship through
+    /// <see cref="SpawnShipForDimension"/>.</summary>
+    public static IMiniDimension CreateMiniDimensionWithId(
+        ICoreServerAPI sapi, Vec3d worldPos, int subDimensionId)
+    {
+        var dim = sapi.World.BlockAccessor.CreateMiniDimension(worldPos);
+        // The caller must pick an id that is free, because SetMiniDimension registers at that id
+        // directly.
+        sapi.Server.SetMiniDimension(dim, subDimensionId);
+        dim.SetSubDimensionId(subDimensionId);
+        return dim;
+    }
+
+    /// <summary>Spawns the ship entity for a mini-dimension the caller has already created (see
+    /// <see cref="CreateMiniDimensionWithId"/>) and records its position in the ship-position index.</summary>
+    public static EntityChunkyShip SpawnShipForDimension(ICoreServerAPI sapi, IMiniDimension dimension)
+    {
+        var entity = EntityChunkyShip.Create(sapi, dimension);
+        sapi.World.SpawnEntity(entity);
+        ShipLifecycleLog.EmitShipSpawn(entity, "launched");
+
+        // The id is read back from the entity rather than taken from the dimension, and 0 is
+        // recorded if the attribute is absent.
+        int subDimensionId = entity.WatchedAttributes.GetInt("dim", 0);
+        ShipPositionIndex.Record(entity.EntityId, entity.Pos.X, entity.Pos.Y, entity.Pos.Z, subDimensionId);
+        return entity;
+    }
+}

@@ -1,0 +1,17 @@
+using HarmonyLib;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Server;
+using Vintagestory.GameContent;
+using static RenteVo.Systems.Probes.JourneyStringKeys;
+
+namespace RenteVo.Systems.Probes.SpiritJourney;
+
+/// <summary>
+/// These ids must match the clue and ritual ids used elsewhere, or the probe does not bind.
+/// </summary>
+internal static class BarkskinConstants
+{
+    public const string ClueId = "barkskin-journey";
+    public const string RitualId = "totem-journey-barkskin";
+}

@@ -1,0 +1,16 @@
+using HarmonyLib;
+using Vintagestory.API.Common;
+using Vintagestory.API.Server;
+using Vintagestory.GameContent;
+using static RenteVo.Systems.Probes.JourneyStringKeys;
+
+namespace RenteVo.Systems.Probes.SpiritJourney;
+
+/// <summary>
+/// These ids must match the clue and ritual ids used elsewhere, or the probe does not bind.
+/// </summary>
+internal static class TimbersawConstants
+{
+    public const string ClueId = "timbersaw-journey";
+    public const string RitualId = "totem-journey-timbersaw";
+}

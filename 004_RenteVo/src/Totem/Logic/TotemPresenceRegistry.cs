@@ -1,0 +1,1 @@
+namespace RenteVo.Totem.Logic;

@@ -1,0 +1,143 @@
+using System;
+using System.Linq;
+using Vintagestory.API.Client;
+
+namespace Seamarks.Beacon.Client;
+
+public sealed class GuiDialogBeamTuning : GuiDialog
+{
+	private const string HotkeyCode = "seamarkstunepanel";
+
+	private const int Steps = 100;
+
+	private const double RowH = 30.0;
+
+	private const double LabelW = 118.0;
+
+	private const double SliderW = 150.0;
+
+	private const double ColW = 276.0;
+
+	private const double ColGap = 30.0;
+
+	private readonly string[] keys;
+
+	public override string ToggleKeyCombinationCode => "seamarkstunepanel";
+
+	public GuiDialogBeamTuning(ICoreClientAPI capi)
+		: base(capi)
+	{
+		// Key list is fixed at construction, so knobs added to BeamTuning later only appear in a
+		// new dialog.
+		keys = BeamTuning.KnobKeys.ToArray();
+		capi.Input.RegisterHotKey("seamarkstunepanel", "Seamarks: beam tuning panel", GlKeys.B, HotkeyType.CharacterControls, false, true, false);
+		capi.Input.SetHotKeyHandler("seamarkstunepanel", delegate
+		{
+			Toggle();
+			return true;
+		});
+	}
+
+	/// <summary>
+	/// Recomposed on every open so sliders show the current tuning values.
+	/// </summary>
+	public override bool TryOpen()
+	{
+		Compose();
+		return base.TryOpen();
+	}
+
+	private void Compose()
+	{
+		// Knobs are split into two columns, the first taking the extra row when the count is odd,
+		// e.g. 7 keys give 4 rows.
+		int num = (keys.Length + 1) / 2;
+		double num2 = (double)num * 30.0;
+		ElementBounds bounds = ElementBounds.Fill.WithFixedPadding(GuiStyle.ElementToDialogPadding);
+		bounds.BothSizing = ElementSizing.FitToChildren;
+		ElementBounds dialog = ElementStdBounds.AutosizedMainDialog.WithAlignment(EnumDialogArea.RightMiddle).WithFixedAlignmentOffset(0.0 - GuiStyle.DialogToScreenPadding, 0.0);
+		GuiComposer guiComposer = capi.Gui.CreateCompo("seamarksbeamtuning", dialog).AddShadedDialogBG(bounds).AddDialogTitleBar("Seamarks Beam Tuning", OnTitleBarClose)
+			.BeginChildElements(bounds);
+		double num3 = 30.0;
+		for (int i = 0; i < keys.Length; i++)
+		{
+			string key = keys[i];
+			BeamTuning.TryGet(key, out var value, out var min, out var max);
+			string text = key;
+			bool flag = i >= num;
+			int num4 = ((i < num) ? i : (i - num));
+			// 306 is column width 276 plus the 30 gap.
+			double num5 = (double)(flag ? 1 : 0) * 306.0;
+			double num6 = num3 + (double)num4 * 30.0;
+			ElementBounds bounds2 = ElementBounds.Fixed(num5, num6 + 3.0, 118.0, 22.0);
+			ElementBounds bounds3 = ElementStdBounds.Slider(num5 + 118.0 + 8.0, num6, 150.0);
+			GuiElementSlider guiElementSlider = new GuiElementSlider(capi, MakeHandler(key, min, max), bounds3)
+			{
+				ShowTextWhenResting = true,
+				OnSliderRestingText = ((int cur) => FloatFor(cur, min, max).ToString("0.###"))
+			};
+			guiComposer.AddStaticText(text, CairoFont.WhiteSmallText(), bounds2).AddInteractiveElement(guiElementSlider, "slider-" + text);
+			// Sliders run 0..100 ticks; ToTick maps the current value into that range.
+			guiElementSlider.SetValues(ToTick(value, min, max), 0, 100, 1);
+		}
+		double num7 = num3 + num2 + 8.0;
+		string value2 = (BeamTuning.EditingFocused ? "Editing: WITH LENS" : "Editing: NO LENS");
+		guiComposer.AddSmallButton(value2, OnToggleLook, ElementBounds.Fixed(0.0, num7, 276.0, 24.0)).AddSmallButton("Reset", OnReset, ElementBounds.Fixed(0.0, num7 + 30.0, 90.0, 24.0)).AddSmallButton("Dump to chat", OnDump, ElementBounds.Fixed(100.0, num7 + 30.0, 130.0, 24.0))
+			.EndChildElements();
+		base.SingleComposer = guiComposer.Compose(readFromStoredValues: true);
+	}
+
+	private ActionConsumable<int> MakeHandler(string key, float min, float max)
+	{
+		return delegate(int tick)
+		{
+			BeamTuning.TrySet(key, FloatFor(tick, min, max), out var _);
+			return true;
+		};
+	}
+
+	/// <summary>
+	/// Tick to value, e.g. tick 25 on a 0..2 range gives 0.5.
+	/// </summary>
+	private static float FloatFor(int tick, float min, float max)
+	{
+		return min + (float)tick / 100f * (max - min);
+	}
+
+	private static int ToTick(float value, float min, float max)
+	{
+		// An empty or inverted range maps to tick 0, avoiding division by zero.
+		if (max <= min)
+		{
+			return 0;
+		}
+		return Math.Clamp((int)Math.Round((value - min) / (max - min) * 100f), 0, 100);
+	}
+
+	private bool OnToggleLook()
+	{
+		// Switching between lens and no-lens tuning changes every slider value, so the panel is
+		// rebuilt.
+		BeamTuning.SetEditingFocused(!BeamTuning.EditingFocused);
+		Compose();
+		return true;
+	}
+
+	private bool OnReset()
+	{
+		BeamTuning.Reset();
+		Compose();
+		return true;
+	}
+
+	private bool OnDump()
+	{
+		capi.ShowChatMessage(BeamTuning.Dump());
+		return true;
+	}
+
+	private void OnTitleBarClose()
+	{
+		TryClose();
+	}
+}
