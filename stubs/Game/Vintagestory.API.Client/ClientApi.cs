@@ -1,0 +1,58 @@
+// Plain stand-in for the game's client API interfaces; rendering and sound accept their calls and do nothing.
+using System;
+using System.Collections.Generic;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Client
+{
+    public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, ShadowFar, ShadowFarDone, ShadowNear, ShadowNearDone, AfterPostProcessing, AfterBlit, Ortho, AfterFinalComposition, Done }
+    public enum EnumItemRenderTarget { Gui, HandTp, HandTpOff, Ground, HandFp }
+
+    public interface IRenderer : IDisposable
+    {
+        double RenderOrder { get; }
+        int RenderRange { get; }
+        void OnRenderFrame(float deltaTime, EnumRenderStage stage);
+    }
+
+    public class ItemRenderInfo { }
+    public interface IAsyncParticleManager { }
+    public interface ITerrainMeshPool { }
+    public interface ITesselatorAPI { }
+
+    public interface IClientPlayer : IPlayer
+    {
+        float CameraPitch { get; set; }
+        float CameraYaw { get; set; }
+        void ShowChatNotification(string message);
+    }
+
+    public interface IClientWorldAccessor : IWorldAccessor
+    {
+        IClientPlayer Player { get; }
+        Dictionary<long, Entity> LoadedEntities { get; }
+    }
+
+    public interface IClientEventAPI : IEventAPI
+    {
+        event Action LevelFinalize;
+        void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
+        void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
+    }
+
+    public interface ICoreClientAPI : ICoreAPI
+    {
+        new IClientWorldAccessor World { get; }
+        new IClientEventAPI Event { get; }
+        new IClientNetworkAPI Network { get; }
+        long InWorldEllapsedMilliseconds { get; }
+        bool IsGamePaused { get; }
+        bool IsSinglePlayer { get; }
+        void ShowChatMessage(string message);
+        void TriggerIngameError(object sender, string errorCode, string text);
+        void TriggerChatMessage(string message);
+        void SendChatMessage(string message, string data = null);
+    }
+}

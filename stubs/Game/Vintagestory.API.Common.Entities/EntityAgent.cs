@@ -1,0 +1,70 @@
+// Plain stand-in for the game's living entities, the player entity, item entities and damage.
+using System;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumDamageSource { Block, Player, Fall, Drown, Revive, Void, Explosion, Suicide, Internal, Entity, Weather, Unknown }
+    public enum EnumDamageType { Gravity, Fire, BluntAttack, SlashingAttack, PiercingAttack, Suffocation, Heal, Poison, Hunger, Crushing, Frost, Electricity, Heat, Injury, Acid }
+
+    public class DamageSource
+    {
+        public EnumDamageSource Source;
+        public EnumDamageType Type;
+        public Entities.Entity SourceEntity;
+        public Entities.Entity CauseEntity;
+        public Block SourceBlock;
+        public Vec3d SourcePos;
+        public int DamageTier;
+        public float KnockbackStrength = 1;
+        public Entities.Entity GetCauseEntity() => CauseEntity ?? SourceEntity;
+    }
+
+    public class EntityControls
+    {
+        public bool Sneak, Sprint, Jump, Forward, Backward, Left, Right, FloorSitting, RightMouseDown, LeftMouseDown;
+        public bool TriesToMove => Forward || Backward || Left || Right;
+        public EnumHandInteract HandUse;
+    }
+
+    public enum EnumHandInteract { None, BlockInteract, HeldItemInteract, HeldItemAttack }
+
+    public class EntityAgent : Entities.Entity
+    {
+        public EntityControls Controls = new EntityControls();
+        public EntityControls ServerControls => Controls;
+        public virtual ItemSlot RightHandItemSlot { get; set; }
+        public virtual ItemSlot LeftHandItemSlot { get; set; }
+        public virtual ItemSlot ActiveHandItemSlot => RightHandItemSlot;
+        public virtual void ReceiveSaturation(float saturation, EnumFoodCategory foodCat = EnumFoodCategory.Unknown, float saturationLossDelay = 10, float nutritionGainMultiplier = 1)
+        {
+            var t = WatchedAttributes.GetOrAddTreeAttribute("hunger");
+            t.SetFloat("currentsaturation", t.GetFloat("currentsaturation") + saturation);
+        }
+        public virtual bool TryGiveItemStack(ItemStack itemstack) => false;
+    }
+
+    public class EntityItem : Entities.Entity
+    {
+        public ItemSlot Slot;
+        public ItemStack Itemstack { get => Slot?.Itemstack; set { Slot ??= new ItemSlot(null); Slot.Itemstack = value; } }
+        public long itemSpawnedMilliseconds;
+    }
+
+    public class EntityPlayer : EntityAgent
+    {
+        public string PlayerUID;
+        public IPlayer Player => World?.PlayerByUid(PlayerUID);
+        public Vec3d CameraPos => Pos.XYZ.Add(LocalEyePos);
+        public virtual bool IsEyesSubmerged() => Swimming;
+        public override ItemSlot RightHandItemSlot { get => Player?.InventoryManager?.ActiveHotbarSlot; set { } }
+        public override ItemSlot LeftHandItemSlot { get => Player?.InventoryManager?.OffhandHotbarSlot; set { } }
+        public override bool TryGiveItemStack(ItemStack itemstack) => Player?.InventoryManager.TryGiveItemstack(itemstack) ?? false;
+    }
+
+    public static class EntityExtensions
+    {
+        public static EntityPlayer GetEntityPlayer(this Entities.Entity e) => e as EntityPlayer;
+    }
+}

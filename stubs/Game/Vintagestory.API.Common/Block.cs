@@ -1,0 +1,187 @@
+// Plain stand-in for the game's blocks, block behaviours and selections.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public class BlockSelection
+    {
+        public BlockPos Position;
+        public BlockFacing Face = BlockFacing.UP;
+        public Vec3d HitPosition = new Vec3d(0.5, 0.5, 0.5);
+        public int SelectionBoxIndex;
+        public bool DidOffset;
+        public Block Block;
+        public BlockSelection() { }
+        public BlockSelection(BlockPos pos, BlockFacing face, Block block) { Position = pos; Face = face; Block = block; }
+        public BlockSelection Clone() => new BlockSelection { Position = Position?.Copy(), Face = Face, HitPosition = HitPosition?.Clone(), SelectionBoxIndex = SelectionBoxIndex, Block = Block };
+        public Vec3d FullPosition => new Vec3d(Position.X + HitPosition.X, Position.Y + HitPosition.Y, Position.Z + HitPosition.Z);
+    }
+
+    public class EntitySelection
+    {
+        public Entity Entity;
+        public Vec3d Position;
+        public BlockFacing Face;
+        public Vec3d HitPosition;
+    }
+
+    public enum EnumBlockMaterial { Air, Soil, Gravel, Sand, Wood, Leaves, Stone, Ore, Liquid, Snow, Ice, Metal, Mantle, Plant, Glass, Ceramic, Cloth, Lava, Brick, Fire, Meta, Other }
+
+    public class Block : CollectibleObject
+    {
+        public int BlockId { get => Id; set => Id = value; }
+        public override EnumItemClass ItemClass => EnumItemClass.Block;
+        public string EntityClass;
+        public BlockEntityBehaviorType[] BlockEntityBehaviors = new BlockEntityBehaviorType[0];
+        public BlockBehavior[] BlockBehaviors = new BlockBehavior[0];
+        public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
+        public bool IsLiquid() => BlockMaterial == EnumBlockMaterial.Liquid;
+        public string LiquidCode;
+        public int LiquidLevel;
+        public int Replaceable;
+        public float Resistance = 1;
+        public byte[] LightHsv = new byte[3];
+        public BlockDropItemStack[] Drops;
+        public Cuboidf[] SelectionBoxes = { Cuboidf.Default() };
+        public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
+        public BlockSounds Sounds = new BlockSounds();
+        public bool IsMissingBlock;
+        public int RenderPass;
+
+        public virtual bool DoParticalSelection(IWorldAccessor world, BlockPos pos) => false;
+        public override void OnLoaded(ICoreAPI api) { base.OnLoaded(api); foreach (var b in BlockBehaviors) b.OnLoaded(api); }
+        public virtual bool CanPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref string failureCode) => true;
+        public virtual bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel, ref string failureCode)
+        {
+            foreach (var b in BlockBehaviors)
+            {
+                var h = EnumHandling.PassThrough;
+                bool ok = b.TryPlaceBlock(world, byPlayer, itemstack, blockSel, ref h, ref failureCode);
+                if (h != EnumHandling.PassThrough) return ok;
+            }
+            if (!CanPlaceBlock(world, byPlayer, blockSel, ref failureCode)) return false;
+            return DoPlaceBlock(world, byPlayer, blockSel, itemstack);
+        }
+        public virtual bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack)
+        {
+            world.BlockAccessor.SetBlock(BlockId, blockSel.Position, byItemStack);
+            return true;
+        }
+        public virtual void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos, ItemStack byItemStack = null)
+        {
+            foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; b.OnBlockPlaced(world, blockPos, ref h); }
+            if (EntityClass != null) world.BlockAccessor.SpawnBlockEntity(EntityClass, blockPos, byItemStack);
+        }
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            bool preventDefault = false;
+            foreach (var b in BlockBehaviors)
+            {
+                var h = EnumHandling.PassThrough;
+                bool r = b.OnBlockInteractStart(world, byPlayer, blockSel, ref h);
+                if (h != EnumHandling.PassThrough) { preventDefault = true; if (h == EnumHandling.PreventSubsequent) return r; }
+                if (h == EnumHandling.PreventDefault) return r;
+            }
+            return preventDefault;
+        }
+        public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; bool r = b.OnBlockInteractStep(secondsUsed, world, byPlayer, blockSel, ref h); if (h != EnumHandling.PassThrough) return r; }
+            return false;
+        }
+        public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; b.OnBlockInteractStop(secondsUsed, world, byPlayer, blockSel, ref h); }
+        }
+        public virtual bool OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason) => true;
+        public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
+        {
+            foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; b.OnBlockBroken(world, pos, byPlayer, ref h); }
+            if (world.Side == EnumAppSide.Server)
+            {
+                foreach (var s in GetDrops(world, pos, byPlayer, dropQuantityMultiplier) ?? new ItemStack[0])
+                    world.SpawnItemEntity(s, pos.ToVec3d().Add(0.5, 0.5, 0.5));
+            }
+            world.BlockAccessor.SetBlock(0, pos);
+        }
+        public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
+        {
+            if (Drops != null) return Drops.Select(d => d.GetNextItemStack(dropQuantityMultiplier)).Where(s => s != null).ToArray();
+            return new[] { OnPickBlock(world, pos) };
+        }
+        public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos) => new ItemStack(this);
+        public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos)
+        {
+            foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; b.OnBlockRemoved(world, pos, ref h); }
+            world.BlockAccessor.RemoveBlockEntity(pos);
+        }
+        public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos)
+        {
+            foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; b.OnNeighbourBlockChange(world, pos, neibpos, ref h); }
+        }
+        public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(OnPickBlock(world, pos));
+        public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
+        {
+            var sb = new StringBuilder();
+            world.BlockAccessor.GetBlockEntity(pos)?.GetBlockInfo(forPlayer, sb);
+            foreach (var b in BlockBehaviors) sb.Append(b.GetPlacedBlockInfo(world, pos, forPlayer));
+            return sb.ToString();
+        }
+        public virtual WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) => new WorldInteraction[0];
+        public virtual float GetContainingTransitionModifierContained(IWorldAccessor world, ItemSlot inSlot, EnumTransitionType transType) => 1;
+        public virtual float GetContainingTransitionModifierPlaced(IWorldAccessor world, BlockPos pos, EnumTransitionType transType) => 1;
+        public virtual bool ShouldReceiveClientParticleTicks(IWorldAccessor world, IPlayer player, BlockPos pos, out bool isWindAffected) { isWindAffected = false; return false; }
+        public virtual void OnAsyncClientParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking) { }
+        public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator) => false;
+        public virtual void OnEntityCollide(IWorldAccessor world, Entity entity, BlockPos pos, BlockFacing facing, Vec3d collideSpeed, bool isImpact) { }
+        public T GetBehavior<T>() where T : BlockBehavior => (T)BlockBehaviors.FirstOrDefault(b => b is T);
+        public bool HasBlockBehavior<T>() where T : BlockBehavior => GetBehavior<T>() != null;
+        public Block GetBlockOfVariant(IWorldAccessor world, string type, string value) => world.GetBlock(CodeWithVariant(type, value));
+    }
+
+    public class BlockSounds
+    {
+        public AssetLocation Place, Break, Hit, Walk, Inside, Ambient;
+    }
+
+    public class BlockDropItemStack
+    {
+        public EnumItemClass Type;
+        public AssetLocation Code;
+        public NatFloat Quantity = NatFloat.One;
+        public ItemStack ResolvedItemstack;
+        public ItemStack GetNextItemStack(float mul = 1)
+        {
+            if (ResolvedItemstack == null) return null;
+            var s = ResolvedItemstack.Clone(); s.StackSize = Math.Max(1, (int)(Quantity.avg * mul)); return s;
+        }
+    }
+
+    public class BlockEntityBehaviorType
+    {
+        public string Name;
+        public JsonObject properties;
+    }
+
+    public abstract class BlockBehavior : CollectibleBehavior
+    {
+        public Block block;
+        protected BlockBehavior(Block block) : base(block) { this.block = block; }
+        public virtual bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel, ref EnumHandling handling, ref string failureCode) => false;
+        public virtual void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos, ref EnumHandling handling) { }
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) => false;
+        public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) => false;
+        public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) { }
+        public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, ref EnumHandling handling) { }
+        public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos, ref EnumHandling handling) { }
+        public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos, ref EnumHandling handling) { }
+        public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer) => "";
+    }
+}

@@ -1,0 +1,178 @@
+// Plain stand-in for the game's world access: players, world, block accessor, calendar.
+using System;
+using System.Collections.Generic;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumGameMode { Guest, Survival, Creative, Spectator }
+
+    public interface IPlayerInventoryManager
+    {
+        ItemSlot ActiveHotbarSlot { get; }
+        ItemSlot OffhandHotbarSlot { get; }
+        bool DropItem(ItemSlot slot, bool fullStack = false);
+        IInventory GetOwnInventory(string className);
+        IInventory GetHotbarInventory();
+        bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        Dictionary<string, IInventory> Inventories { get; }
+        ItemSlot MouseItemSlot { get; }
+        void BroadcastHotbarSlot();
+    }
+
+    public interface IPlayer
+    {
+        string PlayerUID { get; }
+        string PlayerName { get; }
+        EntityPlayer Entity { get; }
+        BlockSelection CurrentBlockSelection { get; }
+        EntitySelection CurrentEntitySelection { get; }
+        IPlayerInventoryManager InventoryManager { get; }
+        EnumGameMode WorldData_CurrentGameMode { get; }
+        IWorldPlayerData WorldData { get; }
+        string[] Privileges { get; }
+        bool HasPrivilege(string privilegeCode);
+    }
+
+    public interface IWorldPlayerData
+    {
+        EnumGameMode CurrentGameMode { get; set; }
+        string PlayerUID { get; }
+    }
+
+    public interface IGameCalendar
+    {
+        double TotalHours { get; }
+        double TotalDays { get; }
+        long ElapsedSeconds { get; }
+        float HoursPerDay { get; }
+        int DaysPerYear { get; }
+        int DaysPerMonth { get; }
+        float HourOfDay { get; }
+        int Year { get; }
+        int Month { get; }
+        float SpeedOfTime { get; }
+        float CalendarSpeedMul { get; }
+        float YearRel { get; }
+        EnumSeason GetSeason(BlockPos pos);
+        float GetSeasonRel(BlockPos pos);
+        void Add(float hours);
+    }
+
+    public enum EnumSeason { Spring, Summer, Fall, Winter }
+
+    public interface IWorldAccessor
+    {
+        EnumAppSide Side { get; }
+        ICoreAPI Api { get; }
+        ILogger Logger { get; }
+        IBlockAccessor BlockAccessor { get; }
+        IBulkBlockAccessor BulkBlockAccessor { get; }
+        IClassRegistryAPI ClassRegistry { get; }
+        IGameCalendar Calendar { get; }
+        Random Rand { get; }
+        long ElapsedMilliseconds { get; }
+        IPlayer[] AllOnlinePlayers { get; }
+        IPlayer[] AllPlayers { get; }
+        IList<Block> Blocks { get; }
+        IList<Item> Items { get; }
+        IList<CollectibleObject> Collectibles { get; }
+        ITreeAttribute Config { get; }
+        int SeaLevel { get; }
+        int DefaultSpawnPosition_Y { get; }
+        Block GetBlock(int blockId);
+        Block GetBlock(AssetLocation code);
+        Item GetItem(int itemId);
+        Item GetItem(AssetLocation code);
+        CollectibleObject GetCollectibleObject(AssetLocation code);
+        Block[] SearchBlocks(AssetLocation wildcard);
+        Item[] SearchItems(AssetLocation wildcard);
+        IPlayer PlayerByUid(string playerUid);
+        Entity GetEntityById(long entityId);
+        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        IPlayer NearestPlayer(double x, double y, double z);
+        Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        void SpawnEntity(Entity entity);
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
+        void SpawnParticles(float quantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength, float gravityEffect, float scale = 1, EnumParticleModel model = EnumParticleModel.Quad, IPlayer dualCallByPlayer = null);
+        void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
+        void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
+        void HighlightBlocks(IPlayer player, int highlightSlotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1);
+        long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
+        long RegisterCallback(Action<float> onDelayedCallbackTick, int millisecondDelay);
+        void UnregisterGameTickListener(long listenerId);
+        void UnregisterCallback(long listenerId);
+    }
+
+    public delegate bool ActionConsumable<T>(T t);
+    public delegate bool ActionBoolReturn<T>(T t);
+    public enum EnumParticleModel { Quad, Cube }
+    public enum EnumHighlightBlocksMode { Absolute, AttachedToSelectedBlock, CenteredToSelectedBlock, AttachedToBlockSelectionIndex, CenteredToBlockSelectionIndex }
+    public enum EnumHighlightShape { Arbitrary, Cube, Cylinder, Ball, Cubes }
+    public interface IParticlePropertiesProvider { }
+
+    public interface IBlockAccessor
+    {
+        int MapSizeX { get; }
+        int MapSizeY { get; }
+        int MapSizeZ { get; }
+        Block GetBlock(BlockPos pos);
+        Block GetBlock(BlockPos pos, int layer);
+        Block GetBlock(int x, int y, int z);
+        Block GetBlock(int x, int y, int z, int layer);
+        Block GetBlock(AssetLocation code);
+        Block GetBlock(int blockId);
+        Block GetMostSolidBlock(BlockPos pos);
+        int GetBlockId(BlockPos pos);
+        void SetBlock(int blockId, BlockPos pos);
+        void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack);
+        void SetBlock(int blockId, BlockPos pos, int layer);
+        void ExchangeBlock(int blockId, BlockPos pos);
+        void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1);
+        BlockEntity GetBlockEntity(BlockPos position);
+        T GetBlockEntity<T>(BlockPos position) where T : BlockEntity;
+        void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null);
+        void RemoveBlockEntity(BlockPos position);
+        void MarkBlockEntityDirty(BlockPos pos);
+        void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null);
+        void MarkBlockDirty(BlockPos pos, Action onRetesselated);
+        void TriggerNeighbourBlockUpdate(BlockPos pos);
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
+        ClimateCondition GetClimateAt(BlockPos pos, ClimateCondition baseClimate, EnumGetClimateMode mode, double totalDays);
+        Vec3d GetWindSpeedAt(Vec3d pos);
+        Vec3d GetWindSpeedAt(BlockPos pos);
+        int GetRainMapHeightAt(int posX, int posZ);
+        int GetRainMapHeightAt(BlockPos pos);
+        int GetLightLevel(BlockPos pos, EnumLightLevelType type);
+        IWorldChunk GetChunkAtBlockPos(BlockPos pos);
+        bool IsValidPos(BlockPos pos);
+        void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false);
+    }
+
+    public interface IBulkBlockAccessor : IBlockAccessor { int Commit(); }
+    public interface ICachingBlockAccessor : IBlockAccessor { void Begin(); }
+    public interface IWorldChunk { }
+    public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
+    public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDate_TemperatureOnly, ForSuppliedDate_TemperatureRainfallOnly, ForSuppliedDateValues }
+
+    public class ClimateCondition
+    {
+        public float Temperature;
+        public float WorldGenTemperature;
+        public float Rainfall;
+        public float WorldgenRainfall;
+        public float Fertility;
+        public float ForestDensity;
+        public float ShrubDensity;
+        public float GeologicActivity;
+        public float RainCloudOverlay;
+        public float SunnyDays;
+        public ClimateCondition Clone() => (ClimateCondition)MemberwiseClone();
+    }
+}

@@ -1,0 +1,144 @@
+// Plain stand-in for the game's attribute trees: a keyed tree of typed values.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Common;
+
+namespace Vintagestory.API.Datastructures
+{
+    public interface IAttribute
+    {
+        object GetValue();
+        IAttribute Clone();
+    }
+
+    public class ScalarAttribute<T> : IAttribute
+    {
+        public T value;
+        public ScalarAttribute() { }
+        public ScalarAttribute(T v) { value = v; }
+        public object GetValue() => value;
+        public virtual IAttribute Clone() => (IAttribute)MemberwiseClone();
+        public override string ToString() => value?.ToString();
+    }
+    public class IntAttribute : ScalarAttribute<int> { public IntAttribute() { } public IntAttribute(int v) : base(v) { } }
+    public class LongAttribute : ScalarAttribute<long> { public LongAttribute() { } public LongAttribute(long v) : base(v) { } }
+    public class FloatAttribute : ScalarAttribute<float> { public FloatAttribute() { } public FloatAttribute(float v) : base(v) { } }
+    public class DoubleAttribute : ScalarAttribute<double> { public DoubleAttribute() { } public DoubleAttribute(double v) : base(v) { } }
+    public class BoolAttribute : ScalarAttribute<bool> { public BoolAttribute() { } public BoolAttribute(bool v) : base(v) { } }
+    public class StringAttribute : ScalarAttribute<string> { public StringAttribute() { } public StringAttribute(string v) : base(v) { } }
+    public class ByteArrayAttribute : ScalarAttribute<byte[]> { public ByteArrayAttribute() { } public ByteArrayAttribute(byte[] v) : base(v) { } }
+    public class StringArrayAttribute : ScalarAttribute<string[]> { public StringArrayAttribute() { } public StringArrayAttribute(string[] v) : base(v) { } }
+    public class IntArrayAttribute : ScalarAttribute<int[]> { public IntArrayAttribute() { } public IntArrayAttribute(int[] v) : base(v) { } }
+    public class FloatArrayAttribute : ScalarAttribute<float[]> { public FloatArrayAttribute() { } public FloatArrayAttribute(float[] v) : base(v) { } }
+    public class DoubleArrayAttribute : ScalarAttribute<double[]> { public DoubleArrayAttribute() { } public DoubleArrayAttribute(double[] v) : base(v) { } }
+    public class ItemstackAttribute : ScalarAttribute<ItemStack>
+    {
+        public ItemstackAttribute() { }
+        public ItemstackAttribute(ItemStack v) : base(v) { }
+        public override IAttribute Clone() => new ItemstackAttribute(value?.Clone());
+    }
+
+    public interface ITreeAttribute : IAttribute, IEnumerable<KeyValuePair<string, IAttribute>>
+    {
+        IAttribute this[string key] { get; set; }
+        int Count { get; }
+        IAttribute[] Values { get; }
+        string[] Keys { get; }
+        bool HasAttribute(string key);
+        void RemoveAttribute(string key);
+        int GetInt(string key, int defaultValue = 0);
+        int? TryGetInt(string key);
+        long GetLong(string key, long defaultValue = 0);
+        float GetFloat(string key, float defaultValue = 0);
+        float? TryGetFloat(string key);
+        double GetDouble(string key, double defaultValue = 0);
+        double? TryGetDouble(string key);
+        bool GetBool(string key, bool defaultValue = false);
+        bool? TryGetBool(string key);
+        string GetString(string key, string defaultValue = null);
+        byte[] GetBytes(string key, byte[] defaultValue = null);
+        ITreeAttribute GetTreeAttribute(string key);
+        ITreeAttribute GetOrAddTreeAttribute(string key);
+        ItemStack GetItemstack(string key, ItemStack defaultValue = null);
+        void SetInt(string key, int value);
+        void SetLong(string key, long value);
+        void SetFloat(string key, float value);
+        void SetDouble(string key, double value);
+        void SetBool(string key, bool value);
+        void SetString(string key, string value);
+        void SetBytes(string key, byte[] value);
+        void SetItemstack(string key, ItemStack stack);
+        void SetAttribute(string key, IAttribute value);
+        IAttribute GetAttribute(string key);
+        new ITreeAttribute Clone();
+    }
+
+    public class TreeAttribute : ITreeAttribute
+    {
+        protected Dictionary<string, IAttribute> attributes = new Dictionary<string, IAttribute>();
+        /// <summary>Raised by the stand-in when a path of a watched tree is marked dirty.</summary>
+        public event Action<string> OnModified;
+
+        public IAttribute this[string key] { get => attributes.TryGetValue(key, out var a) ? a : null; set => attributes[key] = value; }
+        public int Count => attributes.Count;
+        public IAttribute[] Values => attributes.Values.ToArray();
+        public string[] Keys => attributes.Keys.ToArray();
+        public object GetValue() => this;
+        IAttribute IAttribute.Clone() => Clone();
+        public ITreeAttribute Clone()
+        {
+            var t = new TreeAttribute();
+            foreach (var kv in attributes) t.attributes[kv.Key] = kv.Value?.Clone();
+            return t;
+        }
+        public IEnumerator<KeyValuePair<string, IAttribute>> GetEnumerator() => attributes.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => attributes.GetEnumerator();
+        public bool HasAttribute(string key) => attributes.ContainsKey(key);
+        public void RemoveAttribute(string key) => attributes.Remove(key);
+        T Get<T>(string key) where T : class, IAttribute => attributes.TryGetValue(key, out var a) ? a as T : null;
+        static double? Num(IAttribute a) => a?.GetValue() switch { int i => i, long l => l, float f => f, double d => d, _ => null };
+        public int GetInt(string key, int defaultValue = 0) => TryGetInt(key) ?? defaultValue;
+        public int? TryGetInt(string key) => Num(this[key]) is double d ? (int)d : null;
+        public long GetLong(string key, long defaultValue = 0) => Num(this[key]) is double d ? (this[key] is LongAttribute la ? la.value : (long)d) : defaultValue;
+        public float GetFloat(string key, float defaultValue = 0) => TryGetFloat(key) ?? defaultValue;
+        public float? TryGetFloat(string key) => Num(this[key]) is double d ? (float)d : null;
+        public double GetDouble(string key, double defaultValue = 0) => TryGetDouble(key) ?? defaultValue;
+        public double? TryGetDouble(string key) => Num(this[key]);
+        public bool GetBool(string key, bool defaultValue = false) => TryGetBool(key) ?? defaultValue;
+        public bool? TryGetBool(string key) => Get<BoolAttribute>(key)?.value;
+        public string GetString(string key, string defaultValue = null) => Get<StringAttribute>(key)?.value ?? defaultValue;
+        public byte[] GetBytes(string key, byte[] defaultValue = null) => Get<ByteArrayAttribute>(key)?.value ?? defaultValue;
+        public ITreeAttribute GetTreeAttribute(string key) => this[key] as ITreeAttribute;
+        public ITreeAttribute GetOrAddTreeAttribute(string key)
+        {
+            if (this[key] is ITreeAttribute t) return t;
+            var n = new TreeAttribute(); attributes[key] = n; return n;
+        }
+        public ItemStack GetItemstack(string key, ItemStack defaultValue = null) => Get<ItemstackAttribute>(key)?.value ?? defaultValue;
+        public void SetInt(string key, int value) => attributes[key] = new IntAttribute(value);
+        public void SetLong(string key, long value) => attributes[key] = new LongAttribute(value);
+        public void SetFloat(string key, float value) => attributes[key] = new FloatAttribute(value);
+        public void SetDouble(string key, double value) => attributes[key] = new DoubleAttribute(value);
+        public void SetBool(string key, bool value) => attributes[key] = new BoolAttribute(value);
+        public void SetString(string key, string value) => attributes[key] = new StringAttribute(value);
+        public void SetBytes(string key, byte[] value) => attributes[key] = new ByteArrayAttribute(value);
+        public void SetItemstack(string key, ItemStack stack) => attributes[key] = new ItemstackAttribute(stack);
+        public void SetAttribute(string key, IAttribute value) => attributes[key] = value;
+        public IAttribute GetAttribute(string key) => this[key];
+        public void MarkPathDirty(string path) => OnModified?.Invoke(path);
+        public void MarkAllDirty() => OnModified?.Invoke("");
+        public override string ToString() => "{" + string.Join(", ", attributes.Select(kv => kv.Key + ": " + kv.Value)) + "}";
+    }
+
+    /// <summary>The entity's synced tree; the stand-in copies it from server to client each tick.</summary>
+    public class SyncedTreeAttribute : TreeAttribute
+    {
+        public void CopyFrom(ITreeAttribute other)
+        {
+            attributes.Clear();
+            foreach (var kv in other) attributes[kv.Key] = kv.Value?.Clone();
+        }
+    }
+}

@@ -1,0 +1,90 @@
+// Plain stand-in for the game's server API interfaces.
+using System;
+using System.Collections.Generic;
+using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.API.Server
+{
+    public enum EnumServerRunPhase { Standby, Start, Initialization, Configuration, LoadAssets, AssetsFinalize, LoadGamePre, ModsAndConfigReady, GameReady, WorldReady, RunGame, Shutdown, Exit }
+    public enum EnumChatType { CommandSuccess, CommandError, Notification, OwnMessage, OthersMessage, AllGroups, GroupInvite, JoinLeave }
+
+    public delegate void PlayerDelegate(IServerPlayer byPlayer);
+
+    public interface IServerPlayer : IPlayer
+    {
+        void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
+        void SendIngameError(string code, string message = null, params object[] langparams);
+        void SetModData<T>(string key, T data);
+        T GetModData<T>(string key, T defaultValue = default);
+        void Disconnect(string message);
+        IServerPlayerData ServerData { get; }
+        EnumClientState ConnectionState { get; }
+    }
+
+    public interface IServerPlayerData { string RoleCode { get; } }
+    public enum EnumClientState { Offline, Connecting, Connected, Playing, Queued }
+
+    public interface IServerWorldAccessor : IWorldAccessor
+    {
+        Dictionary<long, Vintagestory.API.Common.Entities.Entity> LoadedEntities { get; }
+        void DespawnEntity(Vintagestory.API.Common.Entities.Entity entity, Vintagestory.API.Common.Entities.EntityDespawnData reason);
+    }
+
+    public interface IServerEventAPI : IEventAPI
+    {
+        event PlayerDelegate PlayerCreate;
+        event PlayerDelegate PlayerJoin;
+        event PlayerDelegate PlayerNowPlaying;
+        event PlayerDelegate PlayerLeave;
+        event PlayerDelegate PlayerDisconnect;
+        event Action SaveGameLoaded;
+        event Action SaveGameCreated;
+        event Action GameWorldSave;
+        void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
+        void Timer(Action handler, double interval);
+    }
+
+    public interface ISaveGame
+    {
+        void StoreData(string name, byte[] value);
+        byte[] GetData(string name);
+        void StoreData<T>(string name, T data);
+        T GetData<T>(string name, T defaultValue = default);
+        string WorldName { get; }
+        bool IsNew { get; }
+        int Seed { get; }
+    }
+
+    public interface IWorldManagerAPI
+    {
+        ISaveGame SaveGame { get; }
+        int MapSizeX { get; }
+        int MapSizeY { get; }
+        int MapSizeZ { get; }
+        int Seed { get; }
+    }
+
+    public interface IServerAPI
+    {
+        ILogger Logger { get; }
+        IServerPlayer[] Players { get; }
+        void LogNotification(string message, params object[] args);
+    }
+
+    public interface ICoreServerAPI : ICoreAPI
+    {
+        new IServerWorldAccessor World { get; }
+        new IServerEventAPI Event { get; }
+        new IServerNetworkAPI Network { get; }
+        IWorldManagerAPI WorldManager { get; }
+        IServerAPI Server { get; }
+        void SendMessage(IPlayer player, int groupId, string message, EnumChatType chatType, string data = null);
+        void SendMessageToGroup(int groupId, string message, EnumChatType chatType, string data = null);
+        void BroadcastMessageToAllGroups(string message, EnumChatType chatType, string data = null);
+        void SendIngameError(IServerPlayer plr, string errorCode, string text = null, params object[] langparams);
+        void SendIngameDiscovery(IServerPlayer plr, string discoveryCode, string text = null, params object[] langparams);
+    }
+
+    public static class GlobalConstantsServer { public const int GeneralChatGroup = 0; }
+}

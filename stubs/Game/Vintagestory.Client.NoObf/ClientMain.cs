@@ -1,0 +1,64 @@
+// Plain stand-in for the game's client: its world mirror, events and core API. Renderers are kept
+// and called each frame; nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.Common;
+
+namespace Vintagestory.Client.NoObf
+{
+    public class ClientEventManager : EventManager, IClientEventAPI
+    {
+        public event Action LevelFinalize;
+        public readonly List<(IRenderer renderer, EnumRenderStage stage)> Renderers = new();
+        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage));
+        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.RemoveAll(r => r.renderer == renderer && r.stage == renderStage);
+        public void TriggerLevelFinalize() => LevelFinalize?.Invoke();
+        public void RenderFrame(float dt)
+        {
+            foreach (var (r, stage) in Renderers.ToArray())
+            {
+                try { r.OnRenderFrame(dt, stage); } catch (Exception e) { Logger?.Error("Exception in renderer {0}: {1}", r.GetType().Name, e); }
+            }
+        }
+    }
+
+    public class ClientMain : GameWorldBase, IClientWorldAccessor
+    {
+        public ClientMain(Universe universe) : base(universe, new ClientEventManager()) { }
+        public override EnumAppSide Side => EnumAppSide.Client;
+        public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
+        public Dictionary<long, Entity> LoadedEntities => Entities;
+    }
+
+    public class ClientCoreAPI : CoreApiBase, ICoreClientAPI
+    {
+        public readonly ClientMain client;
+        public readonly NetworkApi network;
+        public ClientCoreAPI(Universe universe, AssetManager assets) : base(universe, assets)
+        {
+            client = new ClientMain(universe) { Api = this };
+            network = new NetworkApi(universe, false);
+            Logger = new Logger("Client");
+            client.Events.Logger = Logger;
+        }
+        public override EnumAppSide Side => EnumAppSide.Client;
+        public override GameWorldBase WorldBase => client;
+        public override INetworkAPI Network => network;
+        IClientWorldAccessor ICoreClientAPI.World => client;
+        IClientEventAPI ICoreClientAPI.Event => (ClientEventManager)client.Events;
+        IClientNetworkAPI ICoreClientAPI.Network => network;
+        public long InWorldEllapsedMilliseconds => Universe.ElapsedMs;
+        public bool IsGamePaused => false;
+        public bool IsSinglePlayer => true;
+        public void ShowChatMessage(string message) => Console.WriteLine(message);
+        public void TriggerIngameError(object sender, string errorCode, string text) => Console.WriteLine("Error: " + text);
+        public void TriggerChatMessage(string message) => Console.WriteLine(message);
+        /// <summary>Set by the host: runs a typed chat line.</summary>
+        public Action<string> ChatLine;
+        public void SendChatMessage(string message, string data = null) => ChatLine?.Invoke(message);
+    }
+}

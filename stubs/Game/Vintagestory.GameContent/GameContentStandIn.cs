@@ -1,0 +1,13 @@
+// Plain stand-in for the game's own content mod: registers the game classes the stand-in provides.
+using Vintagestory.API.Common;
+
+namespace Vintagestory.GameContent
+{
+    public class GameContentStandIn : ModSystem
+    {
+        public override double ExecuteOrder() => 0;
+        public override void Start(ICoreAPI api)
+        {
+        }
+    }
+}

@@ -1,0 +1,81 @@
+// Plain stand-in for the game's server: its world, events, save game and core API.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Server;
+using Vintagestory.Common;
+
+namespace Vintagestory.Server
+{
+    public class ServerEventManager : EventManager, IServerEventAPI
+    {
+        public event PlayerDelegate PlayerCreate, PlayerJoin, PlayerNowPlaying, PlayerLeave, PlayerDisconnect;
+        public event Action SaveGameLoaded, SaveGameCreated, GameWorldSave;
+        readonly List<(EnumServerRunPhase phase, Action handler)> runPhaseHandlers = new();
+        public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler) => runPhaseHandlers.Add((runPhase, handler));
+        public void Timer(Action handler, double interval) => RegisterGameTickListener(dt => handler(), (int)(interval * 1000));
+        public void TriggerRunPhase(EnumServerRunPhase phase) { foreach (var (p, h) in runPhaseHandlers.ToArray()) if (p == phase) h(); }
+        public void TriggerPlayerCreate(IServerPlayer p) => PlayerCreate?.Invoke(p);
+        public void TriggerPlayerJoin(IServerPlayer p) => PlayerJoin?.Invoke(p);
+        public void TriggerPlayerNowPlaying(IServerPlayer p) => PlayerNowPlaying?.Invoke(p);
+        public void TriggerPlayerLeave(IServerPlayer p) { PlayerLeave?.Invoke(p); PlayerDisconnect?.Invoke(p); }
+        public void TriggerSaveGameLoaded() { SaveGameCreated?.Invoke(); SaveGameLoaded?.Invoke(); }
+        public void TriggerGameWorldSave() => GameWorldSave?.Invoke();
+    }
+
+    public class SaveGame : ISaveGame
+    {
+        readonly Universe universe;
+        public SaveGame(Universe universe) { this.universe = universe; }
+        public void StoreData(string name, byte[] value) => universe.SaveData[name] = value;
+        public byte[] GetData(string name) => universe.SaveData.TryGetValue(name, out var d) ? d : null;
+        public void StoreData<T>(string name, T data) => StoreData(name, Vintagestory.API.Util.SerializerUtil.Serialize(data));
+        public T GetData<T>(string name, T defaultValue = default) => GetData(name) is byte[] d ? Vintagestory.API.Util.SerializerUtil.Deserialize<T>(d) : defaultValue;
+        public string WorldName => "standin";
+        public bool IsNew => universe.SaveData.Count == 0;
+        public int Seed => 12345;
+    }
+
+    public class ServerMain : GameWorldBase, IServerWorldAccessor, IWorldManagerAPI, IServerAPI
+    {
+        public ServerMain(Universe universe) : base(universe, new ServerEventManager()) { SaveGame = new SaveGame(universe); }
+        public override EnumAppSide Side => EnumAppSide.Server;
+        public Dictionary<long, Entity> LoadedEntities => Entities;
+        public ISaveGame SaveGame { get; }
+        public int MapSizeX => Accessor.MapSizeX;
+        public int MapSizeY => Accessor.MapSizeY;
+        public int MapSizeZ => Accessor.MapSizeZ;
+        public int Seed => SaveGame.Seed;
+        public IServerPlayer[] Players_ => Players.Cast<IServerPlayer>().ToArray();
+        IServerPlayer[] IServerAPI.Players => Players_;
+        public void LogNotification(string message, params object[] args) => Logger.Notification(message, args);
+    }
+
+    public class ServerCoreAPI : CoreApiBase, ICoreServerAPI
+    {
+        public readonly ServerMain server;
+        public readonly NetworkApi network;
+        public ServerCoreAPI(Universe universe, AssetManager assets) : base(universe, assets)
+        {
+            server = new ServerMain(universe) { Api = this };
+            network = new NetworkApi(universe, true);
+            Logger = new Logger("Server");
+            server.Events.Logger = Logger;
+        }
+        public override EnumAppSide Side => EnumAppSide.Server;
+        public override GameWorldBase WorldBase => server;
+        public override INetworkAPI Network => network;
+        IServerWorldAccessor ICoreServerAPI.World => server;
+        IServerEventAPI ICoreServerAPI.Event => (ServerEventManager)server.Events;
+        IServerNetworkAPI ICoreServerAPI.Network => network;
+        public IWorldManagerAPI WorldManager => server;
+        public IServerAPI Server => server;
+        public void SendMessage(IPlayer player, int groupId, string message, EnumChatType chatType, string data = null) => (player as IServerPlayer)?.SendMessage(groupId, message, chatType, data);
+        public void SendMessageToGroup(int groupId, string message, EnumChatType chatType, string data = null) => BroadcastMessageToAllGroups(message, chatType, data);
+        public void BroadcastMessageToAllGroups(string message, EnumChatType chatType, string data = null) { foreach (IServerPlayer p in server.Players) p.SendMessage(groupId: 0, message, chatType, data); }
+        public void SendIngameError(IServerPlayer plr, string errorCode, string text = null, params object[] langparams) => plr.SendIngameError(errorCode, text, langparams);
+        public void SendIngameDiscovery(IServerPlayer plr, string discoveryCode, string text = null, params object[] langparams) => plr.SendMessage(0, text ?? discoveryCode, EnumChatType.Notification);
+    }
+}

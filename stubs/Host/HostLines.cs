@@ -1,0 +1,192 @@
+// The host's typed lines: commands, placing, looking, holding, using, breaking, waiting and the
+// printouts (see README).
+using System;
+using System.Globalization;
+using System.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Vintagestory.Client.NoObf;
+using Vintagestory.Common;
+using Vintagestory.Server;
+
+namespace ModsHost
+{
+    public partial class HostSession
+    {
+        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        static int I(string s) => int.Parse(s, CultureInfo.InvariantCulture);
+
+        /// <summary>Carries out one typed line; prints what comes back.</summary>
+        public void Execute(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return;
+            var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            Safe(() =>
+            {
+                if (line[0] == '/' || line[0] == '.') RunCommand(line[0] == '/' ? Sapi : Capi, line.Substring(1));
+                else if (!Verb(w[0].ToLowerInvariant(), w.Skip(1).ToArray())) Out("Unknown line: " + line);
+            }, line);
+            Pump();
+        }
+
+        /// <summary>A verb of the host; the parts' jobs may add more in other partial files.</summary>
+        protected virtual bool Verb(string verb, string[] a)
+        {
+            switch (verb)
+            {
+                case "place": Place(a[0], new BlockPos(I(a[1]), I(a[2]), I(a[3]))); return true;
+                case "look": Look(new BlockPos(I(a[0]), I(a[1]), I(a[2]))); return true;
+                case "hold": Hold(a[0], a.Length > 1 ? I(a[1]) : 1); return true;
+                case "use": Use(a.Length > 0 ? F(a[0]) : 0); return true;
+                case "break": Break(); return true;
+                case "sneak": ServerPlayer.Entity.Controls.Sneak = ClientPlayer.Entity.Controls.Sneak = a[0] == "on"; Out("Sneak " + a[0]); return true;
+                case "tp": foreach (var e in new[] { ServerPlayer.Entity, ClientPlayer.Entity }) e.Pos.SetPos(F(a[0]), F(a[1]), F(a[2])); Out($"Teleported to {a[0]} {a[1]} {a[2]}"); return true;
+                case "wait": Advance(F(a[0])); Out($"Waited {a[0]} s"); return true;
+                case "info": Info(); return true;
+                case "inv": Inv(); return true;
+                case "save": Save(); return true;
+                default: return false;
+            }
+        }
+
+        void RunCommand(CoreApiBase api, string text)
+        {
+            var parts = text.Split(' ', 2);
+            var args = new TextCommandCallingArgs
+            {
+                Command = parts[0],
+                RawArgs = new CmdArgs(parts.Length > 1 ? parts[1] : ""),
+                Caller = new Caller
+                {
+                    Type = EnumCallerType.Player,
+                    Player = api == Sapi ? ServerPlayer : ClientPlayer,
+                    Entity = api == Sapi ? ServerPlayer.Entity : ClientPlayer.Entity,
+                    Pos = (api == Sapi ? ServerPlayer.Entity : ClientPlayer.Entity).Pos.XYZ,
+                },
+            };
+            api.Commands.Execute(parts[0], args, r =>
+            {
+                if (r.Status == EnumCommandStatus.Deferred) return;
+                var msg = r.StatusMessage ?? "";
+                Out(r.Status == EnumCommandStatus.Success ? msg : $"{r.Status}: {msg}");
+            });
+        }
+
+        CollectibleObject Find(GameWorldBase world, string code)
+        {
+            var loc = new AssetLocation(code);
+            return world.GetCollectibleObject(loc) ?? (code.Contains(':') ? null : world.Collectibles.FirstOrDefault(c => c.Code.Path == code));
+        }
+
+        void Place(string code, BlockPos pos)
+        {
+            if (Find(Sapi.server, code) is not Block block) { Out("No such block: " + code); return; }
+            var sel = new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5), Block = block, DidOffset = true };
+            string failure = null;
+            bool ok = block.TryPlaceBlock(Sapi.server, ServerPlayer, new ItemStack(block), sel, ref failure);
+            Out(ok ? $"Placed {block.Code} at {pos}" : $"Could not place {block.Code}: {failure}");
+        }
+
+        void Look(BlockPos pos)
+        {
+            var block = Sapi.server.Accessor.GetBlock(pos);
+            PlayerState.BlockSelection = block.Id == 0 ? null : new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5), Block = block };
+            Out(block.Id == 0 ? $"Looking at air at {pos}" : $"Looking at {block.Code} at {pos}");
+        }
+
+        void Hold(string code, int count)
+        {
+            var c = Find(Sapi.server, code);
+            var slot = PlayerState.Inventory.ActiveHotbarSlot;
+            slot.Itemstack = c == null ? null : new ItemStack(c, count);
+            slot.MarkDirty();
+            Out(c == null ? (code == "nothing" ? "Holding nothing" : "No such collectible: " + code) : $"Holding {count}x {c.Code}");
+        }
+
+        BlockSelection SelFor(GameWorldBase world)
+        {
+            var s = PlayerState.BlockSelection;
+            if (s == null) return null;
+            var c = s.Clone(); c.Block = world.Accessor.GetBlock(s.Position); return c;
+        }
+
+        void Use(float seconds)
+        {
+            var sSel = SelFor(Sapi.server);
+            var cSel = SelFor(Capi.client);
+            var slot = PlayerState.Inventory.ActiveHotbarSlot;
+            bool blockUse = false;
+            if (sSel != null && sSel.Block.Id != 0)
+            {
+                bool c = cSel.Block.OnBlockInteractStart(Capi.client, ClientPlayer, cSel);
+                bool s = sSel.Block.OnBlockInteractStart(Sapi.server, ServerPlayer, sSel);
+                Pump();
+                blockUse = c || s;
+            }
+            if (blockUse)
+            {
+                float t = 0; bool cs = true, ss = true;
+                while (t < seconds && (cs || ss))
+                {
+                    Step(); t += StepMs / 1000f;
+                    if (cs) cs = SelFor(Capi.client)?.Block.OnBlockInteractStep(t, Capi.client, ClientPlayer, SelFor(Capi.client)) ?? false;
+                    if (ss) ss = SelFor(Sapi.server)?.Block.OnBlockInteractStep(t, Sapi.server, ServerPlayer, SelFor(Sapi.server)) ?? false;
+                }
+                SelFor(Capi.client)?.Block.OnBlockInteractStop(t, Capi.client, ClientPlayer, SelFor(Capi.client));
+                SelFor(Sapi.server)?.Block.OnBlockInteractStop(t, Sapi.server, ServerPlayer, SelFor(Sapi.server));
+                Out($"Used {sSel.Block.Code} for {t:0.#} s");
+                return;
+            }
+            if (slot.Empty) { Out("Nothing to use"); return; }
+            var hc = EnumHandHandling.NotHandled; var hs = EnumHandHandling.NotHandled;
+            var coll = slot.Itemstack.Collectible;
+            coll.OnHeldInteractStart(slot, ClientPlayer.Entity, cSel, null, true, ref hc);
+            if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStart(slot, ServerPlayer.Entity, sSel, null, true, ref hs);
+            Pump();
+            if (hc == EnumHandHandling.NotHandled && hs == EnumHandHandling.NotHandled) { Out($"{coll.Code} does nothing here"); return; }
+            float u = 0; bool c2 = true, s2 = true;
+            while (u < seconds && (c2 || s2))
+            {
+                Step(); u += StepMs / 1000f;
+                if (slot.Empty) break;
+                if (c2) c2 = slot.Itemstack.Collectible.OnHeldInteractStep(u, slot, ClientPlayer.Entity, SelFor(Capi.client), null);
+                if (s2 && !slot.Empty) s2 = slot.Itemstack.Collectible.OnHeldInteractStep(u, slot, ServerPlayer.Entity, SelFor(Sapi.server), null);
+            }
+            if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStop(u, slot, ClientPlayer.Entity, SelFor(Capi.client), null);
+            if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStop(u, slot, ServerPlayer.Entity, SelFor(Sapi.server), null);
+            Out($"Used {coll.Code} for {u:0.#} s");
+        }
+
+        void Break()
+        {
+            var sel = SelFor(Sapi.server);
+            if (sel == null || sel.Block.Id == 0) { Out("Nothing to break"); return; }
+            sel.Block.OnBlockBroken(Sapi.server, sel.Position, ServerPlayer);
+            Out($"Broke {sel.Block.Code} at {sel.Position}");
+            PlayerState.BlockSelection = null;
+        }
+
+        void Info()
+        {
+            var sel = SelFor(Capi.client);
+            if (sel == null) { Out("Not looking at a block"); return; }
+            Out(sel.Block.GetPlacedBlockName(Capi.client, sel.Position));
+            Out(sel.Block.GetPlacedBlockInfo(Capi.client, sel.Position, ClientPlayer));
+        }
+
+        void Inv()
+        {
+            var m = PlayerState.Inventory;
+            for (int i = 0; i < m.Hotbar.Count; i++) if (!m.Hotbar[i].Empty) Out($"hotbar {i}{(i == m.ActiveSlot ? "*" : "")}: {m.Hotbar[i].Itemstack}");
+            for (int i = 0; i < m.Backpack.Count; i++) if (!m.Backpack[i].Empty) Out($"backpack {i}: {m.Backpack[i].Itemstack}");
+            for (int i = 0; i < m.Character.Count; i++) if (!m.Character[i].Empty) Out($"character {i}: {m.Character[i].Itemstack}");
+        }
+
+        void Save()
+        {
+            ((ServerEventManager)Sapi.server.Events).TriggerGameWorldSave();
+            Out("Saved: " + string.Join(", ", Universe.SaveData.Keys.OrderBy(k => k)));
+        }
+    }
+}
