@@ -8,6 +8,16 @@ namespace RenteVo.Diagnostics
     /// </summary>
     public static class ProcessMemoryStats
     {
+        /// <summary>Measures the process now: GC heap and counters, working set, private bytes, threads.</summary>
+        public static Snapshot Capture()
+        {
+            var gc = GC.GetGCMemoryInfo();
+            using var p = System.Diagnostics.Process.GetCurrentProcess();
+            return new Snapshot(DateTime.UtcNow, GC.GetTotalMemory(false), gc.FragmentedBytes, p.WorkingSet64,
+                p.PrivateMemorySize64, GC.CollectionCount(0), GC.CollectionCount(1), GC.CollectionCount(2),
+                p.Threads.Count, gc.GenerationInfo.Length > 2 ? gc.GenerationInfo[2].SizeAfterBytes : 0);
+        }
+
         /// <summary>Immutable memory snapshot.</summary>
         public readonly struct Snapshot
         {

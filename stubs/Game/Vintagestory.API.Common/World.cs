@@ -59,6 +59,13 @@ namespace Vintagestory.API.Common
         EnumSeason GetSeason(BlockPos pos);
         float GetSeasonRel(BlockPos pos);
         void Add(float hours);
+        double OnGetLatitude(double z);
+        float GetDayLightStrength(double x, double z);
+        Vec3f GetSunPosition(Vec3d pos, double totalDays);
+        EnumMoonPhase MoonPhase { get; }
+        double MoonPhaseExact { get; }
+        float MoonPhaseBrightness { get; }
+        void SetTimeSpeedModifier(string name, float speed);
     }
 
     public enum EnumSeason { Spring, Summer, Fall, Winter }
@@ -82,6 +89,7 @@ namespace Vintagestory.API.Common
         ITreeAttribute Config { get; }
         int SeaLevel { get; }
         int DefaultSpawnPosition_Y { get; }
+        EntityPos DefaultSpawnPosition { get; }
         Block GetBlock(int blockId);
         Block GetBlock(AssetLocation code);
         Item GetItem(int itemId);

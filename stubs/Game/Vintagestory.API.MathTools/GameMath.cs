@@ -15,6 +15,7 @@ namespace Vintagestory.API.MathTools
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * t;
         public static double Lerp(double a, double b, double t) => a + (b - a) * t;
+        public static float Max(float a, float b) => Math.Max(a, b);
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static double Sqrt(double v) => Math.Sqrt(v);
         public static float Sin(float v) => (float)Math.Sin(v);

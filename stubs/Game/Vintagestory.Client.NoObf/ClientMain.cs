@@ -32,6 +32,7 @@ namespace Vintagestory.Client.NoObf
         public override EnumAppSide Side => EnumAppSide.Client;
         public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
         public Dictionary<long, Entity> LoadedEntities => Entities;
+        public new IClientGameCalendar Calendar => Universe.Calendar;
     }
 
     public class ClientCoreAPI : CoreApiBase, ICoreClientAPI

@@ -1,11 +1,12 @@
 // Plain stand-in for the game's calendar, driven by the host's clock.
 using System;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.Common
 {
-    public class GameCalendar : IGameCalendar
+    public class GameCalendar : IClientGameCalendar
     {
         public double totalHours = 24 * 9 * 3 + 12;  // noon of the first day of the fourth month
         public float SpeedOfTime { get; set; } = 60;
@@ -23,7 +24,25 @@ namespace Vintagestory.Common
         public EnumSeason GetSeason(BlockPos pos) => (EnumSeason)((int)(GetSeasonRel(pos) * 4) % 4);
         public float GetSeasonRel(BlockPos pos) => GameMath.Mod(YearRel - 2 / 12f, 1f);
         public void Add(float hours) => totalHours += hours;
+        /// <summary>One latitude for the whole stand-in world: mid-north.</summary>
+        public double OnGetLatitude(double z) => 0.5;
+        /// <summary>The sun circles once a day, highest at noon (Y = 1), lowest at midnight.</summary>
+        public Vec3f GetSunPosition(Vec3d pos, double totalDays)
+        {
+            double a = GameMath.Mod(totalDays, 1.0) * 2 * Math.PI;
+            return new Vec3f((float)Math.Sin(a), (float)-Math.Cos(a), 0);
+        }
+        public float GetDayLightStrength(double x, double z) => GameMath.Clamp(GetSunPosition(null, TotalDays).Y * 2 + 0.5f, 0.05f, 1f);
+        public float DayLightStrength => GetDayLightStrength(0, 0);
+        /// <summary>Advances one phase a night over an eight-night cycle.</summary>
+        public double MoonPhaseExact => GameMath.Mod(TotalDays, 8.0);
+        public EnumMoonPhase MoonPhase => (EnumMoonPhase)(int)MoonPhaseExact;
+        public float MoonPhaseBrightness => 1 - Math.Abs((int)MoonPhase - 4) / 4f;
+        public float MoonLightStrength => MoonPhaseBrightness * 0.1f;
+        /// <summary>Named speed modifiers add to the base SpeedOfTime while the clock runs.</summary>
+        public readonly System.Collections.Generic.Dictionary<string, float> TimeSpeedModifiers = new();
+        public void SetTimeSpeedModifier(string name, float speed) => TimeSpeedModifiers[name] = speed;
         /// <summary>Advances by real seconds at the calendar's speed.</summary>
-        public void Tick(float realSeconds) => totalHours += realSeconds * SpeedOfTime * CalendarSpeedMul / 3600.0;
+        public void Tick(float realSeconds) => totalHours += realSeconds * (SpeedOfTime + System.Linq.Enumerable.Sum(TimeSpeedModifiers.Values)) * CalendarSpeedMul / 3600.0;
     }
 }

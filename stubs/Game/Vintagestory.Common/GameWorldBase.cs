@@ -48,6 +48,7 @@ namespace Vintagestory.Common
         public ITreeAttribute Config => config;
         public int SeaLevel => Universe.SeaLevel;
         public int DefaultSpawnPosition_Y => Universe.SeaLevel + 1;
+        public EntityPos DefaultSpawnPosition => new EntityPos(0, DefaultSpawnPosition_Y, 0);
 
         public void AddBlock(Block b) { b.Id = BlockList.Count; BlockList.Add(b); BlocksByCode[b.Code] = b; }
         public void AddItem(Item i) { i.Id = ItemList.Count + 1; ItemList.Add(i); ItemsByCode[i.Code] = i; }
