@@ -46,6 +46,10 @@ namespace ModsHost
                 case "info": Info(); return true;
                 case "inv": Inv(); return true;
                 case "save": Save(); return true;
+                case "tooltip": Tooltip(); return true;
+                case "pickup": Pickup(a[0], a.Length > 1 ? I(a[1]) : 1); return true;
+                case "craft": Craft(a[0]); return true;
+                case "damage": Damage(I(a[0])); return true;
                 default: return false;
             }
         }

@@ -57,12 +57,15 @@ namespace Vintagestory.API.Common
         public FoodNutritionProperties NutritionProps;
         public TransitionableProperties[] TransitionableProps;
         public Dictionary<string, float> StorageFlagsDummy;
+        public EnumItemStorageFlags StorageFlags = EnumItemStorageFlags.General;
 
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; foreach (var b in CollectibleBehaviors) b.OnLoaded(api); }
         public virtual void OnUnloaded(ICoreAPI api) { }
-        public virtual string GetHeldItemName(ItemStack itemStack) => Vintagestory.API.Config.Lang.GetMatching((ItemClass == EnumItemClass.Block ? "block-" : "item-") + Code?.Path);
+        public virtual string GetHeldItemName(ItemStack itemStack) => Vintagestory.API.Config.Lang.GetMatching(Code?.Domain + ":" + (ItemClass == EnumItemClass.Block ? "block-" : "item-") + Code?.Path);
         public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
         {
+            int maxDurability = GetMaxDurability(inSlot.Itemstack);
+            if (maxDurability > 1) dsc.AppendLine(Vintagestory.API.Config.Lang.Get("Durability: {0} / {1}", GetRemainingDurability(inSlot.Itemstack), maxDurability));
             foreach (var b in CollectibleBehaviors) b.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
         }
         public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
@@ -118,7 +121,12 @@ namespace Vintagestory.API.Common
         public virtual TransitionState[] UpdateAndGetTransitionStates(IWorldAccessor world, ItemSlot inSlot) => null;
         public virtual ItemStack OnTransitionNow(ItemSlot slot, TransitionableProperties props) => null;
         public virtual float GetTransitionRateMul(IWorldAccessor world, ItemSlot inSlot, EnumTransitionType transType) => 1;
-        public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack) => EnumItemStorageFlags.General;
+        public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack) => StorageFlags;
+        public static bool IsEmptyBackPack(ItemStack itemstack)
+        {
+            var slots = itemstack?.Attributes.GetTreeAttribute("backpack")?.GetTreeAttribute("slots");
+            return slots == null || slots.Values.All(v => v?.GetValue() == null);
+        }
         public virtual FoodNutritionProperties GetNutritionProperties(IWorldAccessor world, ItemStack itemstack, Entity forEntity) => NutritionProps;
         public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack) => itemstack?.Attributes.GetTreeAttribute("temperature")?.GetFloat("temperature", 20) ?? 20;
         public virtual void SetTemperature(IWorldAccessor world, ItemStack itemstack, float temperature, bool delayCooldown = true)
@@ -270,7 +278,7 @@ namespace Vintagestory.API.Common
     [Flags]
     public enum EnumItemStorageFlags { General = 1, Backpack = 2, Metallurgy = 4, Jewellery = 8, Alchemy = 16, Agriculture = 32, Currency = 64, Outfit = 128, Offhand = 256, Arrow = 512, Skill = 1024, Custom1 = 2048 }
 
-    public interface IRecipeBase { }
+    public interface IRecipeBase { AssetLocation Name { get; } }
 
     public class WorldInteraction
     {

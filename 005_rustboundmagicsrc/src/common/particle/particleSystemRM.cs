@@ -16,7 +16,7 @@ namespace rustboundmagic.src.common.particle
     /// stays null until InitEntityParticles runs, and any code that reads a field before then gets
     /// a null reference.
     /// </summary>
-    public class ParticleSystemRM
+    public partial class ParticleSystemRM
     {
         public WaterSplashParticles SplashParticleProps;
 

@@ -1,3 +1,4 @@
+using System;
 using rustboundmagic.src.common.particle;
 using rustboundmagic.src.system;
 using rustboundmagic.src.system.effects;

@@ -1,0 +1,24 @@
+// Plain stand-in for the game's particles: simple particle properties (particles are not drawn).
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public class SimpleParticleProperties : IParticlePropertiesProvider
+    {
+        public float MinQuantity, AddQuantity, LifeLength, addLifeLength, GravityEffect, MinSize, MaxSize;
+        public int Color;
+        public Vec3d MinPos, AddPos = new Vec3d();
+        public Vec3f MinVelocity, AddVelocity;
+        public EnumParticleModel ParticleModel;
+        public EvolvingNatFloat SizeEvolve, OpacityEvolve;
+        public bool RandomVelocityChange;
+        public SimpleParticleProperties() { }
+        public SimpleParticleProperties(float minQuantity, float maxQuantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength = 1, float gravityEffect = 1, float minSize = 1, float maxSize = 1, EnumParticleModel model = EnumParticleModel.Cube)
+        {
+            MinQuantity = minQuantity; AddQuantity = maxQuantity - minQuantity; Color = color;
+            MinPos = minPos; AddPos = maxPos.Clone().Sub(minPos);
+            MinVelocity = minVelocity; AddVelocity = new Vec3f(maxVelocity.X - minVelocity.X, maxVelocity.Y - minVelocity.Y, maxVelocity.Z - minVelocity.Z);
+            LifeLength = lifeLength; GravityEffect = gravityEffect; MinSize = minSize; MaxSize = maxSize; ParticleModel = model;
+        }
+    }
+}
