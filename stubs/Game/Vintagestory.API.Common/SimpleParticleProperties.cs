@@ -11,7 +11,8 @@ namespace Vintagestory.API.Common
         public Vec3f MinVelocity, AddVelocity;
         public EnumParticleModel ParticleModel;
         public EvolvingNatFloat SizeEvolve, OpacityEvolve;
-        public bool RandomVelocityChange;
+        public bool RandomVelocityChange, WithTerrainCollision = true;
+        public int LightEmission, VertexFlags;
         public SimpleParticleProperties() { }
         public SimpleParticleProperties(float minQuantity, float maxQuantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength = 1, float gravityEffect = 1, float minSize = 1, float maxSize = 1, EnumParticleModel model = EnumParticleModel.Cube)
         {

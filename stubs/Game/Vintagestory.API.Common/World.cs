@@ -88,6 +88,7 @@ namespace Vintagestory.API.Common
         IList<CollectibleObject> Collectibles { get; }
         ITreeAttribute Config { get; }
         int SeaLevel { get; }
+        int Seed { get; }
         int DefaultSpawnPosition_Y { get; }
         EntityPos DefaultSpawnPosition { get; }
         Block GetBlock(int blockId);

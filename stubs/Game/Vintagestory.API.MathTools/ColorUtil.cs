@@ -6,6 +6,8 @@ namespace Vintagestory.API.MathTools
     public static class ColorUtil
     {
         public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (r << 16) | (g << 8) | b;
+        /// <summary>Packs r, g, b, a as the game's shaders read them: a, b, g, r from the top byte down.</summary>
+        public static int ColorFromRgba(int r, int g, int b, int a) => (a << 24) | (b << 16) | (g << 8) | r;
         public static int ReverseColorBytes(int color) => (int)((uint)color & 0xff00ff00) | ((color >> 16) & 0xff) | ((color & 0xff) << 16);
         public static int HsvToRgba(int h, int s, int v, int a = 255)
         {

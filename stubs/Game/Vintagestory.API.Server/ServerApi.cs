@@ -7,7 +7,6 @@ using Vintagestory.API.Datastructures;
 namespace Vintagestory.API.Server
 {
     public enum EnumServerRunPhase { Standby, Start, Initialization, Configuration, LoadAssets, AssetsFinalize, LoadGamePre, ModsAndConfigReady, GameReady, WorldReady, RunGame, Shutdown, Exit }
-    public enum EnumChatType { CommandSuccess, CommandError, Notification, OwnMessage, OthersMessage, AllGroups, GroupInvite, JoinLeave }
 
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
 

@@ -47,6 +47,7 @@ namespace Vintagestory.Common
         public IList<CollectibleObject> Collectibles => BlockList.Cast<CollectibleObject>().Concat(ItemList).ToList();
         public ITreeAttribute Config => config;
         public int SeaLevel => Universe.SeaLevel;
+        public int Seed => Universe.Seed;
         public int DefaultSpawnPosition_Y => Universe.SeaLevel + 1;
         public EntityPos DefaultSpawnPosition => new EntityPos(0, DefaultSpawnPosition_Y, 0);
 

@@ -19,6 +19,7 @@ namespace Vintagestory.Common
         public long ElapsedMs;
         public string DataPath;
         public int SeaLevel = 110;
+        public int Seed = 1;
         public int MapSizeY = 256;
         /// <summary>The climate every position reports; the host's lines and tests set it.</summary>
         public ClimateCondition Climate = new ClimateCondition { Temperature = 15, WorldGenTemperature = 15, Rainfall = 0.5f, WorldgenRainfall = 0.5f, Fertility = 0.5f, ForestDensity = 0.3f, ShrubDensity = 0.3f, SunnyDays = 0.5f };

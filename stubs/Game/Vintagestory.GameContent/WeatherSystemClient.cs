@@ -1,0 +1,10 @@
+// Plain stand-in for the game's client weather.
+using Vintagestory.API.Common;
+
+namespace Vintagestory.GameContent
+{
+    public class WeatherSystemClient : WeatherSystemBase
+    {
+        public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Client;
+    }
+}

@@ -1,0 +1,13 @@
+// Plain stand-in for the game's server weather: lightning flashes are accepted and counted, nothing strikes.
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.GameContent
+{
+    public class WeatherSystemServer : WeatherSystemBase
+    {
+        public int LightningFlashes;
+        public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Server;
+        public void SpawnLightningFlash(Vec3d pos) => LightningFlashes++;
+    }
+}
