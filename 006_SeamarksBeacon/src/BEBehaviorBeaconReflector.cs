@@ -37,6 +37,19 @@ public class BEBehaviorBeaconReflector : BEBehaviorBeacon, IBeaconInfoContributo
         return true;
     }
 
+    /// <summary>
+    /// Plates of one metal only, up to the tier's MaxPlates; the first plate sets the metal.
+    /// </summary>
+    public PlateAddResult TryAddPlate(PlateMetal metal)
+    {
+        if (plateCount >= BeaconArchetypeData.ByTier[(int)Beacon.Tier].MaxPlates) return PlateAddResult.Full;
+        if (plateCount > 0 && metal != plateMetal) return PlateAddResult.MetalMismatch;
+        plateMetal = metal;
+        plateCount++;
+        Beacon.MarkStateChanged();
+        return PlateAddResult.Added;
+    }
+
     public bool TryAttachPrism()
     {
         if (hasPrism) return false;

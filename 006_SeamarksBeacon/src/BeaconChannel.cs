@@ -141,6 +141,24 @@ namespace Seamarks.Beacon
         }
 
         /// <summary>
+        /// Range for an observer standing at sea level.
+        /// </summary>
+        public static float MaxRange(BeaconInfo info, float seaLevel) => MaxRange(info, (int)seaLevel, 0f);
+
+        /// <summary>
+        /// The tier's tower height lifts the light; its intensity, the fitted plates and the prism
+        /// add to the range.
+        /// </summary>
+        public static float MaxRange(BeaconInfo info, int seaLevel, float observerHeightAboveSea)
+        {
+            BeaconArchetypeData archetype = BeaconArchetypeData.ByTier[(int)info.Tier];
+            float bonus = archetype.BaseIntensityRangeBonus
+                + archetype.PlateRangeBonus(info.PlateMetal, info.PlateCount)
+                + (info.HasPrism ? archetype.PrismRangeBonus : 0f);
+            return MaxRange(info.Pos.Y - seaLevel + archetype.TowerHeightBonus, observerHeightAboveSea, bonus);
+        }
+
+        /// <summary>
         /// 0..1 proximity glare for a directional beacon: full brightness
         /// straight ahead within the glare arc around the source heading,
         /// feathering to nothing at both the arc edge and

@@ -19,7 +19,7 @@ namespace Seamarks.Beacon
         /// Built once and Init()-ed, so every start call reuses the same metadata; the animation
         /// code is also what StopAnimation matches on.
         /// </summary>
-        private static readonly AnimationMetaData GazeAnim = new()
+        private static readonly AnimationMetaData GazeAnim = new AnimationMetaData()
         {
             Code = EyeShieldAnimationCode,
             Animation = EyeShieldAnimationCode,

@@ -7,5 +7,7 @@ namespace Seamarks.Beacon;
 public enum BeaconTier
 {
 	Fire,
+	// The fire tier's name in the block code's hints and help.
+	WillowMatch = Fire,
 	OilLamp
 }

@@ -1,4 +1,3 @@
-using Seamarks.Signals;
 using Vintagestory.API.MathTools;
 
 namespace Seamarks.Beacon;

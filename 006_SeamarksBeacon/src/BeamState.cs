@@ -17,6 +17,21 @@ public static class BeamState
     }
 
     /// <summary>
+    /// The beam's heading now: a mechanically driven rotating beam sweeps one full turn every
+    /// RotationPeriodHours of game time since it was lit; otherwise it holds its set heading.
+    /// </summary>
+    public static float CurrentHeadingRad(BeaconInfo info, double nowTotalHours)
+    {
+        BeamProfile beam = BeaconArchetypeData.ByTier[(int)info.Tier].Beam;
+        if (!info.MechanicalActive || beam.Pattern != BeamPattern.Rotating || beam.RotationPeriodHours <= 0f || info.IgnitedAtTotalHours < 0)
+        {
+            return info.HeadingRad;
+        }
+        double turns = (nowTotalHours - info.IgnitedAtTotalHours) / beam.RotationPeriodHours;
+        return info.HeadingRad + (float)(turns % 1.0) * GameMath.TWOPI;
+    }
+
+    /// <summary>
     /// Fade for distant meshes: full up to LodStartBlocks, gone at LodEndBlocks. Example: start
     /// 100, end 200, distance 150 gives SmoothStep(0.5).
     /// </summary>

@@ -18,6 +18,99 @@ public class BlockBeacon : Block
 {
     private const float LitresPerFuelClick = 1f;
 
+    /// <summary>
+    /// An igniter lights; a liquid container or solid fuel refuels; a prism or a reflector plate is
+    /// fitted. With an empty hand a click toggles the flame, and a sneak-click takes off the prism,
+    /// then the plates one by one.
+    /// </summary>
+    public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+    {
+        if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BlockEntityBeacon beacon)
+        {
+            return base.OnBlockInteractStart(world, byPlayer, blockSel);
+        }
+        BeaconArchetypeData archetype = BeaconArchetypeData.ByTier[(int)beacon.Tier];
+        ItemSlot slot = byPlayer.InventoryManager.ActiveHotbarSlot;
+        if (slot.Empty)
+        {
+            if (byPlayer.Entity.Controls.Sneak)
+            {
+                return beacon.HasPrism ? TryDetachPrism(world, byPlayer, beacon) : TryRemovePlate(world, byPlayer, beacon);
+            }
+            return ToggleIgnition(world, byPlayer, beacon);
+        }
+        ItemStack stack = slot.Itemstack;
+        if (IsIgniter(stack))
+        {
+            return TryIgniteWithTorch(world, byPlayer, beacon);
+        }
+        if (stack.Collectible is BlockLiquidContainerBase container && TryFuelFromContainer(world, byPlayer, beacon, in archetype, slot, container))
+        {
+            return true;
+        }
+        if (archetype.AcceptsHeldItemFuel && TryFuelFromHeldItem(world, byPlayer, beacon, in archetype, slot))
+        {
+            return true;
+        }
+        if (IsPrism(stack))
+        {
+            return TryAttachPrism(world, byPlayer, beacon, slot);
+        }
+        if (TryGetPlateMetal(stack, out PlateMetal metal))
+        {
+            return TryAddPlate(world, byPlayer, beacon, slot, metal);
+        }
+        return base.OnBlockInteractStart(world, byPlayer, blockSel);
+    }
+
+    private static bool TryAddPlate(IWorldAccessor world, IPlayer byPlayer, BlockEntityBeacon beacon, ItemSlot slot, PlateMetal metal)
+    {
+        BEBehaviorBeaconReflector reflector = beacon.GetBehavior<BEBehaviorBeaconReflector>();
+        if (reflector == null)
+        {
+            return false;
+        }
+        if (world.Side != EnumAppSide.Server)
+        {
+            return true;
+        }
+        switch (reflector.TryAddPlate(metal))
+        {
+            case PlateAddResult.Added:
+                slot.TakeOut(1);
+                slot.MarkDirty();
+                Notify(byPlayer, Lang.Get("seamarks:notify-plate-added", PlateMetalName(metal), reflector.PlateCount));
+                break;
+            case PlateAddResult.Full:
+                Notify(byPlayer, Lang.Get("seamarks:notify-plate-full", BeaconArchetypeData.ByTier[(int)beacon.Tier].MaxPlates));
+                break;
+            default:
+                Notify(byPlayer, Lang.Get("seamarks:notify-plate-mismatch", PlateMetalName(reflector.PlateMetal)));
+                break;
+        }
+        return true;
+    }
+
+    public override string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
+    {
+        string info = base.GetPlacedBlockInfo(world, pos, forPlayer);
+        if (world.BlockAccessor.GetBlockEntity(pos) is not BlockEntityBeacon beacon)
+        {
+            return info;
+        }
+        BeaconArchetypeData archetype = BeaconArchetypeData.ByTier[(int)beacon.Tier];
+        BEBehaviorBeaconReflector reflector = beacon.GetBehavior<BEBehaviorBeaconReflector>();
+        string lines = info + Lang.Get(beacon.IsBurning ? "seamarks:blockinfo-burning" : "seamarks:blockinfo-unlit")
+            + "\n" + FuelDescriptionLine(beacon.RemainingFuelHours, in archetype)
+            + "\n" + Lang.Get("seamarks:blockinfo-range", beacon.MaxRangeAtSeaLevel(world.SeaLevel));
+        if (reflector != null && archetype.MaxPlates > 0)
+        {
+            lines += "\n" + Lang.Get("seamarks:blockinfo-reflector", reflector.PlateCount, archetype.MaxPlates, PlateMetalName(reflector.PlateMetal))
+                + (reflector.HasPrism ? "\n" + Lang.Get("seamarks:blockinfo-prism") : "");
+        }
+        return lines;
+    }
+
     private static bool IsIgniter(ItemStack stack)
     {
         if (stack.Collectible is ItemFirestarter)

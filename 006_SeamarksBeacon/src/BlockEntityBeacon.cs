@@ -44,6 +44,37 @@ public class BlockEntityBeacon : BlockEntity
     /// </summary>
     private ReflectorRenderer reflectorRenderer;
 
+    public override void Initialize(ICoreAPI api)
+    {
+        base.Initialize(api);
+        tier = BeaconArchetypeData.TierFromVariantCode(Block.Variant["tier"]);
+        if (api is ICoreClientAPI capi)
+        {
+            reflectorRenderer = new ReflectorRenderer(capi, this, BuildReflectorMesh(capi), BuildPrismMesh(capi));
+        }
+        // State loaded from the save: a burn that ran out meanwhile is settled, and a live one gets
+        // its expiry check and burn listeners back.
+        if (api.Side == EnumAppSide.Server)
+        {
+            CheckBurnExpiry(0f);
+        }
+        SyncState();
+    }
+
+    /// <summary>
+    /// Adds to the pool; while burning this lengthens the burn, since the pool counts from ignition.
+    /// </summary>
+    public void AddFuel(float hours)
+    {
+        fuelPoolHours += hours;
+        MarkStateChanged();
+    }
+
+    /// <summary>
+    /// The reflector turns with the beam: its set heading, swept round while mechanically driven.
+    /// </summary>
+    public float CurrentReflectorHeadingRad() => BeamState.CurrentHeadingRad(BuildInfo(), NowHours);
+
     public override void OnBlockRemoved()
     {
         base.OnBlockRemoved();

@@ -46,6 +46,9 @@ namespace ModsHost
                 case "info": Info(); return true;
                 case "inv": Inv(); return true;
                 case "save": Save(); return true;
+                case "key": Key(a[0]); return true;
+                case "gui": Gui(); return true;
+                case "rain": Rain(F(a[0])); return true;
                 default: return false;
             }
         }
@@ -92,6 +95,10 @@ namespace ModsHost
         {
             var block = Sapi.server.Accessor.GetBlock(pos);
             PlayerState.BlockSelection = block.Id == 0 ? null : new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5), Block = block };
+            // The client's view turns to the block's centre (pitch and yaw as the mouse gives them).
+            var d = pos.ToVec3d_Center().Sub(ClientPlayer.Entity.CameraPos).Normalize();
+            Capi.Platform.MousePitch = (float)-Math.Asin(d.Y);
+            Capi.Platform.MouseYaw = (float)Math.Atan2(-d.X, -d.Z);
             Out(block.Id == 0 ? $"Looking at air at {pos}" : $"Looking at {block.Code} at {pos}");
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Seamarks.Aperture;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

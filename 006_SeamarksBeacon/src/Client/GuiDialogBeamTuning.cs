@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Vintagestory.API.Client;
+using Vintagestory.API.Common;
 
 namespace Seamarks.Beacon.Client;
 

@@ -20,7 +20,12 @@ namespace Vintagestory.API.Client
     public class ItemRenderInfo { }
     public interface IAsyncParticleManager { }
     public interface ITerrainMeshPool { }
-    public interface ITesselatorAPI { }
+    public interface ITesselatorAPI
+    {
+        void TesselateShape(string typeForLogging, AssetLocation name, CompositeShape compositeShape, out MeshData modeldata, ITexPositionSource texSource);
+        void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource);
+        ITexPositionSource GetTextureSource(Block block);
+    }
 
     public interface IClientPlayer : IPlayer
     {
@@ -33,11 +38,14 @@ namespace Vintagestory.API.Client
     {
         IClientPlayer Player { get; }
         Dictionary<long, Entity> LoadedEntities { get; }
+        ILoadedSound LoadSound(SoundParams param);
+        void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null);
     }
 
     public interface IClientEventAPI : IEventAPI
     {
         event Action LevelFinalize;
+        event ActionBoolReturn ReloadShader;
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
         void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
     }
@@ -48,6 +56,14 @@ namespace Vintagestory.API.Client
         new IClientEventAPI Event { get; }
         new IClientNetworkAPI Network { get; }
         long InWorldEllapsedMilliseconds { get; }
+        IRenderAPI Render { get; }
+        IShaderAPI Shader { get; }
+        ITesselatorAPI Tesselator { get; }
+        ITextureAtlasAPI BlockTextureAtlas { get; }
+        IAmbientManager Ambient { get; }
+        ISettings Settings { get; }
+        IInputAPI Input { get; }
+        IGuiAPI Gui { get; }
         bool IsGamePaused { get; }
         bool IsSinglePlayer { get; }
         void ShowChatMessage(string message);

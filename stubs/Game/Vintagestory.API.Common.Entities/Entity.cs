@@ -28,6 +28,7 @@ namespace Vintagestory.API.Common.Entities
         public EntityPos Copy() => new EntityPos(X, Y, Z) { Yaw = Yaw, Pitch = Pitch, Roll = Roll, Dimension = Dimension, Motion = Motion.Clone() };
         public double DistanceTo(Vec3d p) => XYZ.DistanceTo(p);
         public double DistanceTo(EntityPos p) => XYZ.DistanceTo(p.XYZ);
+        public static Vec3f GetViewVector(float pitch, float yaw) => new Vec3f((float)(-Math.Sin(yaw) * Math.Cos(pitch)), (float)-Math.Sin(pitch), (float)(-Math.Cos(yaw) * Math.Cos(pitch)));
         public Vec3d GetViewVector() => new Vec3d(-Math.Sin(Yaw) * Math.Cos(Pitch), -Math.Sin(Pitch), -Math.Cos(Yaw) * Math.Cos(Pitch));
     }
 
@@ -153,6 +154,7 @@ namespace Vintagestory.API.Common.Entities
     {
         bool IsAnimationActive(params string[] anims);
         bool StartAnimation(string configCode);
+        bool StartAnimation(AnimationMetaData animdata);
         void StopAnimation(string code);
         Dictionary<string, object> ActiveAnimationsByAnimCode { get; }
     }
@@ -162,6 +164,7 @@ namespace Vintagestory.API.Common.Entities
         public Dictionary<string, object> ActiveAnimationsByAnimCode { get; } = new Dictionary<string, object>();
         public bool IsAnimationActive(params string[] anims) => anims.Any(ActiveAnimationsByAnimCode.ContainsKey);
         public bool StartAnimation(string configCode) { ActiveAnimationsByAnimCode[configCode] = configCode; return true; }
+        public bool StartAnimation(AnimationMetaData animdata) { ActiveAnimationsByAnimCode[animdata.Code] = animdata; return true; }
         public void StopAnimation(string code) => ActiveAnimationsByAnimCode.Remove(code);
     }
 }

@@ -53,6 +53,8 @@ namespace Vintagestory.API.Common
         public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
         public BlockSounds Sounds = new BlockSounds();
         public bool IsMissingBlock;
+        public virtual SmallBoolArray SideSolid => new SmallBoolArray(BlockMaterial == EnumBlockMaterial.Air ? 0 : SmallBoolArray.OnAllSides);
+        public virtual bool AllSidesOpaque => SideSolid.All;
         public int RenderPass;
 
         public virtual bool DoParticalSelection(IWorldAccessor world, BlockPos pos) => false;

@@ -43,6 +43,7 @@ namespace Vintagestory.API.Common
         public int Length => words.Count;
         public string PeekWord(string defaultValue = null) => words.Count > 0 ? words[0] : defaultValue;
         public string PopWord(string defaultValue = null) { if (words.Count == 0) return defaultValue; var w = words[0]; words.RemoveAt(0); return w; }
+        public float? PopFloat(float? defaultValue = null) { var w = PopWord(); return w != null && float.TryParse(w, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var f) ? f : defaultValue; }
         public string PopAll() { var s = string.Join(" ", words); words.Clear(); return s; }
         public override string ToString() => string.Join(" ", words);
     }

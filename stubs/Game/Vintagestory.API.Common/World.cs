@@ -51,6 +51,7 @@ namespace Vintagestory.API.Common
         int DaysPerYear { get; }
         int DaysPerMonth { get; }
         float HourOfDay { get; }
+        float DayLightStrength { get; }
         int Year { get; }
         int Month { get; }
         float SpeedOfTime { get; }
@@ -95,6 +96,7 @@ namespace Vintagestory.API.Common
         Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
         IPlayer NearestPlayer(double x, double y, double z);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        Entity SpawnItemEntity(ItemStack itemstack, BlockPos pos, Vec3d velocity = null);
         void SpawnEntity(Entity entity);
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);

@@ -42,6 +42,7 @@ namespace Vintagestory.API.Config
     public static class GlobalConstants
     {
         public const string DefaultDomain = "game";
+        public static int CurrentChatGroup = 0;
         public const int HotBarInvClassName_Count = 10;
         public const string hotBarInvClassName = "hotbar";
         public const string backpackInvClassName = "backpack";

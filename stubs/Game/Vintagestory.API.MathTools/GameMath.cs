@@ -24,6 +24,7 @@ namespace Vintagestory.API.MathTools
         public static int Mod(int k, int n) => ((k %= n) < 0) ? k + n : k;
         public static float AngleRadDistance(float start, float end) => Mod(end - start + PI, TWOPI) - PI;
         public static float Smoothstep(float x) { x = Clamp(x, 0, 1); return x * x * (3 - 2 * x); }
+        public static float SmoothStep(float x) => Smoothstep(x);
         public static double Smoothstep(double x) { x = Clamp(x, 0, 1); return x * x * (3 - 2 * x); }
         public static int RoundRandom(Random rand, float v) => (int)v + (rand.NextDouble() < v - (int)v ? 1 : 0);
         public static int MurmurHash3Mod(int x, int y, int z, int mod) => Mod(HashCode.Combine(x, y, z), mod);

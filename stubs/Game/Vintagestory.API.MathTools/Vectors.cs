@@ -8,6 +8,7 @@ namespace Vintagestory.API.MathTools
         public int X, Y, Z;
         public int dimension;
         public BlockPos() { }
+        public BlockPos(int dim) { dimension = dim; }
         public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
         public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
         public int dimensionAware => dimension;
@@ -26,6 +27,7 @@ namespace Vintagestory.API.MathTools
         public Vec3d ToVec3d_Center() => new Vec3d(X + 0.5, Y + 0.5, Z + 0.5);
         public int ManhattenDistance(BlockPos o) => Math.Abs(X - o.X) + Math.Abs(Y - o.Y) + Math.Abs(Z - o.Z);
         public float DistanceTo(BlockPos o) => (float)Math.Sqrt((double)(X - o.X) * (X - o.X) + (double)(Y - o.Y) * (Y - o.Y) + (double)(Z - o.Z) * (Z - o.Z));
+        public double DistanceTo(Vec3d o) => Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z));
         public bool Equals(BlockPos o) => o != null && o.X == X && o.Y == Y && o.Z == Z && o.dimension == dimension;
         public override bool Equals(object obj) => obj is BlockPos o && Equals(o);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z, dimension);
@@ -49,6 +51,7 @@ namespace Vintagestory.API.MathTools
         public Vec3d Set(double x, double y, double z) { X = x; Y = y; Z = z; return this; }
         public Vec3d Mul(double f) { X *= f; Y *= f; Z *= f; return this; }
         public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
+        public double LengthSq() => X * X + Y * Y + Z * Z;
         public Vec3d Normalize() { var l = Length(); if (l > 0) { X /= l; Y /= l; Z /= l; } return this; }
         public double DistanceTo(Vec3d o) => Math.Sqrt(SquareDistanceTo(o));
         public double SquareDistanceTo(Vec3d o) => (X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z);

@@ -6,6 +6,7 @@ using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
 using Vintagestory.Common;
 
 namespace Vintagestory.Client.NoObf
@@ -13,6 +14,7 @@ namespace Vintagestory.Client.NoObf
     public class ClientEventManager : EventManager, IClientEventAPI
     {
         public event Action LevelFinalize;
+        public event ActionBoolReturn ReloadShader;
         public readonly List<(IRenderer renderer, EnumRenderStage stage)> Renderers = new();
         public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage));
         public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.RemoveAll(r => r.renderer == renderer && r.stage == renderStage);
@@ -32,6 +34,9 @@ namespace Vintagestory.Client.NoObf
         public override EnumAppSide Side => EnumAppSide.Client;
         public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
         public Dictionary<long, Entity> LoadedEntities => Entities;
+        public PlayerCamera MainCamera = new PlayerCamera();
+        public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(param);
+        public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null) { }
     }
 
     public class ClientCoreAPI : CoreApiBase, ICoreClientAPI
@@ -52,6 +57,15 @@ namespace Vintagestory.Client.NoObf
         IClientEventAPI ICoreClientAPI.Event => (ClientEventManager)client.Events;
         IClientNetworkAPI ICoreClientAPI.Network => network;
         public long InWorldEllapsedMilliseconds => Universe.ElapsedMs;
+        public readonly ClientPlatform Platform = new ClientPlatform();
+        public IRenderAPI Render => Platform;
+        public IShaderAPI Shader => Platform;
+        public ITesselatorAPI Tesselator => Platform;
+        public ITextureAtlasAPI BlockTextureAtlas => Platform;
+        public IAmbientManager Ambient => Platform;
+        public ISettings Settings => Platform;
+        public IInputAPI Input => Platform;
+        public IGuiAPI Gui => Platform;
         public bool IsGamePaused => false;
         public bool IsSinglePlayer => true;
         public void ShowChatMessage(string message) => Console.WriteLine(message);

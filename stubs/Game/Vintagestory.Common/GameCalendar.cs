@@ -17,6 +17,8 @@ namespace Vintagestory.Common
         public double TotalDays => totalHours / HoursPerDay;
         public long ElapsedSeconds => (long)(totalHours * 3600);
         public float HourOfDay => (float)(totalHours % HoursPerDay);
+        /// <summary>1 at noon, 0 at midnight, following the hour of day.</summary>
+        public float DayLightStrength => (float)(0.5 + 0.5 * Math.Cos((HourOfDay - 12) / 12 * Math.PI));
         public int Year => (int)(TotalDays / DaysPerYear);
         public int Month => (int)(TotalDays % DaysPerYear / DaysPerMonth) + 1;
         public float YearRel => (float)(TotalDays % DaysPerYear / DaysPerYear);

@@ -65,6 +65,7 @@ namespace Vintagestory.Common
         public Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null) =>
             GetEntitiesAround(position, horRange, vertRange, matches).OrderBy(e => e.Pos.XYZ.SquareDistanceTo(position)).FirstOrDefault();
         public IPlayer NearestPlayer(double x, double y, double z) => Players.OrderBy(p => p.Entity?.Pos.XYZ.SquareDistanceTo(new Vec3d(x, y, z)) ?? double.MaxValue).FirstOrDefault();
+        public Entity SpawnItemEntity(ItemStack itemstack, BlockPos pos, Vec3d velocity = null) => SpawnItemEntity(itemstack, pos.ToVec3d_Center(), velocity);
         public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
         {
             if (itemstack == null) return null;

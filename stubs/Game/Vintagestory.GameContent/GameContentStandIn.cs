@@ -8,6 +8,10 @@ namespace Vintagestory.GameContent
         public override double ExecuteOrder() => 0;
         public override void Start(ICoreAPI api)
         {
+            api.RegisterItemClass("ItemFirestarter", typeof(ItemFirestarter));
+            api.RegisterItemClass("ItemMetalPlate", typeof(ItemMetalPlate));
+            api.RegisterBlockClass("BlockLiquidContainerBase", typeof(BlockLiquidContainerBase));
+            api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
         }
     }
 }

@@ -1,0 +1,5 @@
+// Plain stand-in for the game's key codes (only those the parts name).
+namespace Vintagestory.API.Client
+{
+    public enum GlKeys { Unknown = 0, B = 84 }
+}

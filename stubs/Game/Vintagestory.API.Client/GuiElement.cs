@@ -1,0 +1,12 @@
+// Plain stand-in for the game's GUI elements.
+namespace Vintagestory.API.Client
+{
+    public abstract class GuiElement
+    {
+        protected ICoreClientAPI api;
+        public ElementBounds Bounds;
+        protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        /// <summary>What the element shows, for the host's `gui` line.</summary>
+        public virtual string Text => "";
+    }
+}

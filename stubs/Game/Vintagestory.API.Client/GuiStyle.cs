@@ -1,0 +1,9 @@
+// Plain stand-in for the game's GUI style constants.
+namespace Vintagestory.API.Client
+{
+    public static class GuiStyle
+    {
+        public static double ElementToDialogPadding = 20;
+        public static double DialogToScreenPadding = 10;
+    }
+}

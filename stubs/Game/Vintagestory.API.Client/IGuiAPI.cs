@@ -1,0 +1,11 @@
+// Plain stand-in for the game's GUI API.
+using System.Collections.Generic;
+
+namespace Vintagestory.API.Client
+{
+    public interface IGuiAPI
+    {
+        List<GuiDialog> OpenedGuis { get; }
+        GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
+    }
+}

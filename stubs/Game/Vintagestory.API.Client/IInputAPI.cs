@@ -1,0 +1,13 @@
+// Plain stand-in for the game's input API: hotkeys and the mouse's view angles.
+using Vintagestory.API.Common;
+
+namespace Vintagestory.API.Client
+{
+    public interface IInputAPI
+    {
+        float MousePitch { get; set; }
+        float MouseYaw { get; set; }
+        void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
+        void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
+    }
+}

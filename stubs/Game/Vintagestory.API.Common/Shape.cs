@@ -1,0 +1,8 @@
+// Plain stand-in for the game's shapes: a shape exists where its JSON asset exists; it has no elements.
+namespace Vintagestory.API.Common
+{
+    public class Shape
+    {
+        public static Shape TryGet(ICoreAPI api, AssetLocation shapePath) => api.Assets.TryGet(shapePath) != null ? new Shape() : null;
+    }
+}

@@ -1,0 +1,60 @@
+// Plain stand-in for the game's client platform: render, shader, tesselator, atlas, ambient,
+// settings, input and GUI APIs in one. Rendering accepts its calls and counts them; hotkeys and open
+// dialogs are kept for the host's `key` and `gui` lines.
+using System;
+using System.Collections.Generic;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.Client.NoObf
+{
+    public class ClientPlatform : IRenderAPI, IShaderAPI, ITesselatorAPI, ITextureAtlasAPI, IAmbientManager, ISettings, ISettingsClass<int>, IInputAPI, IGuiAPI
+    {
+        public int MeshesRendered;
+        public readonly List<IPointLight> PointLights = new List<IPointLight>();
+        public readonly Dictionary<string, ActionConsumable<KeyCombination>> HotKeyHandlers = new Dictionary<string, ActionConsumable<KeyCombination>>();
+        readonly Dictionary<string, int> ints = new Dictionary<string, int> { ["particleLevel"] = 100, ["maxDynamicLights"] = ClientSettings.MaxDynamicLights };
+        readonly Dictionary<string, List<Action<int>>> watchers = new Dictionary<string, List<Action<int>>>();
+
+        public float[] CameraMatrixOriginf { get; } = new Matrixf().Identity().Values;
+        public float[] CurrentProjectionMatrix { get; } = new Matrixf().Identity().Values;
+        public MeshRef UploadMesh(MeshData data) => new MeshRef { Data = data };
+        public void RenderMesh(MeshRef meshRef) => MeshesRendered++;
+        public void GlDisableCullFace() { }
+        public void GlEnableCullFace() { }
+        public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
+        public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => new ShaderProgram();
+        public void AddPointLight(IPointLight pointlight) => PointLights.Add(pointlight);
+        public void RemovePointLight(IPointLight pointlight) => PointLights.Remove(pointlight);
+        public void Reset3DProjection() { }
+
+        public IShaderProgram NewShaderProgram() => new ShaderProgram();
+        public IShader NewShader(EnumShaderType shaderType) => new ShaderProgram { Type = shaderType };
+        public int RegisterFileShaderProgram(string name, IShaderProgram program) => 1;
+
+        public void TesselateShape(string typeForLogging, AssetLocation name, CompositeShape compositeShape, out MeshData modeldata, ITexPositionSource texSource) => modeldata = new MeshData();
+        public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource) => modeldata = new MeshData();
+        public ITexPositionSource GetTextureSource(Block block) => null;
+
+        public List<LoadedTexture> AtlasTextures { get; } = new List<LoadedTexture> { new LoadedTexture { TextureId = 1 } };
+        public float BlendedFogDensity => 0.001f;
+
+        public ISettingsClass<int> Int => this;
+        public int Get(string key, int defaultValue = 0) => ints.TryGetValue(key, out var v) ? v : defaultValue;
+        public void Set(string key, int value)
+        {
+            ints[key] = value;
+            if (watchers.TryGetValue(key, out var list)) foreach (var w in list) w(value);
+        }
+        public void AddWatcher(string key, Action<int> handler) { if (!watchers.ContainsKey(key)) watchers[key] = new List<Action<int>>(); watchers[key].Add(handler); }
+
+        public float MousePitch { get; set; }
+        public float MouseYaw { get; set; }
+        public void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false) { if (!HotKeyHandlers.ContainsKey(hotkeyCode)) HotKeyHandlers[hotkeyCode] = null; }
+        public void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler) => HotKeyHandlers[hotkeyCode] = handler;
+
+        public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();
+        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(dialogName);
+    }
+}

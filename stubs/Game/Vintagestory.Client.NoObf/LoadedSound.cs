@@ -1,0 +1,17 @@
+// Plain stand-in for the game's loaded sounds: they know whether they play; nothing is heard.
+using System;
+using Vintagestory.API.Common;
+
+namespace Vintagestory.Client.NoObf
+{
+    public class LoadedSound : ILoadedSound
+    {
+        public LoadedSound(SoundParams p) { Params = p; }
+        public SoundParams Params { get; }
+        public bool IsPlaying { get; private set; }
+        public void Start() => IsPlaying = true;
+        public void Stop() => IsPlaying = false;
+        public void FadeOut(float seconds, Action<ILoadedSound> onFadedOut) { IsPlaying = false; onFadedOut?.Invoke(this); }
+        public void Dispose() => IsPlaying = false;
+    }
+}

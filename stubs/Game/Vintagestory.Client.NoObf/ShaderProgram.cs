@@ -1,0 +1,25 @@
+// Plain stand-in for the game's shader programs: they compile and take uniforms, drawing nothing.
+using Vintagestory.API.Client;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.Client.NoObf
+{
+    public class ShaderProgram : IStandardShaderProgram, IShader
+    {
+        public EnumShaderType Type { get; set; }
+        public string AssetDomain { get; set; }
+        public IShader VertexShader { get; set; }
+        public IShader FragmentShader { get; set; }
+        public int Tex2D { set { } }
+        public float[] ModelMatrix { set { } }
+        public float[] ViewMatrix { set { } }
+        public float[] ProjectionMatrix { set { } }
+        public bool Compile() => true;
+        public void Use() { }
+        public void Stop() { }
+        public void Uniform(string uniformName, float value) { }
+        public void Uniform(string uniformName, Vec3f value) { }
+        public void Uniform(string uniformName, Vec4f value) { }
+        public void UniformMatrix(string uniformName, float[] matrix) { }
+    }
+}

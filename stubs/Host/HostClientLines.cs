@@ -1,0 +1,35 @@
+// The host's lines for the client's hotkeys and dialogs, and the weather: `key <hotkeycode>`,
+// `gui`, `rain <0..1>` (see README).
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.GameContent;
+
+namespace ModsHost
+{
+    public partial class HostSession
+    {
+        void Key(string code)
+        {
+            if (!Capi.Platform.HotKeyHandlers.TryGetValue(code, out var handler)) { Out("No such hotkey: " + code); return; }
+            handler?.Invoke(new KeyCombination());
+            Out("Pressed " + code);
+        }
+
+        void Gui()
+        {
+            if (Capi.Platform.OpenedGuis.Count == 0) { Out("No dialogs open"); return; }
+            foreach (var dialog in Capi.Platform.OpenedGuis.ToList())
+            {
+                Out($"{dialog.GetType().Name} ({dialog.SingleComposer?.DialogName})");
+                foreach (var text in dialog.SingleComposer?.AllTexts() ?? Enumerable.Empty<string>()) Out("  " + text);
+            }
+        }
+
+        void Rain(float precipitation)
+        {
+            foreach (var api in new Vintagestory.Common.CoreApiBase[] { Sapi, Capi })
+                if (api.ModLoader.GetModSystem<WeatherSystemBase>() is WeatherSystemBase weather) weather.Precipitation = precipitation;
+            Out($"Precipitation {precipitation}");
+        }
+    }
+}
