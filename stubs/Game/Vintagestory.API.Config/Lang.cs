@@ -43,6 +43,7 @@ namespace Vintagestory.API.Config
     {
         public const string DefaultDomain = "game";
         public static int CurrentChatGroup = 0;
+        public const int GeneralChatGroup = 0;
         public const int HotBarInvClassName_Count = 10;
         public const string hotBarInvClassName = "hotbar";
         public const string backpackInvClassName = "backpack";
