@@ -102,6 +102,8 @@ namespace Tests
             ((Vintagestory.Server.ServerEventManager)h.Session.Sapi.server.Events).TriggerPlayerNowPlaying(h.Session.ServerPlayer);
             h.Session.Pump();
             Assert.Single(client.Registry.All);
+            h.Run("tp 3000 111 0", "wait 2.5");
+            Assert.Empty(client.Registry.All);
         }
 
         [Fact]
@@ -116,6 +118,16 @@ namespace Tests
             Assert.Contains("verdict=True", o);
             Assert.True(h.Session.Capi.Platform.MeshesRendered > meshes);
             Assert.True(h.Session.ServerPlayer.Entity.AnimManager.IsAnimationActive(BeaconGaze.EyeShieldAnimationCode));
+        }
+
+        [Fact]
+        public void FuelPoolIsCapped()
+        {
+            var h = LitOilLamp("hold game:bucket-lampoil", "use", "use", "use");
+            Assert.Contains("The beacon's fuel is full.", h.Run("use"));
+            Assert.DoesNotContain("Fuel added", h.Run("hold game:firewood", "use"));
+            h.Run("place seamarks:beacon-fire-unlit 0 111 3", "look 0 111 3", "hold game:firewood 13", "use", "use", "use", "use", "use", "use", "use", "use", "use", "use", "use", "use");
+            Assert.Contains("No room for that fuel (holds 24 h).", h.Run("use"));
         }
 
         [Fact]
