@@ -5,10 +5,10 @@ namespace Vintagestory.API.Common
 {
     public class SimpleParticleProperties : IParticlePropertiesProvider
     {
-        public float MinQuantity, AddQuantity, LifeLength, addLifeLength, GravityEffect, MinSize, MaxSize;
+        public float MinQuantity, AddQuantity, LifeLength = 1, addLifeLength, GravityEffect, MinSize = 1, MaxSize = 1;
         public int Color, LightEmission;
-        public Vec3d MinPos, AddPos = new Vec3d();
-        public Vec3f MinVelocity, AddVelocity;
+        public Vec3d MinPos = new Vec3d(), AddPos = new Vec3d();
+        public Vec3f MinVelocity = new Vec3f(), AddVelocity = new Vec3f();
         public EnumParticleModel ParticleModel;
         public EvolvingNatFloat SizeEvolve, OpacityEvolve;
         public bool RandomVelocityChange;
