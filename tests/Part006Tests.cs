@@ -48,9 +48,10 @@ namespace Tests
             Assert.Contains("length = 50", h.Run(".seamarkstune length 50"));
             Assert.Equal(50f, BeamTuning.Unfocused.Length);
             Assert.Contains("Error: Unknown key 'nope'", h.Run(".seamarkstune nope 1"));
+            h.Session.Capi.Platform.OpenedGuis.Single().SingleComposer.Buttons["Reset"]();
+            Assert.Equal(99.76f, BeamTuning.Unfocused.Length);
             Assert.Contains("No dialogs open", h.Run("key seamarkstunepanel", "gui"));
             Assert.Contains("reset to defaults", h.Run(".seamarkstune reset"));
-            Assert.Equal(99.76f, BeamTuning.Unfocused.Length);
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace Vintagestory.API.Client
         public GuiComposer EndChildElements() => this;
         public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null) { Texts.Add(() => text); return this; }
         public GuiComposer AddInteractiveElement(GuiElement element, string key = null) { Elements.Add(element); Texts.Add(() => element.Text); return this; }
-        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null)
+        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds)
         {
             Texts.Add(() => "[button] " + text); Buttons[text] = onClick; return this;
         }

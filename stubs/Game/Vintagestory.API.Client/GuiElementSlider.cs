@@ -1,4 +1,4 @@
-// Plain stand-in for the game's slider: holds its value; TriggerOnlyOnMouseUp/drag become SetValue.
+// Plain stand-in for the game's slider: holds its value and shows its resting text.
 using System;
 using Vintagestory.API.Common;
 
@@ -7,14 +7,11 @@ namespace Vintagestory.API.Client
     public class GuiElementSlider : GuiElement
     {
         readonly ActionConsumable<int> onNewSliderValue;
-        int current, min, max = 100, step = 1;
+        int current;
         public bool ShowTextWhenResting;
         public Func<int, string> OnSliderRestingText;
         public GuiElementSlider(ICoreClientAPI capi, ActionConsumable<int> onNewSliderValue, ElementBounds bounds) : base(capi, bounds) { this.onNewSliderValue = onNewSliderValue; }
-        public void SetValues(int currentValue, int minValue, int maxValue, int step, string unit = "") { current = currentValue; min = minValue; max = maxValue; this.step = step; }
-        public int GetValue() => current;
-        /// <summary>Moves the slider as a player's drag would and tells the handler.</summary>
-        public void SetValue(int value) { current = Math.Clamp(value, min, max); onNewSliderValue?.Invoke(current); }
+        public void SetValues(int currentValue, int minValue, int maxValue, int step, string unit = "") => current = currentValue;
         public override string Text => "[slider] " + (OnSliderRestingText?.Invoke(current) ?? current.ToString());
     }
 }

@@ -6,7 +6,6 @@ namespace Vintagestory.API.Client
     public interface ISettingsClass<T>
     {
         T Get(string key, T defaultValue = default);
-        void Set(string key, T value);
         void AddWatcher(string key, Action<T> handler);
     }
 }

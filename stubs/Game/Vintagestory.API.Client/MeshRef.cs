@@ -5,8 +5,6 @@ namespace Vintagestory.API.Client
 {
     public class MeshRef : IDisposable
     {
-        public MeshData Data;
-        public bool Disposed;
-        public void Dispose() => Disposed = true;
+        public void Dispose() { }
     }
 }

@@ -1,12 +1,10 @@
-// Plain stand-in for the game's loaded sounds: they remember whether they play; nothing is heard.
+// Plain stand-in for the game's loaded sounds.
 using System;
 
 namespace Vintagestory.API.Common
 {
     public interface ILoadedSound : IDisposable
     {
-        bool IsPlaying { get; }
-        SoundParams Params { get; }
         void Start();
         void Stop();
         void FadeOut(float seconds, Action<ILoadedSound> onFadedOut);

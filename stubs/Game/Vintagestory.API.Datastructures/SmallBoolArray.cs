@@ -8,6 +8,5 @@ namespace Vintagestory.API.Datastructures
         public SmallBoolArray(int values) { bits = values; }
         public bool Any => bits != 0;
         public bool All => bits == OnAllSides;
-        public bool this[int index] => (bits & (1 << index)) != 0;
     }
 }

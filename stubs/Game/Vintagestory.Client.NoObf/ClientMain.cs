@@ -35,7 +35,7 @@ namespace Vintagestory.Client.NoObf
         public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public PlayerCamera MainCamera = new PlayerCamera();
-        public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(param);
+        public ILoadedSound LoadSound(SoundParams param) => new LoadedSound();
         public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null) { }
     }
 

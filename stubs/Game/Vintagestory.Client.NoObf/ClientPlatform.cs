@@ -15,16 +15,15 @@ namespace Vintagestory.Client.NoObf
         public readonly List<IPointLight> PointLights = new List<IPointLight>();
         public readonly Dictionary<string, ActionConsumable<KeyCombination>> HotKeyHandlers = new Dictionary<string, ActionConsumable<KeyCombination>>();
         readonly Dictionary<string, int> ints = new Dictionary<string, int> { ["particleLevel"] = 100, ["maxDynamicLights"] = ClientSettings.MaxDynamicLights };
-        readonly Dictionary<string, List<Action<int>>> watchers = new Dictionary<string, List<Action<int>>>();
 
         public float[] CameraMatrixOriginf { get; } = new Matrixf().Identity().Values;
         public float[] CurrentProjectionMatrix { get; } = new Matrixf().Identity().Values;
-        public MeshRef UploadMesh(MeshData data) => new MeshRef { Data = data };
+        public MeshRef UploadMesh(MeshData data) => new MeshRef();
         public void RenderMesh(MeshRef meshRef) => MeshesRendered++;
         public void GlDisableCullFace() { }
         public void GlEnableCullFace() { }
-        public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
-        public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => new ShaderProgram();
+        public void GlToggleBlend(bool blend) { }
+        public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ) => new ShaderProgram();
         public void AddPointLight(IPointLight pointlight) => PointLights.Add(pointlight);
         public void RemovePointLight(IPointLight pointlight) => PointLights.Remove(pointlight);
         public void Reset3DProjection() { }
@@ -42,12 +41,7 @@ namespace Vintagestory.Client.NoObf
 
         public ISettingsClass<int> Int => this;
         public int Get(string key, int defaultValue = 0) => ints.TryGetValue(key, out var v) ? v : defaultValue;
-        public void Set(string key, int value)
-        {
-            ints[key] = value;
-            if (watchers.TryGetValue(key, out var list)) foreach (var w in list) w(value);
-        }
-        public void AddWatcher(string key, Action<int> handler) { if (!watchers.ContainsKey(key)) watchers[key] = new List<Action<int>>(); watchers[key].Add(handler); }
+        public void AddWatcher(string key, Action<int> handler) { }
 
         public float MousePitch { get; set; }
         public float MouseYaw { get; set; }

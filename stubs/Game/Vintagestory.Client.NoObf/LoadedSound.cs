@@ -1,4 +1,4 @@
-// Plain stand-in for the game's loaded sounds: they know whether they play; nothing is heard.
+// Plain stand-in for the game's loaded sounds: nothing is heard.
 using System;
 using Vintagestory.API.Common;
 
@@ -6,12 +6,9 @@ namespace Vintagestory.Client.NoObf
 {
     public class LoadedSound : ILoadedSound
     {
-        public LoadedSound(SoundParams p) { Params = p; }
-        public SoundParams Params { get; }
-        public bool IsPlaying { get; private set; }
-        public void Start() => IsPlaying = true;
-        public void Stop() => IsPlaying = false;
-        public void FadeOut(float seconds, Action<ILoadedSound> onFadedOut) { IsPlaying = false; onFadedOut?.Invoke(this); }
-        public void Dispose() => IsPlaying = false;
+        public void Start() { }
+        public void Stop() { }
+        public void FadeOut(float seconds, Action<ILoadedSound> onFadedOut) => onFadedOut?.Invoke(this);
+        public void Dispose() { }
     }
 }
