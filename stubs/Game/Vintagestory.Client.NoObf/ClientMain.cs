@@ -37,6 +37,7 @@ namespace Vintagestory.Client.NoObf
         public PlayerCamera MainCamera = new PlayerCamera();
         public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(param);
         public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null) { }
+        public new IClientGameCalendar Calendar => Universe.Calendar;
     }
 
     public class ClientCoreAPI : CoreApiBase, ICoreClientAPI
