@@ -5,14 +5,14 @@ namespace Vintagestory.API.Common
 {
     public class SimpleParticleProperties : IParticlePropertiesProvider
     {
-        public float MinQuantity, AddQuantity, LifeLength, addLifeLength, GravityEffect, MinSize, MaxSize;
-        public int Color;
-        public Vec3d MinPos, AddPos = new Vec3d();
-        public Vec3f MinVelocity, AddVelocity;
+        public float MinQuantity, AddQuantity, LifeLength = 1, addLifeLength, GravityEffect, MinSize = 1, MaxSize = 1;
+        public int Color, LightEmission;
+        public Vec3d MinPos = new Vec3d(), AddPos = new Vec3d();
+        public Vec3f MinVelocity = new Vec3f(), AddVelocity = new Vec3f();
         public EnumParticleModel ParticleModel;
         public EvolvingNatFloat SizeEvolve, OpacityEvolve;
         public bool RandomVelocityChange, WithTerrainCollision = true;
-        public int LightEmission, VertexFlags;
+        public int VertexFlags;
         public SimpleParticleProperties() { }
         public SimpleParticleProperties(float minQuantity, float maxQuantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength = 1, float gravityEffect = 1, float minSize = 1, float maxSize = 1, EnumParticleModel model = EnumParticleModel.Cube)
         {

@@ -1,6 +1,7 @@
-// Plain stand-in for the game's weather system: one precipitation level for the whole world (0 = dry).
-using Vintagestory.API.MathTools;
+// Plain stand-in for the game's weather: precipitation everywhere is what the host's `rain` line set.
+// Each side runs its own (WeatherSystemServer, WeatherSystemClient).
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent
 {

@@ -1,0 +1,18 @@
+// Plain stand-in for the game's render API: it accepts the calls and draws nothing.
+namespace Vintagestory.API.Client
+{
+    public interface IRenderAPI
+    {
+        float[] CameraMatrixOriginf { get; }
+        float[] CurrentProjectionMatrix { get; }
+        MeshRef UploadMesh(MeshData data);
+        void RenderMesh(MeshRef meshRef);
+        void GlDisableCullFace();
+        void GlEnableCullFace();
+        void GlToggleBlend(bool blend);
+        IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ);
+        void AddPointLight(IPointLight pointlight);
+        void RemovePointLight(IPointLight pointlight);
+        void Reset3DProjection();
+    }
+}

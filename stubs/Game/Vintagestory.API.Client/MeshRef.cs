@@ -1,0 +1,10 @@
+// Plain stand-in for the game's uploaded mesh handle.
+using System;
+
+namespace Vintagestory.API.Client
+{
+    public class MeshRef : IDisposable
+    {
+        public void Dispose() { }
+    }
+}
