@@ -19,8 +19,12 @@ namespace Vintagestory.API.Client
 
     public class ItemRenderInfo { }
     public interface IAsyncParticleManager { }
-    public interface ITerrainMeshPool { }
-    public interface ITesselatorAPI { }
+    public interface ITerrainMeshPool { void AddMeshData(MeshData data, int lodLevel = 1); }
+    public interface ITesselatorAPI
+    {
+        void TesselateBlock(Block block, out MeshData modeldata);
+        void TesselateItem(Item item, out MeshData modeldata, ITexPositionSource texSource);
+    }
 
     public interface IClientPlayer : IPlayer
     {
@@ -33,6 +37,7 @@ namespace Vintagestory.API.Client
     {
         IClientPlayer Player { get; }
         Dictionary<long, Entity> LoadedEntities { get; }
+        ILoadedSound LoadSound(SoundParams param);
     }
 
     public interface IClientEventAPI : IEventAPI
@@ -48,6 +53,9 @@ namespace Vintagestory.API.Client
         new IClientEventAPI Event { get; }
         new IClientNetworkAPI Network { get; }
         long InWorldEllapsedMilliseconds { get; }
+        ITesselatorAPI Tesselator { get; }
+        IRenderAPI Render { get; }
+        ITextureAtlasAPI BlockTextureAtlas { get; }
         bool IsGamePaused { get; }
         bool IsSinglePlayer { get; }
         void ShowChatMessage(string message);

@@ -25,6 +25,8 @@ namespace Vintagestory.API.Common
     {
         public bool Sneak, Sprint, Jump, Forward, Backward, Left, Right, FloorSitting, RightMouseDown, LeftMouseDown;
         public bool TriesToMove => Forward || Backward || Left || Right;
+        /// <summary>The stand-in's player has no separate shift key: sneaking holds it.</summary>
+        public bool ShiftKey { get => Sneak; set => Sneak = value; }
         public EnumHandInteract HandUse;
     }
 

@@ -54,6 +54,8 @@ namespace Vintagestory.API.Common
         public BlockSounds Sounds = new BlockSounds();
         public bool IsMissingBlock;
         public int RenderPass;
+        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
+        public virtual int GetColor(ICoreClientAPI capi, BlockPos pos) => 0;
 
         public virtual bool DoParticalSelection(IWorldAccessor world, BlockPos pos) => false;
         public override void OnLoaded(ICoreAPI api) { base.OnLoaded(api); foreach (var b in BlockBehaviors) b.OnLoaded(api); }

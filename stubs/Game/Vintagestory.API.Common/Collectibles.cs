@@ -54,6 +54,9 @@ namespace Vintagestory.API.Common
         public virtual EnumItemClass ItemClass => EnumItemClass.Item;
         public virtual bool IsMissing => false;
         public CombustibleProperties CombustibleProps;
+        public EnumTool? Tool;
+        public virtual CombustibleProperties GetCombustibleProperties(IWorldAccessor world, ItemStack stack, BlockPos pos) => CombustibleProps;
+        public T GetCollectibleInterface<T>() where T : class => this as T ?? CollectibleBehaviors.OfType<T>().FirstOrDefault();
         public FoodNutritionProperties NutritionProps;
         public TransitionableProperties[] TransitionableProps;
         public Dictionary<string, float> StorageFlagsDummy;
@@ -134,6 +137,7 @@ namespace Vintagestory.API.Common
         public T GetCollectibleBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior =>
             (T)CollectibleBehaviors.FirstOrDefault(b => withInheritance ? b is T : b.GetType() == typeof(T)) ?? (T)CollectibleBehaviors.FirstOrDefault(b => b is T);
         public bool HasBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => GetCollectibleBehavior<T>(withInheritance) != null;
+        public T GetBehavior<T>() where T : CollectibleBehavior => (T)CollectibleBehaviors.FirstOrDefault(b => b is T);
         public bool HasBehavior(string code) => CollectibleBehaviors.Any(b => b.GetType().Name.Contains(code));
         public override string ToString() => Code?.ToString();
     }
@@ -142,6 +146,7 @@ namespace Vintagestory.API.Common
     {
         public int ItemId { get => Id; set => Id = value; }
         public override EnumItemClass ItemClass => EnumItemClass.Item;
+        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
     }
 
     public abstract class CollectibleBehavior
@@ -223,6 +228,8 @@ namespace Vintagestory.API.Common
         public int MaxTemperature;
         public JsonItemStack SmeltedStack;
         public int SmeltedRatio = 1;
+        public EnumSmeltType SmeltingType;
+        public bool RequiresContainer = true;
     }
 
     public enum EnumFoodCategory { NoNutrition = -1, Fruit, Vegetable, Protein, Grain, Dairy, Unknown }

@@ -39,6 +39,7 @@ namespace Vintagestory.API.Common
     public interface IWorldPlayerData
     {
         EnumGameMode CurrentGameMode { get; set; }
+        EntityControls EntityControls { get; }
         string PlayerUID { get; }
     }
 
@@ -125,6 +126,7 @@ namespace Vintagestory.API.Common
         Block GetBlock(BlockPos pos);
         Block GetBlock(BlockPos pos, int layer);
         Block GetBlock(int x, int y, int z);
+        Block GetBlockRaw(int x, int y, int z, int layer = 0);
         Block GetBlock(int x, int y, int z, int layer);
         Block GetBlock(AssetLocation code);
         Block GetBlock(int blockId);

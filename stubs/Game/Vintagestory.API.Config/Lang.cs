@@ -52,6 +52,7 @@ namespace Vintagestory.API.Config
         public static int ChunkSize = 32;
         public static float GravityPerSecond = 0.37f;
         public static float CurrentWindSpeedClient;
+        public static string[] IgnoredStackAttributes = { "temperature" };
         public static readonly CultureInfo DefaultCultureInfo = CultureInfo.InvariantCulture;
     }
 

@@ -19,6 +19,7 @@ namespace Vintagestory.API.Datastructures
         public double AsDouble(double defaultValue = 0) => Exists && token is JValue v && IsNum(v) ? (double)v : defaultValue;
         public bool AsBool(bool defaultValue = false) => Exists && token is JValue v && v.Type == JTokenType.Boolean ? (bool)v : defaultValue;
         public string[] AsArray(string[] defaultValue = null) => token is JArray a ? a.ToObject<string[]>() : defaultValue;
+        public T[] AsArray<T>(T[] defaultValue) => token is JArray a ? a.ToObject<T[]>() : defaultValue;
         public JsonObject[] AsArray() => token is JArray a ? System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(a, t => new JsonObject(t))) : null;
         public T AsObject<T>(T defaultValue = default) => Exists ? token.ToObject<T>() : defaultValue;
         public bool IsArray() => token is JArray;

@@ -11,10 +11,13 @@ namespace Vintagestory.API.MathTools
         public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
         public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
         public int dimensionAware => dimension;
+        public int InternalY => Y;
+        public Vec3f ToVec3f() => new Vec3f(X, Y, Z);
         public BlockPos Copy() => new BlockPos(X, Y, Z, dimension);
         public BlockPos Set(int x, int y, int z) { X = x; Y = y; Z = z; return this; }
         public BlockPos Set(BlockPos p) { X = p.X; Y = p.Y; Z = p.Z; return this; }
         public BlockPos Add(int dx, int dy, int dz) { X += dx; Y += dy; Z += dz; return this; }
+        public BlockPos Add(BlockPos p) => Add(p.X, p.Y, p.Z);
         public BlockPos AddCopy(int dx, int dy, int dz) => new BlockPos(X + dx, Y + dy, Z + dz, dimension);
         public BlockPos AddCopy(BlockFacing f) => AddCopy(f.Normali.X, f.Normali.Y, f.Normali.Z);
         public BlockPos Offset(BlockFacing f) => Add(f.Normali.X, f.Normali.Y, f.Normali.Z);
@@ -66,6 +69,7 @@ namespace Vintagestory.API.MathTools
         public float Length() => (float)Math.Sqrt(X * X + Y * Y + Z * Z);
         public Vec3f Normalize() { var l = Length(); if (l > 0) { X /= l; Y /= l; Z /= l; } return this; }
         public Vec3f Clone() => new Vec3f(X, Y, Z);
+        public Vec3f Add(float x, float y, float z) { X += x; Y += y; Z += z; return this; }
         public Vec3f Set(float x, float y, float z) { X = x; Y = y; Z = z; return this; }
         public float Dot(Vec3f o) => X * o.X + Y * o.Y + Z * o.Z;
         public override string ToString() => $"{X}, {Y}, {Z}";

@@ -32,6 +32,7 @@ namespace Vintagestory.Client.NoObf
         public override EnumAppSide Side => EnumAppSide.Client;
         public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
         public Dictionary<long, Entity> LoadedEntities => Entities;
+        public ILoadedSound LoadSound(SoundParams param) => null;
     }
 
     public class ClientCoreAPI : CoreApiBase, ICoreClientAPI
@@ -52,6 +53,9 @@ namespace Vintagestory.Client.NoObf
         IClientEventAPI ICoreClientAPI.Event => (ClientEventManager)client.Events;
         IClientNetworkAPI ICoreClientAPI.Network => network;
         public long InWorldEllapsedMilliseconds => Universe.ElapsedMs;
+        public ITesselatorAPI Tesselator { get; } = new ClientTesselator();
+        public IRenderAPI Render { get; } = new ClientRenderAPI();
+        public ITextureAtlasAPI BlockTextureAtlas { get; } = new ClientTextureAtlas();
         public bool IsGamePaused => false;
         public bool IsSinglePlayer => true;
         public void ShowChatMessage(string message) => Console.WriteLine(message);

@@ -87,6 +87,7 @@ namespace Vintagestory.Common
             c.Attributes = j["attributes"] != null ? new JsonObject(j["attributes"]) : null;
             if (j["maxstacksize"] != null) c.MaxStackSize = (int)j["maxstacksize"];
             if (j["durability"] != null) c.Durability = (int)j["durability"];
+            if (j["tool"] != null && Enum.TryParse<EnumTool>(j["tool"].ToString(), true, out var tool)) c.Tool = tool;
             if (j["materialDensity"] != null) c.MaterialDensity = (int)j["materialDensity"];
             c.NutritionProps = j["nutritionProps"]?.ToObject<FoodNutritionProperties>();
             c.CombustibleProps = j["combustibleProps"]?.ToObject<CombustibleProperties>();

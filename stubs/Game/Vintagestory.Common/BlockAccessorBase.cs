@@ -25,6 +25,7 @@ namespace Vintagestory.Common
         public Block GetBlock(BlockPos pos) => world.GetBlock(GetBlockId(pos));
         public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
         public Block GetBlock(int x, int y, int z) => GetBlock(new BlockPos(x, y, z));
+        public Block GetBlockRaw(int x, int y, int z, int layer = 0) => GetBlock(new BlockPos(x, y, z));
         public Block GetBlock(int x, int y, int z, int layer) => GetBlock(new BlockPos(x, y, z));
         public Block GetBlock(AssetLocation code) => world.GetBlock(code);
         public Block GetBlock(int blockId) => world.GetBlock(blockId);

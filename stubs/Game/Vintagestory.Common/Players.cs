@@ -66,6 +66,8 @@ namespace Vintagestory.Common
     public class WorldPlayerData : IWorldPlayerData
     {
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
+        /// <summary>Set by the host: the player's entity controls.</summary>
+        public EntityControls EntityControls { get; set; } = new EntityControls();
         public string PlayerUID { get; set; }
     }
 

@@ -1,0 +1,14 @@
+// Plain stand-in for the game's texture atlases.
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Client
+{
+    public interface ITextureAtlasAPI
+    {
+        Size2i Size { get; }
+        TextureAtlasPosition this[AssetLocation textureLocation] { get; }
+        TextureAtlasPosition UnknownTexturePosition { get; }
+        bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos);
+    }
+}

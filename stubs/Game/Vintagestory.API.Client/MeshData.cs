@@ -1,0 +1,30 @@
+// Plain stand-in for the game's meshes: vertex positions only, which can be moved and scaled.
+using System.Collections.Generic;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Client
+{
+    public class MeshData
+    {
+        public List<float> xyz = new List<float>();
+
+        public MeshData Translate(float x, float y, float z)
+        {
+            for (int i = 0; i + 2 < xyz.Count; i += 3) { xyz[i] += x; xyz[i + 1] += y; xyz[i + 2] += z; }
+            return this;
+        }
+
+        public MeshData Scale(Vec3f origin, float scaleX, float scaleY, float scaleZ)
+        {
+            for (int i = 0; i + 2 < xyz.Count; i += 3)
+            {
+                xyz[i] = origin.X + (xyz[i] - origin.X) * scaleX;
+                xyz[i + 1] = origin.Y + (xyz[i + 1] - origin.Y) * scaleY;
+                xyz[i + 2] = origin.Z + (xyz[i + 2] - origin.Z) * scaleZ;
+            }
+            return this;
+        }
+
+        public MeshData Clone() => new MeshData { xyz = new List<float>(xyz) };
+    }
+}

@@ -1,0 +1,8 @@
+// Plain stand-in for the game's baked textures.
+namespace Vintagestory.API.Common
+{
+    public class BakedCompositeTexture
+    {
+        public AssetLocation BakedName;
+    }
+}

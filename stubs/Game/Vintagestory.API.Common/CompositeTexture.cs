@@ -1,0 +1,9 @@
+// Plain stand-in for the game's collectible textures; nothing is baked, so Baked stays null.
+namespace Vintagestory.API.Common
+{
+    public class CompositeTexture
+    {
+        public AssetLocation Base;
+        public BakedCompositeTexture Baked;
+    }
+}
