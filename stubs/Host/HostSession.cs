@@ -147,6 +147,7 @@ namespace ModsHost
             Capi.client.Players.Add(ClientPlayer);
             ServerPlayer.PlayerEntity = CreatePlayerEntity(Sapi.server);
             ClientPlayer.PlayerEntity = CreatePlayerEntity(Capi.client);
+            PlayerState.WorldData.EntityControls = ServerPlayer.PlayerEntity.Controls;
             var sev = (ServerEventManager)Sapi.server.Events;
             Safe(() => sev.TriggerPlayerCreate(ServerPlayer), "PlayerCreate");
             Safe(() => Sapi.server.SpawnEntity(ServerPlayer.PlayerEntity), "server player spawn");

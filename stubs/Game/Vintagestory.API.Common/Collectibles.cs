@@ -63,7 +63,7 @@ namespace Vintagestory.API.Common
 
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; foreach (var b in CollectibleBehaviors) b.OnLoaded(api); }
         public virtual void OnUnloaded(ICoreAPI api) { }
-        public virtual string GetHeldItemName(ItemStack itemStack) => Vintagestory.API.Config.Lang.GetMatching((ItemClass == EnumItemClass.Block ? "block-" : "item-") + Code?.Path);
+        public virtual string GetHeldItemName(ItemStack itemStack) => Vintagestory.API.Config.Lang.GetMatching(Code?.Domain + ":" + (ItemClass == EnumItemClass.Block ? "block-" : "item-") + Code?.Path);
         public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
         {
             foreach (var b in CollectibleBehaviors) b.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);

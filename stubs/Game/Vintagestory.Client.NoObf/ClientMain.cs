@@ -58,8 +58,8 @@ namespace Vintagestory.Client.NoObf
         public ITextureAtlasAPI BlockTextureAtlas { get; } = new ClientTextureAtlas();
         public bool IsGamePaused => false;
         public bool IsSinglePlayer => true;
-        public void ShowChatMessage(string message) => Console.WriteLine(message);
-        public void TriggerIngameError(object sender, string errorCode, string text) => Console.WriteLine("Error: " + text);
+        public void ShowChatMessage(string message) => Vintagestory.API.Common.Logger.Output(message);
+        public void TriggerIngameError(object sender, string errorCode, string text) => Vintagestory.API.Common.Logger.Output("Error: " + Vintagestory.API.Config.Lang.Get(text));
         public void TriggerChatMessage(string message) => Console.WriteLine(message);
         /// <summary>Set by the host: runs a typed chat line.</summary>
         public Action<string> ChatLine;

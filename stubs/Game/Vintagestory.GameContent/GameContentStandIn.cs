@@ -8,6 +8,9 @@ namespace Vintagestory.GameContent
         public override double ExecuteOrder() => 0;
         public override void Start(ICoreAPI api)
         {
+            api.RegisterBlockClass("BlockSmeltingContainer", typeof(BlockSmeltingContainer));
+            api.RegisterBlockClass("BlockSmeltedContainer", typeof(BlockSmeltedContainer));
+            api.RegisterBlockClass("BlockLiquidContainerBase", typeof(BlockLiquidContainerBase));
         }
     }
 }
