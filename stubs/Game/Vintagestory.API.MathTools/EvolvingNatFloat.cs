@@ -1,4 +1,4 @@
-// Plain stand-in for the game's values that change over a particle's life.
+// Plain stand-in for the game's evolving values (particle size and opacity over their life).
 namespace Vintagestory.API.MathTools
 {
     public class EvolvingNatFloat
@@ -6,5 +6,6 @@ namespace Vintagestory.API.MathTools
         public EnumTransformFunction Transform;
         public float Factor;
         public EvolvingNatFloat(EnumTransformFunction transform, float factor) { Transform = transform; Factor = factor; }
+        public static EvolvingNatFloat create(EnumTransformFunction transform, float factor) => new EvolvingNatFloat(transform, factor);
     }
 }
