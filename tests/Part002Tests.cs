@@ -23,5 +23,47 @@ namespace Tests
             Assert.Equal(0.25, h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack.Attributes.GetDouble("silverGrade"));
             Assert.Contains("Error: Held item must be", h.Run("hold game:charcoal", "/amsilvergrade 10"));
         }
+    
+        static readonly string[] BlastFurnace =
+        {
+            "place game:stonebricks-granite 10 111 9", "place game:stonebricks-granite 9 112 9", "place game:stonebricks-granite 11 112 9",
+            "place industrialstory:blastfurnace-north 10 111 10", "look 10 111 10", "use"
+        };
+
+        [Fact]
+        public void MultiblockFormsAndDismantles()
+        {
+            var h = new TestHost("002");
+            Assert.Contains("Structure incomplete: 3 blocks", h.Run("place industrialstory:blastfurnace-north 10 111 10", "look 10 111 10", "use"));
+            Assert.Contains("Structure complete", h.Run(BlastFurnace));
+            var dummy = Be<BEMultiblockDummy>(h, 9, 112, 9);
+            Assert.Equal(EnumMultiblockIO.AirInput, dummy.IOType);
+            Assert.Contains("Ready for a charge", h.Run("look 9 112 9", "info"));
+            var broke = h.Run("break", "look 11 112 9", "info", "look 10 111 10", "info");
+            Assert.Contains("Dropped 1x game:stonebricks-granite", broke);
+            Assert.Contains("Granite bricks", broke);
+            Assert.Contains("The structure is not formed.", broke);
+        }
+
+        [Fact]
+        public void BlastFurnaceChargesSmeltsAndTaps()
+        {
+            var h = new TestHost("002");
+            h.Run(BlastFurnace);
+            var charged = h.Run("tp 10.5 114 9.5", "hold game:nugget-hematite 40", "drop", "hold game:charcoal 4", "drop", "hold game:lime 1", "drop", "wait 2", "info");
+            Assert.Contains("Charge: 200/2400 units of Pig iron ore", charged);
+            var be = Be<BlockEntityBlastFurnace>(h, 10, 111, 10);
+            be.TryIgnite();
+            Be<BEMultiblockDummy>(h, 9, 112, 9).BlowAirInto(h.Session.Sapi.World, new BlockPos(9, 112, 9), 0.3f, BlockFacing.NORTH);
+            var tree = new Vintagestory.API.Datastructures.TreeAttribute();
+            be.ToTreeAttributes(tree);
+            Assert.Equal(0.3f, tree.GetFloat("extraOxygenRate"));
+            Assert.Contains("Molten: 200 units of Pig iron", h.Run("wait 200", "info"));
+            Assert.False(be.TryTapMoltenMetal(h.Session.ServerPlayer));
+            h.Run("place industrialstory:castingsand-channel 10 110 11", "place industrialstory:castingsand-axe 9 110 11", "place industrialstory:castingsand-axe 11 110 11");
+            Assert.True(be.TryTapMoltenMetal(h.Session.ServerPlayer));
+            Assert.Equal(0, be.MoltenUnits);
+            Assert.Contains("100/100 units of Pig iron", h.Run("look 11 110 11", "info"));
+        }
     }
 }
