@@ -1,4 +1,5 @@
 // Plain stand-in for the game's texture atlases.
+using System.Collections.Generic;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
@@ -6,6 +7,7 @@ namespace Vintagestory.API.Client
 {
     public interface ITextureAtlasAPI
     {
+        List<LoadedTexture> AtlasTextures { get; }
         Size2i Size { get; }
         TextureAtlasPosition this[AssetLocation textureLocation] { get; }
         TextureAtlasPosition UnknownTexturePosition { get; }

@@ -1,4 +1,4 @@
-// Plain stand-in for the game's sound settings.
+// Plain stand-in for the game's sound parameters.
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
@@ -6,10 +6,9 @@ namespace Vintagestory.API.Common
     public class SoundParams
     {
         public AssetLocation Location;
-        public bool ShouldLoop;
+        public bool ShouldLoop, DisposeOnFinish = true;
         public Vec3f Position;
-        public bool DisposeOnFinish = true;
-        public float Volume = 1;
-        public float Range = 32;
+        public EnumSoundType SoundType;
+        public float Range = 32, Volume = 1;
     }
 }

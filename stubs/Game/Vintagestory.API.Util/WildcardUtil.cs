@@ -1,4 +1,4 @@
-// Plain stand-in for the game's wildcard matching of codes.
+// Plain stand-in for the game's wildcard code matching ("*" matches any run of characters).
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Util

@@ -1,5 +1,6 @@
-// Plain stand-in for the game's liquid containers: a held or placed container keeps its liquid as
-// the "contents" stack of its attributes; litres are counted as liquid items (itemsPerLitre, default 1).
+// Plain stand-in for the game's liquid containers. The stack's "litres" attribute holds how much of
+// the liquid named by the block's "contentCode" attribute it carries (the block's "litres" attribute
+// is what a fresh stack holds); a liquid put in names itself in the stack's own "contentCode".
 using System;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -8,11 +9,17 @@ namespace Vintagestory.GameContent
 {
     public class BlockLiquidContainerBase : Block, ILiquidInterface
     {
+        public static WaterTightContainableProps GetContainableProps(ItemStack stack) =>
+            stack?.ItemAttributes?["waterTightContainerProps"].AsObject<WaterTightContainableProps>(null);
+        public float GetCurrentLitres(ItemStack containerStack) => containerStack.Attributes.GetFloat("litres", Attributes?["litres"].AsFloat(0) ?? 0);
+        public ItemStack GetContent(ItemStack containerStack)
+        {
+            var liquid = api?.World.GetItem(new AssetLocation(containerStack.Attributes.GetString("contentCode") ?? Attributes?["contentCode"].AsString() ?? ""));
+            float litres = GetCurrentLitres(containerStack);
+            if (liquid == null || litres <= 0) return null;
+            return new ItemStack(liquid, (int)(litres * (GetContainableProps(new ItemStack(liquid))?.ItemsPerLitre ?? 1)));
+        }
         public virtual float CapacityLitres => Attributes?["capacityLitres"].AsFloat(10) ?? 10;
-
-        public ItemStack GetContent(ItemStack containerStack) => containerStack?.Attributes.GetItemstack("contents");
-
-        static float ItemsPerLitre(ItemStack liquid) => liquid.Collectible.Attributes?["waterTightContainerProps"]["itemsPerLitre"].AsFloat(1) ?? 1;
 
         /// <summary>Moves up to desiredLitres of the liquid into the container stack; returns the items moved.</summary>
         public virtual int TryPutLiquid(ItemStack containerStack, ItemStack liquidStack, float desiredLitres)
@@ -20,17 +27,24 @@ namespace Vintagestory.GameContent
             if (liquidStack == null) return 0;
             var content = GetContent(containerStack);
             if (content != null && content.Collectible != liquidStack.Collectible) return 0;
-            float perLitre = ItemsPerLitre(liquidStack);
-            int room = (int)(CapacityLitres * perLitre) - (content?.StackSize ?? 0);
-            int moved = Math.Min(Math.Min(room, liquidStack.StackSize), (int)(desiredLitres * perLitre));
+            float perLitre = GetContainableProps(liquidStack)?.ItemsPerLitre ?? 1, have = GetCurrentLitres(containerStack);
+            int moved = (int)(Math.Min(desiredLitres, CapacityLitres - have) * perLitre);
+            moved = Math.Min(moved, liquidStack.StackSize);
             if (moved <= 0) return 0;
-            if (content == null) { content = liquidStack.Clone(); content.StackSize = 0; }
-            content.StackSize += moved;
-            containerStack.Attributes.SetItemstack("contents", content);
+            containerStack.Attributes.SetString("contentCode", liquidStack.Collectible.Code.ToString());
+            containerStack.Attributes.SetFloat("litres", have + moved / perLitre);
             return moved;
         }
 
         /// <summary>The placed container at pos; its block entity is not modelled, so nothing moves.</summary>
         public virtual int TryPutLiquid(BlockPos pos, ItemStack liquidStack, float desiredLitres) => 0;
+
+        public ItemStack TryTakeLiquid(ItemStack containerStack, float desiredLitres)
+        {
+            var content = GetContent(containerStack);
+            float litres = GetCurrentLitres(containerStack), taken = System.Math.Min(litres, desiredLitres);
+            containerStack.Attributes.SetFloat("litres", litres - taken);
+            return content;
+        }
     }
 }

@@ -10,7 +10,10 @@ namespace Vintagestory.GameContent
         {
             api.RegisterBlockClass("BlockSmeltingContainer", typeof(BlockSmeltingContainer));
             api.RegisterBlockClass("BlockSmeltedContainer", typeof(BlockSmeltedContainer));
+            api.RegisterItemClass("ItemFirestarter", typeof(ItemFirestarter));
+            api.RegisterItemClass("ItemMetalPlate", typeof(ItemMetalPlate));
             api.RegisterBlockClass("BlockLiquidContainerBase", typeof(BlockLiquidContainerBase));
+            api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
         }
     }
 }
