@@ -65,5 +65,30 @@ namespace Tests
             Assert.Equal(0, be.MoltenUnits);
             Assert.Contains("100/100 units of Pig iron", h.Run("look 11 110 11", "info"));
         }
+    
+        [Fact]
+        public void HearthHeapRoastsSmeltsPuddlesAndCools()
+        {
+            var h = new TestHost("002");
+            Assert.Contains("Structure complete", h.Run("place game:stonebricks-granite 19 111 19", "place game:stonebricks-granite 21 111 19",
+                "place industrialstory:hearthheap 20 111 19", "place industrialstory:reverbhatch-north 20 111 20", "look 20 111 20", "use"));
+            var heap = Be<BlockEntityHearthHeap>(h, 20, 111, 19);
+            var world = h.Session.Sapi.World;
+            ItemStack Stack(string code) => new ItemStack(world.GetItem(new AssetLocation(code)));
+            Assert.True(heap.TryAddProcessable(Stack("game:nugget-galena")));
+            Assert.False(heap.TryAddProcessable(Stack("industrialstory:ingot-pigiron")));
+            Assert.Contains("Roasting: 51%", h.Run("wait 490", "look 20 111 19", "info"));
+            Assert.Contains("1x Roasted galena (1400°C)", h.Run("wait 480", "info"));
+            Assert.True(heap.TryAddProcessable(heap.TakeItem()));
+            Assert.Contains("5 units of molten Lead", h.Run("wait 961", "info"));
+            Assert.Contains("Used industrialstory:multiblock-dummy", h.Run("place industrialstory:castingsand-axe 21 110 19", "sneak on", "hold game:hammer-iron", "look 21 111 19", "use"));
+            Assert.Contains("5/100 units of Lead", h.Run("look 21 110 19", "info"));
+            Assert.Equal(HearthSlotCategory.Empty, heap.Category);
+            Assert.True(heap.TryAddProcessable(Stack("industrialstory:ingot-pigiron")));
+            Assert.Contains("Puddling: 0%", h.Run("wait 250", "look 20 111 19", "info"));
+            Assert.Contains("1x Rough wrought iron ingot", h.Run("wait 1200", "info"));
+            // Half an hour without heat takes 500 / 2 degrees off.
+            Assert.Matches(@"\(11[45]\d°C\)", h.Run("look 19 111 19", "break", "wait 60", "look 20 111 19", "info"));
+        }
     }
 }

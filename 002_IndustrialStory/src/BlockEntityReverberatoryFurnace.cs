@@ -30,7 +30,8 @@ public class BlockEntityReverberatoryFurnace : BlockEntity, IMultiblockCore
         lastTickTotalHours = api.World.Calendar.TotalHours;
         if (api.Side == EnumAppSide.Server)
         {
-            RegisterGameTickListener(OnServerTick1s, 1000);
+            // Heat arrives every 100 ms, so a heap never sees a pause long enough to start cooling.
+            RegisterGameTickListener(OnServerTick, 100);
         }
     }
 
@@ -47,7 +48,7 @@ public class BlockEntityReverberatoryFurnace : BlockEntity, IMultiblockCore
         return heaps;
     }
 
-    private void OnServerTick1s(float dt)
+    private void OnServerTick(float dt)
     {
         double hoursPassed = Api.World.Calendar.TotalHours - lastTickTotalHours;
         lastTickTotalHours = Api.World.Calendar.TotalHours;
