@@ -90,5 +90,67 @@ namespace Tests
             // Half an hour without heat takes 500 / 2 degrees off.
             Assert.Matches(@"\(11[45]\d°C\)", h.Run("look 19 111 19", "break", "wait 60", "look 20 111 19", "info"));
         }
+    
+        static ItemStack Stack(TestHost h, string code, int size = 1, double silver = 0)
+        {
+            var s = new ItemStack(h.Session.Sapi.World.GetCollectibleObject(new AssetLocation(code)), size);
+            if (silver > 0) s.Attributes.SetDouble("silverGrade", silver);
+            return s;
+        }
+
+        static (BlockEntityBrickFurnace, Vintagestory.GameContent.BlockSmeltingContainer) Furnace(TestHost h, params ItemStack[] cooking)
+        {
+            h.Run("place industrialstory:brickfurnace 30 111 30");
+            var be = Be<BlockEntityBrickFurnace>(h, 30, 111, 30);
+            be.Inventory[1].Itemstack = Stack(h, "game:crucible-burned");
+            for (int i = 0; i < cooking.Length; i++) be.Inventory[3 + i].Itemstack = cooking[i];
+            return (be, (Vintagestory.GameContent.BlockSmeltingContainer)be.Inventory[1].Itemstack.Collectible);
+        }
+
+        [Fact]
+        public void CrucibleMakesModAlloysWithCatalystAndSilver()
+        {
+            var h = new TestHost("002");
+            var w = h.Session.Sapi.World;
+            var (be, crucible) = Furnace(h, Stack(h, "game:metalbit-copper", 18, 0.2), Stack(h, "game:metalbit-tin", 2));
+            Assert.Equal("Needs 1 more Borax", crucible.GetOutputText(w, be, be.Inventory[1]));
+            Assert.False(crucible.CanSmelt(w, be, be.Inventory[1].Itemstack, null));
+            be.Inventory[5].Itemstack = Stack(h, "game:powder-borax", 3);
+            Assert.True(crucible.CanSmelt(w, be, be.Inventory[1].Itemstack, null));
+            Assert.Equal(950, crucible.GetMeltingPoint(w, be, be.Inventory[1]));
+            Assert.Equal(30, crucible.GetMeltingDuration(w, be, be.Inventory[1]));
+            crucible.DoSmelt(w, be, be.Inventory[1], be.Inventory[2]);
+            var output = be.Inventory[2].Itemstack;
+            Assert.Equal("game:crucible-smelted", output.Collectible.Code.ToString());
+            Assert.Equal(100, output.Attributes.GetInt("units"));
+            var metal = output.Attributes.GetItemstack("contents");
+            Assert.Equal("game:ingot-tinbronze", metal.Collectible.Code.ToString());
+            Assert.Equal(0.18, metal.Attributes.GetDouble("silverGrade"), 6);
+            Assert.Equal(2, be.Inventory[5].Itemstack.StackSize);
+            Assert.True(be.Inventory[3].Empty && be.Inventory[1].Empty);
+        }
+
+        [Fact]
+        public void CrucibleLooseOutputAndLiquation()
+        {
+            var h = new TestHost("002");
+            var w = h.Session.Sapi.World;
+            var (be, crucible) = Furnace(h, Stack(h, "game:metalbit-copper", 10), Stack(h, "game:metalbit-lead", 10));
+            Assert.Equal("Will produce 20 Liquation mixture bit", crucible.GetOutputText(w, be, be.Inventory[1]));
+            crucible.DoSmelt(w, be, be.Inventory[1], be.Inventory[2]);
+            Assert.Equal("20x industrialstory:metalbit-liquationmixture", be.Inventory[3].Itemstack.ToString());
+            Assert.True(be.Inventory[4].Empty);
+
+            be.Inventory[3].Itemstack = Stack(h, "industrialstory:metalbit-liquationmixture", 10, 0.1);
+            be.Inventory[1].Itemstack = Stack(h, "game:crucible-burned");
+            Assert.Equal("Will liquate into 35 units of lead and 3 copper bits", crucible.GetOutputText(w, be, be.Inventory[1]));
+            crucible.DoSmelt(w, be, be.Inventory[1], be.Inventory[2]);
+            var lead = be.Inventory[2].Itemstack.Attributes.GetItemstack("contents");
+            Assert.Equal("game:ingot-lead", lead.Collectible.Code.ToString());
+            Assert.Equal(35, be.Inventory[2].Itemstack.Attributes.GetInt("units"));
+            Assert.Equal(0.1 * 50 / 35, lead.Attributes.GetDouble("silverGrade"), 6);
+            Assert.Equal("3x game:metalbit-copper", be.Inventory[7].Itemstack.ToString());
+            Assert.True(be.Inventory[3].Empty && be.Inventory[1].Empty);
+        }
     }
 }
