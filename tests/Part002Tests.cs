@@ -152,5 +152,33 @@ namespace Tests
             Assert.Equal("3x game:metalbit-copper", be.Inventory[7].Itemstack.ToString());
             Assert.True(be.Inventory[3].Empty && be.Inventory[1].Empty);
         }
+    
+        [Fact]
+        public void CorrosiveLiquidsOnlyGoIntoAcidProofContainers()
+        {
+            var h = new TestHost("002");
+            var bucket = Stack(h, "game:bucket-empty");
+            var flask = Stack(h, "industrialstory:glassflask");
+            var acid = Stack(h, "industrialstory:sulfuricacidportion", 100);
+            Assert.Equal(0, ((Vintagestory.GameContent.BlockLiquidContainerBase)bucket.Collectible).TryPutLiquid(bucket, acid, 1));
+            Assert.Equal(100, ((Vintagestory.GameContent.BlockLiquidContainerBase)bucket.Collectible).TryPutLiquid(bucket, Stack(h, "game:waterportion", 100), 1));
+            Assert.Equal(100, ((Vintagestory.GameContent.BlockLiquidContainerBase)flask.Collectible).TryPutLiquid(flask, acid, 1));
+            var handbook = new Vintagestory.GameContent.CollectibleBehaviorHandbookTextAndExtraInfo(acid.Collectible);
+            var all = new[] { Stack(h, "game:bucket-empty"), Stack(h, "industrialstory:glassflask"), Stack(h, "game:charcoal") };
+            Assert.Equal(new[] { "Glass flask" }, handbook.addStorableInfo(acid, all));
+            Assert.Equal(new[] { "Bucket", "Glass flask" }, handbook.addStorableInfo(Stack(h, "game:waterportion"), all));
+        }
+
+        [Fact]
+        public void JoiningPlayerGetsRecipesAndHandbookInfo()
+        {
+            var h = new TestHost("002");
+            var client = h.Session.Capi.World;
+            Assert.NotNull(client.GetItem(new AssetLocation("game:ingot-copper")).GetBehavior<CollectibleBehaviorCrucibleAlloyHandbook>());
+            Assert.Null(h.Session.Sapi.World.GetItem(new AssetLocation("game:ingot-copper")).GetBehavior<CollectibleBehaviorCrucibleAlloyHandbook>());
+            Assert.Contains("Crucible alloy Tin bronze ingot: Copper bit 85-95%, Tin bit 5-15%; catalysts: Borax", h.Run("hold game:ingot-tinbronze", "tooltip"));
+            Assert.Contains("Reaction: Water + Sulfur -> Sulfuric acid in the reactionvessel at 300°C", h.Run("hold game:powder-sulfur", "tooltip"));
+            Assert.Contains("industrialstory:sulfuricacidportion", ApparatusRecipeSystem.InvolvedCollectibleCodes);
+        }
     }
 }
