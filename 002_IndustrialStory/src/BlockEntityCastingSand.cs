@@ -31,8 +31,6 @@ public class BlockEntityCastingSand : BlockEntity, ILiquidMetalSink
 
     public int CapacityUnits => Block?.Attributes?["capacityUnits"].AsInt(100) ?? 100;
 
-    public int FilledUnits => units;
-
     private static string MetalOf(ItemStack stack) =>
         stack.Collectible.Variant.TryGetValue("metal", out string m) ? m : stack.Collectible.LastCodePart();
 

@@ -3,7 +3,6 @@ namespace Vintagestory.API.Common
 {
     public class CompositeTexture
     {
-        public AssetLocation Base;
         public BakedCompositeTexture Baked;
     }
 }

@@ -1,5 +1,5 @@
 // Plain stand-in for the game's transform functions of evolving values.
 namespace Vintagestory.API.MathTools
 {
-    public enum EnumTransformFunction { IDENTICAL, LINEAR, LINEARNULLIFY, LINEARREDUCE, LINEARINCREASE, QUADRATIC, INVERSELINEAR, ROOT, SINUS, CLAMPEDPOSITIVESINUS, COSINUS, SMOOTHSTEP }
+    public enum EnumTransformFunction { IDENTICAL, LINEAR, QUADRATIC }
 }

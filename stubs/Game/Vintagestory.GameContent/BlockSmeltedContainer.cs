@@ -10,8 +10,5 @@ namespace Vintagestory.GameContent
             containerStack.Attributes.SetItemstack("contents", textureSourceStack);
             containerStack.Attributes.SetInt("units", units);
         }
-
-        public (ItemStack stack, int units) GetContents(IWorldAccessor world, ItemStack containerStack) =>
-            (containerStack.Attributes.GetItemstack("contents"), containerStack.Attributes.GetInt("units"));
     }
 }

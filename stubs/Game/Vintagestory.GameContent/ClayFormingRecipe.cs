@@ -5,7 +5,6 @@ namespace Vintagestory.GameContent
 {
     public class ClayFormingRecipe
     {
-        public string Ingredient;
         public string[][] Pattern;
         public JsonItemStack Output;
     }

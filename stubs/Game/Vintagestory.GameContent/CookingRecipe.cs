@@ -5,7 +5,6 @@ namespace Vintagestory.GameContent
 {
     public class CookingRecipe
     {
-        public string Code;
         public JsonItemStack CooksInto;
     }
 }

@@ -1,11 +1,5 @@
-// Plain stand-in for the game's liquid container interface.
-using Vintagestory.API.Common;
-
+// Plain stand-in for the game's liquid container interface (what a collectible that holds liquids offers).
 namespace Vintagestory.GameContent
 {
-    public interface ILiquidInterface
-    {
-        float CapacityLitres { get; }
-        ItemStack GetContent(ItemStack containerStack);
-    }
+    public interface ILiquidInterface { }
 }
