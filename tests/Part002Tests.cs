@@ -15,6 +15,7 @@ namespace Tests
         public void CastExportAndSilverGrade()
         {
             var h = new TestHost("002");
+            Assert.DoesNotContain("[Host Error]", h.All);
             Assert.Contains("No dynamically stamped casting sand", h.Run("tp 0.5 111 0.5", "/amcastexport"));
             var reply = h.Run("place industrialstory:castingsand-axe 2 111 2", "/amcastexport");
             var file = reply.Split('\n').Last();
@@ -43,6 +44,16 @@ namespace Tests
             Assert.Contains("Dropped 1x game:stonebricks-granite", broke);
             Assert.Contains("Granite bricks", broke);
             Assert.Contains("The structure is not formed.", broke);
+        }
+
+        [Fact]
+        public void StructureTurnsWithTheCoresSide()
+        {
+            var h = new TestHost("002");
+            // East is 270 degrees: the offset (x, y, z) stands at (-z, y, x).
+            Assert.Contains("Structure complete", h.Run("place game:stonebricks-granite 41 111 40", "place game:stonebricks-granite 41 112 39",
+                "place game:stonebricks-granite 41 112 41", "place industrialstory:blastfurnace-east 40 111 40", "look 40 111 40", "use"));
+            Assert.Equal(new BlockPos(41, 112, 40), Be<BlockEntityBlastFurnace>(h, 40, 111, 40).StackPositions[0]);
         }
 
         [Fact]
