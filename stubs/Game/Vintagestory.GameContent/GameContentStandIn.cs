@@ -8,6 +8,8 @@ namespace Vintagestory.GameContent
         public override double ExecuteOrder() => 0;
         public override void Start(ICoreAPI api)
         {
+            api.RegisterBlockClass("BlockSmeltingContainer", typeof(BlockSmeltingContainer));
+            api.RegisterBlockClass("BlockSmeltedContainer", typeof(BlockSmeltedContainer));
             api.RegisterItemClass("ItemFirestarter", typeof(ItemFirestarter));
             api.RegisterItemClass("ItemMetalPlate", typeof(ItemMetalPlate));
             api.RegisterBlockClass("BlockLiquidContainerBase", typeof(BlockLiquidContainerBase));
