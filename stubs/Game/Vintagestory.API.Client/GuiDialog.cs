@@ -10,18 +10,21 @@ namespace Vintagestory.API.Client
         bool opened;
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
         public virtual string ToggleKeyCombinationCode => null;
+        public virtual double DrawOrder => 0.1;
+        public virtual bool PrefersUngrabbedMouse => false;
+        public virtual void OnGuiOpened() { }
+        public virtual void OnGuiClosed() { }
+        public virtual void OnRenderGUI(float deltaTime) { }
         public GuiComposer SingleComposer { get; set; }
         public bool IsOpened() => opened;
         public virtual bool TryOpen()
         {
-            if (!opened) capi.Gui.OpenedGuis.Add(this);
-            opened = true;
+            if (!opened) { capi.Gui.OpenedGuis.Add(this); opened = true; OnGuiOpened(); }
             return true;
         }
         public virtual bool TryClose()
         {
-            capi.Gui.OpenedGuis.Remove(this);
-            opened = false;
+            if (opened) { capi.Gui.OpenedGuis.Remove(this); opened = false; OnGuiClosed(); }
             return true;
         }
         public virtual void Toggle() { if (opened) TryClose(); else TryOpen(); }
