@@ -71,7 +71,7 @@ public class BodyTemperatureCalculator
                 returnValue *= -1;
                 break;
             
-            case TemperatureComfortLevel.Optimal:
+            case TemperatureComfortLevel.Comfy:
                 if (isNormalBodyTemp)
                 {
                     returnValue = 0;
@@ -109,7 +109,7 @@ public class BodyTemperatureCalculator
             
             case TemperatureComfortLevel.Cold:
             case TemperatureComfortLevel.Warm:
-            case TemperatureComfortLevel.Optimal:
+            case TemperatureComfortLevel.Comfy:
             default:
                 break;
         }

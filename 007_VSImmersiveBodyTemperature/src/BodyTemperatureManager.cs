@@ -364,7 +364,7 @@ public class BodyTemperatureManager
         {
             _healthDamage = 0;
             
-            if (ApparentTemperature == TemperatureComfortLevel.Optimal)
+            if (ApparentTemperature == TemperatureComfortLevel.Comfy)
             {
                 MaxHealthDamage = GameMath.Clamp(MaxHealthDamage - (changeRate * 2), 0, maxHealthDamageCeiling);
             }

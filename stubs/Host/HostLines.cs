@@ -46,6 +46,10 @@ namespace ModsHost
                 case "info": Info(); return true;
                 case "inv": Inv(); return true;
                 case "save": Save(); return true;
+                case "gui": Gui(); return true;
+                case "key": Out(((ClientInputAPI)Capi.Input).TriggerHotKey(a[0]) ? "Pressed " + a[0] : "No hotkey " + a[0]); return true;
+                case "climate": SetClimate(a); return true;
+                case "watched": Out(a[0] + ": " + (ServerPlayer.Entity.WatchedAttributes[a[0]]?.ToString() ?? "(none)")); return true;
                 default: return false;
             }
         }

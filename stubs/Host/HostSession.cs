@@ -50,14 +50,15 @@ namespace ModsHost
             assets.Roots.Add(Path.Combine(repoRoot, "stubs", "Host", "assets"));
 
             var mods = new List<(Mod mod, Assembly asm)> { (new Mod { Info = new ModInfo { ModID = "game", Name = "Stand-in game", Version = "1.0" } }, typeof(Vintagestory.GameContent.GameContentStandIn).Assembly) };
-            foreach (var dir in Directory.GetDirectories(repoRoot, "0*_*").OrderBy(d => d))
+            // Parts, then outside mods that stand in stubs/ with a modinfo (loaded whatever parts are named).
+            foreach (var dir in Directory.GetDirectories(repoRoot, "0*_*").OrderBy(d => d).Concat(Directory.GetDirectories(Path.Combine(repoRoot, "stubs"))))
             {
                 var csproj = Directory.GetFiles(dir, "*.csproj").FirstOrDefault();
                 var infoFile = Path.Combine(dir, "modinfo.json");
                 if (csproj == null || !File.Exists(infoFile)) continue;
                 // A part not yet in the build has no assembly beside the host.
                 if (!File.Exists(Path.Combine(AppContext.BaseDirectory, Path.GetFileNameWithoutExtension(csproj) + ".dll"))) continue;
-                if (onlyParts.Length > 0 && !onlyParts.Any(p => Path.GetFileName(dir).StartsWith(p))) continue;
+                if (onlyParts.Length > 0 && Path.GetFileName(dir).StartsWith("0") && !onlyParts.Any(p => Path.GetFileName(dir).StartsWith(p))) continue;
                 var info = JObject.Parse(File.ReadAllText(infoFile));
                 var mod = new Mod { Info = new ModInfo { ModID = info["modid"]?.ToString(), Name = info["name"]?.ToString(), Version = info["version"]?.ToString() }, FolderPath = dir, SourcePath = dir };
                 assets.Roots.Add(Path.Combine(dir, "assets"));

@@ -50,7 +50,7 @@ public class HeatSourceModifier(Entity entity, BodyTemperatureParameters options
 
         // Inside a room structure, heat falls off more slowly with distance (power 0.875 instead
         // of 1.25).
-        var isRoomStruct = Options.RoomType != RoomType.None;
+        var isRoomStruct = Options.RoomType != RoomType.Outside;
 
         var proximityPower = isRoomStruct ? 0.875 : 1.25;
 

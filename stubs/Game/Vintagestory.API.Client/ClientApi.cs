@@ -48,6 +48,9 @@ namespace Vintagestory.API.Client
         new IClientEventAPI Event { get; }
         new IClientNetworkAPI Network { get; }
         long InWorldEllapsedMilliseconds { get; }
+        IRenderAPI Render { get; }
+        IInputAPI Input { get; }
+        IGuiAPI Gui { get; }
         bool IsGamePaused { get; }
         bool IsSinglePlayer { get; }
         void ShowChatMessage(string message);

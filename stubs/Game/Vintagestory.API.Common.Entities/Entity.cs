@@ -37,6 +37,7 @@ namespace Vintagestory.API.Common.Entities
         public string Class;
         public JsonObject Attributes;
         public List<JsonObject> BehaviorsAsJsonObj = new List<JsonObject>();
+        public EntityClientProperties Client = new EntityClientProperties();
         public float Weight = 25;
         public EntityProperties Clone() => (EntityProperties)MemberwiseClone();
     }
@@ -44,15 +45,15 @@ namespace Vintagestory.API.Common.Entities
     public class EntityStat
     {
         public float BaseValue = 1;
-        public readonly Dictionary<string, float> ValuesByKey = new Dictionary<string, float>();
-        public float GetBlended() { float v = BaseValue; foreach (var x in ValuesByKey.Values) v += x; return v; }
+        public readonly Dictionary<string, EntityStat<float>> ValuesByKey = new Dictionary<string, EntityStat<float>>();
+        public float GetBlended() { float v = BaseValue; foreach (var x in ValuesByKey.Values) v += x.Value; return v; }
     }
 
     public class EntityStats : IEnumerable<KeyValuePair<string, EntityStat>>
     {
         readonly Dictionary<string, EntityStat> stats = new Dictionary<string, EntityStat>();
         public EntityStat this[string category] => stats.TryGetValue(category, out var s) ? s : stats[category] = new EntityStat();
-        public EntityStats Set(string category, string code, float value, bool persistent = false) { this[category].ValuesByKey[code] = value; return this; }
+        public EntityStats Set(string category, string code, float value, bool persistent = false) { this[category].ValuesByKey[code] = new EntityStat<float> { Value = value, Persistent = persistent }; return this; }
         public EntityStats Remove(string category, string code) { this[category].ValuesByKey.Remove(code); return this; }
         public float GetBlended(string category) => this[category].GetBlended();
         public IEnumerator<KeyValuePair<string, EntityStat>> GetEnumerator() => stats.GetEnumerator();
@@ -82,6 +83,7 @@ namespace Vintagestory.API.Common.Entities
         public virtual bool IsOnFire { get => WatchedAttributes.GetBool("onFire"); set => WatchedAttributes.SetBool("onFire", value); }
         public IAnimationManager AnimManager = new AnimationManager();
         public List<EntityBehavior> Behaviors => SidedProperties_Behaviors;
+        public List<EntityBehavior> ServerBehaviorsMainThread => Behaviors;
         public float Weight => Properties.Weight;
 
         public virtual void Initialize(EntityProperties properties, ICoreAPI api, long InChunkIndex3d)
@@ -155,11 +157,13 @@ namespace Vintagestory.API.Common.Entities
         bool StartAnimation(string configCode);
         void StopAnimation(string code);
         Dictionary<string, object> ActiveAnimationsByAnimCode { get; }
+        EntityHeadController HeadController { get; }
     }
 
     public class AnimationManager : IAnimationManager
     {
         public Dictionary<string, object> ActiveAnimationsByAnimCode { get; } = new Dictionary<string, object>();
+        public EntityHeadController HeadController { get; } = new EntityHeadController();
         public bool IsAnimationActive(params string[] anims) => anims.Any(ActiveAnimationsByAnimCode.ContainsKey);
         public bool StartAnimation(string configCode) { ActiveAnimationsByAnimCode[configCode] = configCode; return true; }
         public void StopAnimation(string code) => ActiveAnimationsByAnimCode.Remove(code);

@@ -51,6 +51,8 @@ namespace Vintagestory.API.Common
         public BlockDropItemStack[] Drops;
         public Cuboidf[] SelectionBoxes = { Cuboidf.Default() };
         public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
+        public bool[] SideSolid = { true, true, true, true, true, true };
+        public int LightAbsorption = 99;
         public BlockSounds Sounds = new BlockSounds();
         public bool IsMissingBlock;
         public int RenderPass;
@@ -141,6 +143,7 @@ namespace Vintagestory.API.Common
         public virtual void OnAsyncClientParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking) { }
         public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator) => false;
         public virtual void OnEntityCollide(IWorldAccessor world, Entity entity, BlockPos pos, BlockFacing facing, Vec3d collideSpeed, bool isImpact) { }
+        public virtual T GetInterface<T>(IWorldAccessor world, BlockPos pos) where T : class => this as T ?? world.BlockAccessor.GetBlockEntity(pos) as T;
         public T GetBehavior<T>() where T : BlockBehavior => (T)BlockBehaviors.FirstOrDefault(b => b is T);
         public bool HasBlockBehavior<T>() where T : BlockBehavior => GetBehavior<T>() != null;
         public Block GetBlockOfVariant(IWorldAccessor world, string type, string value) => world.GetBlock(CodeWithVariant(type, value));

@@ -59,6 +59,7 @@ namespace Vintagestory.API.Common
         EnumSeason GetSeason(BlockPos pos);
         float GetSeasonRel(BlockPos pos);
         void Add(float hours);
+        Vec3f GetSunPosition(Vec3d pos, double totalDays);
     }
 
     public enum EnumSeason { Spring, Summer, Fall, Winter }
@@ -108,6 +109,8 @@ namespace Vintagestory.API.Common
         long RegisterCallback(Action<float> onDelayedCallbackTick, int millisecondDelay);
         void UnregisterGameTickListener(long listenerId);
         void UnregisterCallback(long listenerId);
+        ICachingBlockAccessor GetCachingBlockAccessor(bool synchronize, bool relight);
+        void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null);
     }
 
     public delegate bool ActionConsumable<T>(T t);

@@ -135,10 +135,17 @@ namespace Vintagestory.API.Datastructures
     /// <summary>The entity's synced tree; the stand-in copies it from server to client each tick.</summary>
     public class SyncedTreeAttribute : TreeAttribute
     {
+        readonly List<(string path, Action listener)> listeners = new();
+        public SyncedTreeAttribute() { OnModified += path => { foreach (var l in listeners.ToArray()) if (l.path == path) l.listener(); }; }
+        public void RegisterModifiedListener(string path, Action listener) => listeners.Add((path, listener));
+        public void UnregisterListener(Action listener) => listeners.RemoveAll(l => l.listener == listener);
+        /// <summary>Copies the other side's tree; listeners of keys whose content changed are called.</summary>
         public void CopyFrom(ITreeAttribute other)
         {
+            var before = attributes.ToDictionary(kv => kv.Key, kv => kv.Value?.ToString());
             attributes.Clear();
             foreach (var kv in other) attributes[kv.Key] = kv.Value?.Clone();
+            foreach (var l in listeners.ToArray()) if (before.GetValueOrDefault(l.path) != this[l.path]?.ToString()) l.listener();
         }
     }
 }

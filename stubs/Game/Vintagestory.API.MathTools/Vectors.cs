@@ -16,6 +16,7 @@ namespace Vintagestory.API.MathTools
         public BlockPos Set(BlockPos p) { X = p.X; Y = p.Y; Z = p.Z; return this; }
         public BlockPos Add(int dx, int dy, int dz) { X += dx; Y += dy; Z += dz; return this; }
         public BlockPos AddCopy(int dx, int dy, int dz) => new BlockPos(X + dx, Y + dy, Z + dz, dimension);
+        public BlockPos AddCopy(float dx, float dy, float dz) => AddCopy((int)dx, (int)dy, (int)dz);
         public BlockPos AddCopy(BlockFacing f) => AddCopy(f.Normali.X, f.Normali.Y, f.Normali.Z);
         public BlockPos Offset(BlockFacing f) => Add(f.Normali.X, f.Normali.Y, f.Normali.Z);
         public BlockPos UpCopy(int d = 1) => AddCopy(0, d, 0);
@@ -25,6 +26,11 @@ namespace Vintagestory.API.MathTools
         public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
         public Vec3d ToVec3d_Center() => new Vec3d(X + 0.5, Y + 0.5, Z + 0.5);
         public int ManhattenDistance(BlockPos o) => Math.Abs(X - o.X) + Math.Abs(Y - o.Y) + Math.Abs(Z - o.Z);
+        public double DistanceSqToNearerEdge(double x, double y, double z)
+        {
+            double dx = x - Math.Clamp(x, X, X + 1), dy = y - Math.Clamp(y, Y, Y + 1), dz = z - Math.Clamp(z, Z, Z + 1);
+            return dx * dx + dy * dy + dz * dz;
+        }
         public float DistanceTo(BlockPos o) => (float)Math.Sqrt((double)(X - o.X) * (X - o.X) + (double)(Y - o.Y) * (Y - o.Y) + (double)(Z - o.Z) * (Z - o.Z));
         public bool Equals(BlockPos o) => o != null && o.X == X && o.Y == Y && o.Z == Z && o.dimension == dimension;
         public override bool Equals(object obj) => obj is BlockPos o && Equals(o);
@@ -146,5 +152,8 @@ namespace Vintagestory.API.MathTools
         public int X1, Y1, Z1, X2, Y2, Z2;
         public Cuboidi() { }
         public Cuboidi(int x1, int y1, int z1, int x2, int y2, int z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
+        public int MinX => Math.Min(X1, X2); public int MinY => Math.Min(Y1, Y2); public int MinZ => Math.Min(Z1, Z2);
+        public int MaxX => Math.Max(X1, X2); public int MaxY => Math.Max(Y1, Y2); public int MaxZ => Math.Max(Z1, Z2);
+        public int SizeX => MaxX - MinX; public int SizeY => MaxY - MinY; public int SizeZ => MaxZ - MinZ;
     }
 }

@@ -44,7 +44,11 @@ namespace Vintagestory.Client.NoObf
             network = new NetworkApi(universe, false);
             Logger = new Logger("Client");
             client.Events.Logger = Logger;
+            Render = new ClientRenderAPI(this);
         }
+        public IRenderAPI Render { get; }
+        public IInputAPI Input { get; } = new ClientInputAPI();
+        public IGuiAPI Gui { get; } = new ClientGuiAPI();
         public override EnumAppSide Side => EnumAppSide.Client;
         public override GameWorldBase WorldBase => client;
         public override INetworkAPI Network => network;

@@ -12,7 +12,8 @@ namespace Vintagestory.Common
     {
         public readonly GameWorldBase world;
         public readonly Dictionary<BlockPos, BlockEntity> BlockEntities = new Dictionary<BlockPos, BlockEntity>();
-        public BlockAccessorBase(GameWorldBase world) { this.world = world; }
+        protected IWorldAccessor worldAccessor;
+        public BlockAccessorBase(GameWorldBase world) { this.world = world; worldAccessor = world; }
         Universe U => world.Universe;
         public int MapSizeX => 1024000;
         public int MapSizeY => U.MapSizeY;
@@ -87,7 +88,12 @@ namespace Vintagestory.Common
                 if (b.Id != 0) b.OnNeighbourBlockChange(world, n, pos);
             }
         }
-        public virtual ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0) => U.Climate.Clone();
+        public virtual ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0)
+        {
+            var c = U.Climate.Clone();
+            if (mode == EnumGetClimateMode.WorldGenValues) c.Temperature = c.WorldGenTemperature;
+            return c;
+        }
         public virtual ClimateCondition GetClimateAt(BlockPos pos, ClimateCondition baseClimate, EnumGetClimateMode mode, double totalDays) => baseClimate ?? U.Climate.Clone();
         public Vec3d GetWindSpeedAt(Vec3d pos) => U.Wind.Clone();
         public Vec3d GetWindSpeedAt(BlockPos pos) => U.Wind.Clone();

@@ -23,6 +23,12 @@ namespace Vintagestory.Common
         public EnumSeason GetSeason(BlockPos pos) => (EnumSeason)((int)(GetSeasonRel(pos) * 4) % 4);
         public float GetSeasonRel(BlockPos pos) => GameMath.Mod(YearRel - 2 / 12f, 1f);
         public void Add(float hours) => totalHours += hours;
+        /// <summary>The sun's direction: up at noon, down at midnight, rising in the east.</summary>
+        public Vec3f GetSunPosition(Vec3d pos, double totalDays)
+        {
+            double a = (totalDays % 1) * 2 * Math.PI;
+            return new Vec3f((float)Math.Sin(a), (float)-Math.Cos(a), 0);
+        }
         /// <summary>Advances by real seconds at the calendar's speed.</summary>
         public void Tick(float realSeconds) => totalHours += realSeconds * SpeedOfTime * CalendarSpeedMul / 3600.0;
     }

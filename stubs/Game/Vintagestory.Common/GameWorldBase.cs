@@ -27,7 +27,7 @@ namespace Vintagestory.Common
         {
             Universe = universe; Events = events; events.World = this;
             Accessor = new BlockAccessorBase(this);
-            var air = new Block { Code = new AssetLocation("game:air"), BlockMaterial = EnumBlockMaterial.Air, Replaceable = 9999, Id = 0 };
+            var air = new Block { Code = new AssetLocation("game:air"), BlockMaterial = EnumBlockMaterial.Air, Replaceable = 9999, Id = 0, CollisionBoxes = null, SideSolid = new bool[6], LightAbsorption = 0 };
             BlockList.Add(air); BlocksByCode[air.Code] = air;
         }
 
@@ -118,6 +118,18 @@ namespace Vintagestory.Common
         public long RegisterCallback(Action<float> onDelayedCallbackTick, int millisecondDelay) => Events.RegisterCallback(onDelayedCallbackTick, millisecondDelay);
         public void UnregisterGameTickListener(long listenerId) => Events.UnregisterGameTickListener(listenerId);
         public void UnregisterCallback(long listenerId) => Events.UnregisterCallback(listenerId);
+        public ICachingBlockAccessor GetCachingBlockAccessor(bool synchronize, bool relight) => Accessor;
+        /// <summary>Walks the line in tenth-block steps; the first solid block the filter lets count is selected.</summary>
+        public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null)
+        {
+            int steps = (int)(fromPos.DistanceTo(toPos) * 10);
+            for (int i = 1; i <= steps; i++)
+            {
+                var pos = new Vec3d(GameMath.Lerp(fromPos.X, toPos.X, (double)i / steps), GameMath.Lerp(fromPos.Y, toPos.Y, (double)i / steps), GameMath.Lerp(fromPos.Z, toPos.Z, (double)i / steps)).AsBlockPos;
+                var block = Accessor.GetBlock(pos);
+                if (block.Id != 0 && (bfilter == null || bfilter(pos, block))) { blockSelection = new BlockSelection(pos, BlockFacing.UP, block); return; }
+            }
+        }
 
         /// <summary>Ticks every entity of this side.</summary>
         public void TickEntities(float dt)

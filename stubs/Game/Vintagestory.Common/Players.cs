@@ -20,7 +20,7 @@ namespace Vintagestory.Common
         {
             Hotbar = new InventoryGeneric(11, "hotbar", uid, null);
             Backpack = new InventoryGeneric(16, "backpack", uid, null);
-            Character = new InventoryGeneric(15, "character", uid, null);
+            Character = new InventoryGeneric(15, "character", uid, null, (i, inv) => new ItemSlotCharacter((EnumCharacterDressType)i, inv));
             Mouse = new InventoryGeneric(1, "mouse", uid, null);
         }
         public ItemSlot ActiveHotbarSlot => Hotbar[ActiveSlot];

@@ -1,4 +1,5 @@
 // Plain stand-in for the game's own content mod: registers the game classes the stand-in provides.
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.GameContent
@@ -8,6 +9,17 @@ namespace Vintagestory.GameContent
         public override double ExecuteOrder() => 0;
         public override void Start(ICoreAPI api)
         {
+            api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
+            api.RegisterEntityBehaviorClass("bodytemperature", typeof(EntityBehaviorBodyTemperature));
+            api.RegisterCollectibleBehaviorClass("Wearable", typeof(CollectibleBehaviorWearable));
+        }
+
+        public override void StartClientSide(ICoreClientAPI api)
+        {
+            var dlg = new GuiDialogCharacterBase(api);
+            api.Gui.RegisterDialog(dlg);
+            api.Input.RegisterHotKey("characterdialog", "Character dialog", GlKeys.C);
+            api.Input.SetHotKeyHandler("characterdialog", k => dlg.Toggle());
         }
     }
 }

@@ -1,0 +1,9 @@
+// Plain stand-in for the game's GUI element that shows hover text.
+namespace Vintagestory.API.Client
+{
+    public class GuiElementHoverText : GuiElement
+    {
+        public GuiElementHoverText(string text, CairoFont font, ElementBounds bounds) : base(text, font, bounds) { }
+        public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false) => Text = text;
+    }
+}

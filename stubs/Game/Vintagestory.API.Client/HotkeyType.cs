@@ -1,0 +1,5 @@
+// Plain stand-in for the game's hotkey groups.
+namespace Vintagestory.API.Client
+{
+    public enum HotkeyType { MovementControls, MouseModifiers, CharacterControls, HelpAndOverlays, GUIOrOtherControls, InventoryHotkeys, CreativeOrSpectatorTool, CreativeTool, DevTool, MouseControls }
+}
