@@ -1,5 +1,5 @@
-// Plain stand-in for the game's key codes.
+// Plain stand-in for the game's key codes (only those the parts name).
 namespace Vintagestory.API.Client
 {
-    public enum GlKeys { Unknown, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z }
+    public enum GlKeys { Unknown = 0, B = 84, C = 85 }
 }

@@ -1,34 +1,51 @@
-// Plain stand-in for the game's GUI composer: it records each element (static or interactive) by key
-// with its text, so the host's `gui` line can print them.
+// Plain stand-in for the game's GUI composer: it records each element's text (title, labels, buttons,
+// slider values) in order, so the host's `gui` line can print them. Nothing is drawn. Elements added
+// with a key are kept by key (static texts apart from interactive elements).
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
     public class GuiComposer
     {
-        public string DialogName;
-        public ElementBounds Bounds;
+        public readonly string DialogName;
+        /// <summary>Each element's text, read when printed, in the order composed.</summary>
+        public readonly List<Func<string>> Texts = new List<Func<string>>();
+        public readonly List<GuiElement> Elements = new List<GuiElement>();
+        public readonly Dictionary<string, ActionConsumable> Buttons = new Dictionary<string, ActionConsumable>();
         public bool Composed;
-        Dictionary<string, GuiElement> staticElements = new();
-        Dictionary<string, GuiElement> interactiveElements = new();
-        public GuiComposer(string dialogName, ElementBounds bounds) { DialogName = dialogName; Bounds = bounds; }
-
-        GuiComposer Add(Dictionary<string, GuiElement> to, GuiElement e, string key)
+        readonly Dictionary<string, GuiElement> staticElements = new Dictionary<string, GuiElement>();
+        readonly Dictionary<string, GuiElement> interactiveElements = new Dictionary<string, GuiElement>();
+        public GuiComposer(string dialogName) { DialogName = dialogName; }
+        public GuiComposer AddShadedDialogBG(ElementBounds bounds, bool withTitleBar = true) => this;
+        public GuiComposer AddDialogTitleBar(string text, Action onClose = null) { Texts.Add(() => "[title] " + text); return this; }
+        public GuiComposer BeginChildElements(ElementBounds bounds = null) => this;
+        public GuiComposer EndChildElements() => this;
+        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
         {
-            to[key ?? "element-" + (staticElements.Count + interactiveElements.Count)] = e;
-            return this;
+            var e = new GuiElementStaticText(null, text, font, bounds);
+            staticElements[key ?? "static-" + staticElements.Count] = e;
+            Texts.Add(() => e.Text); return this;
         }
-        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null) => Add(staticElements, new GuiElementStaticText(text, font, bounds), key);
-        public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null) => Add(interactiveElements, new GuiElementDynamicText(text, font, bounds), key);
-        public GuiComposer AddRichtext(string vtmlCode, CairoFont baseFont, ElementBounds bounds, string key = null) => Add(interactiveElements, new GuiElementRichtext(vtmlCode, baseFont, bounds), key);
-        public GuiComposer AddHoverText(string text, CairoFont font, int width, ElementBounds bounds, string key = null) => Add(interactiveElements, new GuiElementHoverText(text, font, bounds), key);
-        public GuiElement GetElement(string key) => interactiveElements.TryGetValue(key, out var e) || staticElements.TryGetValue(key, out e) ? e : null;
-        public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
-        public GuiElementRichtext GetRichtext(string key) => GetElement(key) as GuiElementRichtext;
-        public GuiElementHoverText GetHoverText(string key) => GetElement(key) as GuiElementHoverText;
-        public GuiComposer Compose(bool focusFirstElement = true) { Composed = true; return this; }
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null)
+        {
+            if (key != null) interactiveElements[key] = element;
+            Elements.Add(element); Texts.Add(() => element.Text); return this;
+        }
+        public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementDynamicText(null, text, font, bounds), key);
+        public GuiComposer AddRichtext(string vtmlCode, CairoFont baseFont, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementRichtext(null, vtmlCode, baseFont, bounds), key);
+        public GuiComposer AddHoverText(string text, CairoFont font, int width, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementHoverText(null, text, font, width, bounds), key);
+        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null)
+        {
+            Texts.Add(() => "[button] " + text); Buttons[text] = onClick; return this;
+        }
+        public GuiElementDynamicText GetDynamicText(string key) => interactiveElements.GetValueOrDefault(key) as GuiElementDynamicText;
+        public GuiElementRichtext GetRichtext(string key) => interactiveElements.GetValueOrDefault(key) as GuiElementRichtext;
+        public GuiElementHoverText GetHoverText(string key) => interactiveElements.GetValueOrDefault(key) as GuiElementHoverText;
+        public GuiComposer Compose(bool readFromStoredValues = true) { Composed = true; return this; }
         public void ReCompose() => Composed = true;
-        /// <summary>The stand-in's record: every element's key and text, static ones first.</summary>
-        public IEnumerable<KeyValuePair<string, GuiElement>> AllElements() { foreach (var e in staticElements) yield return e; foreach (var e in interactiveElements) yield return e; }
+        public IEnumerable<string> AllTexts() => Texts.Select(t => t());
     }
 }

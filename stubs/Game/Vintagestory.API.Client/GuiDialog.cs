@@ -1,40 +1,40 @@
-// Plain stand-in for the game's dialogs: composers by name, open and close.
+// Plain stand-in for the game's dialogs: opening one lists it in the client's open dialogs, where the
+// host's `gui` line reads the texts its composers recorded.
 using System;
 using System.Collections.Generic;
 
 namespace Vintagestory.API.Client
 {
-    public abstract class GuiDialog
+    public abstract class GuiDialog : IDisposable
     {
         protected ICoreClientAPI capi;
-        public readonly Dictionary<string, GuiComposer> Composers = new();
-        public event Action OnOpened;
-        public event Action OnClosed;
-        protected bool opened;
+        bool opened;
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
         public virtual string ToggleKeyCombinationCode => null;
-        public GuiComposer SingleComposer { get => Composers.TryGetValue("single", out var c) ? c : null; set => Composers["single"] = value; }
-        public virtual bool IsOpened() => opened;
+        public GuiComposer SingleComposer { get; set; }
+        /// <summary>Further composers by name, beside the single one.</summary>
+        public readonly Dictionary<string, GuiComposer> Composers = new Dictionary<string, GuiComposer>();
+        public event Action OnOpened;
+        public event Action OnClosed;
+        public bool IsOpened() => opened;
         public virtual bool TryOpen()
         {
-            if (opened) return true;
+            if (!opened) capi.Gui.OpenedGuis.Add(this);
+            bool wasOpened = opened;
             opened = true;
-            capi.Gui.OpenedGuis.Add(this);
-            OnGuiOpened();
-            OnOpened?.Invoke();
+            if (!wasOpened) { OnGuiOpened(); OnOpened?.Invoke(); }
             return true;
         }
         public virtual bool TryClose()
         {
-            if (!opened) return true;
-            opened = false;
             capi.Gui.OpenedGuis.Remove(this);
-            OnGuiClosed();
-            OnClosed?.Invoke();
+            if (opened) { opened = false; OnGuiClosed(); OnClosed?.Invoke(); }
+            opened = false;
             return true;
         }
-        public virtual bool Toggle() => opened ? TryClose() : TryOpen();
+        public virtual void Toggle() { if (opened) TryClose(); else TryOpen(); }
         public virtual void OnGuiOpened() { }
         public virtual void OnGuiClosed() { }
+        public virtual void Dispose() { }
     }
 }

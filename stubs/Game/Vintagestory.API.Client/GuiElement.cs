@@ -1,11 +1,12 @@
-// Plain stand-in for the game's GUI elements: bounds and, in the stand-in, the text they show.
+// Plain stand-in for the game's GUI elements.
 namespace Vintagestory.API.Client
 {
-    public class GuiElement
+    public abstract class GuiElement
     {
+        protected ICoreClientAPI api;
         public ElementBounds Bounds;
-        public CairoFont Font;
-        public string Text;
-        public GuiElement(string text, CairoFont font, ElementBounds bounds) { Text = text; Font = font; Bounds = bounds; }
+        protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        /// <summary>What the element shows, for the host's `gui` line.</summary>
+        public virtual string Text => "";
     }
 }

@@ -3,7 +3,10 @@ namespace Vintagestory.API.Client
 {
     public class GuiElementRichtext : GuiElement
     {
-        public GuiElementRichtext(string vtmlCode, CairoFont font, ElementBounds bounds) : base(vtmlCode, font, bounds) { }
-        public void SetNewText(string vtmlCode, CairoFont baseFont) { Text = vtmlCode; Font = baseFont; }
+        string vtml;
+        public CairoFont Font;
+        public GuiElementRichtext(ICoreClientAPI capi, string vtmlCode, CairoFont baseFont, ElementBounds bounds) : base(capi, bounds) { vtml = vtmlCode; Font = baseFont; }
+        public override string Text => vtml;
+        public void SetNewText(string vtmlCode, CairoFont baseFont) { vtml = vtmlCode; Font = baseFont; }
     }
 }

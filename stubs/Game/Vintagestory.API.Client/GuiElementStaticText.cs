@@ -1,8 +1,10 @@
-// Plain stand-in for the game's GUI element that shows static text.
+// Plain stand-in for the game's GUI element that shows a static text.
 namespace Vintagestory.API.Client
 {
     public class GuiElementStaticText : GuiElement
     {
-        public GuiElementStaticText(string text, CairoFont font, ElementBounds bounds) : base(text, font, bounds) { }
+        readonly string text;
+        public GuiElementStaticText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds) { this.text = text; }
+        public override string Text => text;
     }
 }

@@ -1,12 +1,12 @@
-// Plain stand-in for the game's GUI API: the loaded and the opened dialogs.
+// Plain stand-in for the game's GUI API.
 using System.Collections.Generic;
 
 namespace Vintagestory.API.Client
 {
     public interface IGuiAPI
     {
-        List<GuiDialog> LoadedGuis { get; }
         List<GuiDialog> OpenedGuis { get; }
+        List<GuiDialog> LoadedGuis { get; }
         GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
         void RegisterDialog(params GuiDialog[] dialogs);
     }

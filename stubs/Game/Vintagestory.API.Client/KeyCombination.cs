@@ -1,4 +1,4 @@
-// Plain stand-in for the game's key combination of a hotkey.
+// Plain stand-in for the game's key combinations.
 namespace Vintagestory.API.Client
 {
     public class KeyCombination

@@ -1,5 +1,5 @@
-// Plain stand-in for the game's perception effect registry; each frame gives every effect its
-// OnBeforeGameRender call.
+// Plain stand-in for the game's perception effect registry; the client renders it each frame, which
+// gives every effect its OnBeforeGameRender call.
 using System.Collections.Generic;
 
 namespace Vintagestory.API.Client
@@ -7,7 +7,6 @@ namespace Vintagestory.API.Client
     public class PerceptionEffects : IRenderer
     {
         public readonly Dictionary<string, PerceptionEffect> RegisteredEffects = new();
-        public PerceptionEffects(ICoreClientAPI capi) { capi.Event.RegisterRenderer(this, EnumRenderStage.Before); }
         public void RegisterPerceptionEffect(PerceptionEffect effect, string code)
         {
             effect.Code = code;

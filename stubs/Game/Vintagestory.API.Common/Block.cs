@@ -51,10 +51,11 @@ namespace Vintagestory.API.Common
         public BlockDropItemStack[] Drops;
         public Cuboidf[] SelectionBoxes = { Cuboidf.Default() };
         public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
-        public bool[] SideSolid = { true, true, true, true, true, true };
         public int LightAbsorption = 99;
         public BlockSounds Sounds = new BlockSounds();
         public bool IsMissingBlock;
+        public virtual SmallBoolArray SideSolid => new SmallBoolArray(BlockMaterial == EnumBlockMaterial.Air ? 0 : SmallBoolArray.OnAllSides);
+        public virtual bool AllSidesOpaque => SideSolid.All;
         public int RenderPass;
 
         public virtual bool DoParticalSelection(IWorldAccessor world, BlockPos pos) => false;

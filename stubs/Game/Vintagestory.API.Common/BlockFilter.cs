@@ -1,4 +1,4 @@
-// Plain stand-in for the game's block filter of ray traces.
+// Plain stand-in for the game's ray-trace block filter.
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common

@@ -1,5 +1,5 @@
-// Plain stand-in for the game's entity filter of ray traces.
+// Plain stand-in for the game's ray-trace entity filter.
 namespace Vintagestory.API.Common
 {
-    public delegate bool EntityFilter(Entities.Entity e);
+    public delegate bool EntityFilter(Vintagestory.API.Common.Entities.Entity e);
 }

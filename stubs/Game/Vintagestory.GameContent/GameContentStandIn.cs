@@ -9,6 +9,10 @@ namespace Vintagestory.GameContent
         public override double ExecuteOrder() => 0;
         public override void Start(ICoreAPI api)
         {
+            api.RegisterItemClass("ItemFirestarter", typeof(ItemFirestarter));
+            api.RegisterItemClass("ItemMetalPlate", typeof(ItemMetalPlate));
+            api.RegisterBlockClass("BlockLiquidContainerBase", typeof(BlockLiquidContainerBase));
+            api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
             api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
             api.RegisterEntityBehaviorClass("bodytemperature", typeof(EntityBehaviorBodyTemperature));
             api.RegisterCollectibleBehaviorClass("Wearable", typeof(CollectibleBehaviorWearable));
@@ -19,7 +23,7 @@ namespace Vintagestory.GameContent
             var dlg = new GuiDialogCharacterBase(api);
             api.Gui.RegisterDialog(dlg);
             api.Input.RegisterHotKey("characterdialog", "Character dialog", GlKeys.C);
-            api.Input.SetHotKeyHandler("characterdialog", k => dlg.Toggle());
+            api.Input.SetHotKeyHandler("characterdialog", k => { dlg.Toggle(); return true; });
         }
     }
 }
