@@ -14,10 +14,17 @@ namespace Tests
         public readonly List<string> Lines = new();
         public readonly HostSession Session;
         public readonly string DataPath;
+        /// <summary>The world booted last; booting another leaves it first, as the game does.</summary>
+        static TestHost last;
 
-        public TestHost(params string[] parts)
+        public TestHost(params string[] parts) : this(parts, null) { }
+
+        /// <summary>Boots on a given data folder (e.g. one holding mod configs), else a new one.</summary>
+        public TestHost(string[] parts, string dataPath)
         {
-            DataPath = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
+            DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
+            last?.Session.Shutdown();
+            last = this;
             Session = HostSession.Boot(HostSession.FindRepoRoot(AppContext.BaseDirectory), DataPath, Lines.Add, parts);
         }
 

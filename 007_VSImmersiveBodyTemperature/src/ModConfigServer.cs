@@ -37,12 +37,14 @@ namespace VS_ImmersiveBodyTemperature
         /// <summary>
         /// REGEX pattern tested against warm non-vanilla clothing (from a mod) that is often better than vanilla winter clothing. Items in the list are treated as vanilla winter clothing, and have their warmth increased by the <see cref="WinterClothesWarmthMultiplier"/>
         /// </summary>
-        public List<string> WinterClothes { get; set; }
+        // AssetsFinalize reads this and the multiplier before StartServerSide loads the file, so these
+        // two start with their defaults here.
+        public List<string> WinterClothes { get; set; } = ["winter"];
 
         /// <summary>
         /// Warmth multiplier added to any clothing detected with a code in <see cref="WinterClothes"/>
         /// </summary>
-        public float WinterClothesWarmthMultiplier { get; set; }
+        public float WinterClothesWarmthMultiplier { get; set; } = 1.5f;
 
         /// <summary>
         /// Speed that wetness evaporates, serves no benefit otherwise.
