@@ -39,6 +39,8 @@ namespace Vintagestory.API.Client
         IClientPlayer Player { get; }
         Dictionary<long, Entity> LoadedEntities { get; }
         ILoadedSound LoadSound(SoundParams param);
+        void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null);
+        new IClientGameCalendar Calendar { get; }
     }
 
     public interface IClientEventAPI : IEventAPI

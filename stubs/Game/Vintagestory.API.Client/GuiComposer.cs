@@ -37,7 +37,7 @@ namespace Vintagestory.API.Client
         public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementDynamicText(null, text, font, bounds), key);
         public GuiComposer AddRichtext(string vtmlCode, CairoFont baseFont, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementRichtext(null, vtmlCode, baseFont, bounds), key);
         public GuiComposer AddHoverText(string text, CairoFont font, int width, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementHoverText(null, text, font, width, bounds), key);
-        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null)
+        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds)
         {
             Texts.Add(() => "[button] " + text); Buttons[text] = onClick; return this;
         }
