@@ -4,7 +4,6 @@ namespace Vintagestory.API.Client
     public abstract class PerceptionEffect
     {
         protected ICoreClientAPI capi;
-        public string Code;
         public int PerceptionEffectId;
         public float Intensity;
         protected PerceptionEffect(ICoreClientAPI capi) { this.capi = capi; }

@@ -9,7 +9,6 @@ namespace Vintagestory.API.Client
         public readonly Dictionary<string, PerceptionEffect> RegisteredEffects = new();
         public void RegisterPerceptionEffect(PerceptionEffect effect, string code)
         {
-            effect.Code = code;
             effect.PerceptionEffectId = RegisteredEffects.Count + 1;
             RegisteredEffects[code] = effect;
         }
