@@ -1,4 +1,7 @@
 // Plain stand-in for the game's mesh data: keeps the vertex and index counts; nothing is drawn.
+// Vertex positions (xyz) can be moved and scaled.
+using System.Collections.Generic;
+using Vintagestory.API.MathTools;
 namespace Vintagestory.API.Client
 {
     public class MeshData
@@ -7,5 +10,21 @@ namespace Vintagestory.API.Client
         public MeshData(int capacityVertices = 0, int capacityIndices = 0, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true) { }
         public void AddVertex(float x, float y, float z, float u, float v) => VerticesCount++;
         public void AddIndex(int index) => IndicesCount++;
+        public List<float> xyz = new List<float>();
+        public MeshData Translate(float x, float y, float z)
+        {
+            for (int i = 0; i + 2 < xyz.Count; i += 3) { xyz[i] += x; xyz[i + 1] += y; xyz[i + 2] += z; }
+            return this;
+        }
+        public MeshData Scale(Vec3f origin, float scaleX, float scaleY, float scaleZ)
+        {
+            for (int i = 0; i + 2 < xyz.Count; i += 3)
+            {
+                xyz[i] = origin.X + (xyz[i] - origin.X) * scaleX;
+                xyz[i + 1] = origin.Y + (xyz[i + 1] - origin.Y) * scaleY;
+                xyz[i + 2] = origin.Z + (xyz[i + 2] - origin.Z) * scaleZ;
+            }
+            return this;
+        }
     }
 }

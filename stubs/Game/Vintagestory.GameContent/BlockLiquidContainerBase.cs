@@ -1,22 +1,44 @@
 // Plain stand-in for the game's liquid containers. The stack's "litres" attribute holds how much of
 // the liquid named by the block's "contentCode" attribute it carries (the block's "litres" attribute
-// is what a fresh stack holds).
+// is what a fresh stack holds); a liquid put in names itself in the stack's own "contentCode".
+using System;
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent
 {
-    public class BlockLiquidContainerBase : Block
+    public class BlockLiquidContainerBase : Block, ILiquidInterface
     {
         public static WaterTightContainableProps GetContainableProps(ItemStack stack) =>
             stack?.ItemAttributes?["waterTightContainerProps"].AsObject<WaterTightContainableProps>(null);
         public float GetCurrentLitres(ItemStack containerStack) => containerStack.Attributes.GetFloat("litres", Attributes?["litres"].AsFloat(0) ?? 0);
         public ItemStack GetContent(ItemStack containerStack)
         {
-            var liquid = api?.World.GetItem(new AssetLocation(Attributes?["contentCode"].AsString() ?? ""));
+            var liquid = api?.World.GetItem(new AssetLocation(containerStack.Attributes.GetString("contentCode") ?? Attributes?["contentCode"].AsString() ?? ""));
             float litres = GetCurrentLitres(containerStack);
             if (liquid == null || litres <= 0) return null;
             return new ItemStack(liquid, (int)(litres * (GetContainableProps(new ItemStack(liquid))?.ItemsPerLitre ?? 1)));
         }
+        public virtual float CapacityLitres => Attributes?["capacityLitres"].AsFloat(10) ?? 10;
+
+        /// <summary>Moves up to desiredLitres of the liquid into the container stack; returns the items moved.</summary>
+        public virtual int TryPutLiquid(ItemStack containerStack, ItemStack liquidStack, float desiredLitres)
+        {
+            if (liquidStack == null) return 0;
+            var content = GetContent(containerStack);
+            if (content != null && content.Collectible != liquidStack.Collectible) return 0;
+            float perLitre = GetContainableProps(liquidStack)?.ItemsPerLitre ?? 1, have = GetCurrentLitres(containerStack);
+            int moved = (int)(Math.Min(desiredLitres, CapacityLitres - have) * perLitre);
+            moved = Math.Min(moved, liquidStack.StackSize);
+            if (moved <= 0) return 0;
+            containerStack.Attributes.SetString("contentCode", liquidStack.Collectible.Code.ToString());
+            containerStack.Attributes.SetFloat("litres", have + moved / perLitre);
+            return moved;
+        }
+
+        /// <summary>The placed container at pos; its block entity is not modelled, so nothing moves.</summary>
+        public virtual int TryPutLiquid(BlockPos pos, ItemStack liquidStack, float desiredLitres) => 0;
+
         public ItemStack TryTakeLiquid(ItemStack containerStack, float desiredLitres)
         {
             var content = GetContent(containerStack);

@@ -1,4 +1,4 @@
-// Plain stand-in for the game's heat source interface of blocks and block entities.
+// Plain stand-in for the game's heat sources (what warms neighbouring blocks and players).
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
