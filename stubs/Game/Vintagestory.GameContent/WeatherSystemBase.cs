@@ -1,12 +1,13 @@
 // Plain stand-in for the game's weather: precipitation everywhere is what the host's `rain` line set.
+// Each side runs its own (WeatherSystemServer, WeatherSystemClient).
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent
 {
-    public class WeatherSystemBase : ModSystem
+    public abstract class WeatherSystemBase : ModSystem
     {
         public float Precipitation;
-        public double GetPrecipitation(Vec3d pos) => Precipitation;
+        public float GetPrecipitation(Vec3d pos) => Precipitation;
     }
 }
