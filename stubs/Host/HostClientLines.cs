@@ -22,6 +22,7 @@ namespace ModsHost
             {
                 Out($"{dialog.GetType().Name} ({dialog.SingleComposer?.DialogName})");
                 foreach (var text in dialog.SingleComposer?.AllTexts() ?? Enumerable.Empty<string>()) Out("  " + text);
+                foreach (var (name, composer) in dialog.Composers) foreach (var text in composer.AllTexts()) Out($"  {name}: {text}");
             }
         }
 

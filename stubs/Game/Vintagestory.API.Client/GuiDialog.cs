@@ -1,6 +1,7 @@
 // Plain stand-in for the game's dialogs: opening one lists it in the client's open dialogs, where the
-// host's `gui` line reads the texts its composer recorded.
+// host's `gui` line reads the texts its composers recorded.
 using System;
+using System.Collections.Generic;
 
 namespace Vintagestory.API.Client
 {
@@ -12,22 +13,31 @@ namespace Vintagestory.API.Client
         public virtual string ToggleKeyCombinationCode => null;
         public virtual double DrawOrder => 0.1;
         public virtual bool PrefersUngrabbedMouse => false;
-        public virtual void OnGuiOpened() { }
-        public virtual void OnGuiClosed() { }
         public virtual void OnRenderGUI(float deltaTime) { }
         public GuiComposer SingleComposer { get; set; }
+        /// <summary>Further composers by name, beside the single one.</summary>
+        public readonly Dictionary<string, GuiComposer> Composers = new Dictionary<string, GuiComposer>();
+        public event Action OnOpened;
+        public event Action OnClosed;
         public bool IsOpened() => opened;
         public virtual bool TryOpen()
         {
-            if (!opened) { capi.Gui.OpenedGuis.Add(this); opened = true; OnGuiOpened(); }
+            if (!opened) capi.Gui.OpenedGuis.Add(this);
+            bool wasOpened = opened;
+            opened = true;
+            if (!wasOpened) { OnGuiOpened(); OnOpened?.Invoke(); }
             return true;
         }
         public virtual bool TryClose()
         {
-            if (opened) { capi.Gui.OpenedGuis.Remove(this); opened = false; OnGuiClosed(); }
+            capi.Gui.OpenedGuis.Remove(this);
+            if (opened) { opened = false; OnGuiClosed(); OnClosed?.Invoke(); }
+            opened = false;
             return true;
         }
         public virtual void Toggle() { if (opened) TryClose(); else TryOpen(); }
+        public virtual void OnGuiOpened() { }
+        public virtual void OnGuiClosed() { }
         public virtual void Dispose() { }
     }
 }

@@ -1,4 +1,4 @@
-// Plain stand-in for the game's HUD elements: dialogs that are opened and closed like any other.
+// Plain stand-in for the game's HUD elements: dialogs that stay on screen.
 namespace Vintagestory.API.Client
 {
     public abstract class HudElement : GuiDialog

@@ -6,6 +6,8 @@ namespace Vintagestory.API.Client
     public interface IGuiAPI
     {
         List<GuiDialog> OpenedGuis { get; }
+        List<GuiDialog> LoadedGuis { get; }
         GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
+        void RegisterDialog(params GuiDialog[] dialogs);
     }
 }

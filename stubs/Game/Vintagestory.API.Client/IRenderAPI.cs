@@ -15,5 +15,7 @@ namespace Vintagestory.API.Client
         void AddPointLight(IPointLight pointlight);
         void RemovePointLight(IPointLight pointlight);
         void Reset3DProjection();
+        PerceptionEffects PerceptionEffects { get; }
+        DefaultShaderUniforms ShaderUniforms { get; }
     }
 }

@@ -50,6 +50,7 @@ namespace Vintagestory.Client.NoObf
             network = new NetworkApi(universe, false);
             Logger = new Logger("Client");
             client.Events.Logger = Logger;
+            ((ClientEventManager)client.Events).RegisterRenderer(Platform.PerceptionEffects, EnumRenderStage.Before);
         }
         public override EnumAppSide Side => EnumAppSide.Client;
         public override GameWorldBase WorldBase => client;

@@ -1,4 +1,5 @@
 // Plain stand-in for the game's own content mod: registers the game classes the stand-in provides.
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.GameContent
@@ -14,6 +15,17 @@ namespace Vintagestory.GameContent
             api.RegisterItemClass("ItemMetalPlate", typeof(ItemMetalPlate));
             api.RegisterBlockClass("BlockLiquidContainerBase", typeof(BlockLiquidContainerBase));
             api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
+            api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
+            api.RegisterEntityBehaviorClass("bodytemperature", typeof(EntityBehaviorBodyTemperature));
+            api.RegisterCollectibleBehaviorClass("Wearable", typeof(CollectibleBehaviorWearable));
+        }
+
+        public override void StartClientSide(ICoreClientAPI api)
+        {
+            var dlg = new GuiDialogCharacterBase(api);
+            api.Gui.RegisterDialog(dlg);
+            api.Input.RegisterHotKey("characterdialog", "Character dialog", GlKeys.C);
+            api.Input.SetHotKeyHandler("characterdialog", k => { dlg.Toggle(); return true; });
         }
     }
 }
