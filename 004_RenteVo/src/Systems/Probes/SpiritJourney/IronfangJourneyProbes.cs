@@ -1,5 +1,4 @@
 using System;
-using RenteVo.AdvancementInfrastructure;
 using RenteVo.Totem;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

@@ -1,4 +1,3 @@
-using RenteVo.AdvancementInfrastructure;
 
 namespace RenteVo.Systems.Probes.SpiritJourney;
 

@@ -1,0 +1,7 @@
+// Plain stand-in for the game's chiseled block entity (the one players carve).
+namespace Vintagestory.GameContent
+{
+    public class BlockEntityChisel : BlockEntityMicroBlock
+    {
+    }
+}
