@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using Vintagestory.API.Common;
-using Vintagestory.API.Common.CommandAbbr;
 using Vintagestory.API.Server;
 
 namespace RenteVo.Commands;

@@ -215,8 +215,9 @@ namespace Vintagestory.API.Common
         IChatCommand Create(string name);
         IChatCommand Create();
         IChatCommand Get(string name);
+        IChatCommand GetOrCreate(string name);
         IChatCommand this[string name] { get; }
-        ICommandArgumentParsers Parsers { get; }
+        CommandArgumentParsers Parsers { get; }
         void Execute(string commandName, TextCommandCallingArgs args, Action<TextCommandResult> onCommandComplete = null);
     }
 
@@ -245,7 +246,7 @@ namespace Vintagestory.API.Common
         public IChatCommand RequiresPlayer() { PlayerRequired = true; return this; }
         public IChatCommand WithArgs(params ICommandArgumentParser[] parsers) { ArgParsers = parsers; return this; }
         public IChatCommand HandleWith(OnCommandDelegate handler) { Handler = handler; return this; }
-        public IChatCommand BeginSubCommand(string name) { var c = new ChatCommand(owner, name, this); Subs[name] = c; return c; }
+        public IChatCommand BeginSubCommand(string name) { if (Subs.TryGetValue(name, out var old)) return old; var c = new ChatCommand(owner, name, this); Subs[name] = c; return c; }
         public IChatCommand BeginSubCommands(params string[] names) { var c = (ChatCommand)BeginSubCommand(names[0]); foreach (var n in names.Skip(1)) Subs[n] = c; return c; }
         public IChatCommand EndSubCommand() => Parent;
         public IChatCommand IgnoreAdditionalArgs() { IgnoreExtra = true; return this; }
@@ -280,7 +281,8 @@ namespace Vintagestory.API.Common
     {
         public readonly Dictionary<string, ChatCommand> Commands = new Dictionary<string, ChatCommand>(StringComparer.OrdinalIgnoreCase);
         public ChatCommandApi(ICoreAPI api) { Parsers = new CommandArgumentParsers(api); }
-        public ICommandArgumentParsers Parsers { get; }
+        public CommandArgumentParsers Parsers { get; }
+        public IChatCommand GetOrCreate(string name) => Get(name) ?? Create(name);
         public IChatCommand Create(string name) { var c = new ChatCommand(this, name, null); Commands[name] = c; return c; }
         public IChatCommand Create() => new ChatCommand(this, null, null);
         public IChatCommand Get(string name) => Commands.TryGetValue(name, out var c) ? c : null;

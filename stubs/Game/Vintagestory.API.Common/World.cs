@@ -16,7 +16,7 @@ namespace Vintagestory.API.Common
         bool DropItem(ItemSlot slot, bool fullStack = false);
         IInventory GetOwnInventory(string className);
         IInventory GetHotbarInventory();
-        bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        bool TryGiveItemstack(ItemStack itemstack, bool dropOnFloor = false);
         Dictionary<string, IInventory> Inventories { get; }
         ItemSlot MouseItemSlot { get; }
         void BroadcastHotbarSlot();

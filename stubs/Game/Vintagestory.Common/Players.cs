@@ -34,7 +34,7 @@ namespace Vintagestory.Common
         public IInventory GetOwnInventory(string className) => className switch { "hotbar" => Hotbar, "backpack" => Backpack, "character" => Character, "mouse" => Mouse, _ => null };
         public IInventory GetHotbarInventory() => Hotbar;
         public void BroadcastHotbarSlot() { }
-        public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false)
+        public bool TryGiveItemstack(ItemStack itemstack, bool dropOnFloor = false)
         {
             if (itemstack == null) return false;
             foreach (var slot in Hotbar.Take(10).Concat(Backpack))
