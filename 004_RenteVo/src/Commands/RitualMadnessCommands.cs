@@ -246,7 +246,7 @@ namespace RenteVo.Commands
 
             // 2) Charging chamber
             var probe = WorldRegionProbe.ProbeChamber(api.World, pos, 1000, 10, 3, 3);
-            if (probe.FailureReason == ChamberFailureReason.Ok)
+            if (probe.FailureReason == ChamberFailureReason.None)
             {
                 sb.AppendLine($"  [PASS] Chamber: enclosed={probe.IsEnclosed}, " +
                     $"stone={probe.WallsAreStone}, depth={probe.Depth}, " +
@@ -262,7 +262,7 @@ namespace RenteVo.Commands
             }
 
             // 3) Lantern line
-            if (probe.FailureReason == ChamberFailureReason.Ok)
+            if (probe.FailureReason == ChamberFailureReason.None)
             {
                 // The search is given "copper" as the outer material. The help text below states
                 // the expected pattern: two copper ends around a non-copper centre.
