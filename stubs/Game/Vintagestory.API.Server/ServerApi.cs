@@ -58,6 +58,7 @@ namespace Vintagestory.API.Server
 
     public interface IWorldManagerAPI
     {
+        IMapChunk GetMapChunk(int chunkX, int chunkZ);
         ISaveGame SaveGame { get; }
         int MapSizeX { get; }
         int MapSizeY { get; }

@@ -44,6 +44,7 @@ namespace Vintagestory.Server
         public override EnumAppSide Side => EnumAppSide.Server;
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public ISaveGame SaveGame { get; }
+        public IMapChunk GetMapChunk(int chunkX, int chunkZ) => new MapChunk();
         public int MapSizeX => Accessor.MapSizeX;
         public int MapSizeY => Accessor.MapSizeY;
         public int MapSizeZ => Accessor.MapSizeZ;
