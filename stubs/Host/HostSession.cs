@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -31,6 +32,9 @@ namespace ModsHost
         public Action<string> Out;
         public const int StepMs = 100;
         float heldSeconds;
+
+        // Mono.Cairo imports "libcairo-2.dll"; on this system the library is libcairo.so.2.
+        static HostSession() => NativeLibrary.SetDllImportResolver(typeof(Cairo.Context).Assembly, (name, asm, path) => name == "libcairo-2.dll" ? NativeLibrary.Load("libcairo.so.2") : IntPtr.Zero);
 
         public static string FindRepoRoot(string start)
         {

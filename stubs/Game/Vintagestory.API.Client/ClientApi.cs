@@ -17,10 +17,19 @@ namespace Vintagestory.API.Client
         void OnRenderFrame(float deltaTime, EnumRenderStage stage);
     }
 
-    public class ItemRenderInfo { }
-    public interface IAsyncParticleManager { }
+    public class ItemRenderInfo { public MultiTextureMeshRef ModelRef; }
+    public interface IAsyncParticleManager
+    {
+        IBlockAccessor BlockAccess { get; }
+        int Spawn(IParticlePropertiesProvider particleProperties);
+    }
     public interface ITerrainMeshPool { }
-    public interface ITesselatorAPI { }
+    public interface ITesselatorAPI
+    {
+        void TesselateShape(CollectibleObject collObj, Shape shape, out MeshData modeldata, Vec3f meshRotationDeg = null);
+        void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null);
+        ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false);
+    }
 
     public interface IClientPlayer : IPlayer
     {
@@ -33,6 +42,7 @@ namespace Vintagestory.API.Client
     {
         IClientPlayer Player { get; }
         Dictionary<long, Entity> LoadedEntities { get; }
+        ILoadedSound LoadSound(SoundParams param);
     }
 
     public interface IClientEventAPI : IEventAPI
@@ -47,6 +57,11 @@ namespace Vintagestory.API.Client
         new IClientWorldAccessor World { get; }
         new IClientEventAPI Event { get; }
         new IClientNetworkAPI Network { get; }
+        IGuiAPI Gui { get; }
+        IRenderAPI Render { get; }
+        ITesselatorAPI Tesselator { get; }
+        ITextureAtlasAPI BlockTextureAtlas { get; }
+        Dictionary<string, object> ObjectCache { get; }
         long InWorldEllapsedMilliseconds { get; }
         bool IsGamePaused { get; }
         bool IsSinglePlayer { get; }

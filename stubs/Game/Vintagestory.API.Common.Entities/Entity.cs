@@ -6,9 +6,13 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
-namespace Vintagestory.API.Common.Entities
+namespace Vintagestory.API.Common
 {
     public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
+}
+
+namespace Vintagestory.API.Common.Entities
+{
     public enum EnumEntityState { Active, Inactive, Despawned }
 
     public class EntityPos
@@ -71,6 +75,7 @@ namespace Vintagestory.API.Common.Entities
         public EntityPos ServerPos => Pos;
         public EntityPos SidedPos => Pos;
         public Vec3d LocalEyePos = new Vec3d(0, 1.6, 0);
+        public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public SyncedTreeAttribute WatchedAttributes = new SyncedTreeAttribute();
         public ITreeAttribute Attributes = new TreeAttribute();
         public EntityStats Stats = new EntityStats();
@@ -153,6 +158,7 @@ namespace Vintagestory.API.Common.Entities
     {
         bool IsAnimationActive(params string[] anims);
         bool StartAnimation(string configCode);
+        bool StartAnimation(AnimationMetaData animdata);
         void StopAnimation(string code);
         Dictionary<string, object> ActiveAnimationsByAnimCode { get; }
     }
@@ -162,6 +168,7 @@ namespace Vintagestory.API.Common.Entities
         public Dictionary<string, object> ActiveAnimationsByAnimCode { get; } = new Dictionary<string, object>();
         public bool IsAnimationActive(params string[] anims) => anims.Any(ActiveAnimationsByAnimCode.ContainsKey);
         public bool StartAnimation(string configCode) { ActiveAnimationsByAnimCode[configCode] = configCode; return true; }
+        public bool StartAnimation(AnimationMetaData animdata) => StartAnimation(animdata.Code);
         public void StopAnimation(string code) => ActiveAnimationsByAnimCode.Remove(code);
     }
 }

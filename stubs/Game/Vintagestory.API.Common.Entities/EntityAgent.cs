@@ -23,7 +23,7 @@ namespace Vintagestory.API.Common
 
     public class EntityControls
     {
-        public bool Sneak, Sprint, Jump, Forward, Backward, Left, Right, FloorSitting, RightMouseDown, LeftMouseDown;
+        public bool ShiftKey, Sneak, Sprint, Jump, Forward, Backward, Left, Right, FloorSitting, RightMouseDown, LeftMouseDown;
         public bool TriesToMove => Forward || Backward || Left || Right;
         public EnumHandInteract HandUse;
     }
@@ -50,6 +50,7 @@ namespace Vintagestory.API.Common
         public ItemSlot Slot;
         public ItemStack Itemstack { get => Slot?.Itemstack; set { Slot ??= new ItemSlot(null); Slot.Itemstack = value; } }
         public long itemSpawnedMilliseconds;
+        public void MarkShapeModified() { }
     }
 
     public class EntityPlayer : EntityAgent

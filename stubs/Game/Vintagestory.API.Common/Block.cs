@@ -53,6 +53,9 @@ namespace Vintagestory.API.Common
         public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
         public BlockSounds Sounds = new BlockSounds();
         public bool IsMissingBlock;
+        public CompositeShape Shape;
+        public AdvancedParticleProperties[] ParticleProperties;
+        public bool IsReplacableBy(Block block) => Id == 0 || Replaceable >= 6000;
         public int RenderPass;
 
         public virtual bool DoParticalSelection(IWorldAccessor world, BlockPos pos) => false;

@@ -67,7 +67,7 @@ namespace Vintagestory.API.Common
         }
         public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
         public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
-        public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount = 1)
+        public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount = 1, bool destroyOnZeroDurability = true)
         {
             if (itemslot?.Itemstack == null) return;
             int left = GetRemainingDurability(itemslot.Itemstack) - amount;
@@ -115,9 +115,54 @@ namespace Vintagestory.API.Common
         public virtual string GetHeldTpIdleAnimation(ItemSlot activeHotbarSlot, Entity forEntity, EnumHand hand) => null;
         public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot) => new WorldInteraction[0];
         public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
-        public virtual TransitionState[] UpdateAndGetTransitionStates(IWorldAccessor world, ItemSlot inSlot) => null;
-        public virtual ItemStack OnTransitionNow(ItemSlot slot, TransitionableProperties props) => null;
-        public virtual float GetTransitionRateMul(IWorldAccessor world, ItemSlot inSlot, EnumTransitionType transType) => 1;
+        /// <summary>Advances the stack's "transitionstate" tree (freshHours, transitionHours, transitionedHours per
+        /// transitionable property) by the calendar hours since its last update, at the slot's rate.</summary>
+        public virtual TransitionState[] UpdateAndGetTransitionStates(IWorldAccessor world, ItemSlot inSlot)
+        {
+            var stack = inSlot?.Itemstack;
+            if (stack == null || TransitionableProps == null || TransitionableProps.Length == 0) return null;
+            var t = stack.Attributes.GetOrAddTreeAttribute("transitionstate");
+            double now = world.Calendar.TotalHours;
+            int n = TransitionableProps.Length;
+            float[] Arr(string key, Func<int, float> init)
+            {
+                if (t[key] is FloatArrayAttribute a && a.value?.Length == n) return a.value;
+                var v = Enumerable.Range(0, n).Select(init).ToArray(); t[key] = new FloatArrayAttribute(v); return v;
+            }
+            if (!t.HasAttribute("createdTotalHours")) { t.SetDouble("createdTotalHours", now); t.SetDouble("lastUpdatedTotalHours", now); }
+            var fresh = Arr("freshHours", i => TransitionableProps[i].FreshHours.avg);
+            var trans = Arr("transitionHours", i => TransitionableProps[i].TransitionHours.avg);
+            var done = Arr("transitionedHours", i => 0);
+            float hours = (float)(now - t.GetDouble("lastUpdatedTotalHours", now));
+            t.SetDouble("lastUpdatedTotalHours", now);
+            var states = new TransitionState[n];
+            for (int i = 0; i < n; i++)
+            {
+                var p = TransitionableProps[i];
+                done[i] += hours * GetTransitionRateMul(world, inSlot, p.Type);
+                float level = Math.Max(0, done[i] - fresh[i]) / Math.Max(0.001f, trans[i]);
+                states[i] = new TransitionState { Props = p, FreshHours = fresh[i], TransitionHours = trans[i], TransitionedHours = done[i], FreshHoursLeft = Math.Max(0, fresh[i] - done[i]), TransitionLevel = Math.Min(1, level) };
+                if (level >= 1 && world.Side == EnumAppSide.Server) { inSlot.Itemstack = OnTransitionNow(inSlot, p); inSlot.MarkDirty(); if (inSlot.Itemstack != stack) break; }
+            }
+            return states;
+        }
+        public TransitionState UpdateAndGetTransitionState(IWorldAccessor world, ItemSlot inSlot, EnumTransitionType type) =>
+            UpdateAndGetTransitionStates(world, inSlot)?.FirstOrDefault(s => s.Props.Type == type);
+        public virtual ItemStack OnTransitionNow(ItemSlot slot, TransitionableProperties props)
+        {
+            if (props.TransitionedStack == null || !props.TransitionedStack.Resolve(api.World, "transition")) return null;
+            var s = props.TransitionedStack.ResolvedItemstack.Clone();
+            s.StackSize = Math.Max(1, (int)(slot.Itemstack.StackSize * props.TransitionRatio));
+            return s;
+        }
+        public virtual float GetTransitionRateMul(IWorldAccessor world, ItemSlot inSlot, EnumTransitionType transType) =>
+            inSlot.Inventory?.GetTransitionSpeedMul(transType, inSlot.Itemstack) ?? 1;
+        public virtual void AppendPerishableInfoText(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, TransitionState state, bool nowSpoiling)
+        {
+            if (state.TransitionLevel > 0) dsc.AppendLine(Vintagestory.API.Config.Lang.Get("{0}% spoiled", (int)Math.Round(state.TransitionLevel * 100)));
+            else dsc.AppendLine(Vintagestory.API.Config.Lang.Get("Fresh for {0} hours", (int)state.FreshHoursLeft));
+        }
+        public virtual bool IsLiquid() => Attributes?["waterTightContainerProps"].Exists == true;
         public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack) => EnumItemStorageFlags.General;
         public virtual FoodNutritionProperties GetNutritionProperties(IWorldAccessor world, ItemStack itemstack, Entity forEntity) => NutritionProps;
         public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack) => itemstack?.Attributes.GetTreeAttribute("temperature")?.GetFloat("temperature", 20) ?? 20;
@@ -223,7 +268,10 @@ namespace Vintagestory.API.Common
         public int MaxTemperature;
         public JsonItemStack SmeltedStack;
         public int SmeltedRatio = 1;
+        public EnumSmeltType SmeltingType;
     }
+
+    public enum EnumSmeltType { Smelt, Fire, Bake, Cook, Convert }
 
     public enum EnumFoodCategory { NoNutrition = -1, Fruit, Vegetable, Protein, Grain, Dairy, Unknown }
 

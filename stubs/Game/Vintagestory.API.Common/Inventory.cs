@@ -53,8 +53,11 @@ namespace Vintagestory.API.Common
         }
         public virtual void MarkDirty() { inventory?.DidModifyItemSlot(this); }
         public virtual void OnItemSlotModified(ItemStack sinkStack) { }
+        public virtual void Set(ItemStack stack) => itemstack = stack;
         public override string ToString() => Empty ? "(empty)" : itemstack.ToString();
     }
+
+    public delegate float CustomGetTransitionSpeedMulDelegate(EnumTransitionType transType, ItemStack stack, float mulByConfig);
 
     public class ItemSlotSurvival : ItemSlot { public ItemSlotSurvival(InventoryBase inv) : base(inv) { } }
 
@@ -76,11 +79,14 @@ namespace Vintagestory.API.Common
         int Count { get; }
         ItemSlot this[int slotId] { get; set; }
         bool Empty { get; }
+        void Open(IPlayer player);
+        object Close(IPlayer player);
     }
 
     public abstract class InventoryBase : IInventory
     {
         public ICoreAPI Api;
+        public Vintagestory.API.MathTools.BlockPos Pos;
         public string className, instanceID;
         public event Action<int> SlotModified;
         protected InventoryBase(string inventoryID, ICoreAPI api)
@@ -127,7 +133,10 @@ namespace Vintagestory.API.Common
         {
             foreach (var s in this) { if (!s.Empty) Api.World.SpawnItemEntity(s.Itemstack, pos); s.Itemstack = null; }
         }
-        public virtual float GetTransitionSpeedMul(EnumTransitionType transType, ItemStack stack) => 1;
+        public event CustomGetTransitionSpeedMulDelegate OnAcquireTransitionSpeed;
+        public virtual float GetTransitionSpeedMul(EnumTransitionType transType, ItemStack stack) => OnAcquireTransitionSpeed?.Invoke(transType, stack, 1) ?? 1;
+        public virtual void Open(IPlayer player) { }
+        public virtual object Close(IPlayer player) => null;
         public virtual ItemSlot GetBestSuitedSlot(ItemSlot sourceSlot, ItemStackMoveOperation op = null, List<ItemSlot> skipSlots = null) =>
             this.FirstOrDefault(s => s.Empty ? s.CanHold(sourceSlot) : s.Itemstack.Equals(Api?.World, sourceSlot.Itemstack) && s.GetRemainingSlotSpace(sourceSlot.Itemstack) > 0);
     }

@@ -13,7 +13,9 @@ namespace Vintagestory.API.Common
     {
         ItemSlot ActiveHotbarSlot { get; }
         ItemSlot OffhandHotbarSlot { get; }
-        bool DropItem(ItemSlot slot, bool fullStack = false);
+        bool DropItem(ItemSlot slot, bool fullstack = false);
+        object OpenInventory(IInventory inventory);
+        object CloseInventoryAndSync(IInventory inventory);
         IInventory GetOwnInventory(string className);
         IInventory GetHotbarInventory();
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
@@ -38,6 +40,7 @@ namespace Vintagestory.API.Common
 
     public interface IWorldPlayerData
     {
+        float PickingRange { get; }
         EnumGameMode CurrentGameMode { get; set; }
         string PlayerUID { get; }
     }

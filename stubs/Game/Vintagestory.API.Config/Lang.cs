@@ -42,6 +42,9 @@ namespace Vintagestory.API.Config
     public static class GlobalConstants
     {
         public const string DefaultDomain = "game";
+        public const float TooHotToTouchTemperature = 300;
+        public const float DefaultPickingRange = 4.5f;
+        public const int GeneralChatGroup = 0;
         public const int HotBarInvClassName_Count = 10;
         public const string hotBarInvClassName = "hotbar";
         public const string backpackInvClassName = "backpack";

@@ -17,6 +17,7 @@ namespace Vintagestory.API.Datastructures
         public int AsInt(int defaultValue = 0) => Exists && token is JValue v && IsNum(v) ? (int)v : defaultValue;
         public float AsFloat(float defaultValue = 0) => Exists && token is JValue v && IsNum(v) ? (float)v : defaultValue;
         public double AsDouble(double defaultValue = 0) => Exists && token is JValue v && IsNum(v) ? (double)v : defaultValue;
+        public bool IsTrue(string attrName) => this[attrName].AsBool();
         public bool AsBool(bool defaultValue = false) => Exists && token is JValue v && v.Type == JTokenType.Boolean ? (bool)v : defaultValue;
         public string[] AsArray(string[] defaultValue = null) => token is JArray a ? a.ToObject<string[]>() : defaultValue;
         public JsonObject[] AsArray() => token is JArray a ? System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(a, t => new JsonObject(t))) : null;

@@ -9,6 +9,8 @@ namespace Vintagestory.API.MathTools
         public int dimension;
         public BlockPos() { }
         public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
+        public int InternalY => Y;
+        public Vec3f ToVec3f() => new Vec3f(X, Y, Z);
         public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
         public int dimensionAware => dimension;
         public BlockPos Copy() => new BlockPos(X, Y, Z, dimension);
@@ -63,6 +65,8 @@ namespace Vintagestory.API.MathTools
         public float X, Y, Z;
         public Vec3f() { }
         public Vec3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+        public static Vec3f Zero => new Vec3f();
+        public Vec3f Add(float x, float y, float z) { X += x; Y += y; Z += z; return this; }
         public float Length() => (float)Math.Sqrt(X * X + Y * Y + Z * Z);
         public Vec3f Normalize() { var l = Length(); if (l > 0) { X /= l; Y /= l; Z /= l; } return this; }
         public Vec3f Clone() => new Vec3f(X, Y, Z);
@@ -139,6 +143,11 @@ namespace Vintagestory.API.MathTools
         public Cuboidf() { }
         public Cuboidf(float x1, float y1, float z1, float x2, float y2, float z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
         public static Cuboidf Default() => new Cuboidf(0, 0, 0, 1, 1, 1);
+        public float MidX => (X1 + X2) / 2;
+        public float MidZ => (Z1 + Z2) / 2;
+        public float Width => X2 - X1;
+        public float Length => Z2 - Z1;
+        public Cuboidd ToDouble() => new Cuboidd { X1 = X1, Y1 = Y1, Z1 = Z1, X2 = X2, Y2 = Y2, Z2 = Z2 };
     }
 
     public class Cuboidi

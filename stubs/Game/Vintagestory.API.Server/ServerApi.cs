@@ -27,6 +27,7 @@ namespace Vintagestory.API.Server
 
     public interface IServerWorldAccessor : IWorldAccessor
     {
+        ILandClaimAPI Claims { get; }
         Dictionary<long, Vintagestory.API.Common.Entities.Entity> LoadedEntities { get; }
         void DespawnEntity(Vintagestory.API.Common.Entities.Entity entity, Vintagestory.API.Common.Entities.EntityDespawnData reason);
     }

@@ -32,6 +32,7 @@ namespace Vintagestory.Client.NoObf
         public override EnumAppSide Side => EnumAppSide.Client;
         public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
         public Dictionary<long, Entity> LoadedEntities => Entities;
+        public ILoadedSound LoadSound(SoundParams param) => new SilentSound();
     }
 
     public class ClientCoreAPI : CoreApiBase, ICoreClientAPI
@@ -51,6 +52,12 @@ namespace Vintagestory.Client.NoObf
         IClientWorldAccessor ICoreClientAPI.World => client;
         IClientEventAPI ICoreClientAPI.Event => (ClientEventManager)client.Events;
         IClientNetworkAPI ICoreClientAPI.Network => network;
+        public IGuiAPI Gui { get; } = new GuiAPI();
+        public IRenderAPI Render { get; } = new RenderAPI();
+        static readonly TesselatorAPI tesselator = new TesselatorAPI();
+        public ITesselatorAPI Tesselator => tesselator;
+        public ITextureAtlasAPI BlockTextureAtlas => tesselator;
+        public Dictionary<string, object> ObjectCache { get; } = new Dictionary<string, object>();
         public long InWorldEllapsedMilliseconds => Universe.ElapsedMs;
         public bool IsGamePaused => false;
         public bool IsSinglePlayer => true;

@@ -53,6 +53,8 @@ namespace Vintagestory.Common
             }
             return itemstack.StackSize <= 0;
         }
+        public object OpenInventory(IInventory inventory) => inventory;
+        public object CloseInventoryAndSync(IInventory inventory) => inventory;
         public bool DropItem(ItemSlot slot, bool fullStack = false)
         {
             if (slot?.Empty != false) return false;
@@ -66,6 +68,7 @@ namespace Vintagestory.Common
     public class WorldPlayerData : IWorldPlayerData
     {
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
+        public float PickingRange { get; set; } = Vintagestory.API.Config.GlobalConstants.DefaultPickingRange;
         public string PlayerUID { get; set; }
     }
 

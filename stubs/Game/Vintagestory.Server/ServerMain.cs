@@ -42,6 +42,7 @@ namespace Vintagestory.Server
     {
         public ServerMain(Universe universe) : base(universe, new ServerEventManager()) { SaveGame = new SaveGame(universe); }
         public override EnumAppSide Side => EnumAppSide.Server;
+        public ILandClaimAPI Claims { get; } = new LandClaims();
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public ISaveGame SaveGame { get; }
         public int MapSizeX => Accessor.MapSizeX;

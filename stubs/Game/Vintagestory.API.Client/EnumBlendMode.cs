@@ -1,0 +1,5 @@
+// Plain stand-in for the game's blend modes.
+namespace Vintagestory.API.Client
+{
+    public enum EnumBlendMode { Standard, Brighten, Multiply, PremultipliedAlpha, Glow, Overlay }
+}

@@ -1,0 +1,5 @@
+// Plain stand-in for the game's dialog alignment areas.
+namespace Vintagestory.API.Client
+{
+    public enum EnumDialogArea { None, LeftTop, CenterTop, RightTop, LeftMiddle, CenterMiddle, RightMiddle, LeftBottom, CenterBottom, RightBottom, LeftFixed, CenterFixed, RightFixed, FixedTop, FixedMiddle, FixedBottom }
+}

@@ -1,0 +1,21 @@
+// Plain stand-in for the game's custom draw element: Redraw paints through the caller's delegate onto a
+// real Cairo surface the size of its bounds; nothing is shown.
+using Cairo;
+
+namespace Vintagestory.API.Client
+{
+    public delegate void DrawDelegateWithBounds(Context ctx, ImageSurface surface, ElementBounds currentBounds);
+
+    public class GuiElementCustomDraw : GuiElement
+    {
+        public DrawDelegateWithBounds OnDraw;
+        public int Redraws;
+        public void Redraw()
+        {
+            using var surface = new ImageSurface(Format.Argb32, (int)System.Math.Max(1, Bounds.fixedWidth), (int)System.Math.Max(1, Bounds.fixedHeight));
+            using var ctx = new Context(surface);
+            OnDraw(ctx, surface, Bounds);
+            Redraws++;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+// Plain stand-in for the game's dynamic text element: keeps the last text set.
+namespace Vintagestory.API.Client
+{
+    public class GuiElementDynamicText : GuiElement
+    {
+        public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) => Text = text;
+    }
+}

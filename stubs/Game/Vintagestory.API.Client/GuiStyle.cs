@@ -1,0 +1,8 @@
+// Plain stand-in for the game's GUI style constants.
+namespace Vintagestory.API.Client
+{
+    public static class GuiStyle
+    {
+        public static double TitleBarHeight = 31;
+    }
+}

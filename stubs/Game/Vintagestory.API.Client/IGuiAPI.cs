@@ -1,0 +1,12 @@
+// Plain stand-in for the game's GUI API: the open dialogs, the icon painter and the composer factory.
+using System.Collections.Generic;
+
+namespace Vintagestory.API.Client
+{
+    public interface IGuiAPI
+    {
+        List<GuiDialog> OpenedGuis { get; }
+        IconUtil Icons { get; }
+        GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
+    }
+}

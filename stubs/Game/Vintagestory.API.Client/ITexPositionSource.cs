@@ -1,0 +1,9 @@
+// Plain stand-in for the game's texture lookups.
+namespace Vintagestory.API.Client
+{
+    public interface ITexPositionSource
+    {
+        Vintagestory.API.MathTools.Size2i AtlasSize { get; }
+        TextureAtlasPosition this[string textureCode] { get; }
+    }
+}

@@ -1,0 +1,52 @@
+// Plain stand-in for the game's cooking recipes: each ingredient takes between MinQuantity and
+// MaxQuantity of the input stacks; the servings are the fewest portions any matched stack holds.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
+
+namespace Vintagestory.GameContent
+{
+    public class CookingRecipe
+    {
+        public AssetLocation Code;
+        public CookingRecipeIngredient[] Ingredients;
+        public TransitionableProperties PerishableProps;
+        public bool Matches(ItemStack[] inputStacks, ref int quantityServings)
+        {
+            var inputs = inputStacks.Where(s => s != null).ToList();
+            int servings = int.MaxValue;
+            foreach (var ing in Ingredients)
+            {
+                var matched = inputs.Where(ing.Matches).ToList();
+                if (matched.Count < ing.MinQuantity || matched.Count > ing.MaxQuantity) return false;
+                foreach (var s in matched) { servings = Math.Min(servings, s.StackSize / Math.Max(1, ing.GetMatchingStack(s).StackSize)); inputs.Remove(s); }
+            }
+            if (inputs.Count > 0 || servings == int.MaxValue) return false;
+            quantityServings = servings;
+            return true;
+        }
+        public CookingRecipeIngredient GetIngrendientFor(ItemStack stack) => Ingredients.FirstOrDefault(i => i.Matches(stack));
+        public string GetOutputName(IWorldAccessor worldForResolve, ItemStack[] inputStacks) => Lang.Get("mealrecipe-name-" + Code?.Path);
+    }
+
+    public class CookingRecipeIngredient
+    {
+        public string Code;
+        public int MinQuantity, MaxQuantity;
+        public float PortionSizeLitres;
+        public CookingRecipeStack[] ValidStacks;
+        public CookingRecipeStack GetMatchingStack(ItemStack inputStack) =>
+            inputStack == null ? null : ValidStacks.FirstOrDefault(v => inputStack.Collectible.WildCardMatch(v.Code.ToString()));
+        public bool Matches(ItemStack inputStack) => GetMatchingStack(inputStack) != null;
+    }
+
+    public class CookingRecipeStack
+    {
+        public EnumItemClass Type;
+        public AssetLocation Code;
+        public int StackSize = 1;
+        public JsonItemStack CookedStack;
+    }
+}
