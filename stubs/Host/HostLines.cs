@@ -46,6 +46,7 @@ namespace ModsHost
                 case "info": Info(); return true;
                 case "inv": Inv(); return true;
                 case "save": Save(); return true;
+                case "gui": Gui(a); return true;
                 default: return false;
             }
         }

@@ -105,6 +105,7 @@ namespace ModsHost
             s.Sapi.network.ClientBlockEntityAt = pos => s.Capi.client.Accessor.GetBlockEntity(pos);
             s.Capi.network.ServerBlockEntityAt = pos => s.Sapi.server.Accessor.GetBlockEntity(pos);
             s.Capi.network.LocalPlayer = () => s.ServerPlayer;
+            s.Capi.network.ClientPacket = p => s.OnSlotClick(p);
             s.Capi.ChatLine = line => s.Execute(line);
             var sev = (ServerEventManager)s.Sapi.server.Events;
             sev.TriggerRunPhase(EnumServerRunPhase.ModsAndConfigReady);

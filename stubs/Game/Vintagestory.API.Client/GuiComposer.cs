@@ -19,7 +19,7 @@ namespace Vintagestory.API.Client
         public GuiComposer AddDialogTitleBar(string text, Action onClose = null) { Texts.Add(text); return this; }
         public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null) => Add(new GuiElementDynamicText { Text = text, Bounds = bounds }, key);
         public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null) =>
-            Add(new GuiElementItemSlotGrid { Inventory = inventory, Slots = selectiveSlots, Bounds = bounds }, key);
+            Add(new GuiElementItemSlotGrid { Inventory = inventory, Slots = selectiveSlots, Bounds = bounds, SendPacket = sendPacket }, key);
         public GuiComposer AddDynamicCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onDraw, string key = null) => Add(new GuiElementCustomDraw { OnDraw = onDraw, Bounds = bounds }, key);
         public GuiComposer Compose() { foreach (var el in elements.Values) (el as GuiElementCustomDraw)?.Redraw(); return this; }
         public GuiElement GetElement(string key) => elements.TryGetValue(key, out var el) ? el : null;

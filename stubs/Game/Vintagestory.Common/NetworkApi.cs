@@ -68,8 +68,9 @@ namespace Vintagestory.Common
         public void BroadcastBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null, params IServerPlayer[] skipPlayers) => ClientBlockEntityAt?.Invoke(pos)?.OnReceivedServerPacket(packetId, data);
         public void SendBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null) => ServerBlockEntityAt?.Invoke(pos)?.OnReceivedClientPacket(LocalPlayer?.Invoke(), packetId, data);
         public void SendBlockEntityPacket(BlockPos pos, int packetId, object packet) => SendBlockEntityPacket(pos, packetId, Vintagestory.API.Util.SerializerUtil.Serialize(packet));
-        /// <summary>Inventory packets from dialogs: the stand-in moves no items through dialogs, so they are dropped.</summary>
-        public void SendPacketClient(object packet) { }
+        /// <summary>Set by the host: carries out a dialog's slot packet on the server.</summary>
+        public Action<object> ClientPacket;
+        public void SendPacketClient(object packet) => ClientPacket?.Invoke(packet);
         public void SendBlockEntityPacket(int x, int y, int z, int packetId, byte[] data = null) => SendBlockEntityPacket(new BlockPos(x, y, z), packetId, data);
     }
 }

@@ -53,8 +53,10 @@ namespace Vintagestory.Common
             }
             return itemstack.StackSize <= 0;
         }
-        public object OpenInventory(IInventory inventory) => inventory;
-        public object CloseInventoryAndSync(IInventory inventory) => inventory;
+        /// <summary>Inventories the player has open (the server accepts slot moves only into these).</summary>
+        public readonly Dictionary<string, IInventory> OpenedInventories = new Dictionary<string, IInventory>();
+        public object OpenInventory(IInventory inventory) => OpenedInventories[inventory.InventoryID] = inventory;
+        public object CloseInventoryAndSync(IInventory inventory) => OpenedInventories.Remove(inventory.InventoryID);
         public bool DropItem(ItemSlot slot, bool fullStack = false)
         {
             if (slot?.Empty != false) return false;

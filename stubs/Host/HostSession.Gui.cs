@@ -1,0 +1,48 @@
+// The host's `gui` line: prints the open dialogs with their element texts; `gui put <slot> [n]` and
+// `gui take <slot>` click a slot of the open dialog's slot grid with the held stack.
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.Client.NoObf;
+using Vintagestory.Common;
+
+namespace ModsHost
+{
+    public partial class HostSession
+    {
+        void Gui(string[] a)
+        {
+            var open = Capi.Gui.OpenedGuis;
+            if (a.Length == 0)
+            {
+                if (open.Count == 0) Out("No dialog open");
+                foreach (var d in open)
+                {
+                    Out($"Dialog {d.GetType().Name}: {d.SingleComposer?.DialogName}");
+                    foreach (var t in d.SingleComposer?.Texts ?? new System.Collections.Generic.List<string>()) Out("  " + t);
+                    foreach (var kv in d.SingleComposer?.Elements ?? Enumerable.Empty<System.Collections.Generic.KeyValuePair<string, GuiElement>>())
+                        if (kv.Value.Text != null) Out($"  {kv.Key}: {kv.Value.Text}");
+                }
+                return;
+            }
+            int slot = I(a[1]);
+            var grid = open.SelectMany(d => d.SingleComposer?.Elements ?? Enumerable.Empty<System.Collections.Generic.KeyValuePair<string, GuiElement>>())
+                .Select(kv => kv.Value).OfType<GuiElementItemSlotGrid>().FirstOrDefault(g => g.Slots.Contains(slot));
+            if (grid == null) { Out("No open slot " + slot); return; }
+            grid.Click(slot, a.Length > 2 ? I(a[2]) : a[0] == "take" ? 999 : PlayerState.Inventory.ActiveHotbarSlot.StackSize, a[0] == "take");
+        }
+
+        /// <summary>The server side of a dialog's slot click: only into inventories the player has open.</summary>
+        void OnSlotClick(object packet)
+        {
+            if (packet is not SlotClickPacket p) return;
+            ((PlayerInventoryManager)ServerPlayer.InventoryManager).OpenedInventories.TryGetValue(p.InventoryId, out var inv);
+            if (inv == null) { Out("Inventory not open: " + p.InventoryId); return; }
+            var held = ServerPlayer.InventoryManager.ActiveHotbarSlot;
+            ItemSlot from = p.Take ? inv[p.SlotId] : held, to = p.Take ? held : inv[p.SlotId];
+            var op = new ItemStackMoveOperation(Sapi.server, EnumMouseButton.Left, 0, EnumMergePriority.DirectMerge, p.Quantity);
+            from.TryPutInto(to, ref op);
+            Out($"Moved {op.MovedQuantity} into {(p.Take ? "hand" : "slot " + p.SlotId)}");
+        }
+    }
+}
