@@ -1,7 +1,5 @@
-// Plain stand-in for the game's throwaway slot.
-using Vintagestory.API.Common;
-
-namespace Vintagestory.GameContent
+// Plain stand-in for the game's slot outside any inventory (previews, tooltips).
+namespace Vintagestory.API.Common
 {
     public class DummySlot : ItemSlot
     {
