@@ -4,22 +4,69 @@ namespace Tests
 {
     public class Part003Tests
     {
-        static TestHost Bench(out string packed)
-        {
-            var h = new TestHost("003");
-            packed = h.Run("tp 1.5 1 2.5", "place canningbench-north 1 0 1", "look 1 0 1", "use", "wait 0.1",
-                "hold can-empty 1", "gui put 0", "hold redmeat-raw 4", "gui put 1", "wait 0.2", "gui", "use 2.5", "gui take 5", "inv");
-            return h;
-        }
+        // The chain of jobs: each stage leaves its product in the player's hand.
+        static string Bench(TestHost h) => h.Run("tp 1.5 1 2.5", "place canningbench-north 1 0 1", "look 1 0 1", "use", "wait 0.1",
+            "hold can-empty 1", "gui put 0", "hold redmeat-raw 4", "gui put 1", "wait 0.2", "gui", "use 2.5", "gui take 5", "inv");
+
+        static string Press(TestHost h, bool sneak) => h.Run(new[] { "place canpress-north 3 0 1", "look 3 0 1", "use", "use", "wait 0.1",
+            "hold canlid 4", "gui put 0", "hold nothing", "look 3 1 1" }) + h.Run(sneak ? new[] { "sneak on", "use", "sneak off", "wait 6" } : new[] { "use 6" })
+            + h.Run("wait 1", "look 3 0 1", "gui take 2", "inv");
+
+        static string Cook(TestHost h, string offhand) => h.Run("place pressurecooker 5 0 1", "look 5 0 1", "use", "wait 0.1", "gui put 2",
+            "hold firewood 4", "gui put 0", "hold waterportion 400", "gui put 1", "hold torch", "use 4", "wait 110", "info",
+            "offhand " + offhand, "hold nothing", "gui take 2", "wait 1", "inv");
 
         [Fact]
         public void CanningBenchOpensGuiAndPacksACan()
         {
-            var h = Bench(out var o);
+            var h = new TestHost("003");
+            var o = Bench(h);
             Assert.DoesNotContain("[Host Error]", h.All);
             Assert.Contains("Dialog GuiDialogCanningBench", o);
             Assert.Contains("Will make 4 servings of meaty stew", o);
             Assert.Contains("hotbar 0*: 1x gardario:can-filled-redmeat", o);
+        }
+
+        [Fact]
+        public void CanPressSealsAFilledCanByHoldingTheTop()
+        {
+            var h = new TestHost("003");
+            Bench(h);
+            Assert.Contains("hotbar 0*: 1x gardario:can-sealed-redmeat", Press(h, false));
+        }
+
+        [Fact]
+        public void CanPressSealsAutomaticallyWhenSneaking()
+        {
+            var h = new TestHost("003");
+            Bench(h);
+            Assert.Contains("hotbar 0*: 1x gardario:can-sealed-redmeat", Press(h, true));
+        }
+
+        [Fact]
+        public void PressureCookerPreservesSealedCansAndTheCanOpensAndIsEaten()
+        {
+            var h = new TestHost("003");
+            Bench(h); Press(h, true);
+            var o = Cook(h, "canningtongs");
+            Assert.Contains("Fuel: Burning", o);
+            Assert.Contains("hotbar 0*: 1x gardario:can-preserved-redmeat", o);
+            o = h.Run("wait 420", "offhand canopener", "look 0 5 0", "sneak on", "use 3", "sneak off", "inv", "use 2.5");
+            Assert.Contains("hotbar 0*: 1x gardario:can-opened-redmeat", o);
+            var slot = h.Session.PlayerState.Inventory.ActiveHotbarSlot;
+            Assert.Equal(3f, slot.Itemstack.Attributes.GetFloat("quantityServings"));
+            Assert.True(h.Session.ServerPlayer.Entity.WatchedAttributes.GetTreeAttribute("hunger").GetFloat("currentsaturation") > 0);
+            Assert.DoesNotContain("[Host Error]", h.All);
+        }
+
+        [Fact]
+        public void HotCanWithoutTongsIsDropped()
+        {
+            var h = new TestHost("003");
+            Bench(h); Press(h, true);
+            var o = Cook(h, "nothing");
+            Assert.Contains("Requires tongs to hold", o);
+            Assert.DoesNotContain("hotbar 0*: 1x gardario:can-preserved", o);
         }
     }
 }

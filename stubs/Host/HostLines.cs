@@ -47,6 +47,7 @@ namespace ModsHost
                 case "inv": Inv(); return true;
                 case "save": Save(); return true;
                 case "gui": Gui(a); return true;
+                case "offhand": Offhand(a[0], a.Length > 1 ? I(a[1]) : 1); return true;
                 case "tooltip": Tooltip(); return true;
                 case "pickup": Pickup(a[0], a.Length > 1 ? I(a[1]) : 1); return true;
                 case "craft": Craft(a[0]); return true;

@@ -1,5 +1,6 @@
 // The host's `gui` line: prints the open dialogs with their element texts; `gui put <slot> [n]` and
-// `gui take <slot>` click a slot of the open dialog's slot grid with the held stack.
+// `gui take <slot>` click a slot of the last opened dialog's slot grid with the held stack; `offhand <code>`
+// fills the left hand.
 using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -26,10 +27,20 @@ namespace ModsHost
                 return;
             }
             int slot = I(a[1]);
-            var grid = open.SelectMany(d => d.SingleComposer?.Elements ?? Enumerable.Empty<System.Collections.Generic.KeyValuePair<string, GuiElement>>())
+            var grid = Enumerable.Reverse(open).SelectMany(d => d.SingleComposer?.Elements ?? Enumerable.Empty<System.Collections.Generic.KeyValuePair<string, GuiElement>>())
                 .Select(kv => kv.Value).OfType<GuiElementItemSlotGrid>().FirstOrDefault(g => g.Slots.Contains(slot));
             if (grid == null) { Out("No open slot " + slot); return; }
             grid.Click(slot, a.Length > 2 ? I(a[2]) : a[0] == "take" ? 999 : PlayerState.Inventory.ActiveHotbarSlot.StackSize, a[0] == "take");
+        }
+
+        /// <summary>`offhand <code> [n]` (or `offhand nothing`): the stack in the left hand.</summary>
+        void Offhand(string code, int count)
+        {
+            var c = Find(Sapi.server, code);
+            var slot = PlayerState.Inventory.OffhandHotbarSlot;
+            slot.Itemstack = c == null ? null : new ItemStack(c, count);
+            slot.MarkDirty();
+            Out(c == null ? "Offhand empty" : $"Offhand {count}x {c.Code}");
         }
 
         /// <summary>The server side of a dialog's slot click: only into inventories the player has open.</summary>

@@ -173,7 +173,14 @@ namespace Vintagestory.API.Common
             return slots == null || slots.Values.All(v => v?.GetValue() == null);
         }
         public virtual FoodNutritionProperties GetNutritionProperties(IWorldAccessor world, ItemStack itemstack, Entity forEntity) => NutritionProps;
-        public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack) => itemstack?.Attributes.GetTreeAttribute("temperature")?.GetFloat("temperature", 20) ?? 20;
+        /// <summary>The stored temperature, cooled by its "cooldownSpeed" (degrees per game hour) since it was set.</summary>
+        public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack)
+        {
+            var t = itemstack?.Attributes.GetTreeAttribute("temperature");
+            if (t == null) return 20;
+            double hours = (world?.Calendar?.TotalHours ?? 0) - t.GetDouble("temperatureLastUpdate");
+            return Math.Max(20, t.GetFloat("temperature", 20) - (float)hours * t.GetFloat("cooldownSpeed", 90));
+        }
         public virtual void SetTemperature(IWorldAccessor world, ItemStack itemstack, float temperature, bool delayCooldown = true)
         {
             var t = itemstack.Attributes.GetOrAddTreeAttribute("temperature");

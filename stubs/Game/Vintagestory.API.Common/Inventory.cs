@@ -35,7 +35,7 @@ namespace Vintagestory.API.Common
             if (Empty || !sinkSlot.CanTakeFrom(this)) return 0;
             if (sinkSlot.Empty)
             {
-                int q = Math.Min(quantity, sinkSlot.GetRemainingSlotSpace(itemstack));
+                int q = Math.Min(Math.Min(quantity, StackSize), sinkSlot.GetRemainingSlotSpace(itemstack));
                 if (q <= 0) return 0;
                 sinkSlot.Itemstack = TakeOut(q); sinkSlot.MarkDirty(); MarkDirty(); return q;
             }

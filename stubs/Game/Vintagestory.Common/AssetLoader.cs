@@ -119,7 +119,7 @@ namespace Vintagestory.Common
                 b.EntityClass = j["entityClass"]?.ToString();
                 b.BlockEntityBehaviors = (j["entityBehaviors"] as JArray ?? new JArray()).Select(x => new BlockEntityBehaviorType { Name = x["name"]?.ToString(), properties = new JsonObject(x["properties"] ?? new JObject()) }).ToArray();
                 b.BlockBehaviors = Behaviors<BlockBehavior>(j["behaviors"], reg.GetBlockBehaviorClass, b);
-                b.CollectibleBehaviors = b.BlockBehaviors.Cast<CollectibleBehavior>().ToArray();
+                b.CollectibleBehaviors = b.BlockBehaviors.Cast<CollectibleBehavior>().Concat(Behaviors<CollectibleBehavior>(j["collectibleBehaviors"], reg.GetCollectibleBehaviorClass, b)).ToArray();
                 if (j["blockmaterial"] != null && Enum.TryParse<EnumBlockMaterial>(j["blockmaterial"].ToString(), true, out var m)) b.BlockMaterial = m;
                 if (j["liquidCode"] != null) b.LiquidCode = j["liquidCode"].ToString();
                 if (j["replaceable"] != null) b.Replaceable = (int)j["replaceable"];

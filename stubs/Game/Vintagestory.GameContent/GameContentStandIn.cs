@@ -8,6 +8,7 @@ namespace Vintagestory.GameContent
         public override double ExecuteOrder() => 0;
         public override void Start(ICoreAPI api)
         {
+            api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
         }
     }
 }
