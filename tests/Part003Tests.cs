@@ -13,7 +13,7 @@ namespace Tests
             + h.Run("wait 1", "look 3 0 1", "gui take 2", "inv");
 
         static string Cook(TestHost h, string offhand) => h.Run("place pressurecooker 5 0 1", "look 5 0 1", "use", "wait 0.1", "gui put 2",
-            "hold firewood 4", "gui put 0", "hold waterportion 400", "gui put 1", "hold torch", "use 4", "wait 110", "info",
+            "hold firewood 4", "gui put 0", "hold waterportion 400", "gui put 1", "hold torch-basic-lit-up", "use 4", "wait 110", "info",
             "offhand " + offhand, "hold nothing", "gui take 2", "wait 1", "inv");
 
         [Fact]
@@ -22,7 +22,7 @@ namespace Tests
             var h = new TestHost("003");
             var o = Bench(h);
             Assert.DoesNotContain("[Host Error]", h.All);
-            Assert.Contains("Dialog GuiDialogCanningBench", o);
+            Assert.Contains("GuiDialogCanningBench (gardario:canningbench-1, 0, 1)", o);
             Assert.Contains("Will make 4 servings of meaty stew", o);
             Assert.Contains("hotbar 0*: 1x gardario:can-filled-redmeat", o);
         }

@@ -1,4 +1,4 @@
-// The host's `gui` line: prints the open dialogs with their element texts; `gui put <slot> [n]` and
+// The host's `gui put <slot> [n]` and
 // `gui take <slot>` click a slot of the last opened dialog's slot grid with the held stack; `offhand <code>`
 // fills the left hand.
 using System.Linq;
@@ -11,24 +11,12 @@ namespace ModsHost
 {
     public partial class HostSession
     {
-        void Gui(string[] a)
+        void GuiSlot(string[] a)
         {
             var open = Capi.Gui.OpenedGuis;
-            if (a.Length == 0)
-            {
-                if (open.Count == 0) Out("No dialog open");
-                foreach (var d in open)
-                {
-                    Out($"Dialog {d.GetType().Name}: {d.SingleComposer?.DialogName}");
-                    foreach (var t in d.SingleComposer?.Texts ?? new System.Collections.Generic.List<string>()) Out("  " + t);
-                    foreach (var kv in d.SingleComposer?.Elements ?? Enumerable.Empty<System.Collections.Generic.KeyValuePair<string, GuiElement>>())
-                        if (kv.Value.Text != null) Out($"  {kv.Key}: {kv.Value.Text}");
-                }
-                return;
-            }
             int slot = I(a[1]);
-            var grid = Enumerable.Reverse(open).SelectMany(d => d.SingleComposer?.Elements ?? Enumerable.Empty<System.Collections.Generic.KeyValuePair<string, GuiElement>>())
-                .Select(kv => kv.Value).OfType<GuiElementItemSlotGrid>().FirstOrDefault(g => g.Slots.Contains(slot));
+            var grid = Enumerable.Reverse(open).SelectMany(d => d.SingleComposer?.Elements ?? Enumerable.Empty<GuiElement>())
+                .OfType<GuiElementItemSlotGrid>().FirstOrDefault(g => g.Slots.Contains(slot));
             if (grid == null) { Out("No open slot " + slot); return; }
             grid.Click(slot, a.Length > 2 ? I(a[2]) : a[0] == "take" ? 999 : PlayerState.Inventory.ActiveHotbarSlot.StackSize, a[0] == "take");
         }

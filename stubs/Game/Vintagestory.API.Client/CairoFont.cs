@@ -4,5 +4,6 @@ namespace Vintagestory.API.Client
     public class CairoFont
     {
         public static CairoFont WhiteDetailText() => new CairoFont();
+        public static CairoFont WhiteSmallText() => new CairoFont();
     }
 }

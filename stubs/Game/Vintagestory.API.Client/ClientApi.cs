@@ -29,6 +29,9 @@ namespace Vintagestory.API.Client
         void TesselateShape(CollectibleObject collObj, Shape shape, out MeshData modeldata, Vec3f meshRotationDeg = null);
         void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null);
         ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false);
+        void TesselateShape(string typeForLogging, AssetLocation name, CompositeShape compositeShape, out MeshData modeldata, ITexPositionSource texSource);
+        void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource);
+        ITexPositionSource GetTextureSource(Block block);
     }
 
     public interface IClientPlayer : IPlayer
@@ -43,11 +46,14 @@ namespace Vintagestory.API.Client
         IClientPlayer Player { get; }
         Dictionary<long, Entity> LoadedEntities { get; }
         ILoadedSound LoadSound(SoundParams param);
+        void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null);
+        new IClientGameCalendar Calendar { get; }
     }
 
     public interface IClientEventAPI : IEventAPI
     {
         event Action LevelFinalize;
+        event ActionBoolReturn ReloadShader;
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
         void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
     }
@@ -57,12 +63,16 @@ namespace Vintagestory.API.Client
         new IClientWorldAccessor World { get; }
         new IClientEventAPI Event { get; }
         new IClientNetworkAPI Network { get; }
-        IGuiAPI Gui { get; }
-        IRenderAPI Render { get; }
-        ITesselatorAPI Tesselator { get; }
-        ITextureAtlasAPI BlockTextureAtlas { get; }
         Dictionary<string, object> ObjectCache { get; }
         long InWorldEllapsedMilliseconds { get; }
+        IRenderAPI Render { get; }
+        IShaderAPI Shader { get; }
+        ITesselatorAPI Tesselator { get; }
+        ITextureAtlasAPI BlockTextureAtlas { get; }
+        IAmbientManager Ambient { get; }
+        ISettings Settings { get; }
+        IInputAPI Input { get; }
+        IGuiAPI Gui { get; }
         bool IsGamePaused { get; }
         bool IsSinglePlayer { get; }
         void ShowChatMessage(string message);

@@ -1,29 +1,40 @@
-// Plain stand-in for the game's GUI composer: records each element (and its text) under its key so the
-// host's `gui` line can print what a dialog composed.
+// Plain stand-in for the game's GUI composer: it records each element's text (title, labels, buttons,
+// slider values) in order, so the host's `gui` line can print them. Nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
     public class GuiComposer
     {
-        public string DialogName;
-        public ElementBounds Bounds;
-        public readonly List<string> Texts = new List<string>();
-        readonly Dictionary<string, GuiElement> elements = new Dictionary<string, GuiElement>();
-        public GuiComposer(string dialogName, ElementBounds bounds) { DialogName = dialogName; Bounds = bounds; }
-        GuiComposer Add(GuiElement el, string key = null) { elements[key ?? "element-" + elements.Count] = el; return this; }
-        public GuiComposer AddShadedDialogBG(ElementBounds bounds) => this;
+        public readonly string DialogName;
+        /// <summary>Each element's text, read when printed, in the order composed.</summary>
+        public readonly List<Func<string>> Texts = new List<Func<string>>();
+        public readonly List<GuiElement> Elements = new List<GuiElement>();
+        public readonly Dictionary<string, ActionConsumable> Buttons = new Dictionary<string, ActionConsumable>();
+        public GuiComposer(string dialogName) { DialogName = dialogName; }
+        public GuiComposer AddShadedDialogBG(ElementBounds bounds, bool withTitleBar = true) => this;
+        public GuiComposer AddDialogTitleBar(string text, Action onClose = null) { Texts.Add(() => "[title] " + text); return this; }
+        public GuiComposer BeginChildElements(ElementBounds bounds = null) => this;
+        public GuiComposer EndChildElements() => this;
+        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null) { Texts.Add(() => text); return this; }
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) { Elements.Add(element); Texts.Add(() => element.Text); return this; }
+        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null)
+        {
+            Texts.Add(() => "[button] " + text); Buttons[text] = onClick; return this;
+        }
+        readonly Dictionary<string, GuiElement> keyed = new Dictionary<string, GuiElement>();
+        GuiComposer Add(GuiElement el, string key) { Elements.Add(el); Texts.Add(() => (key == null ? "" : key + ": ") + el.Text); if (key != null) keyed[key] = el; return this; }
         public GuiComposer AddInset(ElementBounds bounds, int depth = 4) => this;
-        public GuiComposer AddDialogTitleBar(string text, Action onClose = null) { Texts.Add(text); return this; }
-        public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null) => Add(new GuiElementDynamicText { Text = text, Bounds = bounds }, key);
+        public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null) => Add(new GuiElementDynamicText(null, bounds) { Shown = text }, key);
         public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null) =>
-            Add(new GuiElementItemSlotGrid { Inventory = inventory, Slots = selectiveSlots, Bounds = bounds, SendPacket = sendPacket }, key);
-        public GuiComposer AddDynamicCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onDraw, string key = null) => Add(new GuiElementCustomDraw { OnDraw = onDraw, Bounds = bounds }, key);
-        public GuiComposer Compose() { foreach (var el in elements.Values) (el as GuiElementCustomDraw)?.Redraw(); return this; }
-        public GuiElement GetElement(string key) => elements.TryGetValue(key, out var el) ? el : null;
+            Add(new GuiElementItemSlotGrid(null, bounds) { Inventory = inventory, Slots = selectiveSlots, SendPacket = sendPacket }, key);
+        public GuiComposer AddDynamicCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onDraw, string key = null) => Add(new GuiElementCustomDraw(null, bounds) { OnDraw = onDraw }, key);
+        public GuiElement GetElement(string key) => keyed.TryGetValue(key, out var el) ? el : null;
         public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
-        public IEnumerable<KeyValuePair<string, GuiElement>> Elements => elements;
+        public GuiComposer Compose(bool readFromStoredValues = true) { foreach (var el in Elements) (el as GuiElementCustomDraw)?.Redraw(); return this; }
+        public IEnumerable<string> AllTexts() => Texts.Select(t => t());
     }
 }

@@ -1,25 +1,35 @@
-// Plain stand-in for the game's GUI dialogs: opening adds the dialog to the open list, closing removes it.
+// Plain stand-in for the game's dialogs: opening one lists it in the client's open dialogs, where the
+// host's `gui` line reads the texts its composer recorded.
+using System;
+
 namespace Vintagestory.API.Client
 {
-    public abstract class GuiDialog
+    public abstract class GuiDialog : IDisposable
     {
         protected ICoreClientAPI capi;
-        public GuiComposer SingleComposer { get; set; }
+        bool opened;
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
-        public bool IsOpened() => capi.Gui.OpenedGuis.Contains(this);
+        public virtual string ToggleKeyCombinationCode => null;
+        public GuiComposer SingleComposer { get; set; }
+        public bool IsOpened() => opened;
         public virtual bool TryOpen()
         {
-            if (IsOpened()) return false;
+            if (opened) return true;
             capi.Gui.OpenedGuis.Add(this);
+            opened = true;
             OnGuiOpened();
             return true;
         }
         public virtual bool TryClose()
         {
-            if (!capi.Gui.OpenedGuis.Remove(this)) return false;
+            if (!opened) return true;
+            capi.Gui.OpenedGuis.Remove(this);
+            opened = false;
             OnGuiClosed();
             return true;
         }
+        public virtual void Toggle() { if (opened) TryClose(); else TryOpen(); }
+        public virtual void Dispose() { }
         public virtual void OnGuiOpened() { }
         public virtual void OnGuiClosed() { }
         public virtual bool CaptureAllInputs() => true;

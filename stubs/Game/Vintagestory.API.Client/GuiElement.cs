@@ -1,9 +1,12 @@
-// Plain stand-in for the game's GUI elements: a bounded element with an optional text.
+// Plain stand-in for the game's GUI elements.
 namespace Vintagestory.API.Client
 {
-    public class GuiElement
+    public abstract class GuiElement
     {
+        protected ICoreClientAPI api;
         public ElementBounds Bounds;
-        public virtual string Text { get; set; }
+        protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        /// <summary>What the element shows, for the host's `gui` line.</summary>
+        public virtual string Text => "";
     }
 }

@@ -10,6 +10,8 @@ namespace Vintagestory.API.Client
     {
         public DrawDelegateWithBounds OnDraw;
         public int Redraws;
+        public GuiElementCustomDraw(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
+        public override string Text => null;
         public void Redraw()
         {
             using var surface = new ImageSurface(Format.Argb32, (int)System.Math.Max(1, Bounds.fixedWidth), (int)System.Math.Max(1, Bounds.fixedHeight));

@@ -3,6 +3,9 @@ namespace Vintagestory.API.Client
 {
     public class GuiElementDynamicText : GuiElement
     {
-        public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) => Text = text;
+        public string Shown;
+        public GuiElementDynamicText(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
+        public override string Text => Shown;
+        public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) => Shown = text;
     }
 }

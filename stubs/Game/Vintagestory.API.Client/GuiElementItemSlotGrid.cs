@@ -13,6 +13,7 @@ namespace Vintagestory.API.Client
         public Action<object> SendPacket;
         /// <summary>A click on one of its slots: moves between the player's held slot and that slot (through the dialog's packet).</summary>
         public void Click(int slotId, int quantity, bool take) => SendPacket(new SlotClickPacket { InventoryId = Inventory.InventoryID, SlotId = slotId, Quantity = quantity, Take = take });
-        public override string Text { get => string.Join(", ", Slots.Select(i => $"[{i}] {Inventory[i]}")); set { } }
+        public GuiElementItemSlotGrid(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
+        public override string Text => string.Join(", ", Slots.Select(i => $"[{i}] {Inventory[i]}"));
     }
 }

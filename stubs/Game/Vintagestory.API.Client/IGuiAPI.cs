@@ -1,4 +1,4 @@
-// Plain stand-in for the game's GUI API: the open dialogs, the icon painter and the composer factory.
+// Plain stand-in for the game's GUI API.
 using System.Collections.Generic;
 
 namespace Vintagestory.API.Client

@@ -1,5 +1,6 @@
-// Plain stand-in for the game's point lights.
+// Plain stand-in for the game's dynamic point lights.
 using Vintagestory.API.MathTools;
+
 namespace Vintagestory.API.Client
 {
     public interface IPointLight

@@ -1,21 +1,26 @@
-// Plain stand-in for the game's render API: it accepts every call and draws nothing.
+// Plain stand-in for the game's render API: it accepts the calls and draws nothing.
 using Vintagestory.API.MathTools;
+
 namespace Vintagestory.API.Client
 {
     public interface IRenderAPI
     {
-        MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
-        void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0);
+        float[] CameraMatrixOriginf { get; }
+        float[] CurrentProjectionMatrix { get; }
+        MeshRef UploadMesh(MeshData data);
+        void RenderMesh(MeshRef meshRef);
+        void GlDisableCullFace();
+        void GlEnableCullFace();
+        void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
+        IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null);
         void AddPointLight(IPointLight pointlight);
         void RemovePointLight(IPointLight pointlight);
-        IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null);
-        void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
-        void GlDisableCullFace();
+        void Reset3DProjection();
+        MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
+        void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0);
         Vec4f AmbientColor { get; }
         Vec4f FogColor { get; }
         float FogMin { get; }
         float FogDensity { get; }
-        float[] CameraMatrixOriginf { get; }
-        float[] CurrentProjectionMatrix { get; }
     }
 }

@@ -1,12 +1,12 @@
-// Plain stand-in for the game's standard shader: values are set and ignored.
-using Vintagestory.API.MathTools;
+// Plain stand-in for the game's standard block shader.
 namespace Vintagestory.API.Client
 {
-    public interface IStandardShaderProgram
+    public interface IStandardShaderProgram : IShaderProgram
     {
-        Vec4f RgbaTint { set; }
-        Vec4f RgbaAmbientIn { set; }
-        Vec4f RgbaFogIn { set; }
+        int Tex2D { set; }
+        Vintagestory.API.MathTools.Vec4f RgbaTint { set; }
+        Vintagestory.API.MathTools.Vec4f RgbaAmbientIn { set; }
+        Vintagestory.API.MathTools.Vec4f RgbaFogIn { set; }
         float FogMinIn { set; }
         float FogDensityIn { set; }
         int NormalShaded { set; }
@@ -14,6 +14,5 @@ namespace Vintagestory.API.Client
         float[] ModelMatrix { set; }
         float[] ViewMatrix { set; }
         float[] ProjectionMatrix { set; }
-        void Stop();
     }
 }

@@ -1,4 +1,4 @@
-// Plain stand-in for the game's texture lookups.
+// Plain stand-in for the game's texture position sources.
 namespace Vintagestory.API.Client
 {
     public interface ITexPositionSource

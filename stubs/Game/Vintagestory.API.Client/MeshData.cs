@@ -1,11 +1,14 @@
-// Plain stand-in for the game's mesh data; it holds no vertices.
+// Plain stand-in for the game's mesh data: keeps the vertex and index counts; nothing is drawn.
 namespace Vintagestory.API.Client
 {
     public class MeshData
     {
+        public int VerticesCount, IndicesCount;
         public int[] Flags = new int[0];
         public int FlagsCount => Flags.Length;
-        public MeshData(int capacity = 4) { }
-        public void AddMeshData(MeshData data) { }
+        public void AddMeshData(MeshData data) { VerticesCount += data.VerticesCount; IndicesCount += data.IndicesCount; }
+        public MeshData(int capacityVertices = 0, int capacityIndices = 0, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true) { }
+        public void AddVertex(float x, float y, float z, float u, float v) => VerticesCount++;
+        public void AddIndex(int index) => IndicesCount++;
     }
 }

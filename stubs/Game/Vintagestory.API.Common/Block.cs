@@ -56,6 +56,8 @@ namespace Vintagestory.API.Common
         public CompositeShape Shape;
         public AdvancedParticleProperties[] ParticleProperties;
         public bool IsReplacableBy(Block block) => Id == 0 || Replaceable >= 6000;
+        public virtual SmallBoolArray SideSolid => new SmallBoolArray(BlockMaterial == EnumBlockMaterial.Air ? 0 : SmallBoolArray.OnAllSides);
+        public virtual bool AllSidesOpaque => SideSolid.All;
         public int RenderPass;
 
         public virtual bool DoParticalSelection(IWorldAccessor world, BlockPos pos) => false;

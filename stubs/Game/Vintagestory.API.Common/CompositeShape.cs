@@ -1,9 +1,10 @@
-// Plain stand-in for the game's block shape reference.
+// Plain stand-in for the game's shape references.
 namespace Vintagestory.API.Common
 {
     public class CompositeShape
     {
         public AssetLocation Base;
+        public string[] IgnoreElements;
         public float rotateX, rotateY, rotateZ;
     }
 }

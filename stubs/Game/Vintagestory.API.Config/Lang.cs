@@ -45,6 +45,7 @@ namespace Vintagestory.API.Config
         public const float TooHotToTouchTemperature = 300;
         public const float DefaultPickingRange = 4.5f;
         public const int GeneralChatGroup = 0;
+        public static int CurrentChatGroup = 0;
         public const int HotBarInvClassName_Count = 10;
         public const string hotBarInvClassName = "hotbar";
         public const string backpackInvClassName = "backpack";

@@ -15,6 +15,7 @@ namespace Vintagestory.API.MathTools
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * t;
         public static double Lerp(double a, double b, double t) => a + (b - a) * t;
+        public static float Max(float a, float b) => Math.Max(a, b);
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static double Sqrt(double v) => Math.Sqrt(v);
         public static float Sin(float v) => (float)Math.Sin(v);
@@ -24,6 +25,7 @@ namespace Vintagestory.API.MathTools
         public static int Mod(int k, int n) => ((k %= n) < 0) ? k + n : k;
         public static float AngleRadDistance(float start, float end) => Mod(end - start + PI, TWOPI) - PI;
         public static float Smoothstep(float x) { x = Clamp(x, 0, 1); return x * x * (3 - 2 * x); }
+        public static float SmoothStep(float x) => Smoothstep(x);
         public static double Smoothstep(double x) { x = Clamp(x, 0, 1); return x * x * (3 - 2 * x); }
         public static int RoundRandom(Random rand, float v) => (int)v + (rand.NextDouble() < v - (int)v ? 1 : 0);
         public static int MurmurHash3Mod(int x, int y, int z, int mod) => Mod(HashCode.Combine(x, y, z), mod);

@@ -48,6 +48,7 @@ namespace Vintagestory.Common
         public ITreeAttribute Config => config;
         public int SeaLevel => Universe.SeaLevel;
         public int DefaultSpawnPosition_Y => Universe.SeaLevel + 1;
+        public EntityPos DefaultSpawnPosition => new EntityPos(0, DefaultSpawnPosition_Y, 0);
 
         public void AddBlock(Block b) { b.Id = BlockList.Count; BlockList.Add(b); BlocksByCode[b.Code] = b; }
         public void AddItem(Item i) { i.Id = ItemList.Count + 1; ItemList.Add(i); ItemsByCode[i.Code] = i; }
@@ -65,6 +66,7 @@ namespace Vintagestory.Common
         public Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null) =>
             GetEntitiesAround(position, horRange, vertRange, matches).OrderBy(e => e.Pos.XYZ.SquareDistanceTo(position)).FirstOrDefault();
         public IPlayer NearestPlayer(double x, double y, double z) => Players.OrderBy(p => p.Entity?.Pos.XYZ.SquareDistanceTo(new Vec3d(x, y, z)) ?? double.MaxValue).FirstOrDefault();
+        public Entity SpawnItemEntity(ItemStack itemstack, BlockPos pos, Vec3d velocity = null) => SpawnItemEntity(itemstack, pos.ToVec3d_Center(), velocity);
         public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
         {
             if (itemstack == null) return null;
