@@ -16,6 +16,40 @@ namespace Tests
             "hold firewood 4", "gui put 0", "hold waterportion 400", "gui put 1", "hold torch-basic-lit-up", "use 4", "wait 110", "info",
             "offhand " + offhand, "hold nothing", "gui take 2", "wait 1", "inv");
 
+        static string Jar(TestHost h) => h.Run("tp 1.5 1 2.5", "place canningbench-north 1 0 1", "look 1 0 1", "use", "wait 0.1",
+            "hold jar-glass-empty 1", "gui put 0", "hold redmeat-raw 4", "gui put 1", "use 2.5", "hold nothing", "gui take 5",
+            "place groundstorage 2 0 2", "look 2 0 2", "use", "hold jarlid-wood 2", "sneak on", "use", "sneak off", "hold nothing", "use", "inv",
+            "place canningpot 4 0 1", "look 4 0 1", "use", "wait 0.1", "gui put 2", "hold firewood 4", "gui put 0", "hold waterportion 400", "gui put 1",
+            "hold torch-basic-lit-up", "use 4", "wait 110", "offhand canningtongs", "hold nothing", "gui take 2", "wait 420", "inv");
+
+        [Fact]
+        public void CanningPotPreservesSealedJars()
+        {
+            var h = new TestHost("003");
+            var o = Jar(h);
+            Assert.Contains("hotbar 0*: 1x gardario:jar-glass-woodsealed", o);
+            Assert.Contains("hotbar 0*: 1x gardario:jar-glass-woodpreserved", o);
+            Assert.DoesNotContain("[Host Error]", h.All);
+        }
+
+        [Fact]
+        public void PreservedJarIsWaxedOpenedServedIntoABowlAndEaten()
+        {
+            var h = new TestHost("003");
+            Jar(h);
+            var o = h.Run("place groundstorage 2 0 4", "look 2 0 4", "use", "hold beeswax 2", "use", "hold nothing", "sneak on", "use", "sneak off");
+            Assert.Contains("Jar Is Still Too Hot To Open", o);
+            o = h.Run("wait 1600", "sneak on", "use", "sneak off", "inv", "hold bowl-fired 1", "use", "inv", "hold nothing", "use", "inv");
+            Assert.Contains("hotbar 0*: 1x gardario:jarlid-wood", o);
+            Assert.Contains("hotbar 0*: 1x game:bowl-meal", o);
+            Assert.Contains("hotbar 0*: 1x gardario:jar-glass-opened", o);
+            var jar = h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack;
+            Assert.Equal(3f, jar.Attributes.GetFloat("quantityServings"));
+            h.Run("look 0 5 0", "use 2.5");
+            Assert.Equal(2f, h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack.Attributes.GetFloat("quantityServings"));
+            Assert.DoesNotContain("[Host Error]", h.All);
+        }
+
         [Fact]
         public void CanningBenchOpensGuiAndPacksACan()
         {

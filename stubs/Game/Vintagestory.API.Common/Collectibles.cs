@@ -252,8 +252,9 @@ namespace Vintagestory.API.Common
         public bool Satisfies(ItemStack other) => other != null && other.Collectible == Collectible;
         public bool ResolveBlockOrItem(IWorldAccessor world)
         {
-            if (Collectible != null) return true;
-            Collectible = Class == EnumItemClass.Block ? world.GetBlock(Id) : world.GetItem(Id);
+            // Resolved against the given world, so a stack mirrored to the client holds the client's collectible.
+            var c = world == null ? null : Class == EnumItemClass.Block ? world.GetBlock(Id) : (CollectibleObject)world.GetItem(Id);
+            if (c != null) Collectible = c;
             return Collectible != null;
         }
         public override string ToString() => $"{StackSize}x {Collectible?.Code}";

@@ -12,6 +12,9 @@ namespace Vintagestory.GameContent
             api.RegisterItemClass("ItemMetalPlate", typeof(ItemMetalPlate));
             api.RegisterBlockClass("BlockLiquidContainerBase", typeof(BlockLiquidContainerBase));
             api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
+            api.RegisterBlockClass("BlockGroundStorage", typeof(BlockGroundStorage));
+            api.RegisterBlockEntityClass("GroundStorage", typeof(BlockEntityGroundStorage));
+            api.RegisterBlockClass("BlockMeal", typeof(BlockMeal));
         }
     }
 }
