@@ -1,6 +1,4 @@
 // Plain stand-in for the game's render API: it accepts the calls and draws nothing.
-using Vintagestory.API.MathTools;
-
 namespace Vintagestory.API.Client
 {
     public interface IRenderAPI
@@ -12,14 +10,14 @@ namespace Vintagestory.API.Client
         void GlDisableCullFace();
         void GlEnableCullFace();
         void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
-        IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null);
+        IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ);
         void AddPointLight(IPointLight pointlight);
         void RemovePointLight(IPointLight pointlight);
         void Reset3DProjection();
         MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
         void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0);
-        Vec4f AmbientColor { get; }
-        Vec4f FogColor { get; }
+        Vintagestory.API.MathTools.Vec4f AmbientColor { get; }
+        Vintagestory.API.MathTools.Vec4f FogColor { get; }
         float FogMin { get; }
         float FogDensity { get; }
     }

@@ -1,4 +1,4 @@
-// Plain stand-in for the game's loaded sounds: they remember whether they play; nothing is heard.
+// Plain stand-in for the game's loaded sounds.
 using System;
 
 namespace Vintagestory.API.Common
@@ -6,7 +6,6 @@ namespace Vintagestory.API.Common
     public interface ILoadedSound : IDisposable
     {
         bool IsPlaying { get; }
-        SoundParams Params { get; }
         void Start();
         void Stop();
         void SetVolume(float val);

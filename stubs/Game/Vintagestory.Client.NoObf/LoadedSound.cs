@@ -1,4 +1,4 @@
-// Plain stand-in for the game's loaded sounds: they know whether they play; nothing is heard.
+// Plain stand-in for the game's loaded sounds: nothing is heard.
 using System;
 using Vintagestory.API.Common;
 
@@ -6,8 +6,6 @@ namespace Vintagestory.Client.NoObf
 {
     public class LoadedSound : ILoadedSound
     {
-        public LoadedSound(SoundParams p) { Params = p; }
-        public SoundParams Params { get; }
         public bool IsPlaying { get; private set; }
         public void Start() => IsPlaying = true;
         public void Stop() => IsPlaying = false;
