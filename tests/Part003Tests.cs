@@ -94,6 +94,26 @@ namespace Tests
         }
 
         [Fact]
+        public void PreservedCanShowsItsMealAndItsContentsPerishSlowly()
+        {
+            var h = new TestHost("003");
+            Bench(h); Press(h, true); Cook(h, "canningtongs");
+            var o = h.Run("wait 1200", "tooltip");
+            Assert.Contains("4 servings of Meaty stew", o);
+            Assert.Contains("Sealed.", o);
+            Assert.Contains("Canned on", o);
+            var slot = h.Session.PlayerState.Inventory.ActiveHotbarSlot;
+            double before = h.Session.Universe.Calendar.TotalHours;
+            slot.Itemstack.Collectible.UpdateAndGetTransitionStates(h.Session.Sapi.World, slot);
+            h.Run("wait 2400");
+            slot.Itemstack.Collectible.UpdateAndGetTransitionStates(h.Session.Sapi.World, slot);
+            var meat = slot.Itemstack.Attributes.GetTreeAttribute("contents").GetItemstack("0");
+            var done = ((Vintagestory.API.Datastructures.FloatArrayAttribute)meat.Attributes.GetTreeAttribute("transitionstate")["transitionedHours"]).value[0];
+            // 20 game hours pass; contents in a sealed can age at 1/25 of that (config preservedMultiplier).
+            Assert.InRange(done, 0.01f, (float)(h.Session.Universe.Calendar.TotalHours - before) / 10);
+        }
+
+        [Fact]
         public void HotCanWithoutTongsIsDropped()
         {
             var h = new TestHost("003");
