@@ -1,3 +1,4 @@
+using Vintagestory.API.Common;
 using Xunit;
 
 namespace Tests
@@ -111,6 +112,43 @@ namespace Tests
             var done = ((Vintagestory.API.Datastructures.FloatArrayAttribute)meat.Attributes.GetTreeAttribute("transitionstate")["transitionedHours"]).value[0];
             // 20 game hours pass; contents in a sealed can age at 1/25 of that (config preservedMultiplier).
             Assert.InRange(done, 0.01f, (float)(h.Session.Universe.Calendar.TotalHours - before) / 10);
+        }
+
+        [Fact]
+        public void ThrownEmptyCanLandsAndDropsTheCan()
+        {
+            var h = new TestHost("003");
+            var world = h.Session.Sapi.server;
+            h.Run("place groundstorage 0 0 0");
+            var can = new GardaRio.Entities.EntityThrownEmptyCan { ProjectileStack = new ItemStack(world.GetItem(new AssetLocation("gardario:can-empty"))) };
+            can.Code = new AssetLocation("gardario:thrownemptycan");
+            can.Pos.SetPos(0.5, 3, 0.5);
+            can.Pos.Motion.Set(0.01, 0, 0);
+            world.SpawnEntity(can);
+            h.Run("wait 3");
+            Assert.DoesNotContain("Exception", h.All);
+            Assert.True(can.Stuck);
+            Assert.False(can.Alive);
+            Assert.Contains(world.Entities.Values, e => e is EntityItem item && item.Itemstack?.Collectible.Code.Path == "can-empty");
+        }
+
+        [Fact]
+        public void ConfigValuesAreClampedAndApplied()
+        {
+            var h = new TestHost("003");
+            Assert.Equal(4, GardaRio.Config.ModSystemCannedGoodsConfig.ServingsPerCan);
+            var root = System.IO.Path.Combine(h.DataPath, "assets");
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, "gardario", "config"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(root, "gardario", "config", "modconfig.json"), "{ \"servingsPerCan\": 9, \"preservedMultiplier\": 0, \"hotJarShatterChancePercent\": 150 }");
+            var assets = (AssetManager)h.Session.Sapi.Assets;
+            assets.Roots.Add(root);
+            assets.Scan();
+            h.Session.Sapi.ModLoader.GetModSystem<GardaRio.Config.ModSystemCannedGoodsConfig>().AssetsLoaded(h.Session.Sapi);
+            Assert.Equal(6, GardaRio.Config.ModSystemCannedGoodsConfig.ServingsPerCan);
+            Assert.Equal(1f, GardaRio.Config.ModSystemCannedGoodsConfig.PreservedMultiplier);
+            Assert.Equal(1f, GardaRio.Config.ModSystemCannedGoodsConfig.HotJarShatterChance);
+            h.Session.Shutdown();
+            Assert.Equal(4, GardaRio.Config.ModSystemCannedGoodsConfig.ServingsPerCan);
         }
 
         [Fact]
