@@ -23,7 +23,7 @@ namespace Vintagestory.API.Client
         IBlockAccessor BlockAccess { get; }
         int Spawn(IParticlePropertiesProvider particleProperties);
     }
-    public interface ITerrainMeshPool { }
+    public interface ITerrainMeshPool { void AddMeshData(MeshData data, int lodLevel = 1); }
     public interface ITesselatorAPI
     {
         void TesselateShape(CollectibleObject collObj, Shape shape, out MeshData modeldata, Vec3f meshRotationDeg = null);
@@ -32,6 +32,8 @@ namespace Vintagestory.API.Client
         void TesselateShape(string typeForLogging, AssetLocation name, CompositeShape compositeShape, out MeshData modeldata, ITexPositionSource texSource);
         void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource);
         ITexPositionSource GetTextureSource(Block block);
+        void TesselateBlock(Block block, out MeshData modeldata);
+        void TesselateItem(Item item, out MeshData modeldata, ITexPositionSource texSource);
     }
 
     public interface IClientPlayer : IPlayer

@@ -1,9 +1,11 @@
-// Plain stand-in for the game's texture position sources.
+// Plain stand-in for the game's texture sources used when tesselating.
+using Vintagestory.API.MathTools;
+
 namespace Vintagestory.API.Client
 {
     public interface ITexPositionSource
     {
-        Vintagestory.API.MathTools.Size2i AtlasSize { get; }
+        Size2i AtlasSize { get; }
         TextureAtlasPosition this[string textureCode] { get; }
     }
 }

@@ -1,7 +1,5 @@
-// Plain stand-in for the game's atlas positions.
+// Plain stand-in for the game's texture atlas positions.
 namespace Vintagestory.API.Client
 {
-    public class TextureAtlasPosition
-    {
-    }
+    public class TextureAtlasPosition { }
 }

@@ -18,6 +18,7 @@ namespace Vintagestory.API.MathTools
         public BlockPos Set(int x, int y, int z) { X = x; Y = y; Z = z; return this; }
         public BlockPos Set(BlockPos p) { X = p.X; Y = p.Y; Z = p.Z; return this; }
         public BlockPos Add(int dx, int dy, int dz) { X += dx; Y += dy; Z += dz; return this; }
+        public BlockPos Add(BlockPos p) => Add(p.X, p.Y, p.Z);
         public BlockPos AddCopy(int dx, int dy, int dz) => new BlockPos(X + dx, Y + dy, Z + dz, dimension);
         public BlockPos AddCopy(BlockFacing f) => AddCopy(f.Normali.X, f.Normali.Y, f.Normali.Z);
         public BlockPos Offset(BlockFacing f) => Add(f.Normali.X, f.Normali.Y, f.Normali.Z);

@@ -71,6 +71,8 @@ namespace Vintagestory.Common
     {
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
         public float PickingRange { get; set; } = Vintagestory.API.Config.GlobalConstants.DefaultPickingRange;
+        /// <summary>Set by the host: the player's entity controls.</summary>
+        public EntityControls EntityControls { get; set; } = new EntityControls();
         public string PlayerUID { get; set; }
     }
 

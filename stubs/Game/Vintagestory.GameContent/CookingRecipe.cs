@@ -13,6 +13,7 @@ namespace Vintagestory.GameContent
         public AssetLocation Code;
         public CookingRecipeIngredient[] Ingredients;
         public TransitionableProperties PerishableProps;
+        public JsonItemStack CooksInto;
         public bool Matches(ItemStack[] inputStacks, ref int quantityServings)
         {
             var inputs = inputStacks.Where(s => s != null).ToList();
