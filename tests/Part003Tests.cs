@@ -52,6 +52,26 @@ namespace Tests
         }
 
         [Fact]
+        public void OpenedJarRotsAndAHotJarShattersInWater()
+        {
+            var h = new TestHost("003");
+            Jar(h);
+            var world = h.Session.Sapi.server;
+            var slot = h.Session.PlayerState.Inventory.ActiveHotbarSlot;
+            var hot = slot.Itemstack.Clone();
+            hot.Collectible.SetTemperature(world, hot, 500);
+            var floating = new EntityItem { Itemstack = hot, Swimming = true, World = world };
+            hot.Collectible.OnGroundIdle(floating);
+            Assert.False(floating.Alive);
+            h.Run("place groundstorage 2 0 4", "look 2 0 4", "use", "wait 1600", "sneak on", "use", "sneak off", "hold nothing", "use");
+            Assert.Equal("jar-glass-opened", slot.Itemstack.Collectible.Code.Path);
+            h.Session.Universe.Calendar.Add(200);
+            slot.Itemstack.Collectible.UpdateAndGetTransitionStates(world, slot);
+            Assert.True(slot.Itemstack.Attributes.GetBool("rotted"));
+            Assert.Equal("rot", slot.Itemstack.Attributes.GetTreeAttribute("contents").GetItemstack("0").Collectible.Code.Path);
+        }
+
+        [Fact]
         public void CanningBenchOpensGuiAndPacksACan()
         {
             var h = new TestHost("003");
@@ -86,6 +106,8 @@ namespace Tests
             var o = Cook(h, "canningtongs");
             Assert.Contains("Fuel: Burning", o);
             Assert.Contains("hotbar 0*: 1x gardario:can-preserved-redmeat", o);
+            // The canning tongs held the hot can and lost one use.
+            Assert.Equal(399, h.Session.PlayerState.Inventory.OffhandHotbarSlot.Itemstack.Attributes.GetInt("durability"));
             o = h.Run("wait 420", "offhand canopener", "look 0 5 0", "sneak on", "use 3", "sneak off", "inv", "use 2.5");
             Assert.Contains("hotbar 0*: 1x gardario:can-opened-redmeat", o);
             var slot = h.Session.PlayerState.Inventory.ActiveHotbarSlot;
