@@ -80,6 +80,9 @@ namespace Tests
             Assert.Contains("GuiDialogCanningBench (gardario:canningbench-1, 0, 1)", o);
             Assert.Contains("Will make 4 servings of meaty stew", o);
             Assert.Contains("hotbar 0*: 1x gardario:can-filled-redmeat", o);
+            // While packing, the dialog redrew its progress bar through the element's "Redraw" found by name.
+            var bar = (Vintagestory.API.Client.GuiElementCustomDraw)h.Session.Capi.Gui.OpenedGuis[0].SingleComposer.GetElement("canningProgressBar");
+            Assert.True(bar.Redraws > 5);
         }
 
         [Fact]
