@@ -1,4 +1,5 @@
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 using Xunit;
 
 namespace Tests
@@ -174,6 +175,23 @@ namespace Tests
             Assert.Equal(1f, GardaRio.Config.ModSystemCannedGoodsConfig.HotJarShatterChance);
             h.Session.Shutdown();
             Assert.Equal(4, GardaRio.Config.ModSystemCannedGoodsConfig.ServingsPerCan);
+        }
+
+        [Fact]
+        public void PlacedPreservedCanKeepsItsStackAndGivesItBackWhenBroken()
+        {
+            var h = new TestHost("003");
+            Bench(h); Press(h, true); Cook(h, "canningtongs");
+            var world = h.Session.Sapi.server;
+            var stack = h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack;
+            string failure = null;
+            Assert.True(stack.Block.TryPlaceBlock(world, h.Session.ServerPlayer, stack, new BlockSelection(new BlockPos(7, 0, 1), BlockFacing.UP, stack.Block), ref failure));
+            h.Run("wait 0.1");
+            var mirrored = (GardaRio.BlockEntities.BlockEntityPreservedCan)h.Session.Capi.client.Accessor.GetBlockEntity(new BlockPos(7, 0, 1));
+            Assert.Equal("Meaty stew", mirrored.CanStack.Attributes.GetString("mealName"));
+            h.Run("look 7 0 1", "break");
+            Assert.Contains(world.Entities.Values, e => e is EntityItem item && item.Itemstack.Collectible.Code.Path == "can-preserved-redmeat"
+                && item.Itemstack.Attributes.GetFloat("quantityServings") == 4 && item.Itemstack.Attributes.GetTreeAttribute("contents") != null);
         }
 
         [Fact]
