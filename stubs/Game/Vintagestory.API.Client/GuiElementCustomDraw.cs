@@ -4,8 +4,6 @@ using Cairo;
 
 namespace Vintagestory.API.Client
 {
-    public delegate void DrawDelegateWithBounds(Context ctx, ImageSurface surface, ElementBounds currentBounds);
-
     public class GuiElementCustomDraw : GuiElement
     {
         public DrawDelegateWithBounds OnDraw;

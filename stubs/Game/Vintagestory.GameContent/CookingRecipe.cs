@@ -31,23 +31,4 @@ namespace Vintagestory.GameContent
         public CookingRecipeIngredient GetIngrendientFor(ItemStack stack) => Ingredients.FirstOrDefault(i => i.Matches(stack));
         public string GetOutputName(IWorldAccessor worldForResolve, ItemStack[] inputStacks) => Lang.Get("mealrecipe-name-" + Code?.Path);
     }
-
-    public class CookingRecipeIngredient
-    {
-        public string Code;
-        public int MinQuantity, MaxQuantity;
-        public float PortionSizeLitres;
-        public CookingRecipeStack[] ValidStacks;
-        public CookingRecipeStack GetMatchingStack(ItemStack inputStack) =>
-            inputStack == null ? null : ValidStacks.FirstOrDefault(v => inputStack.Collectible.WildCardMatch(v.Code.ToString()));
-        public bool Matches(ItemStack inputStack) => GetMatchingStack(inputStack) != null;
-    }
-
-    public class CookingRecipeStack
-    {
-        public EnumItemClass Type;
-        public AssetLocation Code;
-        public int StackSize = 1;
-        public JsonItemStack CookedStack;
-    }
 }
