@@ -55,6 +55,9 @@ namespace ModsHost
                 case "key": Key(a[0]); return true;
                 case "gui": if (a.Length > 0) GuiSlot(a); else Gui(); return true;
                 case "rain": Rain(F(a[0])); return true;
+                case "climate": SetClimate(a); return true;
+                case "wear": Wear(a[0], a.Length > 1 ? F(a[1]) : 1); return true;
+                case "watched": Out(a[0] + ": " + (ServerPlayer.Entity.WatchedAttributes[a[0]]?.ToString() ?? "(none)")); return true;
                 default: return false;
             }
         }

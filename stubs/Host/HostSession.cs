@@ -54,7 +54,8 @@ namespace ModsHost
             assets.Roots.Add(Path.Combine(repoRoot, "stubs", "Host", "assets"));
 
             var mods = new List<(Mod mod, Assembly asm)> { (new Mod { Info = new ModInfo { ModID = "game", Name = "Stand-in game", Version = "1.0" } }, typeof(Vintagestory.GameContent.GameContentStandIn).Assembly) };
-            foreach (var dir in Directory.GetDirectories(repoRoot, "0*_*").OrderBy(d => d))
+            // Parts, then outside mods that stand in stubs/ with a modinfo (e.g. stubs/StatusHud, named "StatusHud").
+            foreach (var dir in Directory.GetDirectories(repoRoot, "0*_*").OrderBy(d => d).Concat(Directory.GetDirectories(Path.Combine(repoRoot, "stubs"))))
             {
                 var csproj = Directory.GetFiles(dir, "*.csproj").FirstOrDefault();
                 var infoFile = Path.Combine(dir, "modinfo.json");

@@ -1,6 +1,7 @@
 // Plain stand-in for the game's dialogs: opening one lists it in the client's open dialogs, where the
-// host's `gui` line reads the texts its composer recorded.
+// host's `gui` line reads the texts its composers recorded.
 using System;
+using System.Collections.Generic;
 
 namespace Vintagestory.API.Client
 {
@@ -11,27 +12,29 @@ namespace Vintagestory.API.Client
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
         public virtual string ToggleKeyCombinationCode => null;
         public GuiComposer SingleComposer { get; set; }
+        /// <summary>Further composers by name, beside the single one.</summary>
+        public readonly Dictionary<string, GuiComposer> Composers = new Dictionary<string, GuiComposer>();
+        public event Action OnOpened;
+        public event Action OnClosed;
         public bool IsOpened() => opened;
         public virtual bool TryOpen()
         {
-            if (opened) return true;
-            capi.Gui.OpenedGuis.Add(this);
+            if (!opened) capi.Gui.OpenedGuis.Add(this);
+            bool wasOpened = opened;
             opened = true;
-            OnGuiOpened();
+            if (!wasOpened) { OnGuiOpened(); OnOpened?.Invoke(); }
             return true;
         }
         public virtual bool TryClose()
         {
-            if (!opened) return true;
             capi.Gui.OpenedGuis.Remove(this);
-            opened = false;
-            OnGuiClosed();
+            if (opened) { opened = false; OnGuiClosed(); OnClosed?.Invoke(); }
             return true;
         }
         public virtual void Toggle() { if (opened) TryClose(); else TryOpen(); }
-        public virtual void Dispose() { }
         public virtual void OnGuiOpened() { }
         public virtual void OnGuiClosed() { }
+        public virtual void Dispose() { }
         public virtual bool CaptureAllInputs() => true;
     }
 }

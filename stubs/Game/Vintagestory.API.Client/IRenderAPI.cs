@@ -21,5 +21,7 @@ namespace Vintagestory.API.Client
         Vintagestory.API.MathTools.Vec4f FogColor { get; }
         float FogMin { get; }
         float FogDensity { get; }
+        PerceptionEffects PerceptionEffects { get; }
+        DefaultShaderUniforms ShaderUniforms { get; }
     }
 }
