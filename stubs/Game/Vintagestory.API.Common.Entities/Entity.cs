@@ -6,9 +6,13 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
-namespace Vintagestory.API.Common.Entities
+namespace Vintagestory.API.Common
 {
     public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
+}
+
+namespace Vintagestory.API.Common.Entities
+{
     public enum EnumEntityState { Active, Inactive, Despawned }
 
     public class EntityPos
@@ -73,6 +77,7 @@ namespace Vintagestory.API.Common.Entities
         public EntityPos ServerPos => Pos;
         public EntityPos SidedPos => Pos;
         public Vec3d LocalEyePos = new Vec3d(0, 1.6, 0);
+        public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public SyncedTreeAttribute WatchedAttributes = new SyncedTreeAttribute();
         public ITreeAttribute Attributes = new TreeAttribute();
         public EntityStats Stats = new EntityStats();

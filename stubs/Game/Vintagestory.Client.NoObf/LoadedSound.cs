@@ -6,9 +6,11 @@ namespace Vintagestory.Client.NoObf
 {
     public class LoadedSound : ILoadedSound
     {
-        public void Start() { }
-        public void Stop() { }
-        public void FadeOut(float seconds, Action<ILoadedSound> onFadedOut) => onFadedOut?.Invoke(this);
-        public void Dispose() { }
+        public bool IsPlaying { get; private set; }
+        public void Start() => IsPlaying = true;
+        public void Stop() => IsPlaying = false;
+        public void SetVolume(float val) { }
+        public void FadeOut(float seconds, Action<ILoadedSound> onFadedOut) { IsPlaying = false; onFadedOut?.Invoke(this); }
+        public void Dispose() => IsPlaying = false;
     }
 }

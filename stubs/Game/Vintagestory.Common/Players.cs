@@ -53,6 +53,10 @@ namespace Vintagestory.Common
             }
             return itemstack.StackSize <= 0;
         }
+        /// <summary>Inventories the player has open (the server accepts slot moves only into these).</summary>
+        public readonly Dictionary<string, IInventory> OpenedInventories = new Dictionary<string, IInventory>();
+        public object OpenInventory(IInventory inventory) => OpenedInventories[inventory.InventoryID] = inventory;
+        public object CloseInventoryAndSync(IInventory inventory) => OpenedInventories.Remove(inventory.InventoryID);
         public bool DropItem(ItemSlot slot, bool fullStack = false)
         {
             if (slot?.Empty != false) return false;
@@ -66,6 +70,7 @@ namespace Vintagestory.Common
     public class WorldPlayerData : IWorldPlayerData
     {
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
+        public float PickingRange { get; set; } = Vintagestory.API.Config.GlobalConstants.DefaultPickingRange;
         /// <summary>Set by the host: the player's entity controls.</summary>
         public EntityControls EntityControls { get; set; } = new EntityControls();
         public string PlayerUID { get; set; }
