@@ -11,8 +11,9 @@ namespace Vintagestory.API.Common
         public Vec3f MinVelocity = new Vec3f(), AddVelocity = new Vec3f();
         public EnumParticleModel ParticleModel;
         public EvolvingNatFloat SizeEvolve, OpacityEvolve;
-        public bool RandomVelocityChange, SelfPropelled, WindAffected;
+        public bool RandomVelocityChange, SelfPropelled, WindAffected, WithTerrainCollision = true;
         public float WindAffectednes;
+        public int VertexFlags;
         public SimpleParticleProperties() { }
         public SimpleParticleProperties(float minQuantity, float maxQuantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength = 1, float gravityEffect = 1, float minSize = 1, float maxSize = 1, EnumParticleModel model = EnumParticleModel.Cube)
         {
