@@ -18,7 +18,6 @@ namespace Vintagestory.API.Common
         public AssetLocation(string domain, string path) { Domain = domain ?? GameDomain; Path = path; }
         public static AssetLocation Create(string code, string defaultDomain = GameDomain) =>
             code.Contains(':') ? new AssetLocation(code) : new AssetLocation(defaultDomain, code);
-        public string ToShortString() => Domain == GameDomain ? Path : ToString();
         public AssetLocation CopyWithPathPrefixAndAppendixOnce(string prefix, string appendix) =>
             new AssetLocation(Domain, (Path.StartsWith(prefix) ? "" : prefix) + Path + (Path.EndsWith(appendix) ? "" : appendix));
         public string FirstCodePart() => Path?.Split('-')[0];
