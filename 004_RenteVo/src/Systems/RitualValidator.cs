@@ -66,7 +66,7 @@ public static class RitualValidator
             // both reasons.
             if (!region.LoadedComponents.TryGetValue(comp.ItemCode, out int present))
             {
-                failures.Add(new ValidationFailure(FailureReason.RitualComponentMissing,
+                failures.Add(new ValidationFailure(FailureReason.MissingComponent,
                     new Dictionary<string, string>
                     {
                         ["itemCode"] = comp.ItemCode,
@@ -75,7 +75,7 @@ public static class RitualValidator
             }
             else if (present < comp.MinQuantity)
             {
-                failures.Add(new ValidationFailure(FailureReason.RitualComponentInsufficient,
+                failures.Add(new ValidationFailure(FailureReason.InsufficientQuantity,
                     new Dictionary<string, string>
                     {
                         ["itemCode"] = comp.ItemCode,
@@ -115,7 +115,7 @@ public static class RitualValidator
         }
 
         // SkipTimeOfDay suppresses only this check. Moon phase and temperature still apply.
-        if (!options.SkipTimeOfDay && def.Site.RequiredTimeOfDay != TimeOfDayBucket.Any
+        if (!options.SkipTimeOfDay && def.Site.RequiredTimeOfDay != TimeOfDay.Any
             && def.Site.RequiredTimeOfDay != site.TimeOfDay)
         {
             failures.Add(new ValidationFailure(FailureReason.WrongTimeOfDay,
@@ -130,7 +130,7 @@ public static class RitualValidator
         // temperature fails one of the two checks.
         if (def.Site.MinTemperatureC is { } minTemp && site.TemperatureC < minTemp)
         {
-            failures.Add(new ValidationFailure(FailureReason.TemperatureTooLow,
+            failures.Add(new ValidationFailure(FailureReason.TooCold,
                 new Dictionary<string, string>
                 {
                     ["actual"]   = site.TemperatureC.ToString("F1"),
@@ -140,7 +140,7 @@ public static class RitualValidator
 
         if (def.Site.MaxTemperatureC is { } maxTemp && site.TemperatureC > maxTemp)
         {
-            failures.Add(new ValidationFailure(FailureReason.TemperatureTooHigh,
+            failures.Add(new ValidationFailure(FailureReason.TooHot,
                 new Dictionary<string, string>
                 {
                     ["actual"]   = site.TemperatureC.ToString("F1"),

@@ -78,6 +78,7 @@ namespace Vintagestory.API.Common
         ILogger Logger { get; }
         IBlockAccessor BlockAccessor { get; }
         IBulkBlockAccessor BulkBlockAccessor { get; }
+        IBulkBlockAccessor GetBlockAccessorBulkUpdate(bool synchronize, bool relight, bool debug = false);
         IClassRegistryAPI ClassRegistry { get; }
         IGameCalendar Calendar { get; }
         Random Rand { get; }

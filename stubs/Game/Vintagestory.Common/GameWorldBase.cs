@@ -36,6 +36,7 @@ namespace Vintagestory.Common
         public ILogger Logger => Api.Logger;
         public IBlockAccessor BlockAccessor => Accessor;
         public IBulkBlockAccessor BulkBlockAccessor => Accessor;
+        public IBulkBlockAccessor GetBlockAccessorBulkUpdate(bool synchronize, bool relight, bool debug = false) => Accessor;
         public IClassRegistryAPI ClassRegistry => Universe.ClassRegistry;
         public IGameCalendar Calendar => Universe.Calendar;
         public Random Rand => Universe.Rand;
