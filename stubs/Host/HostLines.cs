@@ -174,6 +174,7 @@ namespace ModsHost
             var sel = SelFor(Sapi.server);
             if (sel == null || sel.Block.Id == 0) { Out("Nothing to break"); return; }
             sel.Block.OnBlockBroken(Sapi.server, sel.Position, ServerPlayer);
+            ((ServerEventManager)Sapi.server.Events).TriggerDidBreakBlock(ServerPlayer, sel.Block.Id, sel);
             Out($"Broke {sel.Block.Code} at {sel.Position}");
             PlayerState.BlockSelection = null;
         }

@@ -40,6 +40,8 @@ namespace Vintagestory.API.Common
     {
         EnumGameMode CurrentGameMode { get; set; }
         string PlayerUID { get; }
+        byte[] GetModdata(string key);
+        void SetModdata(string key, byte[] data);
     }
 
     public interface IGameCalendar

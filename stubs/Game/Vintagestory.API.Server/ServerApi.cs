@@ -10,6 +10,7 @@ namespace Vintagestory.API.Server
     public enum EnumChatType { CommandSuccess, CommandError, Notification, OwnMessage, OthersMessage, AllGroups, GroupInvite, JoinLeave }
 
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
+    public delegate void BlockBreakDelegate(IServerPlayer byPlayer, int oldblockId, BlockSelection blockSel);
 
     public interface IServerPlayer : IPlayer
     {
@@ -41,6 +42,7 @@ namespace Vintagestory.API.Server
         event Action SaveGameLoaded;
         event Action SaveGameCreated;
         event Action GameWorldSave;
+        event BlockBreakDelegate DidBreakBlock;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
         void Timer(Action handler, double interval);
     }
@@ -63,6 +65,8 @@ namespace Vintagestory.API.Server
         int MapSizeY { get; }
         int MapSizeZ { get; }
         int Seed { get; }
+        int RegionSize { get; }
+        IMapRegion GetMapRegion(int regionX, int regionZ);
     }
 
     public interface IServerAPI

@@ -67,6 +67,9 @@ namespace Vintagestory.Common
     {
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
         public string PlayerUID { get; set; }
+        public readonly System.Collections.Generic.Dictionary<string, byte[]> Moddata = new System.Collections.Generic.Dictionary<string, byte[]>();
+        public byte[] GetModdata(string key) => Moddata.TryGetValue(key, out var d) ? d : null;
+        public void SetModdata(string key, byte[] data) => Moddata[key] = data;
     }
 
     /// <summary>What the two sides' views of the one player share.</summary>

@@ -13,6 +13,8 @@ namespace Vintagestory.Server
     {
         public event PlayerDelegate PlayerCreate, PlayerJoin, PlayerNowPlaying, PlayerLeave, PlayerDisconnect;
         public event Action SaveGameLoaded, SaveGameCreated, GameWorldSave;
+        public event BlockBreakDelegate DidBreakBlock;
+        public void TriggerDidBreakBlock(IServerPlayer p, int oldBlockId, BlockSelection sel) => DidBreakBlock?.Invoke(p, oldBlockId, sel);
         readonly List<(EnumServerRunPhase phase, Action handler)> runPhaseHandlers = new();
         public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler) => runPhaseHandlers.Add((runPhase, handler));
         public void Timer(Action handler, double interval) => RegisterGameTickListener(dt => handler(), (int)(interval * 1000));
@@ -48,6 +50,9 @@ namespace Vintagestory.Server
         public int MapSizeY => Accessor.MapSizeY;
         public int MapSizeZ => Accessor.MapSizeZ;
         public int Seed => SaveGame.Seed;
+        public int RegionSize => 512;
+        public readonly Dictionary<(int, int), MapRegion> MapRegions = new();
+        public IMapRegion GetMapRegion(int regionX, int regionZ) => MapRegions.TryGetValue((regionX, regionZ), out var r) ? r : null;
         public IServerPlayer[] Players_ => Players.Cast<IServerPlayer>().ToArray();
         IServerPlayer[] IServerAPI.Players => Players_;
         public void LogNotification(string message, params object[] args) => Logger.Notification(message, args);
