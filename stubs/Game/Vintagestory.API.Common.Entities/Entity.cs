@@ -109,6 +109,7 @@ namespace Vintagestory.API.Common.Entities
         {
             Alive = false;
             foreach (var b in Behaviors) b.OnEntityDeath(damageSourceForDeath);
+            if (World?.Api?.Event is Vintagestory.Server.ServerEventManager sev) sev.TriggerEntityDeath(this, damageSourceForDeath);
         }
         public virtual void Revive()
         {

@@ -10,6 +10,7 @@ namespace Vintagestory.API.Server
     public enum EnumChatType { CommandSuccess, CommandError, Notification, OwnMessage, OthersMessage, AllGroups, GroupInvite, JoinLeave }
 
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
+    public delegate void EntityDeathDelegate(Vintagestory.API.Common.Entities.Entity entity, DamageSource damageSource);
     public delegate void BlockBreakDelegate(IServerPlayer byPlayer, int oldblockId, BlockSelection blockSel);
 
     public interface IServerPlayer : IPlayer
@@ -43,6 +44,7 @@ namespace Vintagestory.API.Server
         event Action SaveGameCreated;
         event Action GameWorldSave;
         event BlockBreakDelegate DidBreakBlock;
+        event EntityDeathDelegate OnEntityDeath;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
         void Timer(Action handler, double interval);
     }

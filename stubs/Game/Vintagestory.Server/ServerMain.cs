@@ -14,6 +14,8 @@ namespace Vintagestory.Server
         public event PlayerDelegate PlayerCreate, PlayerJoin, PlayerNowPlaying, PlayerLeave, PlayerDisconnect;
         public event Action SaveGameLoaded, SaveGameCreated, GameWorldSave;
         public event BlockBreakDelegate DidBreakBlock;
+        public event EntityDeathDelegate OnEntityDeath;
+        public void TriggerEntityDeath(Entity entity, DamageSource source) => OnEntityDeath?.Invoke(entity, source);
         public void TriggerDidBreakBlock(IServerPlayer p, int oldBlockId, BlockSelection sel) => DidBreakBlock?.Invoke(p, oldBlockId, sel);
         readonly List<(EnumServerRunPhase phase, Action handler)> runPhaseHandlers = new();
         public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler) => runPhaseHandlers.Add((runPhase, handler));
