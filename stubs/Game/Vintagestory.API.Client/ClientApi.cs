@@ -19,12 +19,14 @@ namespace Vintagestory.API.Client
 
     public class ItemRenderInfo { }
     public interface IAsyncParticleManager { }
-    public interface ITerrainMeshPool { }
+    public interface ITerrainMeshPool { void AddMeshData(MeshData data, int lodLevel = 1); }
     public interface ITesselatorAPI
     {
         void TesselateShape(string typeForLogging, AssetLocation name, CompositeShape compositeShape, out MeshData modeldata, ITexPositionSource texSource);
         void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource);
         ITexPositionSource GetTextureSource(Block block);
+        void TesselateBlock(Block block, out MeshData modeldata);
+        void TesselateItem(Item item, out MeshData modeldata, ITexPositionSource texSource);
     }
 
     public interface IClientPlayer : IPlayer

@@ -20,6 +20,7 @@ namespace Vintagestory.Client.NoObf
         public float[] CurrentProjectionMatrix { get; } = new Matrixf().Identity().Values;
         public MeshRef UploadMesh(MeshData data) => new MeshRef();
         public void RenderMesh(MeshRef meshRef) => MeshesRendered++;
+        public void DeleteMesh(MeshRef meshRef) => meshRef?.Dispose();
         public void GlDisableCullFace() { }
         public void GlEnableCullFace() { }
         public void GlToggleBlend(bool blend) { }
@@ -35,8 +36,15 @@ namespace Vintagestory.Client.NoObf
         public void TesselateShape(string typeForLogging, AssetLocation name, CompositeShape compositeShape, out MeshData modeldata, ITexPositionSource texSource) => modeldata = new MeshData();
         public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource) => modeldata = new MeshData();
         public ITexPositionSource GetTextureSource(Block block) => null;
+        static MeshData Cube() => new MeshData { xyz = { 0, 0, 0, 1, 0, 0, 1, 0, 1, 0, 0, 1, 0, 1, 0, 1, 1, 0, 1, 1, 1, 0, 1, 1 } };
+        public void TesselateBlock(Block block, out MeshData modeldata) => modeldata = Cube();
+        public void TesselateItem(Item item, out MeshData modeldata, ITexPositionSource texSource) => modeldata = Cube();
 
         public List<LoadedTexture> AtlasTextures { get; } = new List<LoadedTexture> { new LoadedTexture { TextureId = 1 } };
+        public Size2i Size { get; } = new Size2i(4096, 4096);
+        public TextureAtlasPosition UnknownTexturePosition { get; } = new TextureAtlasPosition();
+        public TextureAtlasPosition this[AssetLocation textureLocation] => UnknownTexturePosition;
+        public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos) { textureSubId = 0; texPos = UnknownTexturePosition; return true; }
         public float BlendedFogDensity => 0.001f;
 
         public ISettingsClass<int> Int => this;

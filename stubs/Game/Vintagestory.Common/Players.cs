@@ -66,6 +66,8 @@ namespace Vintagestory.Common
     public class WorldPlayerData : IWorldPlayerData
     {
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
+        /// <summary>Set by the host: the player's entity controls.</summary>
+        public EntityControls EntityControls { get; set; } = new EntityControls();
         public string PlayerUID { get; set; }
         public readonly System.Collections.Generic.Dictionary<string, byte[]> Moddata = new System.Collections.Generic.Dictionary<string, byte[]>();
         public byte[] GetModdata(string key) => Moddata.TryGetValue(key, out var d) ? d : null;
