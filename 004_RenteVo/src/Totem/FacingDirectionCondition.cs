@@ -1,3 +1,4 @@
+using System;
 using Vintagestory.API.Common;
 
 namespace RenteVo.Totem;

@@ -1,3 +1,4 @@
+using System;
 namespace RenteVo.Totem;
 
 /// <summary>
