@@ -543,7 +543,7 @@ public class IdolItem : Item
         be.BlockName = $"{tierLabel} {tplName}";
 
         // Record template and tier on the block's tier behavior.
-        var tierBehavior = be.GetBehavior<RenteVo.Systems.BEBehaviorIdolTier>();
+        var tierBehavior = be.GetBehavior<RenteVo.Idol.BEBehaviorIdolTier>();
         if (tierBehavior != null)
         {
             tierBehavior.TemplateId = template.TemplateId;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RenteVo.Registry;
 using RenteVo.Util;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

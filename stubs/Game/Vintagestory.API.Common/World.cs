@@ -40,6 +40,9 @@ namespace Vintagestory.API.Common
     {
         EnumGameMode CurrentGameMode { get; set; }
         string PlayerUID { get; }
+        void SetModData<T>(string key, T data);
+        T GetModData<T>(string key, T defaultValue = default);
+        void RemoveModdata(string key);
     }
 
     public interface IGameCalendar

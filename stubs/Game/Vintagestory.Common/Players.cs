@@ -67,6 +67,10 @@ namespace Vintagestory.Common
     {
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
         public string PlayerUID { get; set; }
+        public System.Collections.Generic.Dictionary<string, byte[]> ModData = new();
+        public void SetModData<T>(string key, T data) => ModData[key] = Vintagestory.API.Util.SerializerUtil.Serialize(data);
+        public T GetModData<T>(string key, T defaultValue = default) => ModData.TryGetValue(key, out var d) ? Vintagestory.API.Util.SerializerUtil.Deserialize<T>(d) : defaultValue;
+        public void RemoveModdata(string key) => ModData.Remove(key);
     }
 
     /// <summary>What the two sides' views of the one player share.</summary>

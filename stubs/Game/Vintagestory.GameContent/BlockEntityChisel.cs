@@ -1,0 +1,8 @@
+// Plain stand-in for the game's chisel-editable chiseled block entity: how much of each material is left to carve with.
+namespace Vintagestory.GameContent
+{
+    public class BlockEntityChisel : BlockEntityMicroBlock
+    {
+        public ushort[] AvailMaterialQuantities;
+    }
+}
