@@ -7,6 +7,7 @@ namespace Vintagestory.API.Client
         float[] CurrentProjectionMatrix { get; }
         MeshRef UploadMesh(MeshData data);
         void RenderMesh(MeshRef meshRef);
+        void DeleteMesh(MeshRef meshRef);
         void GlDisableCullFace();
         void GlEnableCullFace();
         void GlToggleBlend(bool blend);
