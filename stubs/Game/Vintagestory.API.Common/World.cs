@@ -43,6 +43,9 @@ namespace Vintagestory.API.Common
         string PlayerUID { get; }
         byte[] GetModdata(string key);
         void SetModdata(string key, byte[] data);
+        void SetModData<T>(string key, T data);
+        T GetModData<T>(string key, T defaultValue = default);
+        void RemoveModdata(string key);
     }
 
     public interface IGameCalendar
