@@ -4,83 +4,85 @@ using System.Collections.Generic;
 namespace RenteVo.Systems
 {
     /// <summary>
-    /// Ley lines from the world seed alone: the world is cut into square tiles, each holding one
-    /// hotspot near its centre (moved by up to jitter x half a tile, so it stays in its tile).
-    /// Intensity is 1 within the core radius of a hotspot and falls linearly to 0 over the falloff.
+    /// The world's ley-line hotspots: one per square tile of the world, placed at the tile centre
+    /// moved by a seeded offset of up to jitter × half a tile. Intensity is 1 within the core
+    /// radius of the nearest hotspot and falls off linearly to 0 at the falloff radius.
     /// </summary>
     public static class LeyLineSystem
     {
-        /// <summary>Division rounding toward negative infinity (-1 / 512 is -1).</summary>
-        public static int FloorDiv(int a, int b) => (int)Math.Floor((double)a / b);
+        /// <summary>Integer division rounding toward negative infinity (-1 / 256 is tile -1).</summary>
+        public static int FloorDiv(int a, int b) => (int)Math.Floor(a / (double)b);
 
-        static double Jitter(long seed, int tileX, int tileZ, int salt)
+        /// <summary>A repeatable value in [0, 1) from the seed, a tile and a salt.</summary>
+        internal static double Hash01(long seed, long tileX, long tileZ, long salt)
         {
             unchecked
             {
-                ulong h = (ulong)seed * 0x9E3779B97F4A7C15UL ^ (ulong)(uint)tileX * 0xC2B2AE3D27D4EB4FUL ^ (ulong)(uint)tileZ * 0x165667B19E3779F9UL ^ (ulong)salt * 0x27D4EB2F165667C5UL;
+                ulong h = (ulong)seed ^ ((ulong)tileX * 0x9E3779B97F4A7C15UL) ^ ((ulong)tileZ * 0xC2B2AE3D27D4EB4FUL) ^ ((ulong)salt * 0x165667B19E3779F9UL);
                 h ^= h >> 33; h *= 0xFF51AFD7ED558CCDUL; h ^= h >> 33; h *= 0xC4CEB9FE1A85EC53UL; h ^= h >> 33;
-                return (h >> 11) / (double)(1UL << 53) * 2 - 1;
+                return (h >> 11) / (double)(1UL << 53);
             }
         }
 
-        /// <summary>The hotspot of one tile, in block coordinates.</summary>
-        static (double x, double z) HotspotOf(long seed, int tileX, int tileZ, int tileSize, double jitter)
+        /// <summary>The hotspot centre of a tile.</summary>
+        public static (double x, double z) HotspotOfTile(long worldSeed, int tileX, int tileZ, int tileSize, double jitterFraction)
         {
             double half = tileSize / 2.0;
-            return (tileX * tileSize + half + Jitter(seed, tileX, tileZ, 1) * jitter * half,
-                    tileZ * tileSize + half + Jitter(seed, tileX, tileZ, 2) * jitter * half);
+            double dx = (Hash01(worldSeed, tileX, tileZ, 1) * 2 - 1) * jitterFraction * half;
+            double dz = (Hash01(worldSeed, tileX, tileZ, 2) * 2 - 1) * jitterFraction * half;
+            return ((long)tileX * tileSize + half + dx, (long)tileZ * tileSize + half + dz);
         }
 
-        /// <summary>The nearest hotspot to a position and its squared distance.</summary>
-        public static (double x, double z, double distSq) FindNearestHotspot(long seed, double x, double z, int tileSize, double jitter)
+        /// <summary>The nearest hotspot (the own tile and its eight neighbours are searched) and its squared distance.</summary>
+        public static (double x, double z, double distSq) FindNearestHotspot(long worldSeed, double blockX, double blockZ, int tileSize, double jitterFraction)
         {
-            int tx = FloorDiv((int)Math.Floor(x), tileSize), tz = FloorDiv((int)Math.Floor(z), tileSize);
+            int tx = FloorDiv((int)Math.Floor(blockX), tileSize), tz = FloorDiv((int)Math.Floor(blockZ), tileSize);
             (double x, double z, double distSq) best = (0, 0, double.MaxValue);
-            for (int dx = -1; dx <= 1; dx++)
-                for (int dz = -1; dz <= 1; dz++)
+            for (int ox = -1; ox <= 1; ox++)
+                for (int oz = -1; oz <= 1; oz++)
                 {
-                    var (hx, hz) = HotspotOf(seed, tx + dx, tz + dz, tileSize, jitter);
-                    double d = (hx - x) * (hx - x) + (hz - z) * (hz - z);
+                    var (hx, hz) = HotspotOfTile(worldSeed, tx + ox, tz + oz, tileSize, jitterFraction);
+                    double d = (hx - blockX) * (hx - blockX) + (hz - blockZ) * (hz - blockZ);
                     if (d < best.distSq) best = (hx, hz, d);
                 }
             return best;
         }
 
-        /// <summary>Every hotspot within radius blocks, nearest first.</summary>
-        public static List<(double x, double z, double distSq)> FindHotspotsInRadius(long seed, double x, double z, double radius, int tileSize, double jitter)
+        /// <summary>Ley-line strength at a position: 1 inside the core, linear to 0 at the falloff radius.</summary>
+        public static double GetIntensityAt(long worldSeed, double blockX, double blockZ, int tileSize, int coreRadius, int falloffRadius, double jitterFraction)
+        {
+            double dist = Math.Sqrt(FindNearestHotspot(worldSeed, blockX, blockZ, tileSize, jitterFraction).distSq);
+            if (dist <= coreRadius) return 1.0;
+            if (dist >= falloffRadius || falloffRadius <= coreRadius) return 0.0;
+            return 1.0 - (dist - coreRadius) / (falloffRadius - coreRadius);
+        }
+
+        /// <summary>True where the intensity reaches the minimum (inclusive).</summary>
+        public static bool IsLeyLineSite(long worldSeed, double blockX, double blockZ, float minIntensity, int tileSize, int coreRadius, int falloffRadius, double jitterFraction)
+            => GetIntensityAt(worldSeed, blockX, blockZ, tileSize, coreRadius, falloffRadius, jitterFraction) >= minIntensity;
+
+        /// <summary>The key ("tileX,tileZ") of the hotspot nearest to a position.</summary>
+        public static string GetHotspotKey(long worldSeed, double blockX, double blockZ, int tileSize, double jitterFraction)
+        {
+            var (x, z, _) = FindNearestHotspot(worldSeed, blockX, blockZ, tileSize, jitterFraction);
+            return $"{FloorDiv((int)Math.Floor(x), tileSize)},{FloorDiv((int)Math.Floor(z), tileSize)}";
+        }
+
+        /// <summary>Every hotspot within the radius, nearest first, with its squared distance.</summary>
+        public static List<(double x, double z, double distSq)> FindHotspotsInRadius(long worldSeed, double blockX, double blockZ, double radius, int tileSize, double jitterFraction)
         {
             var list = new List<(double x, double z, double distSq)>();
-            int minX = FloorDiv((int)Math.Floor(x - radius), tileSize), maxX = FloorDiv((int)Math.Floor(x + radius), tileSize);
-            int minZ = FloorDiv((int)Math.Floor(z - radius), tileSize), maxZ = FloorDiv((int)Math.Floor(z + radius), tileSize);
-            for (int tx = minX; tx <= maxX; tx++)
-                for (int tz = minZ; tz <= maxZ; tz++)
+            int r = (int)Math.Ceiling(radius / tileSize) + 1;
+            int tx = FloorDiv((int)Math.Floor(blockX), tileSize), tz = FloorDiv((int)Math.Floor(blockZ), tileSize);
+            for (int ox = -r; ox <= r; ox++)
+                for (int oz = -r; oz <= r; oz++)
                 {
-                    var (hx, hz) = HotspotOf(seed, tx, tz, tileSize, jitter);
-                    double d = (hx - x) * (hx - x) + (hz - z) * (hz - z);
+                    var (hx, hz) = HotspotOfTile(worldSeed, tx + ox, tz + oz, tileSize, jitterFraction);
+                    double d = (hx - blockX) * (hx - blockX) + (hz - blockZ) * (hz - blockZ);
                     if (d <= radius * radius) list.Add((hx, hz, d));
                 }
             list.Sort((a, b) => a.distSq.CompareTo(b.distSq));
             return list;
-        }
-
-        /// <summary>Ley-line intensity 0..1 at a position.</summary>
-        public static double GetIntensityAt(long seed, double x, double z, int tileSize, int coreRadius, int falloffRadius, double jitter)
-        {
-            double d = Math.Sqrt(FindNearestHotspot(seed, x, z, tileSize, jitter).distSq);
-            if (d <= coreRadius) return 1;
-            if (falloffRadius <= 0 || d >= coreRadius + falloffRadius) return 0;
-            return 1 - (d - coreRadius) / falloffRadius;
-        }
-
-        /// <summary>True where the intensity reaches the minimum.</summary>
-        public static bool IsLeyLineSite(long seed, double x, double z, float minIntensity, int tileSize, int coreRadius, int falloffRadius, double jitter)
-            => GetIntensityAt(seed, x, z, tileSize, coreRadius, falloffRadius, jitter) >= minIntensity;
-
-        /// <summary>Key of the nearest hotspot: its tile, "tileX,tileZ".</summary>
-        public static string GetHotspotKey(long seed, double x, double z, int tileSize, double jitter)
-        {
-            var (hx, hz, _) = FindNearestHotspot(seed, x, z, tileSize, jitter);
-            return $"{FloorDiv((int)Math.Floor(hx), tileSize)},{FloorDiv((int)Math.Floor(hz), tileSize)}";
         }
     }
 }

@@ -9,6 +9,7 @@ namespace Vintagestory.API.Client
         public int VerticesCount, IndicesCount;
         public MeshData(int capacityVertices = 0, int capacityIndices = 0, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true) { }
         public void AddVertex(float x, float y, float z, float u, float v) => VerticesCount++;
+        public void AddVertexWithFlags(float x, float y, float z, float u, float v, int color, int flags) => VerticesCount++;
         public void AddIndex(int index) => IndicesCount++;
         public List<float> xyz = new List<float>();
         public MeshData Translate(float x, float y, float z)
