@@ -3,6 +3,7 @@ namespace Vintagestory.API.Client
 {
     public class CairoFont
     {
+        public static CairoFont WhiteDetailText() => new CairoFont();
         public static CairoFont WhiteSmallText() => new CairoFont();
     }
 }

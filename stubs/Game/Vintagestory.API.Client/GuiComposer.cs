@@ -25,7 +25,16 @@ namespace Vintagestory.API.Client
         {
             Texts.Add(() => "[button] " + text); Buttons[text] = onClick; return this;
         }
-        public GuiComposer Compose(bool readFromStoredValues = true) => this;
+        readonly Dictionary<string, GuiElement> keyed = new Dictionary<string, GuiElement>();
+        GuiComposer Add(GuiElement el, string key) { Elements.Add(el); Texts.Add(() => (key == null ? "" : key + ": ") + el.Text); if (key != null) keyed[key] = el; return this; }
+        public GuiComposer AddInset(ElementBounds bounds, int depth = 4) => this;
+        public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null) => Add(new GuiElementDynamicText(null, bounds) { Shown = text }, key);
+        public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null) =>
+            Add(new GuiElementItemSlotGrid(null, bounds) { Inventory = inventory, Slots = selectiveSlots, SendPacket = sendPacket }, key);
+        public GuiComposer AddDynamicCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onDraw, string key = null) => Add(new GuiElementCustomDraw(null, bounds) { OnDraw = onDraw }, key);
+        public GuiElement GetElement(string key) => keyed.TryGetValue(key, out var el) ? el : null;
+        public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
+        public GuiComposer Compose(bool readFromStoredValues = true) { foreach (var el in Elements) (el as GuiElementCustomDraw)?.Redraw(); return this; }
         public IEnumerable<string> AllTexts() => Texts.Select(t => t());
     }
 }

@@ -14,17 +14,24 @@ namespace Vintagestory.API.Client
         public bool IsOpened() => opened;
         public virtual bool TryOpen()
         {
-            if (!opened) capi.Gui.OpenedGuis.Add(this);
+            if (opened) return true;
+            capi.Gui.OpenedGuis.Add(this);
             opened = true;
+            OnGuiOpened();
             return true;
         }
         public virtual bool TryClose()
         {
+            if (!opened) return true;
             capi.Gui.OpenedGuis.Remove(this);
             opened = false;
+            OnGuiClosed();
             return true;
         }
         public virtual void Toggle() { if (opened) TryClose(); else TryOpen(); }
         public virtual void Dispose() { }
+        public virtual void OnGuiOpened() { }
+        public virtual void OnGuiClosed() { }
+        public virtual bool CaptureAllInputs() => true;
     }
 }

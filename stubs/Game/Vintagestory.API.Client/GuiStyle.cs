@@ -3,6 +3,7 @@ namespace Vintagestory.API.Client
 {
     public static class GuiStyle
     {
+        public static double TitleBarHeight = 31;
         public static double ElementToDialogPadding = 20;
         public static double DialogToScreenPadding = 10;
     }

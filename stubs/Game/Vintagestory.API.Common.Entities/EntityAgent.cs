@@ -52,6 +52,7 @@ namespace Vintagestory.API.Common
         public ItemSlot Slot;
         public ItemStack Itemstack { get => Slot?.Itemstack; set { Slot ??= new ItemSlot(null); Slot.Itemstack = value; } }
         public long itemSpawnedMilliseconds;
+        public void MarkShapeModified() { }
     }
 
     public class EntityPlayer : EntityAgent

@@ -57,6 +57,7 @@ namespace Vintagestory.Client.NoObf
         IClientWorldAccessor ICoreClientAPI.World => client;
         IClientEventAPI ICoreClientAPI.Event => (ClientEventManager)client.Events;
         IClientNetworkAPI ICoreClientAPI.Network => network;
+        public Dictionary<string, object> ObjectCache { get; } = new Dictionary<string, object>();
         public long InWorldEllapsedMilliseconds => Universe.ElapsedMs;
         public readonly ClientPlatform Platform = new ClientPlatform();
         public IRenderAPI Render => Platform;
