@@ -5,5 +5,16 @@ namespace Vintagestory.API.Client
     {
         public static CairoFont WhiteDetailText() => new CairoFont();
         public static CairoFont WhiteSmallText() => new CairoFont();
+        public static CairoFont WhiteSmallishText() => new CairoFont();
+        public static CairoFont TextInput() => new CairoFont();
+        public double[] Color = { 1, 1, 1, 1 };
+        public double UnscaledFontsize = 14;
+        public string Fontname = "sans-serif";
+        public Cairo.FontWeight FontWeight;
+        public Cairo.FontSlant Slant;
+        public CairoFont WithColor(double[] color) { Color = color; return this; }
+        public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
+        public CairoFont WithWeight(Cairo.FontWeight weight) { FontWeight = weight; return this; }
+        public CairoFont WithSlant(Cairo.FontSlant slant) { Slant = slant; return this; }
     }
 }

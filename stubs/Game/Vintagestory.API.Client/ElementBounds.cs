@@ -9,6 +9,11 @@ namespace Vintagestory.API.Client
         public static ElementBounds Fill => new ElementBounds();
         public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight) =>
             new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
+        public double OuterWidth => fixedWidth + 2 * fixedPaddingX;
+        public double OuterHeight => fixedHeight + 2 * fixedPaddingY;
+        public static ElementBounds FixedSize(double fixedWidth, double fixedHeight) => Fixed(0, 0, fixedWidth, fixedHeight);
+        public ElementBounds WithChildren(params ElementBounds[] bounds) => this;
+        public void CalcWorldBounds() { }
         public ElementBounds WithFixedPadding(double padding) { fixedPaddingX = fixedPaddingY = padding; return this; }
         public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
         public ElementBounds WithFixedOffset(double offx, double offy) { fixedOffsetX = offx; fixedOffsetY = offy; return this; }

@@ -32,6 +32,27 @@ namespace Vintagestory.API.Client
         public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null) =>
             Add(new GuiElementItemSlotGrid(null, bounds) { Inventory = inventory, Slots = selectiveSlots, SendPacket = sendPacket }, key);
         public GuiComposer AddDynamicCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onDraw, string key = null) => Add(new GuiElementCustomDraw(null, bounds) { OnDraw = onDraw }, key);
+        public GuiComposer AddShadedDialogBG(ElementBounds bounds, bool withTitleBar, double strokeWidth, float alpha) => this;
+        public GuiComposer AddImage(ElementBounds bounds, AssetLocation imageAsset) => this;
+        public GuiComposer BeginClip(ElementBounds clipBounds) => this;
+        public GuiComposer EndClip() => this;
+        public GuiComposer AddRichtext(string vtmlCode, CairoFont baseFont, ElementBounds bounds, string key = null) => Add(new GuiElementRichtext(null, vtmlCode, baseFont, bounds), key);
+        public GuiComposer AddVerticalScrollbar(Action<float> onNewScrollbarValue, ElementBounds bounds, string key = null) { var el = new GuiElementScrollbar(null, onNewScrollbarValue, bounds); if (key != null) keyed[key] = el; return this; }
+        public GuiComposer AddTextInput(ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null) => Add(new GuiElementTextInput(null, bounds, onTextChanged) { TabIndex = Elements.Count }, key);
+        public GuiComposer AddSwitch(Action<bool> onToggle, ElementBounds bounds, string key = null, double size = 30, double padding = 4) => Add(new GuiElementSwitch(null, onToggle, bounds), key);
+        public GuiComposer AddSlider(ActionConsumable<int> onNewSliderValue, ElementBounds bounds, string key = null) => Add(new GuiElementSlider(null, onNewSliderValue, bounds), key);
+        public GuiComposer AddDropDown(string[] values, string[] names, int selectedIndex, SelectionChangedDelegate onSelectionChanged, ElementBounds bounds, string key = null) => Add(new GuiElementDropDown(null, values, names, selectedIndex, onSelectionChanged, bounds), key);
+        public GuiComposer AddButton(string text, ActionConsumable onClick, ElementBounds bounds, CairoFont buttonFont, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null) => AddSmallButton(text, onClick, bounds, style, key);
+        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style, string key = null)
+        {
+            Texts.Add(() => "[button] " + text); Buttons[key ?? text] = onClick; return this;
+        }
+        public void FocusElement(int tabIndex) { }
+        public GuiElementRichtext GetRichtext(string key) => GetElement(key) as GuiElementRichtext;
+        public GuiElementScrollbar GetScrollbar(string key) => GetElement(key) as GuiElementScrollbar;
+        public GuiElementTextInput GetTextInput(string key) => GetElement(key) as GuiElementTextInput;
+        public GuiElementSwitch GetSwitch(string key) => GetElement(key) as GuiElementSwitch;
+        public GuiElementSlider GetSlider(string key) => GetElement(key) as GuiElementSlider;
         public GuiElement GetElement(string key) => keyed.TryGetValue(key, out var el) ? el : null;
         public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
         public GuiComposer Compose(bool readFromStoredValues = true) { foreach (var el in Elements) (el as GuiElementCustomDraw)?.Redraw(); return this; }

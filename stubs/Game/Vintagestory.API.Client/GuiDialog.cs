@@ -33,5 +33,9 @@ namespace Vintagestory.API.Client
         public virtual void OnGuiOpened() { }
         public virtual void OnGuiClosed() { }
         public virtual bool CaptureAllInputs() => true;
+        public virtual double DrawOrder => 0.1;
+        public virtual bool PrefersUngrabbedMouse => false;
+        public virtual void OnMouseUp(MouseEvent args) { }
+        public virtual void OnRenderGUI(float deltaTime) { }
     }
 }

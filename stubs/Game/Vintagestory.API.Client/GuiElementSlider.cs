@@ -10,6 +10,7 @@ namespace Vintagestory.API.Client
         int current;
         public bool ShowTextWhenResting;
         public Func<int, string> OnSliderRestingText;
+        public Func<int, string> OnSliderTooltip;
         public GuiElementSlider(ICoreClientAPI capi, ActionConsumable<int> onNewSliderValue, ElementBounds bounds) : base(capi, bounds) { this.onNewSliderValue = onNewSliderValue; }
         public void SetValues(int currentValue, int minValue, int maxValue, int step, string unit = "") => current = currentValue;
         public override string Text => "[slider] " + (OnSliderRestingText?.Invoke(current) ?? current.ToString());

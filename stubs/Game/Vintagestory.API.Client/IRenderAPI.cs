@@ -3,6 +3,8 @@ namespace Vintagestory.API.Client
 {
     public interface IRenderAPI
     {
+        int FrameWidth { get; }
+        int FrameHeight { get; }
         float[] CameraMatrixOriginf { get; }
         float[] CurrentProjectionMatrix { get; }
         MeshRef UploadMesh(MeshData data);

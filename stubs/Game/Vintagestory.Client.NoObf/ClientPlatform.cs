@@ -12,6 +12,8 @@ namespace Vintagestory.Client.NoObf
     public class ClientPlatform : IRenderAPI, IShaderAPI, ITesselatorAPI, ITextureAtlasAPI, IAmbientManager, ISettings, ISettingsClass<int>, IInputAPI, IGuiAPI
     {
         public int MeshesRendered;
+        public int FrameWidth => 1920;
+        public int FrameHeight => 1080;
         public readonly List<IPointLight> PointLights = new List<IPointLight>();
         public readonly Dictionary<string, ActionConsumable<KeyCombination>> HotKeyHandlers = new Dictionary<string, ActionConsumable<KeyCombination>>();
         readonly Dictionary<string, int> ints = new Dictionary<string, int> { ["particleLevel"] = 100, ["maxDynamicLights"] = ClientSettings.MaxDynamicLights };
