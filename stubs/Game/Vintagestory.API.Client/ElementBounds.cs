@@ -11,8 +11,16 @@ namespace Vintagestory.API.Client
         public static ElementBounds Fill => new ElementBounds();
         public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight) =>
             new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
+        public double OuterWidth => fixedWidth + 2 * fixedPaddingX;
+        public double OuterHeight => fixedHeight + 2 * fixedPaddingY;
+        public static ElementBounds FixedSize(double fixedWidth, double fixedHeight) => Fixed(0, 0, fixedWidth, fixedHeight);
+        public ElementBounds WithChildren(params ElementBounds[] bounds) => this;
+        public void CalcWorldBounds() { }
         public ElementBounds WithFixedPadding(double padding) { fixedPaddingX = fixedPaddingY = padding; return this; }
         public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
+        public ElementBounds WithFixedOffset(double offx, double offy) { fixedOffsetX = offx; fixedOffsetY = offy; return this; }
+        public ElementBounds WithFixedPadding(double x, double y) { fixedPaddingX = x; fixedPaddingY = y; return this; }
+        public ElementBounds WithFixedSize(double width, double height) { fixedWidth = width; fixedHeight = height; return this; }
         public ElementBounds WithFixedAlignmentOffset(double x, double y) { fixedOffsetX = x; fixedOffsetY = y; return this; }
         public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
         public ElementBounds BelowCopy(double fixedDeltaX = 0, double fixedDeltaY = 0, double fixedDeltaWidth = 0, double fixedDeltaHeight = 0) =>

@@ -11,9 +11,6 @@ namespace Vintagestory.API.Client
         bool opened;
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
         public virtual string ToggleKeyCombinationCode => null;
-        public virtual double DrawOrder => 0.1;
-        public virtual bool PrefersUngrabbedMouse => false;
-        public virtual void OnRenderGUI(float deltaTime) { }
         public GuiComposer SingleComposer { get; set; }
         /// <summary>Further composers by name, beside the single one.</summary>
         public readonly Dictionary<string, GuiComposer> Composers = new Dictionary<string, GuiComposer>();
@@ -32,12 +29,16 @@ namespace Vintagestory.API.Client
         {
             capi.Gui.OpenedGuis.Remove(this);
             if (opened) { opened = false; OnGuiClosed(); OnClosed?.Invoke(); }
-            opened = false;
             return true;
         }
         public virtual void Toggle() { if (opened) TryClose(); else TryOpen(); }
         public virtual void OnGuiOpened() { }
         public virtual void OnGuiClosed() { }
         public virtual void Dispose() { }
+        public virtual bool CaptureAllInputs() => true;
+        public virtual double DrawOrder => 0.1;
+        public virtual bool PrefersUngrabbedMouse => false;
+        public virtual void OnMouseUp(MouseEvent args) { }
+        public virtual void OnRenderGUI(float deltaTime) { }
     }
 }

@@ -3,6 +3,6 @@ namespace Vintagestory.API.Common
 {
     public class DummySlot : ItemSlot
     {
-        public DummySlot(ItemStack stack = null) : base(null) { itemstack = stack; }
+        public DummySlot(ItemStack stack = null, InventoryBase inv = null) : base(inv) { itemstack = stack; }
     }
 }

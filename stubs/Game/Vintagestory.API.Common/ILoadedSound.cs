@@ -5,8 +5,10 @@ namespace Vintagestory.API.Common
 {
     public interface ILoadedSound : IDisposable
     {
+        bool IsPlaying { get; }
         void Start();
         void Stop();
+        void SetVolume(float val);
         void FadeOut(float seconds, Action<ILoadedSound> onFadedOut);
     }
 }

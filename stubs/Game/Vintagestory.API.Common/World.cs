@@ -13,10 +13,12 @@ namespace Vintagestory.API.Common
     {
         ItemSlot ActiveHotbarSlot { get; }
         ItemSlot OffhandHotbarSlot { get; }
-        bool DropItem(ItemSlot slot, bool fullStack = false);
+        bool DropItem(ItemSlot slot, bool fullstack = false);
+        object OpenInventory(IInventory inventory);
+        object CloseInventoryAndSync(IInventory inventory);
         IInventory GetOwnInventory(string className);
         IInventory GetHotbarInventory();
-        bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        bool TryGiveItemstack(ItemStack itemstack, bool dropOnFloor = false);
         Dictionary<string, IInventory> Inventories { get; }
         ItemSlot MouseItemSlot { get; }
         void BroadcastHotbarSlot();
@@ -38,9 +40,15 @@ namespace Vintagestory.API.Common
 
     public interface IWorldPlayerData
     {
+        float PickingRange { get; }
         EnumGameMode CurrentGameMode { get; set; }
         EntityControls EntityControls { get; }
         string PlayerUID { get; }
+        byte[] GetModdata(string key);
+        void SetModdata(string key, byte[] data);
+        void SetModData<T>(string key, T data);
+        T GetModData<T>(string key, T defaultValue = default);
+        void RemoveModdata(string key);
     }
 
     public interface IGameCalendar
@@ -79,6 +87,7 @@ namespace Vintagestory.API.Common
         ILogger Logger { get; }
         IBlockAccessor BlockAccessor { get; }
         IBulkBlockAccessor BulkBlockAccessor { get; }
+        IBulkBlockAccessor GetBlockAccessorBulkUpdate(bool synchronize, bool relight, bool debug = false);
         IClassRegistryAPI ClassRegistry { get; }
         IGameCalendar Calendar { get; }
         Random Rand { get; }

@@ -9,6 +9,8 @@ namespace Vintagestory.API.Server
     public enum EnumServerRunPhase { Standby, Start, Initialization, Configuration, LoadAssets, AssetsFinalize, LoadGamePre, ModsAndConfigReady, GameReady, WorldReady, RunGame, Shutdown, Exit }
 
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
+    public delegate void EntityDeathDelegate(Vintagestory.API.Common.Entities.Entity entity, DamageSource damageSource);
+    public delegate void BlockBreakDelegate(IServerPlayer byPlayer, int oldblockId, BlockSelection blockSel);
 
     public interface IServerPlayer : IPlayer
     {
@@ -26,6 +28,7 @@ namespace Vintagestory.API.Server
 
     public interface IServerWorldAccessor : IWorldAccessor
     {
+        ILandClaimAPI Claims { get; }
         Dictionary<long, Vintagestory.API.Common.Entities.Entity> LoadedEntities { get; }
         void DespawnEntity(Vintagestory.API.Common.Entities.Entity entity, Vintagestory.API.Common.Entities.EntityDespawnData reason);
     }
@@ -40,6 +43,8 @@ namespace Vintagestory.API.Server
         event Action SaveGameLoaded;
         event Action SaveGameCreated;
         event Action GameWorldSave;
+        event BlockBreakDelegate DidBreakBlock;
+        event EntityDeathDelegate OnEntityDeath;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
         void Timer(Action handler, double interval);
     }
@@ -57,11 +62,14 @@ namespace Vintagestory.API.Server
 
     public interface IWorldManagerAPI
     {
+        IMapChunk GetMapChunk(int chunkX, int chunkZ);
         ISaveGame SaveGame { get; }
         int MapSizeX { get; }
         int MapSizeY { get; }
         int MapSizeZ { get; }
         int Seed { get; }
+        int RegionSize { get; }
+        IMapRegion GetMapRegion(int regionX, int regionZ);
     }
 
     public interface IServerAPI
