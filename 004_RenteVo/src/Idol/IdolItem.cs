@@ -142,7 +142,7 @@ public class IdolItem : Item
         var templateId = inSlot.Itemstack?.Attributes?.GetString(ATTR_TEMPLATE_ID);
         if (!string.IsNullOrEmpty(templateId))
         {
-            var tpl = Systems.RenteVoModSystem.IdolTemplates?.Get(templateId);
+            var tpl = RenteVoModSystem.IdolTemplates?.Get(templateId);
             if (tpl != null && tpl.IsBattleTotem)
             {
                 int maxDur = GetMaxDurability(inSlot.Itemstack);

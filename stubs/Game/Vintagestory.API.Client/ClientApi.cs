@@ -17,7 +17,7 @@ namespace Vintagestory.API.Client
         void OnRenderFrame(float deltaTime, EnumRenderStage stage);
     }
 
-    public class ItemRenderInfo { }
+    public class ItemRenderInfo { public MultiTextureMeshRef ModelRef; }
     public interface IAsyncParticleManager { }
     public interface ITerrainMeshPool { void AddMeshData(MeshData data, int lodLevel = 1); }
     public interface ITesselatorAPI

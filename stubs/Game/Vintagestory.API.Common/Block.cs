@@ -46,6 +46,7 @@ namespace Vintagestory.API.Common
         public string LiquidCode;
         public int LiquidLevel;
         public int Replaceable;
+        public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000;
         public float Resistance = 1;
         public byte[] LightHsv = new byte[3];
         public BlockDropItemStack[] Drops;

@@ -72,6 +72,7 @@ namespace Vintagestory.API.Common
             foreach (var b in CollectibleBehaviors) b.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
         }
         public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
+        public virtual bool ShouldDisplayItemDamage(ItemStack itemstack) => GetMaxDurability(itemstack) > 1;
         public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
         public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount = 1)
         {

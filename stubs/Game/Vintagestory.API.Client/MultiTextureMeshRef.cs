@@ -1,0 +1,10 @@
+// Plain stand-in for the game's multi-texture mesh handle.
+using System;
+
+namespace Vintagestory.API.Client
+{
+    public class MultiTextureMeshRef : IDisposable
+    {
+        public void Dispose() { }
+    }
+}

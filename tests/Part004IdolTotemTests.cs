@@ -1,0 +1,67 @@
+using Newtonsoft.Json.Linq;
+using RenteVo.Idol;
+using RenteVo.Totem;
+using RenteVo.Totem.Altar;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace Tests
+{
+    public class Part004IdolTotemTests
+    {
+        class Knowledge : IPatternKnowledgeSource
+        {
+            public int Stage; public bool Decoded;
+            public bool KnowsPattern(string templateId) => false;
+            public int GetClueStage(string clueId) => clueId == "shipwright-sanctification" ? Stage : 0;
+            public bool HasAnyJourneyProgress() => false;
+            public bool IsClueFullyDecoded(string clueId) => Decoded;
+        }
+
+        [Fact]
+        public void ManifestLoadsAndNamesSegmentsNautically()
+        {
+            Assert.DoesNotContain("[Host Error]", new TestHost("004").All);
+            var m = MultiblockManifestLoader.FromJson(JObject.Parse(
+                "{multiblockId:'wheel',labelStyle:'nautical',subcomponents:[{id:'hub',templateId:'a'},{id:'rim',templateId:'b',dx:1}]}"), "t");
+            Assert.Equal("hub", m.AnchorSubcomponentId);
+            Assert.Equal("rim (port)", MultiblockSegmentNames.SegmentWordWithPosition(m, m.GetSubcomponent("rim")));
+            Assert.Equal((0, -1), MultiblockIdolValidator.CanonicalOffsetToWorld(1, 0, 1));
+            Assert.Throws<MultiblockManifestParseException>(() => MultiblockManifestLoader.FromJson(
+                JObject.Parse("{multiblockId:'x',subcomponents:[{id:'a',templateId:'t'},{id:'a',templateId:'t'}]}"), "t"));
+        }
+
+        [Fact]
+        public void CornerTotemTiersFollowTheSanctificationClue()
+        {
+            var k = new Knowledge { Stage = 2 };
+            Assert.Equal("practiced", ShipyardCornerTotemPolicy.HighestUnlockedTier(k));
+            k.Stage = 3;
+            Assert.False(ShipyardCornerTotemPolicy.TierIsUnlocked(k, "master"));
+            k.Decoded = true;
+            Assert.Equal("master", ShipyardCornerTotemPolicy.HighestUnlockedTier(k));
+            Assert.Null(ShipyardCornerTotemPolicy.HighestUnlockedTier(new Knowledge()));
+        }
+
+        [Fact]
+        public void PentagramHasFiveCrossingsAsPhosphoriteSlots()
+        {
+            var g = PentagramGeometryComputer.Compute(42, new BlockPos(100, 64, 100), 7);
+            Assert.Equal(5, g.Vertices.Length);
+            Assert.Equal(g.InnerVertices, g.PhosphoritePositions);
+            Assert.True(System.Array.FindAll(g.StarLineBlocks, s => s.IsIntersection).Length >= 5);
+            Assert.Contains(g.AllAltarPositions, p => p.X == 100 && p.Z == 100);
+        }
+
+        [Fact]
+        public void FacingConditionFoldsYawAndReportsFailure()
+        {
+            var east = new FacingDirectionCondition { TargetYaw = FacingDirectionCondition.YAW_EAST, DirectionName = "east" };
+            Assert.True(east.Evaluate(new JourneyEvalContext { PlayerYaw = 6.2f }).Passed);
+            var r = east.Evaluate(new JourneyEvalContext { PlayerYaw = 3.1f });
+            Assert.False(r.Passed);
+            Assert.Contains("need within 30 deg of east", r.FailureDetail);
+            Assert.False(new JourneyEvalResult(new[] { r }).AllPassed);
+        }
+    }
+}
