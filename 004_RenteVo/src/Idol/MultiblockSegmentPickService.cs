@@ -17,7 +17,7 @@ namespace RenteVo.Idol
             if (net == null || pos == null || string.IsNullOrEmpty(subcomponentId)) return;
             net.SendSegmentPickRequest(new MultiblockSegmentPickPacket
             {
-                X = pos.X, Y = pos.Y, Z = pos.Z, Dim = pos.dimension, SubcomponentId = subcomponentId
+                X = pos.X, Y = pos.Y, Z = pos.Z, SegmentId = subcomponentId
             });
         }
 
@@ -47,12 +47,12 @@ namespace RenteVo.Idol
         public static void HandleRequest(ICoreServerAPI sapi, MultiblockManifestRegistry manifests, IServerPlayer player, MultiblockSegmentPickPacket packet)
         {
             if (sapi == null || manifests == null || player?.Entity == null || packet == null) return;
-            var pos = new BlockPos(packet.X, packet.Y, packet.Z, packet.Dim);
+            var pos = new BlockPos(packet.X, packet.Y, packet.Z);
             if (player.Entity.Pos.XYZ.DistanceTo(pos.ToVec3d().Add(0.5, 0.5, 0.5)) > 8.0) return;
             var bh = sapi.World.BlockAccessor.GetBlockEntity(pos)?.GetBehavior<BEBehaviorMultiblockSubcomponent>();
             if (bh == null || !bh.IsCommitted) return;
             var manifest = manifests.Get(bh.MultiblockTemplateId);
-            var spec = manifest?.GetSubcomponent(packet.SubcomponentId);
+            var spec = manifest?.GetSubcomponent(packet.SegmentId);
             if (spec == null || FindClaimConflict(sapi.World, manifest, pos, bh.Rotation, spec) != null) return;
             bh.MultiblockSubcomponentId = spec.Id;
             bh.WireframeStep = 0;
