@@ -1,8 +1,6 @@
 namespace RenteVo.Totem;
 
-/// <summary>
-/// One condition's verdict: whether it passed, its label, and why it failed (null on a pass).
-/// </summary>
+/// <summary>One journey condition's verdict: passed or not, its label, and why it failed (null on a pass).</summary>
 public sealed class ConditionResult
 {
     public bool Passed { get; }
@@ -13,6 +11,6 @@ public sealed class ConditionResult
     {
         Passed = passed;
         ConditionLabel = conditionLabel;
-        FailureDetail = passed ? null : failureDetail;
+        FailureDetail = failureDetail;
     }
 }
