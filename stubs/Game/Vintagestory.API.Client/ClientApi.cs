@@ -33,6 +33,7 @@ namespace Vintagestory.API.Client
     {
         IClientPlayer Player { get; }
         Dictionary<long, Entity> LoadedEntities { get; }
+        Dictionary<int, IMiniDimension> MiniDimensions { get; }
     }
 
     public interface IClientEventAPI : IEventAPI

@@ -152,6 +152,8 @@ namespace Vintagestory.API.Common
         int GetLightLevel(BlockPos pos, EnumLightLevelType type);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         bool IsValidPos(BlockPos pos);
+        Block GetBlockOrNull(int x, int y, int z, int layer = 0);
+        IMiniDimension CreateMiniDimension(Vec3d pos);
         void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false);
     }
 

@@ -11,6 +11,8 @@ namespace Vintagestory.API.MathTools
         public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
         public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
         public int dimensionAware => dimension;
+        public void SetDimension(int dim) => dimension = dim;
+        public int InternalY => Y + dimension * 32768;
         public BlockPos Copy() => new BlockPos(X, Y, Z, dimension);
         public BlockPos Set(int x, int y, int z) { X = x; Y = y; Z = z; return this; }
         public BlockPos Set(BlockPos p) { X = p.X; Y = p.Y; Z = p.Z; return this; }

@@ -70,6 +70,9 @@ namespace Vintagestory.API.Server
         ILogger Logger { get; }
         IServerPlayer[] Players { get; }
         void LogNotification(string message, params object[] args);
+        IMiniDimension GetMiniDimension(int subDimensionId);
+        void SetMiniDimension(IMiniDimension dim, int subDimensionId);
+        int LoadMiniDimension(IMiniDimension dim);
     }
 
     public interface ICoreServerAPI : ICoreAPI

@@ -12,7 +12,7 @@ namespace Vintagestory.Common
     {
         public readonly GameWorldBase world;
         public readonly Dictionary<BlockPos, BlockEntity> BlockEntities = new Dictionary<BlockPos, BlockEntity>();
-        public BlockAccessorBase(GameWorldBase world) { this.world = world; }
+        public BlockAccessorBase(GameWorldBase world, Dictionary<BlockPos, BlockEntity> blockEntities = null) { this.world = world; if (blockEntities != null) BlockEntities = blockEntities; }
         Universe U => world.Universe;
         public int MapSizeX => 1024000;
         public int MapSizeY => U.MapSizeY;
@@ -99,6 +99,8 @@ namespace Vintagestory.Common
         }
         public int GetRainMapHeightAt(BlockPos pos) => GetRainMapHeightAt(pos.X, pos.Z);
         public int GetLightLevel(BlockPos pos, EnumLightLevelType type) => type == EnumLightLevelType.OnlyBlockLight ? 0 : (GetRainMapHeightAt(pos) > pos.Y ? 4 : 22);
+        public Block GetBlockOrNull(int x, int y, int z, int layer = 0) => U.Blocks.TryGetValue(new BlockPos(x, y % 32768, z, y / 32768), out var id) ? world.GetBlock(id) : null;
+        public IMiniDimension CreateMiniDimension(Vec3d pos) => new BlockAccessorMovable(this, pos);
         public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => null;
         public void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false)
         {

@@ -47,6 +47,7 @@ namespace Vintagestory.Common
         public IList<CollectibleObject> Collectibles => BlockList.Cast<CollectibleObject>().Concat(ItemList).ToList();
         public ITreeAttribute Config => config;
         public int SeaLevel => Universe.SeaLevel;
+        public Dictionary<int, IMiniDimension> MiniDimensions => Universe.MiniDimensions;
         public int DefaultSpawnPosition_Y => Universe.SeaLevel + 1;
 
         public void AddBlock(Block b) { b.Id = BlockList.Count; BlockList.Add(b); BlocksByCode[b.Code] = b; }

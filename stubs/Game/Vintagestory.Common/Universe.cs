@@ -12,6 +12,7 @@ namespace Vintagestory.Common
         public readonly GameCalendar Calendar = new GameCalendar();
         public readonly ClassRegistry ClassRegistry = new ClassRegistry();
         public readonly Dictionary<BlockPos, int> Blocks = new Dictionary<BlockPos, int>();
+        public readonly Dictionary<int, IMiniDimension> MiniDimensions = new Dictionary<int, IMiniDimension>();
         public readonly HashSet<BlockPos> PendingClientSync = new HashSet<BlockPos>();
         public readonly Dictionary<string, byte[]> SaveData = new Dictionary<string, byte[]>();
         /// <summary>Packets in flight: (to client?, channel, message type, bytes, from player uid).</summary>
