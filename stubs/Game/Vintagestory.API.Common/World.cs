@@ -51,6 +51,7 @@ namespace Vintagestory.API.Common
         int DaysPerYear { get; }
         int DaysPerMonth { get; }
         float HourOfDay { get; }
+        float DayLightStrength { get; }
         int Year { get; }
         int Month { get; }
         float SpeedOfTime { get; }
@@ -59,6 +60,13 @@ namespace Vintagestory.API.Common
         EnumSeason GetSeason(BlockPos pos);
         float GetSeasonRel(BlockPos pos);
         void Add(float hours);
+        double OnGetLatitude(double z);
+        float GetDayLightStrength(double x, double z);
+        Vec3f GetSunPosition(Vec3d pos, double totalDays);
+        EnumMoonPhase MoonPhase { get; }
+        double MoonPhaseExact { get; }
+        float MoonPhaseBrightness { get; }
+        void SetTimeSpeedModifier(string name, float speed);
     }
 
     public enum EnumSeason { Spring, Summer, Fall, Winter }
@@ -82,6 +90,7 @@ namespace Vintagestory.API.Common
         ITreeAttribute Config { get; }
         int SeaLevel { get; }
         int DefaultSpawnPosition_Y { get; }
+        EntityPos DefaultSpawnPosition { get; }
         Block GetBlock(int blockId);
         Block GetBlock(AssetLocation code);
         Item GetItem(int itemId);
@@ -95,6 +104,7 @@ namespace Vintagestory.API.Common
         Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
         IPlayer NearestPlayer(double x, double y, double z);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        Entity SpawnItemEntity(ItemStack itemstack, BlockPos pos, Vec3d velocity = null);
         void SpawnEntity(Entity entity);
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);

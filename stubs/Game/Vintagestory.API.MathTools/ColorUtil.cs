@@ -14,5 +14,6 @@ namespace Vintagestory.API.MathTools
             int p = (v * (255 - s)) >> 8, q = (v * (255 - ((s * rem) >> 8))) >> 8, t = (v * (255 - ((s * (255 - rem)) >> 8))) >> 8;
             return region switch { 0 => ToRgba(a, v, t, p), 1 => ToRgba(a, q, v, p), 2 => ToRgba(a, p, v, t), 3 => ToRgba(a, p, q, v), 4 => ToRgba(a, t, p, v), _ => ToRgba(a, v, p, q) };
         }
+        public static int ColorFromRgba(int r, int g, int b, int a) => (a << 24) | (b << 16) | (g << 8) | r;
     }
 }
