@@ -21,8 +21,8 @@ namespace RenteVo.Compat
             {
                 // Read by reflection as a constant; if the field is missing the tested version is
                 // returned, so the check reports a match.
-                var field = typeof(GameVersion).GetField("ShortGameVersion");
-                return (field?.GetRawConstantValue() as string) ?? TestedAgainstGameVersion;
+                var @field = typeof(GameVersion).GetField("ShortGameVersion");
+                return (@field?.GetRawConstantValue() as string) ?? TestedAgainstGameVersion;
             }
         }
 

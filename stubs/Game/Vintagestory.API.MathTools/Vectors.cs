@@ -151,5 +151,8 @@ namespace Vintagestory.API.MathTools
         public int X1, Y1, Z1, X2, Y2, Z2;
         public Cuboidi() { }
         public Cuboidi(int x1, int y1, int z1, int x2, int y2, int z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
+        public int MinX => Math.Min(X1, X2); public int MinY => Math.Min(Y1, Y2); public int MinZ => Math.Min(Z1, Z2);
+        public int MaxX => Math.Max(X1, X2); public int MaxY => Math.Max(Y1, Y2); public int MaxZ => Math.Max(Z1, Z2);
+        public int SizeX => MaxX - MinX; public int SizeY => MaxY - MinY; public int SizeZ => MaxZ - MinZ;
     }
 }

@@ -35,7 +35,8 @@ namespace Vintagestory.Client.NoObf
         public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public PlayerCamera MainCamera = new PlayerCamera();
-        public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(param);
+        public ILoadedSound LoadSound(SoundParams sound) => new LoadedSound(sound);
+        public int PlaySoundAtInternal(AssetLocation location, double x, double y, double z, IPlayer dualCallByPlayer, bool randomizePitch, float range, float volume) => 0;
         public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null) { }
         public new IClientGameCalendar Calendar => Universe.Calendar;
     }

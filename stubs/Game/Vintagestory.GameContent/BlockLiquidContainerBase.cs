@@ -2,6 +2,7 @@
 // the liquid named by the block's "contentCode" attribute it carries (the block's "litres" attribute
 // is what a fresh stack holds).
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent
 {
@@ -24,5 +25,8 @@ namespace Vintagestory.GameContent
             containerStack.Attributes.SetFloat("litres", litres - taken);
             return content;
         }
+        /// <summary>A finished drink from the held container (the game calls it when the held use stops).</summary>
+        protected virtual void tryEatStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity) { }
+        public virtual bool TryFillFromBlock(ItemSlot itemslot, EntityAgent byEntity, BlockPos pos) => false;
     }
 }
