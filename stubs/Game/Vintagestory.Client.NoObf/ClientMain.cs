@@ -35,7 +35,7 @@ namespace Vintagestory.Client.NoObf
         public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public PlayerCamera MainCamera = new PlayerCamera();
-        public ILoadedSound LoadSound(SoundParams sound) => new LoadedSound(sound);
+        public ILoadedSound LoadSound(SoundParams sound) => new LoadedSound();
         public int PlaySoundAtInternal(AssetLocation location, double x, double y, double z, IPlayer dualCallByPlayer, bool randomizePitch, float range, float volume) => 0;
         public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null) { }
         public new IClientGameCalendar Calendar => Universe.Calendar;
@@ -70,8 +70,8 @@ namespace Vintagestory.Client.NoObf
         public IGuiAPI Gui => Platform;
         public bool IsGamePaused => false;
         public bool IsSinglePlayer => true;
-        public void ShowChatMessage(string message) => Console.WriteLine(message);
-        public void TriggerIngameError(object sender, string errorCode, string text) => Console.WriteLine("Error: " + text);
+        public void ShowChatMessage(string message) => Vintagestory.API.Common.Logger.Output(message);
+        public void TriggerIngameError(object sender, string errorCode, string text) => Vintagestory.API.Common.Logger.Output("Error: " + Vintagestory.API.Config.Lang.Get(text));
         public void TriggerChatMessage(string message) => Console.WriteLine(message);
         /// <summary>Set by the host: runs a typed chat line.</summary>
         public Action<string> ChatLine;
