@@ -21,13 +21,15 @@ namespace Tests
             var sapi = h.Session.Sapi;
             // The start sets the config before it installs the patches.
             typeof(RenteVo.RenteVoModSystem).GetProperty("Config")!.SetValue(null, RenteVo.RenteVoModSystem.Config ?? new RenteVo.Config.RitualConfig());
-            Action[] install = { BedMountInstaller.Install, CraftingCompleteInstaller.Install, DamageSurvivedInstaller.Install,
-                LiquidDrinkCompleteInstaller.Install, () => StabilityPenaltyInstaller.Install(sapi), () => TranslocatorTeleportInstaller.Install(sapi),
-                () => AcaBottleDrinkCompleteInstaller.Install(sapi.Logger) };
-            Action[] uninstall = { BedMountInstaller.Uninstall, CraftingCompleteInstaller.Uninstall, DamageSurvivedInstaller.Uninstall,
-                LiquidDrinkCompleteInstaller.Uninstall, StabilityPenaltyInstaller.Uninstall, TranslocatorTeleportInstaller.Uninstall,
-                AcaBottleDrinkCompleteInstaller.Uninstall };
+            Action[] install = { () => ShipwrightClueEventPatchesInstaller.Install(sapi), () => ShipwrightSanctificationEventPatchesInstaller.Install(sapi.Logger),
+                CraftingCompleteInstaller.Install, DamageSurvivedInstaller.Install, () => StabilityPenaltyInstaller.Install(sapi),
+                () => TranslocatorTeleportInstaller.Install(sapi), () => BowShotInstaller.Install(sapi.Logger), () => MeleeHitInstaller.Install(sapi.Logger),
+                () => WoodMiningSpeedInstaller.Install(sapi.Logger) };
+            Action[] uninstall = { ShipwrightClueEventPatchesInstaller.Uninstall, ShipwrightSanctificationEventPatchesInstaller.Uninstall,
+                CraftingCompleteInstaller.Uninstall, DamageSurvivedInstaller.Uninstall, StabilityPenaltyInstaller.Uninstall,
+                TranslocatorTeleportInstaller.Uninstall, BowShotInstaller.Uninstall, MeleeHitInstaller.Uninstall, WoodMiningSpeedInstaller.Uninstall };
             foreach (var a in install) a();
+            Assert.DoesNotContain("FAILED", h.All);
             Assert.NotEmpty(HarmonyLib.Harmony.GetPatchInfo(typeof(BlockBed).GetMethod("OnBlockInteractStart"))!.Postfixes);
             foreach (var a in uninstall) a();
             Assert.Empty(HarmonyLib.Harmony.GetPatchInfo(typeof(BlockBed).GetMethod("OnBlockInteractStart"))!.Postfixes);

@@ -41,8 +41,8 @@ public static class HoDHandDrinkCompletePatch
     /// Each budget allows three logged throws, then one notice, then silence; the Diag counters
     /// keep counting either way.
     /// </summary>
-    private static readonly LogBudget _prefixThrowBudget = new(maxEmits: 3, degradedAfterTotal: 0);
-    private static readonly LogBudget _postfixThrowBudget = new(maxEmits: 3, degradedAfterTotal: 0);
+    private static readonly LogBudget _prefixThrowBudget = new(3, 0);
+    private static readonly LogBudget _postfixThrowBudget = new(3, 0);
 
     internal static long Diag_PrefixThrows;
     internal static long Diag_PostfixThrows;

@@ -80,7 +80,7 @@ namespace RenteVo.Compat
         /// Budget for the verbose hit trace: 10 lines per second.
         /// </summary>
         private static readonly LogBudget MeleeTraceBudget =
-            new LogBudget(maxLinesPerWindow: 10, windowMs: 1000L);
+            new LogBudget(10, 1000L);
 
     }
 

@@ -9,6 +9,7 @@ namespace Vintagestory.API.Common
         public string Domain;
         public string Path;
         public AssetLocation() { }
+        public string ToShortString() => Domain == GameDomain ? Path : Domain + ":" + Path;
         public AssetLocation(string code)
         {
             int i = code?.IndexOf(':') ?? -1;

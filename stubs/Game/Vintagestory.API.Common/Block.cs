@@ -43,6 +43,7 @@ namespace Vintagestory.API.Common
         public BlockBehavior[] BlockBehaviors = new BlockBehavior[0];
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
         public bool IsLiquid() => BlockMaterial == EnumBlockMaterial.Liquid;
+        public virtual EnumBlockMaterial GetBlockMaterial(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => BlockMaterial;
         public string LiquidCode;
         public int LiquidLevel;
         public int Replaceable;

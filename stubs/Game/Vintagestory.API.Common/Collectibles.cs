@@ -72,6 +72,7 @@ namespace Vintagestory.API.Common
             foreach (var b in CollectibleBehaviors) b.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
         }
         public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
+        public virtual float GetMiningSpeed(IItemStack itemstack, BlockSelection blockSel, Block block, IPlayer forPlayer) => 1f;
         public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
         public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount = 1)
         {
@@ -174,7 +175,7 @@ namespace Vintagestory.API.Common
         public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot, ref EnumHandling handling) => new WorldInteraction[0];
     }
 
-    public class ItemStack
+    public class ItemStack : IItemStack
     {
         public EnumItemClass Class;
         public int Id;

@@ -17,6 +17,8 @@ namespace Vintagestory.API.Server
         void SendIngameError(string code, string message = null, params object[] langparams);
         void SetModData<T>(string key, T data);
         T GetModData<T>(string key, T defaultValue = default);
+        void SetModdata(string key, byte[] data);
+        byte[] GetModdata(string key);
         void Disconnect(string message);
         IServerPlayerData ServerData { get; }
         EnumClientState ConnectionState { get; }

@@ -34,7 +34,7 @@ public static class ShipItemRenderSpinDampenerPatches
     }
 
     // Budgeted rate-limiting of suppressed-exception warnings.
-    private static readonly LogBudget FaultBudget = new LogBudget(limit: 4, windowMs: 60_000L);
+    private static readonly LogBudget FaultBudget = new LogBudget(4, 60_000L);
 
     /// <summary>
     /// These throw when the type is initialised if a field is missing, rather than failing later on

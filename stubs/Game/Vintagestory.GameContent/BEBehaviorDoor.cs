@@ -1,0 +1,18 @@
+// Plain stand-in for the game's door behaviour: an interaction toggles the door open or shut.
+using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.GameContent
+{
+    public class BEBehaviorDoor : BlockEntityBehavior
+    {
+        public bool Opened;
+        public BEBehaviorDoor(BlockEntity blockentity) : base(blockentity) { }
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling)
+        {
+            Opened = !Opened;
+            handling = EnumHandling.PreventDefault;
+            return true;
+        }
+    }
+}
