@@ -118,7 +118,7 @@ namespace RenteVo.Util
         public static void EmitCall(
             CallPath path,
             Entity entity,
-            EntityChunkyShip matchedShip,
+            Shipwright.EntityChunkyShip matchedShip,
             int nearbyShipCount,
             double linDxRequested, double linDzRequested,
             double linDxApplied,   double linDzApplied,

@@ -25,6 +25,7 @@ namespace Vintagestory.API.Common.Entities
         public int InternalY => (int)Y;
         public EntityPos SetPos(double x, double y, double z) { X = x; Y = y; Z = z; return this; }
         public EntityPos SetPos(Vec3d p) => SetPos(p.X, p.Y, p.Z);
+        public void SetFrom(EntityPos p) { X = p.X; Y = p.Y; Z = p.Z; Yaw = p.Yaw; Pitch = p.Pitch; Roll = p.Roll; Dimension = p.Dimension; Motion = p.Motion.Clone(); }
         public EntityPos Copy() => new EntityPos(X, Y, Z) { Yaw = Yaw, Pitch = Pitch, Roll = Roll, Dimension = Dimension, Motion = Motion.Clone() };
         public double DistanceTo(Vec3d p) => XYZ.DistanceTo(p);
         public double DistanceTo(EntityPos p) => XYZ.DistanceTo(p.XYZ);
@@ -94,6 +95,12 @@ namespace Vintagestory.API.Common.Entities
         {
             foreach (var b in Behaviors.ToArray()) b.OnGameTick(dt);
         }
+        public virtual void AfterInitialized(bool onFirstSpawn) { foreach (var b in Behaviors.ToArray()) b.AfterInitialized(onFirstSpawn); }
+        public virtual void OnEntityLoaded() { foreach (var b in Behaviors.ToArray()) b.OnEntityLoaded(); }
+        public virtual void OnReceivedServerPos(bool isTeleport) { var h = EnumHandling.PassThrough; foreach (var b in Behaviors.ToArray()) b.OnReceivedServerPos(isTeleport, ref h); }
+        public virtual void ToBytes(System.IO.BinaryWriter writer, bool forClient) { foreach (var b in Behaviors) b.ToBytes(forClient); }
+        public virtual void FromBytes(System.IO.BinaryReader reader, bool forClient) { foreach (var b in Behaviors) b.FromBytes(forClient); }
+        public EntitySidedProperties SidedProperties => new EntitySidedProperties { Behaviors = Behaviors };
         public T GetBehavior<T>() where T : EntityBehavior => (T)Behaviors.FirstOrDefault(b => b is T);
         public EntityBehavior GetBehavior(string name) => Behaviors.FirstOrDefault(b => b.PropertyName() == name);
         public bool HasBehavior<T>() where T : EntityBehavior => GetBehavior<T>() != null;
@@ -141,6 +148,10 @@ namespace Vintagestory.API.Common.Entities
         public abstract string PropertyName();
         public virtual void Initialize(EntityProperties properties, JsonObject attributes) { this.properties = attributes; }
         public virtual void AfterInitialized(bool onFirstSpawn) { }
+        public virtual void OnEntityLoaded() { }
+        public virtual void OnReceivedServerPos(bool isTeleport, ref EnumHandling handled) { }
+        public virtual void ToBytes(bool forClient) { }
+        public virtual void FromBytes(bool isSync) { }
         public virtual void OnGameTick(float deltaTime) { }
         public virtual void OnEntityReceiveDamage(DamageSource damageSource, ref float damage) { }
         public virtual void OnEntityDeath(DamageSource damageSourceForDeath) { }

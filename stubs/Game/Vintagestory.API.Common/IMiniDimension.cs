@@ -11,5 +11,6 @@ namespace Vintagestory.API.Common
         int subDimensionId { get; set; }
         void SetSubDimensionId(int id);
         void AdjustPosForSubDimension(BlockPos pos);
+        BlockPos selectionTrackingOriginalPos { get; set; }
     }
 }

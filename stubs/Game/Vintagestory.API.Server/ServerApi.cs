@@ -43,6 +43,7 @@ namespace Vintagestory.API.Server
         event Action SaveGameLoaded;
         event Action SaveGameCreated;
         event Action GameWorldSave;
+        event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
         void Timer(Action handler, double interval);
     }

@@ -12,6 +12,7 @@ namespace Vintagestory.Common
         public EntityPos CurrentPos { get; set; }
         public int subDimensionId { get; set; }
         public Vec3d CenterOfMass;
+        public BlockPos selectionTrackingOriginalPos { get; set; }
         private double totalMass;
         private Dictionary<long, object> chunks = new Dictionary<long, object>();
         public BlockAccessorMovable(BlockAccessorBase parent, Vec3d pos) : base(parent.world, parent.BlockEntities)

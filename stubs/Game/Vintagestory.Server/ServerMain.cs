@@ -13,6 +13,7 @@ namespace Vintagestory.Server
     {
         public event PlayerDelegate PlayerCreate, PlayerJoin, PlayerNowPlaying, PlayerLeave, PlayerDisconnect;
         public event Action SaveGameLoaded, SaveGameCreated, GameWorldSave;
+        public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         readonly List<(EnumServerRunPhase phase, Action handler)> runPhaseHandlers = new();
         public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler) => runPhaseHandlers.Add((runPhase, handler));
         public void Timer(Action handler, double interval) => RegisterGameTickListener(dt => handler(), (int)(interval * 1000));

@@ -194,10 +194,10 @@ public static class BoatBlockGraceTracker
     /// player is away from their stamped floor, which can happen many
     /// times per second.
     /// </remarks>
-    private static readonly LogBudget _blockChangeBudget = new(budget: 30, windowMs: 0L);
-    private static readonly LogBudget _playerWalkBudget  = new(budget: 20, windowMs: 1_000L);
-    private static readonly LogBudget _stampBudget       = new(budget: 20, windowMs: 1_000L);
-    private static readonly LogBudget _clampBudget       = new(budget: 20, windowMs: 1_000L);
+    private static readonly LogBudget _blockChangeBudget = new(budget: 30, 0L);
+    private static readonly LogBudget _playerWalkBudget  = new(budget: 20, 1_000L);
+    private static readonly LogBudget _stampBudget       = new(budget: 20, 1_000L);
+    private static readonly LogBudget _clampBudget       = new(budget: 20, 1_000L);
     /// <summary>
     /// Rate-limit cap on the "ship has no ShipPhysics behavior" reject.
     /// The reject reads as a broken-entity-state signal that should be
@@ -205,7 +205,7 @@ public static class BoatBlockGraceTracker
     /// hits emit one announce line; the silenced lines remain observable
     /// through Diag_RejectNoShipPhysics on /ra ship carry-counters.
     /// </summary>
-    private static readonly LogBudget _noPhysicsBudget    = new(budget: 3, windowMs: 0L);
+    private static readonly LogBudget _noPhysicsBudget    = new(budget: 3, 0L);
 
     /// <summary>Mark every online player that is standing over a boat's hull.
     /// Called from <see cref="OnShipBlockChanged"/> after a block in a ship's
@@ -274,7 +274,7 @@ public static class BoatBlockGraceTracker
             // ran without paying the logging cost on every iteration.
             LogVerdict walkVerdict = RenteVoModSystem.Config.VerboseLogging
                 ? _playerWalkBudget.Next()
-                : LogVerdict.Silent;
+                : LogVerdict.Suppress;
             if (walkVerdict == LogVerdict.Announce && world.Logger is not null)
             {
                 try
