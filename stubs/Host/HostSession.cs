@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -32,6 +33,9 @@ namespace ModsHost
         public const int StepMs = 100;
         float heldSeconds;
 
+        // Mono.Cairo imports "libcairo-2.dll"; on this system the library is libcairo.so.2.
+        static HostSession() => NativeLibrary.SetDllImportResolver(typeof(Cairo.Context).Assembly, (name, asm, path) => name == "libcairo-2.dll" ? NativeLibrary.Load("libcairo.so.2") : IntPtr.Zero);
+
         public static string FindRepoRoot(string start)
         {
             for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
@@ -50,7 +54,8 @@ namespace ModsHost
             assets.Roots.Add(Path.Combine(repoRoot, "stubs", "Host", "assets"));
 
             var mods = new List<(Mod mod, Assembly asm)> { (new Mod { Info = new ModInfo { ModID = "game", Name = "Stand-in game", Version = "1.0" } }, typeof(Vintagestory.GameContent.GameContentStandIn).Assembly) };
-            foreach (var dir in Directory.GetDirectories(repoRoot, "0*_*").OrderBy(d => d))
+            // Parts, then outside mods that stand in stubs/ with a modinfo (e.g. stubs/StatusHud, named "StatusHud").
+            foreach (var dir in Directory.GetDirectories(repoRoot, "0*_*").OrderBy(d => d).Concat(Directory.GetDirectories(Path.Combine(repoRoot, "stubs"))))
             {
                 var csproj = Directory.GetFiles(dir, "*.csproj").FirstOrDefault();
                 var infoFile = Path.Combine(dir, "modinfo.json");
@@ -101,6 +106,7 @@ namespace ModsHost
             s.Sapi.network.ClientBlockEntityAt = pos => s.Capi.client.Accessor.GetBlockEntity(pos);
             s.Capi.network.ServerBlockEntityAt = pos => s.Sapi.server.Accessor.GetBlockEntity(pos);
             s.Capi.network.LocalPlayer = () => s.ServerPlayer;
+            s.Capi.network.ClientPacket = p => s.OnSlotClick(p);
             s.Capi.ChatLine = line => s.Execute(line);
             var sev = (ServerEventManager)s.Sapi.server.Events;
             sev.TriggerRunPhase(EnumServerRunPhase.ModsAndConfigReady);

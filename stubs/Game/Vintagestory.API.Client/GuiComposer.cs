@@ -1,5 +1,6 @@
 // Plain stand-in for the game's GUI composer: it records each element's text (title, labels, buttons,
-// slider values) in order, so the host's `gui` line can print them. Nothing is drawn.
+// slider values) in order, so the host's `gui` line can print them. Nothing is drawn. Elements added
+// with a key are kept by key (static texts apart from interactive elements).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,18 +15,42 @@ namespace Vintagestory.API.Client
         public readonly List<Func<string>> Texts = new List<Func<string>>();
         public readonly List<GuiElement> Elements = new List<GuiElement>();
         public readonly Dictionary<string, ActionConsumable> Buttons = new Dictionary<string, ActionConsumable>();
+        public bool Composed;
+        readonly Dictionary<string, GuiElement> staticElements = new Dictionary<string, GuiElement>();
+        readonly Dictionary<string, GuiElement> interactiveElements = new Dictionary<string, GuiElement>();
         public GuiComposer(string dialogName) { DialogName = dialogName; }
         public GuiComposer AddShadedDialogBG(ElementBounds bounds, bool withTitleBar = true) => this;
         public GuiComposer AddDialogTitleBar(string text, Action onClose = null) { Texts.Add(() => "[title] " + text); return this; }
         public GuiComposer BeginChildElements(ElementBounds bounds = null) => this;
         public GuiComposer EndChildElements() => this;
-        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null) { Texts.Add(() => text); return this; }
-        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) { Elements.Add(element); Texts.Add(() => element.Text); return this; }
+        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
+        {
+            var e = new GuiElementStaticText(null, text, font, bounds);
+            staticElements[key ?? "static-" + staticElements.Count] = e;
+            Texts.Add(() => e.Text); return this;
+        }
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null)
+        {
+            if (key != null) interactiveElements[key] = element;
+            Elements.Add(element); Texts.Add(() => element.Text); return this;
+        }
+        public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementDynamicText(null, text, font, bounds), key);
+        public GuiComposer AddRichtext(string vtmlCode, CairoFont baseFont, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementRichtext(null, vtmlCode, baseFont, bounds), key);
+        public GuiComposer AddHoverText(string text, CairoFont font, int width, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementHoverText(null, text, font, width, bounds), key);
         public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds)
         {
             Texts.Add(() => "[button] " + text); Buttons[text] = onClick; return this;
         }
-        public GuiComposer Compose(bool readFromStoredValues = true) => this;
+        public GuiComposer AddInset(ElementBounds bounds, int depth = 4) => this;
+        public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null) =>
+            AddInteractiveElement(new GuiElementItemSlotGrid(null, bounds) { Inventory = inventory, Slots = selectiveSlots, SendPacket = sendPacket }, key);
+        public GuiComposer AddDynamicCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onDraw, string key = null) => AddInteractiveElement(new GuiElementCustomDraw(null, bounds) { OnDraw = onDraw }, key);
+        public GuiElement GetElement(string key) => interactiveElements.GetValueOrDefault(key);
+        public GuiElementDynamicText GetDynamicText(string key) => interactiveElements.GetValueOrDefault(key) as GuiElementDynamicText;
+        public GuiElementRichtext GetRichtext(string key) => interactiveElements.GetValueOrDefault(key) as GuiElementRichtext;
+        public GuiElementHoverText GetHoverText(string key) => interactiveElements.GetValueOrDefault(key) as GuiElementHoverText;
+        public GuiComposer Compose(bool readFromStoredValues = true) { Composed = true; foreach (var el in Elements) (el as GuiElementCustomDraw)?.Redraw(); return this; }
+        public void ReCompose() => Composed = true;
         public IEnumerable<string> AllTexts() => Texts.Select(t => t());
     }
 }

@@ -7,8 +7,12 @@ namespace Vintagestory.API.Client
     public class MeshData
     {
         public int VerticesCount, IndicesCount;
+        public int[] Flags = new int[0];
+        public int FlagsCount => Flags.Length;
+        public void AddMeshData(MeshData data) { VerticesCount += data.VerticesCount; IndicesCount += data.IndicesCount; }
         public MeshData(int capacityVertices = 0, int capacityIndices = 0, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true) { }
         public void AddVertex(float x, float y, float z, float u, float v) => VerticesCount++;
+        public void AddVertexWithFlags(float x, float y, float z, float u, float v, int color, int flags) => VerticesCount++;
         public void AddIndex(int index) => IndicesCount++;
         public List<float> xyz = new List<float>();
         public MeshData Translate(float x, float y, float z)

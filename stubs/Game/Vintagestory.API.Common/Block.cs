@@ -52,8 +52,12 @@ namespace Vintagestory.API.Common
         public BlockDropItemStack[] Drops;
         public Cuboidf[] SelectionBoxes = { Cuboidf.Default() };
         public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
+        public int LightAbsorption = 99;
         public BlockSounds Sounds = new BlockSounds();
         public bool IsMissingBlock;
+        public CompositeShape Shape;
+        public AdvancedParticleProperties[] ParticleProperties;
+        public bool IsReplacableBy(Block block) => Id == 0 || Replaceable >= 6000;
         public virtual SmallBoolArray SideSolid => new SmallBoolArray(BlockMaterial == EnumBlockMaterial.Air ? 0 : SmallBoolArray.OnAllSides);
         public virtual bool AllSidesOpaque => SideSolid.All;
         public int RenderPass;
@@ -109,6 +113,7 @@ namespace Vintagestory.API.Common
         public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
         {
             foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; b.OnBlockBroken(world, pos, byPlayer, ref h); }
+            world.BlockAccessor.GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
             if (world.Side == EnumAppSide.Server)
             {
                 foreach (var s in GetDrops(world, pos, byPlayer, dropQuantityMultiplier) ?? new ItemStack[0])
@@ -146,6 +151,7 @@ namespace Vintagestory.API.Common
         public virtual void OnAsyncClientParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking) { }
         public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator) => false;
         public virtual void OnEntityCollide(IWorldAccessor world, Entity entity, BlockPos pos, BlockFacing facing, Vec3d collideSpeed, bool isImpact) { }
+        public virtual T GetInterface<T>(IWorldAccessor world, BlockPos pos) where T : class => this as T ?? world.BlockAccessor.GetBlockEntity(pos) as T;
         public T GetBehavior<T>() where T : BlockBehavior => (T)BlockBehaviors.FirstOrDefault(b => b is T);
         public bool HasBlockBehavior<T>() where T : BlockBehavior => GetBehavior<T>() != null;
         public Block GetBlockOfVariant(IWorldAccessor world, string type, string value) => world.GetBlock(CodeWithVariant(type, value));

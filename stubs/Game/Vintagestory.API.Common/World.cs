@@ -13,10 +13,12 @@ namespace Vintagestory.API.Common
     {
         ItemSlot ActiveHotbarSlot { get; }
         ItemSlot OffhandHotbarSlot { get; }
-        bool DropItem(ItemSlot slot, bool fullStack = false);
+        bool DropItem(ItemSlot slot, bool fullstack = false);
+        object OpenInventory(IInventory inventory);
+        object CloseInventoryAndSync(IInventory inventory);
         IInventory GetOwnInventory(string className);
         IInventory GetHotbarInventory();
-        bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        bool TryGiveItemstack(ItemStack itemstack, bool dropOnFloor = false);
         Dictionary<string, IInventory> Inventories { get; }
         ItemSlot MouseItemSlot { get; }
         void BroadcastHotbarSlot();
@@ -38,6 +40,7 @@ namespace Vintagestory.API.Common
 
     public interface IWorldPlayerData
     {
+        float PickingRange { get; }
         EnumGameMode CurrentGameMode { get; set; }
         EntityControls EntityControls { get; }
         string PlayerUID { get; }
@@ -90,6 +93,7 @@ namespace Vintagestory.API.Common
         IList<CollectibleObject> Collectibles { get; }
         ITreeAttribute Config { get; }
         int SeaLevel { get; }
+        int Seed { get; }
         int DefaultSpawnPosition_Y { get; }
         EntityPos DefaultSpawnPosition { get; }
         Block GetBlock(int blockId);
@@ -119,6 +123,8 @@ namespace Vintagestory.API.Common
         long RegisterCallback(Action<float> onDelayedCallbackTick, int millisecondDelay);
         void UnregisterGameTickListener(long listenerId);
         void UnregisterCallback(long listenerId);
+        ICachingBlockAccessor GetCachingBlockAccessor(bool synchronize, bool relight);
+        void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null);
     }
 
     public delegate bool ActionConsumable<T>(T t);

@@ -7,6 +7,7 @@ namespace Vintagestory.API.MathTools
         public Matrixf Identity() { Values = new float[16]; Values[0] = Values[5] = Values[10] = Values[15] = 1; return this; }
         public Matrixf Mul(float[] matrix) => this;
         public Matrixf Translate(float x, float y, float z) => this;
+        public Matrixf Translate(double x, double y, double z) => this;
         public Matrixf RotateY(float rad) => this;
         public Matrixf Scale(float x, float y, float z) => this;
     }

@@ -10,17 +10,18 @@ namespace Vintagestory.API.MathTools
         public BlockPos() { }
         public BlockPos(int dim) { dimension = dim; }
         public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
-        public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
-        public int dimensionAware => dimension;
         public void SetDimension(int dim) => dimension = dim;
         public int InternalY => Y + dimension * 32768;
         public Vec3f ToVec3f() => new Vec3f(X, Y, Z);
+        public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
+        public int dimensionAware => dimension;
         public BlockPos Copy() => new BlockPos(X, Y, Z, dimension);
         public BlockPos Set(int x, int y, int z) { X = x; Y = y; Z = z; return this; }
         public BlockPos Set(BlockPos p) { X = p.X; Y = p.Y; Z = p.Z; return this; }
         public BlockPos Add(int dx, int dy, int dz) { X += dx; Y += dy; Z += dz; return this; }
         public BlockPos Add(BlockPos p) => Add(p.X, p.Y, p.Z);
         public BlockPos AddCopy(int dx, int dy, int dz) => new BlockPos(X + dx, Y + dy, Z + dz, dimension);
+        public BlockPos AddCopy(float dx, float dy, float dz) => AddCopy((int)dx, (int)dy, (int)dz);
         public BlockPos AddCopy(BlockFacing f) => AddCopy(f.Normali.X, f.Normali.Y, f.Normali.Z);
         public BlockPos Offset(BlockFacing f) => Add(f.Normali.X, f.Normali.Y, f.Normali.Z);
         public BlockPos UpCopy(int d = 1) => AddCopy(0, d, 0);
@@ -30,6 +31,11 @@ namespace Vintagestory.API.MathTools
         public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
         public Vec3d ToVec3d_Center() => new Vec3d(X + 0.5, Y + 0.5, Z + 0.5);
         public int ManhattenDistance(BlockPos o) => Math.Abs(X - o.X) + Math.Abs(Y - o.Y) + Math.Abs(Z - o.Z);
+        public double DistanceSqToNearerEdge(double x, double y, double z)
+        {
+            double dx = x - Math.Clamp(x, X, X + 1), dy = y - Math.Clamp(y, Y, Y + 1), dz = z - Math.Clamp(z, Z, Z + 1);
+            return dx * dx + dy * dy + dz * dz;
+        }
         public float DistanceTo(BlockPos o) => (float)Math.Sqrt((double)(X - o.X) * (X - o.X) + (double)(Y - o.Y) * (Y - o.Y) + (double)(Z - o.Z) * (Z - o.Z));
         public double DistanceTo(Vec3d o) => Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z));
         public bool Equals(BlockPos o) => o != null && o.X == X && o.Y == Y && o.Z == Z && o.dimension == dimension;
@@ -70,10 +76,11 @@ namespace Vintagestory.API.MathTools
         public float X, Y, Z;
         public Vec3f() { }
         public Vec3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+        public static Vec3f Zero => new Vec3f();
+        public Vec3f Add(float x, float y, float z) { X += x; Y += y; Z += z; return this; }
         public float Length() => (float)Math.Sqrt(X * X + Y * Y + Z * Z);
         public Vec3f Normalize() { var l = Length(); if (l > 0) { X /= l; Y /= l; Z /= l; } return this; }
         public Vec3f Clone() => new Vec3f(X, Y, Z);
-        public Vec3f Add(float x, float y, float z) { X += x; Y += y; Z += z; return this; }
         public Vec3f Set(float x, float y, float z) { X = x; Y = y; Z = z; return this; }
         public float Dot(Vec3f o) => X * o.X + Y * o.Y + Z * o.Z;
         public override string ToString() => $"{X}, {Y}, {Z}";
@@ -147,6 +154,11 @@ namespace Vintagestory.API.MathTools
         public Cuboidf() { }
         public Cuboidf(float x1, float y1, float z1, float x2, float y2, float z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
         public static Cuboidf Default() => new Cuboidf(0, 0, 0, 1, 1, 1);
+        public float MidX => (X1 + X2) / 2;
+        public float MidZ => (Z1 + Z2) / 2;
+        public float Width => X2 - X1;
+        public float Length => Z2 - Z1;
+        public Cuboidd ToDouble() => new Cuboidd { X1 = X1, Y1 = Y1, Z1 = Z1, X2 = X2, Y2 = Y2, Z2 = Z2 };
     }
 
     public class Cuboidi

@@ -7,7 +7,6 @@ using Vintagestory.API.Datastructures;
 namespace Vintagestory.API.Server
 {
     public enum EnumServerRunPhase { Standby, Start, Initialization, Configuration, LoadAssets, AssetsFinalize, LoadGamePre, ModsAndConfigReady, GameReady, WorldReady, RunGame, Shutdown, Exit }
-    public enum EnumChatType { CommandSuccess, CommandError, Notification, OwnMessage, OthersMessage, AllGroups, GroupInvite, JoinLeave }
 
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
 
@@ -29,6 +28,7 @@ namespace Vintagestory.API.Server
 
     public interface IServerWorldAccessor : IWorldAccessor
     {
+        ILandClaimAPI Claims { get; }
         Dictionary<long, Vintagestory.API.Common.Entities.Entity> LoadedEntities { get; }
         void DespawnEntity(Vintagestory.API.Common.Entities.Entity entity, Vintagestory.API.Common.Entities.EntityDespawnData reason);
     }
@@ -61,6 +61,7 @@ namespace Vintagestory.API.Server
 
     public interface IWorldManagerAPI
     {
+        IMapChunk GetMapChunk(int chunkX, int chunkZ);
         ISaveGame SaveGame { get; }
         int MapSizeX { get; }
         int MapSizeY { get; }

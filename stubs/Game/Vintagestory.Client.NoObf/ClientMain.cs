@@ -51,6 +51,7 @@ namespace Vintagestory.Client.NoObf
             network = new NetworkApi(universe, false);
             Logger = new Logger("Client");
             client.Events.Logger = Logger;
+            ((ClientEventManager)client.Events).RegisterRenderer(Platform.PerceptionEffects, EnumRenderStage.Before);
         }
         public override EnumAppSide Side => EnumAppSide.Client;
         public override GameWorldBase WorldBase => client;
@@ -58,6 +59,7 @@ namespace Vintagestory.Client.NoObf
         IClientWorldAccessor ICoreClientAPI.World => client;
         IClientEventAPI ICoreClientAPI.Event => (ClientEventManager)client.Events;
         IClientNetworkAPI ICoreClientAPI.Network => network;
+        public Dictionary<string, object> ObjectCache { get; } = new Dictionary<string, object>();
         public long InWorldEllapsedMilliseconds => Universe.ElapsedMs;
         public readonly ClientPlatform Platform = new ClientPlatform();
         public IRenderAPI Render => Platform;

@@ -1,4 +1,4 @@
-// Plain stand-in for the game's room record: an enclosed space with its bounds and the cells it holds.
+// Plain stand-in for the game's room: the enclosed (or open) air around a position, with its bounds and the cells it holds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
