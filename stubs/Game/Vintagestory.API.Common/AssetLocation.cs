@@ -9,6 +9,7 @@ namespace Vintagestory.API.Common
         public string Domain;
         public string Path;
         public AssetLocation() { }
+        public string ToShortString() => Domain == GameDomain ? Path : Domain + ":" + Path;
         public AssetLocation(string code)
         {
             int i = code?.IndexOf(':') ?? -1;
@@ -37,7 +38,6 @@ namespace Vintagestory.API.Common
         public bool Equals(AssetLocation o) => o is not null && o.Domain == Domain && o.Path == Path;
         public override bool Equals(object obj) => obj is AssetLocation o && Equals(o);
         public override int GetHashCode() => HashCode.Combine(Domain, Path);
-        public string ToShortString() => Domain == GameDomain ? Path : ToString();
         public override string ToString() => Domain + ":" + Path;
         public static bool operator ==(AssetLocation a, AssetLocation b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(AssetLocation a, AssetLocation b) => !(a == b);
