@@ -4,6 +4,8 @@ namespace Vintagestory.API.Client
     public class ElementBounds
     {
         public double fixedX, fixedY, fixedWidth, fixedHeight, fixedPaddingX, fixedPaddingY, fixedOffsetX, fixedOffsetY;
+        public double absFixedX => fixedX;
+        public double absFixedY => fixedY;
         public ElementSizing BothSizing { get; set; }
         public EnumDialogArea Alignment;
         public static ElementBounds Fill => new ElementBounds();
@@ -12,5 +14,12 @@ namespace Vintagestory.API.Client
         public ElementBounds WithFixedPadding(double padding) { fixedPaddingX = fixedPaddingY = padding; return this; }
         public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
         public ElementBounds WithFixedAlignmentOffset(double x, double y) { fixedOffsetX = x; fixedOffsetY = y; return this; }
+        public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
+        public ElementBounds BelowCopy(double fixedDeltaX = 0, double fixedDeltaY = 0, double fixedDeltaWidth = 0, double fixedDeltaHeight = 0) =>
+            Fixed(fixedX + fixedDeltaX, fixedY + fixedHeight + fixedDeltaY, fixedWidth + fixedDeltaWidth, fixedHeight + fixedDeltaHeight);
+        public ElementBounds WithFixedX(double x) { fixedX = x; return this; }
+        public ElementBounds WithFixedWidth(double width) { fixedWidth = width; return this; }
+        public ElementBounds WithFixedHeight(double height) { fixedHeight = height; return this; }
+        public ElementBounds WithFixedPosition(double x, double y) { fixedX = x; fixedY = y; return this; }
     }
 }
