@@ -17,11 +17,18 @@ namespace Vintagestory.API.Client
         void OnRenderFrame(float deltaTime, EnumRenderStage stage);
     }
 
-    public class ItemRenderInfo { }
-    public interface IAsyncParticleManager { }
+    public class ItemRenderInfo { public MultiTextureMeshRef ModelRef; }
+    public interface IAsyncParticleManager
+    {
+        IBlockAccessor BlockAccess { get; }
+        int Spawn(IParticlePropertiesProvider particleProperties);
+    }
     public interface ITerrainMeshPool { void AddMeshData(MeshData data, int lodLevel = 1); }
     public interface ITesselatorAPI
     {
+        void TesselateShape(CollectibleObject collObj, Shape shape, out MeshData modeldata, Vec3f meshRotationDeg = null);
+        void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null);
+        ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false);
         void TesselateShape(string typeForLogging, AssetLocation name, CompositeShape compositeShape, out MeshData modeldata, ITexPositionSource texSource);
         void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource);
         ITexPositionSource GetTextureSource(Block block);
@@ -58,6 +65,7 @@ namespace Vintagestory.API.Client
         new IClientWorldAccessor World { get; }
         new IClientEventAPI Event { get; }
         new IClientNetworkAPI Network { get; }
+        Dictionary<string, object> ObjectCache { get; }
         long InWorldEllapsedMilliseconds { get; }
         IRenderAPI Render { get; }
         IShaderAPI Shader { get; }

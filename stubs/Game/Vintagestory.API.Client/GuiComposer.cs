@@ -41,10 +41,15 @@ namespace Vintagestory.API.Client
         {
             Texts.Add(() => "[button] " + text); Buttons[text] = onClick; return this;
         }
+        public GuiComposer AddInset(ElementBounds bounds, int depth = 4) => this;
+        public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null) =>
+            AddInteractiveElement(new GuiElementItemSlotGrid(null, bounds) { Inventory = inventory, Slots = selectiveSlots, SendPacket = sendPacket }, key);
+        public GuiComposer AddDynamicCustomDraw(ElementBounds bounds, DrawDelegateWithBounds onDraw, string key = null) => AddInteractiveElement(new GuiElementCustomDraw(null, bounds) { OnDraw = onDraw }, key);
+        public GuiElement GetElement(string key) => interactiveElements.GetValueOrDefault(key);
         public GuiElementDynamicText GetDynamicText(string key) => interactiveElements.GetValueOrDefault(key) as GuiElementDynamicText;
         public GuiElementRichtext GetRichtext(string key) => interactiveElements.GetValueOrDefault(key) as GuiElementRichtext;
         public GuiElementHoverText GetHoverText(string key) => interactiveElements.GetValueOrDefault(key) as GuiElementHoverText;
-        public GuiComposer Compose(bool readFromStoredValues = true) { Composed = true; return this; }
+        public GuiComposer Compose(bool readFromStoredValues = true) { Composed = true; foreach (var el in Elements) (el as GuiElementCustomDraw)?.Redraw(); return this; }
         public void ReCompose() => Composed = true;
         public IEnumerable<string> AllTexts() => Texts.Select(t => t());
     }

@@ -29,12 +29,12 @@ namespace Vintagestory.API.Client
         {
             capi.Gui.OpenedGuis.Remove(this);
             if (opened) { opened = false; OnGuiClosed(); OnClosed?.Invoke(); }
-            opened = false;
             return true;
         }
         public virtual void Toggle() { if (opened) TryClose(); else TryOpen(); }
         public virtual void OnGuiOpened() { }
         public virtual void OnGuiClosed() { }
         public virtual void Dispose() { }
+        public virtual bool CaptureAllInputs() => true;
     }
 }

@@ -6,6 +6,7 @@ namespace Vintagestory.API.Client
     public interface IGuiAPI
     {
         List<GuiDialog> OpenedGuis { get; }
+        IconUtil Icons { get; }
         List<GuiDialog> LoadedGuis { get; }
         GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
         void RegisterDialog(params GuiDialog[] dialogs);

@@ -10,11 +10,17 @@ namespace Vintagestory.API.Client
         void DeleteMesh(MeshRef meshRef);
         void GlDisableCullFace();
         void GlEnableCullFace();
-        void GlToggleBlend(bool blend);
+        void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
         IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ);
         void AddPointLight(IPointLight pointlight);
         void RemovePointLight(IPointLight pointlight);
         void Reset3DProjection();
+        MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
+        void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0);
+        Vintagestory.API.MathTools.Vec4f AmbientColor { get; }
+        Vintagestory.API.MathTools.Vec4f FogColor { get; }
+        float FogMin { get; }
+        float FogDensity { get; }
         PerceptionEffects PerceptionEffects { get; }
         DefaultShaderUniforms ShaderUniforms { get; }
     }

@@ -18,6 +18,8 @@ namespace Vintagestory.API.Common
         public AssetLocation(string domain, string path) { Domain = domain ?? GameDomain; Path = path; }
         public static AssetLocation Create(string code, string defaultDomain = GameDomain) =>
             code.Contains(':') ? new AssetLocation(code) : new AssetLocation(defaultDomain, code);
+        public AssetLocation CopyWithPathPrefixAndAppendixOnce(string prefix, string appendix) =>
+            new AssetLocation(Domain, (Path.StartsWith(prefix) ? "" : prefix) + Path + (Path.EndsWith(appendix) ? "" : appendix));
         public string FirstCodePart() => Path?.Split('-')[0];
         public string CodePartsAfterSecond() { var p = Path.Split('-', 3); return p.Length > 2 ? p[2] : ""; }
         public bool BeginsWith(string domain, string partialPath) => Domain == domain && Path.StartsWith(partialPath);
@@ -36,7 +38,6 @@ namespace Vintagestory.API.Common
         public override bool Equals(object obj) => obj is AssetLocation o && Equals(o);
         public override int GetHashCode() => HashCode.Combine(Domain, Path);
         public override string ToString() => Domain + ":" + Path;
-        public string ToShortString() => Domain == GameDomain ? Path : ToString();
         public static bool operator ==(AssetLocation a, AssetLocation b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(AssetLocation a, AssetLocation b) => !(a == b);
         public static implicit operator AssetLocation(string code) => code == null ? null : new AssetLocation(code);
