@@ -38,6 +38,7 @@ namespace Vintagestory.API.Common
         public override bool Equals(object obj) => obj is AssetLocation o && Equals(o);
         public override int GetHashCode() => HashCode.Combine(Domain, Path);
         public override string ToString() => Domain + ":" + Path;
+        public string ToShortString() => Domain == GameDomain ? Path : ToString();
         public static bool operator ==(AssetLocation a, AssetLocation b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(AssetLocation a, AssetLocation b) => !(a == b);
         public static implicit operator AssetLocation(string code) => code == null ? null : new AssetLocation(code);
