@@ -1,4 +1,4 @@
-// Plain stand-in for the game's GUI fonts.
+// Plain stand-in for the game's GUI fonts (colour as RGBA doubles); nothing is drawn.
 namespace Vintagestory.API.Client
 {
     public class CairoFont

@@ -5,6 +5,7 @@ namespace Vintagestory.API.Client
     {
         public string Shown;
         public GuiElementDynamicText(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
+        public GuiElementDynamicText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds) { Shown = text; }
         public override string Text => Shown;
         public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) => Shown = text;
     }

@@ -7,6 +7,8 @@ namespace Vintagestory.API.Client
     {
         List<GuiDialog> OpenedGuis { get; }
         IconUtil Icons { get; }
+        List<GuiDialog> LoadedGuis { get; }
         GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
+        void RegisterDialog(params GuiDialog[] dialogs);
     }
 }

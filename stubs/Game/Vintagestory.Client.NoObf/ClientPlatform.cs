@@ -30,6 +30,8 @@ namespace Vintagestory.Client.NoObf
         public void AddPointLight(IPointLight pointlight) => PointLights.Add(pointlight);
         public void RemovePointLight(IPointLight pointlight) => PointLights.Remove(pointlight);
         public void Reset3DProjection() { }
+        public PerceptionEffects PerceptionEffects { get; } = new PerceptionEffects();
+        public DefaultShaderUniforms ShaderUniforms { get; } = new DefaultShaderUniforms();
 
         public IShaderProgram NewShaderProgram() => new ShaderProgram();
         public IShader NewShader(EnumShaderType shaderType) => new ShaderProgram { Type = shaderType };
@@ -69,6 +71,8 @@ namespace Vintagestory.Client.NoObf
         public void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler) => HotKeyHandlers[hotkeyCode] = handler;
 
         public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();
+        public List<GuiDialog> LoadedGuis { get; } = new List<GuiDialog>();
+        public void RegisterDialog(params GuiDialog[] dialogs) => LoadedGuis.AddRange(dialogs);
         public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(dialogName);
     }
 }

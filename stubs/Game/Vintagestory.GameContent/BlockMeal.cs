@@ -23,5 +23,6 @@ namespace Vintagestory.GameContent
             }
             return sb.ToString();
         }
+        protected virtual void Consume(IWorldAccessor world, IPlayer eatingPlayer, ItemSlot inSlot) { }
     }
 }

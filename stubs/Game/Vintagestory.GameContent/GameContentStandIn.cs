@@ -1,4 +1,5 @@
 // Plain stand-in for the game's own content mod: registers the game classes the stand-in provides.
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.GameContent
@@ -17,6 +18,17 @@ namespace Vintagestory.GameContent
             api.RegisterBlockClass("BlockGroundStorage", typeof(BlockGroundStorage));
             api.RegisterBlockEntityClass("GroundStorage", typeof(BlockEntityGroundStorage));
             api.RegisterBlockClass("BlockMeal", typeof(BlockMeal));
+            api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
+            api.RegisterEntityBehaviorClass("bodytemperature", typeof(EntityBehaviorBodyTemperature));
+            api.RegisterCollectibleBehaviorClass("Wearable", typeof(CollectibleBehaviorWearable));
+        }
+
+        public override void StartClientSide(ICoreClientAPI api)
+        {
+            var dlg = new GuiDialogCharacterBase(api);
+            api.Gui.RegisterDialog(dlg);
+            api.Input.RegisterHotKey("characterdialog", "Character dialog", GlKeys.C);
+            api.Input.SetHotKeyHandler("characterdialog", k => { dlg.Toggle(); return true; });
         }
     }
 }
