@@ -1,0 +1,102 @@
+// Part 004 (RenteVo) systems and GUI: clue drops, the madness ritual's rules and the config dialog,
+// through the part's own classes as its start joins them (the start does not build yet).
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using RenteVo;
+using RenteVo.Config;
+using RenteVo.Gui;
+using RenteVo.Systems;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Xunit;
+
+namespace Tests
+{
+    public class Part004SystemsTests
+    {
+        static ScrollClueRegistry Clues(TestHost h)
+        {
+            var clues = new ScrollClueRegistry();
+            foreach (var a in h.Session.Sapi.Assets.GetMany("config/clues/", "rentevo", true))
+                clues.Register(ScrollClueDefinition.FromJson(JObject.Parse(a.ToText()), a.Location.ToString()));
+            return clues;
+        }
+
+        static string[] DroppedClues(TestHost h) => h.Session.Sapi.server.Entities.Values.OfType<EntityItem>()
+            .Select(e => e.Itemstack?.Attributes.GetString("ritualClueId")).Where(id => id != null).ToArray();
+
+        [Fact]
+        public void DeepRockAndPlayerDeathDropClueScrollsFromTheirPools()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi;
+            var cfg = new RitualConfig { FossilDropChance = 1, PlayerDeathDropChance = 1 };
+            var svc = new ClueAcquisitionService(sapi, cfg, Clues(h), new ScrollUniquenessTracker(), new ClueCooldownTracker());
+            new FossilClueHandler(sapi, cfg, svc);
+            new PlayerDeathClueHandler(sapi, cfg, svc);
+
+            h.Run("place game:rock-granite 0 60 0", "look 0 60 0", "break");
+            Assert.Empty(DroppedClues(h));
+            h.Run("place game:rock-granite 0 5 0", "look 0 5 0", "break");
+            Assert.Equal(new[] { "madness-chamber" }, DroppedClues(h));
+            h.Session.ServerPlayer.Entity.Die();
+            Assert.Contains("madness-items", DroppedClues(h));
+        }
+
+        [Fact]
+        public void AcquisitionSkipsSeenCluesAndRitualsOnCooldown()
+        {
+            var h = new TestHost("004");
+            var cfg = new RitualConfig();
+            var uniq = new ScrollUniquenessTracker();
+            var cooldown = new ClueCooldownTracker();
+            var svc = new ClueAcquisitionService(h.Session.Sapi, cfg, Clues(h), uniq, cooldown);
+            var player = h.Session.ServerPlayer;
+            uniq.MarkSeen(player.PlayerUID, "madness-chamber");
+            Assert.Equal("madness-purpose", svc.TryGrantClue(player, "fall", new Vec3d()));
+            Assert.Null(svc.TryGrantClue(player, "mining", new Vec3d()));
+            cooldown.RecordDrop(player.PlayerUID, "madness-consecration", h.Session.Sapi.World.Calendar.TotalHours);
+            Assert.Null(svc.TryGrantClue(player, "death", new Vec3d()));
+            Assert.True(svc.TryGrantSpecificClue(player, "madness-items", new Vec3d(), bypassCooldown: true));
+            Assert.False(svc.TryGrantSpecificClue(player, "madness-items", new Vec3d(), bypassCooldown: false));
+        }
+
+        [Fact]
+        public void MadnessRitualNeedsASealedStoneChamberAndDuskAndDispatchesByVerdict()
+        {
+            var h = new TestHost("004");
+            var world = h.Session.Sapi.World;
+            int stone = world.GetBlock(new AssetLocation("game:rock-granite")).Id;
+            for (int x = -2; x <= 2; x++) for (int y = 98; y <= 104; y++) for (int z = -2; z <= 2; z++)
+                world.BlockAccessor.SetBlock(System.Math.Abs(x) == 2 || System.Math.Abs(z) == 2 || y == 98 || y == 104 ? stone : 0, new BlockPos(x, y, z));
+            var sealedRoom = WorldRegionProbe.ProbeChamber(world, new BlockPos(0, 100, 0));
+            Assert.Equal(ChamberFailureReason.None, sealedRoom.FailureReason);
+            Assert.Equal((3, 5, 3), (sealedRoom.FootprintX, sealedRoom.Depth, sealedRoom.FootprintZ));
+            world.BlockAccessor.SetBlock(0, new BlockPos(0, 104, 0));
+            Assert.Equal(ChamberFailureReason.Unsealed, WorldRegionProbe.ProbeChamber(world, new BlockPos(0, 100, 0)).FailureReason);
+
+            var asset = h.Session.Sapi.Assets.GetMany("config/rituals/", "rentevo", true).Single();
+            var def = RitualDefinition.FromJson(JObject.Parse(asset.ToText()), asset.Location.ToString());
+            var options = new RitualValidatorOptions { GlobalMinLeyLineIntensity = 0.3f };
+            var region = new WorldRegionSnapshot(new System.Collections.Generic.Dictionary<string, int>(), double.NegativeInfinity);
+            var night = RitualValidator.Validate(def, region, new SiteSnapshot { LeyLineIntensity = 0.1f, TimeOfDay = TimeOfDay.Night }, new CalendarSnapshot(0), options, true);
+            Assert.Equal(new[] { FailureReason.LeyLineTooWeak, FailureReason.WrongTimeOfDay }, night.Failures.Select(f => f.Reason));
+            Assert.Same(ValidationResult.Success, RitualValidator.Validate(def, region, new SiteSnapshot { LeyLineIntensity = 1, TimeOfDay = TimeOfDay.Dusk }, new CalendarSnapshot(0), options, true));
+            Assert.IsType<ApplyDebuffOutcome>(RitualOutcomeDispatcher.Dispatch(def, RitualCompletion.Failure).Single());
+            Assert.Throws<RitualDefinitionParseException>(() => RitualDefinition.FromJson(JObject.Parse("{\"id\":\"x\",\"outcomes\":[{\"type\":\"nope\"}]}"), "test"));
+        }
+
+        [Fact]
+        public void ConfigDialogListsTheSettingsGroupsAndSaveButton()
+        {
+            var h = new TestHost("004");
+            typeof(RenteVoModSystem).GetProperty("Config").SetValue(null, new RitualConfig());
+            typeof(RenteVoModSystem).GetProperty("ClientPrefs").SetValue(null, new RitualClientPrefs());
+            new GuiDialogRitualConfig(h.Session.Capi).TryOpen();
+            var gui = h.Run("gui");
+            Assert.Contains("GuiDialogRitualConfig", gui);
+            Assert.Contains("[button] Save", gui);
+        }
+    }
+}
