@@ -1,4 +1,5 @@
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 using Xunit;
 
 namespace Tests
@@ -52,6 +53,26 @@ namespace Tests
         }
 
         [Fact]
+        public void OpenedJarRotsAndAHotJarShattersInWater()
+        {
+            var h = new TestHost("003");
+            Jar(h);
+            var world = h.Session.Sapi.server;
+            var slot = h.Session.PlayerState.Inventory.ActiveHotbarSlot;
+            var hot = slot.Itemstack.Clone();
+            hot.Collectible.SetTemperature(world, hot, 500);
+            var floating = new EntityItem { Itemstack = hot, Swimming = true, World = world };
+            hot.Collectible.OnGroundIdle(floating);
+            Assert.False(floating.Alive);
+            h.Run("place groundstorage 2 0 4", "look 2 0 4", "use", "wait 1600", "sneak on", "use", "sneak off", "hold nothing", "use");
+            Assert.Equal("jar-glass-opened", slot.Itemstack.Collectible.Code.Path);
+            h.Session.Universe.Calendar.Add(200);
+            slot.Itemstack.Collectible.UpdateAndGetTransitionStates(world, slot);
+            Assert.True(slot.Itemstack.Attributes.GetBool("rotted"));
+            Assert.Equal("rot", slot.Itemstack.Attributes.GetTreeAttribute("contents").GetItemstack("0").Collectible.Code.Path);
+        }
+
+        [Fact]
         public void CanningBenchOpensGuiAndPacksACan()
         {
             var h = new TestHost("003");
@@ -60,6 +81,9 @@ namespace Tests
             Assert.Contains("GuiDialogCanningBench (gardario:canningbench-1, 0, 1)", o);
             Assert.Contains("Will make 4 servings of meaty stew", o);
             Assert.Contains("hotbar 0*: 1x gardario:can-filled-redmeat", o);
+            // While packing, the dialog redrew its progress bar through the element's "Redraw" found by name.
+            var bar = (Vintagestory.API.Client.GuiElementCustomDraw)h.Session.Capi.Gui.OpenedGuis[0].SingleComposer.GetElement("canningProgressBar");
+            Assert.True(bar.Redraws > 5);
         }
 
         [Fact]
@@ -86,6 +110,8 @@ namespace Tests
             var o = Cook(h, "canningtongs");
             Assert.Contains("Fuel: Burning", o);
             Assert.Contains("hotbar 0*: 1x gardario:can-preserved-redmeat", o);
+            // The canning tongs held the hot can and lost one use.
+            Assert.Equal(399, h.Session.PlayerState.Inventory.OffhandHotbarSlot.Itemstack.Attributes.GetInt("durability"));
             o = h.Run("wait 420", "offhand canopener", "look 0 5 0", "sneak on", "use 3", "sneak off", "inv", "use 2.5");
             Assert.Contains("hotbar 0*: 1x gardario:can-opened-redmeat", o);
             var slot = h.Session.PlayerState.Inventory.ActiveHotbarSlot;
@@ -149,6 +175,23 @@ namespace Tests
             Assert.Equal(1f, GardaRio.Config.ModSystemCannedGoodsConfig.HotJarShatterChance);
             h.Session.Shutdown();
             Assert.Equal(4, GardaRio.Config.ModSystemCannedGoodsConfig.ServingsPerCan);
+        }
+
+        [Fact]
+        public void PlacedPreservedCanKeepsItsStackAndGivesItBackWhenBroken()
+        {
+            var h = new TestHost("003");
+            Bench(h); Press(h, true); Cook(h, "canningtongs");
+            var world = h.Session.Sapi.server;
+            var stack = h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack;
+            string failure = null;
+            Assert.True(stack.Block.TryPlaceBlock(world, h.Session.ServerPlayer, stack, new BlockSelection(new BlockPos(7, 0, 1), BlockFacing.UP, stack.Block), ref failure));
+            h.Run("wait 0.1");
+            var mirrored = (GardaRio.BlockEntities.BlockEntityPreservedCan)h.Session.Capi.client.Accessor.GetBlockEntity(new BlockPos(7, 0, 1));
+            Assert.Equal("Meaty stew", mirrored.CanStack.Attributes.GetString("mealName"));
+            h.Run("look 7 0 1", "break");
+            Assert.Contains(world.Entities.Values, e => e is EntityItem item && item.Itemstack.Collectible.Code.Path == "can-preserved-redmeat"
+                && item.Itemstack.Attributes.GetFloat("quantityServings") == 4 && item.Itemstack.Attributes.GetTreeAttribute("contents") != null);
         }
 
         [Fact]

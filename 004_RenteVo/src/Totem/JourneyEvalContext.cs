@@ -4,33 +4,34 @@ using Vintagestory.API.MathTools;
 namespace RenteVo.Totem;
 
 /// <summary>
-/// A snapshot of the player's surroundings, read once by SpiritJourneyEvaluator.BuildContext and
-/// handed to every journey condition.
+/// What the journey conditions read about the player and the world at one moment: time, moon,
+/// season, weather, light, terrain, posture and the held item. Built once per evaluation.
 /// </summary>
 public sealed class JourneyEvalContext
 {
     public Vec3d PlayerPos { get; init; }
+    public float PlayerYaw { get; init; }
     public int SeaLevel { get; init; }
-    public double AltitudeAboveSeaLevel => PlayerPos == null ? 0 : PlayerPos.Y - SeaLevel;
+    public double AltitudeAboveSeaLevel { get; init; }
+    public float HourOfDay { get; init; }
+    public EnumMoonPhase MoonPhase { get; init; }
+    /// <summary>Moon phases within this many ring steps of a required phase also count.</summary>
+    public int MoonPhaseHalo { get; init; }
+    public EnumSeason Season { get; init; }
     public float Temperature { get; init; }
-    public float ForestDensity { get; init; }
     public float Rainfall { get; init; }
+    public float ForestDensity { get; init; }
     public float GeologicActivity { get; init; }
-    public float WindSpeed { get; init; }
+    public float PrecipitationIntensity { get; init; }
+    public double WindSpeed { get; init; }
     public Vec3d WindVector { get; init; } = new Vec3d();
     public int SunLightLevel { get; init; }
     public int BlockLightLevel { get; init; }
-    public float PrecipitationIntensity { get; init; }
     public bool IsTemporalStormActive { get; init; }
     public float TemporalStormStrength { get; init; }
-    public float HourOfDay { get; init; }
-    public EnumMoonPhase MoonPhase { get; init; }
-    public int MoonPhaseHalo { get; init; }
-    public EnumSeason Season { get; init; }
-    public float PlayerYaw { get; init; }
     public bool IsSitting { get; init; }
     public string HeldItemCode { get; init; }
     public string HeldItemFirstCode { get; init; }
-    public double NearestStructureDistance { get; init; } = double.MaxValue;
     public string NearestStructureCode { get; init; }
+    public double NearestStructureDistance { get; init; } = double.MaxValue;
 }

@@ -3,11 +3,11 @@ namespace Vintagestory.API.Client
 {
     public class CairoFont
     {
-        public static CairoFont WhiteDetailText() => new CairoFont();
+        public double[] Color = { 1, 1, 1, 1 };
         public static CairoFont WhiteSmallText() => new CairoFont();
+        public static CairoFont WhiteDetailText() => new CairoFont();
         public static CairoFont WhiteSmallishText() => new CairoFont();
         public static CairoFont TextInput() => new CairoFont();
-        public double[] Color = { 1, 1, 1, 1 };
         public double UnscaledFontsize = 14;
         public string Fontname = "sans-serif";
         public Cairo.FontWeight FontWeight;

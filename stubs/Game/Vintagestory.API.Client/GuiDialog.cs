@@ -29,7 +29,6 @@ namespace Vintagestory.API.Client
         {
             capi.Gui.OpenedGuis.Remove(this);
             if (opened) { opened = false; OnGuiClosed(); OnClosed?.Invoke(); }
-            opened = false;
             return true;
         }
         public virtual void Toggle() { if (opened) TryClose(); else TryOpen(); }

@@ -1,12 +1,11 @@
-// Plain stand-in for the game's dynamic text element: keeps the last text set.
+// Plain stand-in for the game's GUI element that shows a text that can change.
 namespace Vintagestory.API.Client
 {
     public class GuiElementDynamicText : GuiElement
     {
-        public string Shown;
-        public GuiElementDynamicText(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
-        public GuiElementDynamicText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds) { Shown = text; }
-        public override string Text => Shown;
-        public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) => Shown = text;
+        string text;
+        public GuiElementDynamicText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds) { this.text = text; }
+        public override string Text => text;
+        public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false) => this.text = text;
     }
 }

@@ -18,7 +18,7 @@ namespace Vintagestory.API.Common
         object CloseInventoryAndSync(IInventory inventory);
         IInventory GetOwnInventory(string className);
         IInventory GetHotbarInventory();
-        bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        bool TryGiveItemstack(ItemStack itemstack, bool dropOnFloor = false);
         Dictionary<string, IInventory> Inventories { get; }
         ItemSlot MouseItemSlot { get; }
         void BroadcastHotbarSlot();

@@ -1,5 +1,6 @@
 // Plain stand-in for the game's meal bowls: nutrition of ingredient stacks and the nutrition facts
-// text of a container's contents.
+// text of a container's contents. Its Consume is empty: the game's own body (warmth from the meal,
+// capped with GameMath.Clamp) is not reproduced.
 using System.Linq;
 using System.Text;
 using Vintagestory.API.Common;
