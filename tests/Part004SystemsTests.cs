@@ -98,5 +98,14 @@ namespace Tests
             Assert.Contains("GuiDialogRitualConfig", gui);
             Assert.Contains("[button] Save", gui);
         }
+
+        [Fact]
+        public void GlowVignettesShowThenCloseThemselves()
+        {
+            var h = new TestHost("004");
+            new HudLeyLineEntryGlow(h.Session.Capi);
+            Assert.Contains("HudLeyLineEntryGlow", h.Run("gui"));
+            Assert.Contains("No dialogs open", h.Run("wait 3", "gui"));
+        }
     }
 }

@@ -219,6 +219,7 @@ namespace ModsHost
             Capi.client.Events.RunUntil(Universe.ElapsedMs);
             Capi.client.TickEntities(dt);
             ((ClientEventManager)Capi.client.Events).RenderFrame(dt);
+            foreach (var dialog in Capi.Platform.OpenedGuis.ToList()) Safe(() => dialog.OnRenderGUI(dt), dialog.GetType().Name + ".OnRenderGUI");
             Pump();
         }
 
