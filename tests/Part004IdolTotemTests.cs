@@ -63,5 +63,23 @@ namespace Tests
             Assert.Contains("need within 30 deg of east", r.FailureDetail);
             Assert.False(new JourneyEvalResult(new[] { r }).AllPassed);
         }
+            [Fact]
+        public void JourneyStagesAreSeededAndTrackerCompletesOnLastStage()
+        {
+            SpiritJourneyDefinitionFactory.Initialize(7);
+            Assert.Empty(SpiritJourneyDefinitionFactory.BuildStageDefinition("ironfang", 0).Conditions);
+            var first = SpiritJourneyDefinitionFactory.GetConditionDescriptions("ironfang", 3);
+            Assert.Equal(2, first.Count);
+            Assert.Equal(first, SpiritJourneyDefinitionFactory.GetConditionDescriptions("ironfang", 3));
+            var t = new SpiritJourneyProgressionTracker();
+            Assert.Equal(-1, t.AdvanceStage("p", "ironfang", 1));
+            t.RecordDiscovery("p", "ironfang", 1);
+            for (int i = 1; i <= 4; i++) Assert.Equal(i, t.AdvanceStage("p", "ironfang", 1 + i));
+            Assert.True(t.IsJourneyComplete("p", "ironfang"));
+            Assert.Equal(-1, t.AdvanceStage("p", "ironfang", 9));
+            var copy = new SpiritJourneyProgressionTracker();
+            copy.LoadSnapshot(t.ToSnapshot());
+            Assert.Equal(5.0, copy.GetStageReachedTime("p", "ironfang"));
+        }
     }
 }

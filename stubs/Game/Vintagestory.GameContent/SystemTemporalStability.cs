@@ -9,6 +9,7 @@ namespace Vintagestory.GameContent
     public class TemporalStormRunTimeData
     {
         public bool nowStormActive;
+        public float stormGlitchStrength;
     }
 
     public class SystemTemporalStability : ModSystem

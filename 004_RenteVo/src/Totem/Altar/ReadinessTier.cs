@@ -14,5 +14,10 @@ public enum ReadinessTier
     Watching,
     Transformed,
     NoviceReady,
-    PracticedReady
+    PracticedReady,
+    // Names the callers use for the same stages: tier 0 before the ley line is found, the
+    // vertex positions known once the floor transforms, gems awaited once five vertex dias stand.
+    Unseeded = Dormant,
+    Vertices = Transformed,
+    Gems = NoviceReady
 }
