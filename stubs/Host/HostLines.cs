@@ -46,13 +46,14 @@ namespace ModsHost
                 case "info": Info(); return true;
                 case "inv": Inv(); return true;
                 case "save": Save(); return true;
+                case "offhand": Offhand(a[0], a.Length > 1 ? I(a[1]) : 1); return true;
                 case "drop": Drop(); return true;
                 case "tooltip": Tooltip(); return true;
                 case "pickup": Pickup(a[0], a.Length > 1 ? I(a[1]) : 1); return true;
                 case "craft": Craft(a[0]); return true;
                 case "damage": Damage(I(a[0])); return true;
                 case "key": Key(a[0]); return true;
-                case "gui": Gui(); return true;
+                case "gui": if (a.Length > 0) GuiSlot(a); else Gui(); return true;
                 case "rain": Rain(F(a[0])); return true;
                 case "climate": SetClimate(a); return true;
                 case "wear": Wear(a[0], a.Length > 1 ? F(a[1]) : 1); return true;

@@ -29,12 +29,16 @@ namespace Vintagestory.API.Client
         {
             capi.Gui.OpenedGuis.Remove(this);
             if (opened) { opened = false; OnGuiClosed(); OnClosed?.Invoke(); }
-            opened = false;
             return true;
         }
         public virtual void Toggle() { if (opened) TryClose(); else TryOpen(); }
         public virtual void OnGuiOpened() { }
         public virtual void OnGuiClosed() { }
         public virtual void Dispose() { }
+        public virtual bool CaptureAllInputs() => true;
+        public virtual double DrawOrder => 0.1;
+        public virtual bool PrefersUngrabbedMouse => false;
+        public virtual void OnMouseUp(MouseEvent args) { }
+        public virtual void OnRenderGUI(float deltaTime) { }
     }
 }

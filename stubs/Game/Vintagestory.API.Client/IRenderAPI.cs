@@ -3,6 +3,8 @@ namespace Vintagestory.API.Client
 {
     public interface IRenderAPI
     {
+        int FrameWidth { get; }
+        int FrameHeight { get; }
         float[] CameraMatrixOriginf { get; }
         float[] CurrentProjectionMatrix { get; }
         MeshRef UploadMesh(MeshData data);
@@ -10,11 +12,17 @@ namespace Vintagestory.API.Client
         void DeleteMesh(MeshRef meshRef);
         void GlDisableCullFace();
         void GlEnableCullFace();
-        void GlToggleBlend(bool blend);
+        void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
         IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ);
         void AddPointLight(IPointLight pointlight);
         void RemovePointLight(IPointLight pointlight);
         void Reset3DProjection();
+        MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
+        void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0);
+        Vintagestory.API.MathTools.Vec4f AmbientColor { get; }
+        Vintagestory.API.MathTools.Vec4f FogColor { get; }
+        float FogMin { get; }
+        float FogDensity { get; }
         PerceptionEffects PerceptionEffects { get; }
         DefaultShaderUniforms ShaderUniforms { get; }
     }

@@ -7,6 +7,9 @@ namespace Vintagestory.API.Client
     public class MeshData
     {
         public int VerticesCount, IndicesCount;
+        public int[] Flags = new int[0];
+        public int FlagsCount => Flags.Length;
+        public void AddMeshData(MeshData data) { VerticesCount += data.VerticesCount; IndicesCount += data.IndicesCount; }
         public MeshData(int capacityVertices = 0, int capacityIndices = 0, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true) { }
         public void AddVertex(float x, float y, float z, float u, float v) => VerticesCount++;
         public void AddVertexWithFlags(float x, float y, float z, float u, float v, int color, int flags) => VerticesCount++;

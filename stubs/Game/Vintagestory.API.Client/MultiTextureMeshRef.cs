@@ -1,9 +1,7 @@
-// Plain stand-in for the game's multi-texture mesh handle.
-using System;
-
+// Plain stand-in for the game's uploaded meshes; nothing is on a GPU.
 namespace Vintagestory.API.Client
 {
-    public class MultiTextureMeshRef : IDisposable
+    public class MultiTextureMeshRef : System.IDisposable
     {
         public void Dispose() { }
     }

@@ -55,6 +55,8 @@ namespace Vintagestory.API.Common
         public int LightAbsorption = 99;
         public BlockSounds Sounds = new BlockSounds();
         public bool IsMissingBlock;
+        public CompositeShape Shape;
+        public AdvancedParticleProperties[] ParticleProperties;
         public virtual SmallBoolArray SideSolid => new SmallBoolArray(BlockMaterial == EnumBlockMaterial.Air ? 0 : SmallBoolArray.OnAllSides);
         public virtual bool AllSidesOpaque => SideSolid.All;
         public int RenderPass;
@@ -110,6 +112,7 @@ namespace Vintagestory.API.Common
         public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
         {
             foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; b.OnBlockBroken(world, pos, byPlayer, ref h); }
+            world.BlockAccessor.GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
             if (world.Side == EnumAppSide.Server)
             {
                 foreach (var s in GetDrops(world, pos, byPlayer, dropQuantityMultiplier) ?? new ItemStack[0])

@@ -5,5 +5,6 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation Base;
         public string[] IgnoreElements;
+        public float rotateX, rotateY, rotateZ;
     }
 }

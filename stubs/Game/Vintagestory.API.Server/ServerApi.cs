@@ -28,6 +28,7 @@ namespace Vintagestory.API.Server
 
     public interface IServerWorldAccessor : IWorldAccessor
     {
+        ILandClaimAPI Claims { get; }
         Dictionary<long, Vintagestory.API.Common.Entities.Entity> LoadedEntities { get; }
         void DespawnEntity(Vintagestory.API.Common.Entities.Entity entity, Vintagestory.API.Common.Entities.EntityDespawnData reason);
     }
@@ -61,6 +62,7 @@ namespace Vintagestory.API.Server
 
     public interface IWorldManagerAPI
     {
+        IMapChunk GetMapChunk(int chunkX, int chunkZ);
         ISaveGame SaveGame { get; }
         int MapSizeX { get; }
         int MapSizeY { get; }

@@ -12,6 +12,8 @@ namespace Vintagestory.Client.NoObf
     public class ClientPlatform : IRenderAPI, IShaderAPI, ITesselatorAPI, ITextureAtlasAPI, IAmbientManager, ISettings, ISettingsClass<int>, IInputAPI, IGuiAPI
     {
         public int MeshesRendered;
+        public int FrameWidth => 1920;
+        public int FrameHeight => 1080;
         public readonly List<IPointLight> PointLights = new List<IPointLight>();
         public readonly Dictionary<string, ActionConsumable<KeyCombination>> HotKeyHandlers = new Dictionary<string, ActionConsumable<KeyCombination>>();
         readonly Dictionary<string, int> ints = new Dictionary<string, int> { ["particleLevel"] = 100, ["maxDynamicLights"] = ClientSettings.MaxDynamicLights };
@@ -23,7 +25,7 @@ namespace Vintagestory.Client.NoObf
         public void DeleteMesh(MeshRef meshRef) => meshRef?.Dispose();
         public void GlDisableCullFace() { }
         public void GlEnableCullFace() { }
-        public void GlToggleBlend(bool blend) { }
+        public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
         public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ) => new ShaderProgram();
         public void AddPointLight(IPointLight pointlight) => PointLights.Add(pointlight);
         public void RemovePointLight(IPointLight pointlight) => PointLights.Remove(pointlight);
@@ -38,6 +40,16 @@ namespace Vintagestory.Client.NoObf
         public void TesselateShape(string typeForLogging, AssetLocation name, CompositeShape compositeShape, out MeshData modeldata, ITexPositionSource texSource) => modeldata = new MeshData();
         public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource) => modeldata = new MeshData();
         public ITexPositionSource GetTextureSource(Block block) => null;
+        public void TesselateShape(CollectibleObject collObj, Shape shape, out MeshData modeldata, Vec3f meshRotationDeg = null) => modeldata = new MeshData();
+        public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null) => modeldata = new MeshData();
+        public ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false) => null;
+        public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MultiTextureMeshRef();
+        public void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0) => MeshesRendered++;
+        public Vec4f AmbientColor { get; } = new Vec4f(1, 1, 1, 1);
+        public Vec4f FogColor { get; } = new Vec4f(1, 1, 1, 1);
+        public float FogMin => 0;
+        public float FogDensity => 0;
+        public IconUtil Icons { get; } = new IconUtil();
         static MeshData Cube() => new MeshData { xyz = { 0, 0, 0, 1, 0, 0, 1, 0, 1, 0, 0, 1, 0, 1, 0, 1, 1, 0, 1, 1, 1, 0, 1, 1 } };
         public void TesselateBlock(Block block, out MeshData modeldata) => modeldata = Cube();
         public void TesselateItem(Item item, out MeshData modeldata, ITexPositionSource texSource) => modeldata = Cube();

@@ -11,6 +11,13 @@ namespace Vintagestory.Client.NoObf
         public IShader VertexShader { get; set; }
         public IShader FragmentShader { get; set; }
         public int Tex2D { set { } }
+        public Vec4f RgbaTint { set { } }
+        public Vec4f RgbaAmbientIn { set { } }
+        public Vec4f RgbaFogIn { set { } }
+        public float FogMinIn { set { } }
+        public float FogDensityIn { set { } }
+        public int NormalShaded { set { } }
+        public float AlphaTest { set { } }
         public float[] ModelMatrix { set { } }
         public float[] ViewMatrix { set { } }
         public float[] ProjectionMatrix { set { } }
