@@ -43,9 +43,11 @@ namespace Vintagestory.API.Common
         public BlockBehavior[] BlockBehaviors = new BlockBehavior[0];
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
         public bool IsLiquid() => BlockMaterial == EnumBlockMaterial.Liquid;
+        public virtual EnumBlockMaterial GetBlockMaterial(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => BlockMaterial;
         public string LiquidCode;
         public int LiquidLevel;
         public int Replaceable;
+        public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000;
         public float Resistance = 1;
         public byte[] LightHsv = new byte[3];
         public BlockDropItemStack[] Drops;
@@ -56,7 +58,6 @@ namespace Vintagestory.API.Common
         public bool IsMissingBlock;
         public CompositeShape Shape;
         public AdvancedParticleProperties[] ParticleProperties;
-        public bool IsReplacableBy(Block block) => Id == 0 || Replaceable >= 6000;
         public virtual SmallBoolArray SideSolid => new SmallBoolArray(BlockMaterial == EnumBlockMaterial.Air ? 0 : SmallBoolArray.OnAllSides);
         public virtual bool AllSidesOpaque => SideSolid.All;
         public int RenderPass;

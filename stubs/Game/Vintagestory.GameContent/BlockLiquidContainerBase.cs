@@ -46,5 +46,8 @@ namespace Vintagestory.GameContent
             containerStack.Attributes.SetFloat("litres", litres - taken);
             return content;
         }
+        /// <summary>A finished drink from the held container (the game calls it when the held use stops).</summary>
+        protected virtual void tryEatStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity) { }
+        public virtual bool TryFillFromBlock(ItemSlot itemslot, EntityAgent byEntity, BlockPos pos) => false;
     }
 }

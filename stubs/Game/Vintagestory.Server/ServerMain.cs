@@ -17,6 +17,7 @@ namespace Vintagestory.Server
         public event EntityDeathDelegate OnEntityDeath;
         public void TriggerEntityDeath(Entity entity, DamageSource source) => OnEntityDeath?.Invoke(entity, source);
         public void TriggerDidBreakBlock(IServerPlayer p, int oldBlockId, BlockSelection sel) => DidBreakBlock?.Invoke(p, oldBlockId, sel);
+        public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         readonly List<(EnumServerRunPhase phase, Action handler)> runPhaseHandlers = new();
         public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler) => runPhaseHandlers.Add((runPhase, handler));
         public void Timer(Action handler, double interval) => RegisterGameTickListener(dt => handler(), (int)(interval * 1000));
@@ -60,6 +61,9 @@ namespace Vintagestory.Server
         public IServerPlayer[] Players_ => Players.Cast<IServerPlayer>().ToArray();
         IServerPlayer[] IServerAPI.Players => Players_;
         public void LogNotification(string message, params object[] args) => Logger.Notification(message, args);
+        public IMiniDimension GetMiniDimension(int subDimensionId) => MiniDimensions.TryGetValue(subDimensionId, out var d) ? d : null;
+        public void SetMiniDimension(IMiniDimension dim, int subDimensionId) { dim.SetSubDimensionId(subDimensionId); MiniDimensions[subDimensionId] = dim; }
+        public int LoadMiniDimension(IMiniDimension dim) { int id = MiniDimensions.Count + 1; while (MiniDimensions.ContainsKey(id)) id++; SetMiniDimension(dim, id); return id; }
     }
 
     public class ServerCoreAPI : CoreApiBase, ICoreServerAPI
