@@ -6,8 +6,6 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
 using HarmonyLib;
-using RenteVo.Blocks;
-using RenteVo.BlockEntities;
 using RenteVo.Config;
 using RenteVo.Totem;
 using RenteVo.Totem.Altar;

@@ -11,4 +11,12 @@ public partial class RenteVoModSystem : ModSystem
     public static bool WorldConfigAccessGranted { get; set; }
     public static RenteVo.Idol.IdolTemplateRegistry IdolTemplates { get; } = new();
     public static RenteVo.Idol.MultiblockManifestRegistry MultiblockManifests { get; } = new();
+    public static Systems.ScrollClueRegistry ScrollClues { get; } = new();
+    public static Systems.ClueProgressionTracker ClueProgression { get; } = new();
+    public static Systems.ScrollUniquenessTracker ScrollUniqueness { get; } = new();
+    public static Systems.ClueCooldownTracker ClueCooldown { get; } = new();
+    public static Systems.RitualRegistry Rituals { get; } = new();
+    public static Systems.LeyLineCooldownTracker LeyLineCooldowns { get; } = new();
+    public static Systems.ZoneReminderTracker ZoneReminders { get; } = new();
+    public static Systems.EntityDropRegistry EntityDrops { get; } = new();
 }

@@ -1,6 +1,7 @@
 using ProtoBuf;
 using RenteVo.Celestial;
 using RenteVo.Gui;
+using RenteVo.Rendering;
 using RenteVo.Shipwright;
 using RenteVo.Systems;
 using RenteVo.Totem;
