@@ -28,6 +28,8 @@ namespace Vintagestory.API.Common
         /// <summary>The stand-in's player has no separate shift key: sneaking holds it.</summary>
         public bool ShiftKey { get => Sneak; set => Sneak = value; }
         public EnumHandInteract HandUse;
+        public Vec3d WalkVector = new Vec3d();
+        public bool IsClimbing;
     }
 
     public enum EnumHandInteract { None, BlockInteract, HeldItemInteract, HeldItemAttack }

@@ -43,6 +43,9 @@ namespace Vintagestory.API.Common
         public BlockBehavior[] BlockBehaviors = new BlockBehavior[0];
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
         public bool IsLiquid() => BlockMaterial == EnumBlockMaterial.Liquid;
+        public bool Climbable;
+        /// <summary>How well a side keeps heat in (rooms): solid full blocks insulate, others leak.</summary>
+        public virtual int GetRetention(BlockPos pos, BlockFacing facing, EnumRetentionType type) => SideSolid[facing.Index] ? 1 : 0;
         public virtual EnumBlockMaterial GetBlockMaterial(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => BlockMaterial;
         public string LiquidCode;
         public int LiquidLevel;

@@ -42,6 +42,7 @@ namespace Vintagestory.API.Common
             long id = Api.Event.RegisterGameTickListener(onGameTick, millisecondInterval, initialDelayOffsetMs);
             TickHandlers.Add(id); return id;
         }
+        public void UnregisterAllTickListeners() { foreach (var id in TickHandlers) Api?.Event.UnregisterGameTickListener(id); TickHandlers.Clear(); }
         public virtual void UnregisterGameTickListener(long listenerId) { Api.Event.UnregisterGameTickListener(listenerId); TickHandlers.Remove(listenerId); }
         public virtual long RegisterDelayedCallback(Action<float> onDelayedCallbackTick, int millisecondInterval)
         {

@@ -13,6 +13,15 @@ namespace Vintagestory.API.Common
     public class EntityChunky : Entity
     {
         protected IMiniDimension blocks;
+    protected int subDimensionIndex;
+    /// <summary>Binds this entity to the mini-dimension whose blocks it carries.</summary>
+    public void AssociateWithDimension(IMiniDimension dim)
+    {
+        blocks = dim;
+        subDimensionIndex = dim.subDimensionId;
+        WatchedAttributes.SetInt("dim", dim.subDimensionId);
+        dim.CurrentPos = Pos;
+    }
         public override void OnGameTick(float dt)
         {
             base.OnGameTick(dt);

@@ -38,6 +38,7 @@ namespace Vintagestory.API.Common
 
     public interface IClassRegistryAPI
     {
+        Entities.Entity CreateEntity(string entityClass);
         Type GetBlockEntity(string className);
         string GetBlockEntityClass(Type type);
         Type GetBlockClass(string className);

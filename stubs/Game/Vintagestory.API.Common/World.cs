@@ -44,6 +44,9 @@ namespace Vintagestory.API.Common
         EnumGameMode CurrentGameMode { get; set; }
         EntityControls EntityControls { get; }
         string PlayerUID { get; }
+        void SetModData<T>(string key, T data);
+        T GetModData<T>(string key, T defaultValue = default);
+        void RemoveModdata(string key);
     }
 
     public interface IGameCalendar
@@ -177,7 +180,7 @@ namespace Vintagestory.API.Common
 
     public interface IBulkBlockAccessor : IBlockAccessor { int Commit(); }
     public interface ICachingBlockAccessor : IBlockAccessor { void Begin(); }
-    public interface IWorldChunk { }
+    public interface IWorldChunk { Dictionary<BlockPos, BlockEntity> BlockEntities { get; } }
     public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
     public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDate_TemperatureOnly, ForSuppliedDate_TemperatureRainfallOnly, ForSuppliedDateValues }
 

@@ -43,6 +43,7 @@ namespace Vintagestory.API.Datastructures
     public interface ITreeAttribute : IAttribute, IEnumerable<KeyValuePair<string, IAttribute>>
     {
         IAttribute this[string key] { get; set; }
+        bool TryGetAttribute(string key, out IAttribute value);
         int Count { get; }
         IAttribute[] Values { get; }
         string[] Keys { get; }
@@ -82,6 +83,7 @@ namespace Vintagestory.API.Datastructures
         public event Action<string> OnModified;
 
         public IAttribute this[string key] { get => attributes.TryGetValue(key, out var a) ? a : null; set => attributes[key] = value; }
+        public bool TryGetAttribute(string key, out IAttribute value) => attributes.TryGetValue(key, out value);
         public int Count => attributes.Count;
         public IAttribute[] Values => attributes.Values.ToArray();
         public string[] Keys => attributes.Keys.ToArray();

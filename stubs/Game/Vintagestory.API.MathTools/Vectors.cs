@@ -51,6 +51,8 @@ namespace Vintagestory.API.MathTools
         public double X, Y, Z;
         public Vec3d() { }
         public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public Vec3d(Vintagestory.API.Common.Entities.EntityPos pos) : this(pos.X, pos.Y, pos.Z) { }
+        public static Vec3d Zero => new Vec3d();
         public Vec3d Clone() => new Vec3d(X, Y, Z);
         public Vec3d Add(double x, double y, double z) { X += x; Y += y; Z += z; return this; }
         public Vec3d Add(Vec3d v) => Add(v.X, v.Y, v.Z);

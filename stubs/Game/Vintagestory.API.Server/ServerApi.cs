@@ -17,6 +17,7 @@ namespace Vintagestory.API.Server
         void SetModData<T>(string key, T data);
         T GetModData<T>(string key, T defaultValue = default);
         void SetModdata(string key, byte[] data);
+        int ClientId { get; }
         byte[] GetModdata(string key);
         void Disconnect(string message);
         IServerPlayerData ServerData { get; }

@@ -18,6 +18,7 @@ namespace Vintagestory.Common
         public Type GetBlockBehaviorClass(string className) => className != null && BlockBehaviors.TryGetValue(className, out var t) ? t : null;
         public Type GetCollectibleBehaviorClass(string className) => className != null && CollectibleBehaviors.TryGetValue(className, out var t) ? t : null;
         public Type GetEntityBehaviorClass(string className) => className != null && EntityBehaviors.TryGetValue(className, out var t) ? t : null;
+        public Vintagestory.API.Common.Entities.Entity CreateEntity(string entityClass) => entityClass != null && EntityClasses.TryGetValue(entityClass, out var t) ? (Vintagestory.API.Common.Entities.Entity)Activator.CreateInstance(t) : null;
         public BlockEntity CreateBlockEntity(string className) => GetBlockEntity(className) is Type t ? (BlockEntity)Activator.CreateInstance(t) : null;
     }
 }

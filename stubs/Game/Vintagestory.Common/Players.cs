@@ -74,6 +74,10 @@ namespace Vintagestory.Common
         /// <summary>Set by the host: the player's entity controls.</summary>
         public EntityControls EntityControls { get; set; } = new EntityControls();
         public string PlayerUID { get; set; }
+        public readonly Dictionary<string, byte[]> ModData = new();
+        public void SetModData<T>(string key, T data) => ModData[key] = Vintagestory.API.Util.SerializerUtil.Serialize(data);
+        public T GetModData<T>(string key, T defaultValue = default) => ModData.TryGetValue(key, out var d) ? Vintagestory.API.Util.SerializerUtil.Deserialize<T>(d) : defaultValue;
+        public void RemoveModdata(string key) => ModData.Remove(key);
     }
 
     /// <summary>What the two sides' views of the one player share.</summary>
@@ -114,6 +118,7 @@ namespace Vintagestory.Common
         public void SendIngameError(string code, string message = null, params object[] langparams) => State.OnMessage("Error: " + (message ?? Vintagestory.API.Config.Lang.Get("ingameerror-" + code, langparams)));
         public void SetModData<T>(string key, T data) => State.ModData[key] = Vintagestory.API.Util.SerializerUtil.Serialize(data);
         public T GetModData<T>(string key, T defaultValue = default) => State.ModData.TryGetValue(key, out var d) ? Vintagestory.API.Util.SerializerUtil.Deserialize<T>(d) : defaultValue;
+        public int ClientId => 1;
         public void SetModdata(string key, byte[] data) => State.ModData[key] = data;
         public byte[] GetModdata(string key) => State.ModData.TryGetValue(key, out var d) ? d : null;
         public void Disconnect(string message) => State.OnMessage("Disconnected: " + message);

@@ -46,6 +46,7 @@ namespace Vintagestory.Server
         public ILandClaimAPI Claims { get; } = new LandClaims();
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public ISaveGame SaveGame { get; }
+        public ServerWorldMap WorldMap { get; } = new ServerWorldMap();
         public IMapChunk GetMapChunk(int chunkX, int chunkZ) => new MapChunk();
         public int MapSizeX => Accessor.MapSizeX;
         public int MapSizeY => Accessor.MapSizeY;

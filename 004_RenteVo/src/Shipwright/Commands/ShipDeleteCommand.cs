@@ -77,7 +77,7 @@ namespace RenteVo.Shipwright.Commands
             // Tell every client to re-render the 7x7 chunk region around
             // the ship's last position.
             RenteVoModSystem.RitualNet?.BroadcastShipMapHeal(new
-                Systems.ShipMapHealPacket
+                RenteVo.Systems.ShipMapHealPacket
                 {
                     CenterChunkX = (int)posX / 32,
                     CenterChunkZ = (int)posZ / 32,

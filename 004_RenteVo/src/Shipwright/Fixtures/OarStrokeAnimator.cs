@@ -45,11 +45,11 @@ public static class OarStrokeAnimator
             : IndexOfCardinal(0, axis.Z >= 0 ? 1 : -1);
     }
 
-    public static int ForwardCardinalIndex(Systems.BowDirection bow) => bow switch
+    public static int ForwardCardinalIndex(RenteVo.Systems.BowDirection bow) => bow switch
     {
-        Systems.BowDirection.North => IndexOfCardinal(0, -1),
-        Systems.BowDirection.East => IndexOfCardinal(1, 0),
-        Systems.BowDirection.West => IndexOfCardinal(-1, 0),
+        RenteVo.Systems.BowDirection.North => IndexOfCardinal(0, -1),
+        RenteVo.Systems.BowDirection.East => IndexOfCardinal(1, 0),
+        RenteVo.Systems.BowDirection.West => IndexOfCardinal(-1, 0),
         _ => IndexOfCardinal(0, 1),
     };
 

@@ -5,7 +5,7 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
-using ShipGroundCheckPatches;
+using static RenteVo.Shipwright.Patches.ShipGroundCheckPatches;
 
 namespace RenteVo.Shipwright.Patches
 {

@@ -34,6 +34,18 @@ namespace RenteVo.Shipwright.Seating
         public static bool HasAnchorPrefix(string seatId)
             => TryMatchPrefix(seatId, out _, out _);
 
+        /// <summary>Reads the anchor cell back out of a seat id written by <see cref="Format"/>
+        /// (coordinates may be negative, e.g. "oar-5--3-2").</summary>
+        public static bool TryParseAnchorPos(string seatId, out int x, out int y, out int z)
+        {
+            x = y = z = 0;
+            if (!TryMatchPrefix(seatId, out _, out int bodyStart)) return false;
+            var m = System.Text.RegularExpressions.Regex.Match(seatId.Substring(bodyStart), @"^(-?\d+)-(-?\d+)-(-?\d+)$");
+            if (!m.Success) return false;
+            x = int.Parse(m.Groups[1].Value); y = int.Parse(m.Groups[2].Value); z = int.Parse(m.Groups[3].Value);
+            return true;
+        }
+
         private static bool TryMatchPrefix(string seatId, out string prefix, out int bodyStart)
         {
             prefix = null;

@@ -1,0 +1,17 @@
+// Plain stand-in for the game's door block.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Client;
+using Vintagestory.API.Server;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.GameContent
+{
+    public class BlockDoor : Block
+    {
+    }
+}

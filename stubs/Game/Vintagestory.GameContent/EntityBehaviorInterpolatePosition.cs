@@ -1,0 +1,19 @@
+// Plain stand-in for the game's client-side position interpolation between server updates.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Client;
+using Vintagestory.API.Server;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.GameContent
+{
+    public class EntityBehaviorInterpolatePosition : EntityBehavior
+    {
+        public EntityBehaviorInterpolatePosition(Entity entity) : base(entity) { }
+        public override string PropertyName() => "interpolateposition";
+    }
+}
