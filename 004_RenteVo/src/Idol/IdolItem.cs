@@ -142,7 +142,7 @@ public class IdolItem : Item
         var templateId = inSlot.Itemstack?.Attributes?.GetString(ATTR_TEMPLATE_ID);
         if (!string.IsNullOrEmpty(templateId))
         {
-            var tpl = Systems.RenteVoModSystem.IdolTemplates?.Get(templateId);
+            var tpl = RenteVoModSystem.IdolTemplates?.Get(templateId);
             if (tpl != null && tpl.IsBattleTotem)
             {
                 int maxDur = GetMaxDurability(inSlot.Itemstack);
@@ -543,7 +543,7 @@ public class IdolItem : Item
         be.BlockName = $"{tierLabel} {tplName}";
 
         // Record template and tier on the block's tier behavior.
-        var tierBehavior = be.GetBehavior<RenteVo.Systems.BEBehaviorIdolTier>();
+        var tierBehavior = be.GetBehavior<RenteVo.Idol.BEBehaviorIdolTier>();
         if (tierBehavior != null)
         {
             tierBehavior.TemplateId = template.TemplateId;

@@ -44,6 +44,8 @@ namespace Vintagestory.API.Common
         EnumGameMode CurrentGameMode { get; set; }
         EntityControls EntityControls { get; }
         string PlayerUID { get; }
+        byte[] GetModdata(string key);
+        void SetModdata(string key, byte[] data);
         void SetModData<T>(string key, T data);
         T GetModData<T>(string key, T defaultValue = default);
         void RemoveModdata(string key);
@@ -85,6 +87,7 @@ namespace Vintagestory.API.Common
         ILogger Logger { get; }
         IBlockAccessor BlockAccessor { get; }
         IBulkBlockAccessor BulkBlockAccessor { get; }
+        IBulkBlockAccessor GetBlockAccessorBulkUpdate(bool synchronize, bool relight, bool debug = false);
         IClassRegistryAPI ClassRegistry { get; }
         IGameCalendar Calendar { get; }
         Random Rand { get; }
