@@ -183,7 +183,7 @@ namespace Vintagestory.API.Common
 
     public interface IBulkBlockAccessor : IBlockAccessor { int Commit(); }
     public interface ICachingBlockAccessor : IBlockAccessor { void Begin(); }
-    public interface IWorldChunk { }
+    public interface IWorldChunk { Dictionary<BlockPos, BlockEntity> BlockEntities { get; } }
     public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
     public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDate_TemperatureOnly, ForSuppliedDate_TemperatureRainfallOnly, ForSuppliedDateValues }
 
