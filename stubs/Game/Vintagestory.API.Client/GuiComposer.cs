@@ -51,6 +51,25 @@ namespace Vintagestory.API.Client
         public GuiElementHoverText GetHoverText(string key) => interactiveElements.GetValueOrDefault(key) as GuiElementHoverText;
         public GuiComposer Compose(bool readFromStoredValues = true) { Composed = true; foreach (var el in Elements) (el as GuiElementCustomDraw)?.Redraw(); return this; }
         public void ReCompose() => Composed = true;
+        public GuiComposer AddShadedDialogBG(ElementBounds bounds, bool withTitleBar, double strokeWidth, float alpha) => this;
+        public GuiComposer AddImage(ElementBounds bounds, AssetLocation imageAsset) => this;
+        public GuiComposer BeginClip(ElementBounds clipBounds) => this;
+        public GuiComposer EndClip() => this;
+        public GuiComposer AddVerticalScrollbar(Action<float> onNewScrollbarValue, ElementBounds bounds, string key = null) { var el = new GuiElementScrollbar(null, onNewScrollbarValue, bounds); if (key != null) interactiveElements[key] = el; return this; }
+        public GuiComposer AddTextInput(ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null) => AddInteractiveElement(new GuiElementTextInput(null, bounds, onTextChanged) { TabIndex = Elements.Count }, key);
+        public GuiComposer AddSwitch(Action<bool> onToggle, ElementBounds bounds, string key = null, double size = 30, double padding = 4) => AddInteractiveElement(new GuiElementSwitch(null, onToggle, bounds), key);
+        public GuiComposer AddSlider(ActionConsumable<int> onNewSliderValue, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementSlider(null, onNewSliderValue, bounds), key);
+        public GuiComposer AddDropDown(string[] values, string[] names, int selectedIndex, SelectionChangedDelegate onSelectionChanged, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementDropDown(null, values, names, selectedIndex, onSelectionChanged, bounds), key);
+        public GuiComposer AddButton(string text, ActionConsumable onClick, ElementBounds bounds, CairoFont buttonFont, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null) => AddSmallButton(text, onClick, bounds, style, key);
+        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style, string key = null)
+        {
+            Texts.Add(() => "[button] " + text); Buttons[key ?? text] = onClick; return this;
+        }
+        public void FocusElement(int tabIndex) { }
+        public GuiElementScrollbar GetScrollbar(string key) => GetElement(key) as GuiElementScrollbar;
+        public GuiElementTextInput GetTextInput(string key) => GetElement(key) as GuiElementTextInput;
+        public GuiElementSwitch GetSwitch(string key) => GetElement(key) as GuiElementSwitch;
+        public GuiElementSlider GetSlider(string key) => GetElement(key) as GuiElementSlider;
         public IEnumerable<string> AllTexts() => Texts.Select(t => t());
     }
 }

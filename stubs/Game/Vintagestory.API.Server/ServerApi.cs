@@ -9,6 +9,8 @@ namespace Vintagestory.API.Server
     public enum EnumServerRunPhase { Standby, Start, Initialization, Configuration, LoadAssets, AssetsFinalize, LoadGamePre, ModsAndConfigReady, GameReady, WorldReady, RunGame, Shutdown, Exit }
 
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
+    public delegate void EntityDeathDelegate(Vintagestory.API.Common.Entities.Entity entity, DamageSource damageSource);
+    public delegate void BlockBreakDelegate(IServerPlayer byPlayer, int oldblockId, BlockSelection blockSel);
 
     public interface IServerPlayer : IPlayer
     {
@@ -41,6 +43,8 @@ namespace Vintagestory.API.Server
         event Action SaveGameLoaded;
         event Action SaveGameCreated;
         event Action GameWorldSave;
+        event BlockBreakDelegate DidBreakBlock;
+        event EntityDeathDelegate OnEntityDeath;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
         void Timer(Action handler, double interval);
     }
@@ -64,6 +68,8 @@ namespace Vintagestory.API.Server
         int MapSizeY { get; }
         int MapSizeZ { get; }
         int Seed { get; }
+        int RegionSize { get; }
+        IMapRegion GetMapRegion(int regionX, int regionZ);
     }
 
     public interface IServerAPI

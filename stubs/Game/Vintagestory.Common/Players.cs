@@ -74,6 +74,12 @@ namespace Vintagestory.Common
         /// <summary>Set by the host: the player's entity controls.</summary>
         public EntityControls EntityControls { get; set; } = new EntityControls();
         public string PlayerUID { get; set; }
+        public byte[] GetModdata(string key) => ModData.TryGetValue(key, out var d) ? d : null;
+        public void SetModdata(string key, byte[] data) => ModData[key] = data;
+        public System.Collections.Generic.Dictionary<string, byte[]> ModData = new();
+        public void SetModData<T>(string key, T data) => ModData[key] = Vintagestory.API.Util.SerializerUtil.Serialize(data);
+        public T GetModData<T>(string key, T defaultValue = default) => ModData.TryGetValue(key, out var d) ? Vintagestory.API.Util.SerializerUtil.Deserialize<T>(d) : defaultValue;
+        public void RemoveModdata(string key) => ModData.Remove(key);
     }
 
     /// <summary>What the two sides' views of the one player share.</summary>
