@@ -18,6 +18,8 @@ namespace Vintagestory.API.Server
         void SendIngameError(string code, string message = null, params object[] langparams);
         void SetModData<T>(string key, T data);
         T GetModData<T>(string key, T defaultValue = default);
+        void SetModdata(string key, byte[] data);
+        byte[] GetModdata(string key);
         void Disconnect(string message);
         IServerPlayerData ServerData { get; }
         EnumClientState ConnectionState { get; }
@@ -45,6 +47,7 @@ namespace Vintagestory.API.Server
         event Action GameWorldSave;
         event BlockBreakDelegate DidBreakBlock;
         event EntityDeathDelegate OnEntityDeath;
+        event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
         void Timer(Action handler, double interval);
     }
@@ -77,6 +80,9 @@ namespace Vintagestory.API.Server
         ILogger Logger { get; }
         IServerPlayer[] Players { get; }
         void LogNotification(string message, params object[] args);
+        IMiniDimension GetMiniDimension(int subDimensionId);
+        void SetMiniDimension(IMiniDimension dim, int subDimensionId);
+        int LoadMiniDimension(IMiniDimension dim);
     }
 
     public interface ICoreServerAPI : ICoreAPI
