@@ -19,6 +19,7 @@ namespace Vintagestory.API.Common
         IInventory GetOwnInventory(string className);
         IInventory GetHotbarInventory();
         bool TryGiveItemstack(ItemStack itemstack, bool dropOnFloor = false);
+        bool Find(System.Func<ItemSlot, bool> matcher);
         Dictionary<string, IInventory> Inventories { get; }
         ItemSlot MouseItemSlot { get; }
         void BroadcastHotbarSlot();
@@ -158,6 +159,7 @@ namespace Vintagestory.API.Common
         void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack);
         void SetBlock(int blockId, BlockPos pos, int layer);
         void ExchangeBlock(int blockId, BlockPos pos);
+        int Commit();
         void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1);
         BlockEntity GetBlockEntity(BlockPos position);
         T GetBlockEntity<T>(BlockPos position) where T : BlockEntity;
@@ -181,7 +183,7 @@ namespace Vintagestory.API.Common
         void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false);
     }
 
-    public interface IBulkBlockAccessor : IBlockAccessor { int Commit(); }
+    public interface IBulkBlockAccessor : IBlockAccessor { }
     public interface ICachingBlockAccessor : IBlockAccessor { void Begin(); }
     public interface IWorldChunk { }
     public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }

@@ -33,6 +33,7 @@ namespace Vintagestory.Common
         };
         public IInventory GetOwnInventory(string className) => className switch { "hotbar" => Hotbar, "backpack" => Backpack, "character" => Character, "mouse" => Mouse, _ => null };
         public IInventory GetHotbarInventory() => Hotbar;
+        public bool Find(Func<ItemSlot, bool> matcher) => Inventories.Values.Distinct().SelectMany(inv => inv).Any(matcher);
         public void BroadcastHotbarSlot() { }
         public bool TryGiveItemstack(ItemStack itemstack, bool dropOnFloor = false)
         {

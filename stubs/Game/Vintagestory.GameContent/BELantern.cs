@@ -5,6 +5,7 @@ namespace Vintagestory.GameContent
 {
     public class BELantern : BlockEntity
     {
-        public string material = "copper";
+        public string material = "copper", lining, glass;
+        public void DidPlace(string material, string lining, string glass) { this.material = material; this.lining = lining; this.glass = glass; }
     }
 }
