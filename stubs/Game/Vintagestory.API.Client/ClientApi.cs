@@ -47,6 +47,7 @@ namespace Vintagestory.API.Client
     {
         IClientPlayer Player { get; }
         Dictionary<long, Entity> LoadedEntities { get; }
+        Dictionary<int, IMiniDimension> MiniDimensions { get; }
         ILoadedSound LoadSound(SoundParams param);
         void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null);
         new IClientGameCalendar Calendar { get; }

@@ -1,5 +1,6 @@
 // Plain stand-in for the game's dimension numbering: dimension 1 holds the mini-dimensions, each in
-// its own 4096-block square cell, numbered row by row.
+// its own 16384-block slot of a 4096-wide grid (slot origin 8192 + index * 16384, as the ship code
+// computes it).
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
@@ -9,9 +10,8 @@ namespace Vintagestory.API.Config
     {
         public const int NormalWorld = 0;
         public const int MiniDimensions = 1;
-        public const int SubDimensionSize = 4096;
 
-        public static int SubDimensionIdForPos(int posX, int posZ) => (posZ / SubDimensionSize) * SubDimensionSize + posX / SubDimensionSize;
+        public static int SubDimensionIdForPos(int posX, int posZ) => (posZ / 16384) * 4096 + posX / 16384;
 
         /// <summary>Blocks in the mini-dimension layer do not tick on their own in the stand-in.</summary>
         public static bool ShouldNotTick(BlockPos pos, ICoreAPI api) => pos.dimension == MiniDimensions;

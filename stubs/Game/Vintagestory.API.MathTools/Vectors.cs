@@ -10,7 +10,8 @@ namespace Vintagestory.API.MathTools
         public BlockPos() { }
         public BlockPos(int dim) { dimension = dim; }
         public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
-        public int InternalY => Y;
+        public void SetDimension(int dim) => dimension = dim;
+        public int InternalY => Y + dimension * 32768;
         public Vec3f ToVec3f() => new Vec3f(X, Y, Z);
         public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
         public int dimensionAware => dimension;

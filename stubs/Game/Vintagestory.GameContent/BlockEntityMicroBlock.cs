@@ -2,6 +2,7 @@
 // coordinate, inclusive maxima, material index in the top byte), the material block ids and a name.
 using System;
 using System.Collections.Generic;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
@@ -13,6 +14,7 @@ namespace Vintagestory.GameContent
         public List<uint> VoxelCuboids = new List<uint>();
         public int[] BlockIds = Array.Empty<int>();
         public string BlockName;
+        public float MeshAngle;
 
         public static void FromUint(uint val, CuboidWithMaterial tocuboid)
         {
@@ -66,6 +68,8 @@ namespace Vintagestory.GameContent
         }
 
         public virtual byte[] GetLightHsv(IBlockAccessor ba) => new byte[3];
+        public int GetLightAbsorption() => VoxelCuboids.Count > 0 ? 99 : 0;
+        public static MeshData CreateMesh(ICoreClientAPI capi, List<uint> voxelCuboids, int[] blockIds, int[] decorIds, BlockPos pos, uint[] originalCuboids, int decorRotations) => new MeshData(voxelCuboids.Count * 24, voxelCuboids.Count * 36);
 
         public override void ToTreeAttributes(ITreeAttribute tree)
         {
@@ -73,6 +77,7 @@ namespace Vintagestory.GameContent
             tree["cuboids"] = new IntArrayAttribute(VoxelCuboids.ConvertAll(v => (int)v).ToArray());
             tree["materials"] = new IntArrayAttribute(BlockIds);
             if (BlockName != null) tree.SetString("blockName", BlockName);
+            tree.SetFloat("meshAngle", MeshAngle);
         }
 
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
@@ -81,6 +86,7 @@ namespace Vintagestory.GameContent
             VoxelCuboids = new List<uint>(Array.ConvertAll((tree["cuboids"] as IntArrayAttribute)?.value ?? Array.Empty<int>(), v => (uint)v));
             BlockIds = (tree["materials"] as IntArrayAttribute)?.value ?? Array.Empty<int>();
             BlockName = tree.GetString("blockName");
+            MeshAngle = tree.GetFloat("meshAngle");
         }
     }
 }
