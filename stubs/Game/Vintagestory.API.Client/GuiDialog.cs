@@ -11,6 +11,9 @@ namespace Vintagestory.API.Client
         bool opened;
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
         public virtual string ToggleKeyCombinationCode => null;
+        public virtual double DrawOrder => 0.1;
+        public virtual bool PrefersUngrabbedMouse => false;
+        public virtual void OnRenderGUI(float deltaTime) { }
         public GuiComposer SingleComposer { get; set; }
         /// <summary>Further composers by name, beside the single one.</summary>
         public readonly Dictionary<string, GuiComposer> Composers = new Dictionary<string, GuiComposer>();
@@ -36,9 +39,6 @@ namespace Vintagestory.API.Client
         public virtual void OnGuiClosed() { }
         public virtual void Dispose() { }
         public virtual bool CaptureAllInputs() => true;
-        public virtual double DrawOrder => 0.1;
-        public virtual bool PrefersUngrabbedMouse => false;
         public virtual void OnMouseUp(MouseEvent args) { }
-        public virtual void OnRenderGUI(float deltaTime) { }
     }
 }

@@ -1,4 +1,4 @@
-// Plain stand-in for the game's generic dialog: a dialog with a title.
+// Plain stand-in for the game's titled dialogs.
 namespace Vintagestory.API.Client
 {
     public abstract class GuiDialogGeneric : GuiDialog
