@@ -1,4 +1,4 @@
-// Plain stand-in for the game's chiseled block entity (the one players carve).
+// Plain stand-in for the game's chisel-editable chiseled block entity: how much of each material is left to carve with.
 namespace Vintagestory.GameContent
 {
     public class BlockEntityChisel : BlockEntityMicroBlock

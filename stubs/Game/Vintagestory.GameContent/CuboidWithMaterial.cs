@@ -1,4 +1,4 @@
-// Plain stand-in for the game's chiseled-block cuboid: a voxel box (maxima exclusive) and a material index.
+// Plain stand-in for the game's chiseled-block cuboid: a voxel box (X2/Y2/Z2 exclusive) with a material index.
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent
