@@ -81,5 +81,16 @@ namespace Tests
             copy.LoadSnapshot(t.ToSnapshot());
             Assert.Equal(5.0, copy.GetStageReachedTime("p", "ironfang"));
         }
+            [Fact]
+        public void PentagonSpawnAndCheckValidate()
+        {
+            var h = new TestHost("004");
+            RenteVo.Commands.PentagonTestCommands.Register(h.Session.Sapi);
+            h.Run("tp 0 120 0");
+            Assert.Contains("Validation: PASS", h.Run("/ra totem pentagon spawn 6"));
+            Assert.Contains("Validation: PASS", h.Run("/ra totem pentagon check"));
+            h.Run("tp 40 120 40", "/ra totem pentagon spawn 1");
+            Assert.Contains("Validation: FAIL", h.Run("/ra totem pentagon check"));
+        }
     }
 }
