@@ -212,7 +212,7 @@ namespace RenteVo.Anchor
             if (!string.IsNullOrEmpty(ownerUid))
             {
                 System.Collections.Generic.IReadOnlyList<AnchorRecord> ownedRecords =
-                    _registry.GetOwnedBy(ownerUid, includeInactive: false);
+                    _registry.GetOwnedBy(ownerUid, includeDestroyed: false);
                 pool = AnchorSignatureGenerator.CollectGlyphPool(ownedRecords);
             }
             else
@@ -224,7 +224,7 @@ namespace RenteVo.Anchor
             // The ledger's IsBurned is passed as the exclusion test, so a signature already burned
             // is never generated again.
             if (!_generator.TryGenerate(latitude, pool, cfg,
-                    burned: _ledger.IsBurned, out signature, out reason))
+                    isTaken: _ledger.IsBurned, out signature, out reason))
             {
                 return false;
             }

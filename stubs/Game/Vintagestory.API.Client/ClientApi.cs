@@ -68,6 +68,7 @@ namespace Vintagestory.API.Client
         new IClientNetworkAPI Network { get; }
         Dictionary<string, object> ObjectCache { get; }
         long InWorldEllapsedMilliseconds { get; }
+        long ElapsedMilliseconds { get; }
         IRenderAPI Render { get; }
         IShaderAPI Shader { get; }
         ITesselatorAPI Tesselator { get; }

@@ -61,6 +61,7 @@ namespace Vintagestory.Client.NoObf
         IClientNetworkAPI ICoreClientAPI.Network => network;
         public Dictionary<string, object> ObjectCache { get; } = new Dictionary<string, object>();
         public long InWorldEllapsedMilliseconds => Universe.ElapsedMs;
+        public long ElapsedMilliseconds => Universe.ElapsedMs;
         public readonly ClientPlatform Platform = new ClientPlatform();
         public IRenderAPI Render => Platform;
         public IShaderAPI Shader => Platform;
