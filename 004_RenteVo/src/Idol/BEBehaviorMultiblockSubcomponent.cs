@@ -27,6 +27,8 @@ namespace RenteVo.Idol
         }
 
         public bool IsCommitted => !string.IsNullOrEmpty(MultiblockTemplateId);
+        /// <summary>Committed and carved to the last wireframe step (4, master).</summary>
+        public bool IsW4Complete => IsCommitted && WireframeStep >= 4;
 
         public BEBehaviorMultiblockSubcomponent(BlockEntity blockentity) : base(blockentity) { }
 

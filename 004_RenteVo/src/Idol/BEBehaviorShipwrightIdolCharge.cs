@@ -12,6 +12,8 @@ namespace RenteVo.Idol
         public bool IsCharged { get; set; }
         public string PlacerUid { get; set; } = "";
         public double PlacementGameHours { get; set; } = -1.0;
+        /// <summary>Hours of charge gathered; the sanctification spends it back to 0.</summary>
+        public double ChargedHours { get; set; }
 
         public BEBehaviorShipwrightIdolCharge(BlockEntity blockentity) : base(blockentity) { }
 
@@ -21,6 +23,7 @@ namespace RenteVo.Idol
             tree.SetBool("ra_shipyard_charged", IsCharged);
             tree.SetString("ra_shipyard_placer", PlacerUid);
             tree.SetDouble("ra_shipyard_placedhours", PlacementGameHours);
+            tree.SetDouble("ra_shipyard_chargedhours", ChargedHours);
         }
 
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
@@ -29,6 +32,7 @@ namespace RenteVo.Idol
             IsCharged = tree.GetBool("ra_shipyard_charged", false);
             PlacerUid = tree.GetString("ra_shipyard_placer", "") ?? "";
             PlacementGameHours = tree.GetDouble("ra_shipyard_placedhours", -1.0);
+            ChargedHours = tree.GetDouble("ra_shipyard_chargedhours", 0.0);
         }
     }
 }

@@ -6,11 +6,11 @@ namespace RenteVo.Idol
     /// </summary>
     public sealed class DormantSegment
     {
-        public int Dx { get; init; }
-        public int Dy { get; init; }
-        public int Dz { get; init; }
-        public uint[] Cuboids { get; init; }
-        public string[] MaterialCodes { get; init; }
-        public string SubcomponentId { get; init; } = "";
+        public int Dx { get; set; }
+        public int Dy { get; set; }
+        public int Dz { get; set; }
+        public uint[] Cuboids { get; set; }
+        public string[] MaterialCodes { get; set; }
+        public string SubcomponentId { get; set; } = "";
     }
 }

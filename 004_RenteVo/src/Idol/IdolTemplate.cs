@@ -11,6 +11,10 @@ namespace RenteVo.Idol
     /// </summary>
     public class IdolTemplate
     {
+        /// <summary>The tier names, as the capture commands read them (the same as Util.IdolTiers).</summary>
+        public const string TierNovice = RenteVo.Util.IdolTiers.NOVICE, TierPracticed = RenteVo.Util.IdolTiers.PRACTICED,
+            TierSkilled = RenteVo.Util.IdolTiers.SKILLED, TierMaster = RenteVo.Util.IdolTiers.MASTER;
+
         /// <summary>Unique template identifier, e.g. "ward_niflheimr_boss".</summary>
         [JsonProperty("templateId")]
         public string TemplateId { get; set; } = "";

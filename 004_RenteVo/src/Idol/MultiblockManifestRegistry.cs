@@ -20,5 +20,13 @@ namespace RenteVo.Idol
             if (string.IsNullOrEmpty(multiblockId)) return null;
             return _manifests.TryGetValue(multiblockId, out var m) ? m : null;
         }
+
+        /// <summary>The manifest one of whose segments is carved as the given idol template, else null.</summary>
+        public MultiblockManifest GetManifestByTemplateId(string templateId)
+        {
+            foreach (var m in _manifests.Values)
+                if (m.Subcomponents.Exists(s => string.Equals(s.TemplateId, templateId, StringComparison.OrdinalIgnoreCase))) return m;
+            return null;
+        }
     }
 }

@@ -175,6 +175,7 @@ namespace Vintagestory.API.Common
         int GetRainMapHeightAt(BlockPos pos);
         int GetLightLevel(BlockPos pos, EnumLightLevelType type);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
+        IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ);
         bool IsValidPos(BlockPos pos);
         Block GetBlockOrNull(int x, int y, int z, int layer = 0);
         IMiniDimension CreateMiniDimension(Vec3d pos);

@@ -30,7 +30,7 @@ namespace Vintagestory.API.Datastructures
     public class StringAttribute : ScalarAttribute<string> { public StringAttribute() { } public StringAttribute(string v) : base(v) { } }
     public class ByteArrayAttribute : ScalarAttribute<byte[]> { public ByteArrayAttribute() { } public ByteArrayAttribute(byte[] v) : base(v) { } }
     public class StringArrayAttribute : ScalarAttribute<string[]> { public StringArrayAttribute() { } public StringArrayAttribute(string[] v) : base(v) { } }
-    public class IntArrayAttribute : ScalarAttribute<int[]> { public IntArrayAttribute() { } public IntArrayAttribute(int[] v) : base(v) { } }
+    public class IntArrayAttribute : ScalarAttribute<int[]> { public IntArrayAttribute() { } public IntArrayAttribute(int[] v) : base(v) { } public uint[] AsUint => value == null ? null : System.Array.ConvertAll(value, v => (uint)v); }
     public class FloatArrayAttribute : ScalarAttribute<float[]> { public FloatArrayAttribute() { } public FloatArrayAttribute(float[] v) : base(v) { } }
     public class DoubleArrayAttribute : ScalarAttribute<double[]> { public DoubleArrayAttribute() { } public DoubleArrayAttribute(double[] v) : base(v) { } }
     public class ItemstackAttribute : ScalarAttribute<ItemStack>

@@ -31,6 +31,7 @@ namespace Vintagestory.API.MathTools
         public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
         public Vec3d ToVec3d_Center() => new Vec3d(X + 0.5, Y + 0.5, Z + 0.5);
         public int ManhattenDistance(BlockPos o) => Math.Abs(X - o.X) + Math.Abs(Y - o.Y) + Math.Abs(Z - o.Z);
+        public double DistanceSqTo(double x, double y, double z) { double dx = X - x, dy = Y - y, dz = Z - z; return dx * dx + dy * dy + dz * dz; }
         public double DistanceSqToNearerEdge(double x, double y, double z)
         {
             double dx = x - Math.Clamp(x, X, X + 1), dy = y - Math.Clamp(y, Y, Y + 1), dz = z - Math.Clamp(z, Z, Z + 1);

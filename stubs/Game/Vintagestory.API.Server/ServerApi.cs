@@ -11,6 +11,9 @@ namespace Vintagestory.API.Server
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
     public delegate void EntityDeathDelegate(Vintagestory.API.Common.Entities.Entity entity, DamageSource damageSource);
     public delegate void BlockBreakDelegate(IServerPlayer byPlayer, int oldblockId, BlockSelection blockSel);
+    public delegate void BlockPlacedDelegate(IServerPlayer byPlayer, int oldblockId, BlockSelection blockSel, ItemStack withItemStack);
+    public delegate void BlockUsedDelegate(IServerPlayer byPlayer, BlockSelection blockSel);
+    public delegate void BlockBreakingDelegate(IServerPlayer byPlayer, BlockSelection blockSel, ref float dropQuantityMultiplier, ref EnumHandling handling);
 
     public interface IServerPlayer : IPlayer
     {
@@ -47,6 +50,9 @@ namespace Vintagestory.API.Server
         event Action SaveGameCreated;
         event Action GameWorldSave;
         event BlockBreakDelegate DidBreakBlock;
+        event BlockPlacedDelegate DidPlaceBlock;
+        event BlockUsedDelegate DidUseBlock;
+        event BlockBreakingDelegate BreakBlock;
         event EntityDeathDelegate OnEntityDeath;
         event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);

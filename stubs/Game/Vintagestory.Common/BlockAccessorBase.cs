@@ -109,6 +109,7 @@ namespace Vintagestory.Common
         public Block GetBlockOrNull(int x, int y, int z, int layer = 0) => U.Blocks.TryGetValue(new BlockPos(x, y % 32768, z, y / 32768), out var id) ? world.GetBlock(id) : null;
         public IMiniDimension CreateMiniDimension(Vec3d pos) => new BlockAccessorMovable(this, pos);
         public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => null;
+        public IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ) => null;
         public void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false)
         {
             for (int x = minPos.X; x <= maxPos.X; x++)

@@ -40,8 +40,12 @@ namespace Vintagestory.GameContent
             entity.WatchedAttributes.MarkPathDirty("health");
         }
 
+        /// <summary>Listeners may change the damage taken, in turn.</summary>
+        public event OnDamagedDelegate onDamaged;
+
         public override void OnEntityReceiveDamage(DamageSource damageSource, ref float damage)
         {
+            if (onDamaged != null) foreach (OnDamagedDelegate d in onDamaged.GetInvocationList()) damage = d(damage, damageSource);
             if (damage <= 0 || !entity.Alive) return;
             Health = Math.Max(0, Health - damage);
             entity.Api.Logger.Notification("{0} took {1:0.##} {2} damage, health {3:0.##}", entity.Code, damage, damageSource.Type, Health);

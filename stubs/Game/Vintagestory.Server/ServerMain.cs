@@ -14,6 +14,9 @@ namespace Vintagestory.Server
         public event PlayerDelegate PlayerCreate, PlayerJoin, PlayerNowPlaying, PlayerLeave, PlayerDisconnect;
         public event Action SaveGameLoaded, SaveGameCreated, GameWorldSave;
         public event BlockBreakDelegate DidBreakBlock;
+        public event BlockPlacedDelegate DidPlaceBlock;
+        public event BlockUsedDelegate DidUseBlock;
+        public event BlockBreakingDelegate BreakBlock;
         public event EntityDeathDelegate OnEntityDeath;
         public void TriggerEntityDeath(Entity entity, DamageSource source) => OnEntityDeath?.Invoke(entity, source);
         public void TriggerDidBreakBlock(IServerPlayer p, int oldBlockId, BlockSelection sel) => DidBreakBlock?.Invoke(p, oldBlockId, sel);

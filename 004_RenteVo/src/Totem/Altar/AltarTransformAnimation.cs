@@ -494,7 +494,7 @@ namespace RenteVo.Totem.Altar
             var be = accessor.GetBlockEntity(pos);
             if (be is not BlockEntityMicroBlock beMicro) return;
             beMicro.BlockName = "ra:altar-floor";
-            be.MarkDirty(redrawOnClient: true, byPlayer: null);
+            be.MarkDirty(redrawOnClient: true);
         }
 
         // ================================================================

@@ -4,6 +4,7 @@ using System.Text;
 using RenteVo.Systems;
 using RenteVo.Util;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
@@ -333,13 +334,13 @@ namespace RenteVo.Totem.Altar
         private void StartZoneWatching(ICoreServerAPI sapi)
         {
             _zoneWatcher = new AltarZoneWatcher(
-                centerPos:
+                diasPos:
                     Pos,
-                isValidBlockAt: IsValidSandBlock,
-                requireLeyLine: () => CheckLeyLineActive(sapi),
+                isValidSand: IsValidSandBlock,
+                isLeyLineActive: () => CheckLeyLineActive(sapi),
                 onFloorComplete: OnFloorComplete,
                 isPlayerNearby: () => IsAnyPlayerInZone(sapi),
-                arePentagramBlocksPlaced: () => AreAllVertexDiasPresent(sapi));
+                areVerticesPresent: () => AreAllVertexDiasPresent(sapi));
 
             // The sweep comes before the event subscription so blocks placed while the altar was
             // unloaded are counted; events only report changes made after this point.
@@ -380,12 +381,12 @@ namespace RenteVo.Totem.Altar
 
             // Recreate zone watcher without the ley-line requirement.
             _zoneWatcher = new AltarZoneWatcher(
-                centerPos: Pos,
-                isValidBlockAt: IsValidSandBlock,
-                requireLeyLine: () => true, // Testing bypass: always "active"
+                diasPos: Pos,
+                isValidSand: IsValidSandBlock,
+                isLeyLineActive: () => true, // Testing bypass: always "active"
                 onFloorComplete: OnFloorComplete,
                 isPlayerNearby: () => IsAnyPlayerInZone(sapi), // Check players within zone
-                arePentagramBlocksPlaced: () => AreAllVertexDiasPresent(sapi));
+                areVerticesPresent: () => AreAllVertexDiasPresent(sapi));
 
             // Full sweep immediately to catch any blocks placed before activation.
             _zoneWatcher.FullSweep();

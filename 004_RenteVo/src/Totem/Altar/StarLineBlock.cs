@@ -3,7 +3,7 @@ using Vintagestory.API.MathTools;
 
 namespace RenteVo.Totem.Altar;
 
-public struct StarLineBlock
+public class StarLineBlock
 {
     public BlockPos Position;
 
