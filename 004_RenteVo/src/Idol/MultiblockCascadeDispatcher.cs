@@ -240,8 +240,7 @@ namespace RenteVo.Idol
             foreach (MultiblockValidationSlot slot in result.Slots)
             {
                 DormantSegment? seg = DormantAssemblyData.ReadCell(
-                    sapi.World, anchorPos, slot.WorldPos, slot.Spec.Id,
-                    manifest.HasAssemblyStash);
+                    sapi.World, anchorPos, slot.WorldPos, slot.Spec.Id);
                 if (seg == null) continue;
 
                 prefilledSegments.Add(seg);

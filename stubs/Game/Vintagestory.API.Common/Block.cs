@@ -162,7 +162,8 @@ namespace Vintagestory.API.Common
 
     public class BlockSounds
     {
-        public AssetLocation Place, Break, Hit, Walk, Inside, Ambient;
+        public SoundAttributes Place;
+        public AssetLocation Break, Hit, Walk, Inside, Ambient;
     }
 
     public class BlockDropItemStack

@@ -75,7 +75,7 @@ namespace Vintagestory.API.Common
         public virtual bool ShouldDisplayItemDamage(ItemStack itemstack) => GetMaxDurability(itemstack) > 1;
         public virtual float GetMiningSpeed(IItemStack itemstack, BlockSelection blockSel, Block block, IPlayer forPlayer) => 1f;
         public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
-        public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount = 1, bool destroyOnZeroDurability = true)
+        public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount = 1, bool damageChiselTool = true)
         {
             if (itemslot?.Itemstack == null) return;
             int left = GetRemainingDurability(itemslot.Itemstack) - amount;
