@@ -92,5 +92,33 @@ namespace Tests
             h.Run("tp 40 120 40", "/ra totem pentagon spawn 1");
             Assert.Contains("Validation: FAIL", h.Run("/ra totem pentagon check"));
         }
+            [Fact]
+        public void WheelManifestFromAssetsValidatesOnlyWhenEverySegmentAgrees()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi;
+            var templates = new IdolTemplateRegistry();
+            Assert.Equal(2, templates.LoadFromAssets(sapi, "rentevo"));
+            var manifests = new MultiblockManifestRegistry();
+            manifests.Register(MultiblockManifestLoader.FromJson(JObject.Parse(sapi.Assets.Get(
+                new Vintagestory.API.Common.AssetLocation("rentevo:config/idoltemplates/multiblock/shipwright-wheel.json")).ToText()), "wheel"));
+            // As the start does in AssetsFinalize: the chiseled block carries the segment stamp.
+            sapi.RegisterBlockEntityBehaviorClass("MultiblockSubcomponent", typeof(BEBehaviorMultiblockSubcomponent));
+            var chisel = sapi.World.GetBlock(new Vintagestory.API.Common.AssetLocation("game:chiseledblock"));
+            chisel.BlockEntityBehaviors = new[] { new Vintagestory.API.Common.BlockEntityBehaviorType { Name = "MultiblockSubcomponent" } };
+            h.Run("place game:chiseledblock 5 120 5", "place game:chiseledblock 5 121 5");
+            foreach (var (y, seg, vox) in new[] { (120, "hub", 16773120u), (121, "rim", 16248832u) })
+            {
+                var be = (Vintagestory.GameContent.BlockEntityMicroBlock)sapi.World.BlockAccessor.GetBlockEntity(new BlockPos(5, y, 5));
+                be.VoxelCuboids.Add(vox);
+                var b = be.GetBehavior<BEBehaviorMultiblockSubcomponent>();
+                (b.MultiblockTemplateId, b.MultiblockSubcomponentId, b.Rotation, b.WireframeStep) = ("shipwright-wheel", seg, 0, 4);
+            }
+            var top = new BlockPos(5, 121, 5);
+            Assert.Equal(MultiblockValidationStatus.Valid, MultiblockIdolValidator.TryValidate(sapi.World, top, manifests).Status);
+            Assert.NotNull(MultiblockIdolValidator.TryFindGeometricArrangement(sapi.World, top, manifests.Get("shipwright-wheel"), templates));
+            sapi.World.BlockAccessor.GetBlockEntity(new BlockPos(5, 120, 5)).GetBehavior<BEBehaviorMultiblockSubcomponent>().Rotation = 1;
+            Assert.Equal(MultiblockValidationStatus.RotationMismatch, MultiblockIdolValidator.TryValidate(sapi.World, top, manifests).Status);
+        }
     }
 }

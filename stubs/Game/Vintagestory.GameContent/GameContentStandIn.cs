@@ -17,6 +17,7 @@ namespace Vintagestory.GameContent
             api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
             api.RegisterBlockClass("BlockGroundStorage", typeof(BlockGroundStorage));
             api.RegisterBlockEntityClass("GroundStorage", typeof(BlockEntityGroundStorage));
+            api.RegisterBlockEntityClass("Chisel", typeof(BlockEntityChisel));
             api.RegisterBlockClass("BlockMeal", typeof(BlockMeal));
             api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
             api.RegisterEntityBehaviorClass("bodytemperature", typeof(EntityBehaviorBodyTemperature));
