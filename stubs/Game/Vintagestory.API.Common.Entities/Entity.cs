@@ -119,8 +119,10 @@ namespace Vintagestory.API.Common.Entities
             foreach (var b in Behaviors) b.OnEntityReceiveDamage(damageSource, ref damage);
             return damage > 0;
         }
+        public EntityDespawnData DespawnReason;
         public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null)
         {
+            DespawnReason = new EntityDespawnData { Reason = reason, DamageSourceForDeath = damageSourceForDeath };
             Alive = false;
             foreach (var b in Behaviors) b.OnEntityDeath(damageSourceForDeath);
             if (World?.Api?.Event is Vintagestory.Server.ServerEventManager sev) sev.TriggerEntityDeath(this, damageSourceForDeath);

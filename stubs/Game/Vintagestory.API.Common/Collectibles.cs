@@ -47,6 +47,7 @@ namespace Vintagestory.API.Common
         public JsonObject Attributes;
         public int MaxStackSize = 64;
         public int Durability;
+        public int ToolTier;
         public float SatMult = 1;
         public int MaterialDensity = 2000;
         public string[] CreativeInventoryTabs;

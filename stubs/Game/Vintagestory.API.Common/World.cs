@@ -173,6 +173,7 @@ namespace Vintagestory.API.Common
         Vec3d GetWindSpeedAt(BlockPos pos);
         int GetRainMapHeightAt(int posX, int posZ);
         int GetRainMapHeightAt(BlockPos pos);
+        IMapRegion GetMapRegion(int regionX, int regionZ);
         int GetLightLevel(BlockPos pos, EnumLightLevelType type);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         bool IsValidPos(BlockPos pos);

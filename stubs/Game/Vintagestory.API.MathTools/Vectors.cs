@@ -169,5 +169,6 @@ namespace Vintagestory.API.MathTools
         public int MinX => Math.Min(X1, X2); public int MinY => Math.Min(Y1, Y2); public int MinZ => Math.Min(Z1, Z2);
         public int MaxX => Math.Max(X1, X2); public int MaxY => Math.Max(Y1, Y2); public int MaxZ => Math.Max(Z1, Z2);
         public int SizeX => MaxX - MinX; public int SizeY => MaxY - MinY; public int SizeZ => MaxZ - MinZ;
+        public bool Contains(BlockPos pos) => pos.X >= MinX && pos.X <= MaxX && pos.Y >= MinY && pos.Y <= MaxY && pos.Z >= MinZ && pos.Z <= MaxZ;
     }
 }

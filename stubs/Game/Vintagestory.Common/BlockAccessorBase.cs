@@ -105,6 +105,7 @@ namespace Vintagestory.Common
             return top;
         }
         public int GetRainMapHeightAt(BlockPos pos) => GetRainMapHeightAt(pos.X, pos.Z);
+        public IMapRegion GetMapRegion(int regionX, int regionZ) => (world as Vintagestory.Server.ServerMain)?.GetMapRegion(regionX, regionZ);
         public int GetLightLevel(BlockPos pos, EnumLightLevelType type) => type == EnumLightLevelType.OnlyBlockLight ? 0 : (GetRainMapHeightAt(pos) > pos.Y ? 4 : 22);
         public Block GetBlockOrNull(int x, int y, int z, int layer = 0) => U.Blocks.TryGetValue(new BlockPos(x, y % 32768, z, y / 32768), out var id) ? world.GetBlock(id) : null;
         public IMiniDimension CreateMiniDimension(Vec3d pos) => new BlockAccessorMovable(this, pos);

@@ -8,6 +8,8 @@ namespace Vintagestory.GameContent
     public abstract class WeatherSystemBase : ModSystem
     {
         public float Precipitation;
+        public float WindSpeed;
+        public WeatherDataReader WeatherDataSlowAccess => new WeatherDataReader(this);
         public float GetPrecipitation(Vec3d pos) => Precipitation;
     }
 }

@@ -74,7 +74,7 @@ public class FletchwindTriggerA : IClueProbe, IEntityKillProbe
         if (climate.Rainfall > MAX_PRECIPITATION) return;
 
         // Windy: require a brisk wind at the player, read from the weather sim.
-        var weatherSys = world.Api?.ModLoader?.GetModSystem<WeatherSystemBase>(requireInstance: true);
+        var weatherSys = world.Api?.ModLoader?.GetModSystem<WeatherSystemBase>(true);
         // When no weather system is found, the wind check is skipped rather than failing, so the
         // kill can still trigger.
         if (weatherSys != null)

@@ -40,18 +40,23 @@ namespace RenteVo.Systems.Probes.SpiritJourney
 
         public string ClueId { get; }
         public string RitualId { get; }
-        public bool IsInitialTrigger => false;
+        public bool IsInitialTrigger { get; }
         public bool RequiresTick { get; }
 
         /// <summary>
         /// ClueId and RitualId are built from the totem type, so every stage probe of one totem
         /// shares both IDs and differs only by StageNumber.
         /// </summary>
-        protected SpiritJourneyStateProbe(string totemType, int stageNumber, bool requiresTick)
+        /// <remarks>The stage probes name the stage stageNumber, stageIndex or stage, and the tick
+        /// requiresTick or requiresTickSampling; all forms land here.</remarks>
+        protected SpiritJourneyStateProbe(string totemType, int stageNumber = -1, bool requiresTick = false,
+            int stageIndex = -1, int stage = -1, bool requiresTickSampling = false,
+            bool includeDamageConditions = false, bool conditionsAreDimmers = false, bool isInitialTrigger = false)
         {
             TotemType = totemType;
-            StageNumber = stageNumber;
-            RequiresTick = requiresTick;
+            StageNumber = System.Math.Max(stageNumber, System.Math.Max(stageIndex, stage));
+            RequiresTick = requiresTick || requiresTickSampling;
+            IsInitialTrigger = isInitialTrigger;
             ClueId = totemType + "-journey";
             RitualId = "totem-journey-" + totemType;
         }
