@@ -7,7 +7,6 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using RenteVo.Shipwright.Mastery;
 using RenteVo.Shipwright.Patches;
-using RenteVo.Shipwright.Ship;
 using RenteVo.Shipwright.Util;
 using RenteVo.Util;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RenteVo.Common;
 using RenteVo.Idol;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
