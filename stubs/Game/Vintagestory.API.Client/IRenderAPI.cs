@@ -4,6 +4,7 @@ namespace Vintagestory.API.Client
     public interface IRenderAPI
     {
         int FrameWidth { get; }
+        IShaderProgram CurrentActiveShader { get; }
         int FrameHeight { get; }
         float[] CameraMatrixOriginf { get; }
         float[] CurrentProjectionMatrix { get; }

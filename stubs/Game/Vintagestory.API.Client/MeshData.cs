@@ -14,15 +14,19 @@ namespace Vintagestory.API.Client
         public void AddVertex(float x, float y, float z, float u, float v) => VerticesCount++;
         public void AddVertexWithFlags(float x, float y, float z, float u, float v, int color, int flags) => VerticesCount++;
         public void AddIndex(int index) => IndicesCount++;
-        public List<float> xyz = new List<float>();
+        public float[] xyz = new float[0];
+        public byte[] Rgba = new byte[0];
+        public int GetVerticesCount() => VerticesCount;
+        /// <summary>Rotation about an origin is accepted; the stand-in keeps the vertices where they are.</summary>
+        public MeshData Rotate(Vec3f origin, float radX, float radY, float radZ) => this;
         public MeshData Translate(float x, float y, float z)
         {
-            for (int i = 0; i + 2 < xyz.Count; i += 3) { xyz[i] += x; xyz[i + 1] += y; xyz[i + 2] += z; }
+            for (int i = 0; i + 2 < xyz.Length; i += 3) { xyz[i] += x; xyz[i + 1] += y; xyz[i + 2] += z; }
             return this;
         }
         public MeshData Scale(Vec3f origin, float scaleX, float scaleY, float scaleZ)
         {
-            for (int i = 0; i + 2 < xyz.Count; i += 3)
+            for (int i = 0; i + 2 < xyz.Length; i += 3)
             {
                 xyz[i] = origin.X + (xyz[i] - origin.X) * scaleX;
                 xyz[i + 1] = origin.Y + (xyz[i + 1] - origin.Y) * scaleY;

@@ -23,6 +23,7 @@ namespace Vintagestory.API.Common.Entities
         public Vec3d Motion = new Vec3d();
         public EntityPos() { }
         public EntityPos(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public EntityPos(double x, double y, double z, float heading, float pitch, float roll) : this(x, y, z) { Yaw = heading; Pitch = pitch; Roll = roll; }
         public Vec3d XYZ => new Vec3d(X, Y, Z);
         public Vec3f XYZFloat => new Vec3f((float)X, (float)Y, (float)Z);
         public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z), Dimension);

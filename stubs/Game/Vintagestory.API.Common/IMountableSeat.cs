@@ -14,6 +14,7 @@ namespace Vintagestory.API.Common
         string SeatId { get; set; }
         SeatConfig Config { get; set; }
         Entity Passenger { get; }
+    EntityControls Controls { get; }
         IMountable MountSupplier { get; }
         EntityPos SeatPosition { get; }
         Vec3f LocalEyePos { get; }

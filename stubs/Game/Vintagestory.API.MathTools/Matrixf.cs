@@ -9,6 +9,8 @@ namespace Vintagestory.API.MathTools
         public Matrixf Translate(float x, float y, float z) => this;
         public Matrixf Translate(double x, double y, double z) => this;
         public Matrixf RotateY(float rad) => this;
+        public Matrixf RotateX(float rad) => this;
+        public Matrixf RotateZ(float rad) => this;
         public Matrixf Scale(float x, float y, float z) => this;
     }
 }

@@ -27,6 +27,7 @@ namespace Vintagestory.Client.NoObf
         public void GlEnableCullFace() { }
         public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
         public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ) => new ShaderProgram();
+        public IShaderProgram CurrentActiveShader => null;
         public void AddPointLight(IPointLight pointlight) => PointLights.Add(pointlight);
         public void RemovePointLight(IPointLight pointlight) => PointLights.Remove(pointlight);
         public void Reset3DProjection() { }
@@ -50,7 +51,7 @@ namespace Vintagestory.Client.NoObf
         public float FogMin => 0;
         public float FogDensity => 0;
         public IconUtil Icons { get; } = new IconUtil();
-        static MeshData Cube() => new MeshData { xyz = { 0, 0, 0, 1, 0, 0, 1, 0, 1, 0, 0, 1, 0, 1, 0, 1, 1, 0, 1, 1, 1, 0, 1, 1 } };
+        static MeshData Cube() => new MeshData { xyz = new float[] { 0, 0, 0, 1, 0, 0, 1, 0, 1, 0, 0, 1, 0, 1, 0, 1, 1, 0, 1, 1, 1, 0, 1, 1 } };
         public void TesselateBlock(Block block, out MeshData modeldata) => modeldata = Cube();
         public void TesselateItem(Item item, out MeshData modeldata, ITexPositionSource texSource) => modeldata = Cube();
 

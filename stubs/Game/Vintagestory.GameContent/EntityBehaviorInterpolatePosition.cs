@@ -13,7 +13,9 @@ namespace Vintagestory.GameContent
 {
     public class EntityBehaviorInterpolatePosition : EntityBehavior
     {
-        public EntityBehaviorInterpolatePosition(Entity entity) : base(entity) { }
+        public float currentYaw, targetYaw;
+    public int queueCount;
+    public EntityBehaviorInterpolatePosition(Entity entity) : base(entity) { }
         public override string PropertyName() => "interpolateposition";
     }
 }

@@ -18,6 +18,7 @@ namespace Vintagestory.GameContent
         public string SeatId { get; set; }
         public virtual SeatConfig Config { get => config; set => config = value; }
         public Entity Passenger { get; protected set; }
+    public EntityControls Controls => (Passenger as EntityAgent)?.Controls;
         public IMountable MountSupplier => mountedEntity;
         public virtual EntityPos SeatPosition => mountedEntity?.Entity?.Pos;
         public virtual Vec3f LocalEyePos => new Vec3f(0, config?.EyeHeight ?? 1.5f, 0);
