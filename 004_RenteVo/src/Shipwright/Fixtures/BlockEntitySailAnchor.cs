@@ -49,6 +49,14 @@ namespace RenteVo.Shipwright.Fixtures
             return IsRaised;
         }
 
+        /// <summary>Lowers raised sails (a ship run aground drops its sails); false when already lowered.</summary>
+        public bool TryForceLower()
+        {
+            if (!IsRaised) return false;
+            ToggleRaised();
+            return true;
+        }
+
         public override void ToTreeAttributes(ITreeAttribute tree)
         {
             base.ToTreeAttributes(tree);

@@ -16,7 +16,7 @@ namespace RenteVo.Shipwright.Fixtures
         public int[] BlockIds { get; }
         public int[] DecorIds { get; }
 
-        public OarCarveCell(Vec3i offset, System.Collections.Generic.List<uint> cuboids, int[] blockIds, int[] decorIds)
+        public OarCarveCell(Vec3i offset, System.Collections.Generic.List<uint> cuboids, int[] blockIds, int[] decorIds = null)
         {
             Offset = offset;
             Cuboids = cuboids;

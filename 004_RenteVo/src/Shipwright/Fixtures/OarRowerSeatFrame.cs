@@ -136,7 +136,7 @@ public static class OarRowerSeatFrame
                 var floor = sample(dx, feetLift - 1, dz);
                 // An unknown cell ends the search at once instead of skipping ahead, since a later
                 // spot could be wrong in a partly loaded area.
-                if (floor == OarSeatCell.Unknown) { spot = Fallback(stepX, stepZ); return false; }
+                if (floor == OarSeatCell.Unreadable) { spot = Fallback(stepX, stepZ); return false; }
                 // A floor that is not solid skips the lift; only Open counts as clear above it.
                 if (floor != OarSeatCell.Solid) continue;
 
@@ -144,7 +144,7 @@ public static class OarRowerSeatFrame
                 for (int h = 0; h < RiderHeightCells; h++)
                 {
                     var cell = sample(dx, feetLift + h, dz);
-                    if (cell == OarSeatCell.Unknown) { spot = Fallback(stepX, stepZ); return false; }
+                    if (cell == OarSeatCell.Unreadable) { spot = Fallback(stepX, stepZ); return false; }
                     if (cell != OarSeatCell.Open)
                     {
                         clear = false;

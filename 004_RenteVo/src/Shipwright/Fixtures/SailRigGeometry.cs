@@ -51,7 +51,7 @@ namespace RenteVo.Shipwright.Fixtures
             }
         }
 
-        public static SailRig Measure(IBlockAccessor accessor, BlockPos anchorPos, float extensionBlocks)
+        public static SailRig Measure(IBlockAccessor accessor, BlockPos anchorPos, float extensionBlocks = 0f)
         {
             // Defaults when no yard is found.
             var unfound = new SailRig(false, true, 0.5f, 0.5f, 0f, 0f, 0, 0f);
