@@ -23,6 +23,13 @@ namespace Vintagestory.GameContent
             tocuboid.Material = (byte)(val >> 24);
         }
 
+        public static void FromUint(uint val, out int minx, out int miny, out int minz, out int maxx, out int maxy, out int maxz, out int material)
+        {
+            var c = new CuboidWithMaterial();
+            FromUint(val, c);
+            minx = c.X1; miny = c.Y1; minz = c.Z1; maxx = c.X2; maxy = c.Y2; maxz = c.Z2; material = c.Material;
+        }
+
         public static uint ToUint(int minx, int miny, int minz, int maxx, int maxy, int maxz, int material)
             => (uint)(minx | (miny << 4) | (minz << 8) | ((maxx - 1) << 12) | ((maxy - 1) << 16) | ((maxz - 1) << 20) | (material << 24));
 
@@ -69,7 +76,8 @@ namespace Vintagestory.GameContent
 
         public virtual byte[] GetLightHsv(IBlockAccessor ba) => new byte[3];
         public int GetLightAbsorption() => VoxelCuboids.Count > 0 ? 99 : 0;
-        public static MeshData CreateMesh(ICoreClientAPI capi, List<uint> voxelCuboids, int[] blockIds, int[] decorIds, BlockPos pos, uint[] originalCuboids, int decorRotations) => new MeshData(voxelCuboids.Count * 24, voxelCuboids.Count * 36);
+        public int[] DecorIds;
+        public static MeshData CreateMesh(ICoreClientAPI capi, List<uint> voxelCuboids, int[] blockIds, int[] decorIds, BlockPos pos, uint[] originalCuboids = null, int decorRotations = 0) => new MeshData(voxelCuboids.Count * 24, voxelCuboids.Count * 36);
 
         public override void ToTreeAttributes(ITreeAttribute tree)
         {

@@ -32,6 +32,10 @@ namespace RenteVo.Shipwright.Util
             return columnsFailed == 0;
         }
 
+        /// <summary>Sunlight pass over a freshly loaded column of the mini-dimension layer.</summary>
+        public static bool WalkColumnAtDim1(ServerMain server, IWorldChunk[] chunks, int chunkX, int chunkZ)
+            => chunks != null && AssembleColumnFromProvider(server, chunkX, chunkZ, chunks.Length - 1);
+
         /// <summary>Assembles one column of the mini-dimension layer (chunk Y 0..topLocalChunkY) and relights it;
         /// false for a column outside that layer's slots.</summary>
         public static bool AssembleColumnFromProvider(ServerMain server, int chunkX, int chunkZ, int topLocalChunkY)
