@@ -63,5 +63,34 @@ namespace Tests
             Assert.Contains("need within 30 deg of east", r.FailureDetail);
             Assert.False(new JourneyEvalResult(new[] { r }).AllPassed);
         }
+            [Fact]
+        public void JourneyStagesAreSeededAndTrackerCompletesOnLastStage()
+        {
+            SpiritJourneyDefinitionFactory.Initialize(7);
+            Assert.Empty(SpiritJourneyDefinitionFactory.BuildStageDefinition("ironfang", 0).Conditions);
+            var first = SpiritJourneyDefinitionFactory.GetConditionDescriptions("ironfang", 3);
+            Assert.Equal(2, first.Count);
+            Assert.Equal(first, SpiritJourneyDefinitionFactory.GetConditionDescriptions("ironfang", 3));
+            var t = new SpiritJourneyProgressionTracker();
+            Assert.Equal(-1, t.AdvanceStage("p", "ironfang", 1));
+            t.RecordDiscovery("p", "ironfang", 1);
+            for (int i = 1; i <= 4; i++) Assert.Equal(i, t.AdvanceStage("p", "ironfang", 1 + i));
+            Assert.True(t.IsJourneyComplete("p", "ironfang"));
+            Assert.Equal(-1, t.AdvanceStage("p", "ironfang", 9));
+            var copy = new SpiritJourneyProgressionTracker();
+            copy.LoadSnapshot(t.ToSnapshot());
+            Assert.Equal(5.0, copy.GetStageReachedTime("p", "ironfang"));
+        }
+            [Fact]
+        public void PentagonSpawnAndCheckValidate()
+        {
+            var h = new TestHost("004");
+            RenteVo.Commands.PentagonTestCommands.Register(h.Session.Sapi);
+            h.Run("tp 0 120 0");
+            Assert.Contains("Validation: PASS", h.Run("/ra totem pentagon spawn 6"));
+            Assert.Contains("Validation: PASS", h.Run("/ra totem pentagon check"));
+            h.Run("tp 40 120 40", "/ra totem pentagon spawn 1");
+            Assert.Contains("Validation: FAIL", h.Run("/ra totem pentagon check"));
+        }
     }
 }
