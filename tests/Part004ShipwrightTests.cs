@@ -3,10 +3,13 @@
 using System;
 using System.Linq;
 using RenteVo.Compat;
+using RenteVo.Shipwright.BlockEntities;
+using RenteVo.Shipwright.Seating;
 using RenteVo.Shipwright.Util;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
+using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 using Xunit;
 
@@ -60,6 +63,77 @@ namespace Tests
                 BedMountInstaller.Uninstall(); CraftingCompleteInstaller.Uninstall();
                 BedMountPatch.OnBedSleep -= onBed; AnvilCheckIfFinishedPatch.OnAnvilCraftComplete -= onCraft;
             }
+        }
+
+        [Fact]
+        public void HullOnAMiniDimensionGivesSurfaceVolumeAndIndexedPosition()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi;
+            var dim = sapi.World.BlockAccessor.CreateMiniDimension(new Vec3d(100, 108, 100));
+            int subId = sapi.Server.LoadMiniDimension(dim);
+            int rock = sapi.World.GetBlock(new AssetLocation("game:rock-granite"))?.Id ?? sapi.World.Blocks.First(b => b.Id != 0 && !b.IsLiquid()).Id;
+            // A 3 x 2 x 1 slab in local cells (0..2, 0..1, 0).
+            for (int x = 0; x < 3; x++)
+                for (int y = 0; y < 2; y++)
+                {
+                    var p = new BlockPos(x, y, 0, 0);
+                    dim.AdjustPosForSubDimension(p);
+                    p.SetDimension(1);
+                    dim.SetBlock(rock, p);
+                }
+            var bounds = new Cuboidi(-2, -2, -2, 5, 5, 3);
+            var surface = HullSurfaceIntegrator.Build(dim, bounds);
+            Assert.Equal(6, surface.SolidVoxelCount);
+            Assert.Equal(3, surface.FacePlusY.Count);
+            Assert.Equal(2.0, surface.TopVoxelShipRelativeY[HullSurfaceIntegrator.PackKey(1, 0, 0)]);
+            HullSurfaceIntegrator.UnpackKey(HullSurfaceIntegrator.PackKey(-4, 7, -9), out int ux, out int uy, out int uz);
+            Assert.Equal((-4, 7, -9), (ux, uy, uz));
+            // Waterline 1.5 blocks above the ship's origin: the bottom row is under, the top row half.
+            Assert.Equal(4.5, HullVolumeIntegrator.Integrate(dim, bounds, 1.5).DisplacedVolumeBlocks, 3);
+
+            ShipPositionIndex.LoadSnapshot(null);
+            ShipPositionIndex.Record(77, 100, 108, 100, subId);
+            var restored = SerializerUtil.Deserialize<System.Collections.Generic.Dictionary<long, ShipPositionRecord>>(SerializerUtil.Serialize(ShipPositionIndex.ToSnapshot()));
+            ShipPositionIndex.LoadSnapshot(restored);
+            Assert.Equal(subId, ShipPositionIndex.Get(77)!.SubDimensionId);
+            Assert.Equal(1, ShipPositionIndex.Get(77)!.SequenceNumber);
+        }
+
+        [Fact]
+        public void WheelAndSailOnAShipRegisterUnderItsSubDimension()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi;
+            var pos = new BlockPos(8192 + 2 * 16384 + 3, 5, 8192 + 5, 1);
+            int subId = Vintagestory.API.Config.Dimensions.SubDimensionIdForPos(pos.X, pos.Z);
+            var wheel = new BlockEntityShipWheel { Pos = pos };
+            var sail = new BlockEntityShipSail { Pos = pos.AddCopy(1, 0, 0) };
+            wheel.Initialize(sapi); sail.Initialize(sapi);
+            wheel.Turn(1); wheel.Turn(1); wheel.Turn(-1);
+            sail.Cycle(); sail.Cycle();
+            Assert.Equal(2, subId);
+            Assert.Equal(0.25f, ShipControlRegistry.GetWheels(subId).Single().WheelTurn);
+            Assert.Equal(1f, ShipControlRegistry.GetSails(subId).Single().SailPosition);
+            wheel.OnBlockRemoved(); sail.OnBlockRemoved();
+            Assert.Empty(ShipControlRegistry.GetWheels(subId));
+        }
+
+        [Fact]
+        public void SmoothingSamplesBetweenPosesAndSeatIdsKeepNegativeCells()
+        {
+            var buffer = new ShipPoseSmoothingBuffer(4);
+            Assert.False(buffer.SampleAtTime(1000, 100).Ok);
+            buffer.PushSnapshot(1000, new Vec3d(0, 0, 0), 6.2f);
+            buffer.PushSnapshot(1200, new Vec3d(10, 0, 0), 0.1f);
+            var (pos, yaw, ok) = buffer.SampleAtTime(1200, 100);
+            Assert.True(ok);
+            Assert.Equal(5, pos.X, 3);
+            // Halfway across the 0/2π seam, not back through π.
+            Assert.True(yaw > 6.2f);
+            string id = ShipSeatIds.Format(ShipSeatIds.AnchorPrefixes[0], 5, -3, 2);
+            Assert.True(ShipSeatIds.TryParseAnchorPos(id, out int x, out int y, out int z));
+            Assert.Equal((5, -3, 2), (x, y, z));
         }
     }
 }
