@@ -135,5 +135,29 @@ namespace Tests
             Assert.True(ShipSeatIds.TryParseAnchorPos(id, out int x, out int y, out int z));
             Assert.Equal((5, -3, 2), (x, y, z));
         }
+
+        [Fact]
+        public void DimensionAwareTranspilersRewriteTheServerBlockPackets()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi;
+            RenteVo.Shipwright.Patches.ShipHandleBlockInteractDimAwarePatchInstaller.Install(sapi);
+            RenteVo.Shipwright.Patches.ShipBlockEntityPacketDimPatchInstaller.Install(sapi);
+            try
+            {
+                Assert.DoesNotContain("failed", h.All);
+                var sim = new Vintagestory.Server.ServerSystemBlockSimulation(sapi.server);
+                Assert.NotEmpty(HarmonyLib.Harmony.GetPatchInfo(typeof(Vintagestory.Server.ServerSystemBlockSimulation).GetMethod("HandleBlockInteract"))!.Transpilers);
+                long before = RenteVo.Shipwright.Patches.BlockEntityPacketDimAwareTranspiler.PromotionsApplied;
+                // A packet for a cell in the mini-dimension range arrives without its dimension.
+                sim.HandleBlockEntityPacket(h.Session.ServerPlayer, 100, 5, 300 * 16384, 1, new byte[0]);
+                Assert.Equal(before + 1, RenteVo.Shipwright.Patches.BlockEntityPacketDimAwareTranspiler.PromotionsApplied);
+            }
+            finally
+            {
+                RenteVo.Shipwright.Patches.ShipHandleBlockInteractDimAwarePatchInstaller.Uninstall();
+                RenteVo.Shipwright.Patches.ShipBlockEntityPacketDimPatchInstaller.Uninstall();
+            }
+        }
     }
 }

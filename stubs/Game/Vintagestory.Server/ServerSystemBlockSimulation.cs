@@ -1,0 +1,33 @@
+// Plain stand-in for the game's server's handling of block packets from the client: right-clicks on blocks and block entity packets.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Client;
+using Vintagestory.API.Server;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.Server
+{
+    public class ServerSystemBlockSimulation
+    {
+        protected ServerMain server;
+        public ServerSystemBlockSimulation(ServerMain server) { this.server = server; }
+
+        /// <summary>A client's right-click on a block: the block at the selected position handles it.</summary>
+        public virtual bool HandleBlockInteract(IServerPlayer player, BlockSelection blockSel)
+        {
+            Block block = server.BlockAccessor.GetBlock(blockSel.Position);
+            return block.OnBlockInteractStart(server, player, blockSel);
+        }
+
+        /// <summary>A client's packet for the block entity at (x, y, z).</summary>
+        public virtual void HandleBlockEntityPacket(IServerPlayer player, int x, int y, int z, int packetId, byte[] data)
+        {
+            var pos = new BlockPos(x, y, z);
+            server.BlockAccessor.GetBlockEntity(pos)?.OnReceivedClientPacket(player, packetId, data);
+        }
+    }
+}
