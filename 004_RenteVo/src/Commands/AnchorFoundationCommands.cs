@@ -85,7 +85,7 @@ namespace RenteVo.Commands
                 mats.Add(block.BlockId);
             }
 
-            ItemStack stack = IdolItem.CreateIdolStack(api, template, tier, mats.ToArray(), 1, placedByUid: null);
+            ItemStack stack = IdolItem.CreateIdolStack(api, template, tier, mats.ToArray(), 1, null);
             if (stack == null)
                 return TestOutput.Error("Failed to create idol stack. Is the idol item type registered?");
 
