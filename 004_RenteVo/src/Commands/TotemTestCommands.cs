@@ -181,8 +181,8 @@ public static class TotemTestCommands
         // One rotation step is applied, and no crafter is recorded for test stacks.
         ItemStack? stack = IdolItem.CreateIdolStack(
             sapi, template, tier, nativePalette,
-            rotSteps: 1,
-            crafterPlayerUid: null);
+            1,
+            null);
 
         if (stack == null)
             return CommandFeedback.Err(args, "Failed to create idol stack. Is the idol item registered?", "totem/give");

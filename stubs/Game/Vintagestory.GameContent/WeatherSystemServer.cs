@@ -7,6 +7,7 @@ namespace Vintagestory.GameContent
     public class WeatherSystemServer : WeatherSystemBase
     {
         public int LightningFlashes;
+        public System.Collections.Generic.Dictionary<long, WeatherSimulationRegion> weatherSimByMapRegion = new();
         public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Server;
         public void SpawnLightningFlash(Vec3d pos) => LightningFlashes++;
     }
