@@ -6,5 +6,8 @@ namespace Vintagestory.API.Common
     public interface IMapRegion
     {
         List<GeneratedStructure> GeneratedStructures { get; }
+        Vintagestory.API.Datastructures.IntDataMap2D ClimateMap { get; }
+        Vintagestory.API.Datastructures.IntDataMap2D ForestMap { get; }
+        ushort[] TerrainMap { get; }
     }
 }

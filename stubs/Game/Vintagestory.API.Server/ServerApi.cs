@@ -67,6 +67,9 @@ namespace Vintagestory.API.Server
     public interface IWorldManagerAPI
     {
         IMapChunk GetMapChunk(int chunkX, int chunkZ);
+        Dictionary<long, IMapRegion> AllLoadedMapRegions { get; }
+        Vintagestory.API.MathTools.Vec3i MapRegionPosFromIndex2D(long index);
+        int? GetSurfacePosY(int posX, int posZ);
         ISaveGame SaveGame { get; }
         int MapSizeX { get; }
         int MapSizeY { get; }

@@ -7,5 +7,8 @@ namespace Vintagestory.Common
     public class MapRegion : IMapRegion
     {
         public List<GeneratedStructure> GeneratedStructures { get; } = new List<GeneratedStructure>();
+        public Vintagestory.API.Datastructures.IntDataMap2D ClimateMap { get; set; }
+        public Vintagestory.API.Datastructures.IntDataMap2D ForestMap { get; set; }
+        public ushort[] TerrainMap { get; set; }
     }
 }

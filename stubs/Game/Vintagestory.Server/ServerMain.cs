@@ -52,6 +52,9 @@ namespace Vintagestory.Server
         public ISaveGame SaveGame { get; }
         public ServerWorldMap WorldMap { get; } = new ServerWorldMap();
         public IMapChunk GetMapChunk(int chunkX, int chunkZ) => new MapChunk();
+        public Dictionary<long, IMapRegion> AllLoadedMapRegions => MapRegions.ToDictionary(kv => ((long)kv.Key.Item2 << 32) | (uint)kv.Key.Item1, kv => (IMapRegion)kv.Value);
+        public Vintagestory.API.MathTools.Vec3i MapRegionPosFromIndex2D(long index) => new Vintagestory.API.MathTools.Vec3i((int)(index & 0xFFFFFFFF), 0, (int)(index >> 32));
+        public int? GetSurfacePosY(int posX, int posZ) => Accessor.GetRainMapHeightAt(posX, posZ);
         public int MapSizeX => Accessor.MapSizeX;
         public int MapSizeY => Accessor.MapSizeY;
         public int MapSizeZ => Accessor.MapSizeZ;
