@@ -48,21 +48,14 @@ namespace Vintagestory.API.Common.Entities
         public EntityProperties Clone() => (EntityProperties)MemberwiseClone();
     }
 
-    public class EntityStat
+    public class EntityStats : IEnumerable<KeyValuePair<string, EntityFloatStats>>
     {
-        public float BaseValue = 1;
-        public readonly Dictionary<string, EntityStat<float>> ValuesByKey = new Dictionary<string, EntityStat<float>>();
-        public float GetBlended() { float v = BaseValue; foreach (var x in ValuesByKey.Values) v += x.Value; return v; }
-    }
-
-    public class EntityStats : IEnumerable<KeyValuePair<string, EntityStat>>
-    {
-        readonly Dictionary<string, EntityStat> stats = new Dictionary<string, EntityStat>();
-        public EntityStat this[string category] => stats.TryGetValue(category, out var s) ? s : stats[category] = new EntityStat();
+        readonly Dictionary<string, EntityFloatStats> stats = new Dictionary<string, EntityFloatStats>();
+        public EntityFloatStats this[string category] => stats.TryGetValue(category, out var s) ? s : stats[category] = new EntityFloatStats();
         public EntityStats Set(string category, string code, float value, bool persistent = false) { this[category].ValuesByKey[code] = new EntityStat<float> { Value = value, Persistent = persistent }; return this; }
         public EntityStats Remove(string category, string code) { this[category].ValuesByKey.Remove(code); return this; }
         public float GetBlended(string category) => this[category].GetBlended();
-        public IEnumerator<KeyValuePair<string, EntityStat>> GetEnumerator() => stats.GetEnumerator();
+        public IEnumerator<KeyValuePair<string, EntityFloatStats>> GetEnumerator() => stats.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
