@@ -178,7 +178,6 @@ public static class TotemTestCommands
         int graniteId = (sapi.World.GetBlock(new AssetLocation("game", "rockpolished-granite")))?.Id ?? 0;
         int[] nativePalette = [graniteId];
 
-        // One rotation step is applied, and no crafter is recorded for test stacks.
         ItemStack? stack = IdolItem.CreateIdolStack(
             sapi, template, tier, nativePalette);
 
