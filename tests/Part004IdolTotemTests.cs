@@ -120,5 +120,30 @@ namespace Tests
             sapi.World.BlockAccessor.GetBlockEntity(new BlockPos(5, 120, 5)).GetBehavior<BEBehaviorMultiblockSubcomponent>().Rotation = 1;
             Assert.Equal(MultiblockValidationStatus.RotationMismatch, MultiblockIdolValidator.TryValidate(sapi.World, top, manifests).Status);
         }
+            [Fact]
+        public void ShipyardCornersFormARectangleAndIdolGlowFollowsTier()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi;
+            sapi.RegisterBlockEntityBehaviorClass("IdolTier", typeof(BEBehaviorIdolTier));
+            var chisel = sapi.World.GetBlock(new Vintagestory.API.Common.AssetLocation("game:chiseledblock"));
+            chisel.BlockEntityBehaviors = new[] { new Vintagestory.API.Common.BlockEntityBehaviorType { Name = "IdolTier" } };
+            var template = new IdolTemplate { TemplateId = "shipyard-corner-totem", LightHsv = new byte[] { 10, 5, 20 } };
+            BEBehaviorIdolTier last = null;
+            foreach (var (x, z) in new[] { (0, 0), (7, 0), (0, 4), (7, 4) })
+            {
+                h.Run($"place game:chiseledblock {x} 120 {z}");
+                last = sapi.World.BlockAccessor.GetBlockEntity(new BlockPos(x, 120, z)).GetBehavior<BEBehaviorIdolTier>();
+                (last.TemplateId, last.LastPopOffTier) = (template.TemplateId, "novice");
+            }
+            var found = new ShipyardBoxFormationSpec().DetectFromPlacement(sapi.World, new BlockPos(7, 120, 4), "novice", template);
+            Assert.Single(found);
+            Assert.Equal(4, found[0].InnerSide);
+            last.RaiseActivated(RenteVo.Systems.IdolActivationReason.Placed);
+            last.BaseLightHsv = template.LightHsv;
+            Assert.Equal(new byte[] { 10, 5, 6 }, last.ComputeEffectiveLightHsv());
+            last.RecordChiselActivity();
+            Assert.Null(last.ComputeEffectiveLightHsv());
+        }
     }
 }
