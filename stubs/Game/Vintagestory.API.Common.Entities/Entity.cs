@@ -23,6 +23,7 @@ namespace Vintagestory.API.Common.Entities
         public Vec3d Motion = new Vec3d();
         public EntityPos() { }
         public EntityPos(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public EntityPos(double x, double y, double z, float heading, float pitch, float roll) : this(x, y, z) { Yaw = heading; Pitch = pitch; Roll = roll; }
         public Vec3d XYZ => new Vec3d(X, Y, Z);
         public Vec3f XYZFloat => new Vec3f((float)X, (float)Y, (float)Z);
         public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z), Dimension);
@@ -119,8 +120,10 @@ namespace Vintagestory.API.Common.Entities
             foreach (var b in Behaviors) b.OnEntityReceiveDamage(damageSource, ref damage);
             return damage > 0;
         }
+        public EntityDespawnData DespawnReason;
         public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null)
         {
+            DespawnReason = new EntityDespawnData { Reason = reason, DamageSourceForDeath = damageSourceForDeath };
             Alive = false;
             foreach (var b in Behaviors) b.OnEntityDeath(damageSourceForDeath);
             if (World?.Api?.Event is Vintagestory.Server.ServerEventManager sev) sev.TriggerEntityDeath(this, damageSourceForDeath);
