@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RenteVo.Data;
 using RenteVo.Idol;
 using RenteVo.Util;
 using Vintagestory.API.Client;

@@ -4,6 +4,7 @@ namespace Vintagestory.API.Common
 {
     public interface ILandClaimAPI
     {
+        System.Collections.Generic.List<LandClaim> All { get; }
         bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag);
     }
 }
