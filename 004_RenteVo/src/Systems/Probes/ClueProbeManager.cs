@@ -1212,9 +1212,9 @@ namespace RenteVo.Systems.Probes
             }
 
             return ClueSurveyResolver.ResolveSurveyStage(
-                hasDiscovered: progression.HasDiscovered(playerUid, clueId),
+                discovered: progression.HasDiscovered(playerUid, clueId),
                 actionStages: GetCurrentActionStages(playerUid, clueId),
-                maxActionStages: EffectiveMaxActionStages(clueDef.Stages.Count, clueDef.RequiredActionStages),
+                effectiveMaxActionStages: EffectiveMaxActionStages(clueDef.Stages.Count, clueDef.RequiredActionStages),
                 isJourneyClue: isJourney,
                 journeyStage: journeyStage);
         }
