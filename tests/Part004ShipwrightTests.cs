@@ -159,5 +159,29 @@ namespace Tests
                 RenteVo.Shipwright.Patches.ShipBlockEntityPacketDimPatchInstaller.Uninstall();
             }
         }
+
+        class RotatableEntity : BlockEntity, IRotatablePlaceable { public float MeshAngleRad { get; set; } }
+
+        [Fact]
+        public void DeckPlacementTurnsTheBlockByWhereTheDeckWasHit()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi;
+            sapi.RegisterBlockEntityClass("TestRotatable", typeof(RotatableEntity));
+            var block = new Block { Code = new AssetLocation("rentevo:testrotatable"), EntityClass = "TestRotatable" };
+            sapi.server.AddBlock(block);
+            var behavior = new BlockBehaviorRotateablePlaceable(block);
+            // A deck cell in the mini-dimension range, hit on its east side (+X).
+            var sel = new BlockSelection { Position = new BlockPos(100, 5, 300 * 16384, 1), HitPosition = new Vec3d(1, 0.5, 0.5) };
+            var handling = EnumHandling.PassThrough;
+            RenteVo.Shipwright.Patches.ShipRotateablePlaceablePatchInstaller.InstallServer();
+            try
+            {
+                Assert.True(behavior.DoPlaceBlock(sapi.World, h.Session.ServerPlayer, sel, null, ref handling));
+            }
+            finally { RenteVo.Shipwright.Patches.ShipRotateablePlaceablePatchInstaller.UninstallServer(); }
+            var be = (RotatableEntity)sapi.World.BlockAccessor.GetBlockEntity(sel.Position);
+            Assert.Equal(-GameMath.PIHALF, be.MeshAngleRad, 3);
+        }
     }
 }

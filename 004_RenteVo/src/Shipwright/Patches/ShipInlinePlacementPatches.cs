@@ -6,7 +6,6 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
-using Vintagestory.ServerMods;
 using RenteVo.Shipwright.Util;
 
 namespace RenteVo.Shipwright.Patches;

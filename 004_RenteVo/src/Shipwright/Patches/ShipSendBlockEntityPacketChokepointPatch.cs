@@ -4,7 +4,6 @@ using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
-using Vintagestory.ServerMods;
 using static RenteVo.Systems.Probes.JourneyStringKeys;
 
 namespace RenteVo.Shipwright.Patches;

@@ -1,0 +1,19 @@
+// Plain stand-in for the game's animal trap block: placed turned to the player in rotInterval steps.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Client;
+using Vintagestory.API.Server;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.GameContent
+{
+    public class BlockAnimalTrap : Block
+    {
+        protected float rotInterval = GameMath.PIHALF / 4;
+        public override bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack) => base.DoPlaceBlock(world, byPlayer, blockSel, byItemStack);
+    }
+}
