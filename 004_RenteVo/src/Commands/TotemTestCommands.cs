@@ -178,11 +178,8 @@ public static class TotemTestCommands
         int graniteId = (sapi.World.GetBlock(new AssetLocation("game", "rockpolished-granite")))?.Id ?? 0;
         int[] nativePalette = [graniteId];
 
-        // One rotation step is applied, and no crafter is recorded for test stacks.
         ItemStack? stack = IdolItem.CreateIdolStack(
-            sapi, template, tier, nativePalette,
-            rotSteps: 1,
-            crafterPlayerUid: null);
+            sapi, template, tier, nativePalette);
 
         if (stack == null)
             return CommandFeedback.Err(args, "Failed to create idol stack. Is the idol item registered?", "totem/give");

@@ -175,8 +175,10 @@ namespace Vintagestory.API.Common
         Vec3d GetWindSpeedAt(BlockPos pos);
         int GetRainMapHeightAt(int posX, int posZ);
         int GetRainMapHeightAt(BlockPos pos);
+        IMapRegion GetMapRegion(int regionX, int regionZ);
         int GetLightLevel(BlockPos pos, EnumLightLevelType type);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
+        IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ);
         bool IsValidPos(BlockPos pos);
         Block GetBlockOrNull(int x, int y, int z, int layer = 0);
         IMiniDimension CreateMiniDimension(Vec3d pos);

@@ -11,6 +11,9 @@ namespace Vintagestory.API.Server
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
     public delegate void EntityDeathDelegate(Vintagestory.API.Common.Entities.Entity entity, DamageSource damageSource);
     public delegate void BlockBreakDelegate(IServerPlayer byPlayer, int oldblockId, BlockSelection blockSel);
+    public delegate void BlockPlacedDelegate(IServerPlayer byPlayer, int oldblockId, BlockSelection blockSel, ItemStack withItemStack);
+    public delegate void BlockUsedDelegate(IServerPlayer byPlayer, BlockSelection blockSel);
+    public delegate void BlockBreakingDelegate(IServerPlayer byPlayer, BlockSelection blockSel, ref float dropQuantityMultiplier, ref EnumHandling handling);
 
     public interface IServerPlayer : IPlayer
     {
@@ -47,6 +50,9 @@ namespace Vintagestory.API.Server
         event Action SaveGameCreated;
         event Action GameWorldSave;
         event BlockBreakDelegate DidBreakBlock;
+        event BlockPlacedDelegate DidPlaceBlock;
+        event BlockUsedDelegate DidUseBlock;
+        event BlockBreakingDelegate BreakBlock;
         event EntityDeathDelegate OnEntityDeath;
         event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
@@ -67,6 +73,9 @@ namespace Vintagestory.API.Server
     public interface IWorldManagerAPI
     {
         IMapChunk GetMapChunk(int chunkX, int chunkZ);
+        Dictionary<long, IMapRegion> AllLoadedMapRegions { get; }
+        Vintagestory.API.MathTools.Vec3i MapRegionPosFromIndex2D(long index);
+        int? GetSurfacePosY(int posX, int posZ);
         ISaveGame SaveGame { get; }
         int MapSizeX { get; }
         int MapSizeY { get; }
