@@ -3,10 +3,10 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent
 {
-    public class WeatherDataReader
+    public class WeatherDataReader : WeatherDataReaderBase
     {
         readonly WeatherSystemBase weather;
-        public WeatherDataReader(WeatherSystemBase weather) { this.weather = weather; }
-        public double GetWindSpeed(Vec3d pos) => weather.WindSpeed;
+        public WeatherDataReader(WeatherSystemBase weather) : base(null) { this.weather = weather; }
+        public virtual double GetWindSpeed(Vec3d pos) => weather.WindSpeed;
     }
 }
