@@ -27,19 +27,22 @@ namespace Tests
             .Select(e => e.Itemstack?.Attributes.GetString("ritualClueId")).Where(id => id != null).ToArray();
 
         [Fact]
-        public void DeepRockAndPlayerDeathDropClueScrollsFromTheirPools()
+        public void DeepRockLightningAndDeathDropClueScrollsFromTheirPools()
         {
             var h = new TestHost("004");
             var sapi = h.Session.Sapi;
-            var cfg = new RitualConfig { FossilDropChance = 1, PlayerDeathDropChance = 1 };
+            var cfg = new RitualConfig { FossilDropChance = 1, PlayerDeathDropChance = 1, LightningDropChance = 1 };
             var svc = new ClueAcquisitionService(sapi, cfg, Clues(h), new ScrollUniquenessTracker(), new ClueCooldownTracker());
             new FossilClueHandler(sapi, cfg, svc);
             new PlayerDeathClueHandler(sapi, cfg, svc);
+            new LightningClueHandler(sapi, cfg, svc);
 
             h.Run("place game:rock-granite 0 60 0", "look 0 60 0", "break");
             Assert.Empty(DroppedClues(h));
             h.Run("place game:rock-granite 0 5 0", "look 0 5 0", "break");
             Assert.Equal(new[] { "madness-chamber" }, DroppedClues(h));
+            sapi.ModLoader.GetModSystem<Vintagestory.GameContent.WeatherSystemServer>().SpawnLightningFlash(h.Session.ServerPlayer.Entity.Pos.XYZ.Add(5, 0, 0));
+            Assert.Contains("madness-environment", DroppedClues(h));
             h.Session.ServerPlayer.Entity.Die();
             Assert.Contains("madness-items", DroppedClues(h));
         }
