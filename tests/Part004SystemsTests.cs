@@ -91,6 +91,22 @@ namespace Tests
         }
 
         [Fact]
+        public void HeldScrollsDecodeOneStagePerPassiveSpan()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi;
+            typeof(RenteVoModSystem).GetProperty("Config").SetValue(null, new RitualConfig { PassiveDecodeHours = 1, ClueAdvancementCooldownHours = 0 });
+            foreach (var def in Clues(h).AllDefinitions) RenteVoModSystem.ScrollClues.Register(def);
+            string uid = h.Session.ServerPlayer.PlayerUID;
+            RenteVoModSystem.ClueProgression.ResetPlayer(uid);
+            RenteVoModSystem.ClueProgression.RecordDiscovery(uid, "madness-chamber", sapi.World.Calendar.TotalHours - 1.5);
+            var notifier = new PassiveDecodeNotifier(sapi);
+            Assert.Equal(1, notifier.CheckAll());
+            Assert.Equal(0, notifier.CheckAll());
+            Assert.True(RenteVoModSystem.ClueProgression.TryGetProgress(uid, "madness-chamber", out var p) && p.ConfirmedPassiveStage == 1);
+        }
+
+        [Fact]
         public void ConfigDialogListsTheSettingsGroupsAndSaveButton()
         {
             var h = new TestHost("004");
