@@ -119,6 +119,22 @@ namespace Tests
         }
 
         [Fact]
+        public void GrimoireIconAppearsWithTheFirstClueAndOpensOnClick()
+        {
+            var h = new TestHost("004");
+            var cache = new ClientClueStateCache();
+            bool opened = false;
+            var icon = new HudGrimoireIcon(h.Session.Capi, cache, null, () => opened = true);
+            Assert.Contains("No dialogs open", h.Run("gui"));
+            var packet = new ClueStateSyncPacket();
+            packet.Entries.Add(new ClueStateEntry { ClueId = "madness-chamber", RitualId = "madness-consecration" });
+            cache.ApplySync(packet);
+            Assert.Contains("[button] Grimoire (!)", h.Run("gui"));
+            icon.SingleComposer.Buttons["open"]();
+            Assert.True(opened);
+        }
+
+        [Fact]
         public void GlowVignettesShowThenCloseThemselves()
         {
             var h = new TestHost("004");
