@@ -228,7 +228,7 @@ namespace RenteVo.Commands
                     templateId,
                     isBattle ? "master" : "elder",
                     template: kvp.Value,
-                    applyXpRoll: true);
+                    true);
                 applied++;
             }
 
@@ -298,7 +298,7 @@ namespace RenteVo.Commands
                     totemType,
                     "master",
                     RenteVoModSystem.Config,
-                    applyXpRoll: true);
+                    true);
                 count++;
             }
 
