@@ -11,6 +11,7 @@ namespace RenteVo.Celestial;
 public sealed class ConstellationDef
 {
     public string Code { get; set; } = "";
+    public string NameLangKey { get; set; } = "";
     public List<ConstellationStar> Stars { get; set; } = new();
     public List<int[]> Edges { get; set; } = new();
     public float[] GlowColor { get; set; } = { 0.75f, 0.85f, 1f };

@@ -25,6 +25,8 @@ namespace RenteVo.Systems
 
         public void ResetPlayer(string playerUid) => _lastDrop.Remove(playerUid);
 
+        public bool ResetPlayerRitual(string playerUid, string ritualId) => _lastDrop.TryGetValue(playerUid, out var byRitual) && byRitual.Remove(ritualId);
+
         public Dictionary<string, Dictionary<string, double>> ToSnapshot()
         {
             var copy = new Dictionary<string, Dictionary<string, double>>();
