@@ -108,12 +108,12 @@ namespace RenteVo.Commands
             // Tier matching is case-insensitive only because the input is lowered first; the tier
             // constants are compared exactly.
             string tier = (args[1] as string ?? "").ToLowerInvariant();
-            if (tier != Util.IdolTiers.NOVICE
-                && tier != Util.IdolTiers.PRACTICED
-                && tier != Util.IdolTiers.SKILLED
-                && tier != Util.IdolTiers.MASTER)
+            if (tier != IdolTemplate.TierNovice
+                && tier != IdolTemplate.TierPracticed
+                && tier != IdolTemplate.TierSkilled
+                && tier != IdolTemplate.TierMaster)
             {
-                return TextCommandResult.Error($"Unknown tier '{tier}'. Expected one of: {Util.IdolTiers.NOVICE}, {Util.IdolTiers.PRACTICED}, {Util.IdolTiers.SKILLED}, {Util.IdolTiers.MASTER}.");
+                return TextCommandResult.Error($"Unknown tier '{tier}'. Expected one of: {IdolTemplate.TierNovice}, {IdolTemplate.TierPracticed}, {IdolTemplate.TierSkilled}, {IdolTemplate.TierMaster}.");
             }
 
             return CaptureTemplateImpl(sapi, player, templateId, tier);
@@ -287,10 +287,10 @@ namespace RenteVo.Commands
                 // copied with.
                 target.TierEffects = new Dictionary<string, TierEffectEntry>
                 {
-                    [Util.IdolTiers.NOVICE]    = new TierEffectEntry { EffectRadius = 5f },
-                    [Util.IdolTiers.PRACTICED] = new TierEffectEntry { EffectRadius = 10f },
-                    [Util.IdolTiers.SKILLED]   = new TierEffectEntry { EffectRadius = 15f },
-                    [Util.IdolTiers.MASTER]    = new TierEffectEntry { EffectRadius = 20f }
+                    [IdolTemplate.TierNovice]    = new TierEffectEntry { EffectRadius = 5f },
+                    [IdolTemplate.TierPracticed] = new TierEffectEntry { EffectRadius = 10f },
+                    [IdolTemplate.TierSkilled]   = new TierEffectEntry { EffectRadius = 15f },
+                    [IdolTemplate.TierMaster]    = new TierEffectEntry { EffectRadius = 20f }
                 };
             }
 
@@ -334,7 +334,7 @@ namespace RenteVo.Commands
             var tiersCovered = new List<string>();
             // Coverage checks only the four known tier keys, in ladder order. Any other keys in
             // the dictionary are not reported.
-            foreach (var t in new[] { Util.IdolTiers.NOVICE, Util.IdolTiers.PRACTICED, Util.IdolTiers.SKILLED, Util.IdolTiers.MASTER })
+            foreach (var t in new[] { IdolTemplate.TierNovice, IdolTemplate.TierPracticed, IdolTemplate.TierSkilled, IdolTemplate.TierMaster })
             {
                 if (target.TierCanonicalVoxels.ContainsKey(t)) tiersCovered.Add(t);
             }

@@ -21,10 +21,10 @@ namespace RenteVo.Commands
         /// </summary>
         private static string StepToTier(int step) => step switch
         {
-            1 => Util.IdolTiers.NOVICE,
-            2 => Util.IdolTiers.PRACTICED,
-            3 => Util.IdolTiers.SKILLED,
-            4 => Util.IdolTiers.MASTER,
+            1 => IdolTemplate.TierNovice,
+            2 => IdolTemplate.TierPracticed,
+            3 => IdolTemplate.TierSkilled,
+            4 => IdolTemplate.TierMaster,
             _ => throw new ArgumentOutOfRangeException(nameof(step),
                 $"Wireframe step must be 1-4, got {step}.")
         };
