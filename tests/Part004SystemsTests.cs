@@ -27,19 +27,22 @@ namespace Tests
             .Select(e => e.Itemstack?.Attributes.GetString("ritualClueId")).Where(id => id != null).ToArray();
 
         [Fact]
-        public void DeepRockAndPlayerDeathDropClueScrollsFromTheirPools()
+        public void DeepRockLightningAndDeathDropClueScrollsFromTheirPools()
         {
             var h = new TestHost("004");
             var sapi = h.Session.Sapi;
-            var cfg = new RitualConfig { FossilDropChance = 1, PlayerDeathDropChance = 1 };
+            var cfg = new RitualConfig { FossilDropChance = 1, PlayerDeathDropChance = 1, LightningDropChance = 1 };
             var svc = new ClueAcquisitionService(sapi, cfg, Clues(h), new ScrollUniquenessTracker(), new ClueCooldownTracker());
             new FossilClueHandler(sapi, cfg, svc);
             new PlayerDeathClueHandler(sapi, cfg, svc);
+            new LightningClueHandler(sapi, cfg, svc);
 
             h.Run("place game:rock-granite 0 60 0", "look 0 60 0", "break");
             Assert.Empty(DroppedClues(h));
             h.Run("place game:rock-granite 0 5 0", "look 0 5 0", "break");
             Assert.Equal(new[] { "madness-chamber" }, DroppedClues(h));
+            sapi.ModLoader.GetModSystem<Vintagestory.GameContent.WeatherSystemServer>().SpawnLightningFlash(h.Session.ServerPlayer.Entity.Pos.XYZ.Add(5, 0, 0));
+            Assert.Contains("madness-environment", DroppedClues(h));
             h.Session.ServerPlayer.Entity.Die();
             Assert.Contains("madness-items", DroppedClues(h));
         }
@@ -88,6 +91,22 @@ namespace Tests
         }
 
         [Fact]
+        public void HeldScrollsDecodeOneStagePerPassiveSpan()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi;
+            typeof(RenteVoModSystem).GetProperty("Config").SetValue(null, new RitualConfig { PassiveDecodeHours = 1, ClueAdvancementCooldownHours = 0 });
+            foreach (var def in Clues(h).AllDefinitions) RenteVoModSystem.ScrollClues.Register(def);
+            string uid = h.Session.ServerPlayer.PlayerUID;
+            RenteVoModSystem.ClueProgression.ResetPlayer(uid);
+            RenteVoModSystem.ClueProgression.RecordDiscovery(uid, "madness-chamber", sapi.World.Calendar.TotalHours - 1.5);
+            var notifier = new PassiveDecodeNotifier(sapi);
+            Assert.Equal(1, notifier.CheckAll());
+            Assert.Equal(0, notifier.CheckAll());
+            Assert.True(RenteVoModSystem.ClueProgression.TryGetProgress(uid, "madness-chamber", out var p) && p.ConfirmedPassiveStage == 1);
+        }
+
+        [Fact]
         public void ConfigDialogListsTheSettingsGroupsAndSaveButton()
         {
             var h = new TestHost("004");
@@ -97,6 +116,22 @@ namespace Tests
             var gui = h.Run("gui");
             Assert.Contains("GuiDialogRitualConfig", gui);
             Assert.Contains("[button] Save", gui);
+        }
+
+        [Fact]
+        public void GrimoireIconAppearsWithTheFirstClueAndOpensOnClick()
+        {
+            var h = new TestHost("004");
+            var cache = new ClientClueStateCache();
+            bool opened = false;
+            var icon = new HudGrimoireIcon(h.Session.Capi, cache, null, () => opened = true);
+            Assert.Contains("No dialogs open", h.Run("gui"));
+            var packet = new ClueStateSyncPacket();
+            packet.Entries.Add(new ClueStateEntry { ClueId = "madness-chamber", RitualId = "madness-consecration" });
+            cache.ApplySync(packet);
+            Assert.Contains("[button] Grimoire (!)", h.Run("gui"));
+            icon.SingleComposer.Buttons["open"]();
+            Assert.True(opened);
         }
 
         [Fact]
