@@ -135,6 +135,18 @@ namespace Tests
         }
 
         [Fact]
+        public void SegmentPickerPutsEachDeckOnItsOwnTab()
+        {
+            var manifest = RenteVo.Idol.MultiblockManifestLoader.FromJson(JObject.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(
+                ModsHost.HostSession.FindRepoRoot(System.AppContext.BaseDirectory), "004_RenteVo/assets/rentevo/config/idoltemplates/multiblock/shipwright-wheel.json"))), "wheel");
+            var model = SegmentPickerModel.Build(manifest);
+            Assert.True(model.Nautical);
+            Assert.Equal(new[] { "Deck 1", "Deck 2" }, model.Slices.Select(s => s.TabLabel));
+            Assert.Equal(1, model.SliceIndexOfSegment("rim"));
+            Assert.Equal("rim", model.Slices[1].CellAt(0, 0).SubcomponentId);
+        }
+
+        [Fact]
         public void GlowVignettesShowThenCloseThemselves()
         {
             var h = new TestHost("004");
