@@ -48,6 +48,33 @@ namespace Tests
         }
 
         [Fact]
+        public void MadnessRitualChargesInASealedLanternChamberAtDuskAndSucceeds()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi;
+            typeof(RenteVoModSystem).GetProperty("Config").SetValue(null, new RitualConfig());
+            var cfg = RenteVoModSystem.Config;
+            var (hx, hz, _) = LeyLineSystem.FindNearestHotspot(sapi.World.Seed, 0, 0, cfg.LeyLineTileSize, cfg.LeyLineJitter);
+            int bx = (int)hx, bz = (int)hz, stone = sapi.World.GetBlock(new AssetLocation("game:rock-granite")).Id;
+            var ba = sapi.World.BlockAccessor;
+            for (int x = -4; x <= 4; x++) for (int y = 98; y <= 106; y++) for (int z = -4; z <= 4; z++)
+                ba.SetBlock(System.Math.Abs(x) <= 1 && System.Math.Abs(z) <= 1 && y >= 101 && y <= 103 ? 0 : stone, new BlockPos(bx + x, y, bz + z));
+            sapi.RegisterBlockEntityClass("Lantern", typeof(Vintagestory.GameContent.BELantern));
+            foreach (int dx in new[] { -1, 0, 1 }) ba.SpawnBlockEntity("Lantern", new BlockPos(bx + dx, 101, bz));
+            ba.GetBlockEntity<Vintagestory.GameContent.BELantern>(new BlockPos(bx, 101, bz)).material = "iron";
+
+            var def = RitualDefinition.FromJson(JObject.Parse(sapi.Assets.GetMany("config/rituals/", "rentevo", true).Single().ToText()), "madness");
+            var atNoon = new MadnessConsecrationHost(sapi, new BlockPos(bx, 101, bz), h.Session.ServerPlayer.PlayerUID, def);
+            Assert.False(atNoon.Begin());
+            ((Vintagestory.Common.GameCalendar)sapi.World.Calendar).Add(6);
+            var host = new MadnessConsecrationHost(sapi, new BlockPos(bx, 101, bz), h.Session.ServerPlayer.PlayerUID, def);
+            Assert.True(host.Begin());
+            Assert.Equal(RitualPhase.Charging, host.State.Phase);
+            Assert.Contains("The madness takes hold", h.Run("wait 31"));
+            Assert.Equal(RitualPhase.Idle, host.State.Phase);
+        }
+
+        [Fact]
         public void AcquisitionSkipsSeenCluesAndRitualsOnCooldown()
         {
             var h = new TestHost("004");
