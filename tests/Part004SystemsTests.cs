@@ -174,6 +174,21 @@ namespace Tests
         }
 
         [Fact]
+        public void GrimoireVtmlTagsLayOutAndDraw()
+        {
+            var h = new TestHost("004");
+            GrimoireVtml.Install(h.Session.Capi);
+            var token = new Vintagestory.API.Client.VtmlTagToken { Name = GrimoireVtml.RuleTag };
+            var fonts = new System.Collections.Generic.Stack<Vintagestory.API.Client.CairoFont>(new[] { Vintagestory.API.Client.CairoFont.WhiteSmallText() });
+            var rule = Vintagestory.API.Client.VtmlUtil.TagConverters[GrimoireVtml.RuleTag](h.Session.Capi, token, fonts, null);
+            var flow = new[] { new Vintagestory.API.Client.TextFlowPath { X1 = 0, Y1 = 0, X2 = 300, Y2 = 100 } };
+            rule.CalcBounds(flow, 20, 10, 0, out double next);
+            Assert.Equal(300, next);
+            GrimoireVtml.Uninstall();
+            Assert.Empty(Vintagestory.API.Client.VtmlUtil.TagConverters);
+        }
+
+        [Fact]
         public void GlowVignettesShowThenCloseThemselves()
         {
             var h = new TestHost("004");

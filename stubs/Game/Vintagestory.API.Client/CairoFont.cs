@@ -12,6 +12,13 @@ namespace Vintagestory.API.Client
         public string Fontname = "sans-serif";
         public Cairo.FontWeight FontWeight;
         public Cairo.FontSlant Slant;
+        public Cairo.FontExtents GetFontExtents()
+        {
+            using var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, 1, 1);
+            using var ctx = new Cairo.Context(surface);
+            ctx.SetFontSize(UnscaledFontsize * Vintagestory.API.Config.RuntimeEnv.GUIScale);
+            return ctx.FontExtents;
+        }
         public CairoFont WithColor(double[] color) { Color = color; return this; }
         public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
         public CairoFont WithWeight(Cairo.FontWeight weight) { FontWeight = weight; return this; }
