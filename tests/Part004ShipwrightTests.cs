@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using RenteVo.Compat;
 using RenteVo.Shipwright.BlockEntities;
+using RenteVo.Shipwright.Patches;
 using RenteVo.Shipwright.Seating;
 using RenteVo.Shipwright.Util;
 using Vintagestory.API.Common;
@@ -182,6 +183,39 @@ namespace Tests
             finally { RenteVo.Shipwright.Patches.ShipRotateablePlaceablePatchInstaller.UninstallServer(); }
             var be = (RotatableEntity)sapi.World.BlockAccessor.GetBlockEntity(sel.Position);
             Assert.Equal(-GameMath.PIHALF, be.MeshAngleRad, 3);
+        }
+
+        [Fact]
+        public void ShipwrightInstallersInTheBuildPatchTheStandInAndUninstall()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi; var capi = h.Session.Capi;
+            typeof(RenteVo.RenteVoModSystem).GetProperty("Config")!.SetValue(null, RenteVo.RenteVoModSystem.Config ?? new RenteVo.Config.RitualConfig());
+            var errors = new System.Collections.Generic.List<string>();
+            void Run(string what, Action a) { try { a(); } catch (Exception e) { errors.Add(what + ": " + e.Message); } }
+            Run("awakened oar", () => AwakenedOarCarveHideInstaller.Install(capi));
+            Run("awakened sail", () => AwakenedSailMastHideInstaller.Install(capi));
+            Run("audio anchor", () => ShipAudioAnchorPatchInstaller.Install(capi));
+            Run("bucket fill", () => ShipBucketFillFromBlockPatchInstaller.Install(sapi));
+            Run("chest placement", ShipChestPlacementPatchInstaller.InstallServer);
+            Run("firepit chain", () => ShipFirepitDeepChainDebugLogPatchInstaller.Install(sapi));
+            Run("firepit bind", () => ShipFirepitInventoryBindDebugLogPatchInstaller.Install(sapi));
+            Run("ground check", () => ShipGroundCheckPatchInstaller.InstallServer(sapi));
+            Run("liquid gate", () => ShipLiquidFlowGateInstaller.Install(sapi));
+            Run("absorption", () => ShipMicroBlockAbsorptionDiagnosticPatchInstaller.Install(sapi));
+            Run("sound anchor", () => ShipMiniDimSoundAnchorInstaller.Install(capi));
+            Run("chokepoint", () => ShipSendBlockEntityPacketChokepointInstaller.Install(capi));
+            Run("hv orientation", ShipSuggestedHVOrientationPatchInstaller.InstallServer);
+            Run("windmill wind", () => ShipWindmillWindReadPatchInstaller.Install(sapi));
+            Assert.True(errors.Count == 0, string.Join("\n", errors));
+            Assert.DoesNotContain("FAILED", h.All, StringComparison.OrdinalIgnoreCase);
+            foreach (var u in new Action[] { AwakenedOarCarveHideInstaller.Uninstall, AwakenedSailMastHideInstaller.Uninstall, ShipAudioAnchorPatchInstaller.Uninstall,
+                ShipBucketFillFromBlockPatchInstaller.Uninstall, ShipChestPlacementPatchInstaller.UninstallServer, ShipFirepitDeepChainDebugLogPatchInstaller.Uninstall,
+                ShipFirepitInventoryBindDebugLogPatchInstaller.Uninstall, ShipGroundCheckPatchInstaller.UninstallServer, ShipLiquidFlowGateInstaller.Uninstall,
+                ShipMicroBlockAbsorptionDiagnosticPatchInstaller.Uninstall, ShipMiniDimSoundAnchorInstaller.Uninstall, ShipSendBlockEntityPacketChokepointInstaller.Uninstall,
+                ShipSuggestedHVOrientationPatchInstaller.UninstallServer, ShipWindmillWindReadPatchInstaller.Uninstall })
+                u();
+            Assert.Empty(HarmonyLib.Harmony.GetPatchInfo(typeof(BlockBehaviorRotateablePlaceable).GetMethod("DoPlaceBlock"))?.Postfixes ?? new System.Collections.ObjectModel.ReadOnlyCollection<HarmonyLib.Patch>(new HarmonyLib.Patch[0]));
         }
     }
 }

@@ -44,6 +44,16 @@ namespace Vintagestory.API.Common
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
         public bool IsLiquid() => BlockMaterial == EnumBlockMaterial.Liquid;
         public bool Climbable;
+        /// <summary>The horizontal side facing the player and the vertical side the hit was nearer to.</summary>
+        public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var horizontal = BlockFacing.HorizontalFromAngle(byPlayer?.Entity?.Pos.Yaw ?? 0);
+            var vertical = (blockSel?.HitPosition?.Y ?? 0) > 0.5 ? BlockFacing.UP : BlockFacing.DOWN;
+            return new[] { horizontal, vertical };
+        }
+        /// <summary>Whether a block can attach to this one's face: a solid face holds it.</summary>
+        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => SideSolid[blockFace.Index];
+        public bool WildCardMatch(AssetLocation[] wildcards) => wildcards != null && System.Linq.Enumerable.Any(wildcards, w => w.WildCardMatch(Code));
         /// <summary>How well a side keeps heat in (rooms): solid full blocks insulate, others leak.</summary>
         public virtual int GetRetention(BlockPos pos, BlockFacing facing, EnumRetentionType type) => SideSolid[facing.Index] ? 1 : 0;
         public virtual EnumBlockMaterial GetBlockMaterial(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => BlockMaterial;

@@ -74,6 +74,7 @@ namespace Vintagestory.GameContent
             }
         }
 
+        public override bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator) => base.OnTesselation(mesher, tessThreadTesselator);
         public virtual byte[] GetLightHsv(IBlockAccessor ba) => new byte[3];
         public int GetLightAbsorption() => VoxelCuboids.Count > 0 ? 99 : 0;
         public int[] DecorIds;

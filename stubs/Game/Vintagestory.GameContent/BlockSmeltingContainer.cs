@@ -10,6 +10,7 @@ namespace Vintagestory.GameContent
 {
     public class BlockSmeltingContainer : Block
     {
+        public override bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel, ref string failureCode) => base.TryPlaceBlock(world, byPlayer, itemstack, blockSel, ref failureCode);
         public virtual ItemStack[] GetIngredients(IWorldAccessor world, ISlotProvider cookingSlotsProvider) =>
             cookingSlotsProvider.Slots.Select(s => s.Itemstack).ToArray();
 
