@@ -72,7 +72,7 @@ public static class ChiselToolModesNullGuardInstaller
         if (_harmony != null) return;
         _harmony = new HarmonyLib.Harmony(HarmonyId);
         _harmony.CreateClassProcessor(typeof(ChiselToolModesNullGuardPatch)).Patch();
-        ModLog.Debug(capi.Logger,
+        Util.ModLog.Debug(capi.Logger,
             "ChiselToolModesNullGuard installed (prefixes ItemChisel.GetToolModes to no-op on null-BlockIds chiseled blocks).");
     }
 
