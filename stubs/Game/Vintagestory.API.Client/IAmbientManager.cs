@@ -4,5 +4,6 @@ namespace Vintagestory.API.Client
     public interface IAmbientManager
     {
         float BlendedFogDensity { get; }
+        float BlendedCloudDensity { get; }
     }
 }

@@ -13,6 +13,9 @@ namespace Vintagestory.API.Client
         void DeleteMesh(MeshRef meshRef);
         void GlDisableCullFace();
         void GlEnableCullFace();
+        void GLDepthMask(bool on);
+        void GLDisableDepthTest();
+        void GLEnableDepthTest();
         void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
         IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ);
         void AddPointLight(IPointLight pointlight);

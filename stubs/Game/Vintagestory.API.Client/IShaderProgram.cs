@@ -11,7 +11,11 @@ namespace Vintagestory.API.Client
         bool Compile();
         void Use();
         void Stop();
+        bool Disposed { get; }
         void Uniform(string uniformName, float value);
+        void Uniform(string uniformName, int value);
+        void Uniform(string uniformName, float x, float y, float z);
+        void Uniforms4(string uniformName, int count, float[] values);
         void Uniform(string uniformName, Vec3f value);
         void Uniform(string uniformName, Vec4f value);
         void UniformMatrix(string uniformName, float[] matrix);

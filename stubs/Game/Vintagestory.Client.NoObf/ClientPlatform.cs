@@ -26,6 +26,9 @@ namespace Vintagestory.Client.NoObf
         public void GlDisableCullFace() { }
         public void GlEnableCullFace() { }
         public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
+        public void GLDepthMask(bool on) { }
+        public void GLDisableDepthTest() { }
+        public void GLEnableDepthTest() { }
         public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ) => new ShaderProgram();
         public IShaderProgram CurrentActiveShader => null;
         public void AddPointLight(IPointLight pointlight) => PointLights.Add(pointlight);
@@ -61,6 +64,7 @@ namespace Vintagestory.Client.NoObf
         public TextureAtlasPosition this[AssetLocation textureLocation] => UnknownTexturePosition;
         public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos) { textureSubId = 0; texPos = UnknownTexturePosition; return true; }
         public float BlendedFogDensity => 0.001f;
+        public float BlendedCloudDensity => 0;
 
         public ISettingsClass<int> Int => this;
         public int Get(string key, int defaultValue = 0) => ints.TryGetValue(key, out var v) ? v : defaultValue;

@@ -24,7 +24,11 @@ namespace Vintagestory.Client.NoObf
         public bool Compile() => true;
         public void Use() { }
         public void Stop() { }
+        public bool Disposed { get; set; }
         public void Uniform(string uniformName, float value) { }
+        public void Uniform(string uniformName, int value) { }
+        public void Uniform(string uniformName, float x, float y, float z) { }
+        public void Uniforms4(string uniformName, int count, float[] values) { }
         public void Uniform(string uniformName, Vec3f value) { }
         public void Uniform(string uniformName, Vec4f value) { }
         public void UniformMatrix(string uniformName, float[] matrix) { }
