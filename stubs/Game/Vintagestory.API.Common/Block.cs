@@ -62,6 +62,8 @@ namespace Vintagestory.API.Common
         public int Replaceable;
         public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000;
         public float Resistance = 1;
+        /// <summary>Seconds of breaking the block at pos takes (before tool speed); -1 makes it unbreakable.</summary>
+        public virtual float GetResistance(IBlockAccessor blockAccessor, BlockPos pos) => Resistance;
         public byte[] LightHsv = new byte[3];
         public BlockDropItemStack[] Drops;
         public Cuboidf[] SelectionBoxes = { Cuboidf.Default() };

@@ -1,9 +1,11 @@
 // Plain stand-in for the game's chiseled block.
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent
 {
     public class BlockMicroBlock : Block
     {
+        public override float GetResistance(IBlockAccessor blockAccessor, BlockPos pos) => base.GetResistance(blockAccessor, pos);
     }
 }
