@@ -28,11 +28,11 @@ namespace Tests
             Action[] install = { () => ShipwrightClueEventPatchesInstaller.Install(sapi), () => ShipwrightSanctificationEventPatchesInstaller.Install(sapi.Logger),
                 CraftingCompleteInstaller.Install, DamageSurvivedInstaller.Install, () => StabilityPenaltyInstaller.Install(sapi),
                 () => TranslocatorTeleportInstaller.Install(sapi), () => BowShotInstaller.Install(sapi.Logger), () => MeleeHitInstaller.Install(sapi.Logger),
-                () => WoodMiningSpeedInstaller.Install(sapi.Logger), () => ChiselToolModesNullGuardInstaller.Install(h.Session.Capi) };
+                () => WoodMiningSpeedInstaller.Install(sapi.Logger), () => ChiselToolModesNullGuardInstaller.Install(h.Session.Capi), () => DrifterBarrierInstaller.Install(sapi) };
             Action[] uninstall = { ShipwrightClueEventPatchesInstaller.Uninstall, ShipwrightSanctificationEventPatchesInstaller.Uninstall,
                 CraftingCompleteInstaller.Uninstall, DamageSurvivedInstaller.Uninstall, StabilityPenaltyInstaller.Uninstall,
                 TranslocatorTeleportInstaller.Uninstall, BowShotInstaller.Uninstall, MeleeHitInstaller.Uninstall, WoodMiningSpeedInstaller.Uninstall,
-                ChiselToolModesNullGuardInstaller.Uninstall };
+                ChiselToolModesNullGuardInstaller.Uninstall, DrifterBarrierInstaller.Uninstall };
             foreach (var a in install) a();
             Assert.DoesNotContain("FAILED", h.All);
             Assert.NotEmpty(HarmonyLib.Harmony.GetPatchInfo(typeof(BlockBed).GetMethod("OnBlockInteractStart"))!.Postfixes);
