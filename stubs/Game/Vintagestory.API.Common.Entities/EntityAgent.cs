@@ -37,6 +37,9 @@ namespace Vintagestory.API.Common
     public class EntityAgent : Entities.Entity
     {
         public EntityControls Controls = new EntityControls();
+        public IMountableSeat MountedOn;
+        public virtual bool TryMount(IMountableSeat onmount) { MountedOn = onmount; onmount.DidMount(this); return true; }
+        public virtual bool TryUnmount() { var seat = MountedOn; MountedOn = null; seat?.DidUnmount(this); return seat != null; }
         public EntityControls ServerControls => Controls;
         public virtual ItemSlot RightHandItemSlot { get; set; }
         public virtual ItemSlot LeftHandItemSlot { get; set; }
