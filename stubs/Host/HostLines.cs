@@ -111,12 +111,18 @@ namespace ModsHost
             Out(block.Id == 0 ? $"Looking at air at {pos}" : $"Looking at {block.Code} at {pos}");
         }
 
-        void Hold(string code, int count)
+        /// <summary>Puts count of the named collectible into a slot (empties it for an unknown name).</summary>
+        CollectibleObject Fill(ItemSlot slot, string code, int count)
         {
             var c = Find(Sapi.server, code);
-            var slot = PlayerState.Inventory.ActiveHotbarSlot;
             slot.Itemstack = c == null ? null : new ItemStack(c, count);
             slot.MarkDirty();
+            return c;
+        }
+
+        void Hold(string code, int count)
+        {
+            var c = Fill(PlayerState.Inventory.ActiveHotbarSlot, code, count);
             Out(c == null ? (code == "nothing" ? "Holding nothing" : "No such collectible: " + code) : $"Holding {count}x {c.Code}");
         }
 
@@ -146,11 +152,14 @@ namespace ModsHost
                 while (t < seconds && (cs || ss))
                 {
                     Step(); t += StepMs / 1000f;
-                    if (cs) cs = SelFor(Capi.client)?.Block.OnBlockInteractStep(t, Capi.client, ClientPlayer, SelFor(Capi.client)) ?? false;
-                    if (ss) ss = SelFor(Sapi.server)?.Block.OnBlockInteractStep(t, Sapi.server, ServerPlayer, SelFor(Sapi.server)) ?? false;
+                    var cStep = SelFor(Capi.client); var sStep = SelFor(Sapi.server);
+                    if (cs) cs = cStep?.Block.OnBlockInteractStep(t, Capi.client, ClientPlayer, cStep) ?? false;
+                    if (ss) ss = sStep?.Block.OnBlockInteractStep(t, Sapi.server, ServerPlayer, sStep) ?? false;
                 }
-                SelFor(Capi.client)?.Block.OnBlockInteractStop(t, Capi.client, ClientPlayer, SelFor(Capi.client));
-                SelFor(Sapi.server)?.Block.OnBlockInteractStop(t, Sapi.server, ServerPlayer, SelFor(Sapi.server));
+                var cEnd = SelFor(Capi.client);
+                cEnd?.Block.OnBlockInteractStop(t, Capi.client, ClientPlayer, cEnd);
+                var sEnd = SelFor(Sapi.server);
+                sEnd?.Block.OnBlockInteractStop(t, Sapi.server, ServerPlayer, sEnd);
                 Out($"Used {sSel.Block.Code} for {t:0.#} s");
                 return;
             }

@@ -24,10 +24,7 @@ namespace ModsHost
         /// <summary>`offhand <code> [n]` (or `offhand nothing`): the stack in the left hand.</summary>
         void Offhand(string code, int count)
         {
-            var c = Find(Sapi.server, code);
-            var slot = PlayerState.Inventory.OffhandHotbarSlot;
-            slot.Itemstack = c == null ? null : new ItemStack(c, count);
-            slot.MarkDirty();
+            var c = Fill(PlayerState.Inventory.OffhandHotbarSlot, code, count);
             Out(c == null ? "Offhand empty" : $"Offhand {count}x {c.Code}");
         }
 
