@@ -42,7 +42,7 @@ namespace RenteVo.Gui
         private object _hotbarInstance;
         private bool _lockedGearReady;
         private IShaderProgram _lockedGearShader;
-        private readonly Vintagestory.API.Client.Matrixf _gearModelMat = new Vintagestory.API.Client.Matrixf();
+        private readonly Vintagestory.API.MathTools.Matrixf _gearModelMat = new Vintagestory.API.MathTools.Matrixf();
 
         #endregion
 

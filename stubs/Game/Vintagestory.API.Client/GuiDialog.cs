@@ -38,6 +38,8 @@ namespace Vintagestory.API.Client
         public virtual bool CaptureAllInputs() => true;
         public virtual double DrawOrder => 0.1;
         public virtual bool PrefersUngrabbedMouse => false;
+        public virtual EnumDialogType DialogType => EnumDialogType.Dialog;
+        public virtual bool DisableMouseGrab => false;
         public virtual void OnRenderGUI(float deltaTime) { }
         public virtual void OnMouseUp(MouseEvent args) { }
     }

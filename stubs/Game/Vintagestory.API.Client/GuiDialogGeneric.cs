@@ -5,5 +5,6 @@ namespace Vintagestory.API.Client
     {
         public string DialogTitle;
         protected GuiDialogGeneric(string dialogTitle, ICoreClientAPI capi) : base(capi) { DialogTitle = dialogTitle; }
+        public virtual bool IsInRangeOfBlock(Vintagestory.API.MathTools.BlockPos blockEntityPos) => capi.World.Player.Entity.Pos.DistanceTo(blockEntityPos.ToVec3d().Add(0.5, 0.5, 0.5)) <= capi.World.Player.WorldData.PickingRange;
     }
 }

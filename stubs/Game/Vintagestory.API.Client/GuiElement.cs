@@ -8,6 +8,7 @@ namespace Vintagestory.API.Client
         protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
         /// <summary>What the element shows, for the host's `gui` line.</summary>
         public virtual string Text => "";
+        public virtual void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface) { }
         public static double scaled(double value) => value * Vintagestory.API.Config.RuntimeEnv.GUIScale;
         public static void RoundRectangle(Cairo.Context ctx, double x, double y, double width, double height, double radius)
         {

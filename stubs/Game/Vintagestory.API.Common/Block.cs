@@ -36,6 +36,7 @@ namespace Vintagestory.API.Common
 
     public class Block : CollectibleObject
     {
+        public virtual bool DisplacesLiquids(IBlockAccessor blockAccess, BlockPos pos) => false;
         public int BlockId { get => Id; set => Id = value; }
         public override EnumItemClass ItemClass => EnumItemClass.Block;
         public string EntityClass;
@@ -127,7 +128,7 @@ namespace Vintagestory.API.Common
         public virtual bool OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason) => true;
         public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
         {
-            foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; b.OnBlockBroken(world, pos, byPlayer, ref h); }
+            foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; b.OnBlockBroken(world, pos, byPlayer, dropQuantityMultiplier, ref h); }
             world.BlockAccessor.GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
             if (world.Side == EnumAppSide.Server)
             {
@@ -206,7 +207,7 @@ namespace Vintagestory.API.Common
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) => false;
         public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) => false;
         public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) { }
-        public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, ref EnumHandling handling) { }
+        public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier, ref EnumHandling handling) { }
         public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos, ref EnumHandling handling) { }
         public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos, ref EnumHandling handling) { }
         public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer) => "";

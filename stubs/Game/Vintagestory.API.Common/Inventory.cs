@@ -89,6 +89,7 @@ namespace Vintagestory.API.Common
         public Vintagestory.API.MathTools.BlockPos Pos;
         public string className, instanceID;
         public event Action<int> SlotModified;
+        public virtual object ActivateSlot(int slotId, ItemSlot sourceSlot, ref ItemStackMoveOperation op) => sourceSlot.TryPutInto(this[slotId], ref op);
         protected InventoryBase(string inventoryID, ICoreAPI api)
         {
             var p = inventoryID?.Split('/', 2);

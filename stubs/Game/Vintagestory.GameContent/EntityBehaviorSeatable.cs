@@ -23,6 +23,7 @@ namespace Vintagestory.GameContent
             Seats = (Seats ?? new IMountableSeat[0]).Where(s => s.SeatId != seatconfig.SeatId).Append(seat).ToArray();
             return seat;
         }
+        public void UpdatePassenger() { }
         public void RemoveSeat(string seatId) { Seats = (Seats ?? new IMountableSeat[0]).Where(s => s.SeatId != seatId).ToArray(); }
     }
 }
