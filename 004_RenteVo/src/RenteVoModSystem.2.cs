@@ -429,6 +429,8 @@ namespace RenteVo
                         "Delete the config file or set PassiveDecodeHours to 648 to fix.");
                 }
             }
+            // A client without a server in its process keeps the defaults.
+            else Config ??= new RitualConfig();
         }
 
         /// <summary>

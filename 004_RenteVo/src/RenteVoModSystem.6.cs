@@ -222,12 +222,12 @@ public partial class RenteVoModSystem : ModSystem
         GreenFlashSys = new Systems.GreenFlashSystem(
             sapi,
             RitualNet,
-            onFlashFiredMessage: msg => sapi.Logger.Notification("[RenteVo] " + msg),
-            onImmunePlayerMessage: msg => sapi.Logger.Notification("[RenteVo] " + msg));
+            log: msg => sapi.Logger.Notification("[RenteVo] " + msg),
+            logVerbose: msg => sapi.Logger.Notification("[RenteVo] " + msg));
 
         LeylineArcLightningSys = new Systems.LeylineArcLightningSystem(
             sapi,
-            onArcFiredMessage: msg => sapi.Logger.Notification("[RenteVo] " + msg));
+            logVerbose: msg => sapi.Logger.Notification("[RenteVo] " + msg));
 
         // Data-driven clue acquisition; the handlers below share this
         // service and its cooldown.

@@ -14,6 +14,7 @@ namespace RenteVo {
     using RenteVo.Celestial;
     using RenteVo.Shipwright;
     using RenteVo.Compat;
+    using RenteVo.Rendering;
     public partial class RenteVoModSystem : ModSystem
     {
         public override void StartClientSide(ICoreClientAPI capi)

@@ -96,6 +96,7 @@ namespace ModsHost
             if (Find(Sapi.server, code) is not Block block) { Out("No such block: " + code); return; }
             var sel = new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5), Block = block, DidOffset = true };
             string failure = null;
+            if (((ServerEventManager)Sapi.server.Events).TestBlockAccess(ServerPlayer, sel, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted) { Out("Could not place " + block.Code + ": access denied"); return; }
             bool ok = block.TryPlaceBlock(Sapi.server, ServerPlayer, new ItemStack(block), sel, ref failure);
             Out(ok ? $"Placed {block.Code} at {pos}" : $"Could not place {block.Code}: {failure}");
         }
@@ -187,6 +188,7 @@ namespace ModsHost
         {
             var sel = SelFor(Sapi.server);
             if (sel == null || sel.Block.Id == 0) { Out("Nothing to break"); return; }
+            if (((ServerEventManager)Sapi.server.Events).TestBlockAccess(ServerPlayer, sel, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted) { Out("Could not break " + sel.Block.Code + ": access denied"); return; }
             sel.Block.OnBlockBroken(Sapi.server, sel.Position, ServerPlayer);
             ((ServerEventManager)Sapi.server.Events).TriggerDidBreakBlock(ServerPlayer, sel.Block.Id, sel);
             Out($"Broke {sel.Block.Code} at {sel.Position}");

@@ -13,6 +13,7 @@ namespace Vintagestory.API.Server
     public delegate void BlockBreakDelegate(IServerPlayer byPlayer, int oldblockId, BlockSelection blockSel);
     public delegate void BlockPlacedDelegate(IServerPlayer byPlayer, int oldblockId, BlockSelection blockSel, ItemStack withItemStack);
     public delegate void BlockUsedDelegate(IServerPlayer byPlayer, BlockSelection blockSel);
+    public delegate EnumWorldAccessResponse TestBlockAccessDelegate(IPlayer player, BlockSelection blockSel, EnumBlockAccessFlags accessType, ref string claimant, EnumWorldAccessResponse response);
     public delegate void BlockBreakingDelegate(IServerPlayer byPlayer, BlockSelection blockSel, ref float dropQuantityMultiplier, ref EnumHandling handling);
 
     public interface IServerPlayer : IPlayer
@@ -55,6 +56,7 @@ namespace Vintagestory.API.Server
         event BlockUsedDelegate DidUseBlock;
         event BlockBreakingDelegate BreakBlock;
         event EntityDeathDelegate OnEntityDeath;
+        event TestBlockAccessDelegate OnTestBlockAccess;
         event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
         void Timer(Action handler, double interval);

@@ -39,6 +39,7 @@ namespace Vintagestory.Client.NoObf
         public int PlaySoundAtInternal(AssetLocation location, double x, double y, double z, IPlayer dualCallByPlayer, bool randomizePitch, float range, float volume) => 0;
         public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null) { }
         public new IClientGameCalendar Calendar => Universe.Calendar;
+        public void ReloadTextures() { }
     }
 
     public class ClientCoreAPI : CoreApiBase, ICoreClientAPI

@@ -18,6 +18,14 @@ namespace Vintagestory.Server
         public event BlockUsedDelegate DidUseBlock;
         public event BlockBreakingDelegate BreakBlock;
         public event EntityDeathDelegate OnEntityDeath;
+        public event TestBlockAccessDelegate OnTestBlockAccess;
+        /// <summary>Asks each OnTestBlockAccess listener in turn; each gets the response so far.</summary>
+        public EnumWorldAccessResponse TestBlockAccess(IPlayer player, BlockSelection sel, EnumBlockAccessFlags access)
+        {
+            string claimant = null; var response = EnumWorldAccessResponse.Granted;
+            foreach (TestBlockAccessDelegate d in OnTestBlockAccess?.GetInvocationList() ?? Array.Empty<Delegate>()) response = d(player, sel, access, ref claimant, response);
+            return response;
+        }
         public void TriggerEntityDeath(Entity entity, DamageSource source) => OnEntityDeath?.Invoke(entity, source);
         public void TriggerDidBreakBlock(IServerPlayer p, int oldBlockId, BlockSelection sel) => DidBreakBlock?.Invoke(p, oldBlockId, sel);
         public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
