@@ -24,7 +24,6 @@ public class ChunkPos {  }
 public class ClientSystemRelight {  }
 public class CloudMelter {  }
 public class ClutchBlockRenderer {  }
-public class EntityBehaviorHarvestable { public void GenerateDrops(){} }
 public class EntityBehaviorInterpolatePosition {  }
 public class EntityBehaviorPassivePhysics { public void MotionAndCollision(){} }
 public class EntityBehaviorPlayerPhysics {  }
@@ -49,7 +48,6 @@ public class MechBlockRenderer {  }
 public class MechanicalPowerMod { public void AddDeviceForRender(){} }
 public class MeshDataPool { public void SetFullyVisible(){} }
 public class ModelDataPoolLocation {  }
-public class MouseWheelEventArgs {  }
 public class MultiCollisionTester {  }
 public class MultiblockFootprintRenderer {  }
 public class PModuleGravity {  }

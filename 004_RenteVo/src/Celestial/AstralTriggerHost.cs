@@ -176,7 +176,7 @@ public sealed partial class AstralTriggerHost : IDisposable
                 return $"Pool '{trigger.Pool}' was already answered tonight (silent no-op).";
         }
         string detail;
-        if (outcome == BankOutcome.NewlyBanked)
+        if (outcome == BankOutcome.BankedNew)
         {
             detail = $"Banked {trigger.Magnitude} answer for pool '{trigger.Pool}' (night {nightId})";
             // The cue is sent once per banked answer; the flag lives in the ledger so later trips

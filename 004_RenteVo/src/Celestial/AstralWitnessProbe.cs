@@ -428,7 +428,7 @@ namespace RenteVo.Celestial
 
             EnumMoonPhase phase = calendar.MoonPhase;
             // Only the first waxing and the last waning phase count as crescent.
-            if (phase == EnumMoonPhase.Grow1 || phase == EnumMoonPhase.Shrink3)
+            if (phase == EnumMoonPhase.WaxingCrescent || phase == EnumMoonPhase.WaningCrescent)
             {
                 conditions |= WitnessConditions.CrescentMoon;
             }

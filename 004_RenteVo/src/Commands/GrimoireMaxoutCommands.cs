@@ -335,7 +335,7 @@ namespace RenteVo.Commands
                     constellationId,
                     witnessConfig.AttunedWitnessCount,
                     witnessConfig.StudiedNightsRequired,
-                    listenerReach: 7);
+                    conditionsMask: 7);
                 // SetRung forces Attuned even if the grant alone would not reach that rung.
                 witnessStore.SetRung(player, constellationId, WitnessRung.Attuned);
                 count++;

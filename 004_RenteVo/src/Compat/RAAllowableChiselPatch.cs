@@ -95,7 +95,7 @@ namespace RenteVo.Compat
                 // Block ID 0 has nothing to report.
                 if (broken == null || broken.BlockId == 0) return;
 
-                pm.OnBlockChanged(serverPlayer, pos, isBreak: true, brokenBlock: broken);
+                pm.OnBlockChanged(serverPlayer, pos, isMining: true, brokenBlock: broken);
             }
             catch (Exception ex)
             {

@@ -8,7 +8,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Server;
 
-namespace RenteVo.Util
+namespace RenteVo.Shipwright.Util
 {
     /// <summary>
     /// Records carry calls for one player and ship into memory and writes them as CSV when stopped.

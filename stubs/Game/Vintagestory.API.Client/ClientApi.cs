@@ -57,6 +57,7 @@ namespace Vintagestory.API.Client
     {
         event Action LevelFinalize;
         event ActionBoolReturn ReloadShader;
+        event Action ReloadTextures;
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
         void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
     }

@@ -10,5 +10,6 @@ namespace Vintagestory.API.Client
         List<GuiDialog> LoadedGuis { get; }
         GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
         void RegisterDialog(params GuiDialog[] dialogs);
+        void DrawSvg(Vintagestory.API.Common.IAsset svgAsset, Cairo.ImageSurface intoSurface, Cairo.Matrix matrix, int posx, int posy, int width, int height, int? color);
     }
 }

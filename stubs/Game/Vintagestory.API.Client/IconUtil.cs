@@ -5,6 +5,7 @@ namespace Vintagestory.API.Client
 {
     public class IconUtil
     {
+        public System.Collections.Generic.Dictionary<string, System.Action<Context, int, int, float, float, double[]>> CustomIcons = new();
         public void DrawFlame(Context ctx, double x = 0, bool preserve = false, bool defaultPattern = true) { }
     }
 }

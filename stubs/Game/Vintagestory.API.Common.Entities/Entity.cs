@@ -18,7 +18,7 @@ namespace Vintagestory.API.Common.Entities
     public class EntityPos
     {
         public double X, Y, Z;
-        public float Yaw, Pitch, Roll;
+        public float Yaw, Pitch, Roll, HeadYaw, HeadPitch;
         public int Dimension;
         public Vec3d Motion = new Vec3d();
         public EntityPos() { }

@@ -63,6 +63,7 @@ namespace Vintagestory.API.Common
     public class EntityPlayer : EntityAgent
     {
         public string PlayerUID;
+        public float BodyYawServer;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
         public Vec3d CameraPos => Pos.XYZ.Add(LocalEyePos);
         public virtual bool IsEyesSubmerged() => Swimming;

@@ -179,6 +179,7 @@ namespace Vintagestory.API.Common
         int GetLightLevel(BlockPos pos, EnumLightLevelType type);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ);
+        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
         bool IsValidPos(BlockPos pos);
         Block GetBlockOrNull(int x, int y, int z, int layer = 0);
         IMiniDimension CreateMiniDimension(Vec3d pos);
@@ -187,7 +188,13 @@ namespace Vintagestory.API.Common
 
     public interface IBulkBlockAccessor : IBlockAccessor { }
     public interface ICachingBlockAccessor : IBlockAccessor { void Begin(); }
-    public interface IWorldChunk { Dictionary<BlockPos, BlockEntity> BlockEntities { get; } }
+    public interface IWorldChunk
+    {
+        Dictionary<BlockPos, BlockEntity> BlockEntities { get; }
+        HashSet<int> LightPositions { get; }
+        IChunkLight Lighting { get; }
+        void MarkModified();
+    }
     public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
     public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDate_TemperatureOnly, ForSuppliedDate_TemperatureRainfallOnly, ForSuppliedDateValues }
 

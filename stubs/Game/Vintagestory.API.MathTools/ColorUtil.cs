@@ -16,5 +16,6 @@ namespace Vintagestory.API.MathTools
             return region switch { 0 => ToRgba(a, v, t, p), 1 => ToRgba(a, q, v, p), 2 => ToRgba(a, p, v, t), 3 => ToRgba(a, p, q, v), 4 => ToRgba(a, t, p, v), _ => ToRgba(a, v, p, q) };
         }
         public static int ColorFromRgba(int r, int g, int b, int a) => (a << 24) | (b << 16) | (g << 8) | r;
+        public static int ColorFromRgba(double[] rgba) => ColorFromRgba((int)(rgba[0] * 255), (int)(rgba[1] * 255), (int)(rgba[2] * 255), (int)(rgba[3] * 255));
     }
 }

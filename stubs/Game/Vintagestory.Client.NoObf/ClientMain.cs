@@ -15,6 +15,7 @@ namespace Vintagestory.Client.NoObf
     {
         public event Action LevelFinalize;
         public event ActionBoolReturn ReloadShader;
+        public event Action ReloadTextures;
         public readonly List<(IRenderer renderer, EnumRenderStage stage)> Renderers = new();
         public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage));
         public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.RemoveAll(r => r.renderer == renderer && r.stage == renderStage);
