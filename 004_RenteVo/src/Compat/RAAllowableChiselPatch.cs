@@ -21,6 +21,7 @@ namespace RenteVo.Compat
             if (_harmony != null) return;
             _harmony = new Harmony(HarmonyId);
             _harmony.CreateClassProcessor(typeof(RAAllowableChiselPatch)).Patch();
+            _harmony.CreateClassProcessor(typeof(AltarFloorBreakPatch)).Patch();
             // sapi is dereferenced here, so Install needs a non-null API.
             ModLog.Debug(sapi.Logger, "Allowable-chisel eligibility patch installed.");
         }
