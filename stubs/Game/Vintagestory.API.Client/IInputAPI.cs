@@ -1,6 +1,5 @@
 // Plain stand-in for the game's input API: hotkeys and the mouse's view angles.
 using Vintagestory.API.Common;
-using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.API.Client
 {
@@ -10,7 +9,5 @@ namespace Vintagestory.API.Client
         float MouseYaw { get; set; }
         void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
         void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
-        OrderedDictionary<string, HotKey> HotKeys { get; }
-        HotKey GetHotKeyByCode(string toggleKeyCombinationCode);
     }
 }

@@ -179,7 +179,6 @@ namespace Vintagestory.API.Common
         int GetLightLevel(BlockPos pos, EnumLightLevelType type);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ);
-        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
         bool IsValidPos(BlockPos pos);
         Block GetBlockOrNull(int x, int y, int z, int layer = 0);
         IMiniDimension CreateMiniDimension(Vec3d pos);
@@ -191,9 +190,9 @@ namespace Vintagestory.API.Common
     public interface IWorldChunk
     {
         Dictionary<BlockPos, BlockEntity> BlockEntities { get; }
-        HashSet<int> LightPositions { get; }
-        IChunkLight Lighting { get; }
-        void MarkModified();
+        HashSet<int> LightPositions => null;
+        ChunkLight Lighting => new ChunkLight();
+        void MarkModified() { }
     }
     public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
     public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDate_TemperatureOnly, ForSuppliedDate_TemperatureRainfallOnly, ForSuppliedDateValues }

@@ -111,7 +111,6 @@ namespace Vintagestory.Common
         public IMiniDimension CreateMiniDimension(Vec3d pos) => new BlockAccessorMovable(this, pos);
         public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => null;
         public IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ) => null;
-        public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => null;
         public void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false)
         {
             for (int x = minPos.X; x <= maxPos.X; x++)

@@ -1,10 +1,14 @@
-// Plain stand-in for the game's queued relight task: the block change it relights.
+// Plain stand-in for the game's relighting: one queued light update after a block or absorption change.
+using Vintagestory.API.MathTools;
+
 namespace Vintagestory.Common
 {
     public class UpdateLightingTask
     {
         public int oldBlockId, newBlockId;
-        public byte[] removeLightHsv;
+        public byte oldAbsorb, newAbsorb;
+        public BlockPos pos;
         public bool absorbUpdate;
+        public byte[] removeLightHsv;
     }
 }
