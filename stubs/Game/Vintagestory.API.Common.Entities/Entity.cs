@@ -18,8 +18,9 @@ namespace Vintagestory.API.Common.Entities
     public class EntityPos
     {
         public double X, Y, Z;
-        public float Yaw, Pitch, Roll, HeadYaw, HeadPitch;
+        public float Yaw, Pitch, Roll;
         public int Dimension;
+        public float HeadYaw, HeadPitch;
         public Vec3d Motion = new Vec3d();
         public EntityPos() { }
         public EntityPos(double x, double y, double z) { X = x; Y = y; Z = z; }
