@@ -187,7 +187,13 @@ namespace Vintagestory.API.Common
 
     public interface IBulkBlockAccessor : IBlockAccessor { }
     public interface ICachingBlockAccessor : IBlockAccessor { void Begin(); }
-    public interface IWorldChunk { Dictionary<BlockPos, BlockEntity> BlockEntities { get; } }
+    public interface IWorldChunk
+    {
+        Dictionary<BlockPos, BlockEntity> BlockEntities { get; }
+        HashSet<int> LightPositions => null;
+        ChunkLight Lighting => new ChunkLight();
+        void MarkModified() { }
+    }
     public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
     public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDate_TemperatureOnly, ForSuppliedDate_TemperatureRainfallOnly, ForSuppliedDateValues }
 

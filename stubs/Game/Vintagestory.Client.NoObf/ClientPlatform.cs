@@ -78,6 +78,7 @@ namespace Vintagestory.Client.NoObf
         public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();
         public List<GuiDialog> LoadedGuis { get; } = new List<GuiDialog>();
         public void RegisterDialog(params GuiDialog[] dialogs) => LoadedGuis.AddRange(dialogs);
+        public void DrawSvg(IAsset svgAsset, Cairo.ImageSurface intoSurface, Cairo.Matrix matrix, int posx, int posy, int width, int height, int? color) { }
         public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(dialogName);
     }
 }
