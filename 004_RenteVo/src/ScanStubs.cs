@@ -74,8 +74,6 @@ public class TransmissionBlockRenderer {  }
 public class UpdateLightingTask {  }
 public class WaterColumnChecker { public class ColumnScanDetail{} }
 public class WireframeCube {  }
-namespace RenteVo.Altar { class ScanDummy{} }
-namespace RenteVo.Gui.TextCarousel { class ScanDummy{} }
 namespace RenteVo.Shipwright.Logging { class ScanDummy{} }
 namespace RenteVo.Shipwright.Entities { class ScanDummy{} }
 namespace RenteVo.Shipwright.Shipyard { class ScanDummy{} }

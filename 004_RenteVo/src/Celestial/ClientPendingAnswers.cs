@@ -18,7 +18,7 @@ public sealed class ClientPendingAnswers : IDisposable
     public IReadOnlyList<string> PendingPools { get; private set; } = Array.Empty<string>();
     public IReadOnlyList<string> DeliveredPools { get; private set; } = Array.Empty<string>();
 
-    public event Action Changed;
+    public event Action StateChanged;
 
     public ClientPendingAnswers(ICoreClientAPI capi, RitualNetwork network)
     {
@@ -32,7 +32,7 @@ public sealed class ClientPendingAnswers : IDisposable
         NightId = packet.NightId;
         PendingPools = packet.PendingPools ?? new List<string>();
         DeliveredPools = packet.DeliveredPools ?? new List<string>();
-        Changed?.Invoke();
+        StateChanged?.Invoke();
     }
 
     public void Dispose()

@@ -780,7 +780,7 @@ namespace RenteVo.Gui
             }
 
             ClueSurveyResponsePacket resp = _clueSurveyCache?.Get(clueId);
-            if (resp == null || resp.State == EnumSurveyState.None) return y; // hasn't arrived yet
+            if (resp == null || resp.State == EnumSurveyState.Hidden) return y; // hasn't arrived yet
 
             y += 12;
             y = AddScrollableText(composer, new string('─', 30), GrimoireTheme.Body(12).WithColor(GrimoireTheme.DividerFaint), x, y, availableWidth) + 12;

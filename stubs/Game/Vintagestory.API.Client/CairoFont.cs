@@ -8,6 +8,8 @@ namespace Vintagestory.API.Client
         public static CairoFont WhiteDetailText() => new CairoFont();
         public static CairoFont WhiteSmallishText() => new CairoFont();
         public static CairoFont TextInput() => new CairoFont();
+        public static CairoFont SmallButtonText(EnumButtonStyle style = EnumButtonStyle.Normal) => new CairoFont();
+        public EnumTextOrientation Orientation;
         public double UnscaledFontsize = 14;
         public string Fontname = "sans-serif";
         public Cairo.FontWeight FontWeight;
@@ -18,6 +20,13 @@ namespace Vintagestory.API.Client
             using var ctx = new Cairo.Context(surface);
             ctx.SetFontSize(UnscaledFontsize * Vintagestory.API.Config.RuntimeEnv.GUIScale);
             return ctx.FontExtents;
+        }
+        public Cairo.TextExtents GetTextExtents(string text)
+        {
+            using var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, 1, 1);
+            using var ctx = new Cairo.Context(surface);
+            ctx.SetFontSize(UnscaledFontsize * Vintagestory.API.Config.RuntimeEnv.GUIScale);
+            return ctx.TextExtents(text ?? "");
         }
         public CairoFont WithColor(double[] color) { Color = color; return this; }
         public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }

@@ -7,6 +7,7 @@ namespace Vintagestory.API.Client
         public CairoFont Font;
         public GuiElementRichtext(ICoreClientAPI capi, string vtmlCode, CairoFont baseFont, ElementBounds bounds) : base(capi, bounds) { vtml = vtmlCode; Font = baseFont; }
         public override string Text => vtml;
+        public void BeforeCalcBounds() { }
         public void SetNewText(string vtmlCode, CairoFont baseFont) { vtml = vtmlCode; Font = baseFont; }
     }
 }

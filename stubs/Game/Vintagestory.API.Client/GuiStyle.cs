@@ -6,5 +6,6 @@ namespace Vintagestory.API.Client
         public static double TitleBarHeight = 31;
         public static double ElementToDialogPadding = 20;
         public static double DialogToScreenPadding = 10;
+        public static double[] ActiveButtonTextColor = { 1, 1, 1, 1 };
     }
 }
