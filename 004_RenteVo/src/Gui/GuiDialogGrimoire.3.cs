@@ -54,7 +54,6 @@ public partial class GuiDialogGrimoire
     public override void OnGuiOpened()
     {
         base.OnGuiOpened();
-        if (_selectedClueId == null) AutoSelectFirstClue();
         Compose();
     }
 
@@ -200,7 +199,7 @@ public partial class GuiDialogGrimoire
 
     private void AddScrollableArrowButton(GuiComposer composer, bool left, double[] color, ElementBounds bounds, ActionConsumable onClick)
         => composer.AddButton(left ? CarouselGlyphs.Prev : CarouselGlyphs.Next, onClick, bounds,
-            CairoFont.WhiteSmallText().WithColor(color), EnumButtonStyle.Small, NextScrollElementKey());
+            CairoFont.WhiteSmallText().WithColor(color), EnumButtonStyle.Small);
 
     private void AddStatusIcon(GuiComposer composer, StatusIcon icon, ElementBounds bounds)
     {
@@ -224,8 +223,7 @@ public partial class GuiDialogGrimoire
             y + (height - SIDEBAR_ICON_SIZE) / 2, SIDEBAR_ICON_SIZE, SIDEBAR_ICON_SIZE));
         double textW = width - SIDEBAR_ICON_GUTTER;
         double rowH = Math.Max(height, TextHeight(CairoFont.WhiteSmallText(), text, textW - SIDEBAR_ROW_TEXT_PAD * 2) + 8);
-        composer.AddSmallButton(text, onClick, ElementBounds.Fixed(x + SIDEBAR_ICON_GUTTER, y, textW, rowH),
-            EnumButtonStyle.Small, NextScrollElementKey());
+        composer.AddSmallButton(text, onClick, ElementBounds.Fixed(x + SIDEBAR_ICON_GUTTER, y, textW, rowH), EnumButtonStyle.Small);
         return rowH;
     }
 
@@ -332,7 +330,7 @@ public partial class GuiDialogGrimoire
                 y = AddScrollableText(composer, "• " + m, GrimoireTheme.Info(15), x + 14, y, w - 14) + 2;
         }
         if (!string.IsNullOrEmpty(t.RitualAssociation))
-            y = AddScrollableText(composer, Lang.Get("rentevo:grimoire-pattern-ritual", _cache.GetRitualDisplayName(t.RitualAssociation)), GrimoireTheme.Info(15), x, y + 6, w);
+            y = AddScrollableText(composer, string.Format(LangOr("grimoire-pattern-ritual", "Serves the rite: {0}"), _cache.GetRitualDisplayName(t.RitualAssociation)), GrimoireTheme.Info(15), x, y + 6, w);
         return y + 10;
     }
 
@@ -347,19 +345,19 @@ public partial class GuiDialogGrimoire
         }
         y = AddScrollableText(composer, ResolveTemplateDisplayName(t), GrimoireTheme.Title(), x, y, w) + 6;
         string tier = _idolCache.GetMasteryTier(t.TemplateId);
-        y = AddScrollableText(composer, Lang.Get("rentevo:grimoire-mastery-tier", ResolveTierLabel(tier)), GrimoireTheme.Banner(17), x, y, w) + 8;
+        y = AddScrollableText(composer, string.Format(LangOr("grimoire-mastery-tier", "Mastery: {0}"), ResolveTierLabel(tier)), GrimoireTheme.Banner(17), x, y, w) + 8;
         IdolStateEntry e = _idolCache.Entries.FirstOrDefault(s => s.TemplateId == t.TemplateId);
         int[] counts = { e?.NoviceCount ?? 0, e?.PracticedCount ?? 0, e?.SkilledCount ?? 0, e?.MasterCount ?? 0 };
         string[] tiers = { IdolTemplate.TierNovice, IdolTemplate.TierPracticed, IdolTemplate.TierSkilled, IdolTemplate.TierMaster };
         for (int i = 0; i < tiers.Length; i++)
         {
             int need = t.GetMasteryUnlockCount(tiers[i]);
-            y = AddScrollableText(composer, $"{ResolveTierLabel(tiers[i])}: {counts[i]}" + (need > 0 ? $" / {need}" : ""),
-                counts[i] >= need && need > 0 ? GrimoireTheme.Body(15).WithColor(GrimoireTheme.StatusGreen) : GrimoireTheme.Body(15), x + 14, y, w - 14) + 3;
+            y = AddScrollableText(composer, $"{ResolveTierLabel(tiers[i])}: {counts[i]}" + (need == int.MaxValue ? "" : $" / {need}"),
+                counts[i] >= need ? GrimoireTheme.Body(15).WithColor(GrimoireTheme.StatusGreen) : GrimoireTheme.Body(15), x + 14, y, w - 14) + 3;
         }
         TotemMasteryEntry totem = _totemMasteryCache?.State.Entries.FirstOrDefault(m => m.TotemTypeId == t.TotemTypeId);
         if (t.IsBattleTotem && totem != null)
-            y = AddScrollableText(composer, Lang.Get("rentevo:grimoire-totem-mastery", ResolveTierLabel(totem.CurrentTier), totem.CreditsEarned,
+            y = AddScrollableText(composer, string.Format(LangOr("grimoire-totem-mastery", "Totem mastery: {0}, credits {1} / {2}"), ResolveTierLabel(totem.CurrentTier), totem.CreditsEarned,
                 totem.CreditsNeeded == int.MaxValue ? "-" : totem.CreditsNeeded.ToString()), GrimoireTheme.Info(15), x, y + 8, w);
         return y + 10;
     }
@@ -396,7 +394,7 @@ public partial class GuiDialogGrimoire
         }
         y = AddScrollableText(composer, JourneyName(j.TotemTypeId), GrimoireTheme.Title(), x, y, w) + 6;
         y = AddScrollableText(composer, j.IsComplete ? LangOr("grimoire-journey-complete", "The journey is complete.")
-            : Lang.Get("rentevo:grimoire-journey-stage", j.CurrentStage, j.MaxStages), GrimoireTheme.Banner(17), x, y, w) + 10;
+            : string.Format(LangOr("grimoire-journey-stage", "Stage {0} of {1}"), j.CurrentStage, j.MaxStages), GrimoireTheme.Banner(17), x, y, w) + 10;
         // The journey's own clues (its ritual's clues, hidden from the Clues tab) are read here.
         foreach (ClueStateEntry clue in _cache.GetCluesForRitual(JOURNEY_RITUAL_PREFIX + j.TotemTypeId))
         {
@@ -408,7 +406,7 @@ public partial class GuiDialogGrimoire
         }
         ResonanceSyncPacket res = _resonanceCache?.State;
         if (res != null && res.TotalDeployedCount > 0)
-            y = AddScrollableText(composer, Lang.Get("rentevo:grimoire-resonance", res.ActiveTotemCount, res.TotalDeployedCount, res.WeightedResonance.ToString("0.##")),
+            y = AddScrollableText(composer, string.Format(LangOr("grimoire-resonance", "Totems resonating: {0} of {1} (resonance {2})"), res.ActiveTotemCount, res.TotalDeployedCount, res.WeightedResonance.ToString("0.##")),
                 GrimoireTheme.Info(15), x, y + 6, w);
         return y + 10;
     }
@@ -445,7 +443,7 @@ public partial class GuiDialogGrimoire
     private bool HasAnyConstellationRows() => _witnessCache != null && _witnessCache.All.Count > 0;
 
     private static string ConstellationName(string code)
-        => ConstellationRegistry.Get(code) is { NameLangKey.Length: > 0 } def ? Lang.Get(def.NameLangKey) : code;
+        => Lang.GetIfExists(ConstellationRegistry.Get(code) is { NameLangKey.Length: > 0 } def ? def.NameLangKey : "rentevo:constellation-" + code) ?? code;
 
     private double ComposeConstellationsSidebar(GuiComposer composer)
     {
@@ -479,9 +477,9 @@ public partial class GuiDialogGrimoire
             return y + 100;
         }
         y = AddScrollableText(composer, ConstellationName(s.Code), GrimoireTheme.Title(), x, y, w) + 6;
-        y = AddScrollableText(composer, Lang.Get("rentevo:grimoire-constellation-rung", LangOr("rung-" + s.Rung.ToString().ToLowerInvariant(), s.Rung.ToString())),
+        y = AddScrollableText(composer, string.Format(LangOr("grimoire-constellation-rung", "Your knowledge: {0}"), LangOr("rung-" + s.Rung.ToString().ToLowerInvariant(), s.Rung.ToString())),
             GrimoireTheme.Banner(17), x, y, w) + 6;
-        y = AddScrollableText(composer, Lang.Get("rentevo:grimoire-constellation-counts", s.RevealCount, s.WitnessCount, s.DistinctNightCount),
+        y = AddScrollableText(composer, string.Format(LangOr("grimoire-constellation-counts", "Revealed {0} times, witnessed {1} times over {2} nights"), s.RevealCount, s.WitnessCount, s.DistinctNightCount),
             GrimoireTheme.Info(15), x, y, w) + 10;
         foreach (ConstellationRecipe recipe in ConstellationRecipes.All.Where(r => r.Requires.ContainsKey(s.Code)))
         {
