@@ -22,7 +22,6 @@ public class CachingCollisionTester { public void GenerateCollisionBoxList(){} p
 public class ChunkIlluminator { public void IsDirectlyIlluminated(){} }
 public class ChunkPos {  }
 public class ClientSystemRelight {  }
-public class CloudMelter {  }
 public class ClutchBlockRenderer {  }
 public class EntityBehaviorHarvestable { public void GenerateDrops(){} }
 public class EntityBehaviorInterpolatePosition {  }
@@ -38,8 +37,6 @@ public class FruitTreeRootBH {  }
 public class FuzzyEntityPos {  }
 public class GameMain { public void RayTraceForSelection(){} }
 public class GuiDialogBlockEntityFirepit {  }
-public class GuiElementStatbar {  }
-public class HudBoatBlockGrace {  }
 public class HullStructureAnalyzer { public class Result{} }
 public interface IMechanicalPowerRenderable {  }
 public interface IRemotePhysics {  }
@@ -51,7 +48,6 @@ public class MeshDataPool { public void SetFullyVisible(){} }
 public class ModelDataPoolLocation {  }
 public class MouseWheelEventArgs {  }
 public class MultiCollisionTester {  }
-public class MultiblockFootprintRenderer {  }
 public class PModuleGravity {  }
 public class Packet_BulkEntityPosition {  }
 public class Packet_Client {  }

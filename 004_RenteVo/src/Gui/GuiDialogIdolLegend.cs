@@ -147,7 +147,7 @@ namespace RenteVo.Gui
             }
             else
             {
-                int mastery = cache.GetMasteryTier(templateId);
+                string mastery = cache.GetMasteryTier(templateId);
                 nextStep = IdolAutoChiselPolicy.GetAutoChiselTargetTier(mastery);
             }
             if (nextStep == null) return null;

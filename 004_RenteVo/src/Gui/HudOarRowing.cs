@@ -184,7 +184,7 @@ public class HudOarRowing : HudElement
         }
 
         OarRowingHudPhase phase = (OarRowingHudPhase)packet.Phase;
-        if (phase == OarRowingHudPhase.None)
+        if (phase == OarRowingHudPhase.Hidden)
         {
             // No HUD this tick. Drop any pending pop so a returning player does not see a
             // stale one; close the HUD if it was open.

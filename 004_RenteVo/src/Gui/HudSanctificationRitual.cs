@@ -54,12 +54,12 @@ namespace RenteVo.Gui
             _lastPacket = packet;
 
             var phase = (SanctificationHudPhase)packet.Phase;
-            if (previousPhase == 0 && phase != SanctificationHudPhase.Idle)
+            if (previousPhase == 0 && phase != SanctificationHudPhase.Hidden)
             {
                 FadeMusicForRitualStart();
             }
 
-            if (phase == SanctificationHudPhase.Idle)
+            if (phase == SanctificationHudPhase.Hidden)
             {
                 if (IsOpened()) TryClose();
                 return;

@@ -11,6 +11,12 @@ namespace Vintagestory.API.Client
         public static ElementBounds Fill => new ElementBounds();
         public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight) =>
             new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
+        public double InnerWidth => fixedWidth;
+        public double InnerHeight => fixedHeight;
+        public double bgDrawX => 0;
+        public double bgDrawY => 0;
+        public double renderX => fixedX + fixedOffsetX;
+        public double renderY => fixedY + fixedOffsetY;
         public double OuterWidth => fixedWidth + 2 * fixedPaddingX;
         public double OuterHeight => fixedHeight + 2 * fixedPaddingY;
         public static ElementBounds FixedSize(double fixedWidth, double fixedHeight) => Fixed(0, 0, fixedWidth, fixedHeight);

@@ -41,6 +41,11 @@ namespace Vintagestory.API.Client
         {
             Texts.Add(() => "[button] " + text); Buttons[text] = onClick; return this;
         }
+        public GuiComposer AddGameOverlay(ElementBounds bounds, double[] backgroundColor = null) => this;
+        public GuiComposer AddStatbar(ElementBounds bounds, double[] color, string key = null) => AddInteractiveElement(new GuiElementStatbar(null, bounds, color), key);
+        public GuiComposer AddInvStatbar(ElementBounds bounds, double[] color, string key = null) => AddStatbar(bounds, color, key);
+        public GuiElementStatbar GetStatbar(string key) => GetElement(key) as GuiElementStatbar;
+        public GuiComposer AddStaticElement(GuiElement element, string key = null) { staticElements[key ?? "static-" + staticElements.Count] = element; return this; }
         public GuiComposer AddInset(ElementBounds bounds, int depth = 4) => this;
         public GuiComposer AddItemSlotGrid(IInventory inventory, Action<object> sendPacket, int columns, int[] selectiveSlots, ElementBounds bounds, string key = null) =>
             AddInteractiveElement(new GuiElementItemSlotGrid(null, bounds) { Inventory = inventory, Slots = selectiveSlots, SendPacket = sendPacket }, key);

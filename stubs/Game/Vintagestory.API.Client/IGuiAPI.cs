@@ -10,5 +10,10 @@ namespace Vintagestory.API.Client
         List<GuiDialog> LoadedGuis { get; }
         GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
         void RegisterDialog(params GuiDialog[] dialogs);
+        Vintagestory.API.MathTools.Vec2i GetDialogPosition(string key);
+        void SetDialogPosition(string key, Vintagestory.API.MathTools.Vec2i pos);
+        int LoadCairoTexture(Cairo.ImageSurface surface, bool linearMag);
+        void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture);
+        MeshRef QuadMeshRef { get; }
     }
 }

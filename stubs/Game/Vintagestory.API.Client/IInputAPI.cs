@@ -7,6 +7,8 @@ namespace Vintagestory.API.Client
     {
         float MousePitch { get; set; }
         float MouseYaw { get; set; }
+        int MouseX { get; }
+        int MouseY { get; }
         void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
         void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
     }

@@ -29,5 +29,16 @@ namespace Vintagestory.API.Client
         float FogDensity { get; }
         PerceptionEffects PerceptionEffects { get; }
         DefaultShaderUniforms ShaderUniforms { get; }
+        void GlPushMatrix();
+        void GlTranslate(float x, float y, float z);
+        void GlPopMatrix();
+        float[] CurrentModelviewMatrix { get; }
+        float LineWidth { set; }
+        IShaderProgram GetEngineShader(EnumShaderProgram program);
+        void RenderTexture(int textureid, double posX, double posY, double width, double height, float z = 50, Vintagestory.API.MathTools.Vec4f color = null);
+        void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vintagestory.API.MathTools.Vec4f color = null);
+        void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50, Vintagestory.API.MathTools.Vec4f color = null);
+        void RenderItemstackToGui(Vintagestory.API.Common.ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true);
+        void GLDeleteTexture(int textureId);
     }
 }

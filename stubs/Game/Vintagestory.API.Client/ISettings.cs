@@ -4,5 +4,6 @@ namespace Vintagestory.API.Client
     public interface ISettings
     {
         ISettingsClass<int> Int { get; }
+        ISettingsClass<float> Float { get; }
     }
 }

@@ -7,5 +7,6 @@ namespace Vintagestory.API.Client
     {
         T Get(string key, T defaultValue = default);
         void AddWatcher(string key, Action<T> handler);
+        T this[string key] { get; }
     }
 }

@@ -19,5 +19,7 @@ namespace Vintagestory.API.Client
         void Uniform(string uniformName, Vec3f value);
         void Uniform(string uniformName, Vec4f value);
         void UniformMatrix(string uniformName, float[] matrix);
+        void BindTexture2D(string samplerName, int textureId, int textureNumber);
+        void Dispose();
     }
 }

@@ -17,6 +17,10 @@ namespace Vintagestory.API.Client
         public float[] xyz = new float[0];
         public byte[] Rgba = new byte[0];
         public int GetVerticesCount() => VerticesCount;
+        public int XyzCount => VerticesCount * 3;
+        public int RgbaCount => VerticesCount * 4;
+        public EnumDrawMode Mode;
+        public void SetMode(EnumDrawMode mode) => Mode = mode;
         /// <summary>Rotation about an origin is accepted; the stand-in keeps the vertices where they are.</summary>
         public MeshData Rotate(Vec3f origin, float radX, float radY, float radZ) => this;
         public MeshData Translate(float x, float y, float z)

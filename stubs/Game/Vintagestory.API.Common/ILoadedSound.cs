@@ -10,5 +10,7 @@ namespace Vintagestory.API.Common
         void Stop();
         void SetVolume(float val);
         void FadeOut(float seconds, Action<ILoadedSound> onFadedOut);
+        bool IsDisposed { get; }
+        void FadeOutAndStop(float seconds);
     }
 }

@@ -15,6 +15,7 @@ namespace Vintagestory.API.Common
         public int VertexFlags;
         public float WindAffectednes;
         public bool ShouldDieInLiquid;
+        public bool Async;
         public SimpleParticleProperties() { }
         public SimpleParticleProperties(float minQuantity, float maxQuantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength = 1, float gravityEffect = 1, float minSize = 1, float maxSize = 1, EnumParticleModel model = EnumParticleModel.Cube)
         {

@@ -10,5 +10,8 @@ namespace Vintagestory.API.Common
         public Vec3f Position;
         public EnumSoundType SoundType;
         public float Range = 32, Volume = 1;
+        public bool RelativePosition;
+        public SoundParams() { }
+        public SoundParams(AssetLocation location) { Location = location; }
     }
 }

@@ -46,6 +46,7 @@ namespace Vintagestory.API.Config
         public const float DefaultPickingRange = 4.5f;
         public const int GeneralChatGroup = 0;
         public static int CurrentChatGroup = 0;
+        public static float GuiGearRotJitter;
         public const int HotBarInvClassName_Count = 10;
         public const string hotBarInvClassName = "hotbar";
         public const string backpackInvClassName = "backpack";
@@ -73,5 +74,6 @@ namespace Vintagestory.API.Config
         public static bool DebugOutOfRangeBlockAccess;
         public static float GUIScale = 1;
         public static string OS = "Linux";
+        public static int MainThreadId = System.Environment.CurrentManagedThreadId;
     }
 }

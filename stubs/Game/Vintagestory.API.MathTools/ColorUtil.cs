@@ -5,6 +5,11 @@ namespace Vintagestory.API.MathTools
 {
     public static class ColorUtil
     {
+        public static readonly double[] BlackArgbDouble = { 0, 0, 0, 1 };
+        public static byte ColorR(int color) => (byte)(color >> 16);
+        public static byte ColorG(int color) => (byte)(color >> 8);
+        public static byte ColorB(int color) => (byte)color;
+        public static byte ColorA(int color) => (byte)(color >> 24);
         public static readonly Vec4f WhiteArgbVec = new Vec4f(1, 1, 1, 1);
         public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (r << 16) | (g << 8) | b;
         public static int ReverseColorBytes(int color) => (int)((uint)color & 0xff00ff00) | ((color >> 16) & 0xff) | ((color & 0xff) << 16);

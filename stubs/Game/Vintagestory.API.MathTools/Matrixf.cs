@@ -6,6 +6,7 @@ namespace Vintagestory.API.MathTools
         public float[] Values = new float[16];
         public Matrixf Identity() { Values = new float[16]; Values[0] = Values[5] = Values[10] = Values[15] = 1; return this; }
         public Matrixf Mul(float[] matrix) => this;
+        public Matrixf Set(float[] values) { System.Array.Copy(values, Values, 16); return this; }
         public Matrixf Translate(float x, float y, float z) => this;
         public Matrixf Translate(double x, double y, double z) => this;
         public Matrixf RotateY(float rad) => this;

@@ -35,6 +35,7 @@ namespace Vintagestory.Client.NoObf
         public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public PlayerCamera MainCamera = new PlayerCamera();
+        public IMusicEngine MusicEngine;
         public ILoadedSound LoadSound(SoundParams sound) => new LoadedSound();
         public int PlaySoundAtInternal(AssetLocation location, double x, double y, double z, IPlayer dualCallByPlayer, bool randomizePitch, float range, float volume) => 0;
         public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null) { }

@@ -9,7 +9,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.Client.NoObf
 {
-    public class ClientPlatform : IRenderAPI, IShaderAPI, ITesselatorAPI, ITextureAtlasAPI, IAmbientManager, ISettings, ISettingsClass<int>, IInputAPI, IGuiAPI
+    public class ClientPlatform : IRenderAPI, IShaderAPI, ITesselatorAPI, ITextureAtlasAPI, IAmbientManager, ISettings, ISettingsClass<int>, ISettingsClass<float>, IInputAPI, IGuiAPI
     {
         public int MeshesRendered;
         public int FrameWidth => 1920;
@@ -69,15 +69,46 @@ namespace Vintagestory.Client.NoObf
         public ISettingsClass<int> Int => this;
         public int Get(string key, int defaultValue = 0) => ints.TryGetValue(key, out var v) ? v : defaultValue;
         public void AddWatcher(string key, Action<int> handler) { }
+        public int this[string key] => Get(key);
+        readonly Dictionary<string, float> floats = new Dictionary<string, float> { ["wireframethickness"] = 1 };
+        public ISettingsClass<float> Float => this;
+        float ISettingsClass<float>.Get(string key, float defaultValue) => floats.TryGetValue(key, out var v) ? v : defaultValue;
+        void ISettingsClass<float>.AddWatcher(string key, Action<float> handler) { }
+        float ISettingsClass<float>.this[string key] => floats.GetValueOrDefault(key);
 
         public float MousePitch { get; set; }
         public float MouseYaw { get; set; }
+        public int MouseX => FrameWidth / 2;
+        public int MouseY => FrameHeight / 2;
         public void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false) { if (!HotKeyHandlers.ContainsKey(hotkeyCode)) HotKeyHandlers[hotkeyCode] = null; }
         public void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler) => HotKeyHandlers[hotkeyCode] = handler;
 
         public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();
         public List<GuiDialog> LoadedGuis { get; } = new List<GuiDialog>();
         public void RegisterDialog(params GuiDialog[] dialogs) => LoadedGuis.AddRange(dialogs);
+        readonly Dictionary<string, Vec2i> dialogPositions = new Dictionary<string, Vec2i>();
+        public Vec2i GetDialogPosition(string key) => dialogPositions.GetValueOrDefault(key);
+        public void SetDialogPosition(string key, Vec2i pos) => dialogPositions[key] = pos;
+        int textures;
+        public int LoadCairoTexture(Cairo.ImageSurface surface, bool linearMag) => ++textures;
+        public void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture)
+        {
+            intoTexture ??= new LoadedTexture();
+            if (intoTexture.TextureId <= 0) intoTexture.TextureId = ++textures;
+            intoTexture.Width = surface.Width; intoTexture.Height = surface.Height;
+        }
+        public MeshRef QuadMeshRef { get; } = new MeshRef();
+        public void GlPushMatrix() { }
+        public void GlTranslate(float x, float y, float z) { }
+        public void GlPopMatrix() { }
+        public float[] CurrentModelviewMatrix { get; } = new Matrixf().Identity().Values;
+        public float LineWidth { set { } }
+        public IShaderProgram GetEngineShader(EnumShaderProgram program) => new ShaderProgram();
+        public void RenderTexture(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null) { }
+        public void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
+        public void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null) { }
+        public void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true) { }
+        public void GLDeleteTexture(int textureId) { }
         public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(dialogName);
     }
 }

@@ -1,8 +1,11 @@
 // Plain stand-in for the game's client settings statics.
 namespace Vintagestory.Client.NoObf
 {
-    public static class ClientSettings
+    public class ClientSettings
     {
         public static int MaxDynamicLights = 8;
+        public static float GUIScale => Vintagestory.API.Config.RuntimeEnv.GUIScale;
+        public static ClientSettings Inst { get; } = new ClientSettings();
+        public void AddWatcher<T>(string key, System.Action<T> handler) { }
     }
 }

@@ -11,6 +11,8 @@ namespace Vintagestory.Client.NoObf
         public void Stop() => IsPlaying = false;
         public void SetVolume(float val) { }
         public void FadeOut(float seconds, Action<ILoadedSound> onFadedOut) { IsPlaying = false; onFadedOut?.Invoke(this); }
-        public void Dispose() => IsPlaying = false;
+        public void Dispose() { IsPlaying = false; IsDisposed = true; }
+        public bool IsDisposed { get; private set; }
+        public void FadeOutAndStop(float seconds) => IsPlaying = false;
     }
 }

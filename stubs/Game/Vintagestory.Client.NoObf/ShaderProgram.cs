@@ -32,5 +32,7 @@ namespace Vintagestory.Client.NoObf
         public void Uniform(string uniformName, Vec3f value) { }
         public void Uniform(string uniformName, Vec4f value) { }
         public void UniformMatrix(string uniformName, float[] matrix) { }
+        public void BindTexture2D(string samplerName, int textureId, int textureNumber) { }
+        public void Dispose() => Disposed = true;
     }
 }

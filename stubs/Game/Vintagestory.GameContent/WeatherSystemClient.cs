@@ -5,6 +5,7 @@ namespace Vintagestory.GameContent
 {
     public class WeatherSystemClient : WeatherSystemBase
     {
+        public float CloudLevelRel = 1;
         public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Client;
     }
 }
