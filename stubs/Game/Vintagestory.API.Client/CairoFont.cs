@@ -8,6 +8,7 @@ namespace Vintagestory.API.Client
         public static CairoFont WhiteDetailText() => new CairoFont();
         public static CairoFont WhiteSmallishText() => new CairoFont();
         public static CairoFont TextInput() => new CairoFont();
+        public static CairoFont ButtonText() => new CairoFont();
         public double UnscaledFontsize = 14;
         public string Fontname = "sans-serif";
         public Cairo.FontWeight FontWeight;

@@ -8,6 +8,8 @@ namespace Vintagestory.API.Client
         float MousePitch { get; set; }
         float MouseYaw { get; set; }
         int MouseX { get; }
+        HotKey GetHotKeyByCode(string toggleKeyCombinationCode);
+        Vintagestory.API.Datastructures.OrderedDictionary<string, HotKey> HotKeys { get; }
         int MouseY { get; }
         void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
         void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);

@@ -80,7 +80,9 @@ namespace Vintagestory.Client.NoObf
         public float MouseYaw { get; set; }
         public int MouseX => FrameWidth / 2;
         public int MouseY => FrameHeight / 2;
-        public void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false) { if (!HotKeyHandlers.ContainsKey(hotkeyCode)) HotKeyHandlers[hotkeyCode] = null; }
+        public void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false) { if (!HotKeyHandlers.ContainsKey(hotkeyCode)) HotKeyHandlers[hotkeyCode] = null; HotKeys[hotkeyCode] = new HotKey { Code = hotkeyCode, Name = name, CurrentMapping = new KeyCombination { KeyCode = (int)key, Alt = altPressed, Ctrl = ctrlPressed, Shift = shiftPressed } }; }
+        public Vintagestory.API.Datastructures.OrderedDictionary<string, HotKey> HotKeys { get; } = new Vintagestory.API.Datastructures.OrderedDictionary<string, HotKey>();
+        public HotKey GetHotKeyByCode(string toggleKeyCombinationCode) => HotKeys.GetValueOrDefault(toggleKeyCombinationCode);
         public void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler) => HotKeyHandlers[hotkeyCode] = handler;
 
         public List<GuiDialog> OpenedGuis { get; } = new List<GuiDialog>();

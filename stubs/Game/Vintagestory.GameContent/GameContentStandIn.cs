@@ -30,6 +30,10 @@ namespace Vintagestory.GameContent
             api.Gui.RegisterDialog(dlg);
             api.Input.RegisterHotKey("characterdialog", "Character dialog", GlKeys.C);
             api.Input.SetHotKeyHandler("characterdialog", k => { dlg.Toggle(); return true; });
+            var escapeMenu = new Vintagestory.Client.NoObf.GuiDialogEscapeMenu(api);
+            api.Gui.RegisterDialog(escapeMenu);
+            api.Input.RegisterHotKey("escapemenudialog", "Escape menu", GlKeys.Escape);
+            api.Input.SetHotKeyHandler("escapemenudialog", k => { escapeMenu.Toggle(); return true; });
         }
     }
 }
