@@ -1,5 +1,5 @@
 // The host's lines for the client's hotkeys and dialogs, and the weather: `key <hotkeycode>`,
-// `gui`, `rain <0..1>` (see README).
+// `gui`, `click <button>`, `rain <0..1>` (see README).
 using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.GameContent;
@@ -13,6 +13,16 @@ namespace ModsHost
             if (!Capi.Platform.HotKeyHandlers.TryGetValue(code, out var handler)) { Out("No such hotkey: " + code); return; }
             handler?.Invoke(new KeyCombination());
             Out("Pressed " + code);
+        }
+
+        /// <summary>`click <button>`: presses a button (by its text or key) of the open dialogs, the last opened first.</summary>
+        void Click(string label)
+        {
+            var onClick = Enumerable.Reverse(Capi.Platform.OpenedGuis).SelectMany(d => d.Composers.Values.Prepend(d.SingleComposer))
+                .Select(c => c?.Buttons.GetValueOrDefault(label)).FirstOrDefault(b => b != null);
+            if (onClick == null) { Out("No button " + label); return; }
+            Out("Clicked " + label);
+            onClick();
         }
 
         void Gui()

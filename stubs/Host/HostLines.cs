@@ -54,6 +54,7 @@ namespace ModsHost
                 case "damage": Damage(I(a[0])); return true;
                 case "key": Key(a[0]); return true;
                 case "gui": if (a.Length > 0) GuiSlot(a); else Gui(); return true;
+                case "click": Click(string.Join(' ', a)); return true;
                 case "rain": Rain(F(a[0])); return true;
                 case "climate": SetClimate(a); return true;
                 case "wear": Wear(a[0], a.Length > 1 ? F(a[1]) : 1); return true;

@@ -20,6 +20,13 @@ namespace Vintagestory.API.Client
             ctx.SetFontSize(UnscaledFontsize * Vintagestory.API.Config.RuntimeEnv.GUIScale);
             return ctx.FontExtents;
         }
+        public Cairo.TextExtents GetTextExtents(string text)
+        {
+            using var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, 1, 1);
+            using var ctx = new Cairo.Context(surface);
+            ctx.SetFontSize(UnscaledFontsize * Vintagestory.API.Config.RuntimeEnv.GUIScale);
+            return ctx.TextExtents(text ?? "");
+        }
         public double[] StrokeColor; public double StrokeWidth;
         public CairoFont WithStroke(double[] color, double width) { StrokeColor = color; StrokeWidth = width; return this; }
         public void SetupContext(Cairo.Context ctx)
@@ -27,13 +34,6 @@ namespace Vintagestory.API.Client
             ctx.SelectFontFace(Fontname, Slant, FontWeight);
             ctx.SetFontSize(UnscaledFontsize * Vintagestory.API.Config.RuntimeEnv.GUIScale);
             ctx.SetSourceRGBA(Color[0], Color[1], Color[2], Color[3]);
-        }
-        public Cairo.TextExtents GetTextExtents(string text)
-        {
-            using var surface = new Cairo.ImageSurface(Cairo.Format.Argb32, 1, 1);
-            using var ctx = new Cairo.Context(surface);
-            SetupContext(ctx);
-            return ctx.TextExtents(text);
         }
         public CairoFont WithColor(double[] color) { Color = color; return this; }
         public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }

@@ -68,7 +68,7 @@ namespace Vintagestory.API.Client
         public GuiComposer AddButton(string text, ActionConsumable onClick, ElementBounds bounds, CairoFont buttonFont, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null) => AddSmallButton(text, onClick, bounds, style, key);
         public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style, string key = null)
         {
-            Texts.Add(() => "[button] " + text); Buttons[key ?? text] = onClick; return this;
+            Texts.Add(() => "[button] " + text); Buttons[key ?? text] = onClick; Buttons.TryAdd(text, onClick); return this;
         }
         public void FocusElement(int tabIndex) { }
         public GuiElementScrollbar GetScrollbar(string key) => GetElement(key) as GuiElementScrollbar;

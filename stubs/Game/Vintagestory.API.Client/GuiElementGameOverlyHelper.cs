@@ -1,8 +1,8 @@
-// Plain stand-in for the game's HUD overlay background helper called in static form.
+// Plain stand-in for the game's HUD overlay helper: static form of the composer's own call.
 namespace Vintagestory.API.Client
 {
     public static class GuiElementGameOverlyHelper
     {
-        public static GuiComposer AddGameOverlay(GuiComposer composer, ElementBounds bounds, double[] backgroundColor = null) => composer.AddGameOverlay(bounds, backgroundColor);
+        public static GuiComposer AddGameOverlay(this GuiComposer composer, ElementBounds bounds, double[] backgroundColor = null) => composer.AddGameOverlay(bounds, backgroundColor);
     }
 }
