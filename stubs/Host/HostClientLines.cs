@@ -1,5 +1,6 @@
 // The host's lines for the client's hotkeys and dialogs, and the weather: `key <hotkeycode>`,
 // `gui`, `click <button>`, `rain <0..1>` (see README).
+using System.Collections.Generic;
 using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.GameContent;
