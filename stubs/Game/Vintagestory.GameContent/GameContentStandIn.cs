@@ -32,7 +32,7 @@ namespace Vintagestory.GameContent
             api.Input.SetHotKeyHandler("characterdialog", k => { dlg.Toggle(); return true; });
             var escapeMenu = new Vintagestory.Client.NoObf.GuiDialogEscapeMenu(api);
             api.Gui.RegisterDialog(escapeMenu);
-            api.Input.RegisterHotKey("escapemenudialog", "Escape menu", GlKeys.Escape);
+            api.Input.RegisterHotKey("escapemenudialog", "Escape menu", GlKeys.Unknown);
             api.Input.SetHotKeyHandler("escapemenudialog", k => { escapeMenu.Toggle(); return true; });
         }
     }
