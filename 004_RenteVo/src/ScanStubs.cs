@@ -22,7 +22,6 @@ public class CachingCollisionTester { public void GenerateCollisionBoxList(){} p
 public class ChunkIlluminator { public void IsDirectlyIlluminated(){} }
 public class ChunkPos {  }
 public class ClientSystemRelight {  }
-public class CloudMelter {  }
 public class ClutchBlockRenderer {  }
 public class EntityBehaviorInterpolatePosition {  }
 public class EntityBehaviorPassivePhysics { public void MotionAndCollision(){} }
@@ -37,8 +36,6 @@ public class FruitTreeRootBH {  }
 public class FuzzyEntityPos {  }
 public class GameMain { public void RayTraceForSelection(){} }
 public class GuiDialogBlockEntityFirepit {  }
-public class GuiElementStatbar {  }
-public class HudBoatBlockGrace {  }
 public class HullStructureAnalyzer { public class Result{} }
 public interface IMechanicalPowerRenderable {  }
 public interface IRemotePhysics {  }
@@ -49,7 +46,6 @@ public class MechanicalPowerMod { public void AddDeviceForRender(){} }
 public class MeshDataPool { public void SetFullyVisible(){} }
 public class ModelDataPoolLocation {  }
 public class MultiCollisionTester {  }
-public class MultiblockFootprintRenderer {  }
 public class PModuleGravity {  }
 public class Packet_BulkEntityPosition {  }
 public class Packet_Client {  }

@@ -29,6 +29,14 @@ namespace Vintagestory.API.Client
             ctx.SetFontSize(UnscaledFontsize * Vintagestory.API.Config.RuntimeEnv.GUIScale);
             return ctx.TextExtents(text ?? "");
         }
+        public double[] StrokeColor; public double StrokeWidth;
+        public CairoFont WithStroke(double[] color, double width) { StrokeColor = color; StrokeWidth = width; return this; }
+        public void SetupContext(Cairo.Context ctx)
+        {
+            ctx.SelectFontFace(Fontname, Slant, FontWeight);
+            ctx.SetFontSize(UnscaledFontsize * Vintagestory.API.Config.RuntimeEnv.GUIScale);
+            ctx.SetSourceRGBA(Color[0], Color[1], Color[2], Color[3]);
+        }
         public CairoFont WithColor(double[] color) { Color = color; return this; }
         public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
         public CairoFont WithWeight(Cairo.FontWeight weight) { FontWeight = weight; return this; }
