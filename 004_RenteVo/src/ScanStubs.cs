@@ -25,7 +25,6 @@ public class ClientSystemRelight {  }
 public class CloudMelter {  }
 public class ClutchBlockRenderer {  }
 public class EntityBehaviorHarvestable { public void GenerateDrops(){} }
-public class EntityBehaviorInterpolatePosition {  }
 public class EntityBehaviorPassivePhysics { public void MotionAndCollision(){} }
 public class EntityBehaviorPlayerPhysics {  }
 public class EntityItemRenderer {  }
@@ -40,9 +39,7 @@ public class GameMain { public void RayTraceForSelection(){} }
 public class GuiDialogBlockEntityFirepit {  }
 public class GuiElementStatbar {  }
 public class HudBoatBlockGrace {  }
-public class HullStructureAnalyzer { public class Result{} }
 public interface IMechanicalPowerRenderable {  }
-public interface IRemotePhysics {  }
 public interface IWorldIntersectionSupplier {  }
 public class InventorySmelting { public void DidModifyItemSlot(){} }
 public class MechBlockRenderer {  }
@@ -60,29 +57,17 @@ public class ParticleBase {  }
 public class ParticleGeneric {  }
 public class ParticlePoolQuads {  }
 public class PulverizerRenderer {  }
-public class Ray {  }
-public class SanctifiedShipLifecycle {  }
 public class ServerPlayer { public void GetSpawnPosition(){} public void SetSpawnPosition(){} }
 public class ServerSystemRelight {  }
 public class ServerUdpNetwork {  }
-public class ShipyardReadinessEvaluator { public class CornerChargeStatus{} public class ReadinessReport{} }
 public class StackCubeParticles {  }
 public class SubDimensionIdAllocator {  }
 public class SystemSelectedBlockOutline {  }
-public class TraceUnifier { public class ITraceAdapter{} }
 public class TransmissionBlockRenderer {  }
 public class UpdateLightingTask {  }
-public class WaterColumnChecker { public class ColumnScanDetail{} }
 public class WireframeCube {  }
 namespace RenteVo.Altar { class ScanDummy{} }
 namespace RenteVo.Gui.TextCarousel { class ScanDummy{} }
-namespace RenteVo.Shipwright.Logging { class ScanDummy{} }
-namespace RenteVo.Shipwright.Entities { class ScanDummy{} }
-namespace RenteVo.Shipwright.Shipyard { class ScanDummy{} }
-namespace RenteVo.Shipwright.Idol { class ScanDummy{} }
-namespace RenteVo.Common { class ScanDummy{} }
-namespace RenteVo.Core { class ScanDummy{} }
 namespace Vintagestory.Common.Database { class ScanDummy{} }
 namespace Vintagestory.Server.Systems { class ScanDummy{} }
-namespace RenteVo.Shipwright { class ShipMapHealSystem : Vintagestory.API.Common.ModSystem {} }
 namespace Vintagestory.Common.Database { class SQLiteDbConnectionv2{ public void GetChunk(){} public void SetChunks(){} } class SQLiteDbConnectionv1{public void GetChunk(){} public void SetChunks(){} } }

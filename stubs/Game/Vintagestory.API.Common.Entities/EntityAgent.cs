@@ -38,6 +38,7 @@ namespace Vintagestory.API.Common
     {
         public EntityControls Controls = new EntityControls();
         public IMountableSeat MountedOn;
+        public AnimationMetaData curMountedAnim;
         public virtual bool TryMount(IMountableSeat onmount) { MountedOn = onmount; onmount.DidMount(this); return true; }
         public virtual bool TryUnmount() { var seat = MountedOn; MountedOn = null; seat?.DidUnmount(this); return seat != null; }
         public EntityControls ServerControls => Controls;

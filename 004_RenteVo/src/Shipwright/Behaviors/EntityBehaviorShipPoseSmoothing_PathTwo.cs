@@ -155,7 +155,7 @@ namespace RenteVo.Shipwright.Behaviors
             entity.Pos.Yaw = yawRes;
             _totalPosWrites++;
 
-            if (ShipwrightPoseConfig.Mode == ShipwrightPoseConfig.SmoothingMode.Interpolated
+            if (ShipwrightPoseConfig.Mode == ShipwrightPoseConfig.PoseMode.Lerped
                 && entity is EntityChunkyShip csship
                 && csship.Dimension?.CurrentPos != null)
             {

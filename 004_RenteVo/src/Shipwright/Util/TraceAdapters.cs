@@ -1,3 +1,4 @@
+using RenteVo.Util;
 using Vintagestory.API.Server;
 
 namespace RenteVo.Shipwright.Util;

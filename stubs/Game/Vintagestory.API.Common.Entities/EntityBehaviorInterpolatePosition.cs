@@ -9,12 +9,15 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Server;
 using Vintagestory.API.Datastructures;
 
-namespace Vintagestory.GameContent
+namespace Vintagestory.API.Common.Entities
 {
     public class EntityBehaviorInterpolatePosition : EntityBehavior
     {
         public float currentYaw, targetYaw;
     public int queueCount;
+    public float dtAccum, targetSpeed;
+    public int wait;
+    public (double x, double y, double z) pL, pN;
     public EntityBehaviorInterpolatePosition(Entity entity) : base(entity) { }
         public override string PropertyName() => "interpolateposition";
     }
