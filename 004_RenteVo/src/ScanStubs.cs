@@ -39,7 +39,6 @@ public class GameMain { public void RayTraceForSelection(){} }
 public class GuiDialogBlockEntityFirepit {  }
 public class GuiElementStatbar {  }
 public class HudBoatBlockGrace {  }
-public interface IMechanicalPowerRenderable {  }
 public interface IWorldIntersectionSupplier {  }
 public class InventorySmelting { public void DidModifyItemSlot(){} }
 public class MechBlockRenderer {  }

@@ -122,7 +122,7 @@ namespace RenteVo.Shipwright
 
             // 6) Lift source blocks + block entities into the sub-dim.
             SchematicLiftResult liftResult = SchematicLifter.Lift(
-                sapi.World, absMin, absMax, fresh, preserveBlocks: true);
+                sapi.World, absMin, absMax, fresh, clearSource: true);
             Cuboidi localAABB = liftResult.LocalBoundingBox;
 
             // 7) Spawn the ship + record launch baseline.

@@ -407,7 +407,7 @@ namespace RenteVo.Shipwright
         {
             RenteVoModSystem.RitualNet?.SendSanctificationHud(player, new SanctificationHudPacket
             {
-                Phase = (byte)SanctificationHudPhase.None,
+                Phase = (byte)SanctificationHudPhase.Hidden,
                 WindowElapsedSeconds = 0,
                 WindowBudgetSeconds = 0,
                 JumpsCompleted = 0,

@@ -17,8 +17,10 @@ namespace Vintagestory.API.Common.Entities
     public int queueCount;
     public float dtAccum, targetSpeed;
     public int wait;
-    public (double x, double y, double z) pL, pN;
+    public PositionSnapshot pL = new PositionSnapshot(), pN = new PositionSnapshot();
+    public Queue<PositionSnapshot> positionQueue = new Queue<PositionSnapshot>();
     public EntityBehaviorInterpolatePosition(Entity entity) : base(entity) { }
+    public void OnRenderFrame(float dt, EnumRenderStage stage) { }
         public override string PropertyName() => "interpolateposition";
     }
 }

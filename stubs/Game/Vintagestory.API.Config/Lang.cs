@@ -73,5 +73,6 @@ namespace Vintagestory.API.Config
         public static bool DebugOutOfRangeBlockAccess;
         public static float GUIScale = 1;
         public static string OS = "Linux";
+        public static int MainThreadId = System.Environment.CurrentManagedThreadId;
     }
 }

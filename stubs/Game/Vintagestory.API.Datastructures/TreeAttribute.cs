@@ -30,7 +30,7 @@ namespace Vintagestory.API.Datastructures
     public class StringAttribute : ScalarAttribute<string> { public StringAttribute() { } public StringAttribute(string v) : base(v) { } }
     public class ByteArrayAttribute : ScalarAttribute<byte[]> { public ByteArrayAttribute() { } public ByteArrayAttribute(byte[] v) : base(v) { } }
     public class StringArrayAttribute : ScalarAttribute<string[]> { public StringArrayAttribute() { } public StringArrayAttribute(string[] v) : base(v) { } }
-    public class IntArrayAttribute : ScalarAttribute<int[]> { public IntArrayAttribute() { } public IntArrayAttribute(int[] v) : base(v) { } public uint[] AsUint => value == null ? null : System.Array.ConvertAll(value, v => (uint)v); }
+    public class IntArrayAttribute : ScalarAttribute<int[]> { public IntArrayAttribute() { } public IntArrayAttribute(int[] v) : base(v) { } public IntArrayAttribute(uint[] v) : base(System.Array.ConvertAll(v, x => (int)x)) { } public uint[] AsUint => value == null ? null : System.Array.ConvertAll(value, v => (uint)v); }
     public class FloatArrayAttribute : ScalarAttribute<float[]> { public FloatArrayAttribute() { } public FloatArrayAttribute(float[] v) : base(v) { } }
     public class DoubleArrayAttribute : ScalarAttribute<double[]> { public DoubleArrayAttribute() { } public DoubleArrayAttribute(double[] v) : base(v) { } }
     public class ItemstackAttribute : ScalarAttribute<ItemStack>
@@ -132,6 +132,63 @@ namespace Vintagestory.API.Datastructures
         public void MarkPathDirty(string path) => OnModified?.Invoke(path);
         public void MarkAllDirty() => OnModified?.Invoke("");
         public override string ToString() => "{" + string.Join(", ", attributes.Select(kv => kv.Key + ": " + kv.Value)) + "}";
+        /// <summary>The tree as bytes: each key with a type letter and its value (trees nested; item stacks are not kept).</summary>
+        public byte[] ToBytes()
+        {
+            var ms = new System.IO.MemoryStream();
+            using (var w = new System.IO.BinaryWriter(ms)) Write(w);
+            return ms.ToArray();
+        }
+        void Write(System.IO.BinaryWriter w)
+        {
+            w.Write(attributes.Count);
+            foreach (var kv in attributes)
+            {
+                w.Write(kv.Key);
+                switch (kv.Value?.GetValue())
+                {
+                    case TreeAttribute t: w.Write('t'); t.Write(w); break;
+                    case int v: w.Write('i'); w.Write(v); break;
+                    case long v: w.Write('l'); w.Write(v); break;
+                    case float v: w.Write('f'); w.Write(v); break;
+                    case double v: w.Write('d'); w.Write(v); break;
+                    case bool v: w.Write('b'); w.Write(v); break;
+                    case string v: w.Write('s'); w.Write(v); break;
+                    case byte[] v: w.Write('B'); w.Write(v.Length); w.Write(v); break;
+                    case string[] v: w.Write('S'); w.Write(v.Length); foreach (var x in v) w.Write(x ?? ""); break;
+                    case int[] v: w.Write('I'); w.Write(v.Length); foreach (var x in v) w.Write(x); break;
+                    case float[] v: w.Write('F'); w.Write(v.Length); foreach (var x in v) w.Write(x); break;
+                    case double[] v: w.Write('D'); w.Write(v.Length); foreach (var x in v) w.Write(x); break;
+                    default: w.Write('n'); break;
+                }
+            }
+        }
+        public static TreeAttribute CreateFromBytes(byte[] data)
+        {
+            using var r = new System.IO.BinaryReader(new System.IO.MemoryStream(data));
+            return Read(r);
+        }
+        static TreeAttribute Read(System.IO.BinaryReader r)
+        {
+            var t = new TreeAttribute();
+            for (int n = r.ReadInt32(); n > 0; n--)
+            {
+                string key = r.ReadString();
+                IAttribute a = r.ReadChar() switch
+                {
+                    't' => Read(r), 'i' => new IntAttribute(r.ReadInt32()), 'l' => new LongAttribute(r.ReadInt64()),
+                    'f' => new FloatAttribute(r.ReadSingle()), 'd' => new DoubleAttribute(r.ReadDouble()), 'b' => new BoolAttribute(r.ReadBoolean()),
+                    's' => new StringAttribute(r.ReadString()), 'B' => new ByteArrayAttribute(r.ReadBytes(r.ReadInt32())),
+                    'S' => new StringArrayAttribute(Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadString()).ToArray()),
+                    'I' => new IntArrayAttribute(Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadInt32()).ToArray()),
+                    'F' => new FloatArrayAttribute(Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadSingle()).ToArray()),
+                    'D' => new DoubleArrayAttribute(Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadDouble()).ToArray()),
+                    _ => null
+                };
+                if (a != null) t.attributes[key] = a;
+            }
+            return t;
+        }
     }
 
     /// <summary>The entity's synced tree; the stand-in copies it from server to client each tick.</summary>

@@ -109,8 +109,9 @@ namespace Vintagestory.Common
         public int GetLightLevel(BlockPos pos, EnumLightLevelType type) => type == EnumLightLevelType.OnlyBlockLight ? 0 : (GetRainMapHeightAt(pos) > pos.Y ? 4 : 22);
         public Block GetBlockOrNull(int x, int y, int z, int layer = 0) => U.Blocks.TryGetValue(new BlockPos(x, y % 32768, z, y / 32768), out var id) ? world.GetBlock(id) : null;
         public IMiniDimension CreateMiniDimension(Vec3d pos) => new BlockAccessorMovable(this, pos);
-        public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => null;
-        public IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ) => null;
+        public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => new WorldChunk { BlockEntities = BlockEntities };
+        public IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ) => new WorldChunk { BlockEntities = BlockEntities };
+        public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => new WorldChunk { BlockEntities = BlockEntities };
         public void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false)
         {
             for (int x = minPos.X; x <= maxPos.X; x++)

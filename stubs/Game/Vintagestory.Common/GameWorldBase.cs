@@ -119,6 +119,7 @@ namespace Vintagestory.Common
         public void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null) { }
         public void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null) { }
         public void HighlightBlocks(IPlayer player, int highlightSlotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1) { }
+        public void HighlightBlocks(IPlayer player, int highlightSlotId, List<BlockPos> blocks, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary) { }
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0) => Events.RegisterGameTickListener(onGameTick, millisecondInterval, initialDelayOffsetMs);
         public long RegisterCallback(Action<float> onDelayedCallbackTick, int millisecondDelay) => Events.RegisterCallback(onDelayedCallbackTick, millisecondDelay);
         public void UnregisterGameTickListener(long listenerId) => Events.UnregisterGameTickListener(listenerId);

@@ -70,6 +70,7 @@ namespace Vintagestory.Server
         public IServerPlayer[] Players_ => Players.Cast<IServerPlayer>().ToArray();
         IServerPlayer[] IServerAPI.Players => Players_;
         public void LogNotification(string message, params object[] args) => Logger.Notification(message, args);
+        public ServerChunk GetLoadedChunk(long index) => null;
         public IMiniDimension GetMiniDimension(int subDimensionId) => MiniDimensions.TryGetValue(subDimensionId, out var d) ? d : null;
         public void SetMiniDimension(IMiniDimension dim, int subDimensionId) { dim.SetSubDimensionId(subDimensionId); MiniDimensions[subDimensionId] = dim; }
         public int LoadMiniDimension(IMiniDimension dim) { int id = MiniDimensions.Count + 1; while (MiniDimensions.ContainsKey(id)) id++; SetMiniDimension(dim, id); return id; }

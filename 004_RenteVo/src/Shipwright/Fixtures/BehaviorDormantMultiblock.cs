@@ -115,7 +115,7 @@ namespace RenteVo.Shipwright.Fixtures
                 }
                 // Runs for creative and survival alike, so a creative break still removes every
                 // cell of the assembly, just without any drop or cloth return.
-                DormantAssemblyData.TearDownAssembly(world, anchor);
+                DormantAssemblyData.TearDownAssembly(world, anchor, null);
             }
 
             // Own the break on both sides.
@@ -335,7 +335,7 @@ namespace RenteVo.Shipwright.Fixtures
             // Any held stack that is not shears goes to TryAddCloth first, including a null empty
             // hand; only a result other than Added or AlreadyAtMax falls through to the toggle.
             SailClothResult addResult = sail.TryAddCloth(heldStack);
-            if (addResult == SailClothResult.Added)
+            if (addResult == SailClothResult.Grew)
             {
                 // Only reached when TryAddCloth reports Added, which needs a held stack, so
                 // activeSlot is set here; exactly one item is consumed per accepted click.

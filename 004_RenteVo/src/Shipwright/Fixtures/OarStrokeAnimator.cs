@@ -26,7 +26,7 @@ public static class OarStrokeAnimator
     /// </summary>
     public static Vec3d Pivot(int placementRotation)
     {
-        var (argRotX, argRotZ) = Idol.DormantAssemblyData.RotatePlacementOffset(1, 0, placementRotation);
+        var (argRotX, argRotZ) = RenteVo.Idol.DormantAssemblyData.RotatePlacementOffset(1, 0, placementRotation);
         return new Vec3d(argRotX, 0.5, argRotZ);
     }
 

@@ -260,9 +260,9 @@ namespace RenteVo.Shipwright.Util
                 string blockTypeTag = renderer.GetType().Name;
                 long shipEntityId = ship != null ? ship.EntityId : -1L;
                 long frameId = ClientRenderFrameCounter.Counter;
-                RendererFrameAnchorTrace.EmitFrameAnchor(blockTypeTag, offsetHash, offsetPos: offsetPos, worldPos: worldPos,
-                    wasRewritten: wasRewritten, playerDistanceXZ: playerDistanceXZ,
-                    shipEntityId: shipEntityId, frameId: frameId, pathTaken: pathTaken,
+                RendererFrameAnchorTrace.EmitFrameAnchor(blockTypeTag, offsetHash, beOffsetPos: offsetPos, beWorldPos: worldPos,
+                    wasRewritten: wasRewritten, cameraDistance: playerDistanceXZ,
+                    shipId: shipEntityId, renderFrameId: frameId, pathTaken: pathTaken,
                     shipPosY: shipPosY, smoothingOffsetY: smoothingOffsetY, preFloorWorldY: preFloorWorldY, chunkAnchorY: chunkAnchorY,
                     shipPosX: shipPosX, shipPosZ: shipPosZ, smoothingOffsetX: smoothingOffsetX, smoothingOffsetZ: smoothingOffsetZ,
                     preFloorWorldX: preFloorWorldX, preFloorWorldZ: preFloorWorldZ,
