@@ -21,6 +21,7 @@ namespace Vintagestory.GameContent
             api.RegisterBlockClass("BlockMeal", typeof(BlockMeal));
             api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
             api.RegisterEntityBehaviorClass("bodytemperature", typeof(EntityBehaviorBodyTemperature));
+            api.RegisterEntityBehaviorClass("seatable", typeof(EntityBehaviorSeatable));
             api.RegisterCollectibleBehaviorClass("Wearable", typeof(CollectibleBehaviorWearable));
         }
 
