@@ -25,8 +25,6 @@ public class ClientSystemRelight {  }
 public class CloudMelter {  }
 public class ClutchBlockRenderer {  }
 public class EntityBehaviorHarvestable { public void GenerateDrops(){} }
-public class EntityBehaviorPassivePhysics { public void MotionAndCollision(){} }
-public class EntityBehaviorPlayerPhysics {  }
 public class EntityItemRenderer {  }
 public class EntityPlayerShapeRenderer {  }
 public class FastSetOfLongs {  }
@@ -48,7 +46,6 @@ public class ModelDataPoolLocation {  }
 public class MouseWheelEventArgs {  }
 public class MultiCollisionTester {  }
 public class MultiblockFootprintRenderer {  }
-public class PModuleGravity {  }
 public class Packet_BulkEntityPosition {  }
 public class Packet_Client {  }
 public class Packet_ClientBlockPlaceOrBreak {  }
