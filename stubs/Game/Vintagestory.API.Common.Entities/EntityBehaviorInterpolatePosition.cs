@@ -15,12 +15,14 @@ namespace Vintagestory.API.Common.Entities
     {
         public float currentYaw, targetYaw;
     public int queueCount;
-    public float dtAccum, targetSpeed;
-    public int wait;
-    public PositionSnapshot pL = new PositionSnapshot(), pN = new PositionSnapshot();
-    public Queue<PositionSnapshot> positionQueue = new Queue<PositionSnapshot>();
+        public float targetSpeed;
+        public PositionSnapshot pN = new PositionSnapshot();
+        public float dtAccum;
+        public int wait;
+        public PositionSnapshot pL = new PositionSnapshot();
+        public readonly Queue<PositionSnapshot> positionQueue = new Queue<PositionSnapshot>();
+        public virtual void OnRenderFrame(float dt, EnumRenderStage stage) { }
     public EntityBehaviorInterpolatePosition(Entity entity) : base(entity) { }
-    public void OnRenderFrame(float dt, EnumRenderStage stage) { }
         public override string PropertyName() => "interpolateposition";
     }
 }

@@ -1,4 +1,4 @@
-// Plain stand-in for the game's entity interpolation: one received position, queued for the client to move through.
+// Plain stand-in for the game's client-side entity position interpolation: one received position.
 namespace Vintagestory.API.Common.Entities
 {
     public class PositionSnapshot
