@@ -23,9 +23,6 @@ public class ChunkIlluminator { public void IsDirectlyIlluminated(){} }
 public class ChunkPos {  }
 public class ClientSystemRelight {  }
 public class ClutchBlockRenderer {  }
-public class EntityBehaviorInterpolatePosition {  }
-public class EntityBehaviorPassivePhysics { public void MotionAndCollision(){} }
-public class EntityBehaviorPlayerPhysics {  }
 public class EntityItemRenderer {  }
 public class EntityPlayerShapeRenderer {  }
 public class FastSetOfLongs {  }
@@ -36,9 +33,6 @@ public class FruitTreeRootBH {  }
 public class FuzzyEntityPos {  }
 public class GameMain { public void RayTraceForSelection(){} }
 public class GuiDialogBlockEntityFirepit {  }
-public class HullStructureAnalyzer { public class Result{} }
-public interface IMechanicalPowerRenderable {  }
-public interface IRemotePhysics {  }
 public interface IWorldIntersectionSupplier {  }
 public class InventorySmelting { public void DidModifyItemSlot(){} }
 public class MechBlockRenderer {  }
@@ -46,7 +40,6 @@ public class MechanicalPowerMod { public void AddDeviceForRender(){} }
 public class MeshDataPool { public void SetFullyVisible(){} }
 public class ModelDataPoolLocation {  }
 public class MultiCollisionTester {  }
-public class PModuleGravity {  }
 public class Packet_BulkEntityPosition {  }
 public class Packet_Client {  }
 public class Packet_ClientBlockPlaceOrBreak {  }
@@ -54,27 +47,15 @@ public class ParticleBase {  }
 public class ParticleGeneric {  }
 public class ParticlePoolQuads {  }
 public class PulverizerRenderer {  }
-public class Ray {  }
-public class SanctifiedShipLifecycle {  }
 public class ServerPlayer { public void GetSpawnPosition(){} public void SetSpawnPosition(){} }
 public class ServerSystemRelight {  }
 public class ServerUdpNetwork {  }
-public class ShipyardReadinessEvaluator { public class CornerChargeStatus{} public class ReadinessReport{} }
 public class StackCubeParticles {  }
 public class SubDimensionIdAllocator {  }
 public class SystemSelectedBlockOutline {  }
-public class TraceUnifier { public class ITraceAdapter{} }
 public class TransmissionBlockRenderer {  }
 public class UpdateLightingTask {  }
-public class WaterColumnChecker { public class ColumnScanDetail{} }
 public class WireframeCube {  }
-namespace RenteVo.Shipwright.Logging { class ScanDummy{} }
-namespace RenteVo.Shipwright.Entities { class ScanDummy{} }
-namespace RenteVo.Shipwright.Shipyard { class ScanDummy{} }
-namespace RenteVo.Shipwright.Idol { class ScanDummy{} }
-namespace RenteVo.Common { class ScanDummy{} }
-namespace RenteVo.Core { class ScanDummy{} }
 namespace Vintagestory.Common.Database { class ScanDummy{} }
 namespace Vintagestory.Server.Systems { class ScanDummy{} }
-namespace RenteVo.Shipwright { class ShipMapHealSystem : Vintagestory.API.Common.ModSystem {} }
 namespace Vintagestory.Common.Database { class SQLiteDbConnectionv2{ public void GetChunk(){} public void SetChunks(){} } class SQLiteDbConnectionv1{public void GetChunk(){} public void SetChunks(){} } }
