@@ -4,12 +4,10 @@ public class AnimatableRenderer { public void Dispose(){} }
 public class BEBehaviorBurning {  }
 public class BEBehaviorMPWaterWheel {  }
 public class BEBehaviorTrapDoor {  }
-public class BEBehaviorWindmillRotor {  }
 public class BEHelveHammer {  }
 public class BlockBehaviorDoor { public void GetParticleCollisionBoxes(){} public void GetSelectionBoxes(){} public void GetCollisionBoxes(){} }
 public class BlockBehaviorTrapDoor { public void GetParticleCollisionBoxes(){} public void GetSelectionBoxes(){} public void GetCollisionBoxes(){} }
 public class BlockCubeParticles {  }
-public class BlockEntityBeehive {  }
 public class BlockEntityBerryBush {  }
 public class BlockEntityCharcoalPit {  }
 public class BlockEntityCoalPile {  }
@@ -20,7 +18,6 @@ public class BlockGroundAndSideAttachable { public void TryAttachTo(){} }
 public class BlockSign { public void TryPlaceBlock(){} }
 public class CachingCollisionTester { public void GenerateCollisionBoxList(){} public void NewTick(){} }
 public class ChunkIlluminator { public void IsDirectlyIlluminated(){} }
-public class ChunkPos {  }
 public class ClientSystemRelight {  }
 public class CloudMelter {  }
 public class ClutchBlockRenderer {  }
@@ -67,7 +64,6 @@ public class ServerSystemRelight {  }
 public class ServerUdpNetwork {  }
 public class ShipyardReadinessEvaluator { public class CornerChargeStatus{} public class ReadinessReport{} }
 public class StackCubeParticles {  }
-public class SubDimensionIdAllocator {  }
 public class SystemSelectedBlockOutline {  }
 public class TraceUnifier { public class ITraceAdapter{} }
 public class TransmissionBlockRenderer {  }

@@ -17,6 +17,7 @@ namespace Vintagestory.API.Common
         public Vec3d HitPosition = new Vec3d(0.5, 0.5, 0.5);
         public int SelectionBoxIndex;
         public bool DidOffset;
+        public string SelectionBoxId;
         public Block Block;
         public BlockSelection() { }
         public BlockSelection(BlockPos pos, BlockFacing face, Block block) { Position = pos; Face = face; Block = block; }

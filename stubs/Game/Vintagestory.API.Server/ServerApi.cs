@@ -84,6 +84,9 @@ namespace Vintagestory.API.Server
         int Seed { get; }
         int RegionSize { get; }
         IMapRegion GetMapRegion(int regionX, int regionZ);
+        int ChunkSize => 32;
+        void LoadChunkColumnPriority(int chunkX1, int chunkZ1, int chunkX2, int chunkZ2, ChunkLoadOptions options = null) { }
+        void LoadChunkColumnForDimension(int chunkX, int chunkZ, int dim) { }
     }
 
     public interface IServerAPI

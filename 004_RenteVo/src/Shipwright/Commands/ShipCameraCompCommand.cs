@@ -85,7 +85,7 @@ namespace RenteVo.Shipwright.Commands
             var sb = new StringBuilder();
             sb.AppendLine("/ra ship camera-comp (M5.19 -- on-deck rider vibration fix, v2/Option C):");
             sb.AppendLine($"  Enabled:        {ShipCameraCompensationHelper.Enabled}");
-            sb.AppendLine($"  LagMs:          {ShipCameraCompensationHelper.LagMs} ms " +
+            sb.AppendLine($"  LagMs:          {Behaviors.EntityBehaviorShipVisualSmoothing.SmoothingLagMs} ms " +
                           $"(backward-time lerp lag; matches ship's smoothing layer)");
             sb.AppendLine($"  MaxShiftBlocks: {ShipCameraCompensationHelper.MaxShiftBlocks:F3} " +
                           $"(safety clamp; shifts beyond this are dropped)");

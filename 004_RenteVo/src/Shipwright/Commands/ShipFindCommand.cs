@@ -115,7 +115,7 @@ public static class ShipFindCommand
         double safeY = seaLevel + VerticalOffsetAboveSeaLevel;
         // The teleport is requested before the report is built, and no success callback is passed.
         // The report is therefore written before the move is confirmed.
-        player.Entity.TeleportToDouble(rec.X, safeY, rec.Z, onSuccess: null);
+        player.Entity.TeleportToDouble(rec.X, safeY, rec.Z, onTeleported: null);
 
         // Compute spawn-relative offset (matches /tp + F3 convention).
         var spawn = sapi.World.DefaultSpawnPosition.XYZ;

@@ -394,7 +394,7 @@ public static class ShipLaunchCommand
             sourceMin,
             sourceMax,
             miniDim,
-            includeBlockEntities: true);
+            clearSource: true);
 
         EntityChunkyShip ship = MiniDimensionFactory.SpawnShipForDimension(sapi, miniDim);
         ship.RecordLaunch();

@@ -70,7 +70,7 @@ namespace RenteVo.Shipwright.Commands
             long ship = shipIdHint;
             // Both 0 and long.MinValue are treated as "no ship given" and fall back to the trace's
             // own target, so a marker is always attributed to a ship.
-            if (ship == 0 || ship == long.MinValue) ship = ShipEventLog.ActiveTarget.shipId;
+            if (ship == 0 || ship == long.MinValue) ship = ShipEventLog.ActiveTarget.Item2;
             ShipEventLog.EmitLurchMarker(ship, seq, note);
 
             // The render frame is read only for the chat echo; it is not passed into the emitted
@@ -98,7 +98,7 @@ namespace RenteVo.Shipwright.Commands
 
             // The hint is always the active target here, so the handler never marks a ship other
             // than the one being traced.
-            string msg = MarkLurch(ShipEventLog.ActiveTarget.shipId, note);
+            string msg = MarkLurch(ShipEventLog.ActiveTarget.Item2, note);
             CommandLogHelper.DumpToServerLog(sapi, "ship/lurch", msg);
             return TestOutput.Success(msg);
         }

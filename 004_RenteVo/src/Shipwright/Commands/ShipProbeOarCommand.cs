@@ -167,7 +167,7 @@ public static class ShipProbeOarCommand
                         // Converts the hull-local position into the ship's sub-dimension space;
                         // the dimension is set afterwards.
                         ship.Dimension.AdjustPosForSubDimension(miniDimPos);
-                        miniDimPos.SetDimension(Vintagestory.API.Common.Dimensions.MiniDimensions);
+                        miniDimPos.SetDimension(Vintagestory.API.Config.Dimensions.MiniDimensions);
                         BlockEntity? be = ship.Dimension.GetBlockEntity(miniDimPos);
                         OarProbeTarget? target = TryClassifyOar(be);
                         if (target == null) continue;

@@ -1,6 +1,7 @@
 using System.Text;
 using RenteVo.Commands;
 using RenteVo.Shipwright.Util;
+using RenteVo.Util;
 using RenteVo.Systems;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

@@ -41,7 +41,7 @@ namespace RenteVo.Shipwright.Commands
             // nearest depends on where the caller stands.
             var callerPos = player.Entity.Pos.AsBlockPos;
             var marker = ShipTemplateCommand.FindNearestShipyard(
-                sapi, callerPos, requireFilled: true,
+                sapi, callerPos, requireBuildable: true,
                 out BlockPos markerPos);
             if (marker == null)
             {

@@ -142,10 +142,10 @@ namespace RenteVo.Shipwright.Commands {
                 extentsMax,
                 shipPos,
                 extra,
-                addLift: true,
-                commandPath: "ship/template/lower",
-                overrideSinkRefusal: false,
-                manualWaterline: double.NaN
+                zeroVerticalMotion: true,
+                sourceTag: "ship/template/lower",
+                freezeAfterSpawn: false,
+                smoothSettleTargetY: double.NaN
             );
         }
 

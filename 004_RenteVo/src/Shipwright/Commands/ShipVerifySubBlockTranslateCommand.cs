@@ -1,0 +1,26 @@
+using RenteVo.Commands;
+using RenteVo.Shipwright.Patches;
+using RenteVo.Shipwright.Util;
+using Vintagestory.API.Common;
+
+namespace RenteVo.Shipwright.Commands;
+
+/// <summary>/ra ship verify-subblock-translate [reset]: the BE renderer sub-block fractional-Translate
+/// splice counters; 'reset' zeroes the runtime counters after the dump.</summary>
+public static class ShipVerifySubBlockTranslateCommand
+{
+    public static TextCommandResult HandleVerifySubBlockTranslate(TextCommandCallingArgs args)
+    {
+        string msg = "M5.16-D sub-block translate counters:\n" +
+                     $"  Install splice count: {ShipBeRendererSubBlockTranslateM5_16_D.InstallTimeSpliceCount}\n" +
+                     $"  FracStashes:          {BeRendererAnchorHelper.FracStashesM5_16_D}\n" +
+                     $"  ApplyPendingFracHits: {BeRendererAnchorHelper.ApplyPendingFracHitsM5_16_D}\n" +
+                     $"  SkippedNoStashHits:   {BeRendererAnchorHelper.SkippedNoStashHitsM5_16_D}";
+        if ((args[0] as string)?.ToLowerInvariant() == "reset")
+        {
+            BeRendererAnchorHelper.ResetDiagnosticsM5_16_D();
+            msg += "\n  (runtime counters reset)";
+        }
+        return TestOutput.Success(msg);
+    }
+}

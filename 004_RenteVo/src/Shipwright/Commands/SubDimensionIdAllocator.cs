@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Server;
+
+namespace RenteVo.Shipwright.Commands;
+
+/// <summary>
+/// Hands out mini-dimension (sub-dim) ids for launched ships. An id is never one this allocator
+/// holds or one the server already has a mini-dimension at; ids freed by a deleted ship are
+/// handed out again first.
+/// </summary>
+public class SubDimensionIdAllocator
+{
+    private readonly ICoreServerAPI sapi;
+    private readonly HashSet<int> allocated = new HashSet<int>();
+    private readonly SortedSet<int> freed = new SortedSet<int>();
+
+    public SubDimensionIdAllocator(ICoreServerAPI sapi) { this.sapi = sapi; }
+
+    public int AllocatedCount => allocated.Count;
+
+    public int Next()
+    {
+        int id = freed.Count > 0 ? freed.Min : 1;
+        while (freed.Count == 0 && (allocated.Contains(id) || sapi.Server.GetMiniDimension(id) != null)) id++;
+        freed.Remove(id);
+        allocated.Add(id);
+        return id;
+    }
+
+    public void Free(int id)
+    {
+        allocated.Remove(id);
+        freed.Add(id);
+    }
+}
