@@ -1,4 +1,4 @@
-// Plain stand-in for the game's mechanical power rotor (a power source driving its network).
+// Plain stand-in for the game's mechanical power rotors (wind and water driven devices).
 using Vintagestory.API.Common;
 
 namespace Vintagestory.GameContent.Mechanics
