@@ -98,18 +98,6 @@ namespace Vintagestory.API.Datastructures
         public IEnumerator<KeyValuePair<string, IAttribute>> GetEnumerator() => attributes.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => attributes.GetEnumerator();
         public bool HasAttribute(string key) => attributes.ContainsKey(key);
-        private static readonly Newtonsoft.Json.JsonSerializerSettings BytesFormat = new Newtonsoft.Json.JsonSerializerSettings { TypeNameHandling = Newtonsoft.Json.TypeNameHandling.All };
-        /// <summary>The stand-in's byte form of a tree: typed JSON, nested trees as dictionaries.</summary>
-        public byte[] ToBytes() => System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(Plain(this), BytesFormat));
-        public static TreeAttribute CreateFromBytes(byte[] data) => (TreeAttribute)FromPlain(Newtonsoft.Json.JsonConvert.DeserializeObject(System.Text.Encoding.UTF8.GetString(data), BytesFormat));
-        private static object Plain(IAttribute a) => a is TreeAttribute t ? t.attributes.ToDictionary(kv => kv.Key, kv => Plain(kv.Value)) : a;
-        private static IAttribute FromPlain(object o)
-        {
-            if (o is not Dictionary<string, object> d) return (IAttribute)o;
-            var t = new TreeAttribute();
-            foreach (var kv in d) t.attributes[kv.Key] = FromPlain(kv.Value);
-            return t;
-        }
         public void RemoveAttribute(string key) => attributes.Remove(key);
         T Get<T>(string key) where T : class, IAttribute => attributes.TryGetValue(key, out var a) ? a as T : null;
         static double? Num(IAttribute a) => a?.GetValue() switch { int i => i, long l => l, float f => f, double d => d, _ => null };
