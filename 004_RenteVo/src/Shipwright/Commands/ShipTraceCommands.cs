@@ -120,20 +120,15 @@ public static class ShipTraceLifecycleCommand
         if (!ShipCommandCaller.TryResolve(args, out ICoreServerAPI sapi, out _)) return TestOutput.Error(ShipCommandCaller.ResolveFailedMessage);
         long shipId = -1;
         if (args[1] is string raw && raw != "-1" && !ShipIdResolver.TryResolve(raw, out shipId, out string idErr)) return TestOutput.Error(idErr);
-        // [seconds] bounds the trace: it is closed once that much time has passed (0 = until stopped).
-        double seconds = args[0] is float f ? f : 60;
-        string reply = ShipLifecycleLog.Start(sapi, thresholdMs: 0, minShipId: shipId, scope: args[2] as string ?? "manual");
+        // [seconds] (default 60) is the trace's own auto-stop threshold.
+        double seconds = ShipTraceArgs.Seconds(args, 0, 60);
+        string reply = ShipLifecycleLog.Start(sapi, thresholdMs: (long)(seconds * 1000), minShipId: shipId, scope: args[2] as string ?? "manual");
         ShipLifecycleLog.SubscribeChunkEvents(sapi);
-        if (seconds > 0) sapi.Event.RegisterCallback(_ => { if (ShipLifecycleLog.IsActive) ShipLifecycleLog.StopAndClose(); }, (int)(seconds * 1000));
         return ShipTraceArgs.Reply(reply);
     }
 
-    public static TextCommandResult HandleStop(TextCommandCallingArgs args)
-    {
-        if (!ShipLifecycleLog.IsActive) return TestOutput.Error("No lifecycle trace is active.");
-        ShipLifecycleLog.StopAndClose();
-        return ShipTraceArgs.Reply("Lifecycle trace stopped (trace_stopped written, JSONL closed).");
-    }
+    public static TextCommandResult HandleStop(TextCommandCallingArgs args) =>
+        ShipLifecycleLog.IsActive ? ShipTraceArgs.Reply(ShipLifecycleLog.StopAndClose()) : TestOutput.Error("No lifecycle trace is active.");
 }
 
 public static class ShipTraceAllCommand
