@@ -45,6 +45,7 @@ namespace Vintagestory.API.Client
 
     public interface IClientWorldAccessor : IWorldAccessor
     {
+        int ApplyColorMapOnRgba(ColorMap climateMap, ColorMap seasonMap, int color, int posX, int posY, int posZ, bool flipRb);
         IClientPlayer Player { get; }
         Dictionary<long, Entity> LoadedEntities { get; }
         Dictionary<int, IMiniDimension> MiniDimensions { get; }

@@ -3,6 +3,7 @@ namespace Vintagestory.API.Client
 {
     public interface IRenderAPI
     {
+        double[] CameraMatrixOrigin { get; }
         int FrameWidth { get; }
         IShaderProgram CurrentActiveShader { get; }
         int FrameHeight { get; }

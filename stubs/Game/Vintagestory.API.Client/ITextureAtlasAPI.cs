@@ -7,6 +7,7 @@ namespace Vintagestory.API.Client
 {
     public interface ITextureAtlasAPI
     {
+        int GetRandomColor(int textureSubId, int rndIndex = -1);
         List<LoadedTexture> AtlasTextures { get; }
         Size2i Size { get; }
         TextureAtlasPosition this[AssetLocation textureLocation] { get; }

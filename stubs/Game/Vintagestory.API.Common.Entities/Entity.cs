@@ -17,6 +17,7 @@ namespace Vintagestory.API.Common.Entities
 
     public class EntityPos
     {
+        public double DimensionYAdjustment => Dimension * 32768.0;
         public double X, Y, Z;
         public float Yaw, Pitch, Roll;
         public int Dimension;

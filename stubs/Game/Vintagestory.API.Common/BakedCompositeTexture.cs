@@ -3,6 +3,7 @@ namespace Vintagestory.API.Common
 {
     public class BakedCompositeTexture
     {
+        public int TextureSubId;
         public AssetLocation BakedName;
     }
 }

@@ -36,6 +36,15 @@ namespace Vintagestory.API.Common
 
     public class Block : CollectibleObject
     {
+        public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
+        public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => SelectionBoxes;
+        public virtual Cuboidf[] GetParticleCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => GetCollisionBoxes(blockAccessor, pos);
+        public virtual bool DoPartialSelection(IWorldAccessor world, BlockPos pos) => false;
+        public virtual Vec4f GetSelectionColor(ICoreClientAPI capi, BlockPos pos) => new Vec4f(0, 0, 0, 0.5f);
+        public string ParticlesTextureCode;
+        public ColorMap ClimateColorMapResolved, SeasonColorMapResolved;
+        public virtual int GetColorWithoutTint(ICoreClientAPI capi, BlockPos pos) => 0;
+        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
         public virtual bool DisplacesLiquids(IBlockAccessor blockAccess, BlockPos pos) => false;
         public int BlockId { get => Id; set => Id = value; }
         public override EnumItemClass ItemClass => EnumItemClass.Block;

@@ -3,6 +3,7 @@ namespace Vintagestory.API.MathTools
 {
     public class Matrixf
     {
+        public Matrixf Set(double[] values) { for (int i = 0; i < 16 && i < values.Length; i++) Values[i] = (float)values[i]; return this; }
         public float[] Values = new float[16];
         public Matrixf Identity() { Values = new float[16]; Values[0] = Values[5] = Values[10] = Values[15] = 1; return this; }
         public Matrixf Mul(float[] matrix) => this;

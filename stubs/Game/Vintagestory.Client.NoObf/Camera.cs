@@ -13,6 +13,8 @@ namespace Vintagestory.Client.NoObf
 {
     public class Camera
     {
+        public Vec3d CamSourcePosition = new Vec3d();
+        public virtual void Update(float deltaTime) { }
         internal EnumCameraMode CameraMode;
     }
 }

@@ -30,6 +30,13 @@ namespace Vintagestory.Client.NoObf
 
     public class ClientMain : GameWorldBase, IClientWorldAccessor
     {
+        public int ApplyColorMapOnRgba(ColorMap climateMap, ColorMap seasonMap, int color, int posX, int posY, int posZ, bool flipRb) => color;
+        public ICoreClientAPI api => (ICoreClientAPI)Api;
+        public IClientWorldAccessor World => this;
+        public bool ShouldRender2DOverlays = true;
+        public BlockSelection BlockSelection => Player?.CurrentBlockSelection;
+        public ClientWorldMap WorldMap => new ClientWorldMap { RelaxedBlockAccess = BlockAccessor };
+        public Cuboidf[] GetBlockIntersectionBoxes(BlockPos pos) => BlockAccessor.GetBlock(pos)?.GetSelectionBoxes(BlockAccessor, pos);
         public ClientMain(Universe universe) : base(universe, new ClientEventManager()) { }
         public override EnumAppSide Side => EnumAppSide.Client;
         public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();

@@ -11,6 +11,8 @@ namespace Vintagestory.Client.NoObf
 {
     public class ClientPlatform : IRenderAPI, IShaderAPI, ITesselatorAPI, ITextureAtlasAPI, IAmbientManager, ISettings, ISettingsClass<int>, IInputAPI, IGuiAPI
     {
+        public int GetRandomColor(int textureSubId, int rndIndex = -1) => 0;
+        public double[] CameraMatrixOrigin { get; } = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
         public int MeshesRendered;
         public int FrameWidth => 1920;
         public int FrameHeight => 1080;

@@ -3,6 +3,8 @@ namespace Vintagestory.Client.NoObf
 {
     public static class ClientSettings
     {
+        public static bool SelectedBlockOutline = true;
+        public static float Wireframethickness = 1;
         public static int MaxDynamicLights = 8;
     }
 }

@@ -1,7 +1,7 @@
 // Plain stand-in for the game's client camera.
 namespace Vintagestory.Client.NoObf
 {
-    public class PlayerCamera
+    public class PlayerCamera : Camera
     {
         public double ZFar = 1500;
     }

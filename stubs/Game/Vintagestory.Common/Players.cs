@@ -114,22 +114,6 @@ namespace Vintagestory.Common
         public bool HasPrivilege(string privilegeCode) => State.Privileges.Contains(privilegeCode);
     }
 
-    public class ServerPlayer : PlayerBase, IServerPlayer, IServerPlayerData
-    {
-        public ServerPlayer(PlayerState state) : base(state) { }
-        public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => State.OnMessage(message);
-        public void SendIngameError(string code, string message = null, params object[] langparams) => State.OnMessage("Error: " + (message ?? Vintagestory.API.Config.Lang.Get("ingameerror-" + code, langparams)));
-        public void SetModData<T>(string key, T data) => State.ModData[key] = Vintagestory.API.Util.SerializerUtil.Serialize(data);
-        public T GetModData<T>(string key, T defaultValue = default) => State.ModData.TryGetValue(key, out var d) ? Vintagestory.API.Util.SerializerUtil.Deserialize<T>(d) : defaultValue;
-        public int ClientId => 1;
-        public void SetModdata(string key, byte[] data) => State.ModData[key] = data;
-        public byte[] GetModdata(string key) => State.ModData.TryGetValue(key, out var d) ? d : null;
-        public void Disconnect(string message) => State.OnMessage("Disconnected: " + message);
-        public IServerPlayerData ServerData => this;
-        public string RoleCode => "admin";
-        public EnumClientState ConnectionState => EnumClientState.Playing;
-    }
-
     public class ClientPlayer : PlayerBase, IClientPlayer
     {
         public ClientPlayer(PlayerState state) : base(state) { }

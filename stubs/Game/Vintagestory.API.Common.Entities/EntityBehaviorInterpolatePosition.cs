@@ -9,12 +9,16 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Server;
 using Vintagestory.API.Datastructures;
 
-namespace Vintagestory.GameContent
+namespace Vintagestory.API.Common.Entities
 {
     public class EntityBehaviorInterpolatePosition : EntityBehavior
     {
         public float currentYaw, targetYaw;
     public int queueCount;
+        public float targetSpeed;
+        public PositionSnapshot pN = new PositionSnapshot();
+        public readonly Queue<PositionSnapshot> positionQueue = new Queue<PositionSnapshot>();
+        public virtual void OnRenderFrame(float dt, EnumRenderStage stage) { }
     public EntityBehaviorInterpolatePosition(Entity entity) : base(entity) { }
         public override string PropertyName() => "interpolateposition";
     }
