@@ -36,7 +36,6 @@ public class ParticleBase {  }
 public class ParticleGeneric {  }
 public class ParticlePoolQuads {  }
 public class PulverizerRenderer {  }
-public class Ray {  }
 public class SanctifiedShipLifecycle {  }
 public class ServerSystemRelight {  }
 public class ShipyardReadinessEvaluator { public class CornerChargeStatus{} public class ReadinessReport{} }

@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
         public BlockFacing Face = BlockFacing.UP;
         public Vec3d HitPosition = new Vec3d(0.5, 0.5, 0.5);
         public int SelectionBoxIndex;
+        public string SelectionBoxId;
         public bool DidOffset;
         public Block Block;
         public BlockSelection() { }

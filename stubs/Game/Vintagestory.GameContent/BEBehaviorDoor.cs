@@ -6,6 +6,7 @@ namespace Vintagestory.GameContent
 {
     public class BEBehaviorDoor : BlockEntityBehavior
     {
+        public Vintagestory.API.MathTools.Cuboidf[] ColSelBoxes => new[] { Opened ? new Vintagestory.API.MathTools.Cuboidf(0, 0, 0, 1, 1, 0.1f) : Vintagestory.API.MathTools.Cuboidf.Default() };
         public bool Opened;
         public BEBehaviorDoor(BlockEntity blockentity) : base(blockentity) { }
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling)

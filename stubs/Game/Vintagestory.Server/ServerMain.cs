@@ -48,6 +48,7 @@ namespace Vintagestory.Server
 
     public class ServerMain : GameWorldBase, IServerWorldAccessor, IWorldManagerAPI, IServerAPI
     {
+        public ServerUdpNetwork ServerUdpNetwork = new ServerUdpNetwork();
         public ServerMain(Universe universe) : base(universe, new ServerEventManager()) { SaveGame = new SaveGame(universe); }
         public override EnumAppSide Side => EnumAppSide.Server;
         public bool IsFullyLoadedChunk(Vintagestory.API.MathTools.BlockPos pos) => true;

@@ -8,11 +8,22 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Client;
 using Vintagestory.API.Server;
 using Vintagestory.API.Datastructures;
+using Vintagestory.Common;
 
 namespace Vintagestory.Server
 {
     public class ServerSystemBlockSimulation
     {
+        /// <summary>A client's place (Mode 1) or break packet: refused out of reach, else the block is placed from the held stack or broken.</summary>
+        public virtual bool TryModifyBlockInWorld(ServerPlayer player, Packet_ClientBlockPlaceOrBreak cmd)
+        {
+            var sel = new BlockSelection { Position = new BlockPos(cmd.X, cmd.Y, cmd.Z), Face = BlockFacing.ALLFACES[cmd.OnBlockFace], DidOffset = cmd.DidOffset > 0, SelectionBoxIndex = cmd.SelectionBoxIndex };
+            if (!ServerPlayer.isInInteractionRangeOf(player, server.BlockAccessor, sel.Position, 0.5f)) return false;
+            if (cmd.Mode != 1) { server.BlockAccessor.BreakBlock(sel.Position, player); return true; }
+            var stack = player.InventoryManager.ActiveHotbarSlot?.Itemstack;
+            string failure = null;
+            return stack?.Block != null && stack.Block.TryPlaceBlock(server, player, stack, sel, ref failure);
+        }
         protected ServerMain server;
         public ServerSystemBlockSimulation(ServerMain server) { this.server = server; }
 

@@ -13,6 +13,8 @@ namespace Vintagestory.Server
 {
     public class ServerWorldMap
     {
+        public readonly object LightingTasksLock = new object();
+        public readonly Queue<Vintagestory.Common.UpdateLightingTask> LightingTasks = new Queue<Vintagestory.Common.UpdateLightingTask>();
         public const int ChunkSize = 32;
         public long ChunkIndex3D(int chunkX, int chunkY, int chunkZ, int dim) => ((long)(chunkY + dim * 1024) * 65536 + chunkZ) * 65536 + chunkX;
         public virtual void UpdateLighting(int oldblockid, int newblockid, BlockPos pos) { }

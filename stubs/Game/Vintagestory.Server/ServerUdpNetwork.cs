@@ -1,0 +1,8 @@
+// Plain stand-in for the game's server UDP channel for entity positions; nothing is sent.
+namespace Vintagestory.Server
+{
+    public class ServerUdpNetwork
+    {
+        public void SendPacket_Threadsafe(ConnectedClient client, Packet_BulkEntityPosition packet) { }
+    }
+}
