@@ -83,6 +83,7 @@ namespace Vintagestory.API.Common
 
     public interface IWorldAccessor
     {
+        ILandClaimAPI Claims { get; }
         EnumAppSide Side { get; }
         ICoreAPI Api { get; }
         ILogger Logger { get; }

@@ -34,7 +34,6 @@ namespace Vintagestory.API.Server
 
     public interface IServerWorldAccessor : IWorldAccessor
     {
-        ILandClaimAPI Claims { get; }
         void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
         Dictionary<long, Vintagestory.API.Common.Entities.Entity> LoadedEntities { get; }
         void DespawnEntity(Vintagestory.API.Common.Entities.Entity entity, Vintagestory.API.Common.Entities.EntityDespawnData reason);

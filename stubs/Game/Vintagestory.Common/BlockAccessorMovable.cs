@@ -9,6 +9,9 @@ namespace Vintagestory.Common
 {
     public class BlockAccessorMovable : BlockAccessorBase, IMiniDimension
     {
+        public bool TrackSelection;
+        /// <summary>Where the mini-dimension's blocks are drawn: its slot moved onto its current position.</summary>
+        public FastVec3d GetRenderOffset(float dt) => new FastVec3d(CurrentPos.X - (subDimensionId % 4096) * 16384.0 - 8192.0, CurrentPos.Y - 8192.0, CurrentPos.Z - (subDimensionId / 4096) * 16384.0 - 8192.0);
         public EntityPos CurrentPos { get; set; }
         public int subDimensionId { get; set; }
         public Vec3d CenterOfMass;

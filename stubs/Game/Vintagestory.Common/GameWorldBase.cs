@@ -11,6 +11,7 @@ namespace Vintagestory.Common
 {
     public abstract class GameWorldBase : IWorldAccessor
     {
+        public ILandClaimAPI Claims { get; } = new Vintagestory.Server.LandClaims();
         public readonly Universe Universe;
         public readonly List<Block> BlockList = new List<Block>();
         public readonly List<Item> ItemList = new List<Item>();

@@ -3,6 +3,7 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityChisel : BlockEntityMicroBlock
     {
+        public virtual void UpdateVoxel(Vintagestory.API.Common.IPlayer byPlayer) => MarkDirty(true);
         public ushort[] AvailMaterialQuantities;
     }
 }

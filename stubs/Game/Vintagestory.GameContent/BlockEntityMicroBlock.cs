@@ -11,6 +11,7 @@ namespace Vintagestory.GameContent
 {
     public class BlockEntityMicroBlock : BlockEntity
     {
+        public bool[] sideAlmostSolid = new bool[6];
         public List<uint> VoxelCuboids = new List<uint>();
         public int[] BlockIds = Array.Empty<int>();
         public string BlockName;

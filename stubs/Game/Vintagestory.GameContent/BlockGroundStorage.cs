@@ -8,17 +8,6 @@ namespace Vintagestory.GameContent
     public class BlockGroundStorage : Block
     {
         public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
-        {
-            if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BlockEntityGroundStorage be) return false;
-            var slot = be.Inventory[0];
-            if (slot.Empty)
-            {
-                if (world.Side == EnumAppSide.Server && byPlayer.InventoryManager.ActiveHotbarSlot.TryPutInto(world, slot, 1) > 0) be.MarkDirty(true);
-                return true;
-            }
-            if (slot.Itemstack.Collectible is IContainedInteractable ci && ci.OnContainedInteractStart(be, slot, byPlayer, blockSel)) return true;
-            if (world.Side == EnumAppSide.Server && byPlayer.InventoryManager.ActiveHotbarSlot.Empty && slot.TryPutInto(world, byPlayer.InventoryManager.ActiveHotbarSlot, 1) > 0) be.MarkDirty(true);
-            return true;
-        }
+            => world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityGroundStorage be && be.OnPlayerInteractStart(byPlayer, blockSel);
     }
 }

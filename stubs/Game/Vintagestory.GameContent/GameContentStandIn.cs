@@ -18,6 +18,7 @@ namespace Vintagestory.GameContent
             api.RegisterBlockClass("BlockGroundStorage", typeof(BlockGroundStorage));
             api.RegisterBlockEntityClass("GroundStorage", typeof(BlockEntityGroundStorage));
             api.RegisterBlockEntityClass("Chisel", typeof(BlockEntityChisel));
+            api.RegisterBlockEntityClass("Transient", typeof(BlockEntityTransient));
             api.RegisterBlockClass("BlockMeal", typeof(BlockMeal));
             api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
             api.RegisterEntityBehaviorClass("bodytemperature", typeof(EntityBehaviorBodyTemperature));

@@ -238,7 +238,7 @@ namespace RenteVo.Shipwright.Patches
             capi.Logger.Notification(
                 $"[shipwright M5.19 install] camera-compensation patch (v2/Option C) installed. " +
                 $"Kill-switch Enabled={ShipCameraCompensationHelper.Enabled}, " +
-                $"SmoothingLagMs={EntityBehaviorShipVisualSmoothing.SmoothingTimeLagMs}, " +
+                $"SmoothingLagMs={EntityBehaviorShipVisualSmoothing.SmoothingLagMs}, " +
                 $"MaxShiftBlocks={ShipCameraCompensationHelper.MaxShiftBlocks}.");
         }
 
