@@ -54,6 +54,7 @@ namespace Vintagestory.API.Common
 
     public class EntityItem : Entities.Entity
     {
+        public override void OnGameTick(float dt) => base.OnGameTick(dt);
         public ItemSlot Slot;
         public ItemStack Itemstack { get => Slot?.Itemstack; set { Slot ??= new ItemSlot(null); Slot.Itemstack = value; } }
         public long itemSpawnedMilliseconds;

@@ -10,6 +10,7 @@ namespace Vintagestory.Common
 {
     public class BlockAccessorBase : IBulkBlockAccessor, ICachingBlockAccessor
     {
+        public void RemoveBlockLight(byte[] oldLightHsv, BlockPos pos) { }
         public readonly GameWorldBase world;
         public readonly Dictionary<BlockPos, BlockEntity> BlockEntities = new Dictionary<BlockPos, BlockEntity>();
         protected IWorldAccessor worldAccessor;

@@ -3,6 +3,6 @@ namespace Vintagestory.Server
 {
     public class ServerUdpNetwork
     {
-        public void SendPacket_Threadsafe(ConnectedClient client, Packet_BulkEntityPosition packet) { }
+        public void SendPacket_Threadsafe(ConnectedClient client, Packet_BulkEntityPosition contentPacket) { }
     }
 }

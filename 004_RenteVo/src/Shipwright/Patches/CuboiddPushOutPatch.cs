@@ -3,6 +3,7 @@ using System.Threading;
 using RenteVo.Shipwright.Util;
 using RenteVo.Util;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 
 namespace RenteVo.Shipwright.Patches

@@ -130,15 +130,15 @@ namespace RenteVo.Shipwright.Patches
                 // check.
                 ShipEventLog.EmitReachCheck(
                     shipId: ship.EntityId,
-                    originalWorldTarget: originalWorldTarget,
-                    transformedSubdimPos: transformedSubdimPos,
-                    distance: 0.0,
-                    reach: 5.0,
-                    predicateTrue: true,
-                    shipPos: actualPos,
-                    shipYaw: yaw,
-                    miniDimCoordsorigin: MiniDimCoordsLocal,
-                    miniDimCoordsyaw: MiniDimCoordsyaw);
+                    player: originalWorldTarget,
+                    target: transformedSubdimPos,
+                    measuredDistance: 0.0,
+                    allowedDistance: 5.0,
+                    passed: true,
+                    serverEntityPos: actualPos,
+                    serverEntityYaw: yaw,
+                    serverDimCurrentPos: MiniDimCoordsLocal,
+                    serverDimCurrentPosYaw: MiniDimCoordsyaw);
             }
             catch
             {
