@@ -45,6 +45,9 @@ namespace Vintagestory.API.Common
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
         public bool IsLiquid() => BlockMaterial == EnumBlockMaterial.Liquid;
         public bool Climbable;
+        public bool ForFluidsLayer;
+        public virtual bool SideIsSolid(BlockPos pos, int faceIndex) => SideSolid[faceIndex];
+        public virtual JsonObject GetAttributes(IBlockAccessor blockAccessor, BlockPos pos) => Attributes;
         /// <summary>The horizontal side facing the player and the vertical side the hit was nearer to.</summary>
         public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
         {

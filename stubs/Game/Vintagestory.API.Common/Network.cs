@@ -54,6 +54,7 @@ namespace Vintagestory.API.Client
         void SendBlockEntityPacket(Vintagestory.API.MathTools.BlockPos pos, int packetId, byte[] data = null);
         void SendBlockEntityPacket(Vintagestory.API.MathTools.BlockPos pos, int packetId, object packet);
         void SendBlockEntityPacket(int x, int y, int z, int packetId, byte[] data = null);
+        void SendBlockEntityPacket(int x, int y, int z, object packet);
     }
 
     public interface IClientNetworkChannel : Vintagestory.API.Common.INetworkChannel

@@ -139,7 +139,24 @@ namespace Vintagestory.API.Common
     public enum EnumParticleModel { Quad, Cube }
     public enum EnumHighlightBlocksMode { Absolute, AttachedToSelectedBlock, CenteredToSelectedBlock, AttachedToBlockSelectionIndex, CenteredToBlockSelectionIndex }
     public enum EnumHighlightShape { Arbitrary, Cube, Cylinder, Ball, Cubes }
-    public interface IParticlePropertiesProvider { }
+    /// <summary>What a particle spawner asks of its properties; the stand-in draws no particles, so each has a plain default.</summary>
+    public interface IParticlePropertiesProvider
+    {
+        Vec3d Pos => null;
+        bool IgnoreUserConfig => false; bool Async => false; float ParentVelocityWeight => 0; bool DieInLiquid => false; bool SwimOnLiquid => false;
+        float Bounciness => 0; bool DieInAir => false; bool DieOnRainHeightmap => false; float Quantity => 1; Vec3f ParentVelocity => null; int LightEmission => 0;
+        EvolvingNatFloat OpacityEvolve => null; EvolvingNatFloat RedEvolve => null; EvolvingNatFloat GreenEvolve => null; EvolvingNatFloat BlueEvolve => null;
+        EnumParticleModel ParticleModel => EnumParticleModel.Quad; float Size => 1; EvolvingNatFloat SizeEvolve => null; EvolvingNatFloat[] VelocityEvolve => null;
+        float GravityEffect => 1; float LifeLength => 1; int VertexFlags => 0; bool SelfPropelled => false; bool TerrainCollision => true;
+        float SecondarySpawnInterval => 0; IParticlePropertiesProvider[] SecondaryParticles => null; IParticlePropertiesProvider[] DeathParticles => null; bool RandomVelocityChange => false;
+        void Init(ICoreAPI api) { }
+        void BeginParticle() { }
+        Vec3f GetVelocity(Vec3d pos) => new Vec3f();
+        int GetRgbaColor(Vintagestory.API.Client.ICoreClientAPI capi) => 0;
+        void ToBytes(System.IO.BinaryWriter writer) { }
+        void FromBytes(System.IO.BinaryReader reader, IWorldAccessor resolver) { }
+        void PrepareForSecondarySpawn(Vintagestory.API.Client.ParticleBase particleInstance) { }
+    }
 
     public interface IBlockAccessor
     {
@@ -171,12 +188,14 @@ namespace Vintagestory.API.Common
         void TriggerNeighbourBlockUpdate(BlockPos pos);
         ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
         ClimateCondition GetClimateAt(BlockPos pos, ClimateCondition baseClimate, EnumGetClimateMode mode, double totalDays);
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode);
         Vec3d GetWindSpeedAt(Vec3d pos);
         Vec3d GetWindSpeedAt(BlockPos pos);
         int GetRainMapHeightAt(int posX, int posZ);
         int GetRainMapHeightAt(BlockPos pos);
         IMapRegion GetMapRegion(int regionX, int regionZ);
         int GetLightLevel(BlockPos pos, EnumLightLevelType type);
+        int GetLightLevel(int x, int y, int z, EnumLightLevelType type);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ);
         bool IsValidPos(BlockPos pos);

@@ -95,6 +95,7 @@ namespace Vintagestory.Common
             if (mode == EnumGetClimateMode.WorldGenValues) c.Temperature = c.WorldGenTemperature;
             return c;
         }
+        public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode) => GetClimateAt(pos, mode, 0);
         public virtual ClimateCondition GetClimateAt(BlockPos pos, ClimateCondition baseClimate, EnumGetClimateMode mode, double totalDays) => baseClimate ?? U.Climate.Clone();
         public Vec3d GetWindSpeedAt(Vec3d pos) => U.Wind.Clone();
         public Vec3d GetWindSpeedAt(BlockPos pos) => U.Wind.Clone();
@@ -106,6 +107,7 @@ namespace Vintagestory.Common
         }
         public int GetRainMapHeightAt(BlockPos pos) => GetRainMapHeightAt(pos.X, pos.Z);
         public IMapRegion GetMapRegion(int regionX, int regionZ) => (world as Vintagestory.Server.ServerMain)?.GetMapRegion(regionX, regionZ);
+        public int GetLightLevel(int x, int y, int z, EnumLightLevelType type) => GetLightLevel(new BlockPos(x, y % 32768, z, y / 32768), type);
         public int GetLightLevel(BlockPos pos, EnumLightLevelType type) => type == EnumLightLevelType.OnlyBlockLight ? 0 : (GetRainMapHeightAt(pos) > pos.Y ? 4 : 22);
         public Block GetBlockOrNull(int x, int y, int z, int layer = 0) => U.Blocks.TryGetValue(new BlockPos(x, y % 32768, z, y / 32768), out var id) ? world.GetBlock(id) : null;
         public IMiniDimension CreateMiniDimension(Vec3d pos) => new BlockAccessorMovable(this, pos);

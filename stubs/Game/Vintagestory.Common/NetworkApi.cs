@@ -72,5 +72,6 @@ namespace Vintagestory.Common
         public Action<object> ClientPacket;
         public void SendPacketClient(object packet) => ClientPacket?.Invoke(packet);
         public void SendBlockEntityPacket(int x, int y, int z, int packetId, byte[] data = null) => SendBlockEntityPacket(new BlockPos(x, y, z), packetId, data);
+        public void SendBlockEntityPacket(int x, int y, int z, object packet) => SendPacketClient(packet);
     }
 }

@@ -7,5 +7,7 @@ namespace Vintagestory.GameContent.Mechanics
     {
         public MechanicalNetwork Network;
         public BEBehaviorMPBase(BlockEntity blockentity) : base(blockentity) { }
+        public MechPowerPath PropagationDir;
+        public void SetPropagationDirection(MechPowerPath path) => PropagationDir = path;
     }
 }

@@ -10,9 +10,11 @@ namespace Vintagestory.GameContent
         public BEBehaviorDoor(BlockEntity blockentity) : base(blockentity) { }
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling)
         {
-            Opened = !Opened;
+            ToggleDoorState(byPlayer, !Opened);
             handling = EnumHandling.PreventDefault;
             return true;
         }
+        public void ToggleDoorState(IPlayer byPlayer, bool opened) { Opened = opened; Blockentity.MarkDirty(true); }
+        protected float getRotateYRad(IPlayer byPlayer, BlockSelection blockSel) => (float)System.Math.Round((byPlayer?.Entity?.Pos.Yaw ?? 0) / Vintagestory.API.MathTools.GameMath.PIHALF) * Vintagestory.API.MathTools.GameMath.PIHALF;
     }
 }

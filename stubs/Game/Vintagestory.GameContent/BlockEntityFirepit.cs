@@ -6,5 +6,6 @@ namespace Vintagestory.GameContent
     public class BlockEntityFirepit : BlockEntity
     {
         public float fuelBurnTime, maxFuelBurnTime;
+        public void setBlockState(string state) { }
     }
 }

@@ -11,5 +11,6 @@ namespace Vintagestory.GameContent
         public float WindSpeed;
         public WeatherDataReader WeatherDataSlowAccess => new WeatherDataReader(this);
         public float GetPrecipitation(Vec3d pos) => Precipitation;
+        public float GetPrecipitation(BlockPos pos, double totalDays, ClimateCondition conds) => Precipitation;
     }
 }

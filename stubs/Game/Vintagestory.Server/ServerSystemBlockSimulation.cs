@@ -8,6 +8,7 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Client;
 using Vintagestory.API.Server;
 using Vintagestory.API.Datastructures;
+using Vintagestory.Common;
 
 namespace Vintagestory.Server
 {
@@ -17,10 +18,25 @@ namespace Vintagestory.Server
         public ServerSystemBlockSimulation(ServerMain server) { this.server = server; }
 
         /// <summary>A client's right-click on a block: the block at the selected position handles it.</summary>
-        public virtual bool HandleBlockInteract(IServerPlayer player, BlockSelection blockSel)
+        public virtual bool HandleBlockInteract(Packet_Client packet, ConnectedClient client)
         {
+            var p = packet.HandInteraction;
+            var blockSel = new BlockSelection(new BlockPos(p.X, p.Y, p.Z), BlockFacing.ALLFACES[p.OnBlockFace], null) { HitPosition = new Vec3d(CollectibleNet.DeserializeDoublePrecise(p.HitX), CollectibleNet.DeserializeDoublePrecise(p.HitY), CollectibleNet.DeserializeDoublePrecise(p.HitZ)) };
             Block block = server.BlockAccessor.GetBlock(blockSel.Position);
-            return block.OnBlockInteractStart(server, player, blockSel);
+            return block.OnBlockInteractStart(server, client.Player, blockSel);
+        }
+
+        /// <summary>A client's block placement or break packet.</summary>
+        public virtual void HandleBlockPlaceOrBreak(Packet_Client packet, ConnectedClient client) => TryModifyBlockInWorld(client.Player, packet.BlockPlaceOrBreak);
+
+        /// <summary>Mode 1 places the held block at the packet's position, any other mode breaks the block there.</summary>
+        public virtual bool TryModifyBlockInWorld(ServerPlayer player, Packet_ClientBlockPlaceOrBreak cmd)
+        {
+            var blockSel = new BlockSelection(new BlockPos(cmd.X, cmd.Y, cmd.Z), BlockFacing.ALLFACES[cmd.OnBlockFace], null) { DidOffset = cmd.DidOffset > 0 };
+            if (cmd.Mode != 1) { server.BlockAccessor.GetBlock(blockSel.Position).OnBlockBroken(server, blockSel.Position, player); return true; }
+            string failureCode = null;
+            var stack = player.InventoryManager.ActiveHotbarSlot?.Itemstack;
+            return stack?.Block?.TryPlaceBlock(server, player, stack, blockSel, ref failureCode) ?? false;
         }
 
         /// <summary>A client's packet for the block entity at (x, y, z).</summary>

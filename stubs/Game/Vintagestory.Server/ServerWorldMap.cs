@@ -17,5 +17,7 @@ namespace Vintagestory.Server
         public long ChunkIndex3D(int chunkX, int chunkY, int chunkZ, int dim) => ((long)(chunkY + dim * 1024) * 65536 + chunkZ) * 65536 + chunkX;
         public virtual void UpdateLighting(int oldblockid, int newblockid, BlockPos pos) { }
         public virtual void UpdateLightingAfterAbsorptionChange(int oldAbsorption, int newAbsorption, BlockPos pos) { }
+        public IWorldChunk GetServerChunk(int chunkX, int chunkY, int chunkZ) => null;
+        public void MarkChunkDirty(int chunkX, int chunkY, int chunkZ, bool priority = false, bool sunRelight = false, Action onRetrieved = null, bool fireEvent = true, bool edgeOnly = false) { }
     }
 }

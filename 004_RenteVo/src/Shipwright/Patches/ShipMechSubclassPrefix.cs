@@ -42,7 +42,7 @@ internal static class M5_16_U_SubclassPrefixCommon
         // State is keyed by index, so it must be stored before vanilla writes that index's matrix
         // for the postfix to pick it up.
         ShipMechBlockRendererAnchorHelper.SetPerIndexState(index,
-            perDevRotatesVisualFrame: true, snapOffset, visualRotOffset,
+            isMiniDim: true, snapOffset, visualRotOffset,
             rephysicsOverrideRad);
         // The stashed yaw is read later by ApplyShipYawPostRotation, so the prefix must run before
         // the matching postfix.

@@ -50,7 +50,7 @@ public static class ShipMiniDimRelightBroadcastFixPatch
 	private const int LogCap = 60;
 
 	public static long Diag_PostfixThrew;
-	private static readonly LogBudget PostfixThrewBudget = new(limit: 3, everyNthOnce: 0L);
+	private static readonly LogBudget PostfixThrewBudget = new(budget: 3, minIntervalMs: 0L);
 
 	internal static void SetLogger(ILogger logger) => Logger = logger;
 

@@ -1,0 +1,5 @@
+// Plain stand-in for the game's mechanical power rendering: one of the device renderers.
+namespace Vintagestory.GameContent.Mechanics
+{
+    public class CreativeRotorRenderer : MechBlockRenderer { }
+}
