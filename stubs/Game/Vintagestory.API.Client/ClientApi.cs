@@ -41,6 +41,7 @@ namespace Vintagestory.API.Client
         float CameraPitch { get; set; }
         float CameraYaw { get; set; }
         void ShowChatNotification(string message);
+        void TriggerFpAnimation(EnumHandInteract anim);
     }
 
     public interface IClientWorldAccessor : IWorldAccessor

@@ -23,7 +23,7 @@ namespace Vintagestory.API.Common
 
     public class EntityControls
     {
-        public bool Sneak, Sprint, Jump, Forward, Backward, Left, Right, FloorSitting, RightMouseDown, LeftMouseDown;
+        public bool CtrlKey, Sneak, Sprint, Jump, Forward, Backward, Left, Right, FloorSitting, RightMouseDown, LeftMouseDown;
         public bool TriesToMove => Forward || Backward || Left || Right;
         /// <summary>The stand-in's player has no separate shift key: sneaking holds it.</summary>
         public bool ShiftKey { get => Sneak; set => Sneak = value; }

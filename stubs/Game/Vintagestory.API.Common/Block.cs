@@ -48,6 +48,7 @@ namespace Vintagestory.API.Common
         public bool ForFluidsLayer;
         public virtual bool SideIsSolid(BlockPos pos, int faceIndex) => SideSolid[faceIndex];
         public virtual JsonObject GetAttributes(IBlockAccessor blockAccessor, BlockPos pos) => Attributes;
+        public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
         /// <summary>The horizontal side facing the player and the vertical side the hit was nearer to.</summary>
         public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
         {

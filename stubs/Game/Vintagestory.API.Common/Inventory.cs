@@ -66,6 +66,7 @@ namespace Vintagestory.API.Common
         public IWorldAccessor World;
         public int RequestedQuantity;
         public int MovedQuantity;
+        public bool ShiftDown;
         public EnumMouseButton MouseButton;
         public EnumMergePriority CurrentPriority;
         public IPlayer ActingPlayer;

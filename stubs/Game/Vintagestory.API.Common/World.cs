@@ -84,6 +84,7 @@ namespace Vintagestory.API.Common
     public interface IWorldAccessor
     {
         EnumAppSide Side { get; }
+        ILandClaimAPI Claims { get; }
         ICoreAPI Api { get; }
         ILogger Logger { get; }
         IBlockAccessor BlockAccessor { get; }
@@ -206,7 +207,11 @@ namespace Vintagestory.API.Common
 
     public interface IBulkBlockAccessor : IBlockAccessor { }
     public interface ICachingBlockAccessor : IBlockAccessor { void Begin(); }
-    public interface IWorldChunk { Dictionary<BlockPos, BlockEntity> BlockEntities { get; } }
+    public interface IWorldChunk
+    {
+        Dictionary<BlockPos, BlockEntity> BlockEntities { get; }
+        BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos) => BlockEntities.TryGetValue(pos, out var be) ? be : null;
+    }
     public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
     public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDate_TemperatureOnly, ForSuppliedDate_TemperatureRainfallOnly, ForSuppliedDateValues }
 

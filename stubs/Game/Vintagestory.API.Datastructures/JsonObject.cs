@@ -23,6 +23,7 @@ namespace Vintagestory.API.Datastructures
         public T[] AsArray<T>(T[] defaultValue) => token is JArray a ? a.ToObject<T[]>() : defaultValue;
         public JsonObject[] AsArray() => token is JArray a ? System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(a, t => new JsonObject(t))) : null;
         public T AsObject<T>(T defaultValue = default) => Exists ? token.ToObject<T>() : defaultValue;
+        public T AsObject<T>(T defaultValue, string domain) => AsObject(defaultValue);
         public bool IsArray() => token is JArray;
         static bool IsNum(JValue v) => v.Type == JTokenType.Integer || v.Type == JTokenType.Float;
         public override string ToString() => token?.ToString();

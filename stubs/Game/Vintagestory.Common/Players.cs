@@ -136,5 +136,6 @@ namespace Vintagestory.Common
         public float CameraPitch { get; set; }
         public float CameraYaw { get; set; }
         public void ShowChatNotification(string message) => State.OnMessage(message);
+        public void TriggerFpAnimation(EnumHandInteract anim) { }
     }
 }

@@ -18,6 +18,7 @@ namespace Vintagestory.GameContent
         public double RenderOrder => 0.5;
         public int RenderRange => 24;
         public void OnRenderFrame(float deltaTime, EnumRenderStage stage) { }
+        public void RenderRecipeOutLine() { }
         public void Dispose() { }
     }
 }

@@ -6,6 +6,7 @@ namespace Vintagestory.GameContent
     public class BELantern : BlockEntity
     {
         public string material = "copper", lining, glass;
+        public float MeshAngle;
         public void DidPlace(string material, string lining, string glass) { this.material = material; this.lining = lining; this.glass = glass; }
     }
 }

@@ -8,6 +8,7 @@ namespace Vintagestory.GameContent
     {
         public SmithingRecipe SelectedRecipe;
         public int SelectedRecipeId = -1;
+        public float MeshAngle;
 
         public virtual void CheckIfFinished(IPlayer byPlayer)
         {

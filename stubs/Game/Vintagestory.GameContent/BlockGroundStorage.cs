@@ -7,6 +7,13 @@ namespace Vintagestory.GameContent
 {
     public class BlockGroundStorage : Block
     {
+        /// <summary>Starts a pile on the face the player clicked, holding one of the held items.</summary>
+        public bool CreateStorage(IWorldAccessor world, BlockSelection blockSel, IPlayer player)
+        {
+            var pos = blockSel.Position.AddCopy(blockSel.Face);
+            world.BlockAccessor.SetBlock(BlockId, pos);
+            return (world.BlockAccessor.GetBlockEntity(pos) as BlockEntityGroundStorage)?.OnPlayerInteractStart(player, blockSel) ?? false;
+        }
         public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
         {
             if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BlockEntityGroundStorage be) return false;

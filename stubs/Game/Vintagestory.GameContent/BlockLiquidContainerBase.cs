@@ -9,6 +9,7 @@ namespace Vintagestory.GameContent
 {
     public class BlockLiquidContainerBase : Block, ILiquidInterface
     {
+        public virtual int GetContainerSlotId(BlockPos pos) => 0;
         public static WaterTightContainableProps GetContainableProps(ItemStack stack) =>
             stack?.ItemAttributes?["waterTightContainerProps"].AsObject<WaterTightContainableProps>(null);
         public float GetCurrentLitres(ItemStack containerStack) => containerStack.Attributes.GetFloat("litres", Attributes?["litres"].AsFloat(0) ?? 0);

@@ -7,5 +7,6 @@ namespace Vintagestory.GameContent
     public class BlockMicroBlock : Block
     {
         public override float GetResistance(IBlockAccessor blockAccessor, BlockPos pos) => base.GetResistance(blockAccessor, pos);
+        public int GetLightAbsorption(IWorldChunk chunk, BlockPos pos) => (chunk?.GetLocalBlockEntityAtBlockPos(pos) as BlockEntityMicroBlock)?.GetLightAbsorption() ?? LightAbsorption;
     }
 }

@@ -16,5 +16,7 @@ namespace Vintagestory.GameContent
         public override bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack) => base.DoPlaceBlock(world, byPlayer, blockSel, byItemStack);
         public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling)
             => base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handHandling);
+        public float CapacitySeconds => Attributes?["capacitySeconds"].AsFloat(32) ?? 32;
+        public void SetRemainingWateringSeconds(ItemStack stack, float seconds) => stack.Attributes.SetFloat("wateringSeconds", seconds);
     }
 }

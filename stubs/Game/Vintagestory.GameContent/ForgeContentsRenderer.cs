@@ -14,7 +14,7 @@ namespace Vintagestory.GameContent
     {
         protected ICoreClientAPI capi;
         protected BlockPos pos;
-        public ForgeContentsRenderer(ICoreClientAPI capi, BlockPos pos) { capi = capi; this.pos = pos; }
+        public ForgeContentsRenderer(ICoreClientAPI capi, BlockPos pos) { this.capi = capi; this.pos = pos; }
         public double RenderOrder => 0.5;
         public int RenderRange => 24;
         public void OnRenderFrame(float deltaTime, EnumRenderStage stage) { }

@@ -51,7 +51,6 @@ namespace Vintagestory.Server
         public ServerMain(Universe universe) : base(universe, new ServerEventManager()) { SaveGame = new SaveGame(universe); }
         public override EnumAppSide Side => EnumAppSide.Server;
         public bool IsFullyLoadedChunk(Vintagestory.API.MathTools.BlockPos pos) => true;
-        public ILandClaimAPI Claims { get; } = new LandClaims();
         public void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1) { }
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public ISaveGame SaveGame { get; }

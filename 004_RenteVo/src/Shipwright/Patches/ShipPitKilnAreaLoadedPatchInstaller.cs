@@ -1,6 +1,9 @@
 using System;
 using HarmonyLib;
+using RenteVo.Shipwright.Util;
+using Vintagestory.API.Config;
 using Vintagestory.API.Server;
+using Vintagestory.GameContent;
 
 namespace RenteVo.Shipwright.Patches;
 
@@ -57,5 +60,22 @@ public static class ShipPitKilnAreaLoadedPatchInstaller
         // unpatching.
         harmony?.UnpatchAll(HarmonyId);
         harmony = null;
+    }
+}
+
+/// <summary>
+/// Postfix on the pit kiln's area check: a kiln whose cell is in a mini-dimension is loaded while
+/// the ship that hosts it is loaded.
+/// </summary>
+[HarmonyPatch(typeof(BlockEntityPitKiln), "IsAreaLoaded")]
+public static class ShipPitKilnAreaLoadedPatches
+{
+    [HarmonyPostfix]
+    public static void Postfix(BlockEntityPitKiln __instance, ref bool __result)
+    {
+        if (__result || __instance?.Pos == null || __instance.Api == null) return;
+        int subDimId = Dimensions.SubDimensionIdForPos(__instance.Pos.X, __instance.Pos.Z);
+        if (subDimId < 1_000_000) return;
+        __result = BlockPosShipResolver.TryGetShipBySubDimId(__instance.Api.World, subDimId, out var ship) && ship != null;
     }
 }
