@@ -1,5 +1,4 @@
 // Build-time placeholders (global namespace) for types not yet written. They shadow real types: delete a line when you write its real type. This file goes before landing.
-public class AnimatableRenderer { public void Dispose(){} }
 public class BEBehaviorBurning {  }
 public class BEBehaviorWindmillRotor {  }
 public class BlockBehaviorDoor { public void GetParticleCollisionBoxes(){} public void GetSelectionBoxes(){} public void GetCollisionBoxes(){} }
@@ -14,7 +13,6 @@ public class ClientSystemRelight {  }
 public class CloudMelter {  }
 public class EntityBehaviorHarvestable { public void GenerateDrops(){} }
 public class EntityBehaviorInterpolatePosition {  }
-public class EntityBehaviorPassivePhysics { public void MotionAndCollision(){} }
 public class EntityBehaviorPlayerPhysics {  }
 public class EntityPlayerShapeRenderer {  }
 public class FastVec3d {  }

@@ -91,6 +91,8 @@ namespace Vintagestory.API.Common
         public string className, instanceID;
         public event Action<int> SlotModified;
         public virtual object ActivateSlot(int slotId, ItemSlot sourceSlot, ref ItemStackMoveOperation op) => sourceSlot.TryPutInto(this[slotId], ref op);
+        public virtual bool TryMoveItemStack(IPlayer player, string[] invIds, int[] slotIds, ref ItemStackMoveOperation op) => false;
+        public virtual object TryFlipItems(int targetSlotId, ItemSlot itemSlot) { var s = this[targetSlotId]; (s.Itemstack, itemSlot.Itemstack) = (itemSlot.Itemstack, s.Itemstack); return null; }
         protected InventoryBase(string inventoryID, ICoreAPI api)
         {
             var p = inventoryID?.Split('/', 2);

@@ -21,6 +21,14 @@ namespace Vintagestory.GameContent
             return new ItemStack(liquid, (int)(litres * (GetContainableProps(new ItemStack(liquid))?.ItemsPerLitre ?? 1)));
         }
         public virtual float CapacityLitres => Attributes?["capacityLitres"].AsFloat(10) ?? 10;
+        /// <summary>Pours the held container's liquid out (it is not placed in the world).</summary>
+        public virtual bool SpillContents(ItemSlot containerSlot, EntityAgent byEntity, BlockSelection blockSel)
+        {
+            if (GetCurrentLitres(containerSlot.Itemstack) <= 0) return false;
+            containerSlot.Itemstack.Attributes.SetFloat("litres", 0);
+            containerSlot.MarkDirty();
+            return true;
+        }
 
         /// <summary>Moves up to desiredLitres of the liquid into the container stack; returns the items moved.</summary>
         public virtual int TryPutLiquid(ItemStack containerStack, ItemStack liquidStack, float desiredLitres)

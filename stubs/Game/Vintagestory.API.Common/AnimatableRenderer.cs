@@ -1,0 +1,18 @@
+// Plain stand-in for the game's renderer of animated block entities: where and how it draws the animated shape (nothing is drawn).
+using Vintagestory.API.Client;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public class AnimatableRenderer
+    {
+        protected ICoreClientAPI capi;
+        protected Vec3d pos;
+        public Vec3f rotationDeg = new Vec3f();
+        public float ScaleX = 1;
+        public float[] CustomTransform;
+        public bool ShouldRender;
+        public void OnRenderFrame(float dt, EnumRenderStage stage) { }
+        public void Dispose() { }
+    }
+}
