@@ -11,5 +11,7 @@ namespace Vintagestory.GameContent.Mechanics
         public long NetworkId;
         public float GearedRatio = 1f, AngleRad;
         public BEBehaviorMPBase(BlockEntity blockentity) : base(blockentity) { }
+        public MechPowerPath PropagationDir;
+        public void SetPropagationDirection(MechPowerPath path) => PropagationDir = path;
     }
 }
