@@ -5,8 +5,6 @@ using Vintagestory.API.Common;
 
 namespace RenteVo.Systems
 {
-    /// <summary>The ritual altar block class the start registers; nothing calls members of its own.</summary>
-    public class BlockRitualAltar : Block { }
     /// <summary>The ritual altar block: right-clicked on the client it opens the ritual selection dialog, showing the ritual the altar's last state named.</summary>
     public class BlockRitualAltar : Block
     {
