@@ -41,10 +41,12 @@ namespace Vintagestory.API.Client
         float CameraPitch { get; set; }
         float CameraYaw { get; set; }
         void ShowChatNotification(string message);
+        void TriggerFpAnimation(EnumHandInteract anim);
     }
 
     public interface IClientWorldAccessor : IWorldAccessor
     {
+        int ApplyColorMapOnRgba(ColorMap climateMap, ColorMap seasonMap, int color, int posX, int posY, int posZ, bool flipRb);
         IClientPlayer Player { get; }
         Dictionary<long, Entity> LoadedEntities { get; }
         Dictionary<int, IMiniDimension> MiniDimensions { get; }
@@ -57,6 +59,7 @@ namespace Vintagestory.API.Client
     {
         event Action LevelFinalize;
         event ActionBoolReturn ReloadShader;
+        event Action ReloadTextures;
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
         void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
     }

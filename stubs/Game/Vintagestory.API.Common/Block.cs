@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
         public BlockFacing Face = BlockFacing.UP;
         public Vec3d HitPosition = new Vec3d(0.5, 0.5, 0.5);
         public int SelectionBoxIndex;
+        public string SelectionBoxId;
         public bool DidOffset;
         public Block Block;
         public BlockSelection() { }
@@ -36,6 +37,15 @@ namespace Vintagestory.API.Common
 
     public class Block : CollectibleObject
     {
+        public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
+        public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => SelectionBoxes;
+        public virtual Cuboidf[] GetParticleCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => GetCollisionBoxes(blockAccessor, pos);
+        public virtual bool DoPartialSelection(IWorldAccessor world, BlockPos pos) => false;
+        public virtual Vec4f GetSelectionColor(ICoreClientAPI capi, BlockPos pos) => new Vec4f(0, 0, 0, 0.5f);
+        public string ParticlesTextureCode;
+        public ColorMap ClimateColorMapResolved, SeasonColorMapResolved;
+        public virtual int GetColorWithoutTint(ICoreClientAPI capi, BlockPos pos) => 0;
+        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
         public virtual bool DisplacesLiquids(IBlockAccessor blockAccess, BlockPos pos) => false;
         public int BlockId { get => Id; set => Id = value; }
         public override EnumItemClass ItemClass => EnumItemClass.Block;
@@ -45,6 +55,9 @@ namespace Vintagestory.API.Common
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
         public bool IsLiquid() => BlockMaterial == EnumBlockMaterial.Liquid;
         public bool Climbable;
+        public bool ForFluidsLayer;
+        public virtual bool SideIsSolid(BlockPos pos, int faceIndex) => SideSolid[faceIndex];
+        public virtual JsonObject GetAttributes(IBlockAccessor blockAccessor, BlockPos pos) => Attributes;
         /// <summary>The horizontal side facing the player and the vertical side the hit was nearer to.</summary>
         public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
         {

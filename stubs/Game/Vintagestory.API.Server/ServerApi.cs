@@ -35,7 +35,6 @@ namespace Vintagestory.API.Server
 
     public interface IServerWorldAccessor : IWorldAccessor
     {
-        ILandClaimAPI Claims { get; }
         void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
         Dictionary<long, Vintagestory.API.Common.Entities.Entity> LoadedEntities { get; }
         void DespawnEntity(Vintagestory.API.Common.Entities.Entity entity, Vintagestory.API.Common.Entities.EntityDespawnData reason);
@@ -86,6 +85,9 @@ namespace Vintagestory.API.Server
         int Seed { get; }
         int RegionSize { get; }
         IMapRegion GetMapRegion(int regionX, int regionZ);
+        int ChunkSize => 32;
+        void LoadChunkColumnPriority(int chunkX1, int chunkZ1, int chunkX2, int chunkZ2, ChunkLoadOptions options = null) { }
+        void LoadChunkColumnForDimension(int chunkX, int chunkZ, int dim) { }
     }
 
     public interface IServerAPI

@@ -15,6 +15,7 @@ namespace Vintagestory.Client.NoObf
     {
         public event Action LevelFinalize;
         public event ActionBoolReturn ReloadShader;
+        public event Action ReloadTextures;
         public readonly List<(IRenderer renderer, EnumRenderStage stage)> Renderers = new();
         public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage));
         public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.RemoveAll(r => r.renderer == renderer && r.stage == renderStage);
@@ -30,11 +31,19 @@ namespace Vintagestory.Client.NoObf
 
     public class ClientMain : GameWorldBase, IClientWorldAccessor
     {
+        public int ApplyColorMapOnRgba(ColorMap climateMap, ColorMap seasonMap, int color, int posX, int posY, int posZ, bool flipRb) => color;
+        public ICoreClientAPI api => (ICoreClientAPI)Api;
+        public IClientWorldAccessor World => this;
+        public bool ShouldRender2DOverlays = true;
+        public BlockSelection BlockSelection => Player?.CurrentBlockSelection;
+        public ClientWorldMap WorldMap => new ClientWorldMap { RelaxedBlockAccess = BlockAccessor };
+        public Cuboidf[] GetBlockIntersectionBoxes(BlockPos pos) => BlockAccessor.GetBlock(pos)?.GetSelectionBoxes(BlockAccessor, pos);
         public ClientMain(Universe universe) : base(universe, new ClientEventManager()) { }
         public override EnumAppSide Side => EnumAppSide.Client;
         public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public PlayerCamera MainCamera = new PlayerCamera();
+        public IMusicEngine MusicEngine;
         public ILoadedSound LoadSound(SoundParams sound) => new LoadedSound();
         public int PlaySoundAtInternal(AssetLocation location, double x, double y, double z, IPlayer dualCallByPlayer, bool randomizePitch, float range, float volume) => 0;
         public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null) { }

@@ -56,10 +56,10 @@ namespace Vintagestory.Server
 
     public class ServerMain : GameWorldBase, IServerWorldAccessor, IWorldManagerAPI, IServerAPI
     {
+        public ServerUdpNetwork ServerUdpNetwork = new ServerUdpNetwork();
         public ServerMain(Universe universe) : base(universe, new ServerEventManager()) { SaveGame = new SaveGame(universe); }
         public override EnumAppSide Side => EnumAppSide.Server;
         public bool IsFullyLoadedChunk(Vintagestory.API.MathTools.BlockPos pos) => true;
-        public ILandClaimAPI Claims { get; } = new LandClaims();
         public void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1) { }
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public ISaveGame SaveGame { get; }
@@ -78,6 +78,7 @@ namespace Vintagestory.Server
         public IServerPlayer[] Players_ => Players.Cast<IServerPlayer>().ToArray();
         IServerPlayer[] IServerAPI.Players => Players_;
         public void LogNotification(string message, params object[] args) => Logger.Notification(message, args);
+        public ServerChunk GetLoadedChunk(long index) => null;
         public IMiniDimension GetMiniDimension(int subDimensionId) => MiniDimensions.TryGetValue(subDimensionId, out var d) ? d : null;
         public void SetMiniDimension(IMiniDimension dim, int subDimensionId) { dim.SetSubDimensionId(subDimensionId); MiniDimensions[subDimensionId] = dim; }
         public int LoadMiniDimension(IMiniDimension dim) { int id = MiniDimensions.Count + 1; while (MiniDimensions.ContainsKey(id)) id++; SetMiniDimension(dim, id); return id; }
