@@ -22,6 +22,7 @@ namespace Vintagestory.API.Common
         WatchedAttributes.SetInt("dim", dim.subDimensionId);
         dim.CurrentPos = Pos;
     }
+        public override void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null) => base.Die(reason, damageSourceForDeath);
         public override void OnGameTick(float dt)
         {
             base.OnGameTick(dt);
