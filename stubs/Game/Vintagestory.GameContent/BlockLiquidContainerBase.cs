@@ -21,6 +21,7 @@ namespace Vintagestory.GameContent
             return new ItemStack(liquid, (int)(litres * (GetContainableProps(new ItemStack(liquid))?.ItemsPerLitre ?? 1)));
         }
         public virtual float CapacityLitres => Attributes?["capacityLitres"].AsFloat(10) ?? 10;
+        protected void splashLiquid(ItemStack stack, Vec3d pos) { }
         /// <summary>Pours the held container's liquid out (it is not placed in the world).</summary>
         public virtual bool SpillContents(ItemSlot containerSlot, EntityAgent byEntity, BlockSelection blockSel)
         {
