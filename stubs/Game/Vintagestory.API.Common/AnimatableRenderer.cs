@@ -1,3 +1,4 @@
+// Plain stand-in for the game's renderer of animated block entities; nothing is drawn.
 // Plain stand-in for the game's renderer of animated block entities: where and how it draws the animated shape (nothing is drawn).
 using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
@@ -6,6 +7,7 @@ namespace Vintagestory.API.Common
 {
     public class AnimatableRenderer
     {
+        public virtual void Dispose() { }
         protected ICoreClientAPI capi;
         protected Vec3d pos;
         public Vec3f rotationDeg = new Vec3f();

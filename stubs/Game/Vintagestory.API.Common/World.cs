@@ -83,6 +83,7 @@ namespace Vintagestory.API.Common
 
     public interface IWorldAccessor
     {
+        ILandClaimAPI Claims { get; }
         EnumAppSide Side { get; }
         ILandClaimAPI Claims { get; }
         ICoreAPI Api { get; }
@@ -121,12 +122,14 @@ namespace Vintagestory.API.Common
         void SpawnEntity(Entity entity);
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer, float pitch, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
         void SpawnParticles(float quantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength, float gravityEffect, float scale = 1, EnumParticleModel model = EnumParticleModel.Quad, IPlayer dualCallByPlayer = null);
         void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
         void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
         void HighlightBlocks(IPlayer player, int highlightSlotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1);
+        void HighlightBlocks(IPlayer player, int highlightSlotId, List<BlockPos> blocks, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary);
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
         long RegisterCallback(Action<float> onDelayedCallbackTick, int millisecondDelay);
         void UnregisterGameTickListener(long listenerId);
@@ -199,6 +202,7 @@ namespace Vintagestory.API.Common
         int GetLightLevel(int x, int y, int z, EnumLightLevelType type);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ);
+        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
         bool IsValidPos(BlockPos pos);
         Block GetBlockOrNull(int x, int y, int z, int layer = 0);
         IMiniDimension CreateMiniDimension(Vec3d pos);
@@ -210,6 +214,9 @@ namespace Vintagestory.API.Common
     public interface IWorldChunk
     {
         Dictionary<BlockPos, BlockEntity> BlockEntities { get; }
+        HashSet<int> LightPositions => null;
+        ChunkLight Lighting => new ChunkLight();
+        void MarkModified() { }
         BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos) => BlockEntities.TryGetValue(pos, out var be) ? be : null;
     }
     public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }

@@ -1,9 +1,11 @@
-// Plain stand-in for the game's set of longs (chunk indexes touched by light spreading).
-using System.Collections;
+// Plain stand-in for the game's data structures: a set of longs (e.g. the chunk indexes a light change touched).
 using System.Collections.Generic;
-
 namespace Vintagestory.API.Datastructures
 {
+    public class FastSetOfLongs : HashSet<long> { }
+// Plain stand-in for the game's set of longs (chunk indexes touched by light spreading).
+using System.Collections;
+
     public class FastSetOfLongs : IEnumerable<long>
     {
         readonly HashSet<long> set = new HashSet<long>();

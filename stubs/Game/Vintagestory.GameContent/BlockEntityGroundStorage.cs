@@ -9,12 +9,23 @@ namespace Vintagestory.GameContent
         readonly InventoryGeneric inventory = new InventoryGeneric(4, "groundstorage", null, null);
         public override InventoryBase Inventory => inventory;
         public override string InventoryClassName => "groundstorage";
+        public bool OnPlayerInteractStart(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var world = Api.World;
+            var be = this;
+            var slot = be.Inventory[0];
+            if (slot.Empty)
+            {
+                if (world.Side == EnumAppSide.Server && byPlayer.InventoryManager.ActiveHotbarSlot.TryPutInto(world, slot, 1) > 0) be.MarkDirty(true);
+                return true;
+            }
+            if (slot.Itemstack.Collectible is IContainedInteractable ci && ci.OnContainedInteractStart(be, slot, byPlayer, blockSel)) return true;
+            if (world.Side == EnumAppSide.Server && byPlayer.InventoryManager.ActiveHotbarSlot.Empty && slot.TryPutInto(world, byPlayer.InventoryManager.ActiveHotbarSlot, 1) > 0) be.MarkDirty(true);
         public float MeshAngle;
         public BlockFacing AttachFace;
         public bool clientsideFirstPlacement;
         /// <summary>Puts one of the held items into the first empty slot.</summary>
         public bool OnPlayerInteractStart(IPlayer player, BlockSelection bs)
-        {
             var slot = System.Linq.Enumerable.FirstOrDefault(inventory, s => s.Empty);
             if (slot == null || Api.Side != EnumAppSide.Server || player.InventoryManager.ActiveHotbarSlot.TryPutInto(Api.World, slot, 1) == 0) return false;
             MarkDirty(true);
