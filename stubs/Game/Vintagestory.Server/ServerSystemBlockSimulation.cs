@@ -39,16 +39,6 @@ namespace Vintagestory.Server
         /// <summary>A client's block placement or break packet.</summary>
         public virtual void HandleBlockPlaceOrBreak(Packet_Client packet, ConnectedClient client) => TryModifyBlockInWorld(client.Player, packet.BlockPlaceOrBreak);
 
-        /// <summary>Mode 1 places the held block at the packet's position, any other mode breaks the block there.</summary>
-        public virtual bool TryModifyBlockInWorld(ServerPlayer player, Packet_ClientBlockPlaceOrBreak cmd)
-        {
-            var blockSel = new BlockSelection(new BlockPos(cmd.X, cmd.Y, cmd.Z), BlockFacing.ALLFACES[cmd.OnBlockFace], null) { DidOffset = cmd.DidOffset > 0 };
-            if (cmd.Mode != 1) { server.BlockAccessor.GetBlock(blockSel.Position).OnBlockBroken(server, blockSel.Position, player); return true; }
-            string failureCode = null;
-            var stack = player.InventoryManager.ActiveHotbarSlot?.Itemstack;
-            return stack?.Block?.TryPlaceBlock(server, player, stack, blockSel, ref failureCode) ?? false;
-        }
-
         /// <summary>A client's packet for the block entity at (x, y, z).</summary>
         public virtual void HandleBlockEntityPacket(IServerPlayer player, int x, int y, int z, int packetId, byte[] data)
         {

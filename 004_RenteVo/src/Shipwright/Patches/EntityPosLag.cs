@@ -223,3 +223,4 @@ namespace RenteVo.Shipwright.Patches
         }
     }
 }
+namespace Vintagestory.Server.Systems { } // imported above; this file uses none of its types

@@ -15,30 +15,30 @@ namespace RenteVo.Shipwright.Patches;
 /// </summary>
 internal static class BeInteractOutcomeTracePostfix
 {
-    internal static void Postfix(BlockEntityGroundStorage __instance, IPlayer player, BlockSelection bs, bool __result)
+    internal static void Postfix(BlockEntityGroundStorage __instance, IPlayer byPlayer, BlockSelection blockSel, bool __result)
     {
         if (!ShipEventLog.IsActive) return;
         var pos = __instance?.Pos;
-        if (pos == null || bs?.HitPosition == null || __instance!.Api == null) return;
+        if (pos == null || blockSel?.HitPosition == null || __instance!.Api == null) return;
         try
         {
             int subDimId = Dimensions.SubDimensionIdForPos(pos.X, pos.Z);
             if (subDimId < 1000000) return;
             var ship = ShipwrightProximity.FindShipBySubDimensionId(__instance.Api.World, subDimId);
             if (ship == null) return;
-            double dx = bs.HitPosition.X - 0.5, dz = bs.HitPosition.Z - 0.5;
+            double dx = blockSel.HitPosition.X - 0.5, dz = blockSel.HitPosition.Z - 0.5;
             double cos = Math.Cos(-__instance.MeshAngle), sin = Math.Sin(-__instance.MeshAngle);
             double rotX = 0.5 + dx * cos - dz * sin, rotZ = 0.5 + dx * sin + dz * cos;
             var inv = __instance.Inventory;
             int slot = (rotX > 0.5 ? 1 : 0) + (rotZ > 0.5 ? 2 : 0);
             int firstNonEmpty = -1, nonEmpty = 0;
             for (int i = 0; i < inv.Count; i++) if (!inv[i].Empty) { nonEmpty++; if (firstNonEmpty < 0) firstNonEmpty = i; }
-            var held = player?.InventoryManager?.ActiveHotbarSlot?.Itemstack;
+            var held = byPlayer?.InventoryManager?.ActiveHotbarSlot?.Itemstack;
             var layout = held?.Collectible?.GetBehavior<CollectibleBehaviorGroundStorable>()?.StorageProps?.Layout.ToString() ?? "none";
             ShipEventLog.EmitBeInteractOutcome(
                 ship.EntityId, pos.X, pos.Y, pos.Z,
                 __instance.GetType().Name, __instance.Api.Side == EnumAppSide.Server ? "server" : "client",
-                bs.HitPosition.X, bs.HitPosition.Y, bs.HitPosition.Z, rotX, rotZ, __instance.MeshAngle,
+                blockSel.HitPosition.X, blockSel.HitPosition.Y, blockSel.HitPosition.Z, rotX, rotZ, __instance.MeshAngle,
                 layout, slot, slot >= inv.Count || inv[slot].Empty, firstNonEmpty, nonEmpty, inv.Count,
                 held != null, held != null ? "put" : "take",
                 held?.Collectible?.Code?.ToShortString(), __result);
