@@ -39,6 +39,7 @@ namespace Vintagestory.Server
         /// <summary>A client's block placement or break packet.</summary>
         public virtual void HandleBlockPlaceOrBreak(Packet_Client packet, ConnectedClient client) => TryModifyBlockInWorld(client.Player, packet.BlockPlaceOrBreak);
 
+
         /// <summary>A client's packet for the block entity at (x, y, z).</summary>
         public virtual void HandleBlockEntityPacket(IServerPlayer player, int x, int y, int z, int packetId, byte[] data)
         {
