@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using RenteVo;
 using RenteVo.Idol;
+using RenteVo.Systems;
 using RenteVo.Totem;
 using Vintagestory.Server;
 using Xunit;
@@ -32,6 +33,15 @@ namespace Tests
             Assert.NotNull(RenteVoModSystem.JourneyCache.GetEntry("ironfang"));
             Assert.Contains(RenteVoModSystem.TotemMasteryCache.State.Entries, e => e.TotemTypeId == "ironfang" && e.CurrentTier == "practiced");
             Assert.True(RenteVoModSystem.IdolCache.KnowsPattern("madness-ward-idol"));
+        }
+
+        [Fact]
+        public void ALockoutRefusesPlacingInItsCellsUntilItExpires()
+        {
+            var h = new TestHost("004");
+            RenteVoModSystem.Lockouts.Lock(new[] { (1, 111, 0) }, LockoutAccessFlags.All, h.Session.Sapi.World.ElapsedMilliseconds / 1000.0 + 10, null);
+            Assert.Contains("access denied", h.Run("place planks-oak-ud 1 111 0"));
+            Assert.Contains("Placed game:planks-oak-ud", h.Run("wait 11", "place planks-oak-ud 1 111 0"));
         }
 
         [Fact]
