@@ -32,6 +32,11 @@ namespace ModsHost
             var stack = new ItemStack(c, count);
             if (!ServerPlayer.Entity.TryGiveItemStack(stack.Clone())) { Out("No room for " + stack); return; }
             c.OnCollected(stack, ServerPlayer.Entity);
+            // The server's event bus tells its listeners what was collected and by whom.
+            var collected = new Vintagestory.API.Datastructures.TreeAttribute();
+            collected.SetItemstack("itemstack", stack.Clone());
+            collected.SetLong("byentityid", ServerPlayer.Entity.EntityId);
+            Sapi.server.Events.PushEvent("onitemcollected", collected);
             Out("Picked up " + stack);
         }
 
