@@ -74,11 +74,8 @@ public partial class GuiDialogGrimoire
     private void RebuildClueNavigationList()
     {
         _allClueIdsOrdered.Clear();
-        foreach (string ritualId in _cache.RitualIds)
-        {
-            if (IsSpiritJourneyRitual(ritualId)) continue;
-            foreach (ClueStateEntry clue in _cache.GetCluesForRitual(ritualId)) _allClueIdsOrdered.Add(clue.ClueId);
-        }
+        _allClueIdsOrdered.AddRange(_cache.RitualIds.Where(r => !IsSpiritJourneyRitual(r))
+            .SelectMany(r => _cache.GetCluesForRitual(r)).Select(c => c.ClueId));
     }
 
     private void AutoSelectFirstClue()
@@ -87,10 +84,10 @@ public partial class GuiDialogGrimoire
         SelectClue(_allClueIdsOrdered.FirstOrDefault());
     }
 
-    private void SelectClue(string clueId)
+    private void SelectClue(string clueId, string ritualId = null)
     {
         _selectedClueId = clueId;
-        _selectedRitualId = clueId == null ? null : _cache.GetClue(clueId)?.RitualId;
+        _selectedRitualId = ritualId ?? (clueId == null ? null : _cache.GetClue(clueId)?.RitualId);
         _viewingStage = null;
     }
 
@@ -99,40 +96,22 @@ public partial class GuiDialogGrimoire
 
     private bool NavigateBy(int delta)
     {
-        int count = _allClueIdsOrdered.Count;
-        if (count == 0) return true;
-        int idx = _allClueIdsOrdered.IndexOf(_selectedClueId ?? "");
-        SelectClue(_allClueIdsOrdered[((idx < 0 ? 0 : idx + delta) % count + count) % count]);
-        RequestCompose();
-        return true;
+        int count = _allClueIdsOrdered.Count, idx = _allClueIdsOrdered.IndexOf(_selectedClueId ?? "");
+        return count == 0 || Select(() => SelectClue(_allClueIdsOrdered[((idx < 0 ? 0 : idx + delta) % count + count) % count]));
     }
 
     private bool OnRitualTabClicked(string ritualId)
-    {
-        var clues = _cache.GetCluesForRitual(ritualId);
-        SelectClue(clues.Count > 0 ? clues[0].ClueId : null);
-        _selectedRitualId = ritualId;
-        RequestCompose();
-        return true;
-    }
+        => Select(() => SelectClue(_cache.GetCluesForRitual(ritualId).FirstOrDefault()?.ClueId, ritualId));
 
-    private bool OnClueTabClicked(string ritualId, string clueId)
-    {
-        SelectClue(clueId);
-        _selectedRitualId = ritualId;
-        RequestCompose();
-        return true;
-    }
+    private bool OnClueTabClicked(string ritualId, string clueId) => Select(() => SelectClue(clueId, ritualId));
 
-    private bool OnSurveyRowClicked(string ritualId)
+    private bool OnSurveyRowClicked(string ritualId) => Select(() =>
     {
-        _selectedRitualId = ritualId;
-        _selectedClueId = SurveyPageId;
+        SelectClue(SurveyPageId, ritualId);
         RenteVoModSystem.RitualNet?.RequestShipyardSurvey();
-        RequestCompose();
-        return true;
-    }
+    });
 
+    /// <summary>Applies a selection and recomposes; the click is handled.</summary>
     private bool Select(Action set)
     {
         set();
