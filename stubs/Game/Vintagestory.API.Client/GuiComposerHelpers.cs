@@ -9,5 +9,7 @@ namespace Vintagestory.API.Client
         public static GuiComposer AddStaticText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null) => composer.AddStaticText(text, font, bounds, key);
         public static GuiElementScrollbar GetScrollbar(this GuiComposer composer, string key) => composer.GetScrollbar(key);
         public static GuiElementRichtext GetRichtext(this GuiComposer composer, string key) => composer.GetRichtext(key);
+        public static GuiComposer AddDynamicCustomDraw(this GuiComposer composer, ElementBounds bounds, DrawDelegateWithBounds onDraw, string key = null) => composer.AddDynamicCustomDraw(bounds, onDraw, key);
+        public static GuiComposer AddHoverText(this GuiComposer composer, string text, CairoFont font, int width, ElementBounds bounds, string key = null) => composer.AddHoverText(text, font, width, bounds, key);
     }
 }

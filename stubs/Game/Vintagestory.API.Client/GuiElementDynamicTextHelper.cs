@@ -4,5 +4,6 @@ namespace Vintagestory.API.Client
     public static class GuiElementDynamicTextHelper
     {
         public static GuiComposer AddDynamicText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null) => composer.AddDynamicText(text, font, bounds, key);
+        public static GuiElementDynamicText GetDynamicText(this GuiComposer composer, string key) => composer.GetDynamicText(key);
     }
 }

@@ -7,18 +7,14 @@ namespace Vintagestory.GameContent
 {
     public class BlockGroundStorage : Block
     {
-        public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        /// <summary>Starts a pile on the face the player clicked, holding one of the held items.</summary>
+        public bool CreateStorage(IWorldAccessor world, BlockSelection blockSel, IPlayer player)
         {
-            if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BlockEntityGroundStorage be) return false;
-            var slot = be.Inventory[0];
-            if (slot.Empty)
-            {
-                if (world.Side == EnumAppSide.Server && byPlayer.InventoryManager.ActiveHotbarSlot.TryPutInto(world, slot, 1) > 0) be.MarkDirty(true);
-                return true;
-            }
-            if (slot.Itemstack.Collectible is IContainedInteractable ci && ci.OnContainedInteractStart(be, slot, byPlayer, blockSel)) return true;
-            if (world.Side == EnumAppSide.Server && byPlayer.InventoryManager.ActiveHotbarSlot.Empty && slot.TryPutInto(world, byPlayer.InventoryManager.ActiveHotbarSlot, 1) > 0) be.MarkDirty(true);
-            return true;
+            var pos = blockSel.Position.AddCopy(blockSel.Face);
+            world.BlockAccessor.SetBlock(BlockId, pos);
+            return (world.BlockAccessor.GetBlockEntity(pos) as BlockEntityGroundStorage)?.OnPlayerInteractStart(player, blockSel) ?? false;
         }
+        public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+            => world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityGroundStorage be && be.OnPlayerInteractStart(byPlayer, blockSel);
     }
 }
