@@ -16,11 +16,11 @@ namespace ModsHost
             Out("Pressed " + code);
         }
 
-        /// <summary>`click <button>`: presses a button (by its text or key) of the open dialogs, the last opened first.</summary>
+        /// <summary>`click <button>`: presses a button (by its text or key, else its text without the padding) of the open dialogs, the last opened first.</summary>
         void Click(string label)
         {
             var onClick = Enumerable.Reverse(Capi.Platform.OpenedGuis).SelectMany(d => d.Composers.Values.Prepend(d.SingleComposer))
-                .Select(c => c?.Buttons.GetValueOrDefault(label)).FirstOrDefault(b => b != null);
+                .Select(c => c?.Buttons.GetValueOrDefault(label) ?? c?.Buttons.FirstOrDefault(b => b.Key.Trim() == label).Value).FirstOrDefault(b => b != null);
             if (onClick == null) { Out("No button " + label); return; }
             Out("Clicked " + label);
             onClick();

@@ -343,7 +343,7 @@ public partial class GuiDialogGrimoire
 
     // ── Journeys ─────────────────────────────────────────────
 
-    private static string JourneyName(string totemTypeId) => LangOr("totem-" + totemTypeId + "-name", totemTypeId);
+    private static string JourneyName(string totemTypeId) => LangOr("totem-" + totemTypeId, totemTypeId);
 
     private double ComposeJourneysSidebar(GuiComposer composer)
     {

@@ -32,6 +32,7 @@ namespace Vintagestory.API.Client
         public GuiComposer AddInteractiveElement(GuiElement element, string key = null)
         {
             if (key != null) interactiveElements[key] = element;
+            if (element is GuiElementTextButton button) Buttons[key ?? button.Label] = button.OnClick;
             Elements.Add(element); Texts.Add(() => element.Text); return this;
         }
         public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementDynamicText(null, text, font, bounds), key);

@@ -5,11 +5,11 @@ namespace Vintagestory.API.Client
 {
     public class GuiElementTextButton : GuiElement
     {
-        readonly string text;
+        public readonly string Label;
         public readonly ActionConsumable OnClick;
         public EnumTextOrientation Orientation;
-        public GuiElementTextButton(ICoreClientAPI capi, string text, CairoFont font, CairoFont hoverFont, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal) : base(capi, bounds) { this.text = text; OnClick = onClick; }
-        public override string Text => "[button] " + text;
+        public GuiElementTextButton(ICoreClientAPI capi, string text, CairoFont font, CairoFont hoverFont, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal) : base(capi, bounds) { Label = text; OnClick = onClick; }
+        public override string Text => "[button] " + Label;
         public void SetOrientation(EnumTextOrientation orientation) => Orientation = orientation;
     }
 }
