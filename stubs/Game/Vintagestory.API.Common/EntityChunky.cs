@@ -28,6 +28,5 @@ namespace Vintagestory.API.Common
             base.OnGameTick(dt);
             if (blocks?.CurrentPos != null) blocks.CurrentPos.SetFrom(Pos);
         }
-        public override void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null) => base.Die(reason, damageSourceForDeath);
     }
 }
