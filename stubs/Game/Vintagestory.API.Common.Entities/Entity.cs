@@ -17,9 +17,11 @@ namespace Vintagestory.API.Common.Entities
 
     public class EntityPos
     {
+        public double DimensionYAdjustment => Dimension * 32768.0;
         public double X, Y, Z;
         public float Yaw, Pitch, Roll;
         public int Dimension;
+        public float HeadYaw, HeadPitch;
         public Vec3d Motion = new Vec3d();
         public EntityPos() { }
         public EntityPos(double x, double y, double z) { X = x; Y = y; Z = z; }

@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
         public BlockFacing Face = BlockFacing.UP;
         public Vec3d HitPosition = new Vec3d(0.5, 0.5, 0.5);
         public int SelectionBoxIndex;
+        public string SelectionBoxId;
         public bool DidOffset;
         public Block Block;
         public BlockSelection() { }
@@ -36,6 +37,16 @@ namespace Vintagestory.API.Common
 
     public class Block : CollectibleObject
     {
+        public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
+        public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => SelectionBoxes;
+        public virtual Cuboidf[] GetParticleCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => GetCollisionBoxes(blockAccessor, pos);
+        public virtual bool DoPartialSelection(IWorldAccessor world, BlockPos pos) => false;
+        public virtual Vec4f GetSelectionColor(ICoreClientAPI capi, BlockPos pos) => new Vec4f(0, 0, 0, 0.5f);
+        public string ParticlesTextureCode;
+        public ColorMap ClimateColorMapResolved, SeasonColorMapResolved;
+        public virtual int GetColorWithoutTint(ICoreClientAPI capi, BlockPos pos) => 0;
+        public virtual int GetRandomColor(ICoreClientAPI capi, BlockPos pos, BlockFacing facing, int rndIndex = -1) => 0;
+        public virtual bool DisplacesLiquids(IBlockAccessor blockAccess, BlockPos pos) => false;
         public int BlockId { get => Id; set => Id = value; }
         public override EnumItemClass ItemClass => EnumItemClass.Block;
         public string EntityClass;
@@ -44,6 +55,9 @@ namespace Vintagestory.API.Common
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
         public bool IsLiquid() => BlockMaterial == EnumBlockMaterial.Liquid;
         public bool Climbable;
+        public bool ForFluidsLayer;
+        public virtual bool SideIsSolid(BlockPos pos, int faceIndex) => SideSolid[faceIndex];
+        public virtual JsonObject GetAttributes(IBlockAccessor blockAccessor, BlockPos pos) => Attributes;
         /// <summary>The horizontal side facing the player and the vertical side the hit was nearer to.</summary>
         public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
         {
@@ -127,7 +141,7 @@ namespace Vintagestory.API.Common
         public virtual bool OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason) => true;
         public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
         {
-            foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; b.OnBlockBroken(world, pos, byPlayer, ref h); }
+            foreach (var b in BlockBehaviors) { var h = EnumHandling.PassThrough; b.OnBlockBroken(world, pos, byPlayer, dropQuantityMultiplier, ref h); }
             world.BlockAccessor.GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
             if (world.Side == EnumAppSide.Server)
             {
@@ -206,7 +220,7 @@ namespace Vintagestory.API.Common
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) => false;
         public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) => false;
         public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) { }
-        public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, ref EnumHandling handling) { }
+        public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier, ref EnumHandling handling) { }
         public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos, ref EnumHandling handling) { }
         public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos, ref EnumHandling handling) { }
         public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer) => "";

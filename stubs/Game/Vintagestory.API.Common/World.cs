@@ -83,6 +83,7 @@ namespace Vintagestory.API.Common
 
     public interface IWorldAccessor
     {
+        ILandClaimAPI Claims { get; }
         EnumAppSide Side { get; }
         ICoreAPI Api { get; }
         ILogger Logger { get; }
@@ -120,12 +121,14 @@ namespace Vintagestory.API.Common
         void SpawnEntity(Entity entity);
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer, float pitch, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
         void SpawnParticles(float quantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength, float gravityEffect, float scale = 1, EnumParticleModel model = EnumParticleModel.Quad, IPlayer dualCallByPlayer = null);
         void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
         void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
         void HighlightBlocks(IPlayer player, int highlightSlotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1);
+        void HighlightBlocks(IPlayer player, int highlightSlotId, List<BlockPos> blocks, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary);
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
         long RegisterCallback(Action<float> onDelayedCallbackTick, int millisecondDelay);
         void UnregisterGameTickListener(long listenerId);
@@ -139,7 +142,24 @@ namespace Vintagestory.API.Common
     public enum EnumParticleModel { Quad, Cube }
     public enum EnumHighlightBlocksMode { Absolute, AttachedToSelectedBlock, CenteredToSelectedBlock, AttachedToBlockSelectionIndex, CenteredToBlockSelectionIndex }
     public enum EnumHighlightShape { Arbitrary, Cube, Cylinder, Ball, Cubes }
-    public interface IParticlePropertiesProvider { }
+    /// <summary>What a particle spawner asks of its properties; the stand-in draws no particles, so each has a plain default.</summary>
+    public interface IParticlePropertiesProvider
+    {
+        Vec3d Pos => null;
+        bool IgnoreUserConfig => false; bool Async => false; float ParentVelocityWeight => 0; bool DieInLiquid => false; bool SwimOnLiquid => false;
+        float Bounciness => 0; bool DieInAir => false; bool DieOnRainHeightmap => false; float Quantity => 1; Vec3f ParentVelocity => null; int LightEmission => 0;
+        EvolvingNatFloat OpacityEvolve => null; EvolvingNatFloat RedEvolve => null; EvolvingNatFloat GreenEvolve => null; EvolvingNatFloat BlueEvolve => null;
+        EnumParticleModel ParticleModel => EnumParticleModel.Quad; float Size => 1; EvolvingNatFloat SizeEvolve => null; EvolvingNatFloat[] VelocityEvolve => null;
+        float GravityEffect => 1; float LifeLength => 1; int VertexFlags => 0; bool SelfPropelled => false; bool TerrainCollision => true;
+        float SecondarySpawnInterval => 0; IParticlePropertiesProvider[] SecondaryParticles => null; IParticlePropertiesProvider[] DeathParticles => null; bool RandomVelocityChange => false;
+        void Init(ICoreAPI api) { }
+        void BeginParticle() { }
+        Vec3f GetVelocity(Vec3d pos) => new Vec3f();
+        int GetRgbaColor(Vintagestory.API.Client.ICoreClientAPI capi) => 0;
+        void ToBytes(System.IO.BinaryWriter writer) { }
+        void FromBytes(System.IO.BinaryReader reader, IWorldAccessor resolver) { }
+        void PrepareForSecondarySpawn(Vintagestory.API.Client.ParticleBase particleInstance) { }
+    }
 
     public interface IBlockAccessor
     {
@@ -171,14 +191,17 @@ namespace Vintagestory.API.Common
         void TriggerNeighbourBlockUpdate(BlockPos pos);
         ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
         ClimateCondition GetClimateAt(BlockPos pos, ClimateCondition baseClimate, EnumGetClimateMode mode, double totalDays);
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode);
         Vec3d GetWindSpeedAt(Vec3d pos);
         Vec3d GetWindSpeedAt(BlockPos pos);
         int GetRainMapHeightAt(int posX, int posZ);
         int GetRainMapHeightAt(BlockPos pos);
         IMapRegion GetMapRegion(int regionX, int regionZ);
         int GetLightLevel(BlockPos pos, EnumLightLevelType type);
+        int GetLightLevel(int x, int y, int z, EnumLightLevelType type);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ);
+        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
         bool IsValidPos(BlockPos pos);
         Block GetBlockOrNull(int x, int y, int z, int layer = 0);
         IMiniDimension CreateMiniDimension(Vec3d pos);
@@ -187,7 +210,14 @@ namespace Vintagestory.API.Common
 
     public interface IBulkBlockAccessor : IBlockAccessor { }
     public interface ICachingBlockAccessor : IBlockAccessor { void Begin(); }
-    public interface IWorldChunk { Dictionary<BlockPos, BlockEntity> BlockEntities { get; } }
+    public interface IWorldChunk
+    {
+        Dictionary<BlockPos, BlockEntity> BlockEntities { get; }
+        HashSet<int> LightPositions => null;
+        ChunkLight Lighting => new ChunkLight();
+        void MarkModified() { }
+        BlockEntity GetLocalBlockEntityAtBlockPos(BlockPos pos) => BlockEntities.TryGetValue(pos, out var be) ? be : null;
+    }
     public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
     public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDate_TemperatureOnly, ForSuppliedDate_TemperatureRainfallOnly, ForSuppliedDateValues }
 

@@ -10,6 +10,7 @@ namespace Vintagestory.Common
 {
     public class BlockAccessorBase : IBulkBlockAccessor, ICachingBlockAccessor
     {
+        public void RemoveBlockLight(byte[] oldLightHsv, BlockPos pos) { }
         public readonly GameWorldBase world;
         public readonly Dictionary<BlockPos, BlockEntity> BlockEntities = new Dictionary<BlockPos, BlockEntity>();
         protected IWorldAccessor worldAccessor;
@@ -95,6 +96,7 @@ namespace Vintagestory.Common
             if (mode == EnumGetClimateMode.WorldGenValues) c.Temperature = c.WorldGenTemperature;
             return c;
         }
+        public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode) => GetClimateAt(pos, mode, 0);
         public virtual ClimateCondition GetClimateAt(BlockPos pos, ClimateCondition baseClimate, EnumGetClimateMode mode, double totalDays) => baseClimate ?? U.Climate.Clone();
         public Vec3d GetWindSpeedAt(Vec3d pos) => U.Wind.Clone();
         public Vec3d GetWindSpeedAt(BlockPos pos) => U.Wind.Clone();
@@ -106,11 +108,13 @@ namespace Vintagestory.Common
         }
         public int GetRainMapHeightAt(BlockPos pos) => GetRainMapHeightAt(pos.X, pos.Z);
         public IMapRegion GetMapRegion(int regionX, int regionZ) => (world as Vintagestory.Server.ServerMain)?.GetMapRegion(regionX, regionZ);
+        public int GetLightLevel(int x, int y, int z, EnumLightLevelType type) => GetLightLevel(new BlockPos(x, y % 32768, z, y / 32768), type);
         public int GetLightLevel(BlockPos pos, EnumLightLevelType type) => type == EnumLightLevelType.OnlyBlockLight ? 0 : (GetRainMapHeightAt(pos) > pos.Y ? 4 : 22);
         public Block GetBlockOrNull(int x, int y, int z, int layer = 0) => U.Blocks.TryGetValue(new BlockPos(x, y % 32768, z, y / 32768), out var id) ? world.GetBlock(id) : null;
         public IMiniDimension CreateMiniDimension(Vec3d pos) => new BlockAccessorMovable(this, pos);
-        public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => null;
-        public IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ) => null;
+        public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => new WorldChunk { BlockEntities = BlockEntities };
+        public IWorldChunk GetChunkAtBlockPos(int posX, int posY, int posZ) => new WorldChunk { BlockEntities = BlockEntities };
+        public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => new WorldChunk { BlockEntities = BlockEntities };
         public void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false)
         {
             for (int x = minPos.X; x <= maxPos.X; x++)
