@@ -24,7 +24,7 @@ namespace Tests
             Assert.Contains("Clue 1 of 1", clues);
 
             h.Run("/ra maxout", "wait 1");
-            Assert.Contains("madness-ward-idol", h.Run("click Patterns", "gui"));
+            Assert.Contains("Ward Idol of Madness", h.Run("click Patterns", "gui"));
             Assert.Contains("Mastery: master", h.Run("click Mastery", "gui"));
             Assert.Contains("The journey is complete.", h.Run("click Journeys", "gui"));
             Assert.Contains("Knowledge revealed: 5 of 5", h.Run("click Altars", "gui"));
