@@ -21,6 +21,7 @@ namespace RenteVo.Compat
             if (_harmony != null) return;
             _harmony = new Harmony(HarmonyId);
             _harmony.CreateClassProcessor(typeof(RAAllowableChiselPatch)).Patch();
+            _harmony.CreateClassProcessor(typeof(AltarFloorBreakPatch)).Patch();
             // sapi is dereferenced here, so Install needs a non-null API.
             ModLog.Debug(sapi.Logger, "Allowable-chisel eligibility patch installed.");
         }
@@ -95,7 +96,7 @@ namespace RenteVo.Compat
                 // Block ID 0 has nothing to report.
                 if (broken == null || broken.BlockId == 0) return;
 
-                pm.OnBlockChanged(serverPlayer, pos, isBreak: true, brokenBlock: broken);
+                pm.OnBlockChanged(serverPlayer, pos, isMining: true, brokenBlock: broken);
             }
             catch (Exception ex)
             {

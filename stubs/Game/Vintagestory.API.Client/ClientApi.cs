@@ -41,6 +41,7 @@ namespace Vintagestory.API.Client
         float CameraPitch { get; set; }
         float CameraYaw { get; set; }
         void ShowChatNotification(string message);
+        void TriggerFpAnimation(EnumHandInteract anim);
     }
 
     public interface IClientWorldAccessor : IWorldAccessor
@@ -58,6 +59,7 @@ namespace Vintagestory.API.Client
     {
         event Action LevelFinalize;
         event ActionBoolReturn ReloadShader;
+        event Action ReloadTextures;
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
         void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
     }

@@ -23,7 +23,7 @@ namespace Vintagestory.API.Common
 
     public class EntityControls
     {
-        public bool Sneak, Sprint, Jump, Forward, Backward, Left, Right, FloorSitting, RightMouseDown, LeftMouseDown;
+        public bool CtrlKey, Sneak, Sprint, Jump, Forward, Backward, Left, Right, FloorSitting, RightMouseDown, LeftMouseDown;
         public bool TriesToMove => Forward || Backward || Left || Right;
         /// <summary>The stand-in's player has no separate shift key: sneaking holds it.</summary>
         public bool ShiftKey { get => Sneak; set => Sneak = value; }
@@ -38,6 +38,7 @@ namespace Vintagestory.API.Common
     {
         public EntityControls Controls = new EntityControls();
         public IMountableSeat MountedOn;
+        public AnimationMetaData curMountedAnim;
         public virtual bool TryMount(IMountableSeat onmount) { MountedOn = onmount; onmount.DidMount(this); return true; }
         public virtual bool TryUnmount() { var seat = MountedOn; MountedOn = null; seat?.DidUnmount(this); return seat != null; }
         public EntityControls ServerControls => Controls;
@@ -64,6 +65,7 @@ namespace Vintagestory.API.Common
     public class EntityPlayer : EntityAgent
     {
         public string PlayerUID;
+        public float BodyYawServer;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
         public Vec3d CameraPos => Pos.XYZ.Add(LocalEyePos);
         public virtual bool IsEyesSubmerged() => Swimming;

@@ -17,6 +17,9 @@ namespace Vintagestory.API.Common.Entities
     public int queueCount;
         public float targetSpeed;
         public PositionSnapshot pN = new PositionSnapshot();
+        public float dtAccum;
+        public int wait;
+        public PositionSnapshot pL = new PositionSnapshot();
         public readonly Queue<PositionSnapshot> positionQueue = new Queue<PositionSnapshot>();
         public virtual void OnRenderFrame(float dt, EnumRenderStage stage) { }
     public EntityBehaviorInterpolatePosition(Entity entity) : base(entity) { }
