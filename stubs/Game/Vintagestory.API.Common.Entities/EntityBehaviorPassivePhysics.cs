@@ -1,5 +1,4 @@
 // Plain stand-in for the game's physics of entities that do not move by themselves (dropped items, projectiles): gravity, then motion moves the position.
-// Plain stand-in for the game's passive physics of entities (dropped items, projectiles): its physics tick (motion is not simulated).
 namespace Vintagestory.API.Common.Entities
 {
     public class EntityBehaviorPassivePhysics : EntityBehavior
@@ -14,6 +13,5 @@ namespace Vintagestory.API.Common.Entities
             pos.X += pos.Motion.X * dt * 60; pos.Y += pos.Motion.Y * dt * 60; pos.Z += pos.Motion.Z * dt * 60;
         }
         public virtual void OnPhysicsTick(float dt) => MotionAndCollision(entity.Pos, dt);
-        public void MotionAndCollision(EntityPos pos, float dt) { }
     }
 }

@@ -1,4 +1,3 @@
-// Plain stand-in for the game's renderer of animated block entities; nothing is drawn.
 // Plain stand-in for the game's renderer of animated block entities: where and how it draws the animated shape (nothing is drawn).
 using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
@@ -15,6 +14,5 @@ namespace Vintagestory.API.Common
         public float[] CustomTransform;
         public bool ShouldRender;
         public void OnRenderFrame(float dt, EnumRenderStage stage) { }
-        public void Dispose() { }
     }
 }

@@ -18,7 +18,6 @@ namespace Vintagestory.API.Common
         public int SelectionBoxIndex;
         public string SelectionBoxId;
         public bool DidOffset;
-        public string SelectionBoxId;
         public Block Block;
         public BlockSelection() { }
         public BlockSelection(BlockPos pos, BlockFacing face, Block block) { Position = pos; Face = face; Block = block; }
@@ -59,7 +58,6 @@ namespace Vintagestory.API.Common
         public bool ForFluidsLayer;
         public virtual bool SideIsSolid(BlockPos pos, int faceIndex) => SideSolid[faceIndex];
         public virtual JsonObject GetAttributes(IBlockAccessor blockAccessor, BlockPos pos) => Attributes;
-        public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
         /// <summary>The horizontal side facing the player and the vertical side the hit was nearer to.</summary>
         public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
         {

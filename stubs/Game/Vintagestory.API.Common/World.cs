@@ -85,7 +85,6 @@ namespace Vintagestory.API.Common
     {
         ILandClaimAPI Claims { get; }
         EnumAppSide Side { get; }
-        ILandClaimAPI Claims { get; }
         ICoreAPI Api { get; }
         ILogger Logger { get; }
         IBlockAccessor BlockAccessor { get; }

@@ -1,10 +1,8 @@
-// Plain stand-in for the game's packet number helpers: doubles travel as their 64 bits.
 // Plain stand-in for the game's packet number encoding: doubles travel as fixed-point longs.
 namespace Vintagestory.Common
 {
     public static class CollectibleNet
     {
-        public static double DeserializeDouble(long v) => System.BitConverter.Int64BitsToDouble(v);
         public static long SerializeDouble(double v) => (long)(v * 16384);
         public static double DeserializeDouble(long v) => v / 16384.0;
         public static long SerializeDoublePrecise(double v) => (long)(v * 1048576);

@@ -50,7 +50,6 @@ namespace Vintagestory.Common
         public ITreeAttribute Config => config;
         public int SeaLevel => Universe.SeaLevel;
         public Dictionary<int, IMiniDimension> MiniDimensions => Universe.MiniDimensions;
-        public ILandClaimAPI Claims { get; } = new Vintagestory.Server.LandClaims();
         public int Seed => Universe.Seed;
         public int DefaultSpawnPosition_Y => Universe.SeaLevel + 1;
         public EntityPos DefaultSpawnPosition => new EntityPos(0, DefaultSpawnPosition_Y, 0);

@@ -1,4 +1,3 @@
-// Plain stand-in for the game's client packet that places (Mode 1) or breaks (Mode 0) a block.
 // Plain stand-in for the game's client packet of a block placement (Mode 1) or break; hit positions are fixed-point (CollectibleNet).
 namespace Vintagestory.Common
 {
@@ -7,6 +6,5 @@ namespace Vintagestory.Common
         public int X, Y, Z, Mode, OnBlockFace, DidOffset, SelectionBoxIndex;
         public long HitX, HitY, HitZ;
         public string SelectionBoxId;
-        public int X, Y, Z, Mode, DidOffset, OnBlockFace, SelectionBoxIndex;
     }
 }

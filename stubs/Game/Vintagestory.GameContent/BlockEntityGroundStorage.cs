@@ -21,15 +21,10 @@ namespace Vintagestory.GameContent
             }
             if (slot.Itemstack.Collectible is IContainedInteractable ci && ci.OnContainedInteractStart(be, slot, byPlayer, blockSel)) return true;
             if (world.Side == EnumAppSide.Server && byPlayer.InventoryManager.ActiveHotbarSlot.Empty && slot.TryPutInto(world, byPlayer.InventoryManager.ActiveHotbarSlot, 1) > 0) be.MarkDirty(true);
+            return true;
+        }
         public float MeshAngle;
         public BlockFacing AttachFace;
         public bool clientsideFirstPlacement;
-        /// <summary>Puts one of the held items into the first empty slot.</summary>
-        public bool OnPlayerInteractStart(IPlayer player, BlockSelection bs)
-            var slot = System.Linq.Enumerable.FirstOrDefault(inventory, s => s.Empty);
-            if (slot == null || Api.Side != EnumAppSide.Server || player.InventoryManager.ActiveHotbarSlot.TryPutInto(Api.World, slot, 1) == 0) return false;
-            MarkDirty(true);
-            return true;
-        }
     }
 }

@@ -14,16 +14,6 @@ namespace Vintagestory.Server
 {
     public class ServerSystemBlockSimulation
     {
-        /// <summary>A client's place (Mode 1) or break packet: refused out of reach, else the block is placed from the held stack or broken.</summary>
-        public virtual bool TryModifyBlockInWorld(ServerPlayer player, Packet_ClientBlockPlaceOrBreak cmd)
-        {
-            var sel = new BlockSelection { Position = new BlockPos(cmd.X, cmd.Y, cmd.Z), Face = BlockFacing.ALLFACES[cmd.OnBlockFace], DidOffset = cmd.DidOffset > 0, SelectionBoxIndex = cmd.SelectionBoxIndex };
-            if (!ServerPlayer.isInInteractionRangeOf(player, server.BlockAccessor, sel.Position, 0.5f)) return false;
-            if (cmd.Mode != 1) { server.BlockAccessor.BreakBlock(sel.Position, player); return true; }
-            var stack = player.InventoryManager.ActiveHotbarSlot?.Itemstack;
-            string failure = null;
-            return stack?.Block != null && stack.Block.TryPlaceBlock(server, player, stack, sel, ref failure);
-        }
         protected ServerMain server;
         public ServerSystemBlockSimulation(ServerMain server) { this.server = server; }
 
@@ -39,10 +29,11 @@ namespace Vintagestory.Server
         /// <summary>A client's block placement or break packet.</summary>
         public virtual void HandleBlockPlaceOrBreak(Packet_Client packet, ConnectedClient client) => TryModifyBlockInWorld(client.Player, packet.BlockPlaceOrBreak);
 
-        /// <summary>Mode 1 places the held block at the packet's position, any other mode breaks the block there.</summary>
+        /// <summary>Refused out of the player's reach; else Mode 1 places the held block at the packet's position, any other mode breaks the block there.</summary>
         public virtual bool TryModifyBlockInWorld(ServerPlayer player, Packet_ClientBlockPlaceOrBreak cmd)
         {
             var blockSel = new BlockSelection(new BlockPos(cmd.X, cmd.Y, cmd.Z), BlockFacing.ALLFACES[cmd.OnBlockFace], null) { DidOffset = cmd.DidOffset > 0 };
+            if (!ServerPlayer.isInInteractionRangeOf(player, server.BlockAccessor, blockSel.Position, 0.5f)) return false;
             if (cmd.Mode != 1) { server.BlockAccessor.GetBlock(blockSel.Position).OnBlockBroken(server, blockSel.Position, player); return true; }
             string failureCode = null;
             var stack = player.InventoryManager.ActiveHotbarSlot?.Itemstack;
