@@ -9,18 +9,18 @@ namespace Vintagestory.GameContent
         readonly InventoryGeneric inventory = new InventoryGeneric(4, "groundstorage", null, null);
         public override InventoryBase Inventory => inventory;
         public override string InventoryClassName => "groundstorage";
-        public bool OnPlayerInteractStart(IPlayer byPlayer, BlockSelection blockSel)
+        public bool OnPlayerInteractStart(IPlayer player, BlockSelection bs)
         {
             var world = Api.World;
             var be = this;
             var slot = be.Inventory[0];
             if (slot.Empty)
             {
-                if (world.Side == EnumAppSide.Server && byPlayer.InventoryManager.ActiveHotbarSlot.TryPutInto(world, slot, 1) > 0) be.MarkDirty(true);
+                if (world.Side == EnumAppSide.Server && player.InventoryManager.ActiveHotbarSlot.TryPutInto(world, slot, 1) > 0) be.MarkDirty(true);
                 return true;
             }
-            if (slot.Itemstack.Collectible is IContainedInteractable ci && ci.OnContainedInteractStart(be, slot, byPlayer, blockSel)) return true;
-            if (world.Side == EnumAppSide.Server && byPlayer.InventoryManager.ActiveHotbarSlot.Empty && slot.TryPutInto(world, byPlayer.InventoryManager.ActiveHotbarSlot, 1) > 0) be.MarkDirty(true);
+            if (slot.Itemstack.Collectible is IContainedInteractable ci && ci.OnContainedInteractStart(be, slot, player, bs)) return true;
+            if (world.Side == EnumAppSide.Server && player.InventoryManager.ActiveHotbarSlot.Empty && slot.TryPutInto(world, player.InventoryManager.ActiveHotbarSlot, 1) > 0) be.MarkDirty(true);
             return true;
         }
         public float MeshAngle;

@@ -6,6 +6,7 @@ namespace Vintagestory.GameContent
 {
     public class BlockMicroBlock : Block
     {
+        public override bool DisplacesLiquids(IBlockAccessor blockAccess, BlockPos pos) => base.DisplacesLiquids(blockAccess, pos);
         public override float GetResistance(IBlockAccessor blockAccessor, BlockPos pos) => base.GetResistance(blockAccessor, pos);
         public int GetLightAbsorption(IWorldChunk chunk, BlockPos pos) => (chunk?.GetLocalBlockEntityAtBlockPos(pos) as BlockEntityMicroBlock)?.GetLightAbsorption() ?? LightAbsorption;
     }
