@@ -1,4 +1,4 @@
-// Plain stand-in for the game's renderer of animated block entities: where and how it draws the animated shape (nothing is drawn).
+// Plain stand-in for the game's renderer of animated block entities; nothing is drawn.
 using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
 
