@@ -12,7 +12,6 @@ namespace Vintagestory.API.Common
 {
     public class EntityChunky : Entity
     {
-        public override void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null) => base.Die(reason, damageSourceForDeath);
         protected IMiniDimension blocks;
     protected int subDimensionIndex;
     /// <summary>Binds this entity to the mini-dimension whose blocks it carries.</summary>
