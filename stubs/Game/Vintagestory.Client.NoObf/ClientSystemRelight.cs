@@ -4,7 +4,8 @@ namespace Vintagestory.Client.NoObf
 {
     public class ClientSystemRelight : ClientSystem
     {
-        public ClientSystemRelight(ClientMain game) : base(game) { }
+        private ChunkIlluminator chunkIlluminator;
+        public ClientSystemRelight(ClientMain game) : base(game) { chunkIlluminator = new ChunkIlluminator(game.BlockAccessor, game.BlockAccessor.MapSizeX, game.BlockAccessor.MapSizeY, game.BlockAccessor.MapSizeZ); }
         public virtual void ProcessLightingTask(UpdateLightingTask task) { }
     }
 }
