@@ -31,15 +31,24 @@ namespace Vintagestory.Client.NoObf
 
     public class ClientMain : GameWorldBase, IClientWorldAccessor
     {
+        public int ApplyColorMapOnRgba(ColorMap climateMap, ColorMap seasonMap, int color, int posX, int posY, int posZ, bool flipRb) => color;
+        public ICoreClientAPI api => (ICoreClientAPI)Api;
+        public IClientWorldAccessor World => this;
+        public bool ShouldRender2DOverlays = true;
+        public BlockSelection BlockSelection => Player?.CurrentBlockSelection;
+        public ClientWorldMap WorldMap => new ClientWorldMap { RelaxedBlockAccess = BlockAccessor };
+        public Cuboidf[] GetBlockIntersectionBoxes(BlockPos pos) => BlockAccessor.GetBlock(pos)?.GetSelectionBoxes(BlockAccessor, pos);
         public ClientMain(Universe universe) : base(universe, new ClientEventManager()) { }
         public override EnumAppSide Side => EnumAppSide.Client;
         public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public PlayerCamera MainCamera = new PlayerCamera();
+        public IMusicEngine MusicEngine;
         public ILoadedSound LoadSound(SoundParams sound) => new LoadedSound();
         public int PlaySoundAtInternal(AssetLocation location, double x, double y, double z, IPlayer dualCallByPlayer, bool randomizePitch, float range, float volume) => 0;
         public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null) { }
         public new IClientGameCalendar Calendar => Universe.Calendar;
+        public void ReloadTextures() { }
     }
 
     public class ClientCoreAPI : CoreApiBase, ICoreClientAPI

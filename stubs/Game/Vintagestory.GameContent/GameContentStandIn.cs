@@ -18,9 +18,11 @@ namespace Vintagestory.GameContent
             api.RegisterBlockClass("BlockGroundStorage", typeof(BlockGroundStorage));
             api.RegisterBlockEntityClass("GroundStorage", typeof(BlockEntityGroundStorage));
             api.RegisterBlockEntityClass("Chisel", typeof(BlockEntityChisel));
+            api.RegisterBlockEntityClass("Transient", typeof(BlockEntityTransient));
             api.RegisterBlockClass("BlockMeal", typeof(BlockMeal));
             api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
             api.RegisterEntityBehaviorClass("bodytemperature", typeof(EntityBehaviorBodyTemperature));
+            api.RegisterEntityBehaviorClass("seatable", typeof(EntityBehaviorSeatable));
             api.RegisterCollectibleBehaviorClass("Wearable", typeof(CollectibleBehaviorWearable));
         }
 
@@ -30,6 +32,10 @@ namespace Vintagestory.GameContent
             api.Gui.RegisterDialog(dlg);
             api.Input.RegisterHotKey("characterdialog", "Character dialog", GlKeys.C);
             api.Input.SetHotKeyHandler("characterdialog", k => { dlg.Toggle(); return true; });
+            var escapeMenu = new Vintagestory.Client.NoObf.GuiDialogEscapeMenu(api);
+            api.Gui.RegisterDialog(escapeMenu);
+            api.Input.RegisterHotKey("escapemenudialog", "Escape menu", GlKeys.Unknown);
+            api.Input.SetHotKeyHandler("escapemenudialog", k => { escapeMenu.Toggle(); return true; });
         }
     }
 }

@@ -18,6 +18,14 @@ namespace Vintagestory.Server
         public event BlockUsedDelegate DidUseBlock;
         public event BlockBreakingDelegate BreakBlock;
         public event EntityDeathDelegate OnEntityDeath;
+        public event TestBlockAccessDelegate OnTestBlockAccess;
+        /// <summary>Asks each OnTestBlockAccess listener in turn; each gets the response so far.</summary>
+        public EnumWorldAccessResponse TestBlockAccess(IPlayer player, BlockSelection sel, EnumBlockAccessFlags access)
+        {
+            string claimant = null; var response = EnumWorldAccessResponse.Granted;
+            foreach (TestBlockAccessDelegate d in OnTestBlockAccess?.GetInvocationList() ?? Array.Empty<Delegate>()) response = d(player, sel, access, ref claimant, response);
+            return response;
+        }
         public void TriggerEntityDeath(Entity entity, DamageSource source) => OnEntityDeath?.Invoke(entity, source);
         public void TriggerDidBreakBlock(IServerPlayer p, int oldBlockId, BlockSelection sel) => DidBreakBlock?.Invoke(p, oldBlockId, sel);
         public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
@@ -48,10 +56,10 @@ namespace Vintagestory.Server
 
     public class ServerMain : GameWorldBase, IServerWorldAccessor, IWorldManagerAPI, IServerAPI
     {
+        public ServerUdpNetwork ServerUdpNetwork = new ServerUdpNetwork();
         public ServerMain(Universe universe) : base(universe, new ServerEventManager()) { SaveGame = new SaveGame(universe); }
         public override EnumAppSide Side => EnumAppSide.Server;
         public bool IsFullyLoadedChunk(Vintagestory.API.MathTools.BlockPos pos) => true;
-        public ILandClaimAPI Claims { get; } = new LandClaims();
         public void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1) { }
         public Dictionary<long, Entity> LoadedEntities => Entities;
         public ISaveGame SaveGame { get; }
@@ -70,6 +78,7 @@ namespace Vintagestory.Server
         public IServerPlayer[] Players_ => Players.Cast<IServerPlayer>().ToArray();
         IServerPlayer[] IServerAPI.Players => Players_;
         public void LogNotification(string message, params object[] args) => Logger.Notification(message, args);
+        public ServerChunk GetLoadedChunk(long index) => null;
         public IMiniDimension GetMiniDimension(int subDimensionId) => MiniDimensions.TryGetValue(subDimensionId, out var d) ? d : null;
         public void SetMiniDimension(IMiniDimension dim, int subDimensionId) { dim.SetSubDimensionId(subDimensionId); MiniDimensions[subDimensionId] = dim; }
         public int LoadMiniDimension(IMiniDimension dim) { int id = MiniDimensions.Count + 1; while (MiniDimensions.ContainsKey(id)) id++; SetMiniDimension(dim, id); return id; }
