@@ -168,7 +168,7 @@ namespace ModsHost
             if (slot.Empty) { Out("Nothing to use"); return; }
             var hc = EnumHandHandling.NotHandled; var hs = EnumHandHandling.NotHandled;
             var coll = slot.Itemstack.Collectible;
-            coll.OnHeldInteractStart(slot, ClientPlayer.Entity, cSel, null, true, ref hc);
+            (Capi.client.GetCollectibleObject(coll.Code) ?? coll).OnHeldInteractStart(slot, ClientPlayer.Entity, cSel, null, true, ref hc);
             if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStart(slot, ServerPlayer.Entity, sSel, null, true, ref hs);
             Pump();
             if (hc == EnumHandHandling.NotHandled && hs == EnumHandHandling.NotHandled) { Out($"{coll.Code} does nothing here"); return; }
