@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Jobs of 004 run from host lines, with the dev commands on (DevMode in the mod config).</summary>
+    public class Part004JobsTests
+    {
+        static TestHost Boot()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{\"DevMode\": true}");
+            return new TestHost(new[] { "004" }, data);
+        }
+
+        [Fact]
+        public void SpawnedWaygateIdolPlacesARegisteredAnchorThatIsSaved()
+        {
+            var h = Boot();
+            Assert.Contains("Spawned master Waygate anchor", h.Run("/ra anchor spawn"));
+            string list = h.Run("place game:rockpolished-granite 5 1 5", "tp 5.5 2 7.5", "look 5 1 5", "use", "/ra anchor list");
+            Assert.Contains("live @(5,2,5)", list);
+            Assert.Contains("Anchor signature:", h.Run("look 5 2 5", "info"));
+            Assert.Contains("rentevo:anchorregistry", h.Run("save"));
+        }
+
+        [Fact]
+        public void ReadingAJourneyScrollOpensItAndStartsTheJourney()
+        {
+            var h = Boot();
+            h.Run("/ra sj discover ironfang", "use", "wait 0.2");
+            Assert.Contains("Discovery: YES", h.Run("/ra sj status ironfang"));
+            Assert.Contains("The Ironfang Journey", h.Run("gui"));
+        }
+
+        [Fact]
+        public void AstralTriggerBanksTonightsAnswerAndTheSurvivalKitGivesItsTools()
+        {
+            var h = Boot();
+            Assert.Contains("Banked Minor answer for pool 'temporal'", h.Run("/ra sky triggers trip temporal-gear"));
+            Assert.Contains("pool 'temporal' (minor", h.Run("/ra sky triggers pending"));
+            Assert.Contains("3 given", h.Run("/ra survivalkit"));
+        }
+    }
+}
