@@ -7,11 +7,11 @@ namespace Tests
     /// <summary>Jobs of 004 run from host lines, with the dev commands on (DevMode in the mod config).</summary>
     public class Part004JobsTests
     {
-        static TestHost Boot()
+        static TestHost Boot(string config = "{\"DevMode\": true}")
         {
             string data = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{\"DevMode\": true}");
+            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), config);
             return new TestHost(new[] { "004" }, data);
         }
 
@@ -42,6 +42,22 @@ namespace Tests
             Assert.Contains("Banked Minor answer for pool 'temporal'", h.Run("/ra sky triggers trip temporal-gear"));
             Assert.Contains("pool 'temporal' (minor", h.Run("/ra sky triggers pending"));
             Assert.Contains("3 given", h.Run("/ra survivalkit"));
+        }
+
+        [Fact]
+        public void WhatAButcheredDrifterYieldsCountsTowardTheDrifterLootClue()
+        {
+            var h = Boot("{\"DevMode\": true, \"DrifterLootExtraQualifyingDropCodes\": [\"redmeat\"]}");
+            var sapi = h.Session.Sapi;
+            var player = h.Session.ServerPlayer;
+            h.Run("/ra givescroll madness-items", "use");
+            var corpse = new Vintagestory.API.Common.EntityAgent { Code = new Vintagestory.API.Common.AssetLocation("game:drifter-normal"), World = sapi.World, Api = sapi };
+            corpse.Pos.SetPos(player.Entity.Pos.XYZ);
+            RenteVo.RenteVoModSystem.ProbeManager.OnEntityKilled(player, corpse);
+            var harvest = new Vintagestory.GameContent.EntityBehaviorHarvestable(corpse);
+            harvest.Inventory[0].Itemstack = new Vintagestory.API.Common.ItemStack(sapi.World.GetItem(new Vintagestory.API.Common.AssetLocation("game:redmeat-raw")));
+            harvest.GenerateDrops(player);
+            Assert.Contains("Qualifying pickups: 1 / 2", h.Run("/ra probe status madness-items"));
         }
     }
 }
