@@ -168,7 +168,8 @@ namespace ModsHost
             if (slot.Empty) { Out("Nothing to use"); return; }
             var hc = EnumHandHandling.NotHandled; var hs = EnumHandHandling.NotHandled;
             var coll = slot.Itemstack.Collectible;
-            coll.OnHeldInteractStart(slot, ClientPlayer.Entity, cSel, null, true, ref hc);
+            // The client runs the client's own copy of the collectible (its api is the client's).
+            ClientColl(slot).OnHeldInteractStart(slot, ClientPlayer.Entity, cSel, null, true, ref hc);
             if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStart(slot, ServerPlayer.Entity, sSel, null, true, ref hs);
             Pump();
             if (hc == EnumHandHandling.NotHandled && hs == EnumHandHandling.NotHandled) { Out($"{coll.Code} does nothing here"); return; }
@@ -177,13 +178,15 @@ namespace ModsHost
             {
                 Step(); u += StepMs / 1000f;
                 if (slot.Empty) break;
-                if (c2) c2 = slot.Itemstack.Collectible.OnHeldInteractStep(u, slot, ClientPlayer.Entity, SelFor(Capi.client), null);
+                if (c2) c2 = ClientColl(slot).OnHeldInteractStep(u, slot, ClientPlayer.Entity, SelFor(Capi.client), null);
                 if (s2 && !slot.Empty) s2 = slot.Itemstack.Collectible.OnHeldInteractStep(u, slot, ServerPlayer.Entity, SelFor(Sapi.server), null);
             }
-            if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStop(u, slot, ClientPlayer.Entity, SelFor(Capi.client), null);
+            if (!slot.Empty) ClientColl(slot).OnHeldInteractStop(u, slot, ClientPlayer.Entity, SelFor(Capi.client), null);
             if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStop(u, slot, ServerPlayer.Entity, SelFor(Sapi.server), null);
             Out($"Used {coll.Code} for {u:0.#} s");
         }
+
+        CollectibleObject ClientColl(ItemSlot slot) => Capi.client.GetCollectibleObject(slot.Itemstack.Collectible.Code) ?? slot.Itemstack.Collectible;
 
         void Break()
         {

@@ -13,6 +13,7 @@ namespace Vintagestory.GameContent
             api.RegisterBlockClass("BlockSmeltedContainer", typeof(BlockSmeltedContainer));
             api.RegisterItemClass("ItemFirestarter", typeof(ItemFirestarter));
             api.RegisterItemClass("ItemMetalPlate", typeof(ItemMetalPlate));
+            api.RegisterItemClass("ItemChisel", typeof(ItemChisel));
             api.RegisterBlockClass("BlockLiquidContainerBase", typeof(BlockLiquidContainerBase));
             api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
             api.RegisterBlockClass("BlockGroundStorage", typeof(BlockGroundStorage));
