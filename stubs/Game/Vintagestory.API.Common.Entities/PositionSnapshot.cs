@@ -4,5 +4,6 @@ namespace Vintagestory.API.Common.Entities
     public class PositionSnapshot
     {
         public double x, y, z;
+        public float interval;
     }
 }

@@ -18,10 +18,12 @@ namespace Vintagestory.API.Common
     public void AssociateWithDimension(IMiniDimension dim)
     {
         blocks = dim;
+        if (dim.CurrentPos != null) Pos.SetFrom(dim.CurrentPos);
         subDimensionIndex = dim.subDimensionId;
         WatchedAttributes.SetInt("dim", dim.subDimensionId);
         dim.CurrentPos = Pos;
     }
+        public override void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null) => base.Die(reason, damageSourceForDeath);
         public override void OnGameTick(float dt)
         {
             base.OnGameTick(dt);
