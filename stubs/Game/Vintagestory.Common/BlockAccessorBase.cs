@@ -57,6 +57,8 @@ namespace Vintagestory.Common
         public void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null)
         {
             var key = Key(position);
+            // A block entity spawned where one stands replaces it; the old one is let go as if unloaded.
+            if (BlockEntities.TryGetValue(key, out var old)) old.OnBlockUnloaded();
             var be = CreateBlockEntity(classname, key);
             if (be == null) return;
             be.Initialize(world.Api);
