@@ -144,6 +144,8 @@ namespace Vintagestory.Common
         {
             foreach (var e in Entities.Values.ToArray())
             {
+                // An entity that died with reason Removed leaves the world (as /kill-style removal does).
+                if (!e.Alive && e.DespawnReason?.Reason == EnumDespawnReason.Removed) { DespawnEntity(e, e.DespawnReason); continue; }
                 try { e.OnGameTick(dt); } catch (Exception ex) { Logger.Error("Exception ticking entity {0}: {1}", e.Code, ex); }
             }
         }

@@ -43,6 +43,7 @@ public static class ShipDeckPainter
     {
         var pos = new Vintagestory.API.MathTools.BlockPos(x, y, z, 0);
         ship.Dimension.AdjustPosForSubDimension(pos);
+        pos.SetDimension(1);
         ship.Dimension.SetBlock(block.Id, pos);
         return 1;
     }

@@ -136,6 +136,7 @@ namespace RenteVo.Shipwright.Commands
             inDimPos.Z = localZ;
             inDimPos.SetDimension(0);
             dim.AdjustPosForSubDimension(inDimPos);
+            inDimPos.SetDimension(1);
 
             // Block-replacement policy: refuse if there's already a non-replaceable block
             // at the resolved cell. Admin can clear via /ra ship place-test <id> ... game:air.

@@ -54,10 +54,10 @@ public static class ShipShipyardCommand
         if (marker == null) return TestOutput.Error($"No shipyard marker within {SearchRadius} blocks.");
         Cuboidi v = marker.GetLaunchVolume();
         Cuboidi hb = ship.GetBehavior<EntityBehaviorShipPhysics>()?.HullBounds ?? new Cuboidi(0, 0, 0, 0, 0, 0);
-        // Hull centre-bottom (local cells MinX..MaxX inclusive) onto the volume's centre-bottom.
-        double x = (v.X1 + v.X2) / 2.0 - (hb.MinX + hb.MaxX + 1) / 2.0;
+        // Hull centre-bottom (local cells, max exclusive as the physics computes them) onto the volume's centre-bottom.
+        double x = (v.X1 + v.X2 - hb.MinX - hb.MaxX) / 2.0;
         double y = v.Y1 - hb.MinY;
-        double z = (v.Z1 + v.Z2) / 2.0 - (hb.MinZ + hb.MaxZ + 1) / 2.0;
+        double z = (v.Z1 + v.Z2 - hb.MinZ - hb.MaxZ) / 2.0;
         ship.TeleportToDouble(x, y, z);
         ship.Pos.Yaw = ship.Pos.Pitch = ship.Pos.Roll = 0;
         ship.Pos.Motion.Set(0, 0, 0);

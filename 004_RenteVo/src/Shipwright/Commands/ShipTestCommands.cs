@@ -122,17 +122,18 @@ public static class ShipTestCommands
         string err = ResolveShip(sapi, args[0] as string, player, out EntityChunkyShip ship);
         if (err != null) return TestOutput.Error(err);
         if (ship.Dimension == null) return TestOutput.Error($"Ship #{ship.EntityId} has no associated mini-dimension.");
-        Cuboidi hb = ship.GetBehavior<EntityBehaviorShipPhysics>()?.HullBounds ?? new Cuboidi(0, 0, 0, 31, 15, 31);
+        Cuboidi hb = ship.GetBehavior<EntityBehaviorShipPhysics>()?.HullBounds ?? new Cuboidi(0, 0, 0, 32, 16, 32);
         int total = 0, intact = 0;
         var sb = new StringBuilder();
         var pos = new BlockPos(0, 0, 0, 0);
-        for (int x = hb.MinX; x <= hb.MaxX; x++)
-            for (int y = hb.MinY; y <= hb.MaxY; y++)
-                for (int z = hb.MinZ; z <= hb.MaxZ; z++)
+        for (int x = hb.MinX; x < hb.MaxX; x++)
+            for (int y = hb.MinY; y < hb.MaxY; y++)
+                for (int z = hb.MinZ; z < hb.MaxZ; z++)
                 {
                     pos.Set(x, y, z);
                     pos.SetDimension(0);
                     ship.Dimension.AdjustPosForSubDimension(pos);
+                    pos.SetDimension(1);
                     if (ship.Dimension.GetBlockEntity(pos) is not BlockEntityMicroBlock mb) continue;
                     total++;
                     if (mb.VoxelCuboids.Count > 0 && mb.BlockIds.Length > 0) intact++;
