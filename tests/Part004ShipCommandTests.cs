@@ -1,0 +1,79 @@
+// Part 004 /ra ship commands, typed by the player as the start registers them (DevMode on in rentevo.json).
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Tests
+{
+    public class Part004ShipCommandTests
+    {
+        static TestHost Boot()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{ \"DevMode\": true }");
+            return new TestHost(new[] { "004" }, data);
+        }
+
+        static string Spawn(TestHost h)
+        {
+            string reply = h.Run("/ra ship spawn 3");
+            Assert.Contains("painted a 3x3 deck", reply);
+            return Regex.Match(reply, @"spawned ship #(\d+)").Groups[1].Value;
+        }
+
+        [Fact]
+        public void SpawnInfoListTpAndDelete()
+        {
+            var h = Boot();
+            string id = Spawn(h);
+            Assert.Contains($"Ship #{id}", h.Run($"/ra ship info {id}"));
+            Assert.Contains($"entity-id {id}", h.Run("/ra ship list"));
+            Assert.DoesNotContain("rror", h.Run($"/ra ship tp {id}"));
+            Assert.Contains($"Deleted ship #{id}", h.Run($"/ra ship delete {id}"));
+            Assert.Contains("No EntityChunkyShip", h.Run("wait 0.1", "/ra ship list"));
+        }
+
+        [Fact]
+        public void ThrottleSpinFreezeAndStopMoveAndHoldTheShip()
+        {
+            var h = Boot();
+            string id = Spawn(h);
+            Assert.Contains("throttle set", h.Run($"/ra ship throttle 2 0 {id}"));
+            Assert.Contains("spin", h.Run($"/ra ship spin 30 {id}"));
+            h.Run("wait 1");
+            Assert.Contains("stopped ship", h.Run($"/ra ship stop {id}"));
+            Assert.Contains("frozen", h.Run($"/ra ship freeze {id}").ToLowerInvariant());
+        }
+
+        [Fact]
+        public void TemplateSaveListPasteDelete()
+        {
+            var h = Boot();
+            h.Run("place rentevo:shipyardmarker 0 111 0", "place game:rockpolished-granite 1 111 1", "place game:rockpolished-granite 2 111 1",
+                  "place rentevo:shipyardmarker 40 111 0");
+            Assert.Contains("Saved template 'hull1' (2 cells)", h.Run("/ra ship template save hull1"));
+            Assert.True(File.Exists(Path.Combine(h.DataPath, "ModData", "rentevo", "ship_templates", "hull1.json")));
+            Assert.Contains("hull1", h.Run("/ra ship template list"));
+            Assert.Contains("2 blocks", h.Run("/ra ship template paste hull1"));
+            Assert.Contains("Deleted ship template 'hull1'", h.Run("/ra ship template delete hull1"));
+            Assert.Contains("No ship templates", h.Run("/ra ship template list"));
+        }
+
+        [Fact]
+        public void LaunchShipyardShowAndTraceStartStop()
+        {
+            var h = Boot();
+            h.Run("place rentevo:shipyardmarker 0 111 0", "place game:planks-oak-ud 1 112 1");
+            Assert.Contains("Shipyards within 64 blocks: 1", h.Run("/ra ship shipyard show"));
+            string launch = h.Run("/ra ship launch");
+            string id = Regex.Match(launch, @"launched ship #(\d+)").Groups[1].Value;
+            Assert.NotEmpty(id);
+            Assert.Contains("Started", h.Run($"/ra ship trace start {id} 5 t1"));
+            h.Run("wait 1");
+            Assert.DoesNotContain("No deck-rider trace", h.Run("/ra ship trace stop"));
+            Assert.Contains("Seats on ship", h.Run($"/ra ship seats {id}"));
+        }
+    }
+}
