@@ -450,6 +450,7 @@ namespace RenteVo.Shipwright.Commands
             // after it; here the read passes dimension 1 explicitly instead.
             world.SetDimension(0);
             dim.AdjustPosForSubDimension(world);
+            world.SetDimension(1);
 
             // Only break non-air blocks.
             Block oldBlock = dim.GetBlockOrNull(world.X, world.InternalY, world.Z, 1);
