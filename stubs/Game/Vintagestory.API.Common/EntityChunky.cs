@@ -18,6 +18,7 @@ namespace Vintagestory.API.Common
     public void AssociateWithDimension(IMiniDimension dim)
     {
         blocks = dim;
+        if (dim.CurrentPos != null) Pos.SetFrom(dim.CurrentPos);
         subDimensionIndex = dim.subDimensionId;
         WatchedAttributes.SetInt("dim", dim.subDimensionId);
         dim.CurrentPos = Pos;
