@@ -41,7 +41,7 @@ namespace Tests
             var known = new IdolStateSyncPacket();
             known.Entries.Add(new IdolStateEntry { TemplateId = "madness-ward-idol", PatternKnown = true, MasteryTier = "master" });
             RenteVoModSystem.IdolCache.ApplySync(known);
-            var gui = h.Run("hold game:chisel", "look 2 111 2", "wait 0.2", "key rentevo-idollegend", "gui");
+            var gui = h.Run("hold game:chisel-steel", "look 2 111 2", "wait 0.2", "key rentevo-idollegend", "gui");
             Assert.Equal("madness-ward-idol", RenteVoModSystem.ChiselGuide.ViewState.ActiveTemplateId);
             Assert.Contains("GuiDialogIdolLegend", gui);
         }

@@ -168,7 +168,6 @@ namespace ModsHost
             if (slot.Empty) { Out("Nothing to use"); return; }
             var hc = EnumHandHandling.NotHandled; var hs = EnumHandHandling.NotHandled;
             var coll = slot.Itemstack.Collectible;
-            (Capi.client.GetCollectibleObject(coll.Code) ?? coll).OnHeldInteractStart(slot, ClientPlayer.Entity, cSel, null, true, ref hc);
             // The client runs the client's own copy of the collectible (its api is the client's).
             ClientColl(slot).OnHeldInteractStart(slot, ClientPlayer.Entity, cSel, null, true, ref hc);
             if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStart(slot, ServerPlayer.Entity, sSel, null, true, ref hs);

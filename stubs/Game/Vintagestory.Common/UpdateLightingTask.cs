@@ -1,7 +1,6 @@
 // Plain stand-in for the game's relighting: one queued light update after a block or absorption change.
 using Vintagestory.API.MathTools;
 
-// Plain stand-in for the game's queued relight after a block or its light absorption changed.
 namespace Vintagestory.Common
 {
     public class UpdateLightingTask
