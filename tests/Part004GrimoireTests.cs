@@ -18,7 +18,7 @@ namespace Tests
             // Until a clue is known the G key passes through.
             Assert.DoesNotContain("GuiDialogGrimoire", h.Run("key rentevo-grimoire", "gui"));
             h.Run("/ra givescroll madness-chamber", "use 1", "wait 1", "key rentevo-grimoire", "wait 1");
-            string clues = h.Run("click madness-consecration", "gui");
+            string clues = h.Run("click Madness Consecration", "gui");
             Assert.Contains("[title] Ritual Grimoire", clues);
             Assert.Contains("The Sealed Room", clues);
             Assert.Contains("Clue 1 of 1", clues);
