@@ -1177,7 +1177,8 @@ namespace RenteVo.Systems.Probes
                 }
             }
 
-            // Load cooldowns
+            // Load cooldowns; a world with none starts clear, not with the last world's.
+            progression.LoadCooldownSnapshot(null);
             if (SaveEnvelopeIO.TryLoad<Dictionary<string, Dictionary<string, double>>>(
                     sapi, COOLDOWN_SAVE_KEY, PROBE_COOLDOWNS_SCHEMA_VERSION,
                     out var cooldownSaved, out var errCd) && cooldownSaved != null)

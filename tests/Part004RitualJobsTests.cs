@@ -1,0 +1,149 @@
+// Part 004 (RenteVo) clues, rituals, ley lines and drops, run through the start as the program joins it:
+// the /ra dev commands (DevMode in the mod config), host lines and the handlers the start wires.
+using System;
+using System.IO;
+using System.Linq;
+using RenteVo;
+using RenteVo.Systems;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+using Xunit;
+
+namespace Tests
+{
+    public class Part004RitualJobsTests
+    {
+        static TestHost Boot(string config = "", string clientPrefs = null)
+        {
+            string data = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{\"DevMode\": true" + config + "}");
+            if (clientPrefs != null) File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo-client.json"), clientPrefs);
+            return new TestHost(new[] { "004" }, data);
+        }
+
+        [Fact]
+        public void EachWiredSourceDropsAScrollWhenItsEventHappens()
+        {
+            var h = Boot(", \"BlueprintDropChance\": 1, \"EligibleMobEntityCodes\": [\"game:drifter-normal\"], \"FallDamageDropChance\": 1, " +
+                "\"TranslocatorDropChance\": 1, \"StormSurvivalDropChance\": 1, \"RuinProximityDropChance\": 1, \"DepthMilestoneDropChance\": 1");
+            var sapi = h.Session.Sapi; var player = h.Session.ServerPlayer.Entity;
+            var mob = new EntityAgent { Code = new AssetLocation("game:drifter-normal"), World = sapi.World, Api = sapi };
+            mob.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = player });
+            player.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Fall, Type = EnumDamageType.Gravity }, 10);
+            typeof(BlockEntityStaticTranslocator).GetMethod("didTeleport", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(new BlockEntityStaticTranslocator { Pos = new BlockPos(3, 111, 3) }, new object[] { player });
+            Assert.Contains("The creature dropped a scroll.", h.All);
+            Assert.Contains("A scroll tumbles down after you.", h.All);
+            Assert.Contains("A scroll comes through the translocator with you.", h.All);
+            var storm = sapi.ModLoader.GetModSystem<SystemTemporalStability>().StormData;
+            storm.nowStormActive = true; h.Run("wait 1.5"); storm.nowStormActive = false;
+            Assert.Contains("The storm has passed, and left a scroll behind.", h.Run("wait 1.5"));
+            var region = new Vintagestory.Common.MapRegion();
+            region.GeneratedStructures.Add(new GeneratedStructure { Code = "ruin-tower", Location = new Cuboidi(5, 100, 5, 15, 120, 15) });
+            ((Vintagestory.Server.ServerMain)sapi.World).MapRegions[(0, 0)] = region;
+            Assert.Contains("Among the ruins, an old scroll lies in the dust.", h.Run("wait 3.1"));
+            Assert.Contains("So deep down, a scroll lies in the rubble.", h.Run("tp 3 70 3", "wait 2.1"));
+            Assert.Equal(6, sapi.server.Entities.Values.OfType<EntityItem>().Count(e => e.Itemstack?.Collectible.Code.Path == "ritual-scroll"));
+        }
+
+        [Fact]
+        public void MiningDeepAdvancesTheSealedRoomClueOnlyWithThePlayerDownThere()
+        {
+            var h = Boot();
+            h.Run("/ra givescroll madness-chamber", "use 1", "/ra probe prime madness-chamber", "place game:rock-granite 0 5 0", "look 0 5 0", "break");
+            // The count is reached, but the player stands above the depth line.
+            Assert.Contains("Blocks mined: 200 / 200", h.Run("wait 2.1", "/ra probe status madness-chamber"));
+            Assert.Contains("Action stages:     0", h.Run("/ra clueprogress madness-chamber"));
+            h.Run("/ra probe reset madness-chamber", "/ra probe prime madness-chamber", "place game:rock-granite 0 5 0", "tp 1 6 1", "look 0 5 0");
+            string advance = h.Run("break");
+            Assert.Contains("Your understanding of a scroll deepens.", advance);
+            Assert.Contains("Seal the chamber with stone alone", h.Run("use 1", "wait 0.2", "gui"));
+            Assert.Contains("Ritual cooldown:   ACTIVE", h.Run("/ra clueprogress madness-chamber"));
+        }
+
+        [Fact]
+        public void ClueCommandsListSurveySetResetAndSyncTheClientCache()
+        {
+            var h = Boot();
+            Assert.Contains("madness-purpose. What Madness Buys [2 stage(s), tags: translocator, fall, ruins]", h.Run("/ra listclues"));
+            h.Run("/ra givescroll madness-environment", "use 1");
+            Assert.Contains("\"You stand at height 111.\"", h.Run("/ra cluesurvey madness-environment"));
+            Assert.Contains("Error: setcluestage: stage must be between 0 and 1", h.Run("/ra setcluestage madness-environment 2"));
+            Assert.Contains("Set madness-environment to stage 1/1", h.Run("/ra setcluestage madness-environment 1"));
+            Assert.Contains("madness-environment  stage 1/1", h.Run("/ra clueprogress"));
+            Assert.Contains("Reset ritual madness-consecration (4 clue(s)", h.Run("/ra resetprogression madness-consecration"));
+            Assert.Contains("(0 entries cleared)", h.Run("/ra resetscrolls"));
+            h.Run("/ra givescroll madness-items");
+            RenteVoModSystem.ClueCache.ApplySync(new ClueStateSyncPacket());
+            Assert.Contains("syncclues: sent fresh clue state packet", h.Run("/ra syncclues"));
+            Assert.Equal("madness-consecration", RenteVoModSystem.ClueCache.GetClue("madness-items").RitualId);
+        }
+
+        [Fact]
+        public void LeyLineCommandsFindTheHotspotAndAForcedGreenFlashReachesTheClient()
+        {
+            var h = Boot(clientPrefs: "{\"EnableLeyLineEntryVignette\": true}");
+            var cfg = RenteVoModSystem.Config;
+            var (x, z, _) = LeyLineSystem.FindNearestHotspot(h.Session.Sapi.World.Seed, 0, 0, cfg.LeyLineTileSize, cfg.LeyLineJitter);
+            Assert.Contains($"Nearest hotspot: X={(int)x}", h.Run("/ra leyline"));
+            Assert.Contains($"1. ({(int)x}, {(int)z})", h.Run("/ra leylines"));
+            Assert.Contains("visible pairs", h.Run("/ra leypairs"));
+            Assert.Contains("fog    :", h.Run("/ra leyschedule"));
+            // Entering the hotspot: the server tells the client, which shows the entry glow.
+            Assert.Contains("HudLeyLineEntryGlow", h.Run($"tp {x} 111 {z}", "wait 1.1", "gui"));
+            Assert.Contains("Intensity:       1.000 (ritual-capable)", h.Run("/ra leyline"));
+
+            GreenFlashPacket seen = null;
+            RenteVoModSystem.RitualNet.GreenFlashReceived += p => seen = p;
+            h.Run("/ra greenflash at 100 200 3");
+            Assert.Equal((100, 200), ((int)seen.WorldX, (int)seen.WorldZ));
+            Assert.Contains("flashstatus: no green-flash cooldowns active.", h.Run("/ra flashstatus"));
+            Assert.Contains("flash fired at hotspot", h.Run("/ra greenflash"));
+            Assert.Contains("flashstatus: 1 cooldown entry", h.Run("/ra flashstatus"));
+        }
+
+        [Fact]
+        public void MadnessCommandsBuildAChamberCheckItRunTheRiteAtDuskAndLockTheSite()
+        {
+            var h = Boot();
+            var cfg = RenteVoModSystem.Config;
+            var (x, z, _) = LeyLineSystem.FindNearestHotspot(h.Session.Sapi.World.Seed, 0, 0, cfg.LeyLineTileSize, cfg.LeyLineJitter);
+            int bx = (int)x, bz = (int)z;
+            Assert.Contains("Lantern line (copper/bismuth/copper) + lit firepit placed.", h.Run($"tp {bx} 111 {bz}", "/ra madness structure 3-3-3"));
+            string check = h.Run($"tp {bx + 9.5} 114 {bz + 4.5}", "/ra madness check");
+            Assert.Contains("[PASS] Chamber: enclosed=True", check);
+            Assert.Contains("[FAIL] Evening", check);
+            Assert.Contains("Error: madness: Begin() refused", h.Run("/ra madness run"));
+            Assert.Contains("madness: started 'madness-consecration'", h.Run("wait 700", "/ra madness run"));
+            Assert.Contains("The madness takes hold, and holds.", h.Run("wait 31"));
+            Assert.Contains("access denied", h.Run("/ra lockout", $"place game:rock-granite {bx + 9} 115 {bz + 4}"));
+            Assert.Contains("Error: structure: expected dimensions as X-Y-Z", h.Run("/ra madness structure 0-3-3"));
+        }
+
+        [Fact]
+        public void DropCommandsRollTheTablesAndHandOutTheRitualKits()
+        {
+            var h = Boot();
+            Assert.Contains("Rolled BlueprintDropTable.Default 1000 times", h.Run("/ra rolldrops"));
+            Assert.Contains("madness-consecration", h.Run("/ra itemdrops game:drifter-normal"));
+            Assert.Contains("Error: No drop table registered for 'game:nosuch'", h.Run("/ra itemdrops game:nosuch"));
+            Assert.Contains("game:drifter-normal", h.Run("/ra listdrops"));
+            Assert.Contains("granted 4 scroll(s)", h.Run("/ra giveall madness scrolls"));
+            Assert.Contains("giveall madness ritualitems: granted 6 stacks.", h.Run("/ra giveall madness ritualitems"));
+            Assert.Contains("Gave 1× Placeholder Totem.", h.Run("/ra give totem"));
+            Assert.Contains("Gave 3× Powdered Phosphorite.", h.Run("/ra give phosphorite 3"));
+        }
+
+        [Fact]
+        public void ANewWorldDoesNotInheritTheLastWorldsRitualCooldown()
+        {
+            string uid = new TestHost("004").Session.ServerPlayer.PlayerUID;
+            RenteVoModSystem.ClueProgression.RecordRitualAdvancement(uid, "madness-consecration", 660);
+            new TestHost("004");
+            Assert.False(RenteVoModSystem.ClueProgression.IsRitualOnCooldown(uid, "madness-consecration", 661, 48));
+        }
+    }
+}
