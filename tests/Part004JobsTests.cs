@@ -50,7 +50,7 @@ namespace Tests
             var h = Boot("{\"DevMode\": true, \"DrifterLootExtraQualifyingDropCodes\": [\"redmeat\"]}");
             var sapi = h.Session.Sapi;
             var player = h.Session.ServerPlayer;
-            h.Run("/ra givescroll madness-items", "use");
+            h.Run("/ra resetprogression", "/ra givescroll madness-items", "use");
             var corpse = new Vintagestory.API.Common.EntityAgent { Code = new Vintagestory.API.Common.AssetLocation("game:drifter-normal"), World = sapi.World, Api = sapi };
             corpse.Pos.SetPos(player.Entity.Pos.XYZ);
             RenteVo.RenteVoModSystem.ProbeManager.OnEntityKilled(player, corpse);
