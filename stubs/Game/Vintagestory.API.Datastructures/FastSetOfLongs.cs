@@ -1,4 +1,4 @@
-// Plain stand-in for the game's data structures: a set of longs (e.g. the chunk indexes a light change touched).
+// Plain stand-in for the game's set of longs (chunk indexes touched by light spreading).
 using System.Collections.Generic;
 namespace Vintagestory.API.Datastructures
 {
