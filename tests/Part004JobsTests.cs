@@ -36,11 +36,13 @@ namespace Tests
         }
 
         [Fact]
-        public void AstralTriggerBanksTonightsAnswerAndTheSurvivalKitGivesItsTools()
+        public void AstralTriggerAnswerIsDeliveredAtDuskAndWitnessedAndTheSurvivalKitGivesItsTools()
         {
             var h = Boot();
             Assert.Contains("Banked Minor answer for pool 'temporal'", h.Run("/ra sky triggers trip temporal-gear"));
-            Assert.Contains("pool 'temporal' (minor", h.Run("/ra sky triggers pending"));
+            Assert.Contains("DELIVERED tonight", h.Run("wait 900", "/ra sky triggers pending"));
+            Assert.Contains("Simulated witness for '", h.Run("/ra witness sim"));
+            Assert.Contains("rung 2 (Marked), witnesses 1", h.Run("/ra witnessstore dump"));
             Assert.Contains("3 given", h.Run("/ra survivalkit"));
         }
 
