@@ -36,7 +36,7 @@ namespace Tests
             typeof(BlockEntityStaticTranslocator).GetMethod("didTeleport", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .Invoke(new BlockEntityStaticTranslocator { Pos = new BlockPos(3, 111, 3) }, new object[] { player });
             Assert.Contains("The creature dropped a scroll.", h.All);
-            Assert.Contains("A scroll tumbles down after you.", h.All);
+            Assert.Contains("Your fall shakes a scroll loose from the ground.", h.All);
             Assert.Contains("A scroll comes through the translocator with you.", h.All);
             var storm = sapi.ModLoader.GetModSystem<SystemTemporalStability>().StormData;
             storm.nowStormActive = true; h.Run("wait 1.5"); storm.nowStormActive = false;
@@ -44,7 +44,7 @@ namespace Tests
             var region = new Vintagestory.Common.MapRegion();
             region.GeneratedStructures.Add(new GeneratedStructure { Code = "ruin-tower", Location = new Cuboidi(5, 100, 5, 15, 120, 15) });
             ((Vintagestory.Server.ServerMain)sapi.World).MapRegions[(0, 0)] = region;
-            Assert.Contains("Among the ruins, an old scroll lies in the dust.", h.Run("wait 3.1"));
+            Assert.Contains("Among the ruins lies an old scroll.", h.Run("wait 3.1"));
             Assert.Contains("So deep down, a scroll lies in the rubble.", h.Run("tp 3 70 3", "wait 2.1"));
             Assert.Equal(6, sapi.server.Entities.Values.OfType<EntityItem>().Count(e => e.Itemstack?.Collectible.Code.Path == "ritual-scroll"));
         }
@@ -59,7 +59,7 @@ namespace Tests
             Assert.Contains("Action stages:     0", h.Run("/ra clueprogress madness-chamber"));
             h.Run("/ra probe reset madness-chamber", "/ra probe prime madness-chamber", "place game:rock-granite 0 5 0", "tp 1 6 1", "look 0 5 0");
             string advance = h.Run("break");
-            Assert.Contains("Your understanding of a scroll deepens.", advance);
+            Assert.Contains("One of your scrolls reveals more.", advance);
             Assert.Contains("Seal the chamber with stone alone", h.Run("use 1", "wait 0.2", "gui"));
             Assert.Contains("Ritual cooldown:   ACTIVE", h.Run("/ra clueprogress madness-chamber"));
         }
