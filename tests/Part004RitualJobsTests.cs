@@ -65,16 +65,27 @@ namespace Tests
         }
 
         [Fact]
+        public void TheSecondSealOpensOnlyWhenSixSiblingCluesReachTheirLastStage()
+        {
+            var h = Boot();
+            h.Run("/ra giveall madness scrolls", "/ra setcluestage madness-chamber 2");
+            Assert.Contains("madness-stage2  stage 0/2  passive=0  action=0  probe=1/6 clues at stage 2+", h.Run("wait 2.1", "/ra clueprogress"));
+            Assert.Contains("Maxed 6 sibling clues", h.Run("/ra probe prime madness-stage2"));
+            Assert.Contains("One of your scrolls reveals more.", h.Run("wait 2.1"));
+            Assert.Contains("madness-stage2  stage 1/2  passive=0  action=1  probe=awaiting ward-idol pattern", h.Run("/ra clueprogress"));
+        }
+
+        [Fact]
         public void ClueCommandsListSurveySetResetAndSyncTheClientCache()
         {
             var h = Boot();
-            Assert.Contains("madness-purpose. What Madness Buys [2 stage(s), tags: translocator, fall, ruins]", h.Run("/ra listclues"));
+            Assert.Contains("madness-purpose. What Madness Buys [3 stage(s), tags: translocator, fall, ruins]", h.Run("/ra listclues"));
             h.Run("/ra givescroll madness-environment", "use 1");
             Assert.Contains("\"You stand at height 111.\"", h.Run("/ra cluesurvey madness-environment"));
-            Assert.Contains("Error: setcluestage: stage must be between 0 and 1", h.Run("/ra setcluestage madness-environment 2"));
-            Assert.Contains("Set madness-environment to stage 1/1", h.Run("/ra setcluestage madness-environment 1"));
-            Assert.Contains("madness-environment  stage 1/1", h.Run("/ra clueprogress"));
-            Assert.Contains("Reset ritual madness-consecration (4 clue(s)", h.Run("/ra resetprogression madness-consecration"));
+            Assert.Contains("Error: setcluestage: stage must be between 0 and 2", h.Run("/ra setcluestage madness-environment 3"));
+            Assert.Contains("Set madness-environment to stage 1/2", h.Run("/ra setcluestage madness-environment 1"));
+            Assert.Contains("madness-environment  stage 1/2", h.Run("/ra clueprogress"));
+            Assert.Contains("Reset ritual madness-consecration (7 clue(s)", h.Run("/ra resetprogression madness-consecration"));
             Assert.Contains("(0 entries cleared)", h.Run("/ra resetscrolls"));
             h.Run("/ra givescroll madness-items");
             RenteVoModSystem.ClueCache.ApplySync(new ClueStateSyncPacket());
@@ -131,7 +142,7 @@ namespace Tests
             Assert.Contains("madness-consecration", h.Run("/ra itemdrops game:drifter-normal"));
             Assert.Contains("Error: No drop table registered for 'game:nosuch'", h.Run("/ra itemdrops game:nosuch"));
             Assert.Contains("game:drifter-normal", h.Run("/ra listdrops"));
-            Assert.Contains("granted 4 scroll(s)", h.Run("/ra giveall madness scrolls"));
+            Assert.Contains("granted 7 scroll(s)", h.Run("/ra giveall madness scrolls"));
             Assert.Contains("giveall madness ritualitems: granted 6 stacks.", h.Run("/ra giveall madness ritualitems"));
             Assert.Contains("Gave 1× Placeholder Totem.", h.Run("/ra give totem"));
             Assert.Contains("Gave 3× Powdered Phosphorite.", h.Run("/ra give phosphorite 3"));
