@@ -1,0 +1,108 @@
+// Part 004 shipyard and ship: readiness and survey of a yard over water, the Sanctification
+// launching it into a ship entity, and the ship sailing, steering, seating, rooms and its saved position.
+using System;
+using System.IO;
+using System.Linq;
+using RenteVo;
+using RenteVo.Shipwright;
+using RenteVo.Shipwright.Fixtures;
+using RenteVo.Shipwright.Rooms;
+using RenteVo.Shipwright.Util;
+using RenteVo.Systems;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Xunit;
+
+namespace Tests
+{
+    public class Part004ShipyardTests
+    {
+        /// <summary>Boots with DevMode (the /ra tree) and builds a 5x5 plank deck with a dormant wheel
+        /// and sails over ten blocks of water, registered as a shipyard zone.</summary>
+        static (TestHost h, ProtectedZone zone) Yard()
+        {
+            var dp = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dp, "ModConfig"));
+            File.WriteAllText(Path.Combine(dp, "ModConfig", "rentevo.json"), "{ \"DevMode\": true }");
+            var h = new TestHost(new[] { "004" }, dp);
+            var sapi = h.Session.Sapi;
+            var ba = sapi.World.BlockAccessor;
+            int Id(string code) => sapi.World.GetBlock(new AssetLocation(code)).Id;
+            for (int x = 8; x <= 12; x++)
+                for (int z = 8; z <= 12; z++)
+                {
+                    for (int y = 100; y <= 109; y++) ba.SetBlock(Id("game:water-still-7"), new BlockPos(x, y, z));
+                    ba.SetBlock(Id("game:planks-oak-ud"), new BlockPos(x, 110, z));
+                }
+            ba.SetBlock(Id("rentevo:shipwright-dormant-wheel"), new BlockPos(10, 111, 10));
+            ba.SetBlock(Id("rentevo:shipwright-dormant-sails"), new BlockPos(11, 111, 10));
+            var reg = sapi.ModLoader.GetModSystem<ProtectedZoneRegistry>(true);
+            var zone = new ProtectedZone { Id = reg.AllocateZoneId(), Kind = ZoneKind.ShipyardBuild, CentroidX = 10, CentroidY = 111, CentroidZ = 10, HalfExtentXZ = 2, HalfExtentY = 1 };
+            Assert.True(reg.TryRegisterZone(zone, OverlapPolicy.None, out _));
+            return (h, zone);
+        }
+
+        static EntityChunkyShip Launch(TestHost h)
+        {
+            // The ritual: a drink in the yard, three jumps, then into the water.
+            var pe = h.Session.ServerPlayer.Entity;
+            h.Run("tp 10.5 111 10.5");
+            pe.WatchedAttributes.SetFloat("intoxication", 0.5f);
+            h.Run("wait 0.5");
+            for (int j = 0; j < 3; j++) { pe.OnGround = false; h.Run("wait 0.3"); pe.OnGround = true; h.Run("wait 0.3"); }
+            h.Run("tp 9.5 105 9.5", "wait 0.5");
+            return ((IServerWorldAccessor)h.Session.Sapi.World).LoadedEntities.Values.OfType<EntityChunkyShip>().Single();
+        }
+
+        [Fact]
+        public void ReadinessAndSurveyReadTheYard()
+        {
+            var (h, zone) = Yard();
+            Assert.Contains("ready for the Sanctification", h.Run("tp 10.5 111 10.5", "wait 3"));
+            string survey = h.Run("/ra ship shipyard survey " + zone.Id);
+            Assert.Contains("HullBlocks=27 BoatLike=True", survey);
+            Assert.Contains("WheelCount=1 SailCount=1", survey);
+            Assert.Contains("Ready=True", survey);
+            // A rock under the frame blocks one column: the water check fails there.
+            h.Session.Sapi.World.BlockAccessor.SetBlock(h.Session.Sapi.World.GetBlock(new AssetLocation("game:rock-granite")).Id, new BlockPos(8, 109, 8));
+            survey = h.Run("/ra ship shipyard survey " + zone.Id);
+            Assert.Contains("WaterOk=False ColumnsChecked=25 ColumnsFailed=1", survey);
+            Assert.Contains("Ready=False", survey);
+        }
+
+        [Fact]
+        public void SanctificationLaunchesTheYardWithItsFixturesAwakened()
+        {
+            var (h, _) = Yard();
+            var ship = Launch(h);
+            Assert.Equal((8.0, 111.0, 8.0), (ship.Pos.X, ship.Pos.Y, ship.Pos.Z));
+            // The build left the yard for the ship's mini-dimension; its dormant fixtures woke up.
+            Assert.Equal(0, h.Session.Sapi.World.BlockAccessor.GetBlock(new BlockPos(10, 110, 10)).Id);
+            var anchors = ShipFixtureRegistry.GetAnchors(ship.Dimension.subDimensionId);
+            Assert.Single(anchors.OfType<BlockEntityWheelAnchor>());
+            Assert.Single(anchors.OfType<BlockEntitySailAnchor>());
+        }
+
+        [Fact]
+        public void ShipSailsSteersSeatsHasRoomsAndKeepsItsPosition()
+        {
+            var (h, _) = Yard();
+            var ship = Launch(h);
+            int sub = ship.Dimension.subDimensionId;
+            ShipFixtureRegistry.GetAnchors(sub).OfType<BlockEntitySailAnchor>().Single().ToggleRaised();
+            var seat = ShipFixtureRegistry.GetAnchors(sub).OfType<BlockEntityWheelAnchor>().Single().GetCachedSeat();
+            var pe = h.Session.ServerPlayer.Entity;
+            Assert.True(pe.TryMount(seat));
+            pe.Controls.Left = true;
+            h.Run("wait 3");
+            Assert.True(ship.Pos.Z > 8.5);
+            Assert.True(ship.Pos.Yaw > 0.1f);
+            Assert.True(ShipRoomCache.Instance.SnapshotForDiagnostics().ContainsKey(sub));
+            Assert.Contains("rentevo:ship-position-index", h.Run("save"));
+            ShipPositionIndex.LoadSnapshot(null);
+            ((Vintagestory.Server.ServerEventManager)h.Session.Sapi.server.Events).TriggerSaveGameLoaded();
+            Assert.Equal(ship.Pos.Z, ShipPositionIndex.Get(ship.EntityId)!.Z, 3);
+        }
+    }
+}
