@@ -65,6 +65,22 @@ namespace Tests
         }
 
         [Fact]
+        public void FallingStabilityAndReadingInDangerAdvanceTheirClues()
+        {
+            var h = Boot();
+            var stability = h.Session.ServerPlayer.Entity.GetBehavior<EntityBehaviorTemporalStabilityAffected>();
+            h.Run("/ra givescroll madness-purpose", "use 1", "/ra probe prime madness-purpose");
+            Assert.DoesNotContain("One of your scrolls reveals more.", h.Run("wait 200"));
+            stability.TempStabChangeVelocity = -0.0015;
+            Assert.Contains("One of your scrolls reveals more.", h.Run("wait 460"));
+            Assert.Contains("madness-purpose  stage 1/2", h.Run("/ra clueprogress"));
+
+            h.Run("/ra resetprogression madness-consecration", "hold nothing", "/ra givescroll madness-actions", "tp 0 20 0");
+            stability.TempStabChangeVelocity = 0; stability.OwnStability = 0.05;
+            Assert.Contains("One of your scrolls reveals more.", h.Run("use 1"));
+        }
+
+        [Fact]
         public void TheSecondSealOpensOnlyWhenSixSiblingCluesReachTheirLastStage()
         {
             var h = Boot();
@@ -82,6 +98,9 @@ namespace Tests
             Assert.Contains("madness-purpose. What Madness Buys [3 stage(s), tags: translocator, fall, ruins]", h.Run("/ra listclues"));
             h.Run("/ra givescroll madness-environment", "use 1");
             Assert.Contains("\"You stand at height 111.\"", h.Run("/ra cluesurvey madness-environment"));
+            RenteVoModSystem.RitualNet.RequestClueSurvey("madness-environment", true);
+            h.Run("wait 0.1");
+            Assert.Equal(111, RenteVoModSystem.ClueSurveyCache.Get("madness-environment").Rows.Single().Value);
             Assert.Contains("Error: setcluestage: stage must be between 0 and 2", h.Run("/ra setcluestage madness-environment 3"));
             Assert.Contains("Set madness-environment to stage 1/2", h.Run("/ra setcluestage madness-environment 1"));
             Assert.Contains("madness-environment  stage 1/2", h.Run("/ra clueprogress"));

@@ -26,6 +26,7 @@ namespace Vintagestory.GameContent
             api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
             api.RegisterEntityBehaviorClass("bodytemperature", typeof(EntityBehaviorBodyTemperature));
             api.RegisterEntityBehaviorClass("seatable", typeof(EntityBehaviorSeatable));
+            api.RegisterEntityBehaviorClass("temporalstability", typeof(EntityBehaviorTemporalStabilityAffected));
             api.RegisterCollectibleBehaviorClass("Wearable", typeof(CollectibleBehaviorWearable));
         }
 
