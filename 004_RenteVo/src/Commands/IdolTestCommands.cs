@@ -58,7 +58,7 @@ namespace RenteVo.Commands
 
                     .BeginSubCommand("give")
                         .WithDescription("Give yourself an idol item. Args: [templateId] [quality] [count]")
-                        .WithArgs(ap.OptionalWord("templateId"), ap.OptionalWord("quality"), ap.OptionalInt("count", 0))
+                        .WithArgs(ap.OptionalWord("templateId"), ap.OptionalWord("quality"), ap.OptionalInt("count", 1))
                         .HandleWith(CommandFeedback.Wrap(IdolInventoryCommands.HandleGiveIdol, "idol/give"))
                     .EndSubCommand()
 

@@ -22,6 +22,7 @@ namespace RenteVo.Idol
     public abstract class FormationSpec
     {
         // kind tag the JSON discriminator reads
+        [JsonProperty("kind")]
         public abstract string Kind { get; }
 
         /// <summary>

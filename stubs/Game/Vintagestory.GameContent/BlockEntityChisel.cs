@@ -7,7 +7,19 @@ namespace Vintagestory.GameContent
     {
         public virtual void UpdateVoxel(Vintagestory.API.Common.IPlayer byPlayer) => MarkDirty(true);
         public ushort[] AvailMaterialQuantities;
-        public override void OnReceivedClientPacket(IPlayer player, int packetid, byte[] data) => base.OnReceivedClientPacket(player, packetid, data);
+        /// <summary>Packet 1010 is a voxel edit: voxel x, y, z, 1 to add (0 to remove), the material index.</summary>
+        public override void OnReceivedClientPacket(IPlayer player, int packetid, byte[] data)
+        {
+            if (packetid == 1010 && data?.Length >= 5)
+            {
+                ConvertToVoxels(out var voxels, out var materials);
+                voxels[data[0], data[1], data[2]] = data[3] == 1;
+                materials[data[0], data[1], data[2]] = data[4];
+                SetData(voxels, materials);
+                UpdateVoxel(player);
+            }
+            base.OnReceivedClientPacket(player, packetid, data);
+        }
         public void AddMaterial(Block block, out bool isFull, bool compareToPickBlock, ushort quantity) { isFull = false; }
     }
 }

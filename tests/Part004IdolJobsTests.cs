@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using RenteVo;
+using RenteVo.Idol;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Tests
+{
+    /// <summary>Idol and multiblock jobs of 004 run from host lines, dev commands on.</summary>
+    public class Part004IdolJobsTests
+    {
+        readonly ITestOutputHelper o;
+        public Part004IdolJobsTests(ITestOutputHelper o) => this.o = o;
+
+        static TestHost Boot(string data = null)
+        {
+            data ??= Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{\"DevMode\": true}");
+            return new TestHost(new[] { "004" }, data);
+        }
+
+        /// <summary>A ward idol primed one voxel short of novice at 3 111 0, looked at.</summary>
+        static TestHost Primed(params string[] before)
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "place game:rockpolished-granite 3 110 0", "look 3 110 0");
+            h.Run(before);
+            h.Run("/ra idol prep madness-ward-idol novice 1", "look 3 111 0");
+            return h;
+        }
+
+        static BlockEntityMicroBlock Micro(TestHost h, int y = 111) => (BlockEntityMicroBlock)h.Session.Sapi.World.BlockAccessor.GetBlockEntity(new BlockPos(3, y, 0));
+
+        [Fact]
+        public void ChiselingTheMissingVoxelPopsTheIdolOffAndCountsMastery()
+        {
+            var h = Primed();
+            var grid = new bool[4096]; var mat = new byte[4096];
+            var canon = RenteVoModSystem.IdolTemplates.Get("madness-ward-idol").GetCanonicalVoxelsForTier("novice");
+            IdolValidator.ExpandCuboids(canon, grid); IdolValidator.ExpandCuboidsMaterial(canon, mat);
+            int i = Array.IndexOf(grid, true);
+            Assert.Contains("The idol comes free.", h.Run($"chisel add {i % 16} {i / 16 % 16} {i / 256} {mat[i]}", "wait 0.5"));
+            Assert.Contains("1x rentevo:idol", h.Run("inv"));
+            Assert.Contains("novice    = 1", h.Run("/ra idol mastery show madness-ward-idol"));
+            Assert.Contains("air", h.Run("look 3 111 0"));
+        }
+
+        [Fact]
+        public void AutoCarveFromTheLegendCarvesTheIdolOnTheServer()
+        {
+            var h = Primed("/ra idol grant madness-ward-idol", "/ra idol mastery set skilled madness-ward-idol");
+            h.Run("hold game:chisel-steel", "wait 0.2", "key rentevo-idollegend");
+            Assert.Contains("You need a hammer and a chisel.", h.Run("click Auto-carve to Novice", "wait 0.2"));
+            h.Run("pickup game:hammer-iron", "key rentevo-idollegend");
+            Assert.Contains("The idol is carved.", h.Run("click Auto-carve to Novice", "wait 0.2"));
+            Assert.Equal("novice", Micro(h).GetBehavior<BEBehaviorIdolTier>().LastPopOffTier);
+        }
+
+        [Fact]
+        public void ScrollingWithAChiselTurnsTheIdolOnTheServer()
+        {
+            var h = Primed();
+            var before = Micro(h).VoxelCuboids.ToArray();
+            Assert.Contains("Wheel 1: hotbar", h.Run("wheel 1"));
+            Assert.Contains("Wheel 1: taken", h.Run("hold game:chisel-steel", "wheel 1"));
+            Assert.NotEqual(before, Micro(h).VoxelCuboids.ToArray());
+            h.Run("wheel -1");
+            Assert.Equal(before, Micro(h).VoxelCuboids.ToArray());
+        }
+
+        [Fact]
+        public void SegmentPickRestampsACommittedSegmentUnlessTheBuildCarvesIt()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "place game:rockpolished-granite 3 110 0", "look 3 110 0", "/ra idol placeshape shipwright-wheel-seg-hub master", "look 3 111 0");
+            Assert.Contains("Matched: hub rotation=0", h.Run("/ra idol multiblock force-commit shipwright-wheel"));
+            var seg = Micro(h).GetBehavior<BEBehaviorMultiblockSubcomponent>();
+            MultiblockSegmentPickService.SendRequest(RenteVoModSystem.RitualNet, new BlockPos(3, 111, 0), "rim");
+            h.Run("wait 0.1");
+            Assert.Equal(("rim", 0), (seg.MultiblockSubcomponentId, seg.WireframeStep));
+            // A second hub above: as the rim its hub would be the block below, which now carves the rim.
+            h.Run("/ra idol placeshape shipwright-wheel-seg-hub master", "look 3 112 0", "/ra idol multiblock force-commit shipwright-wheel");
+            MultiblockSegmentPickService.SendRequest(RenteVoModSystem.RitualNet, new BlockPos(3, 112, 0), "rim");
+            h.Run("wait 0.1");
+            Assert.Equal("hub", Micro(h, 112).GetBehavior<BEBehaviorMultiblockSubcomponent>().MultiblockSubcomponentId);
+        }
+    }
+}
