@@ -36,11 +36,13 @@ namespace Tests
         }
 
         [Fact]
-        public void AstralTriggerBanksTonightsAnswerAndTheSurvivalKitGivesItsTools()
+        public void AstralTriggerAnswerIsDeliveredAtDuskAndWitnessedAndTheSurvivalKitGivesItsTools()
         {
             var h = Boot();
             Assert.Contains("Banked Minor answer for pool 'temporal'", h.Run("/ra sky triggers trip temporal-gear"));
-            Assert.Contains("pool 'temporal' (minor", h.Run("/ra sky triggers pending"));
+            Assert.Contains("DELIVERED tonight", h.Run("wait 900", "/ra sky triggers pending"));
+            Assert.Contains("Simulated witness for '", h.Run("/ra witness sim"));
+            Assert.Contains("rung 2 (Marked), witnesses 1", h.Run("/ra witnessstore dump"));
             Assert.Contains("3 given", h.Run("/ra survivalkit"));
         }
 
@@ -50,7 +52,7 @@ namespace Tests
             var h = Boot("{\"DevMode\": true, \"DrifterLootExtraQualifyingDropCodes\": [\"redmeat\"]}");
             var sapi = h.Session.Sapi;
             var player = h.Session.ServerPlayer;
-            h.Run("/ra givescroll madness-items", "use");
+            h.Run("/ra resetprogression", "/ra givescroll madness-items", "use");
             var corpse = new Vintagestory.API.Common.EntityAgent { Code = new Vintagestory.API.Common.AssetLocation("game:drifter-normal"), World = sapi.World, Api = sapi };
             corpse.Pos.SetPos(player.Entity.Pos.XYZ);
             RenteVo.RenteVoModSystem.ProbeManager.OnEntityKilled(player, corpse);
