@@ -737,10 +737,10 @@ public partial class RenteVoModSystem : ModSystem
             }
         }
 
-        BlockEntityBehaviorType[] widened = (existing?.Length ?? 0) == 0
-            ? new BlockEntityBehaviorType[1]
-            : new BlockEntityBehaviorType[existing!.Length + 1];
+        // The altar floor's star-line blocks and phosphorite clicks ride on the same chiseled block.
+        BlockEntityBehaviorType[] widened = new BlockEntityBehaviorType[(existing?.Length ?? 0) + 2];
         if (existing is not null) System.Array.Copy(existing, widened, existing.Length);
+        widened[^2] = new BlockEntityBehaviorType { Name = "AltarStarLine", properties = null };
         widened[^1] = new BlockEntityBehaviorType
         {
             Name = "AltarDias",
@@ -748,6 +748,7 @@ public partial class RenteVoModSystem : ModSystem
         };
 
         chiseled.BlockEntityBehaviors = widened;
+        chiseled.BlockBehaviors = [.. chiseled.BlockBehaviors ?? [], new BehaviorPhosphoriteDeposit(chiseled)];
 
         Mod.Logger.Notification(
             $"[{"RenteVo"}] Attached AltarDias behavior " +

@@ -102,9 +102,9 @@ namespace RenteVo.Commands
 
         /// <summary>
         /// Scans a 41x11x41 box around the caller: 20 blocks each way horizontally and 5
-        /// vertically, 18,491 positions. It returns the first dias in scan order (dx, then dy, then
-        /// dz, each from low to high), not the one closest by distance. It returns null when the
-        /// caller is not a server player or no block entity in the box carries the dias behavior.
+        /// vertically, 18,491 positions, and returns the dias closest to the caller. It returns
+        /// null when the caller is not a server player or no block entity in the box carries the
+        /// dias behavior.
         /// </summary>
         private static ValueTuple<BEBehaviorAltarDias, BlockPos>? FindNearestDias(TextCommandCallingArgs args, ICoreServerAPI sapi)
         {
@@ -114,9 +114,8 @@ namespace RenteVo.Commands
 
             BlockPos playerPos = host.Entity.Pos.AsBlockPos;
             const int RADIUS = 20;
+            ValueTuple<BEBehaviorAltarDias, BlockPos>? nearest = null;
 
-            // Several altars in range always resolve to the same one for a given player position,
-            // because the scan order is fixed.
             for (int dx = -RADIUS; dx <= RADIUS; dx++)
             {
                 for (int dy = -5; dy <= 5; dy++)
@@ -131,14 +130,14 @@ namespace RenteVo.Commands
                         // The null-conditional lets empty positions and block entities without the
                         // behavior fall through without a separate check.
                         BEBehaviorAltarDias? behavior = be?.GetBehavior<BEBehaviorAltarDias>();
-                        if (behavior is not null)
+                        if (behavior is not null && (nearest is null || pos.DistanceSqTo(playerPos.X, playerPos.Y, playerPos.Z) < nearest.Value.Item2.DistanceSqTo(playerPos.X, playerPos.Y, playerPos.Z)))
                         {
-                            return new ValueTuple<BEBehaviorAltarDias, BlockPos>(behavior, pos);
+                            nearest = new ValueTuple<BEBehaviorAltarDias, BlockPos>(behavior, pos);
                         }
                     }
                 }
             }
-            return null;
+            return nearest;
         }
 
         /// <summary>

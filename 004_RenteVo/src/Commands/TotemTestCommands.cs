@@ -290,9 +290,9 @@ public static class TotemTestCommands
         if (registry == null)
             return CommandFeedback.Err(args, "TotemAuraRegistry not loaded.", "totem/drain");
 
-        // The float parser's value is read as a double. A missing argument gives null, so the 10
-        // default applies. Negative amounts are passed through unchanged.
-        float amount = (float?)(args.Parsers[0].GetValue() as double?) ?? 10f;
+        // A missing argument gives null, so the 10 default applies. Negative amounts are passed
+        // through unchanged.
+        float amount = (args.Parsers[0].GetValue() as float?) ?? 10f;
 
         Vec3d playerPos = splayer.Entity.Pos.XYZ;
         DeployedTotem?                  nearest = registry.FindNearest(playerPos);

@@ -97,11 +97,11 @@ namespace Vintagestory.API.Common
         ICommandArgumentParser OptionalWord(string argName);
         ICommandArgumentParser WordRange(string argName, params string[] words);
         ICommandArgumentParser Int(string argName);
-        ICommandArgumentParser OptionalInt(string argName, int defaultValue = 0);
+        ICommandArgumentParser OptionalInt(string argName, int? defaultValue = null);
         ICommandArgumentParser IntRange(string argName, int min, int max);
         ICommandArgumentParser OptionalIntRange(string argName, int min, int max, int defaultValue = 0);
         ICommandArgumentParser Float(string argName);
-        ICommandArgumentParser OptionalFloat(string argName, float defaultValue = 0);
+        ICommandArgumentParser OptionalFloat(string argName, float? defaultValue = null);
         ICommandArgumentParser Double(string argName);
         ICommandArgumentParser OptionalDouble(string argName, double defaultValue = 0);
         ICommandArgumentParser Bool(string argName, string trueAlias = "on");
@@ -154,11 +154,11 @@ namespace Vintagestory.API.Common
         public ICommandArgumentParser OptionalWord(string argName) => new ArgParser(argName, false, (a, c) => (true, a.PopWord(), null));
         public ICommandArgumentParser WordRange(string argName, params string[] words) => new ArgParser(argName, true, (a, c) => { var w = a.PopWord(); return words.Contains(w) ? (true, w, null) : (false, null, $"Must be one of {string.Join(", ", words)}"); });
         public ICommandArgumentParser Int(string argName) => new ArgParser(argName, true, (a, c) => ParseInt(a));
-        public ICommandArgumentParser OptionalInt(string argName, int defaultValue = 0) => new ArgParser(argName, false, (a, c) => ParseInt(a), defaultValue);
+        public ICommandArgumentParser OptionalInt(string argName, int? defaultValue = null) => new ArgParser(argName, false, (a, c) => ParseInt(a), defaultValue);
         public ICommandArgumentParser IntRange(string argName, int min, int max) => new ArgParser(argName, true, (a, c) => ParseIntRange(a, min, max));
         public ICommandArgumentParser OptionalIntRange(string argName, int min, int max, int defaultValue = 0) => new ArgParser(argName, false, (a, c) => ParseIntRange(a, min, max), defaultValue);
         public ICommandArgumentParser Float(string argName) => new ArgParser(argName, true, (a, c) => ParseFloat(a));
-        public ICommandArgumentParser OptionalFloat(string argName, float defaultValue = 0) => new ArgParser(argName, false, (a, c) => ParseFloat(a), defaultValue);
+        public ICommandArgumentParser OptionalFloat(string argName, float? defaultValue = null) => new ArgParser(argName, false, (a, c) => ParseFloat(a), defaultValue);
         public ICommandArgumentParser Double(string argName) => new ArgParser(argName, true, (a, c) => ParseDouble(a));
         public ICommandArgumentParser OptionalDouble(string argName, double defaultValue = 0) => new ArgParser(argName, false, (a, c) => ParseDouble(a), defaultValue);
         public ICommandArgumentParser Bool(string argName, string trueAlias = "on") => new ArgParser(argName, true, (a, c) => ParseBool(a, trueAlias));

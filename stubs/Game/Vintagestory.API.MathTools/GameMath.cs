@@ -30,7 +30,7 @@ namespace Vintagestory.API.MathTools
         public static float SmoothStep(float x) => Smoothstep(x);
         public static double Smoothstep(double x) { x = Clamp(x, 0, 1); return x * x * (3 - 2 * x); }
         public static int RoundRandom(Random rand, float v) => (int)v + (rand.NextDouble() < v - (int)v ? 1 : 0);
-        public static int MurmurHash3Mod(int x, int y, int z, int mod) => Mod(HashCode.Combine(x, y, z), mod);
+        public static int MurmurHash3Mod(int x, int y, int z, int mod) => Mod(unchecked(x * 73856093 ^ y * 19349663 ^ z * 83492791), mod);
     }
 
     /// <summary>Deterministic value noise in [0, 1] from a seed; plain, not the game's generator.</summary>

@@ -287,7 +287,7 @@ namespace RenteVo.Totem.Altar
         private ReadinessTier _readinessTier;
 
         // Altar configuration lifecycle (Dormant → Primed → AwaitingGems → AwaitingSit → RitualActive).
-        private AltarPhase _altarPhase;
+        private AltarPhase _altarPhase = AltarPhase.Dormant;
 
         /// <summary>
         /// Pentagram vertex positions 1-5. Set when the floor completes or via SetVertexPositions.
