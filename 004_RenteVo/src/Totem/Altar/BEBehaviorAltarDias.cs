@@ -168,7 +168,8 @@ namespace RenteVo.Totem.Altar
             for (int i = 0; i < 5; i++)
             {
                 if (_vertexPositions[i] == null) return false;
-                var be = sapi.World.BlockAccessor.GetBlockEntity(_vertexPositions[i]) as BETotemDiasVertex;
+                // Vertex dias stand level with the central dias, at the stored X and Z.
+                var be = sapi.World.BlockAccessor.GetBlockEntity(new BlockPos(_vertexPositions[i].X, Pos.Y, _vertexPositions[i].Z)) as BETotemDiasVertex;
                 if (be == null || !be.GemIdentity.HasValue) return false;
             }
             return true;

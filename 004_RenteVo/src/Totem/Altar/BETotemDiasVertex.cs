@@ -183,10 +183,12 @@ namespace RenteVo.Totem.Altar
 
             for (int i = 0; i < vertexPositions.Length; i++)
             {
-                // This vertex is skipped by position, so its own slot never counts as a duplicate.
-                if (vertexPositions[i] == null || vertexPositions[i].Equals(Pos)) continue;
+                // Vertex dias stand level with their parent dias, at the stored X and Z. This vertex
+                // is skipped by position, so its own slot never counts as a duplicate.
+                BlockPos? vPos = vertexPositions[i] == null ? null : new BlockPos(vertexPositions[i].X, parentDiasPos.Y, vertexPositions[i].Z);
+                if (vPos == null || vPos.Equals(Pos)) continue;
 
-                var existingVertex = world.BlockAccessor.GetBlockEntity(vertexPositions[i]) as BETotemDiasVertex;
+                var existingVertex = world.BlockAccessor.GetBlockEntity(vPos) as BETotemDiasVertex;
                 if (existingVertex == null) continue;
 
                 // Gems are compared with the identity's == on the full value, so the same type

@@ -70,7 +70,10 @@ public sealed class TotemConsecrationHost : ILocatableRitualHost, IDisposable
                 {
                     var totem = _sapi.World.BlockAccessor.GetBlockEntity(_dias.Pos.AddCopy(dx, dy, dz))?.GetBehavior<BEBehaviorTotem>();
                     if (totem != null && totem.IsTotem)
+                    {
                         totem.SetCharge(RenteVoModSystem.Config.TotemMaxCharge, RenteVoModSystem.Config.TotemMaxCharge);
+                        _sapi.ModLoader.GetModSystem<TotemAuraRegistry>()?.RechargeTotem(totem.Pos);
+                    }
                 }
         State.Phase = RitualPhase.Success;
         Tell("The " + _totemTypeId + " totem is consecrated.");

@@ -53,6 +53,8 @@ public sealed class TotemRechargeHost : ILocatableRitualHost, IDisposable
                     var totem = _sapi.World.BlockAccessor.GetBlockEntity(_dias.Pos.AddCopy(dx, dy, dz))?.GetBehavior<BEBehaviorTotem>();
                     if (totem == null || !totem.IsTotem) continue;
                     totem.SetCharge(RenteVoModSystem.Config.TotemMaxCharge, RenteVoModSystem.Config.TotemMaxCharge);
+                    // The aura registry keeps its own charge of a deployed totem.
+                    _sapi.ModLoader.GetModSystem<TotemAuraRegistry>()?.RechargeTotem(totem.Pos);
                     refilled++;
                 }
         State.Phase = RitualPhase.Success;
