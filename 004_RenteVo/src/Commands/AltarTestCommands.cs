@@ -275,9 +275,8 @@ namespace RenteVo.Commands
             }
 
             BlockPos diasPos = nearest.Value.Item2;
-            // This centers the geometry on the dias block itself. Setup and prep center it one
-            // layer lower, on the floor.
-            PentagramGeometry? geometry = PentagramGeometryComputer.Compute(sapi.World.Seed, diasPos, 7);
+            // As in setup and prep, the geometry is centered on the floor, one layer below the dias.
+            PentagramGeometry? geometry = PentagramGeometryComputer.Compute(sapi.World.Seed, new BlockPos(diasPos.X, diasPos.Y - 1, diasPos.Z), 7);
 
             // Any result that is not exactly five outer vertices is treated as a failure, because
             // the reporting loop below indexes 0 through 4.

@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using Vintagestory.API.Datastructures;
+using Vintagestory.Common;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Battle totems, the totem altar and spirit journeys, run from host lines with the dev commands on.</summary>
+    public class Part004TotemAltarTests
+    {
+        static TestHost Boot()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{\"DevMode\": true}");
+            return new TestHost(new[] { "004" }, data);
+        }
+
+        [Fact]
+        public void PlacedTotemDeploysItsAuraAndIsDrainedAndRecharged()
+        {
+            var h = Boot();
+            Assert.Contains("Unknown tier 'legendary'", h.Run("/ra totem give ironfang legendary"));
+            h.Run("/ra totem give", "place game:rock-granite 2 110 2", "look 2 110 2", "use", "wait 1");
+            Assert.Contains("ironfang at (2,111,2) tier=novice charge=100.0/100", h.Run("/ra totem info"));
+            Assert.Contains("ra-totem-ironfang = 0.2000", h.Run("/ra totem stats"));
+            Assert.Contains("Weighted Resonance: 1.00", h.Run("/ra totem resonance"));
+            Assert.Contains("100.0 -> 70.0", h.Run("/ra totem drain 30"));
+            Assert.Contains("70.0 -> 60.0", h.Run("/ra totem drain"));
+            h.Run("/ra totem charge");
+            Assert.Contains("charge=100.0/100", h.Run("/ra totem info"));
+            h.Run("/ra totem mastery set ironfang skilled");
+            Assert.Contains("ironfang tier=skilled", h.Run("/ra totem mastery list"));
+        }
+
+        [Fact]
+        public void AltarSetupReadiesTheNearestDiasAndItsRitesStart()
+        {
+            var h = Boot();
+            Assert.Contains("between 1 and 15", h.Run("/ra totem pentagram preview 16"));
+            Assert.Contains("No altar dias found", h.Run("tp 0.5 111 0.5", "/ra totem altar status"));
+            Assert.Contains("Vertices placed: 5/5", h.Run("/ra totem altar setup"));
+            string status = h.Run("/ra totem altar status");
+            Assert.Contains("Position: (0, 111, 0)", status);
+            Assert.Contains("Tier: NoviceReady", status);
+            Assert.Contains("Barrier activated at (0,111,0)", h.Run("/ra totem altar barrier on"));
+            Assert.Contains("Unknown action 'up'", h.Run("/ra totem altar barrier up"));
+            Assert.Contains("No totem stood beside the altar", h.Run("/ra totem altar recharge novice", "wait 21"));
+            Assert.Contains("Phase: RitualActive", h.Run("/ra totem altar consecrate master", "/ra totem altar status"));
+            Assert.Contains("already active", h.Run("/ra totem altar consecrate novice"));
+        }
+
+        [Fact]
+        public void AltarFilledByHandThenTransformedKeepsItsVertices()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "/ra totem altar prep");
+            Assert.Contains("Placed: 224", h.Run("/ra totem altar fill"));
+            Assert.Contains("Transformed blocks:", h.Run("/ra totem altar transform"));
+            Assert.Contains("Placed 5/5 vertex dias blocks", h.Run("/ra totem altar vertices"));
+        }
+
+        [Fact]
+        public void GemsChargedAtTheVerticesAndPhosphoriteAtACrossingConsecrateTheTotem()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "/ra totem altar setup", "wait 30", "/ra totem altar prime", "wait 2");
+            h.Run("/ra totem give", "look 1 110 0", "use", "/ra totem drain 50");
+            var vertices = new[] { "7 111 -1", "3 111 6", "-5 111 5", "-6 111 -4", "2 111 -7" };
+            var gems = new[] { "diamond", "emerald", "ruby", "peridot", "olivine" };
+            Assert.Contains("Each vertex must hold a unique gem", h.Run("hold game:gem-diamond", "look " + vertices[0], "use", "hold game:gem-diamond", "look " + vertices[1], "use"));
+            for (int i = 1; i < 5; i++) h.Run("hold game:gem-" + gems[i], "look " + vertices[i], "use");
+            Assert.Contains("Phase: AwaitingSit", h.Run("/ra totem altar status"));
+            Assert.Contains("dormant", h.Run("hold rentevo:powderedphosphorite 2", "look -1 110 3", "use"));
+            h.Run("hold game:gear-temporal 5");
+            foreach (var v in vertices) h.Run("look " + v, "use");
+            Assert.Contains("The ironfang totem is consecrated.", h.Run("hold rentevo:powderedphosphorite 2", "look -1 110 3", "use"));
+            Assert.Contains("charge=100.0/100", h.Run("/ra totem info"));
+        }
+
+        [Fact]
+        public void SpiritJourneyAdvancesEvaluatesAndHints()
+        {
+            var h = Boot();
+            Assert.Contains("Discovered ironfang. Current stage: 1", h.Run("/ra sj advance ironfang"));
+            Assert.Contains("Advanced ironfang to stage 2/5", h.Run("/ra sj advance ironfang"));
+            Assert.Contains("Stage must be 1-5. Got: 9.", h.Run("/ra sj advance ironfang 9"));
+            Assert.Contains("[FAIL] Temperature", h.Run("/ra sj evaluate ironfang"));
+            Assert.Contains("[PASS] Temperature", h.Run("climate -10", "/ra sj evaluate ironfang"));
+            Assert.Contains("BlockLight in [0, 4]", h.Run("/ra sj conditions ironfang 3"));
+            Assert.Contains("Something stirs at the edge of your awareness", h.Run("/ra sj hint ironfang 2 1"));
+            Assert.Contains("/ra sj prime ironfang 2", h.Run("/ra sj recipe ironfang 2"));
+            Assert.Contains("Result: PASS", h.Run("/ra sj simulate ironfang 2"));
+            Assert.Contains("Unknown totem type 'bogus'", h.Run("/ra sj reset bogus"));
+        }
+
+        [Fact]
+        public void SeekPicksTheRegionWhoseClimateMeetsTheStageAndGoesThere()
+        {
+            var h = Boot();
+            var regions = h.Session.Sapi.server.MapRegions;
+            Assert.Contains("No loaded map regions", h.Run("/ra sj seek ironfang 2"));
+            // Temperature byte 230 is about 34 C, byte 40 about -11 C (stage 2 wants 5 C or less).
+            regions[(0, 0)] = new MapRegion { ClimateMap = new IntDataMap2D { Size = 1, Data = new[] { 230 << 16 } } };
+            regions[(3, 0)] = new MapRegion { ClimateMap = new IntDataMap2D { Size = 1, Data = new[] { 40 << 16 } } };
+            string seek = h.Run("/ra sj seek ironfang 2");
+            Assert.Contains("(1/1 conditions)", seek);
+            Assert.Equal(1792.0, h.Session.ServerPlayer.Entity.Pos.X);
+        }
+    }
+}
