@@ -62,6 +62,14 @@ namespace Tests
         }
 
         [Fact]
+        public void LastSandBlockPlacedByHandCompletesTheWatchedFloor()
+        {
+            var h = Boot();
+            Assert.Contains("Tier: Watching", h.Run("tp 0.5 111 0.5", "/ra totem altar prep", "/ra totem altar status"));
+            Assert.Contains("Tier: NoviceReady", h.Run("place game:sand-chalk 7 110 7", "wait 20", "/ra totem altar status"));
+        }
+
+        [Fact]
         public void GemsChargedAtTheVerticesAndPhosphoriteAtACrossingConsecrateTheTotem()
         {
             var h = Boot();

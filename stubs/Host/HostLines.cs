@@ -98,7 +98,9 @@ namespace ModsHost
             var sel = new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5), Block = block, DidOffset = true };
             string failure = null;
             if (((ServerEventManager)Sapi.server.Events).TestBlockAccess(ServerPlayer, sel, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted) { Out("Could not place " + block.Code + ": access denied"); return; }
+            int oldBlockId = Sapi.server.Accessor.GetBlock(pos).Id;
             bool ok = block.TryPlaceBlock(Sapi.server, ServerPlayer, new ItemStack(block), sel, ref failure);
+            if (ok) ((ServerEventManager)Sapi.server.Events).TriggerDidPlaceBlock(ServerPlayer, oldBlockId, sel, new ItemStack(block));
             Out(ok ? $"Placed {block.Code} at {pos}" : $"Could not place {block.Code}: {failure}");
         }
 
