@@ -22,7 +22,8 @@ namespace Tests
         {
             var h = Boot();
             Assert.Contains("Unknown tier 'legendary'", h.Run("/ra totem give ironfang legendary"));
-            h.Run("/ra totem give", "place game:rock-granite 2 110 2", "look 2 110 2", "use", "wait 1");
+            // The aura sweep buffs the player; the boundary ring ticks every 3 s while the player stands inside.
+            h.Run("/ra totem give", "place game:rock-granite 2 110 2", "look 2 110 2", "use", "wait 4");
             Assert.Contains("ironfang at (2,111,2) tier=novice charge=100.0/100", h.Run("/ra totem info"));
             Assert.Contains("ra-totem-ironfang = 0.2000", h.Run("/ra totem stats"));
             Assert.Contains("Weighted Resonance: 1.00", h.Run("/ra totem resonance"));
@@ -73,7 +74,7 @@ namespace Tests
         public void GemsChargedAtTheVerticesAndPhosphoriteAtACrossingConsecrateTheTotem()
         {
             var h = Boot();
-            h.Run("tp 0.5 111 0.5", "/ra totem altar setup", "wait 30", "/ra totem altar prime", "wait 2");
+            h.Run("tp 0.5 111 0.5", "/ra totem altar setup", "wait 21", "/ra totem altar prime", "wait 2");
             h.Run("/ra totem give", "look 1 110 0", "use", "/ra totem drain 50");
             var vertices = new[] { "7 111 -1", "3 111 6", "-5 111 5", "-6 111 -4", "2 111 -7" };
             var gems = new[] { "diamond", "emerald", "ruby", "peridot", "olivine" };
@@ -85,6 +86,15 @@ namespace Tests
             foreach (var v in vertices) h.Run("look " + v, "use");
             Assert.Contains("The ironfang totem is consecrated.", h.Run("hold rentevo:powderedphosphorite 2", "look -1 110 3", "use"));
             Assert.Contains("charge=100.0/100", h.Run("/ra totem info"));
+        }
+
+        [Fact]
+        public void WardIdolSquareRaisesAZoneThatGreetsAndGoesIntoGraceWhenACornerBreaks()
+        {
+            var h = Boot();
+            Assert.Contains("You enter a warded place", h.Run("tp 0.5 111 0.5", "/ra idol formation madness-ward-idol novice 5", "wait 1"));
+            Assert.Contains("You leave the ward's protection", h.Run("tp 40.5 111 40.5", "wait 1"));
+            Assert.Contains("status=GRACE", h.Run("look 3 111 3", "break", "/ra idol zones"));
         }
 
         [Fact]
