@@ -102,9 +102,9 @@ namespace RenteVo.Commands
 
         /// <summary>
         /// Scans a 41x11x41 box around the caller: 20 blocks each way horizontally and 5
-        /// vertically, 18,491 positions. It returns the first dias in scan order (dx, then dy, then
-        /// dz, each from low to high), not the one closest by distance. It returns null when the
-        /// caller is not a server player or no block entity in the box carries the dias behavior.
+        /// vertically, 18,491 positions, and returns the dias closest to the caller. It returns
+        /// null when the caller is not a server player or no block entity in the box carries the
+        /// dias behavior.
         /// </summary>
         private static ValueTuple<BEBehaviorAltarDias, BlockPos>? FindNearestDias(TextCommandCallingArgs args, ICoreServerAPI sapi)
         {
@@ -114,9 +114,8 @@ namespace RenteVo.Commands
 
             BlockPos playerPos = host.Entity.Pos.AsBlockPos;
             const int RADIUS = 20;
+            ValueTuple<BEBehaviorAltarDias, BlockPos>? nearest = null;
 
-            // Several altars in range always resolve to the same one for a given player position,
-            // because the scan order is fixed.
             for (int dx = -RADIUS; dx <= RADIUS; dx++)
             {
                 for (int dy = -5; dy <= 5; dy++)
@@ -131,14 +130,14 @@ namespace RenteVo.Commands
                         // The null-conditional lets empty positions and block entities without the
                         // behavior fall through without a separate check.
                         BEBehaviorAltarDias? behavior = be?.GetBehavior<BEBehaviorAltarDias>();
-                        if (behavior is not null)
+                        if (behavior is not null && (nearest is null || pos.DistanceSqTo(playerPos.X, playerPos.Y, playerPos.Z) < nearest.Value.Item2.DistanceSqTo(playerPos.X, playerPos.Y, playerPos.Z)))
                         {
-                            return new ValueTuple<BEBehaviorAltarDias, BlockPos>(behavior, pos);
+                            nearest = new ValueTuple<BEBehaviorAltarDias, BlockPos>(behavior, pos);
                         }
                     }
                 }
             }
-            return null;
+            return nearest;
         }
 
         /// <summary>
@@ -276,9 +275,8 @@ namespace RenteVo.Commands
             }
 
             BlockPos diasPos = nearest.Value.Item2;
-            // This centers the geometry on the dias block itself. Setup and prep center it one
-            // layer lower, on the floor.
-            PentagramGeometry? geometry = PentagramGeometryComputer.Compute(sapi.World.Seed, diasPos, 7);
+            // As in setup and prep, the geometry is centered on the floor, one layer below the dias.
+            PentagramGeometry? geometry = PentagramGeometryComputer.Compute(sapi.World.Seed, new BlockPos(diasPos.X, diasPos.Y - 1, diasPos.Z), 7);
 
             // Any result that is not exactly five outer vertices is treated as a failure, because
             // the reporting loop below indexes 0 through 4.
