@@ -65,7 +65,7 @@ namespace Tests
         }
 
         [Fact]
-        public void FallingStabilityAndReadingInDangerAdvanceTheirClues()
+        public void FallingStabilityReadingInDangerAndRiftExposureAdvanceTheirClues()
         {
             var h = Boot();
             var stability = h.Session.ServerPlayer.Entity.GetBehavior<EntityBehaviorTemporalStabilityAffected>();
@@ -78,6 +78,13 @@ namespace Tests
             h.Run("/ra resetprogression madness-consecration", "hold nothing", "/ra givescroll madness-actions", "tp 0 20 0");
             stability.TempStabChangeVelocity = 0; stability.OwnStability = 0.05;
             Assert.Contains("One of your scrolls reveals more.", h.Run("use 1"));
+
+            // Standing by a rift with the stability low, continuously.
+            h.Session.Sapi.ModLoader.GetModSystem<ModSystemRifts>().riftsById[1] = new Rift { RiftId = 1, Position = new Vec3d(1, 20, 0), Size = 1 };
+            h.Run("/ra resetprogression madness-consecration", "hold nothing", "/ra givescroll madness-outcome", "use 1");
+            Assert.Contains("\"The nearest rift is 1 blocks away.\"", h.Run("/ra cluesurvey madness-outcome"));
+            stability.OwnStability = 0.5;
+            Assert.Contains("One of your scrolls reveals more.", h.Run("wait 7"));
         }
 
         [Fact]
