@@ -13,12 +13,14 @@ namespace Vintagestory.GameContent
             api.RegisterBlockClass("BlockSmeltedContainer", typeof(BlockSmeltedContainer));
             api.RegisterItemClass("ItemFirestarter", typeof(ItemFirestarter));
             api.RegisterItemClass("ItemMetalPlate", typeof(ItemMetalPlate));
+            api.RegisterItemClass("ItemChisel", typeof(ItemChisel));
             api.RegisterBlockClass("BlockLiquidContainerBase", typeof(BlockLiquidContainerBase));
             api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
             api.RegisterBlockClass("BlockGroundStorage", typeof(BlockGroundStorage));
             api.RegisterBlockEntityClass("GroundStorage", typeof(BlockEntityGroundStorage));
             api.RegisterBlockEntityClass("Chisel", typeof(BlockEntityChisel));
             api.RegisterBlockEntityClass("Transient", typeof(BlockEntityTransient));
+            api.RegisterBlockEntityClass("Lantern", typeof(BELantern));
             api.RegisterBlockClass("BlockMeal", typeof(BlockMeal));
             api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
             api.RegisterEntityBehaviorClass("bodytemperature", typeof(EntityBehaviorBodyTemperature));
