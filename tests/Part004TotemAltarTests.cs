@@ -36,6 +36,19 @@ namespace Tests
         }
 
         [Fact]
+        public void ASecondTotemOfATypeReplacesTheFirstAndThreeTypesHitTheSoftCap()
+        {
+            var h = Boot();
+            string Deploy(string give, int x, int z) => h.Run(give, $"place game:rock-granite {x} 110 {z}", $"look {x} 110 {z}", "use");
+            Deploy("/ra totem give", 2, 2);
+            Deploy("/ra totem give", 5, 2);
+            Assert.Contains("Deployed totems (1):\n  ironfang at (5,111,2)", h.Run("/ra totem info"));
+            Deploy("/ra totem give stoneshear", 2, 5);
+            Assert.Contains("You now have 3 active totems", Deploy("/ra totem give timbersaw skilled", 5, 5));
+            Assert.Contains("Soft-cap ACTIVE", h.Run("/ra totem resonance"));
+        }
+
+        [Fact]
         public void AltarSetupReadiesTheNearestDiasAndItsRitesStart()
         {
             var h = Boot();
@@ -109,6 +122,7 @@ namespace Tests
             Assert.Contains("BlockLight in [0, 4]", h.Run("/ra sj conditions ironfang 3"));
             Assert.Contains("Something stirs at the edge of your awareness", h.Run("/ra sj hint ironfang 2 1"));
             Assert.Contains("/ra sj prime ironfang 2", h.Run("/ra sj recipe ironfang 2"));
+            Assert.Contains("Reset ironfang journey", h.Run("/ra sj reset ironfang"));
             Assert.Contains("Result: PASS", h.Run("/ra sj simulate ironfang 2"));
             Assert.Contains("Unknown totem type 'bogus'", h.Run("/ra sj reset bogus"));
         }
