@@ -5,16 +5,12 @@ using RenteVo.Idol;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Tests
 {
     /// <summary>Idol and multiblock jobs of 004 run from host lines, dev commands on.</summary>
     public class Part004IdolJobsTests
     {
-        readonly ITestOutputHelper o;
-        public Part004IdolJobsTests(ITestOutputHelper o) => this.o = o;
-
         static TestHost Boot(string data = null)
         {
             data ??= Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
@@ -87,6 +83,47 @@ namespace Tests
             MultiblockSegmentPickService.SendRequest(RenteVoModSystem.RitualNet, new BlockPos(3, 112, 0), "rim");
             h.Run("wait 0.1");
             Assert.Equal("hub", Micro(h, 112).GetBehavior<BEBehaviorMultiblockSubcomponent>().MultiblockSubcomponentId);
+        }
+
+        [Fact]
+        public void PageUpAndPageDownPinAndMoveTheGuideSliceInTheLegend()
+        {
+            var h = Primed("/ra idol grant madness-ward-idol");
+            h.Run("hold game:chisel-steel", "wait 0.2", "key rentevo-idollegend");
+            Assert.Contains("follow (PgUp/Dn pins)", h.Run("click Slice: OFF", "wait 0.1", "gui"));
+            Assert.Contains("Layer 14/15 pinned", h.Run("key rentevo-idolslice-up", "key rentevo-idolslice-up", "key rentevo-idolslice-down", "wait 0.1", "gui"));
+        }
+
+        [Fact]
+        public void FourPlacedWardIdolsFormAWardZone()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5");
+            foreach (var (x, z) in new[] { (-2, -2), (3, -2), (-2, 3), (3, 3) })
+                h.Run($"place game:rockpolished-granite {x} 110 {z}", $"look {x} 110 {z}", "/ra idol give madness-ward-idol novice", "use");
+            Assert.Contains("kind=Ward template=madness-ward-idol tier=novice", h.Run("/ra idol zones"));
+            Assert.Contains("lastPopOff='novice'", h.Run("look 3 111 3", "/ra idol analyze madness-ward-idol"));
+        }
+
+        [Fact]
+        public void ACapturedTierKeepsTheTemplatesFormationAfterARestart()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "place game:rockpolished-granite 3 110 0", "look 3 110 0", "/ra idol placeshape madness-ward-idol master", "look 3 111 0");
+            Assert.Contains("EXACT MATCH AT 'master' TIER", h.Run("/ra idol validate"));
+            Assert.Contains("Captured 'madness-ward-idol' :: novice tier", h.Run("/ra idol capture madness-ward-idol novice"));
+            h = Boot(h.DataPath);
+            Assert.Contains("Completed formations: 1", h.Run("tp 0.5 111 0.5", "/ra idol formation madness-ward-idol novice 5"));
+        }
+
+        [Fact]
+        public void WheelSegmentsPopOffAsOneDormantWheelOnceBothStand()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "place game:rockpolished-granite 3 110 0", "look 3 110 0", "/ra idol placeshape shipwright-wheel master", "wait 0.2");
+            Assert.Contains("segment 'rim' missing at 3, 112, 0", h.Run("look 3 111 0", "/ra idol multiblock check"));
+            Assert.Contains("The Ship's Wheel pops off into your hands", h.Run("wait 1"));
+            Assert.Contains("rentevo:shipwright-dormant-wheel", h.Run("inv"));
         }
     }
 }
