@@ -69,16 +69,17 @@ namespace Tests
         }
 
         [Fact]
-        public void SegmentPickRestampsACommittedSegmentUnlessTheBuildCarvesIt()
+        public void ChiselingOffersTheWheelAndTheLegendsPickerRetargetsItsSegment()
         {
             var h = Boot();
-            h.Run("tp 0.5 111 0.5", "place game:rockpolished-granite 3 110 0", "look 3 110 0", "/ra idol placeshape shipwright-wheel-seg-hub master", "look 3 111 0");
-            Assert.Contains("Matched: hub rotation=0", h.Run("/ra idol multiblock force-commit shipwright-wheel"));
+            h.Run("tp 0.5 111 0.5", "place game:rockpolished-granite 3 110 0", "look 3 110 0", "/ra idol placeshape shipwright-wheel-seg-rim master", "look 3 111 0");
+            h.Run("/ra maxout", "hold game:chisel-steel", "chisel remove 0 0 0", "wait 0.5");
+            Assert.Contains("set as the hub (base)", h.Run("click Ship's Wheel", "wait 0.2"));
+            h.Run("key rentevo-idollegend", "click Deck 2", "wait 0.1");
+            Assert.Contains("segment 'hub' missing at 3, 110, 0", h.Run("click", "wait 0.1", "/ra idol multiblock check"));
             var seg = Micro(h).GetBehavior<BEBehaviorMultiblockSubcomponent>();
-            MultiblockSegmentPickService.SendRequest(RenteVoModSystem.RitualNet, new BlockPos(3, 111, 0), "rim");
-            h.Run("wait 0.1");
             Assert.Equal(("rim", 0), (seg.MultiblockSubcomponentId, seg.WireframeStep));
-            // A second hub above: as the rim its hub would be the block below, which now carves the rim.
+            // A hub carved above: as the rim its hub would be the block below, which carves the rim already.
             h.Run("/ra idol placeshape shipwright-wheel-seg-hub master", "look 3 112 0", "/ra idol multiblock force-commit shipwright-wheel");
             MultiblockSegmentPickService.SendRequest(RenteVoModSystem.RitualNet, new BlockPos(3, 112, 0), "rim");
             h.Run("wait 0.1");
