@@ -36,6 +36,29 @@ namespace Tests
         }
 
         [Fact]
+        public void ASecondTotemOfATypeReplacesTheFirstAndThreeTypesHitTheSoftCap()
+        {
+            var h = Boot();
+            string Deploy(string give, int x, int z) => h.Run(give, $"place game:rock-granite {x} 110 {z}", $"look {x} 110 {z}", "use");
+            Deploy("/ra totem give", 2, 2);
+            Deploy("/ra totem give", 5, 2);
+            Assert.Contains("Deployed totems (1):\n  ironfang at (5,111,2)", h.Run("/ra totem info"));
+            Deploy("/ra totem give stoneshear", 2, 5);
+            Assert.Contains("You now have 3 active totems", Deploy("/ra totem give timbersaw skilled", 5, 5));
+            Assert.Contains("Soft-cap ACTIVE", h.Run("/ra totem resonance"));
+        }
+
+        [Fact]
+        public void MiningInAStoneshearAuraDrainsItAndLeavingTheAuraEndsTheBuff()
+        {
+            var h = Boot();
+            h.Run("/ra totem give stoneshear", "place game:rock-granite 2 110 2", "look 2 110 2", "use");
+            Assert.Contains("charge=99.8/100", h.Run("place game:rock-granite 3 110 3", "look 3 110 3", "break", "/ra totem info"));
+            Assert.Contains("ra-totem-stoneshear", h.Run("wait 2", "/ra totem stats"));
+            Assert.DoesNotContain("ra-totem-stoneshear", h.Run("tp 100.5 111 100.5", "wait 3", "/ra totem stats"));
+        }
+
+        [Fact]
         public void AltarSetupReadiesTheNearestDiasAndItsRitesStart()
         {
             var h = Boot();
@@ -109,6 +132,7 @@ namespace Tests
             Assert.Contains("BlockLight in [0, 4]", h.Run("/ra sj conditions ironfang 3"));
             Assert.Contains("Something stirs at the edge of your awareness", h.Run("/ra sj hint ironfang 2 1"));
             Assert.Contains("/ra sj prime ironfang 2", h.Run("/ra sj recipe ironfang 2"));
+            Assert.Contains("Reset ironfang journey", h.Run("/ra sj reset ironfang"));
             Assert.Contains("Result: PASS", h.Run("/ra sj simulate ironfang 2"));
             Assert.Contains("Unknown totem type 'bogus'", h.Run("/ra sj reset bogus"));
         }
