@@ -5,16 +5,12 @@ using RenteVo.Idol;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Tests
 {
     /// <summary>Idol and multiblock jobs of 004 run from host lines, dev commands on.</summary>
     public class Part004IdolJobsTests
     {
-        readonly ITestOutputHelper o;
-        public Part004IdolJobsTests(ITestOutputHelper o) => this.o = o;
-
         static TestHost Boot(string data = null)
         {
             data ??= Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
@@ -73,20 +69,62 @@ namespace Tests
         }
 
         [Fact]
-        public void SegmentPickRestampsACommittedSegmentUnlessTheBuildCarvesIt()
+        public void ChiselingOffersTheWheelAndTheLegendsPickerRetargetsItsSegment()
         {
             var h = Boot();
-            h.Run("tp 0.5 111 0.5", "place game:rockpolished-granite 3 110 0", "look 3 110 0", "/ra idol placeshape shipwright-wheel-seg-hub master", "look 3 111 0");
-            Assert.Contains("Matched: hub rotation=0", h.Run("/ra idol multiblock force-commit shipwright-wheel"));
+            h.Run("tp 0.5 111 0.5", "place game:rockpolished-granite 3 110 0", "look 3 110 0", "/ra idol placeshape shipwright-wheel-seg-rim master", "look 3 111 0");
+            h.Run("/ra maxout", "hold game:chisel-steel", "chisel remove 0 0 0", "wait 0.5");
+            Assert.Contains("set as the hub (base)", h.Run("click Ship's Wheel", "wait 0.2"));
+            h.Run("key rentevo-idollegend", "click Deck 2", "wait 0.1");
+            Assert.Contains("segment 'hub' missing at 3, 110, 0", h.Run("click", "wait 0.1", "/ra idol multiblock check"));
             var seg = Micro(h).GetBehavior<BEBehaviorMultiblockSubcomponent>();
-            MultiblockSegmentPickService.SendRequest(RenteVoModSystem.RitualNet, new BlockPos(3, 111, 0), "rim");
-            h.Run("wait 0.1");
             Assert.Equal(("rim", 0), (seg.MultiblockSubcomponentId, seg.WireframeStep));
-            // A second hub above: as the rim its hub would be the block below, which now carves the rim.
+            // A hub carved above: as the rim its hub would be the block below, which carves the rim already.
             h.Run("/ra idol placeshape shipwright-wheel-seg-hub master", "look 3 112 0", "/ra idol multiblock force-commit shipwright-wheel");
             MultiblockSegmentPickService.SendRequest(RenteVoModSystem.RitualNet, new BlockPos(3, 112, 0), "rim");
             h.Run("wait 0.1");
             Assert.Equal("hub", Micro(h, 112).GetBehavior<BEBehaviorMultiblockSubcomponent>().MultiblockSubcomponentId);
+        }
+
+        [Fact]
+        public void PageUpAndPageDownPinAndMoveTheGuideSliceInTheLegend()
+        {
+            var h = Primed("/ra idol grant madness-ward-idol");
+            h.Run("hold game:chisel-steel", "wait 0.2", "key rentevo-idollegend");
+            Assert.Contains("follow (PgUp/Dn pins)", h.Run("click Slice: OFF", "wait 0.1", "gui"));
+            Assert.Contains("Layer 14/15 pinned", h.Run("key rentevo-idolslice-up", "key rentevo-idolslice-up", "key rentevo-idolslice-down", "wait 0.1", "gui"));
+        }
+
+        [Fact]
+        public void FourPlacedWardIdolsFormAWardZone()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5");
+            foreach (var (x, z) in new[] { (-2, -2), (3, -2), (-2, 3), (3, 3) })
+                h.Run($"place game:rockpolished-granite {x} 110 {z}", $"look {x} 110 {z}", "/ra idol give madness-ward-idol novice", "use");
+            Assert.Contains("kind=Ward template=madness-ward-idol tier=novice", h.Run("/ra idol zones"));
+            Assert.Contains("lastPopOff='novice'", h.Run("look 3 111 3", "/ra idol analyze madness-ward-idol"));
+        }
+
+        [Fact]
+        public void ACapturedTierKeepsTheTemplatesFormationAfterARestart()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "place game:rockpolished-granite 3 110 0", "look 3 110 0", "/ra idol placeshape madness-ward-idol master", "look 3 111 0");
+            Assert.Contains("EXACT MATCH AT 'master' TIER", h.Run("/ra idol validate"));
+            Assert.Contains("Captured 'madness-ward-idol' :: novice tier", h.Run("/ra idol capture madness-ward-idol novice"));
+            h = Boot(h.DataPath);
+            Assert.Contains("Completed formations: 1", h.Run("tp 0.5 111 0.5", "/ra idol formation madness-ward-idol novice 5"));
+        }
+
+        [Fact]
+        public void WheelSegmentsPopOffAsOneDormantWheelOnceBothStand()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "place game:rockpolished-granite 3 110 0", "look 3 110 0", "/ra idol placeshape shipwright-wheel master", "wait 0.2");
+            Assert.Contains("segment 'rim' missing at 3, 112, 0", h.Run("look 3 111 0", "/ra idol multiblock check"));
+            Assert.Contains("The Ship's Wheel pops off into your hands", h.Run("wait 1"));
+            Assert.Contains("rentevo:shipwright-dormant-wheel", h.Run("inv"));
         }
     }
 }
