@@ -70,7 +70,7 @@ namespace Tests
             var h = Boot();
             var stability = h.Session.ServerPlayer.Entity.GetBehavior<EntityBehaviorTemporalStabilityAffected>();
             h.Run("/ra givescroll madness-purpose", "use 1", "/ra probe prime madness-purpose");
-            Assert.DoesNotContain("One of your scrolls reveals more.", h.Run("wait 200"));
+            Assert.DoesNotContain("One of your scrolls reveals more.", h.Run("wait 240"));
             stability.TempStabChangeVelocity = -0.0015;
             Assert.Contains("One of your scrolls reveals more.", h.Run("wait 460"));
             Assert.Contains("madness-purpose  stage 1/2", h.Run("/ra clueprogress"));
