@@ -54,6 +54,7 @@ namespace Tests
             h.Run("pickup game:hammer-iron", "key rentevo-idollegend");
             Assert.Contains("The idol is carved.", h.Run("click Auto-carve to Novice", "wait 0.2"));
             Assert.Equal("novice", Micro(h).GetBehavior<BEBehaviorIdolTier>().LastPopOffTier);
+            Assert.InRange(h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack.Attributes.GetInt("durability"), 1, 999);
         }
 
         [Fact]
