@@ -670,8 +670,6 @@ namespace RenteVo
             // The managers are optional, and each one is skipped if it was never created. The
             // probe manager loads before it starts, so it begins with its saved state.
             JourneyManager?.Load();
-            // The ritual advancement cooldowns start empty too; LoadAll restores the saved ones.
-            ClueProgression.LoadCooldownSnapshot(null);
             ProbeManager?.LoadAll();
             ProbeManager?.Start();
             ClueSurvey?.LoadAll();
