@@ -97,14 +97,15 @@ namespace Tests
         }
 
         [Fact]
-        public void FourPlacedWardIdolsFormAWardZone()
+        public void FourPlacedWardIdolsFormAWardZoneAndABrokenOneComesBack()
         {
             var h = Boot();
             h.Run("tp 0.5 111 0.5");
             foreach (var (x, z) in new[] { (-2, -2), (3, -2), (-2, 3), (3, 3) })
                 h.Run($"place game:rockpolished-granite {x} 110 {z}", $"look {x} 110 {z}", "/ra idol give madness-ward-idol novice", "use");
             Assert.Contains("kind=Ward template=madness-ward-idol tier=novice", h.Run("/ra idol zones"));
-            Assert.Contains("lastPopOff='novice'", h.Run("look 3 111 3", "/ra idol analyze madness-ward-idol"));
+            // Breaking a placed idol gives it back at its tier.
+            Assert.Contains("Novice Ward Idol of Madness", h.Run("look 3 111 3", "break", "tooltip"));
         }
 
         [Fact]

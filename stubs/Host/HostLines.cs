@@ -197,7 +197,9 @@ namespace ModsHost
             var sel = SelFor(Sapi.server);
             if (sel == null || sel.Block.Id == 0) { Out("Nothing to break"); return; }
             if (((ServerEventManager)Sapi.server.Events).TestBlockAccess(ServerPlayer, sel, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted) { Out("Could not break " + sel.Block.Code + ": access denied"); return; }
-            sel.Block.OnBlockBroken(Sapi.server, sel.Position, ServerPlayer);
+            float dropMul = 1; var handling = EnumHandling.PassThrough;
+            ((ServerEventManager)Sapi.server.Events).TriggerBreakBlock(ServerPlayer, sel, ref dropMul, ref handling);
+            if (handling != EnumHandling.PreventDefault) sel.Block.OnBlockBroken(Sapi.server, sel.Position, ServerPlayer, dropMul);
             ((ServerEventManager)Sapi.server.Events).TriggerDidBreakBlock(ServerPlayer, sel.Block.Id, sel);
             Out($"Broke {sel.Block.Code} at {sel.Position}");
             PlayerState.BlockSelection = null;

@@ -28,6 +28,7 @@ namespace Vintagestory.Server
         }
         public void TriggerEntityDeath(Entity entity, DamageSource source) => OnEntityDeath?.Invoke(entity, source);
         public void TriggerDidBreakBlock(IServerPlayer p, int oldBlockId, BlockSelection sel) => DidBreakBlock?.Invoke(p, oldBlockId, sel);
+        public void TriggerBreakBlock(IServerPlayer p, BlockSelection sel, ref float dropQuantityMultiplier, ref EnumHandling handling) => BreakBlock?.Invoke(p, sel, ref dropQuantityMultiplier, ref handling);
         public void TriggerDidPlaceBlock(IServerPlayer p, int oldBlockId, BlockSelection sel, ItemStack stack) => DidPlaceBlock?.Invoke(p, oldBlockId, sel, stack);
         public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         readonly List<(EnumServerRunPhase phase, Action handler)> runPhaseHandlers = new();
