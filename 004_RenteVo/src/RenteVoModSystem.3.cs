@@ -183,6 +183,10 @@ public partial class RenteVoModSystem : ModSystem
         global::RenteVo.Shipwright.Patches.ShipWindmillWindReadPatchInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipWaterWheelMiniDimPatchInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipMiniDimSoundAnchorInstaller.Uninstall();
+        global::RenteVo.Shipwright.Patches.ShipBucketFillFromBlockPatchInstaller.Uninstall();
+        global::RenteVo.Shipwright.Patches.ShipChiselDisplacesLiquidsPatchInstaller.Uninstall();
+        global::RenteVo.Shipwright.Patches.ShipLiquidFlowGateInstaller.Uninstall();
+        global::RenteVo.Shipwright.Patches.ShipSpillAttemptTracePatchInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipHelveHammerAnvilLookupInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipMechRegistrationProbeInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipCameraCompensationInstaller.Uninstall();

@@ -338,6 +338,10 @@ public partial class RenteVoModSystem : ModSystem
         Shipwright.Systems.ShipMiniDimSunlightInitSystem.Install(sapi);
         Idol.ChiseledBlockPhantomSweep.Install(sapi);
         Shipwright.Patches.ShipPerishRatePatchInstaller.Install(sapi);
+        Shipwright.Patches.ShipBucketFillFromBlockPatchInstaller.Install(sapi);
+        Shipwright.Patches.ShipChiselDisplacesLiquidsPatchInstaller.Install(sapi);
+        Shipwright.Patches.ShipLiquidFlowGateInstaller.Install(sapi);
+        Shipwright.Patches.ShipSpillAttemptTracePatchInstaller.Install(sapi.Logger);
 
         // Firepit/perish file diagnostics are opt-in.
         if (Config.ShipDiagnosticFileLogs)

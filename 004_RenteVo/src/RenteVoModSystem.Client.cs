@@ -226,6 +226,9 @@ namespace RenteVo {
             RenteVo.Shipwright.Patches.ShipMechSubclassPrefixInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipWindmillWindReadPatchInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipMiniDimSoundAnchorInstaller.Install(capi);
+            RenteVo.Shipwright.Patches.ShipBucketFillFromBlockPatchInstaller.Install(capi);
+            RenteVo.Shipwright.Patches.ShipChiselDisplacesLiquidsPatchInstaller.Install(capi);
+            RenteVo.Shipwright.Patches.ShipLiquidFlowGateInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipHelveHammerAnvilLookupInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipMechRegistrationProbeInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipCameraCompensationInstaller.Install(capi);

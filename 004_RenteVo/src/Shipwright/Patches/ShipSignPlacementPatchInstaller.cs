@@ -20,6 +20,7 @@ public static class ShipSignPlacementPatchInstaller
         {
             harmony = new Harmony(HarmonyId);
             harmony.CreateClassProcessor(typeof(ShipSignPlacementPatches)).Patch();
+            harmony.CreateClassProcessor(typeof(ShipAttachableBlockPatches)).Patch();
             // Failure to patch is logged, not thrown, so server startup and the other Shipwright
             // patches go on.
             sapi.Logger.Notification("[shipwright] BlockSign placement patch installed (M5.11-B): wall-sign + freestanding-sign placement on a chunky-ship deck now routes reads/writes through the host ship's IMiniDimension so signs land in the deck cell instead of vanishing into dim-0 at the +8 km offset coord.");
