@@ -1,4 +1,3 @@
-// Plain stand-in for the game's flowing-liquid block interface: whether the liquid stands still and how fast it flows.
 // Plain stand-in for the game's flowing liquids: whether a liquid block is still, how fast and which way it pushes.
 using Vintagestory.API.MathTools;
 

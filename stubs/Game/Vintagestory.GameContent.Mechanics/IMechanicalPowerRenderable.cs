@@ -1,4 +1,3 @@
-// Plain stand-in for the game's mechanical power: a device the mechanical power renderer draws.
 // Plain stand-in for the game's mechanical power rendering: what a rendered device tells its renderer.
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;

@@ -1,4 +1,3 @@
-// Plain stand-in for the game's liquid properties (attributes.waterTightContainerProps of an item).
 // Plain stand-in for the game's liquid properties (an item's "waterTightContainerProps" attribute).
 namespace Vintagestory.GameContent
 {
