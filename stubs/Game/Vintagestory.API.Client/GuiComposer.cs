@@ -38,11 +38,6 @@ namespace Vintagestory.API.Client
         public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementDynamicText(null, text, font, bounds), key);
         public GuiComposer AddRichtext(string vtmlCode, CairoFont baseFont, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementRichtext(null, vtmlCode, baseFont, bounds), key);
         public GuiComposer AddHoverText(string text, CairoFont font, int width, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementHoverText(null, text, font, width, bounds), key);
-        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds)
-        {
-            Texts.Add(() => "[button] " + text); Buttons[text] = onClick; return this;
-        }
-        public GuiComposer AddGameOverlay(ElementBounds bounds, double[] backgroundColor = null) => this;
         public GuiComposer AddStatbar(ElementBounds bounds, double[] color, string key = null) => AddInteractiveElement(new GuiElementStatbar(null, bounds, color), key);
         public GuiComposer AddInvStatbar(ElementBounds bounds, double[] color, string key = null) => AddStatbar(bounds, color, key);
         public GuiElementStatbar GetStatbar(string key) => GetElement(key) as GuiElementStatbar;
@@ -67,7 +62,7 @@ namespace Vintagestory.API.Client
         public GuiComposer AddSlider(ActionConsumable<int> onNewSliderValue, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementSlider(null, onNewSliderValue, bounds), key);
         public GuiComposer AddDropDown(string[] values, string[] names, int selectedIndex, SelectionChangedDelegate onSelectionChanged, ElementBounds bounds, string key = null) => AddInteractiveElement(new GuiElementDropDown(null, values, names, selectedIndex, onSelectionChanged, bounds), key);
         public GuiComposer AddButton(string text, ActionConsumable onClick, ElementBounds bounds, CairoFont buttonFont, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null) => AddSmallButton(text, onClick, bounds, style, key);
-        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style, string key = null)
+        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null)
         {
             Texts.Add(() => "[button] " + text); Buttons[key ?? text] = onClick; Buttons.TryAdd(text, onClick); return this;
         }

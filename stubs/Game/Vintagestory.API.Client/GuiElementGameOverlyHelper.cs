@@ -3,6 +3,6 @@ namespace Vintagestory.API.Client
 {
     public static class GuiElementGameOverlyHelper
     {
-        public static GuiComposer AddGameOverlay(this GuiComposer composer, ElementBounds bounds, double[] backgroundColor = null) => composer.AddGameOverlay(bounds, backgroundColor);
+        public static GuiComposer AddGameOverlay(this GuiComposer composer, ElementBounds bounds, double[] backgroundColor = null) => composer;
     }
 }

@@ -24,10 +24,5 @@ namespace Vintagestory.API.Common
         dim.CurrentPos = Pos;
     }
         public override void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null) => base.Die(reason, damageSourceForDeath);
-        public override void OnGameTick(float dt)
-        {
-            base.OnGameTick(dt);
-            if (blocks?.CurrentPos != null) blocks.CurrentPos.SetFrom(Pos);
-        }
     }
 }
