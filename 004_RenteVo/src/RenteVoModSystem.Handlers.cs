@@ -221,16 +221,13 @@ public partial class RenteVoModSystem : ModSystem
         RitualDefinition def = Rituals.Get("madness-consecration");
         BlockPos pos = player?.Entity?.Pos?.AsBlockPos;
         if (def == null || pos == null || SiteWatcher == null || ActionHosts == null) return;
-        if (ActionHosts.Any(h => h.Epicentre.DistanceTo(pos) < 20)) return;
+        if (RitualSiteWatcher.IsRitualActiveNear(pos, ActionHosts)) return;
         var chamber = WorldRegionProbe.ProbeChamber(sapi.World, pos, 1000, 10, 3, 1);
         if (chamber.FailureReason != ChamberFailureReason.None || WorldRegionProbe.FindLanternLine(sapi.World, chamber.InteriorCells, "copper") == null) return;
 
-        var cal = sapi.World.Calendar;
-        float dayFraction = cal.HourOfDay / cal.HoursPerDay;
         var reasons = NearMissReason.None;
-        if (dayFraction < EveningStartFraction || dayFraction >= EveningEndFraction) reasons |= NearMissReason.NotEvening;
-        if (LeyLineCooldowns.GetCooldownRemaining(sapi.World.Seed, pos.X, pos.Z, cal.TotalDays, Config.LeyLineCooldownDays, Config.LeyLineTileSize, Config.LeyLineJitter) > 0)
-            reasons |= NearMissReason.LeyLineCooldown;
+        if (!SiteWatcher.IsEvening()) reasons |= NearMissReason.NotEvening;
+        if (SiteWatcher.IsLeyLineOnCooldown(pos, Config)) reasons |= NearMissReason.LeyLineCooldown;
         if (reasons != NearMissReason.None)
         {
             SiteWatcher.Register(pos, player.PlayerUID, def, reasons);

@@ -189,7 +189,7 @@ internal class RitualSiteWatcher
         }
     }
 
-    private bool IsEvening()
+    internal bool IsEvening()
     {
         var cal = _sapi.World.Calendar;
         // HourOfDay divided by HoursPerDay gives a day fraction independent of the calendar's day
@@ -198,7 +198,7 @@ internal class RitualSiteWatcher
         return fraction >= EveningStartFraction && fraction < EveningEndFraction;
     }
 
-    private bool IsLeyLineOnCooldown(BlockPos pos, RitualConfig config)
+    internal bool IsLeyLineOnCooldown(BlockPos pos, RitualConfig config)
     {
         // Zero or negative configured days turns the cooldown off entirely.
         if (config.LeyLineCooldownDays <= 0) return false;
@@ -215,7 +215,7 @@ internal class RitualSiteWatcher
         return remaining > 0.0;
     }
 
-    private static bool IsRitualActiveNear(BlockPos pos,
+    internal static bool IsRitualActiveNear(BlockPos pos,
         HashSet<ILocatableRitualHost> hosts)
     {
         if (hosts == null || hosts.Count == 0) return false;
