@@ -32,6 +32,7 @@ public partial class RenteVoModSystem : ModSystem
         RenteVo.Diagnostics.MemorySnapshotProviders.UnregisterServerSide();
         RenteVo.Diagnostics.MemorySnapshotProviders.UnregisterClientSide();
         PopOffHandler?.Dispose();
+        SanctifiedShipLifecycleInstance?.Dispose();
         PopOffHandler = null;
         // Every Uninstall and Unregister call here is static, so it runs whether this instance got
         // as far as installing that piece or not.

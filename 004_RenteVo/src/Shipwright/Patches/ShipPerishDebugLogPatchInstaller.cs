@@ -26,7 +26,6 @@ public static class ShipPerishDebugLogPatch
         if (pos == null || Dimensions.SubDimensionIdForPos(pos.X, pos.Z) < 1_000_000) return;
         try
         {
-            DiagLog.EnsurePath(world.Api);
             string levels = string.Join(",", Array.ConvertAll(__result, s => s == null ? "-" : s.Props.Type + "=" + s.TransitionLevel.ToString("F3", CultureInfo.InvariantCulture)));
             DiagLog.Append(world.Api, string.Format(CultureInfo.InvariantCulture,
                 "{0:yyyy-MM-dd HH:mm:ss.fff} | invPos=({1},{2},{3}) | inv={4} slot={5} | stack={6} x{7} | {8}",
