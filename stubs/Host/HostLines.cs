@@ -99,10 +99,11 @@ namespace ModsHost
             if (Find(Sapi.server, code) is not Block block) { Out("No such block: " + code); return; }
             var sel = new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5), Block = block, DidOffset = true };
             string failure = null;
-            if (((ServerEventManager)Sapi.server.Events).TestBlockAccess(ServerPlayer, sel, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted) { Out("Could not place " + block.Code + ": access denied"); return; }
+            if (ServerEvents.TestBlockAccess(ServerPlayer, sel, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted) { Out("Could not place " + block.Code + ": access denied"); return; }
             int oldBlockId = Sapi.server.Accessor.GetBlock(pos).Id;
-            bool ok = block.TryPlaceBlock(Sapi.server, ServerPlayer, new ItemStack(block), sel, ref failure);
-            if (ok) ((ServerEventManager)Sapi.server.Events).TriggerDidPlaceBlock(ServerPlayer, oldBlockId, sel, new ItemStack(block));
+            var stack = new ItemStack(block);
+            bool ok = block.TryPlaceBlock(Sapi.server, ServerPlayer, stack, sel, ref failure);
+            if (ok) ServerEvents.TriggerDidPlaceBlock(ServerPlayer, oldBlockId, sel, stack);
             Out(ok ? $"Placed {block.Code} at {pos}" : $"Could not place {block.Code}: {failure}");
         }
 
@@ -196,11 +197,11 @@ namespace ModsHost
         {
             var sel = SelFor(Sapi.server);
             if (sel == null || sel.Block.Id == 0) { Out("Nothing to break"); return; }
-            if (((ServerEventManager)Sapi.server.Events).TestBlockAccess(ServerPlayer, sel, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted) { Out("Could not break " + sel.Block.Code + ": access denied"); return; }
+            if (ServerEvents.TestBlockAccess(ServerPlayer, sel, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted) { Out("Could not break " + sel.Block.Code + ": access denied"); return; }
             float dropMul = 1; var handling = EnumHandling.PassThrough;
-            ((ServerEventManager)Sapi.server.Events).TriggerBreakBlock(ServerPlayer, sel, ref dropMul, ref handling);
+            ServerEvents.TriggerBreakBlock(ServerPlayer, sel, ref dropMul, ref handling);
             if (handling != EnumHandling.PreventDefault) sel.Block.OnBlockBroken(Sapi.server, sel.Position, ServerPlayer, dropMul);
-            ((ServerEventManager)Sapi.server.Events).TriggerDidBreakBlock(ServerPlayer, sel.Block.Id, sel);
+            ServerEvents.TriggerDidBreakBlock(ServerPlayer, sel.Block.Id, sel);
             Out($"Broke {sel.Block.Code} at {sel.Position}");
             PlayerState.BlockSelection = null;
         }
@@ -223,7 +224,7 @@ namespace ModsHost
 
         void Save()
         {
-            ((ServerEventManager)Sapi.server.Events).TriggerGameWorldSave();
+            ServerEvents.TriggerGameWorldSave();
             Out("Saved: " + string.Join(", ", Universe.SaveData.Keys.OrderBy(k => k)));
         }
     }

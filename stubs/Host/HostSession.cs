@@ -29,6 +29,7 @@ namespace ModsHost
         public PlayerState PlayerState;
         public ServerPlayer ServerPlayer;
         public ClientPlayer ClientPlayer;
+        ServerEventManager ServerEvents => (ServerEventManager)Sapi.server.Events;
         public Action<string> Out;
         public const int StepMs = 100;
         float heldSeconds;
@@ -154,12 +155,11 @@ namespace ModsHost
             ServerPlayer.PlayerEntity = CreatePlayerEntity(Sapi.server);
             ClientPlayer.PlayerEntity = CreatePlayerEntity(Capi.client);
             PlayerState.WorldData.EntityControls = ServerPlayer.PlayerEntity.Controls;
-            var sev = (ServerEventManager)Sapi.server.Events;
-            Safe(() => sev.TriggerPlayerCreate(ServerPlayer), "PlayerCreate");
+            Safe(() => ServerEvents.TriggerPlayerCreate(ServerPlayer), "PlayerCreate");
             Safe(() => Sapi.server.SpawnEntity(ServerPlayer.PlayerEntity), "server player spawn");
             Safe(() => Capi.client.SpawnEntity(ClientPlayer.PlayerEntity), "client player spawn");
-            Safe(() => sev.TriggerPlayerJoin(ServerPlayer), "PlayerJoin");
-            Safe(() => sev.TriggerPlayerNowPlaying(ServerPlayer), "PlayerNowPlaying");
+            Safe(() => ServerEvents.TriggerPlayerJoin(ServerPlayer), "PlayerJoin");
+            Safe(() => ServerEvents.TriggerPlayerNowPlaying(ServerPlayer), "PlayerNowPlaying");
             Safe(() => ((ClientEventManager)Capi.client.Events).TriggerLevelFinalize(), "LevelFinalize");
         }
 
