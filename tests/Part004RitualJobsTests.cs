@@ -174,6 +174,34 @@ namespace Tests
             Assert.Contains("Gave 3× Powdered Phosphorite.", h.Run("/ra give phosphorite 3"));
         }
 
+        static TestHost BootAtChamberAtDusk()
+        {
+            var h = Boot();
+            var cfg = RenteVoModSystem.Config;
+            var (x, z, _) = LeyLineSystem.FindNearestHotspot(h.Session.Sapi.World.Seed, 0, 0, cfg.LeyLineTileSize, cfg.LeyLineJitter);
+            h.Run($"tp {(int)x} 111 {(int)z}", "/ra madness structure 3-3-3", $"tp {(int)x + 9.5} 114 {(int)z + 4.5}", "wait 700");
+            return h;
+        }
+
+        [Fact]
+        public void TheMadnessRiteKeepsToTheLeyLineCooldownAndASuccessStartsIt()
+        {
+            var h = BootAtChamberAtDusk();
+            Assert.Contains("Error: madness: Begin() refused", h.Run("/ra leydrain", "/ra madness run"));
+            Assert.Contains("madness: started", h.Run("/ra leyrecharge", "/ra madness run"));
+            string check = h.Run("wait 31", "/ra madness check");
+            Assert.Contains("[FAIL] Ley-line cooldown", check);
+            Assert.Contains("[PASS] No active ritual host nearby.", check);
+        }
+
+        [Fact]
+        public void TheRunningRiteShowsItsProgressOnTheClientHud()
+        {
+            var h = BootAtChamberAtDusk();
+            Assert.Contains("Phase: Charging", h.Run("/ra madness run", "wait 5", "gui"));
+            Assert.DoesNotContain("HudRitualAltar", h.Run("wait 26", "gui"));
+        }
+
         [Fact]
         public void ANewWorldDoesNotInheritTheLastWorldsRitualCooldown()
         {
