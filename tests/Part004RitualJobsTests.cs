@@ -203,6 +203,13 @@ namespace Tests
         }
 
         [Fact]
+        public void TheLockedGearFindsTheHotbarHud()
+        {
+            var h = Boot();
+            Assert.Contains("[RA GearLock] Locked gear renderer initialised.", h.All);
+        }
+
+        [Fact]
         public void ANewWorldDoesNotInheritTheLastWorldsRitualCooldown()
         {
             string uid = new TestHost("004").Session.ServerPlayer.PlayerUID;

@@ -22,7 +22,7 @@ namespace ModsHost
         void Wheel(int delta)
         {
             var args = new MouseWheelEventArgs { delta = delta };
-            new HudHotbar().OnMouseWheel(args);
+            Capi.Gui.LoadedGuis.OfType<HudHotbar>().First().OnMouseWheel(args);
             Out(args.IsHandled ? $"Wheel {delta}: taken" : $"Wheel {delta}: hotbar");
         }
     }

@@ -33,7 +33,7 @@ namespace Vintagestory.GameContent
         public override void StartClientSide(ICoreClientAPI api)
         {
             var dlg = new GuiDialogCharacterBase(api);
-            api.Gui.RegisterDialog(dlg);
+            api.Gui.RegisterDialog(dlg, new Vintagestory.Client.NoObf.HudHotbar(api));
             api.Input.RegisterHotKey("characterdialog", "Character dialog", GlKeys.C);
             api.Input.SetHotKeyHandler("characterdialog", k => { dlg.Toggle(); return true; });
             var escapeMenu = new Vintagestory.Client.NoObf.GuiDialogEscapeMenu(api);
