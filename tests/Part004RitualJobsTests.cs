@@ -210,6 +210,14 @@ namespace Tests
         }
 
         [Fact]
+        public void LazarusReTracksASpawnedShipForTheClient()
+        {
+            var h = Boot();
+            Assert.Contains("L3 forced re-track for 1/1 client(s).", h.Run("/ra ship spawn", "wait 0.2", "/ra ship resurrect"));
+            Assert.Contains("L3 DRY-RUN: would force re-track for 1/1 client(s).", h.Run("wait 0.2", "/ra ship resurrect-dry"));
+        }
+
+        [Fact]
         public void ANewWorldDoesNotInheritTheLastWorldsRitualCooldown()
         {
             string uid = new TestHost("004").Session.ServerPlayer.PlayerUID;

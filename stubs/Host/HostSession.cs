@@ -151,6 +151,7 @@ namespace ModsHost
             ServerPlayer = new ServerPlayer(PlayerState);
             ClientPlayer = new ClientPlayer(PlayerState);
             Sapi.server.Players.Add(ServerPlayer);
+            Sapi.server.Clients[ServerPlayer.ClientId] = new ConnectedClient { Id = ServerPlayer.ClientId, Player = ServerPlayer };
             Capi.client.Players.Add(ClientPlayer);
             ServerPlayer.PlayerEntity = CreatePlayerEntity(Sapi.server);
             ClientPlayer.PlayerEntity = CreatePlayerEntity(Capi.client);
@@ -215,6 +216,7 @@ namespace ModsHost
             Universe.Calendar.Tick(dt);
             Sapi.server.Events.RunUntil(Universe.ElapsedMs);
             Sapi.server.TickEntities(dt);
+            foreach (var c in Sapi.server.Clients.Values) c.UpdateTracking(Sapi.server.Entities.Values);
             Pump();
             Capi.client.Events.RunUntil(Universe.ElapsedMs);
             Capi.client.TickEntities(dt);

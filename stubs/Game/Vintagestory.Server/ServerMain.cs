@@ -59,6 +59,8 @@ namespace Vintagestory.Server
     public class ServerMain : GameWorldBase, IServerWorldAccessor, IWorldManagerAPI, IServerAPI
     {
         public ServerUdpNetwork ServerUdpNetwork = new ServerUdpNetwork();
+        /// <summary>The connected clients by client id (the host adds the joined player's).</summary>
+        public readonly Dictionary<int, ConnectedClient> Clients = new Dictionary<int, ConnectedClient>();
         public ServerMain(Universe universe) : base(universe, new ServerEventManager()) { SaveGame = new SaveGame(universe); }
         public override EnumAppSide Side => EnumAppSide.Server;
         public bool IsFullyLoadedChunk(Vintagestory.API.MathTools.BlockPos pos) => true;
