@@ -218,6 +218,15 @@ namespace Tests
         }
 
         [Fact]
+        public void StacksWithOtherAttributesStayApart()
+        {
+            var h = Boot();
+            string inv = h.Run("/ra giveall madness ritualitems", "inv");
+            Assert.Contains("hotbar 0*: 2x game:lantern-large-up", inv);
+            Assert.Contains("hotbar 1: 1x game:lantern-large-up", inv);
+        }
+
+        [Fact]
         public void ANewWorldDoesNotInheritTheLastWorldsRitualCooldown()
         {
             string uid = new TestHost("004").Session.ServerPlayer.PlayerUID;

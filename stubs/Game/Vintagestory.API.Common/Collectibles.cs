@@ -193,10 +193,20 @@ namespace Vintagestory.API.Common
             t.SetFloat("temperature", temperature);
             t.SetDouble("temperatureLastUpdate", world?.Calendar?.TotalHours ?? 0);
         }
+        /// <summary>Same collectible and the same attributes, the top-level keys named left out.</summary>
         public virtual bool Equals(ItemStack thisStack, ItemStack otherStack, params string[] ignoreAttributeSubTrees) =>
-            otherStack != null && thisStack.Collectible == otherStack.Collectible;
+            otherStack != null && thisStack.Collectible == otherStack.Collectible && SameAttributes(thisStack.Attributes, otherStack.Attributes, ignoreAttributeSubTrees);
+        static bool SameAttributes(ITreeAttribute a, ITreeAttribute b, string[] ignore) =>
+            a.Keys.Union(b.Keys).Where(k => ignore == null || !ignore.Contains(k)).All(k => SameValue(a[k]?.GetValue(), b[k]?.GetValue()));
+        static bool SameValue(object x, object y) => x switch
+        {
+            ITreeAttribute tx => y is ITreeAttribute ty && SameAttributes(tx, ty, null),
+            ItemStack sx => y is ItemStack sy && sx.StackSize == sy.StackSize && sx.Collectible.Equals(sx, sy),
+            System.Collections.IEnumerable ex when x is not string => y is System.Collections.IEnumerable ey && ex.Cast<object>().SequenceEqual(ey.Cast<object>()),
+            _ => object.Equals(x, y)
+        };
         public virtual int GetMergableQuantity(ItemStack sinkStack, ItemStack sourceStack, EnumMergePriority priority) =>
-            Equals(sinkStack, sourceStack) ? Math.Max(0, MaxStackSize - sinkStack.StackSize) : 0;
+            Equals(sinkStack, sourceStack, Vintagestory.API.Config.GlobalConstants.IgnoredStackAttributes) ? Math.Max(0, MaxStackSize - sinkStack.StackSize) : 0;
         public T GetCollectibleBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior =>
             (T)CollectibleBehaviors.FirstOrDefault(b => withInheritance ? b is T : b.GetType() == typeof(T)) ?? (T)CollectibleBehaviors.FirstOrDefault(b => b is T);
         public bool HasBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => GetCollectibleBehavior<T>(withInheritance) != null;

@@ -39,7 +39,7 @@ namespace Vintagestory.API.Common
                 if (q <= 0) return 0;
                 sinkSlot.Itemstack = TakeOut(q); sinkSlot.MarkDirty(); MarkDirty(); return q;
             }
-            if (!sinkSlot.Itemstack.Equals(world, itemstack)) return 0;
+            if (!sinkSlot.Itemstack.Equals(world, itemstack, Vintagestory.API.Config.GlobalConstants.IgnoredStackAttributes)) return 0;
             int m = Math.Min(quantity, sinkSlot.GetRemainingSlotSpace(itemstack));
             if (m <= 0) return 0;
             sinkSlot.Itemstack.StackSize += m; itemstack.StackSize -= m;
@@ -142,7 +142,7 @@ namespace Vintagestory.API.Common
         public virtual void Open(IPlayer player) { }
         public virtual object Close(IPlayer player) => null;
         public virtual ItemSlot GetBestSuitedSlot(ItemSlot sourceSlot, ItemStackMoveOperation op = null, List<ItemSlot> skipSlots = null) =>
-            this.FirstOrDefault(s => s.Empty ? s.CanHold(sourceSlot) : s.Itemstack.Equals(Api?.World, sourceSlot.Itemstack) && s.GetRemainingSlotSpace(sourceSlot.Itemstack) > 0);
+            this.FirstOrDefault(s => s.Empty ? s.CanHold(sourceSlot) : s.Itemstack.Equals(Api?.World, sourceSlot.Itemstack, Vintagestory.API.Config.GlobalConstants.IgnoredStackAttributes) && s.GetRemainingSlotSpace(sourceSlot.Itemstack) > 0);
     }
 
     public class InventoryGeneric : InventoryBase

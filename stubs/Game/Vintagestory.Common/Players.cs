@@ -46,7 +46,7 @@ namespace Vintagestory.Common
                     int q = Math.Min(itemstack.StackSize, itemstack.Collectible.MaxStackSize);
                     var s = itemstack.Clone(); s.StackSize = q; slot.Itemstack = s; itemstack.StackSize -= q; slot.MarkDirty();
                 }
-                else if (slot.Itemstack.Equals(null, itemstack))
+                else if (slot.Itemstack.Equals(null, itemstack, Vintagestory.API.Config.GlobalConstants.IgnoredStackAttributes))
                 {
                     int q = Math.Min(itemstack.StackSize, slot.GetRemainingSlotSpace(itemstack));
                     slot.Itemstack.StackSize += q; itemstack.StackSize -= q; slot.MarkDirty();
