@@ -27,26 +27,18 @@ namespace Tests
         [Fact]
         public void EachWiredSourceDropsAScrollWhenItsEventHappens()
         {
-            var h = Boot(", \"BlueprintDropChance\": 1, \"EligibleMobEntityCodes\": [\"game:drifter-normal\"], \"FallDamageDropChance\": 1, " +
-                "\"TranslocatorDropChance\": 1, \"StormSurvivalDropChance\": 1, \"RuinProximityDropChance\": 1, \"DepthMilestoneDropChance\": 1");
-            var sapi = h.Session.Sapi; var player = h.Session.ServerPlayer.Entity;
-            var mob = new EntityAgent { Code = new AssetLocation("game:drifter-normal"), World = sapi.World, Api = sapi };
-            mob.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = player });
-            player.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Fall, Type = EnumDamageType.Gravity }, 10);
-            typeof(BlockEntityStaticTranslocator).GetMethod("didTeleport", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(new BlockEntityStaticTranslocator { Pos = new BlockPos(3, 111, 3) }, new object[] { player });
-            Assert.Contains("The creature dropped a scroll.", h.All);
-            Assert.Contains("Your fall shakes a scroll loose from the ground.", h.All);
-            Assert.Contains("A scroll comes through the translocator with you.", h.All);
-            var storm = sapi.ModLoader.GetModSystem<SystemTemporalStability>().StormData;
-            storm.nowStormActive = true; h.Run("wait 1.5"); storm.nowStormActive = false;
-            Assert.Contains("The storm has passed, and left a scroll behind.", h.Run("wait 1.5"));
-            var region = new Vintagestory.Common.MapRegion();
-            region.GeneratedStructures.Add(new GeneratedStructure { Code = "ruin-tower", Location = new Cuboidi(5, 100, 5, 15, 120, 15) });
-            ((Vintagestory.Server.ServerMain)sapi.World).MapRegions[(0, 0)] = region;
-            Assert.Contains("Among the ruins lies an old scroll.", h.Run("wait 3.1"));
+            var h = Boot(", \"BlueprintDropChance\": 1, \"EligibleMobEntityCodes\": [\"game:drifter-normal\"], \"FallDamageDropChance\": 1, \"PlayerDeathDropChance\": 1, " +
+                "\"TranslocatorDropChance\": 1, \"LightningDropChance\": 1, \"StormSurvivalDropChance\": 1, \"RuinProximityDropChance\": 1, \"DepthMilestoneDropChance\": 1");
+            Assert.Contains("The creature dropped a scroll.", h.Run("tp 3 5 3", "kill game:drifter-normal", "tp 0.5 111 0.5"));
+            string fall = h.Run("fall 40");
+            Assert.Contains("Your fall shakes a scroll loose from the ground.", fall);
+            Assert.Contains("A scroll slips from the dark as you fall.", fall);
+            Assert.Contains("A scroll comes through the translocator with you.", h.Run("place game:statictranslocator 3 111 3", "look 3 111 3", "translocate 50 111 50"));
+            Assert.Contains("Where the lightning struck, a scorched scroll lies in the ash.", h.Run("lightning 52 111 50"));
+            Assert.Contains("The storm has passed, and left a scroll behind.", h.Run("storm on", "wait 1.5", "storm off", "wait 1.5"));
+            Assert.Contains("Among the ruins lies an old scroll.", h.Run("structure ruin-tower 45 100 45 60 120 60", "wait 3.1"));
             Assert.Contains("So deep down, a scroll lies in the rubble.", h.Run("tp 3 70 3", "wait 2.1"));
-            Assert.Equal(6, sapi.server.Entities.Values.OfType<EntityItem>().Count(e => e.Itemstack?.Collectible.Code.Path == "ritual-scroll"));
+            Assert.Equal(8, h.Session.Sapi.server.Entities.Values.OfType<EntityItem>().Count(e => e.Itemstack?.Collectible.Code.Path == "ritual-scroll"));
         }
 
         [Fact]

@@ -48,6 +48,7 @@ namespace ModsHost
                 case "save": Save(); return true;
                 case "offhand": Offhand(a[0], a.Length > 1 ? I(a[1]) : 1); return true;
                 case "drop": Drop(); return true;
+                case "kill": case "fall": case "translocate": case "lightning": case "storm": case "structure": WorldEvent(verb, a); return true;
                 case "tooltip": Tooltip(); return true;
                 case "pickup": Pickup(a[0], a.Length > 1 ? I(a[1]) : 1); return true;
                 case "craft": Craft(a[0]); return true;

@@ -21,6 +21,7 @@ namespace Vintagestory.GameContent
             api.RegisterBlockEntityClass("Chisel", typeof(BlockEntityChisel));
             api.RegisterBlockEntityClass("Transient", typeof(BlockEntityTransient));
             api.RegisterBlockEntityClass("Lantern", typeof(BELantern));
+            api.RegisterBlockEntityClass("StaticTranslocator", typeof(BlockEntityStaticTranslocator));
             api.RegisterBlockEntityClass("Firepit", typeof(BlockEntityFirepit));
             api.RegisterBlockClass("BlockMeal", typeof(BlockMeal));
             api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
