@@ -219,6 +219,13 @@ namespace Tests
         }
 
         [Fact]
+        public void ADroppedStackReachesTheItemDropProbes()
+        {
+            var h = Boot(", \"VerboseLogging\": true");
+            Assert.Contains("[RA:clue/itemdrop] player=Player code=firewood stack=3", h.Run("hold game:firewood 3", "drop"));
+        }
+
+        [Fact]
         public void ANewWorldDoesNotInheritTheLastWorldsRitualCooldown()
         {
             string uid = new TestHost("004").Session.ServerPlayer.PlayerUID;

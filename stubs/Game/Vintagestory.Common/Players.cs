@@ -58,11 +58,19 @@ namespace Vintagestory.Common
         public readonly Dictionary<string, IInventory> OpenedInventories = new Dictionary<string, IInventory>();
         public object OpenInventory(IInventory inventory) => OpenedInventories[inventory.InventoryID] = inventory;
         public object CloseInventoryAndSync(IInventory inventory) => OpenedInventories.Remove(inventory.InventoryID);
+        InventoryPlayerGround ground;
         public bool DropItem(ItemSlot slot, bool fullStack = false)
         {
             if (slot?.Empty != false) return false;
             var stack = fullStack ? slot.TakeOutWhole() : slot.TakeOut(1);
-            ServerWorld?.Invoke()?.SpawnItemEntity(stack, ServerEntity().Pos.XYZ);
+            // The stack passes the player's ground inventory, which drops it at the player's feet.
+            var world = ServerWorld?.Invoke();
+            if (world != null)
+            {
+                ground ??= new InventoryPlayerGround(Hotbar.instanceID, world.Api);
+                ground[0].Itemstack = stack;
+                ground.OnItemSlotModified(ground[0]);
+            }
             slot.MarkDirty();
             return true;
         }
