@@ -226,6 +226,14 @@ namespace Tests
         }
 
         [Fact]
+        public void CraftingClothingStampsTheCrafter()
+        {
+            var h = Boot();
+            Assert.Contains("ClothingCraftStamp: player=Player craftCode=clothes-head-strawhat matchedIn=hotbar", h.Run("hold game:drygrass 4", "craft strawhat"));
+            Assert.Equal(h.Session.ServerPlayer.PlayerUID, h.Session.PlayerState.Inventory.Hotbar[0].Itemstack.Attributes.GetString("crafterUid"));
+        }
+
+        [Fact]
         public void ANewWorldDoesNotInheritTheLastWorldsRitualCooldown()
         {
             string uid = new TestHost("004").Session.ServerPlayer.PlayerUID;

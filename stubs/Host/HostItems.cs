@@ -40,7 +40,7 @@ namespace ModsHost
             Out("Picked up " + stack);
         }
 
-        /// <summary>Crafts a grid recipe (recipes/grid/&lt;name&gt;.json) from the hotbar and backpack.</summary>
+        /// <summary>Crafts a grid recipe (recipes/grid/&lt;name&gt;.json) from the hotbar and backpack; the server's event bus then sends `onitemcrafted`.</summary>
         void Craft(string name)
         {
             var asset = Sapi.AssetManager.GetMany("recipes/grid/").FirstOrDefault(x => x.Location.Path == "recipes/grid/" + name + ".json");
@@ -60,6 +60,11 @@ namespace ModsHost
             output.Itemstack.Collectible.OnCreatedByCrafting(inputs.Values.ToArray(), output, recipe);
             foreach (var (key, slot) in inputs) { slot.TakeOut(recipe.Ingredients[key].Quantity); slot.MarkDirty(); }
             ServerPlayer.Entity.TryGiveItemStack(output.Itemstack.Clone());
+            // The server's event bus tells its listeners what was crafted and by whom.
+            var crafted = new Vintagestory.API.Datastructures.TreeAttribute();
+            crafted.SetItemstack("itemstack", output.Itemstack.Clone());
+            crafted.SetLong("byentityid", ServerPlayer.Entity.EntityId);
+            Sapi.server.Events.PushEvent("onitemcrafted", crafted);
             Out("Crafted " + output.Itemstack);
         }
 
