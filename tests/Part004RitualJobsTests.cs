@@ -234,6 +234,15 @@ namespace Tests
         }
 
         [Fact]
+        public void MobDropsRollTheRegisteredTableAtTheConfigsChance()
+        {
+            var h = Boot(", \"BlueprintDropChance\": 1, \"EligibleMobEntityCodes\": [\"game:drifter-normal\", \"game:wolf-male\"]");
+            Assert.Contains("madness-consecration                               1000", h.Run("/ra itemdrops game:drifter-normal"));
+            Assert.DoesNotContain("The creature dropped a scroll.", h.Run("tp 3 5 3", "kill game:wolf-male"));
+            Assert.Contains("The creature dropped a scroll.", h.Run("kill game:drifter-normal"));
+        }
+
+        [Fact]
         public void ANewWorldDoesNotInheritTheLastWorldsRitualCooldown()
         {
             string uid = new TestHost("004").Session.ServerPlayer.PlayerUID;

@@ -8,8 +8,8 @@ using Vintagestory.API.Server;
 namespace RenteVo.Systems
 {
     /// <summary>
-    /// A creature on the eligible list killed by a player drops a clue from the mob-drop pool at
-    /// its body, at BlueprintDropChance.
+    /// A creature on the eligible list with a registered drop table, killed by a player, drops a
+    /// clue from the mob-drop pool at its body when a roll of its table lands on a ritual.
     /// </summary>
     public class MobDropClueHandler : IDisposable
     {
@@ -35,7 +35,8 @@ namespace RenteVo.Systems
             if (!(damageSource?.GetCauseEntity() is EntityPlayer killer) || !(killer.Player is IServerPlayer player)) return;
             string code = entity.Code?.ToString();
             if (code == null || !config.EligibleMobEntityCodes.Contains(code)) return;
-            if (rng.NextDouble() >= config.BlueprintDropChance) return;
+            var table = RenteVoModSystem.EntityDrops?.Lookup(code);
+            if (table == null || BlueprintDropTable.Roll(rng, table) == null) return;
 
             string granted = acquisitionService.TryGrantClue(player, config.MobDropClueTag, entity.Pos.XYZ);
             if (granted == null) return;
