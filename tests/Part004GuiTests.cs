@@ -56,6 +56,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ScrollsShowTheirClueTextsAndTheReadHint()
+        {
+            var data = Path.Combine(Path.GetTempPath(), "modshost-test-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{\"DevMode\": true}");
+            var h = new TestHost(new[] { "004" }, data);
+            Assert.Contains("Right-click to read.", h.Run("/ra givescroll shipwright-wheel", "tooltip"));
+            Assert.Contains("turn yourself round and round to the left", h.Run("use 1", "wait 1", "gui"));
+            Assert.Contains("Sink to the seabed", h.Run("/ra setcluestage shipwright-wheel 1", "wait 1", "use 1", "wait 1", "gui"));
+        }
+
+        [Fact]
         public void AltarDialogSendsTheChosenRitual()
         {
             var h = new TestHost("004");
