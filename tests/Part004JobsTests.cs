@@ -27,6 +27,17 @@ namespace Tests
         }
 
         [Fact]
+        public void SkyYearFindsTheSeasonsDaysAndFollowsThePlayersLatitude()
+        {
+            var h = Boot();
+            string here = h.Run("/ra sky year");
+            Assert.Contains("Darkest day (day 98)", here);
+            Assert.Contains("Equinox (day 17)", here);
+            Assert.Contains("Brightest day (day 44)", here);
+            Assert.Contains("Brightest day (day 44) MIDNIGHT SUN", h.Run("tp 0 111 -9000", "/ra sky year"));
+        }
+
+        [Fact]
         public void ReadingAJourneyScrollOpensItAndStartsTheJourney()
         {
             var h = Boot();

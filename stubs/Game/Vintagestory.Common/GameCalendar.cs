@@ -25,15 +25,26 @@ namespace Vintagestory.Common
         public EnumSeason GetSeason(BlockPos pos) => (EnumSeason)((int)(GetSeasonRel(pos) * 4) % 4);
         public float GetSeasonRel(BlockPos pos) => GameMath.Mod(YearRel - 2 / 12f, 1f);
         public void Add(float hours) => totalHours += hours;
-        /// <summary>One latitude for the whole stand-in world: mid-north.</summary>
-        public double OnGetLatitude(double z) => 0.5;
-        /// <summary>The sun circles once a day, highest at noon (Y = 1), lowest at midnight.</summary>
+        /// <summary>The tilt of the world's axis (radians): how far the sun's path moves north and south over the year.</summary>
+        public const double AxialTilt = 0.40910518;
+        /// <summary>Blocks of Z per unit of latitude: mid-north (0.5) at Z 0, the pole 10000 blocks toward -Z, the equator 10000 toward +Z.</summary>
+        public const double BlocksPerLatitude = 20000;
+        /// <summary>Latitude from -1 (south pole) to 1 (north pole), following Z.</summary>
+        public double OnGetLatitude(double z) => GameMath.Clamp(0.5 - z / BlocksPerLatitude, -1, 1);
+        /// <summary>The sun circles once a day, highest at noon; its path lies north or south with the season (over the
+        /// equator at the start of spring and autumn, farthest north at the start of summer) and its height follows
+        /// the latitude of pos (Z 0 where pos is null). X points east, Y up, Z south.</summary>
         public Vec3f GetSunPosition(Vec3d pos, double totalDays)
         {
             double a = GameMath.Mod(totalDays, 1.0) * 2 * Math.PI;
-            return new Vec3f((float)Math.Sin(a), (float)-Math.Cos(a), 0);
+            double decl = AxialTilt * Math.Sin(GameMath.Mod(totalDays / DaysPerYear - 2 / 12.0, 1.0) * 2 * Math.PI);
+            double lat = OnGetLatitude(pos?.Z ?? 0) * Math.PI / 2;
+            double fromNoon = -Math.Cos(a);
+            double y = Math.Sin(lat) * Math.Sin(decl) + Math.Cos(lat) * Math.Cos(decl) * fromNoon;
+            double north = Math.Cos(lat) * Math.Sin(decl) - Math.Sin(lat) * Math.Cos(decl) * fromNoon;
+            return new Vec3f((float)(Math.Cos(decl) * Math.Sin(a)), (float)y, (float)-north);
         }
-        public float GetDayLightStrength(double x, double z) => GameMath.Clamp(GetSunPosition(null, TotalDays).Y * 2 + 0.5f, 0.05f, 1f);
+        public float GetDayLightStrength(double x, double z) => GameMath.Clamp(GetSunPosition(new Vec3d(x, 0, z), TotalDays).Y * 2 + 0.5f, 0.05f, 1f);
         public float DayLightStrength => GetDayLightStrength(0, 0);
         /// <summary>Advances one phase a night over an eight-night cycle.</summary>
         public double MoonPhaseExact => GameMath.Mod(TotalDays, 8.0);
