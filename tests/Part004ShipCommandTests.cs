@@ -36,6 +36,13 @@ namespace Tests
         }
 
         [Fact]
+        public void LagPatchTargetsTheServersUdpNetwork()
+        {
+            var h = Boot();
+            Assert.Contains("Lag set to 200 ms (previously 0 ms)", h.Run("/ra ship lag 200"));
+        }
+
+        [Fact]
         public void ThrottleSpinFreezeAndStopMoveAndHoldTheShip()
         {
             var h = Boot();

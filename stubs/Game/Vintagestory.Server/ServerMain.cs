@@ -6,6 +6,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Server;
 using Vintagestory.Common;
+using Vintagestory.Server.Systems;
 
 namespace Vintagestory.Server
 {

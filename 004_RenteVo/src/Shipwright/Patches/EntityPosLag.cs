@@ -223,4 +223,3 @@ namespace RenteVo.Shipwright.Patches
         }
     }
 }
-namespace Vintagestory.Server.Systems { } // imported above; this file uses none of its types

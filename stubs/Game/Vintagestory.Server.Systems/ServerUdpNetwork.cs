@@ -1,5 +1,5 @@
 // Plain stand-in for the game's server UDP channel for entity positions; nothing is sent.
-namespace Vintagestory.Server
+namespace Vintagestory.Server.Systems
 {
     public class ServerUdpNetwork
     {
