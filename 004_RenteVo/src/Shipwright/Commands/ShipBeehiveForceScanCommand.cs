@@ -446,8 +446,8 @@ namespace RenteVo.Shipwright.Commands
             world.X = localX;
             world.Y = localY;
             world.Z = localZ;
-            // Dimension 0 before the adjustment, unlike the beehive scan, which sets dimension 1
-            // after it; here the read passes dimension 1 explicitly instead.
+            // Dimension 0 before the adjustment and dimension 1 after it, as in the beehive scan, so
+            // the read and the break reach the sub-dimension's cell.
             world.SetDimension(0);
             dim.AdjustPosForSubDimension(world);
             world.SetDimension(1);

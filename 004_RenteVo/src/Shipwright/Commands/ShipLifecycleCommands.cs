@@ -387,8 +387,8 @@ public static class ShipLaunchCommand
         int miniDimId = GetOrCreateAllocator(sapi).Next();
         IMiniDimension miniDim = MiniDimensionFactory.CreateMiniDimensionWithId(sapi, shipSpawnPos, miniDimId);
 
-        // includeBlockEntities=true so block-entity state is carried into the
-        // mini-dimension along with the blocks.
+        // The lift carries block-entity state into the mini-dimension along with the blocks;
+        // clearSource=true then removes the lifted blocks from the yard.
         RenteVo.Shipwright.Util.SchematicLiftResult lift = RenteVo.Shipwright.Util.SchematicLifter.Lift(
             sapi.World,
             sourceMin,

@@ -130,9 +130,8 @@ namespace RenteVo.Shipwright.Commands {
                 $"max lift {buoyancy.MaxLiftKg:N0} kg, " +
                 $"ratio {buoyancy.Ratio:0.000}";
 
-            // addLift is still true, but shipPos already carries the solved height.
-            // overrideSinkRefusal is false, so the launch keeps its own sink check as a second
-            // gate. manualWaterline is NaN, which leaves the computed shipPos in charge.
+            // shipPos already carries the solved height: zeroVerticalMotion starts the ship there with
+            // no vertical motion, it is not frozen, and a NaN smoothSettleTargetY means no settle.
             return ShipLaunchCommand.InternalLaunch(
                 sapi,
                 shipyard,
