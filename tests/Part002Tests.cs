@@ -64,7 +64,8 @@ namespace Tests
             var charged = h.Run("tp 10.5 114 9.5", "hold game:nugget-hematite 40", "drop", "hold game:charcoal 4", "drop", "hold game:lime 1", "drop", "wait 2", "info");
             Assert.Contains("Charge: 200/2400 units of Pig iron ore", charged);
             var be = Be<BlockEntityBlastFurnace>(h, 10, 111, 10);
-            be.TryIgnite();
+            Assert.Contains("Used game:torch-basic-lit-up", h.Run("hold game:torch-basic-lit-up", "look 10 111 10", "use 4"));
+            Assert.True(be.IsBurning);
             Be<BEMultiblockDummy>(h, 9, 112, 9).BlowAirInto(h.Session.Sapi.World, new BlockPos(9, 112, 9), 0.3f, BlockFacing.NORTH);
             var tree = new Vintagestory.API.Datastructures.TreeAttribute();
             be.ToTreeAttributes(tree);
@@ -72,7 +73,10 @@ namespace Tests
             Assert.Contains("Molten: 200 units of Pig iron", h.Run("wait 200", "info"));
             Assert.False(be.TryTapMoltenMetal(h.Session.ServerPlayer));
             h.Run("place industrialstory:castingsand-channel 10 110 11", "place industrialstory:castingsand-axe 9 110 11", "place industrialstory:castingsand-axe 11 110 11");
-            Assert.True(be.TryTapMoltenMetal(h.Session.ServerPlayer));
+            // The tap needs the controller's front face (south for a north furnace).
+            Assert.Contains("hammer-iron does nothing here", h.Run("sneak on", "hold game:hammer-iron", "look 10 111 10", "use"));
+            Assert.Equal(200, be.MoltenUnits);
+            h.Run("look 10 111 10 south", "use");
             Assert.Equal(0, be.MoltenUnits);
             Assert.Contains("100/100 units of Pig iron", h.Run("look 11 110 11", "info"));
         }

@@ -17,7 +17,6 @@ namespace IndustrialStory
     public class BlockStackKiln : Block { }
     public class BlockReverbHatch : Block { }
     public class BlockHearthHeap : Block { }
-    public class BlockBlastFurnace : Block { }
     public class BlockWindFurnaceFirebox : Block { }
     public class BlockSaggar : Block { }
     public class BlockGraphiteCrucibleUnseasoned : Block { }

@@ -36,7 +36,7 @@ namespace ModsHost
             switch (verb)
             {
                 case "place": Place(a[0], new BlockPos(I(a[1]), I(a[2]), I(a[3]))); return true;
-                case "look": Look(new BlockPos(I(a[0]), I(a[1]), I(a[2]))); return true;
+                case "look": Look(new BlockPos(I(a[0]), I(a[1]), I(a[2])), a.Length > 3 ? BlockFacing.FromCode(a[3]) : BlockFacing.UP); return true;
                 case "hold": Hold(a[0], a.Length > 1 ? I(a[1]) : 1); return true;
                 case "use": Use(a.Length > 0 ? F(a[0]) : 0); return true;
                 case "break": Break(); return true;
@@ -107,10 +107,12 @@ namespace ModsHost
             Out(ok ? $"Placed {block.Code} at {pos}" : $"Could not place {block.Code}: {failure}");
         }
 
-        void Look(BlockPos pos)
+        /// <summary>Aims at the block's face (the top unless named); the hit is that face's centre.</summary>
+        void Look(BlockPos pos, BlockFacing face)
         {
             var block = Sapi.server.Accessor.GetBlock(pos);
-            PlayerState.BlockSelection = block.Id == 0 ? null : new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5), Block = block };
+            var n = face.Normalf;
+            PlayerState.BlockSelection = block.Id == 0 ? null : new BlockSelection { Position = pos, Face = face, HitPosition = new Vec3d(0.5 + n.X / 2, 0.5 + n.Y / 2, 0.5 + n.Z / 2), Block = block };
             // The client's view turns to the block's centre (pitch and yaw as the mouse gives them).
             var d = pos.ToVec3d_Center().Sub(ClientPlayer.Entity.CameraPos).Normalize();
             Capi.Platform.MousePitch = (float)-Math.Asin(d.Y);
