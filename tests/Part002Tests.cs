@@ -106,6 +106,16 @@ namespace Tests
             Assert.Matches(@"\(11[45]\d°C\)", h.Run("look 19 111 19", "break", "wait 60", "look 20 111 19", "info"));
         }
     
+        [Fact]
+        public void HearthHeapTakesItemsByHandAndSpillsWhenBroken()
+        {
+            var h = new TestHost("002");
+            var put = h.Run("place industrialstory:hearthheap 20 111 19", "look 20 111 19", "hold industrialstory:roasted-galena 2", "use", "use", "info");
+            Assert.Contains("2x Roasted galena", put);
+            Assert.Contains("hotbar 0*: 1x industrialstory:roasted-galena", h.Run("use", "inv"));
+            Assert.Contains("Dropped 1x industrialstory:roasted-galena", h.Run("break"));
+        }
+
         static ItemStack Stack(TestHost h, string code, int size = 1, double silver = 0)
         {
             var s = new ItemStack(h.Session.Sapi.World.GetCollectibleObject(new AssetLocation(code)), size);

@@ -16,7 +16,6 @@ namespace IndustrialStory
     public class BlockDistillationSmelter : Block { }
     public class BlockStackKiln : Block { }
     public class BlockReverbHatch : Block { }
-    public class BlockHearthHeap : Block { }
     public class BlockWindFurnaceFirebox : Block { }
     public class BlockSaggar : Block { }
     public class BlockGraphiteCrucibleUnseasoned : Block { }
