@@ -116,6 +116,17 @@ namespace Tests
             Assert.Contains("Dropped 1x industrialstory:roasted-galena", h.Run("break"));
         }
 
+        [Fact]
+        public void ReverberatoryFurnaceDismantlesWithoutItsHeap()
+        {
+            var h = new TestHost("002");
+            Assert.Contains("Formed", h.Run("place game:stonebricks-granite 19 111 19", "place game:stonebricks-granite 21 111 19",
+                "place industrialstory:hearthheap 20 111 19", "place industrialstory:reverbhatch-north 20 111 20", "look 20 111 20", "use", "info"));
+            var after = h.Run("look 20 111 19", "break", "wait 6", "look 20 111 20", "info", "look 19 111 19", "info");
+            Assert.Contains("The structure is not formed.", after);
+            Assert.Contains("Granite bricks", after);
+        }
+
         static ItemStack Stack(TestHost h, string code, int size = 1, double silver = 0)
         {
             var s = new ItemStack(h.Session.Sapi.World.GetCollectibleObject(new AssetLocation(code)), size);

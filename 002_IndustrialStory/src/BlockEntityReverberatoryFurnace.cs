@@ -21,6 +21,7 @@ public class BlockEntityReverberatoryFurnace : BlockEntity, IMultiblockCore
     public const float TapTemperature = 1200f;
 
     private double lastTickTotalHours;
+    private int structureCheckCountdown;
 
     public bool IsFormed { get; private set; }
 
@@ -52,7 +53,22 @@ public class BlockEntityReverberatoryFurnace : BlockEntity, IMultiblockCore
     {
         double hoursPassed = Api.World.Calendar.TotalHours - lastTickTotalHours;
         lastTickTotalHours = Api.World.Calendar.TotalHours;
-        if (!IsFormed || hoursPassed <= 0) return;
+        if (!IsFormed) return;
+
+        // As the blast furnace does: the structure is rechecked about every 5 seconds (50 ticks),
+        // and a missing block dismantles it before any heat is given.
+        if (--structureCheckCountdown <= 0)
+        {
+            structureCheckCountdown = 50;
+            MultiblockBehavior behavior = Block.GetBehavior<MultiblockBehavior>();
+            if (behavior?.Structure != null && behavior.Structure.InCompleteBlockCountFormed(Api.World, Pos) > 0)
+            {
+                behavior.DismantleMultiblock(Api.World, Pos, null);
+                return;
+            }
+        }
+
+        if (hoursPassed <= 0) return;
         foreach (var heap in Heaps()) heap.ReceiveHeat((float)hoursPassed);
     }
 
