@@ -167,6 +167,19 @@ namespace Tests
         }
 
         [Fact]
+        public void BrickFurnaceSmeltsTheCrucibleWhenLit()
+        {
+            var h = new TestHost("002");
+            var filled = h.Run("place industrialstory:brickfurnace 30 111 30", "look 30 111 30", "use", "hold game:crucible-burned", "gui put 1",
+                "hold game:metalbit-copper 18", "gui put 3", "hold game:metalbit-tin 2", "gui put 4", "hold game:powder-borax 3", "gui put 5",
+                "hold game:charcoal 4", "gui put 0", "gui");
+            Assert.Contains("Will create 100 units of tinbronze", filled);
+            h.Run("hold game:torch-basic-lit-up", "use 4", "wait 60", "hold nothing", "gui take 2");
+            var metal = h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack.Attributes.GetItemstack("contents");
+            Assert.Equal("game:ingot-tinbronze", metal.Collectible.Code.ToString());
+        }
+
+        [Fact]
         public void CrucibleLooseOutputAndLiquation()
         {
             var h = new TestHost("002");

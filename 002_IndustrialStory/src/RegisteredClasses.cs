@@ -7,7 +7,6 @@ namespace IndustrialStory
 
     public class BlockPitFurnace : Block { }
     public class BlockRoastingHeap : Block { }
-    public class BlockBrickFurnace : Block { }
     public class BlockCupel : Block { }
     public class BlockImpregnatedCupel : Block { }
     public class BlockSmallSmelter : Block { }
