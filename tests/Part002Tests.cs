@@ -82,6 +82,20 @@ namespace Tests
         }
     
         [Fact]
+        public void CastComesOutOfTheMoldOnceCooled()
+        {
+            var h = new TestHost("002");
+            h.Run("place industrialstory:castingsand-axe 11 110 11", "look 11 110 11", "hold nothing");
+            var sand = Be<BlockEntityCastingSand>(h, 11, 110, 11);
+            int amount = 100;
+            sand.BeginFill(new Vec3d(11.5, 111, 11.5));
+            sand.ReceiveLiquidMetal(Stack(h, "game:metalbit-lead"), ref amount, 1200);
+            Assert.Contains("Nothing to use", h.Run("use"));
+            Assert.Contains("Hardened", h.Run("wait 240", "info"));
+            Assert.Contains("1x game:axehead-lead", h.Run("use", "inv"));
+        }
+
+        [Fact]
         public void HearthHeapRoastsSmeltsPuddlesAndCools()
         {
             var h = new TestHost("002");

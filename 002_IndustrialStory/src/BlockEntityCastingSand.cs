@@ -15,13 +15,21 @@ namespace IndustrialStory;
 /// A block of casting sand. Its "mold" variant says what it is: "channel" sand carries poured metal
 /// on to the molds beside it; a mold name from CastingSandMoldRegistry is a mold stamped from that
 /// voxel pattern (a dynamic mold, whose shape can be exported) and fills with up to capacityUnits
-/// units of one metal.
+/// units of one metal. Poured metal cools from the hour the pour began; once a full mold has cooled
+/// the player takes the cast out: the fired mold's drop in that metal.
 /// </summary>
 public class BlockEntityCastingSand : BlockEntity, ILiquidMetalSink
 {
     private string metal;
     private int units;
     private float temperature;
+    private double temperatureHours;      // the calendar hour the metal had that temperature
+
+    /// <summary>Poured metal loses this many degrees an in-game hour, as a hearth heap's contents do.</summary>
+    public const float CoolingPerHour = 500f;
+
+    /// <summary>Below this the metal has set and the cast can be taken out.</summary>
+    public const float HardenedTemperature = 300f;
 
     public string MoldName => Block?.Variant != null && Block.Variant.TryGetValue("mold", out string mold) ? mold : null;
 
@@ -54,8 +62,43 @@ public class BlockEntityCastingSand : BlockEntity, ILiquidMetalSink
         return HasDynamicMold && units < CapacityUnits && (metal == null || metal == MetalOf(metalStack));
     }
 
+    /// <summary>The metal's temperature now, cooled since the pour began.</summary>
+    public float Temperature => units <= 0 ? 20f :
+        Math.Max(20f, temperature - (float)(Api.World.Calendar.TotalHours - temperatureHours) * CoolingPerHour);
+
+    public bool IsFull => units >= CapacityUnits;
+
+    public bool IsHardened => IsFull && Temperature < HardenedTemperature;
+
+    /// <summary>A pour begins: a channel passes it on to its molds; a mold's metal cools from now.</summary>
     public void BeginFill(Vec3d hitPosition)
     {
+        if (IsChannel)
+        {
+            foreach (var mold in NeighbourMolds()) mold.BeginFill(hitPosition);
+            return;
+        }
+        temperatureHours = Api.World.Calendar.TotalHours;
+    }
+
+    /// <summary>
+    /// The cast of a full, cooled mold: the fired clay mold's drop ("game:toolmold-burned-" + the
+    /// mold name) in the poured metal; null when there is none.
+    /// </summary>
+    public ItemStack TakeCast()
+    {
+        if (!HasDynamicMold || !IsHardened) return null;
+        Block firedMold = Api.World.GetBlock(new AssetLocation("game:toolmold-burned-" + MoldName));
+        JsonItemStack drop = firedMold?.Attributes?["drop"].AsObject<JsonItemStack>(null);
+        if (drop == null) return null;
+        drop.Code = new AssetLocation(drop.Code.ToString().Replace("{metal}", metal));
+        if (!drop.Resolve(Api.World, "casting sand cast")) return null;
+        ItemStack cast = drop.ResolvedItemstack.Clone();
+        cast.Collectible.SetTemperature(Api.World, cast, Temperature);
+        units = 0;
+        metal = null;
+        MarkDirty(true);
+        return cast;
     }
 
     public void ReceiveLiquidMetal(ItemStack metalStack, ref int amount, float temperature)
@@ -119,6 +162,8 @@ public class BlockEntityCastingSand : BlockEntity, ILiquidMetalSink
         if (IsChannel) dsc.AppendLine(Lang.Get("industrialstory:castingsand-channel"));
         else if (HasDynamicMold) dsc.AppendLine(Lang.Get("industrialstory:castingsand-mold", MoldName));
         if (units > 0) dsc.AppendLine(Lang.Get("industrialstory:castingsand-metal", units, CapacityUnits, MetalResolve.Name(metal)));
+        if (units > 0) dsc.AppendLine(Lang.Get("Temperature: {0}°C", (int)Temperature));
+        if (IsHardened) dsc.AppendLine(Lang.Get("industrialstory:castingsand-hardened"));
     }
 
     public override void ToTreeAttributes(ITreeAttribute tree)
@@ -127,6 +172,7 @@ public class BlockEntityCastingSand : BlockEntity, ILiquidMetalSink
         tree.SetString("metal", metal ?? "");
         tree.SetInt("units", units);
         tree.SetFloat("temperature", temperature);
+        tree.SetDouble("temperatureHours", temperatureHours);
     }
 
     public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
@@ -136,5 +182,6 @@ public class BlockEntityCastingSand : BlockEntity, ILiquidMetalSink
         if (string.IsNullOrEmpty(metal)) metal = null;
         units = tree.GetInt("units");
         temperature = tree.GetFloat("temperature");
+        temperatureHours = tree.GetDouble("temperatureHours");
     }
 }

@@ -10,7 +10,6 @@ namespace IndustrialStory
     public class BlockCupel : Block { }
     public class BlockImpregnatedCupel : Block { }
     public class BlockSmallSmelter : Block { }
-    public class BlockCastingSand : Block { }
     public class BlockRetortSmelter : Block { }
     public class BlockDistillationSmelter : Block { }
     public class BlockStackKiln : Block { }
