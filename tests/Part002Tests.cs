@@ -217,6 +217,21 @@ namespace Tests
         }
     
         [Fact]
+        public void ApparatusMakesSulfuricAcidIntoTheReceivingFlask()
+        {
+            var h = new TestHost("002");
+            var put = h.Run("place industrialstory:brickfurnace 40 111 40", "place industrialstory:reactionvessel 40 112 40", "place industrialstory:condenser 41 112 40",
+                "place industrialstory:receivingflask 42 112 40", "look 40 112 40", "hold game:waterportion 10", "use", "hold game:powder-sulfur 10", "use", "info");
+            Assert.Contains("Waiting to start: industrialstory:sulfuricacid", put);
+            h.Run("look 40 111 40", "hold game:charcoal 4", "use", "gui put 0", "hold game:torch-basic-lit-up", "use 4", "wait 30");
+            Assert.Contains("0.1 L of Sulfuric acid", h.Run("look 42 112 40", "info"));
+            Assert.Contains("bucket-empty does nothing here", h.Run("hold game:bucket-empty", "use"));
+            h.Run("hold industrialstory:glassflask", "use");
+            var flask = h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack;
+            Assert.Equal("industrialstory:sulfuricacidportion", flask.Attributes.GetString("contentCode"));
+        }
+
+        [Fact]
         public void CorrosiveLiquidsOnlyGoIntoAcidProofContainers()
         {
             var h = new TestHost("002");

@@ -4,6 +4,7 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 
 namespace IndustrialStory;
@@ -12,9 +13,10 @@ namespace IndustrialStory;
 /// A brick furnace: the firepit's slots (fuel 0, input 1, output 2, cooking slots 3 to 6) and slot 7
 /// for a second product, such as the copper bits a liquation leaves. Lit, it burns the fuel in slot
 /// 0, heats the crucible in slot 1 with the contents of the cooking slots, and once they are at the
-/// crucible's melting point for its melting duration, the crucible smelts them into slot 2.
+/// crucible's melting point for its melting duration, the crucible smelts them into slot 2. While
+/// burning it heats what stands on it: a heat strength of a hundredth of its temperature.
 /// </summary>
-public class BlockEntityBrickFurnace : BlockEntity, ISlotProvider
+public class BlockEntityBrickFurnace : BlockEntity, ISlotProvider, IHeatSource
 {
     public const int PacketIdClose = 1001;
 
@@ -110,6 +112,8 @@ public class BlockEntityBrickFurnace : BlockEntity, ISlotProvider
         crucible.DoSmelt(Api.World, this, Inventory[1], Inventory[2]);
         foreach (ItemSlot slot in new[] { Inventory[1], Inventory[2], Inventory[3], Inventory[4], Inventory[5], Inventory[6], Inventory[7] }) slot.MarkDirty();
     }
+
+    public float GetHeatStrength(IWorldAccessor world, BlockPos heatSourcePos, BlockPos heatReceiverPos) => IsBurning ? FurnaceTemperature / 100f : 0f;
 
     /// <summary>What the crucible in slot 1 would make of the cooking slots, if anything.</summary>
     public string? GetOutputText() => Crucible?.GetOutputText(Api.World, this, Inventory[1]);

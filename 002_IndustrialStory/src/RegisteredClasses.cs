@@ -20,9 +20,7 @@ namespace IndustrialStory
     public class BlockPlateGlassTable : Block { }
     public class BlockStove : Block { }
     public class BlockStoveTop : Block { }
-    public class ApparatusReactionVessel : Block { }
     public class ApparatusCondenser : Block { }
-    public class ApparatusReceivingFlask : Block { }
     public class BlockGlassware : Block { }
 
     public class BlockEntityPitFurnace : BlockEntity { }
@@ -35,8 +33,6 @@ namespace IndustrialStory
     public class BlockEntitySaggar : BlockEntity { }
     public class BlockEntityPlateGlassTable : BlockEntity { }
     public class BlockEntityStove : BlockEntity { }
-    public class ApparatusReactionVesselEntity : BlockEntity { }
-    public class ApparatusReceivingFlaskEntity : BlockEntity { }
 
     public class ItemHeatingPan : Item { }
     public class ItemStoneHammer : Item { }

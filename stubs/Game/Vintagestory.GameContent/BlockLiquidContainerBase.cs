@@ -46,8 +46,22 @@ namespace Vintagestory.GameContent
             return moved;
         }
 
-        /// <summary>The placed container at pos; its block entity is not modelled, so nothing moves.</summary>
-        public virtual int TryPutLiquid(BlockPos pos, ItemStack liquidStack, float desiredLitres) => 0;
+        /// <summary>Moves up to desiredLitres of the liquid into the placed container at pos (the slot of its
+        /// container block entity); returns the items moved.</summary>
+        public virtual int TryPutLiquid(BlockPos pos, ItemStack liquidStack, float desiredLitres)
+        {
+            if (liquidStack == null || api?.World.BlockAccessor.GetBlockEntity(pos) is not BlockEntityContainer be) return 0;
+            var slot = be.Inventory[GetContainerSlotId(pos)];
+            if (!slot.Empty && slot.Itemstack.Collectible != liquidStack.Collectible) return 0;
+            float perLitre = GetContainableProps(liquidStack)?.ItemsPerLitre ?? 1;
+            int moved = Math.Min((int)Math.Round(Math.Min(desiredLitres, CapacityLitres - slot.StackSize / perLitre) * perLitre), liquidStack.StackSize);
+            if (moved <= 0) return 0;
+            if (slot.Empty) { slot.Itemstack = liquidStack.Clone(); slot.Itemstack.StackSize = moved; }
+            else slot.Itemstack.StackSize += moved;
+            slot.MarkDirty();
+            be.MarkDirty(true);
+            return moved;
+        }
 
         public ItemStack TryTakeLiquid(ItemStack containerStack, float desiredLitres)
         {
