@@ -248,6 +248,19 @@ namespace Tests
         }
 
         [Fact]
+        public void HeldFlaskPoursAcidOnlyIntoAnAcidProofPlacedContainer()
+        {
+            var h = new TestHost("002");
+            h.Run("place game:bucket-empty 44 112 40", "place industrialstory:receivingflask 46 112 40", "hold industrialstory:glassflask");
+            var flask = h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack;
+            ((Vintagestory.GameContent.BlockLiquidContainerBase)flask.Collectible).TryPutLiquid(flask, Stack(h, "industrialstory:sulfuricacidportion", 10), 1);
+            h.Run("look 44 112 40", "use");
+            Assert.True(Be<Vintagestory.GameContent.BlockEntityBucket>(h, 44, 112, 40).Inventory[0].Empty);
+            Assert.Contains("0.1 L of Sulfuric acid", h.Run("look 46 112 40", "use", "info"));
+            Assert.Equal(0, flask.Attributes.GetFloat("litres"), 3);
+        }
+
+        [Fact]
         public void JoiningPlayerGetsRecipesAndHandbookInfo()
         {
             var h = new TestHost("002");

@@ -63,6 +63,21 @@ namespace Vintagestory.GameContent
             return moved;
         }
 
+        /// <summary>Held on a placed liquid container: the server pours the held liquid into it.</summary>
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
+            var content = GetContent(slot.Itemstack);
+            if (handling != EnumHandHandling.NotHandled || blockSel == null || content == null ||
+                byEntity.World.BlockAccessor.GetBlock(blockSel.Position) is not BlockLiquidContainerBase target) return;
+            handling = EnumHandHandling.PreventDefault;
+            if (byEntity.World.Side != EnumAppSide.Server) return;
+            int moved = target.TryPutLiquid(blockSel.Position, content, GetCurrentLitres(slot.Itemstack));
+            if (moved <= 0) return;
+            TryTakeLiquid(slot.Itemstack, moved / (GetContainableProps(content)?.ItemsPerLitre ?? 1));
+            slot.MarkDirty();
+        }
+
         public ItemStack TryTakeLiquid(ItemStack containerStack, float desiredLitres)
         {
             var content = GetContent(containerStack);

@@ -15,6 +15,7 @@ namespace Vintagestory.GameContent
             api.RegisterItemClass("ItemMetalPlate", typeof(ItemMetalPlate));
             api.RegisterItemClass("ItemChisel", typeof(ItemChisel));
             api.RegisterBlockClass("BlockLiquidContainerBase", typeof(BlockLiquidContainerBase));
+            api.RegisterBlockEntityClass("Bucket", typeof(BlockEntityBucket));
             api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
             api.RegisterBlockClass("BlockGroundStorage", typeof(BlockGroundStorage));
             api.RegisterBlockEntityClass("GroundStorage", typeof(BlockEntityGroundStorage));
