@@ -64,7 +64,8 @@ namespace Tests
             var charged = h.Run("tp 10.5 114 9.5", "hold game:nugget-hematite 40", "drop", "hold game:charcoal 4", "drop", "hold game:lime 1", "drop", "wait 2", "info");
             Assert.Contains("Charge: 200/2400 units of Pig iron ore", charged);
             var be = Be<BlockEntityBlastFurnace>(h, 10, 111, 10);
-            be.TryIgnite();
+            Assert.Contains("Used game:torch-basic-lit-up", h.Run("hold game:torch-basic-lit-up", "look 10 111 10", "use 4"));
+            Assert.True(be.IsBurning);
             Be<BEMultiblockDummy>(h, 9, 112, 9).BlowAirInto(h.Session.Sapi.World, new BlockPos(9, 112, 9), 0.3f, BlockFacing.NORTH);
             var tree = new Vintagestory.API.Datastructures.TreeAttribute();
             be.ToTreeAttributes(tree);
@@ -72,11 +73,28 @@ namespace Tests
             Assert.Contains("Molten: 200 units of Pig iron", h.Run("wait 200", "info"));
             Assert.False(be.TryTapMoltenMetal(h.Session.ServerPlayer));
             h.Run("place industrialstory:castingsand-channel 10 110 11", "place industrialstory:castingsand-axe 9 110 11", "place industrialstory:castingsand-axe 11 110 11");
-            Assert.True(be.TryTapMoltenMetal(h.Session.ServerPlayer));
+            // The tap needs the controller's front face (south for a north furnace).
+            Assert.Contains("hammer-iron does nothing here", h.Run("sneak on", "hold game:hammer-iron", "look 10 111 10", "use"));
+            Assert.Equal(200, be.MoltenUnits);
+            h.Run("look 10 111 10 south", "use");
             Assert.Equal(0, be.MoltenUnits);
             Assert.Contains("100/100 units of Pig iron", h.Run("look 11 110 11", "info"));
         }
     
+        [Fact]
+        public void CastComesOutOfTheMoldOnceCooled()
+        {
+            var h = new TestHost("002");
+            h.Run("place industrialstory:castingsand-axe 11 110 11", "look 11 110 11", "hold nothing");
+            var sand = Be<BlockEntityCastingSand>(h, 11, 110, 11);
+            int amount = 100;
+            sand.BeginFill(new Vec3d(11.5, 111, 11.5));
+            sand.ReceiveLiquidMetal(Stack(h, "game:metalbit-lead"), ref amount, 1200);
+            Assert.Contains("Nothing to use", h.Run("use"));
+            Assert.Contains("Hardened", h.Run("wait 240", "info"));
+            Assert.Contains("1x game:axehead-lead", h.Run("use", "inv"));
+        }
+
         [Fact]
         public void HearthHeapRoastsSmeltsPuddlesAndCools()
         {
@@ -102,6 +120,27 @@ namespace Tests
             Assert.Matches(@"\(11[45]\d°C\)", h.Run("look 19 111 19", "break", "wait 60", "look 20 111 19", "info"));
         }
     
+        [Fact]
+        public void HearthHeapTakesItemsByHandAndSpillsWhenBroken()
+        {
+            var h = new TestHost("002");
+            var put = h.Run("place industrialstory:hearthheap 20 111 19", "look 20 111 19", "hold industrialstory:roasted-galena 2", "use", "use", "info");
+            Assert.Contains("2x Roasted galena", put);
+            Assert.Contains("hotbar 0*: 1x industrialstory:roasted-galena", h.Run("use", "inv"));
+            Assert.Contains("Dropped 1x industrialstory:roasted-galena", h.Run("break"));
+        }
+
+        [Fact]
+        public void ReverberatoryFurnaceDismantlesWithoutItsHeap()
+        {
+            var h = new TestHost("002");
+            Assert.Contains("Formed", h.Run("place game:stonebricks-granite 19 111 19", "place game:stonebricks-granite 21 111 19",
+                "place industrialstory:hearthheap 20 111 19", "place industrialstory:reverbhatch-north 20 111 20", "look 20 111 20", "use", "info"));
+            var after = h.Run("look 20 111 19", "break", "wait 6", "look 20 111 20", "info", "look 19 111 19", "info");
+            Assert.Contains("The structure is not formed.", after);
+            Assert.Contains("Granite bricks", after);
+        }
+
         static ItemStack Stack(TestHost h, string code, int size = 1, double silver = 0)
         {
             var s = new ItemStack(h.Session.Sapi.World.GetCollectibleObject(new AssetLocation(code)), size);
@@ -142,6 +181,19 @@ namespace Tests
         }
 
         [Fact]
+        public void BrickFurnaceSmeltsTheCrucibleWhenLit()
+        {
+            var h = new TestHost("002");
+            var filled = h.Run("place industrialstory:brickfurnace 30 111 30", "look 30 111 30", "use", "hold game:crucible-burned", "gui put 1",
+                "hold game:metalbit-copper 18", "gui put 3", "hold game:metalbit-tin 2", "gui put 4", "hold game:powder-borax 3", "gui put 5",
+                "hold game:charcoal 4", "gui put 0", "gui");
+            Assert.Contains("Will create 100 units of tinbronze", filled);
+            h.Run("hold game:torch-basic-lit-up", "use 4", "wait 60", "hold nothing", "gui take 2");
+            var metal = h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack.Attributes.GetItemstack("contents");
+            Assert.Equal("game:ingot-tinbronze", metal.Collectible.Code.ToString());
+        }
+
+        [Fact]
         public void CrucibleLooseOutputAndLiquation()
         {
             var h = new TestHost("002");
@@ -165,6 +217,21 @@ namespace Tests
         }
     
         [Fact]
+        public void ApparatusMakesSulfuricAcidIntoTheReceivingFlask()
+        {
+            var h = new TestHost("002");
+            var put = h.Run("place industrialstory:brickfurnace 40 111 40", "place industrialstory:reactionvessel 40 112 40", "place industrialstory:condenser 41 112 40",
+                "place industrialstory:receivingflask 42 112 40", "look 40 112 40", "hold game:waterportion 10", "use", "hold game:powder-sulfur 10", "use", "info");
+            Assert.Contains("Waiting to start: industrialstory:sulfuricacid", put);
+            h.Run("look 40 111 40", "hold game:charcoal 4", "use", "gui put 0", "hold game:torch-basic-lit-up", "use 4", "wait 30");
+            Assert.Contains("0.1 L of Sulfuric acid", h.Run("look 42 112 40", "info"));
+            Assert.Contains("bucket-empty does nothing here", h.Run("hold game:bucket-empty", "use"));
+            h.Run("hold industrialstory:glassflask", "use");
+            var flask = h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack;
+            Assert.Equal("industrialstory:sulfuricacidportion", flask.Attributes.GetString("contentCode"));
+        }
+
+        [Fact]
         public void CorrosiveLiquidsOnlyGoIntoAcidProofContainers()
         {
             var h = new TestHost("002");
@@ -178,6 +245,19 @@ namespace Tests
             var all = new[] { Stack(h, "game:bucket-empty"), Stack(h, "industrialstory:glassflask"), Stack(h, "game:charcoal") };
             Assert.Equal(new[] { "Glass flask" }, handbook.addStorableInfo(acid, all));
             Assert.Equal(new[] { "Bucket", "Glass flask" }, handbook.addStorableInfo(Stack(h, "game:waterportion"), all));
+        }
+
+        [Fact]
+        public void HeldFlaskPoursAcidOnlyIntoAnAcidProofPlacedContainer()
+        {
+            var h = new TestHost("002");
+            h.Run("place game:bucket-empty 44 112 40", "place industrialstory:receivingflask 46 112 40", "hold industrialstory:glassflask");
+            var flask = h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack;
+            ((Vintagestory.GameContent.BlockLiquidContainerBase)flask.Collectible).TryPutLiquid(flask, Stack(h, "industrialstory:sulfuricacidportion", 10), 1);
+            h.Run("look 44 112 40", "use");
+            Assert.True(Be<Vintagestory.GameContent.BlockEntityBucket>(h, 44, 112, 40).Inventory[0].Empty);
+            Assert.Contains("0.1 L of Sulfuric acid", h.Run("look 46 112 40", "use", "info"));
+            Assert.Equal(0, flask.Attributes.GetFloat("litres"), 3);
         }
 
         [Fact]

@@ -7,26 +7,20 @@ namespace IndustrialStory
 
     public class BlockPitFurnace : Block { }
     public class BlockRoastingHeap : Block { }
-    public class BlockBrickFurnace : Block { }
     public class BlockCupel : Block { }
     public class BlockImpregnatedCupel : Block { }
     public class BlockSmallSmelter : Block { }
-    public class BlockCastingSand : Block { }
     public class BlockRetortSmelter : Block { }
     public class BlockDistillationSmelter : Block { }
     public class BlockStackKiln : Block { }
     public class BlockReverbHatch : Block { }
-    public class BlockHearthHeap : Block { }
-    public class BlockBlastFurnace : Block { }
     public class BlockWindFurnaceFirebox : Block { }
     public class BlockSaggar : Block { }
     public class BlockGraphiteCrucibleUnseasoned : Block { }
     public class BlockPlateGlassTable : Block { }
     public class BlockStove : Block { }
     public class BlockStoveTop : Block { }
-    public class ApparatusReactionVessel : Block { }
     public class ApparatusCondenser : Block { }
-    public class ApparatusReceivingFlask : Block { }
     public class BlockGlassware : Block { }
 
     public class BlockEntityPitFurnace : BlockEntity { }
@@ -39,8 +33,6 @@ namespace IndustrialStory
     public class BlockEntitySaggar : BlockEntity { }
     public class BlockEntityPlateGlassTable : BlockEntity { }
     public class BlockEntityStove : BlockEntity { }
-    public class ApparatusReactionVesselEntity : BlockEntity { }
-    public class ApparatusReceivingFlaskEntity : BlockEntity { }
 
     public class ItemHeatingPan : Item { }
     public class ItemStoneHammer : Item { }

@@ -46,8 +46,37 @@ namespace Vintagestory.GameContent
             return moved;
         }
 
-        /// <summary>The placed container at pos; its block entity is not modelled, so nothing moves.</summary>
-        public virtual int TryPutLiquid(BlockPos pos, ItemStack liquidStack, float desiredLitres) => 0;
+        /// <summary>Moves up to desiredLitres of the liquid into the placed container at pos (the slot of its
+        /// container block entity); returns the items moved.</summary>
+        public virtual int TryPutLiquid(BlockPos pos, ItemStack liquidStack, float desiredLitres)
+        {
+            if (liquidStack == null || api?.World.BlockAccessor.GetBlockEntity(pos) is not BlockEntityContainer be) return 0;
+            var slot = be.Inventory[GetContainerSlotId(pos)];
+            if (!slot.Empty && slot.Itemstack.Collectible != liquidStack.Collectible) return 0;
+            float perLitre = GetContainableProps(liquidStack)?.ItemsPerLitre ?? 1;
+            int moved = Math.Min((int)Math.Round(Math.Min(desiredLitres, CapacityLitres - slot.StackSize / perLitre) * perLitre), liquidStack.StackSize);
+            if (moved <= 0) return 0;
+            if (slot.Empty) { slot.Itemstack = liquidStack.Clone(); slot.Itemstack.StackSize = moved; }
+            else slot.Itemstack.StackSize += moved;
+            slot.MarkDirty();
+            be.MarkDirty(true);
+            return moved;
+        }
+
+        /// <summary>Held on a placed liquid container: the server pours the held liquid into it.</summary>
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
+            var content = GetContent(slot.Itemstack);
+            if (handling != EnumHandHandling.NotHandled || blockSel == null || content == null ||
+                byEntity.World.BlockAccessor.GetBlock(blockSel.Position) is not BlockLiquidContainerBase target) return;
+            handling = EnumHandHandling.PreventDefault;
+            if (byEntity.World.Side != EnumAppSide.Server) return;
+            int moved = target.TryPutLiquid(blockSel.Position, content, GetCurrentLitres(slot.Itemstack));
+            if (moved <= 0) return;
+            TryTakeLiquid(slot.Itemstack, moved / (GetContainableProps(content)?.ItemsPerLitre ?? 1));
+            slot.MarkDirty();
+        }
 
         public ItemStack TryTakeLiquid(ItemStack containerStack, float desiredLitres)
         {
