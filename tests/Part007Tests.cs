@@ -14,14 +14,8 @@ namespace Tests
 {
     public class Part007Tests
     {
-        /// <summary>Boots part 007 on a data folder holding the part's shipped server config.</summary>
-        static TestHost Boot(params string[] extraParts)
-        {
-            var data = Path.Combine(Path.GetTempPath(), "modshost-007-" + Guid.NewGuid().ToString("N"));
-            var dir = Directory.CreateDirectory(Path.Combine(data, "ModConfig", "ImmersiveBodyTemperature")).FullName;
-            File.Copy(Path.Combine(HostSession.FindRepoRoot(AppContext.BaseDirectory), "007_VSImmersiveBodyTemperature", "assets", "vs_immersivebodytemperature", "config", "ServerConfig.json"), Path.Combine(dir, "ServerConfig.json"));
-            return new TestHost(new[] { "007" }.Concat(extraParts).ToArray(), data);
-        }
+        /// <summary>Boots part 007 on a fresh data folder (the start writes the shipped server config there).</summary>
+        static TestHost Boot(params string[] extraParts) => new TestHost(new[] { "007" }.Concat(extraParts).ToArray());
 
         /// <summary>Game time runs 100 times faster: a real second is 0.83 game hours.</summary>
         static TestHost Fast(TestHost h) { h.Session.Universe.Calendar.SpeedOfTime = 6000; return h; }
@@ -83,7 +77,7 @@ namespace Tests
         {
             var h = new TestHost("007");
             var dir = Path.Combine(h.DataPath, "ModConfig", "ImmersiveBodyTemperature");
-            Assert.Contains("\"WetnessDrySpeed\": 0.0", File.ReadAllText(Path.Combine(dir, "ServerConfig.json")));
+            Assert.Contains("\"WetnessDrySpeed\": 1.0", File.ReadAllText(Path.Combine(dir, "ServerConfig.json")));
             Assert.Contains("playerstats: 37.0°C", h.Run("key characterdialog", "gui"));
             File.WriteAllText(Path.Combine(dir, "ClientConfig.json"), "{ \"UseFahrenheit\": true }");
             Assert.Contains("playerstats: 98.6°F", new TestHost(new[] { "007" }, h.DataPath).Run("key characterdialog", "gui"));

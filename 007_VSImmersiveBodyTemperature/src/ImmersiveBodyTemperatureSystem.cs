@@ -162,12 +162,14 @@ namespace VS_ImmersiveBodyTemperature
         {
             try
             {
-                // A missing config gives null; defaults are then written to the file. On an
-                // exception, in-memory defaults are used and the file is left as it is.
+                // A missing config gives null; the shipped defaults (config/<name> in the mod's assets,
+                // else the in-memory ones) are then written to the file. On an exception, in-memory
+                // defaults are used and the file is left as it is.
                 var config = api.LoadModConfig<T>(file);
                 if (config == null)
                 {
-                    config = new();
+                    var shipped = api.Assets.TryGet(new AssetLocation("vs_immersivebodytemperature:config/" + System.IO.Path.GetFileName(file)));
+                    config = shipped != null ? shipped.ToObject<T>() : new();
                     api.StoreModConfig(config, file);
                 }
                 return config;
