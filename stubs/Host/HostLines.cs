@@ -225,6 +225,7 @@ namespace ModsHost
         void Save()
         {
             ServerEvents.TriggerGameWorldSave();
+            Universe.WriteSaveData();
             Out("Saved: " + string.Join(", ", Universe.SaveData.Keys.OrderBy(k => k)));
         }
     }

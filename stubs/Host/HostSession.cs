@@ -51,6 +51,7 @@ namespace ModsHost
             Logger.Output = output;
             Directory.CreateDirectory(dataPath);
             s.Universe = new Universe { DataPath = dataPath };
+            s.Universe.LoadSaveData();
             var assets = new AssetManager();
             assets.Roots.Add(Path.Combine(repoRoot, "stubs", "Host", "assets"));
 
@@ -223,8 +224,10 @@ namespace ModsHost
             Pump();
         }
 
+        /// <summary>Leaves the world: saves it (as `save`), then disposes every system.</summary>
         public void Shutdown()
         {
+            Safe(Save, "world save");
             foreach (var api in new CoreApiBase[] { Capi, Sapi })
                 foreach (var sys in api.Loader.SystemList) Safe(() => sys.Dispose(), sys.GetType().Name + ".Dispose");
         }

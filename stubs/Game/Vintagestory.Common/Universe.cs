@@ -7,7 +7,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.Common
 {
-    public class Universe
+    public partial class Universe
     {
         public readonly GameCalendar Calendar = new GameCalendar();
         public readonly ClassRegistry ClassRegistry = new ClassRegistry();
