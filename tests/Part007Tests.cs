@@ -36,6 +36,13 @@ namespace Tests
         }
 
         [Fact]
+        public void WalkSpeedStatReachesTheClientsCharacterDialog()
+        {
+            var h = Fast(Boot());
+            Assert.Contains("playerstats: 90%", h.Run("climate -30 -30 0", "wait 20", "key characterdialog", "gui"));
+        }
+
+        [Fact]
         public void WarmClimateHeatsTheBodyAndHurts()
         {
             var h = Fast(Boot());

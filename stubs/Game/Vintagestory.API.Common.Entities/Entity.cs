@@ -51,14 +51,26 @@ namespace Vintagestory.API.Common.Entities
         public EntityProperties Clone() => (EntityProperties)MemberwiseClone();
     }
 
+    /// <summary>Kept in the entity's watched attributes (tree "stats": category, code, {value, persistent}), so they reach the client.</summary>
     public class EntityStats : IEnumerable<KeyValuePair<string, EntityFloatStats>>
     {
-        readonly Dictionary<string, EntityFloatStats> stats = new Dictionary<string, EntityFloatStats>();
-        public EntityFloatStats this[string category] => stats.TryGetValue(category, out var s) ? s : stats[category] = new EntityFloatStats();
-        public EntityStats Set(string category, string code, float value, bool persistent = false) { this[category].ValuesByKey[code] = new EntityStat<float> { Value = value, Persistent = persistent }; return this; }
-        public EntityStats Remove(string category, string code) { this[category].ValuesByKey.Remove(code); return this; }
+        readonly ITreeAttribute watched;
+        public EntityStats(ITreeAttribute watched) { this.watched = watched; }
+        ITreeAttribute Category(string category) => watched.GetOrAddTreeAttribute("stats").GetOrAddTreeAttribute(category);
+        public EntityFloatStats this[string category]
+        {
+            get
+            {
+                var s = new EntityFloatStats();
+                foreach (var kv in watched.GetTreeAttribute("stats")?.GetTreeAttribute(category) ?? new TreeAttribute())
+                    if (kv.Value is ITreeAttribute t) s.ValuesByKey[kv.Key] = new EntityStat<float> { Value = t.GetFloat("value"), Persistent = t.GetBool("persistent") };
+                return s;
+            }
+        }
+        public EntityStats Set(string category, string code, float value, bool persistent = false) { var t = Category(category).GetOrAddTreeAttribute(code); t.SetFloat("value", value); t.SetBool("persistent", persistent); return this; }
+        public EntityStats Remove(string category, string code) { Category(category).RemoveAttribute(code); return this; }
         public float GetBlended(string category) => this[category].GetBlended();
-        public IEnumerator<KeyValuePair<string, EntityFloatStats>> GetEnumerator() => stats.GetEnumerator();
+        public IEnumerator<KeyValuePair<string, EntityFloatStats>> GetEnumerator() => (watched.GetTreeAttribute("stats")?.Keys ?? Array.Empty<string>()).Select(c => new KeyValuePair<string, EntityFloatStats>(c, this[c])).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
@@ -77,7 +89,8 @@ namespace Vintagestory.API.Common.Entities
         public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
         public SyncedTreeAttribute WatchedAttributes = new SyncedTreeAttribute();
         public ITreeAttribute Attributes = new TreeAttribute();
-        public EntityStats Stats = new EntityStats();
+        public EntityStats Stats;
+        public Entity() { Stats = new EntityStats(WatchedAttributes); }
         public List<EntityBehavior> SidedProperties_Behaviors = new List<EntityBehavior>();
         public bool Alive = true;
         public EnumEntityState State = EnumEntityState.Active;
