@@ -130,6 +130,12 @@ namespace Tests
         }
 
         [Fact]
+        public void ClientTooltipShowsTheServersWinterWarmth()
+        {
+            Assert.Contains("Warmth: +6°C", Boot().Run("hold clothes-upperbody-wintercoat", "tooltip"));
+        }
+
+        [Fact]
         public void TooltipShowsClothingCooling()
         {
             var h = Boot();

@@ -99,7 +99,9 @@ namespace ModsHost
             s.Phase(apis, (sys, api) => sys.Start(api));
             s.Phase(apis, (sys, api) => sys.AssetsLoaded(api));
             foreach (var api in apis) AssetLoader.LoadCollectibles(api.WorldBase, assets);
-            s.Phase(apis, (sys, api) => sys.AssetsFinalize(api));
+            s.Phase(new CoreApiBase[] { s.Sapi }, (sys, api) => sys.AssetsFinalize(api));
+            s.ClientTakesServerCollectibles();
+            s.Phase(new CoreApiBase[] { s.Capi }, (sys, api) => sys.AssetsFinalize(api));
             foreach (var api in apis)
                 foreach (var c in api.WorldBase.Collectibles.ToList())
                     s.Safe(() => c.OnLoaded(api), $"{c.Code}.OnLoaded");
