@@ -136,6 +136,12 @@ namespace Tests
         }
 
         [Fact]
+        public void ALitFirepitWarms()
+        {
+            Assert.Matches(@"modifier-heat-source: 8\.\d", Boot().Run("place game:firepit-lit 2 111 0", "wait 5", "watched bodyTemp"));
+        }
+
+        [Fact]
         public void TooltipShowsClothingCooling()
         {
             var h = Boot();
