@@ -51,6 +51,7 @@ namespace ModsHost
             Logger.Output = output;
             Directory.CreateDirectory(dataPath);
             s.Universe = new Universe { DataPath = dataPath };
+            s.Universe.LoadSaveData();
             var assets = new AssetManager();
             assets.Roots.Add(Path.Combine(repoRoot, "stubs", "Host", "assets"));
 
@@ -98,7 +99,9 @@ namespace ModsHost
             s.Phase(apis, (sys, api) => sys.Start(api));
             s.Phase(apis, (sys, api) => sys.AssetsLoaded(api));
             foreach (var api in apis) AssetLoader.LoadCollectibles(api.WorldBase, assets);
-            s.Phase(apis, (sys, api) => sys.AssetsFinalize(api));
+            s.Phase(new CoreApiBase[] { s.Sapi }, (sys, api) => sys.AssetsFinalize(api));
+            s.ClientTakesServerCollectibles();
+            s.Phase(new CoreApiBase[] { s.Capi }, (sys, api) => sys.AssetsFinalize(api));
             foreach (var api in apis)
                 foreach (var c in api.WorldBase.Collectibles.ToList())
                     s.Safe(() => c.OnLoaded(api), $"{c.Code}.OnLoaded");
@@ -225,8 +228,10 @@ namespace ModsHost
             Pump();
         }
 
+        /// <summary>Leaves the world: saves it (as `save`), then disposes every system.</summary>
         public void Shutdown()
         {
+            Safe(Save, "world save");
             foreach (var api in new CoreApiBase[] { Capi, Sapi })
                 foreach (var sys in api.Loader.SystemList) Safe(() => sys.Dispose(), sys.GetType().Name + ".Dispose");
         }
