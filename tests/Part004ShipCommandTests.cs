@@ -36,6 +36,15 @@ namespace Tests
         }
 
         [Fact]
+        public void ShipSubDimensionIdsAreMintedFromOneMillion()
+        {
+            var h = Boot();
+            int a = int.Parse(Regex.Match(h.Run("/ra ship spawn 3"), @"sub-dim id (\d+)").Groups[1].Value);
+            int b = int.Parse(Regex.Match(h.Run("/ra ship spawn 3"), @"sub-dim id (\d+)").Groups[1].Value);
+            Assert.True(a >= 1_000_000 && b > a, $"{a} {b}");
+        }
+
+        [Fact]
         public void ThrottleSpinFreezeAndStopMoveAndHoldTheShip()
         {
             var h = Boot();

@@ -1,4 +1,5 @@
 using RenteVo.Shipwright.Util;
+using RenteVo.Shipwright.Commands;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
@@ -6,30 +7,22 @@ using Vintagestory.API.Server;
 
 namespace RenteVo.Shipwright;
 
-/// <summary>Mini-dimension and ship-entity factory. <see cref="SpawnEmptyShipAt"/> lets the engine
-/// allocate the sub-dimension id; the launch path instead pre-mints the id via
+/// <summary>Mini-dimension and ship-entity factory. <see cref="SpawnEmptyShipAt"/> spawns an empty
+/// ship on a freshly minted sub-dimension id; the launch path pre-mints the id via
 /// <see cref="CreateMiniDimensionWithId"/>, stamps the hull, and calls
 /// <see cref="SpawnShipForDimension"/>.</summary>
 public static class MiniDimensionFactory
 {
     /// <summary>
-    /// Creates an empty mini-dimension at <paramref name="worldPos"/>, registers it through the engine's
-    /// allocator and spawns a ship entity for it. Returns null when the allocator has no id left.
+    /// Creates an empty mini-dimension at <paramref name="worldPos"/>, registers it at an id the ship
+    /// allocator mints and spawns a ship entity for it.
     /// </summary>
     public static EntityChunkyShip SpawnEmptyShipAt(ICoreServerAPI sapi, Vec3d worldPos)
     {
-        var dim = sapi.World.BlockAccessor.CreateMiniDimension(worldPos);
-        // A negative return means the allocator refused; the created dimension is then left
-        // unregistered and no entity is spawned.
-        int subDimensionId = sapi.Server.LoadMiniDimension(dim);
-        if (subDimensionId < 0)
-        {
-            sapi.Logger.Warning("[Shipwright] LoadMiniDimension returned -1 -- MiniDimensionsCreated cap (16777216) reached.");
-            return null;
-        }
-        // The id must be set on the dimension before Create, so that the entity's binding picks it
-        // up.
-        dim.SetSubDimensionId(subDimensionId);
+        // The id is minted by the ship allocator (from 1,000,000, the ids the ship patches treat as
+        // ships), as the launch path does.
+        int subDimensionId = ShipLaunchCommand.GetOrCreateAllocator(sapi).Next();
+        var dim = CreateMiniDimensionWithId(sapi, worldPos, subDimensionId);
 
         var entity = EntityChunkyShip.Create(sapi, dim);
         sapi.World.SpawnEntity(entity);

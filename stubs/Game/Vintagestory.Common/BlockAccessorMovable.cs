@@ -26,6 +26,7 @@ namespace Vintagestory.Common
         public void AdjustPosForSubDimension(BlockPos pos)
         {
             pos.X += 8192 + (subDimensionId % 4096) * 16384;
+            pos.Y += 8192;
             pos.Z += 8192 + (subDimensionId / 4096) * 16384;
         }
         public void MarkChunkDirty(int x, int y, int z) { }
@@ -38,7 +39,7 @@ namespace Vintagestory.Common
             {
                 var p = kv.Key;
                 if (p.dimension != 1 || Vintagestory.API.Config.Dimensions.SubDimensionIdForPos(p.X, p.Z) != subDimensionId) continue;
-                sx += p.X - ox + 0.5; sy += p.Y + 0.5; sz += p.Z - oz + 0.5; n++;
+                sx += p.X - ox + 0.5; sy += p.Y - 8192 + 0.5; sz += p.Z - oz + 0.5; n++;
             }
             totalMass = n;
             CenterOfMass = n == 0 ? null : new Vec3d(sx / n, sy / n, sz / n);

@@ -5,9 +5,10 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Commands;
 
 /// <summary>
-/// Hands out mini-dimension (sub-dim) ids for launched ships. An id is never one this allocator
-/// holds or one the server already has a mini-dimension at; ids freed by a deleted ship are
-/// handed out again first.
+/// Hands out mini-dimension (sub-dim) ids for launched ships, minted from 1,000,000 (the ids the
+/// ship gates treat as ships) with the next id saved under <c>rentevo:shipwright-subdimid-next</c>.
+/// An id is never one this allocator holds or one the server already has a mini-dimension at; ids
+/// freed by a deleted ship are handed out again first.
 /// </summary>
 public class SubDimensionIdAllocator
 {
@@ -19,12 +20,17 @@ public class SubDimensionIdAllocator
 
     public int AllocatedCount => allocated.Count;
 
+    public const string NextKey = "rentevo:shipwright-subdimid-next";
+    public const int FirstId = 1_000_000;
+
     public int Next()
     {
-        int id = freed.Count > 0 ? freed.Min : 1;
+        var save = sapi.WorldManager.SaveGame;
+        int id = freed.Count > 0 ? freed.Min : System.Math.Max(FirstId, save.GetData(NextKey, FirstId));
         while (freed.Count == 0 && (allocated.Contains(id) || sapi.Server.GetMiniDimension(id) != null)) id++;
         freed.Remove(id);
         allocated.Add(id);
+        if (id >= save.GetData(NextKey, FirstId)) save.StoreData(NextKey, id + 1);
         return id;
     }
 
