@@ -45,6 +45,14 @@ namespace Tests
         }
 
         [Fact]
+        public void FindWithAnIdReportsThatShip()
+        {
+            var h = Boot();
+            string id = Spawn(h);
+            Assert.Contains($"Ship #{id} is currently loaded", h.Run($"/ra ship find {id}"));
+        }
+
+        [Fact]
         public void ThrottleSpinFreezeAndStopMoveAndHoldTheShip()
         {
             var h = Boot();

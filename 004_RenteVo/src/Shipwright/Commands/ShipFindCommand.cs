@@ -61,11 +61,11 @@ public static class ShipFindCommand
         //   last-known XYZ of an unloaded one.
         // - find (no arg) = registry-wide info listing of every
         //   recorded ship-id + last-known position.
-        bool haveShipId = args.ArgCount >= 1 && args[0] is long;
+        // The id arrives as a word (the argument is registered with OptionalWord).
+        bool haveShipId = args.ArgCount >= 1 && args[0] is string word && long.TryParse(word, out _);
         if (haveShipId)
         {
-            // Safe to unbox here because the is-long test above has already passed.
-            long shipId = (long)args[0];
+            long shipId = long.Parse((string)args[0]);
             return HandleFindOne(sapi, player, shipId);
         }
         return HandleFindAll(sapi, player);
