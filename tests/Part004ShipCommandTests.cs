@@ -53,6 +53,16 @@ namespace Tests
         }
 
         [Fact]
+        public void FixturePlaceSailsPlacesItsThreeSiblingsAndBreakingOneTearsItDown()
+        {
+            var h = Boot();
+            h.Run("place game:rockpolished-granite 2 110 2", "look 2 110 2");
+            Assert.Contains("Placed sails fixture at 2, 111, 2", h.Run("/ra ship fixture place sails"));
+            Assert.Contains("rentevo:awakenedfixturesibling", h.Run("look 5 111 2", "break"));
+            Assert.Contains("air", h.Run("look 2 111 2"));
+        }
+
+        [Fact]
         public void ThrottleSpinFreezeAndStopMoveAndHoldTheShip()
         {
             var h = Boot();
