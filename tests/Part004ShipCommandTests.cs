@@ -63,6 +63,19 @@ namespace Tests
         }
 
         [Fact]
+        public void RoomAtFindsTheLaunchedRoomWithItsWallsAndSkylight()
+        {
+            var h = Boot();
+            h.Run("place rentevo:shipyardmarker 0 111 0");
+            for (int x = 1; x <= 5; x++) for (int y = 112; y <= 115; y++) for (int z = 1; z <= 5; z++)
+                if (x is 1 or 5 || y is 112 or 115 || z is 1 or 5) h.Run($"place game:planks-oak-ud {x} {y} {z}");
+            h.Run("/ra ship launch", "wait 30", "tp 3.5 109.5 3.5");
+            string reply = h.Run("/ra ship room-at");
+            Assert.Matches(@"foot cell \(\d+, 8194, \d+\): indoor room 3x2x3", reply);
+            Assert.Contains("walls 0 cooling / 42 non-cooling, skylight 0 / 9 covered, exits 0", reply);
+        }
+
+        [Fact]
         public void ThrottleSpinFreezeAndStopMoveAndHoldTheShip()
         {
             var h = Boot();
