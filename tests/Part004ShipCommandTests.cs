@@ -76,6 +76,16 @@ namespace Tests
         }
 
         [Fact]
+        public void DockDuringTheLaunchSettleCentresTheHull()
+        {
+            var h = Boot();
+            h.Run("place rentevo:shipyardmarker 0 111 0", "place game:planks-oak-ud 1 112 1");
+            string id = Regex.Match(h.Run("/ra ship launch"), @"launched ship #(\d+)").Groups[1].Value;
+            // The one-block hull sits at ship-local (9, 1, 9); its centre-bottom goes onto the launch volume's (0, 111, 0).
+            Assert.Contains("pos (-9.5, 110.0, -9.5)", h.Run($"/ra ship shipyard dock {id}"));
+        }
+
+        [Fact]
         public void ThrottleSpinFreezeAndStopMoveAndHoldTheShip()
         {
             var h = Boot();

@@ -453,7 +453,7 @@ namespace RenteVo.Shipwright.Behaviors
         /// Scans a box of the configured search radii around the mini-dim origin.
         /// Returns null if no non-air blocks are found (empty mini-dim).
         /// </summary>
-        private Cuboidi ComputeHullBounds(IMiniDimension dim)
+        internal Cuboidi ComputeHullBounds(IMiniDimension dim)
         {
             // We don't have a direct "iterate all blocks in mini-dim" API, so we use
             // a search radius.

@@ -53,7 +53,9 @@ public static class ShipShipyardCommand
             .OrderBy(m => m.Pos.ManhattenDistance(from)).FirstOrDefault();
         if (marker == null) return TestOutput.Error($"No shipyard marker within {SearchRadius} blocks.");
         Cuboidi v = marker.GetLaunchVolume();
-        Cuboidi hb = ship.GetBehavior<EntityBehaviorShipPhysics>()?.HullBounds ?? new Cuboidi(0, 0, 0, 0, 0, 0);
+        // During the launch settle the physics has not computed the hull bounds yet; they are scanned here then.
+        var phys = ship.GetBehavior<EntityBehaviorShipPhysics>();
+        Cuboidi hb = phys?.HullBounds ?? (ship.Dimension != null ? phys?.ComputeHullBounds(ship.Dimension) : null) ?? new Cuboidi(0, 0, 0, 0, 0, 0);
         // Hull centre-bottom (local cells, max exclusive as the physics computes them) onto the volume's centre-bottom.
         double x = (v.X1 + v.X2 - hb.MinX - hb.MaxX) / 2.0;
         double y = v.Y1 - hb.MinY;
