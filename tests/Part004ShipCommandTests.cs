@@ -86,6 +86,17 @@ namespace Tests
         }
 
         [Fact]
+        public void AShipSpawnedAboveTheWaterSettlesToItsWaterline()
+        {
+            var h = Boot();
+            string id = Regex.Match(h.Run("/ra ship spawn-at 0 120 10 3 game:planks-oak-ud"), @"spawned ship #(\d+)").Groups[1].Value;
+            // Nine planks of 700 kg: the deck floats 0.7 deep once no player stands near it.
+            string info = h.Run("tp 200 111 200", "wait 40", $"/ra ship info {id}");
+            Assert.Contains("Pos (0.00, 109.30, 10.00)", info);
+            Assert.Contains("Mass 6300 kg", info);
+        }
+
+        [Fact]
         public void ThrottleSpinFreezeAndStopMoveAndHoldTheShip()
         {
             var h = Boot();

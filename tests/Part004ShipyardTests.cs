@@ -76,7 +76,9 @@ namespace Tests
         {
             var (h, _) = Yard();
             var ship = Launch(h);
-            Assert.Equal((8.0, 111.0, 8.0), (ship.Pos.X, ship.Pos.Y, ship.Pos.Z));
+            // Launched with its deck on the water; its weight then takes it down toward its waterline.
+            Assert.Equal((8.0, 8.0), (ship.Pos.X, ship.Pos.Z));
+            Assert.InRange(ship.Pos.Y, 109.0, 111.0);
             // The build left the yard for the ship's mini-dimension; its dormant fixtures woke up.
             Assert.Equal(0, h.Session.Sapi.World.BlockAccessor.GetBlock(new BlockPos(10, 110, 10)).Id);
             var anchors = ShipFixtureRegistry.GetAnchors(ship.Dimension.subDimensionId);

@@ -43,6 +43,13 @@ namespace Vintagestory.Common
             U.PendingClientSync.Add(key);
             if (blockId != 0) GetBlock(key).OnBlockPlaced(world, key.Copy(), byItemstack);
             TriggerNeighbourBlockUpdate(key);
+            MiniDimensionWritten(key);
+        }
+        /// <summary>A block written in a mini-dimension's slot updates that dimension's mass and centre of mass.</summary>
+        void MiniDimensionWritten(BlockPos key)
+        {
+            if (key.dimension == 1 && U.MiniDimensions.TryGetValue(Vintagestory.API.Config.Dimensions.SubDimensionIdForPos(key.X, key.Z), out var md))
+                (md as BlockAccessorMovable)?.RecalculateCenterOfMass(world);
         }
         public void ExchangeBlock(int blockId, BlockPos pos)
         {
@@ -50,6 +57,7 @@ namespace Vintagestory.Common
             U.Blocks[key] = blockId;
             U.PendingClientSync.Add(key);
             if (BlockEntities.TryGetValue(key, out var be)) be.OnExchanged(world.GetBlock(blockId));
+            MiniDimensionWritten(key);
         }
         public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => GetBlock(pos).OnBlockBroken(world, Key(pos), byPlayer, dropQuantityMultiplier);
         public BlockEntity GetBlockEntity(BlockPos position) => position != null && BlockEntities.TryGetValue(Key(position), out var be) ? be : null;

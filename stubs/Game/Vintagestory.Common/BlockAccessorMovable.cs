@@ -30,19 +30,21 @@ namespace Vintagestory.Common
             pos.Z += 8192 + (subDimensionId / 4096) * 16384;
         }
         public void MarkChunkDirty(int x, int y, int z) { }
-        /// <summary>Centre of mass and total mass from the blocks in this slot (each solid block weighs 1).</summary>
+        /// <summary>Centre of mass and total mass (tonnes: a block weighs its material density in kg per m3 / 1000)
+        /// from the blocks in this slot; the block accessors call it on each block write in the slot.</summary>
         public void RecalculateCenterOfMass(IWorldAccessor world)
         {
             int ox = 8192 + (subDimensionId % 4096) * 16384, oz = 8192 + (subDimensionId / 4096) * 16384;
-            double sx = 0, sy = 0, sz = 0; int n = 0;
+            double sx = 0, sy = 0, sz = 0, n = 0;
             foreach (var kv in world is GameWorldBase gw ? gw.Universe.Blocks : new Dictionary<BlockPos, int>())
             {
                 var p = kv.Key;
-                if (p.dimension != 1 || Vintagestory.API.Config.Dimensions.SubDimensionIdForPos(p.X, p.Z) != subDimensionId) continue;
-                sx += p.X - ox + 0.5; sy += p.Y - 8192 + 0.5; sz += p.Z - oz + 0.5; n++;
+                if (kv.Value == 0 || p.dimension != 1 || Vintagestory.API.Config.Dimensions.SubDimensionIdForPos(p.X, p.Z) != subDimensionId) continue;
+                double m = (world.GetBlock(kv.Value)?.MaterialDensity ?? 0) / 1000.0;
+                sx += (p.X - ox + 0.5) * m; sy += (p.Y - 8192 + 0.5) * m; sz += (p.Z - oz + 0.5) * m; n += m;
             }
             totalMass = n;
-            CenterOfMass = n == 0 ? null : new Vec3d(sx / n, sy / n, sz / n);
+            CenterOfMass = n <= 0 ? null : new Vec3d(sx / n, sy / n, sz / n);
         }
     }
 }
