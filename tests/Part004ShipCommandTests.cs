@@ -43,6 +43,67 @@ namespace Tests
         }
 
         [Fact]
+        public void ShipSubDimensionIdsAreMintedFromOneMillion()
+        {
+            var h = Boot();
+            int a = int.Parse(Regex.Match(h.Run("/ra ship spawn 3"), @"sub-dim id (\d+)").Groups[1].Value);
+            int b = int.Parse(Regex.Match(h.Run("/ra ship spawn 3"), @"sub-dim id (\d+)").Groups[1].Value);
+            Assert.True(a >= 1_000_000 && b > a, $"{a} {b}");
+        }
+
+        [Fact]
+        public void FindWithAnIdReportsThatShip()
+        {
+            var h = Boot();
+            string id = Spawn(h);
+            Assert.Contains($"Ship #{id} is currently loaded", h.Run($"/ra ship find {id}"));
+        }
+
+        [Fact]
+        public void FixturePlaceSailsPlacesItsThreeSiblingsAndBreakingOneTearsItDown()
+        {
+            var h = Boot();
+            h.Run("place game:rockpolished-granite 2 110 2", "look 2 110 2");
+            Assert.Contains("Placed sails fixture at 2, 111, 2", h.Run("/ra ship fixture place sails"));
+            Assert.Contains("rentevo:awakenedfixturesibling", h.Run("look 5 111 2", "break"));
+            Assert.Contains("air", h.Run("look 2 111 2"));
+        }
+
+        [Fact]
+        public void RoomAtFindsTheLaunchedRoomWithItsWallsAndSkylight()
+        {
+            var h = Boot();
+            h.Run("place rentevo:shipyardmarker 0 111 0");
+            for (int x = 1; x <= 5; x++) for (int y = 112; y <= 115; y++) for (int z = 1; z <= 5; z++)
+                if (x is 1 or 5 || y is 112 or 115 || z is 1 or 5) h.Run($"place game:planks-oak-ud {x} {y} {z}");
+            h.Run("/ra ship launch", "wait 30", "tp 3.5 109.5 3.5");
+            string reply = h.Run("/ra ship room-at");
+            Assert.Matches(@"foot cell \(\d+, 8194, \d+\): indoor room 3x2x3", reply);
+            Assert.Contains("walls 0 cooling / 42 non-cooling, skylight 0 / 9 covered, exits 0", reply);
+        }
+
+        [Fact]
+        public void DockDuringTheLaunchSettleCentresTheHull()
+        {
+            var h = Boot();
+            h.Run("place rentevo:shipyardmarker 0 111 0", "place game:planks-oak-ud 1 112 1");
+            string id = Regex.Match(h.Run("/ra ship launch"), @"launched ship #(\d+)").Groups[1].Value;
+            // The one-block hull sits at ship-local (9, 1, 9); its centre-bottom goes onto the launch volume's (0, 111, 0).
+            Assert.Contains("pos (-9.5, 110.0, -9.5)", h.Run($"/ra ship shipyard dock {id}"));
+        }
+
+        [Fact]
+        public void AShipSpawnedAboveTheWaterSettlesToItsWaterline()
+        {
+            var h = Boot();
+            string id = Regex.Match(h.Run("/ra ship spawn-at 0 120 10 3 game:planks-oak-ud"), @"spawned ship #(\d+)").Groups[1].Value;
+            // Nine planks of 700 kg: the deck floats 0.7 deep once no player stands near it.
+            string info = h.Run("tp 200 111 200", "wait 40", $"/ra ship info {id}");
+            Assert.Contains("Pos (0.00, 109.30, 10.00)", info);
+            Assert.Contains("Mass 6300 kg", info);
+        }
+
+        [Fact]
         public void ThrottleSpinFreezeAndStopMoveAndHoldTheShip()
         {
             var h = Boot();
