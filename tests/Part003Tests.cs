@@ -121,6 +121,17 @@ namespace Tests
         }
 
         [Fact]
+        public void OpenedCanPerishes()
+        {
+            var h = new TestHost("003");
+            Bench(h); Press(h, true); Cook(h, "canningtongs");
+            var o = h.Run("wait 420", "offhand canopener", "look 0 5 0", "sneak on", "use 3", "sneak off", "tooltip", "wait 1200", "tooltip");
+            // The sealed can's boosted hours are scaled back by the config's preservedMultiplier on opening.
+            Assert.Contains("Fresh for 72 hours", o);
+            Assert.Contains("Fresh for 62 hours", o);
+        }
+
+        [Fact]
         public void PreservedCanShowsItsMealAndItsContentsPerishSlowly()
         {
             var h = new TestHost("003");

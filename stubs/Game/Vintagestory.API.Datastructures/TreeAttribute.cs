@@ -31,7 +31,7 @@ namespace Vintagestory.API.Datastructures
     public class ByteArrayAttribute : ScalarAttribute<byte[]> { public ByteArrayAttribute() { } public ByteArrayAttribute(byte[] v) : base(v) { } }
     public class StringArrayAttribute : ScalarAttribute<string[]> { public StringArrayAttribute() { } public StringArrayAttribute(string[] v) : base(v) { } }
     public class IntArrayAttribute : ScalarAttribute<int[]> { public IntArrayAttribute() { } public IntArrayAttribute(int[] v) : base(v) { } public IntArrayAttribute(uint[] v) : base(System.Array.ConvertAll(v, x => (int)x)) { } public uint[] AsUint => value == null ? null : System.Array.ConvertAll(value, v => (uint)v); }
-    public class FloatArrayAttribute : ScalarAttribute<float[]> { public FloatArrayAttribute() { } public FloatArrayAttribute(float[] v) : base(v) { } }
+    public class FloatArrayAttribute : ScalarAttribute<float[]> { public FloatArrayAttribute() { } public FloatArrayAttribute(float[] v) : base(v) { } public override IAttribute Clone() => new FloatArrayAttribute((float[])value?.Clone()); }
     public class DoubleArrayAttribute : ScalarAttribute<double[]> { public DoubleArrayAttribute() { } public DoubleArrayAttribute(double[] v) : base(v) { } }
     public class ItemstackAttribute : ScalarAttribute<ItemStack>
     {
