@@ -35,6 +35,16 @@ namespace Tests
         }
 
         [Fact]
+        public void JarTooltipShowsTheGameLangTexts()
+        {
+            var h = new TestHost("003");
+            Jar(h);
+            var o = h.Run("tooltip");
+            Assert.Contains("- Protein: 60 sat", o);
+            Assert.Contains("Preserved on April 1, year 0", o);
+        }
+
+        [Fact]
         public void PreservedJarIsWaxedOpenedServedIntoABowlAndEaten()
         {
             var h = new TestHost("003");
