@@ -162,6 +162,15 @@ namespace Tests
         }
 
         [Fact]
+        public void HotCanDroppedInWaterIsQuenched()
+        {
+            var h = new TestHost("003");
+            Bench(h); Press(h, true); Cook(h, "canningtongs");
+            var o = h.Run("place water-still-7 8 0 8", "tp 8.5 0 8.5", "drop", "wait 0.2");
+            Assert.Contains("Removed 1x gardario:can-preserved-redmeat at 8.5, 0, 8.5", o);
+        }
+
+        [Fact]
         public void ThrownEmptyCanLandsAndDropsTheCan()
         {
             var h = new TestHost("003");

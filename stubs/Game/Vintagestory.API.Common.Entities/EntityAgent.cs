@@ -55,7 +55,13 @@ namespace Vintagestory.API.Common
 
     public class EntityItem : Entities.Entity
     {
-        public override void OnGameTick(float dt) => base.OnGameTick(dt);
+        /// <summary>Swims while its block is a liquid; the stack's collectible then idles on the ground.</summary>
+        public override void OnGameTick(float dt)
+        {
+            base.OnGameTick(dt);
+            Swimming = FeetInLiquid = World.BlockAccessor.GetBlock(Pos.AsBlockPos).IsLiquid();
+            if (Alive) Itemstack?.Collectible?.OnGroundIdle(this);
+        }
         public ItemSlot Slot;
         public ItemStack Itemstack { get => Slot?.Itemstack; set { Slot ??= new ItemSlot(null); Slot.Itemstack = value; } }
         public long itemSpawnedMilliseconds;

@@ -145,7 +145,11 @@ namespace Vintagestory.Common
             foreach (var e in Entities.Values.ToArray())
             {
                 // An entity that died with reason Removed leaves the world (as /kill-style removal does).
-                if (!e.Alive && e.DespawnReason?.Reason == EnumDespawnReason.Removed) { DespawnEntity(e, e.DespawnReason); continue; }
+                if (!e.Alive && e.DespawnReason?.Reason == EnumDespawnReason.Removed)
+                {
+                    if (e is EntityItem item) Logger.Notification("Removed {0} at {1:0.#}, {2:0.#}, {3:0.#}", item.Itemstack, e.Pos.X, e.Pos.Y, e.Pos.Z);
+                    DespawnEntity(e, e.DespawnReason); continue;
+                }
                 try { e.OnGameTick(dt); } catch (Exception ex) { Logger.Error("Exception ticking entity {0}: {1}", e.Code, ex); }
             }
         }
