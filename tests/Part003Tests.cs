@@ -174,18 +174,11 @@ namespace Tests
         public void ThrownEmptyCanLandsAndDropsTheCan()
         {
             var h = new TestHost("003");
-            var world = h.Session.Sapi.server;
-            h.Run("place groundstorage 0 0 0");
-            var can = new GardaRio.Entities.EntityThrownEmptyCan { ProjectileStack = new ItemStack(world.GetItem(new AssetLocation("gardario:can-empty"))) };
-            can.Code = new AssetLocation("gardario:thrownemptycan");
-            can.Pos.SetPos(0.5, 3, 0.5);
-            can.Pos.Motion.Set(0.01, 0, 0);
-            world.SpawnEntity(can);
-            h.Run("wait 3");
-            Assert.DoesNotContain("Exception", h.All);
-            Assert.True(can.Stuck);
-            Assert.False(can.Alive);
-            Assert.Contains(world.Entities.Values, e => e is EntityItem item && item.Itemstack?.Collectible.Code.Path == "can-empty");
+            var o = h.Run("tp 0.5 1 8.2", "place rock-granite 0 0 3", "hold can-empty 2", "use", "wait 1", "inv");
+            // Thrown north (the player's view), it falls onto the rock and drops where it was before the hit.
+            Assert.Contains("Dropped 1x gardario:can-empty at 0.5, 1.5, 5.2", o);
+            Assert.Contains("hotbar 0*: 1x gardario:can-empty", o);
+            Assert.Contains(h.Session.Sapi.server.Entities.Values, e => e is GardaRio.Entities.EntityThrownEmptyCan { Stuck: true, Alive: false });
         }
 
         [Fact]

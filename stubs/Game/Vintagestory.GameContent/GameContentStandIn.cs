@@ -14,6 +14,7 @@ namespace Vintagestory.GameContent
             api.RegisterItemClass("ItemFirestarter", typeof(ItemFirestarter));
             api.RegisterItemClass("ItemMetalPlate", typeof(ItemMetalPlate));
             api.RegisterItemClass("ItemChisel", typeof(ItemChisel));
+            api.RegisterItemClass("ItemThrowable", typeof(ItemThrowable));
             api.RegisterBlockClass("BlockLiquidContainerBase", typeof(BlockLiquidContainerBase));
             api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
             api.RegisterBlockClass("BlockGroundStorage", typeof(BlockGroundStorage));
