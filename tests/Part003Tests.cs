@@ -201,20 +201,21 @@ namespace Tests
         }
 
         [Fact]
-        public void PlacedPreservedCanKeepsItsStackAndGivesItBackWhenBroken()
+        public void PlacedPreservedCanKeepsItsMealAndGivesItBackAgedWhenBroken()
         {
             var h = new TestHost("003");
             Bench(h); Press(h, true); Cook(h, "canningtongs");
-            var world = h.Session.Sapi.server;
-            var stack = h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack;
-            string failure = null;
-            Assert.True(stack.Block.TryPlaceBlock(world, h.Session.ServerPlayer, stack, new BlockSelection(new BlockPos(7, 0, 1), BlockFacing.UP, stack.Block), ref failure));
-            h.Run("wait 0.1");
+            var o = h.Run("place held 7 0 1", "inv");
+            Assert.DoesNotContain("hotbar 0*", o);
             var mirrored = (GardaRio.BlockEntities.BlockEntityPreservedCan)h.Session.Capi.client.Accessor.GetBlockEntity(new BlockPos(7, 0, 1));
             Assert.Equal("Meaty stew", mirrored.CanStack.Attributes.GetString("mealName"));
-            h.Run("look 7 0 1", "break");
-            Assert.Contains(world.Entities.Values, e => e is EntityItem item && item.Itemstack.Collectible.Code.Path == "can-preserved-redmeat"
-                && item.Itemstack.Attributes.GetFloat("quantityServings") == 4 && item.Itemstack.Attributes.GetTreeAttribute("contents") != null);
+            h.Run("wait 2400", "look 7 0 1", "break");
+            var can = System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<EntityItem>(h.Session.Sapi.server.Entities.Values), e => e.Itemstack.Collectible.Code.Path == "can-preserved-redmeat").Itemstack;
+            Assert.Equal(4f, can.Attributes.GetFloat("quantityServings"));
+            var meat = can.Attributes.GetTreeAttribute("contents").GetItemstack("0");
+            // 20 game hours placed; the meal ages at 1/25 of them (GetContainingTransitionModifierPlaced).
+            var done = ((Vintagestory.API.Datastructures.FloatArrayAttribute)meat.Attributes.GetTreeAttribute("transitionstate")["transitionedHours"]).value[0];
+            Assert.InRange(done, 0.7f, 0.9f);
         }
 
         [Fact]

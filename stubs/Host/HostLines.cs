@@ -96,14 +96,17 @@ namespace ModsHost
 
         void Place(string code, BlockPos pos)
         {
-            if (Find(Sapi.server, code) is not Block block) { Out("No such block: " + code); return; }
+            // "held" places the stack in the active hotbar slot itself, as the game does, and takes one from it.
+            var held = code == "held" ? PlayerState.Inventory.ActiveHotbarSlot : null;
+            if ((held != null ? held.Itemstack?.Block : Find(Sapi.server, code)) is not Block block) { Out("No such block: " + code); return; }
             var sel = new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5), Block = block, DidOffset = true };
             string failure = null;
             if (ServerEvents.TestBlockAccess(ServerPlayer, sel, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted) { Out("Could not place " + block.Code + ": access denied"); return; }
             int oldBlockId = Sapi.server.Accessor.GetBlock(pos).Id;
-            var stack = new ItemStack(block);
+            var stack = held?.Itemstack ?? new ItemStack(block);
             bool ok = block.TryPlaceBlock(Sapi.server, ServerPlayer, stack, sel, ref failure);
             if (ok) ServerEvents.TriggerDidPlaceBlock(ServerPlayer, oldBlockId, sel, stack);
+            if (ok && held != null) { held.TakeOut(1); held.MarkDirty(); }
             Out(ok ? $"Placed {block.Code} at {pos}" : $"Could not place {block.Code}: {failure}");
         }
 

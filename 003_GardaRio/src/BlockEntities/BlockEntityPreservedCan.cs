@@ -1,5 +1,6 @@
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
+using Vintagestory.GameContent;
 
 namespace GardaRio.BlockEntities;
 
@@ -22,8 +23,24 @@ public class BlockEntityPreservedCan : BlockEntity
     public override void OnBlockBroken(IPlayer byPlayer = null)
     {
         if (Api.Side == EnumAppSide.Server && CanStack != null)
+        {
+            AgeContents();
             Api.World.SpawnItemEntity(CanStack.Clone(), Pos.ToVec3d().Add(0.5, 0.5, 0.5));
+        }
         base.OnBlockBroken(byPlayer);
+    }
+
+    /// <summary>
+    /// The meal ages while placed at the block's placed rate (GetContainingTransitionModifierPlaced),
+    /// as a held can's meal ages at its contained rate.
+    /// </summary>
+    private void AgeContents()
+    {
+        if (CanStack.Collectible is not BlockContainer can) return;
+        var inv = new DummyInventory(Api);
+        inv.OnAcquireTransitionSpeed += (transType, stack, mul) => can.GetContainingTransitionModifierPlaced(Api.World, Pos, transType);
+        foreach (var s in can.GetNonEmptyContents(Api.World, CanStack))
+            s.Collectible.UpdateAndGetTransitionStates(Api.World, new DummySlot(s, inv));
     }
 
     public override void ToTreeAttributes(ITreeAttribute tree)
