@@ -35,6 +35,16 @@ namespace Tests
         }
 
         [Fact]
+        public void JarTooltipShowsTheGameLangTexts()
+        {
+            var h = new TestHost("003");
+            Jar(h);
+            var o = h.Run("tooltip");
+            Assert.Contains("- Protein: 60 sat", o);
+            Assert.Contains("Preserved on April 1, year 0", o);
+        }
+
+        [Fact]
         public void PreservedJarIsWaxedOpenedServedIntoABowlAndEaten()
         {
             var h = new TestHost("003");
@@ -121,6 +131,17 @@ namespace Tests
         }
 
         [Fact]
+        public void OpenedCanPerishes()
+        {
+            var h = new TestHost("003");
+            Bench(h); Press(h, true); Cook(h, "canningtongs");
+            var o = h.Run("wait 420", "offhand canopener", "look 0 5 0", "sneak on", "use 3", "sneak off", "tooltip", "wait 1200", "tooltip");
+            // The sealed can's boosted hours are scaled back by the config's preservedMultiplier on opening.
+            Assert.Contains("Fresh for 72 hours", o);
+            Assert.Contains("Fresh for 62 hours", o);
+        }
+
+        [Fact]
         public void PreservedCanShowsItsMealAndItsContentsPerishSlowly()
         {
             var h = new TestHost("003");
@@ -141,21 +162,23 @@ namespace Tests
         }
 
         [Fact]
+        public void HotCanDroppedInWaterIsQuenched()
+        {
+            var h = new TestHost("003");
+            Bench(h); Press(h, true); Cook(h, "canningtongs");
+            var o = h.Run("place water-still-7 8 0 8", "tp 8.5 0 8.5", "drop", "wait 0.2");
+            Assert.Contains("Removed 1x gardario:can-preserved-redmeat at 8.5, 0, 8.5", o);
+        }
+
+        [Fact]
         public void ThrownEmptyCanLandsAndDropsTheCan()
         {
             var h = new TestHost("003");
-            var world = h.Session.Sapi.server;
-            h.Run("place groundstorage 0 0 0");
-            var can = new GardaRio.Entities.EntityThrownEmptyCan { ProjectileStack = new ItemStack(world.GetItem(new AssetLocation("gardario:can-empty"))) };
-            can.Code = new AssetLocation("gardario:thrownemptycan");
-            can.Pos.SetPos(0.5, 3, 0.5);
-            can.Pos.Motion.Set(0.01, 0, 0);
-            world.SpawnEntity(can);
-            h.Run("wait 3");
-            Assert.DoesNotContain("Exception", h.All);
-            Assert.True(can.Stuck);
-            Assert.False(can.Alive);
-            Assert.Contains(world.Entities.Values, e => e is EntityItem item && item.Itemstack?.Collectible.Code.Path == "can-empty");
+            var o = h.Run("tp 0.5 1 8.2", "place rock-granite 0 0 3", "hold can-empty 2", "use", "wait 1", "inv");
+            // Thrown north (the player's view), it falls onto the rock and drops where it was before the hit.
+            Assert.Contains("Dropped 1x gardario:can-empty at 0.5, 1.5, 5.2", o);
+            Assert.Contains("hotbar 0*: 1x gardario:can-empty", o);
+            Assert.Contains(h.Session.Sapi.server.Entities.Values, e => e is GardaRio.Entities.EntityThrownEmptyCan { Stuck: true, Alive: false });
         }
 
         [Fact]
@@ -178,20 +201,21 @@ namespace Tests
         }
 
         [Fact]
-        public void PlacedPreservedCanKeepsItsStackAndGivesItBackWhenBroken()
+        public void PlacedPreservedCanKeepsItsMealAndGivesItBackAgedWhenBroken()
         {
             var h = new TestHost("003");
             Bench(h); Press(h, true); Cook(h, "canningtongs");
-            var world = h.Session.Sapi.server;
-            var stack = h.Session.PlayerState.Inventory.ActiveHotbarSlot.Itemstack;
-            string failure = null;
-            Assert.True(stack.Block.TryPlaceBlock(world, h.Session.ServerPlayer, stack, new BlockSelection(new BlockPos(7, 0, 1), BlockFacing.UP, stack.Block), ref failure));
-            h.Run("wait 0.1");
+            var o = h.Run("place held 7 0 1", "inv");
+            Assert.DoesNotContain("hotbar 0*", o);
             var mirrored = (GardaRio.BlockEntities.BlockEntityPreservedCan)h.Session.Capi.client.Accessor.GetBlockEntity(new BlockPos(7, 0, 1));
             Assert.Equal("Meaty stew", mirrored.CanStack.Attributes.GetString("mealName"));
-            h.Run("look 7 0 1", "break");
-            Assert.Contains(world.Entities.Values, e => e is EntityItem item && item.Itemstack.Collectible.Code.Path == "can-preserved-redmeat"
-                && item.Itemstack.Attributes.GetFloat("quantityServings") == 4 && item.Itemstack.Attributes.GetTreeAttribute("contents") != null);
+            h.Run("wait 2400", "look 7 0 1", "break");
+            var can = System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<EntityItem>(h.Session.Sapi.server.Entities.Values), e => e.Itemstack.Collectible.Code.Path == "can-preserved-redmeat").Itemstack;
+            Assert.Equal(4f, can.Attributes.GetFloat("quantityServings"));
+            var meat = can.Attributes.GetTreeAttribute("contents").GetItemstack("0");
+            // 20 game hours placed; the meal ages at 1/25 of them (GetContainingTransitionModifierPlaced).
+            var done = ((Vintagestory.API.Datastructures.FloatArrayAttribute)meat.Attributes.GetTreeAttribute("transitionstate")["transitionedHours"]).value[0];
+            Assert.InRange(done, 0.7f, 0.9f);
         }
 
         [Fact]
