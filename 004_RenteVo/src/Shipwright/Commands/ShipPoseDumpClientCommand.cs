@@ -83,7 +83,7 @@ public static class ShipPoseDumpClientCommand
 
         // The argument is matched as a long and looked up in the client's own world, so an id the
         // client has not replicated fails even if the server knows the ship.
-        if (args.ArgCount >= 1 && args[0] is long explicitId)
+        if (args.ArgCount >= 1 && args[0] is string w && long.TryParse(w, out long explicitId))
         {
             if (capi.World.GetEntityById(explicitId) is EntityChunkyShip explicitShip)
             {

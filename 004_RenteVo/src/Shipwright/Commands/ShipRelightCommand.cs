@@ -68,7 +68,7 @@ public static class ShipRelightCommand
 
         // Resolve target ship: explicit arg, or nearest within 64 blocks.
         EntityChunkyShip? ship = null;
-        if (args.ArgCount >= 1 && args[0] is long id)
+        if (args.ArgCount >= 1 && args[0] is string w && long.TryParse(w, out long id))
         {
             var entity = sapi.World.GetEntityById(id);
             if (entity is null)

@@ -52,7 +52,7 @@ namespace RenteVo.Shipwright.Commands
             // Args: [config-id int optional], [player-name string optional].
             long? callerOriginConfigId = null;
             // A missing or non-long first argument leaves the config id null rather than failing.
-            if (args.ArgCount >= 1 && args[0] is long val)
+            if (args.ArgCount >= 1 && args[0] is string w && long.TryParse(w, out long val))
             {
                 callerOriginConfigId = val;
             }

@@ -85,7 +85,7 @@ namespace RenteVo.Shipwright.Commands
             bool resetCounters = false;
             // A non-long first arg is silently ignored and falls through to nearest-ship search
             // rather than erroring.
-            if (args.ArgCount >= 1 && args[0] is long lid)
+            if (args.ArgCount >= 1 && args[0] is string w && long.TryParse(w, out long lid))
                 explicitId = lid;
             // The keyword only counts in second position, so 'reset' alone is not recognised; it
             // needs a ship id before it. Match is case-insensitive and trimmed.
