@@ -138,6 +138,15 @@ namespace Tests
         }
 
         [Fact]
+        public void MiningStoneAfterReadingTheJourneyScrollAdvancesTheJourney()
+        {
+            var h = Boot();
+            h.Run("/ra sj discover stoneshear", "use", "wait 1", "place game:rock-granite 1 110 1", "look 1 110 1", "wait 2", "break", "wait 1");
+            Assert.Contains("stoneshear-journey  stage 1/5", h.Run("/ra clueprogress"));
+            Assert.Contains("Current stage: 2 of 5", h.Run("/ra sj status stoneshear"));
+        }
+
+        [Fact]
         public void SeekPicksTheRegionWhoseClimateMeetsTheStageAndGoesThere()
         {
             var h = Boot();

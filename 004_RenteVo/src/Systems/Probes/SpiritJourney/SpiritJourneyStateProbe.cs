@@ -121,7 +121,9 @@ namespace RenteVo.Systems.Probes.SpiritJourney
         public virtual bool IsThresholdMet(IServerPlayer player, ClueProbeState state,
             int currentActionStages)
         {
-            return state.Get(player.PlayerUID, KEY_THRESHOLD_MET) >= 1.0;
+            // A stage probe counts only while the player's journey is on its stage.
+            return currentActionStages == StageNumber
+                && state.Get(player.PlayerUID, KEY_THRESHOLD_MET) >= 1.0;
         }
 
         public virtual void ResetProgress(string playerUid, ClueProbeState state)
