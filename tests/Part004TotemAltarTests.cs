@@ -147,6 +147,18 @@ namespace Tests
         }
 
         [Fact]
+        public void StageProbesAddTheirDamageConditionsAndDimmersPassOnAnyCondition()
+        {
+            var h = Boot();
+            Assert.Contains("[PASS] Health at least 100%", h.Run("/ra sj advance fletchwind", "/ra sj evaluate fletchwind 1"));
+            Assert.Contains("3. Health at most 99%", h.Run("/ra sj conditions barkskin 3"));
+            // Barkskin stage 3 asks rainfall (met) and sitting (not met): as dimmers the stage passes.
+            var def = RenteVo.Totem.SpiritJourneyDefinitionFactory.BuildStageDefinition("barkskin", 2, conditionsAreDimmers: true);
+            var result = RenteVo.Totem.SpiritJourneyEvaluator.Evaluate(h.Session.ServerPlayer.Entity, h.Session.Sapi.World, def);
+            Assert.True(result.AllPassed && result.Failures.Count == 1);
+        }
+
+        [Fact]
         public void SeekPicksTheRegionWhoseClimateMeetsTheStageAndGoesThere()
         {
             var h = Boot();

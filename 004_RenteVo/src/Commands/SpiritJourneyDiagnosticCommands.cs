@@ -20,6 +20,14 @@ namespace RenteVo.Commands {
     /// </summary>
     public static class SpiritJourneyDiagnosticCommands
     {
+        /// <summary>The stage as its probe defines it (damage conditions, dimmers), else as the factory does.</summary>
+        private static JourneyStageDefinition StageDefinition(string totem, int stageNum)
+        {
+            var probes = RenteVoModSystem.ProbeManager?.GetProbes(totem + "-journey");
+            var probe = probes?.OfType<SpiritJourneyStateProbe>().FirstOrDefault(p => p.StageNumber == stageNum);
+            return probe?.BuildStageDefinition() ?? SpiritJourneyDefinitionFactory.BuildStageDefinition(totem, stageNum);
+        }
+
         // ─── /ra sj evaluate ──────────────────────────────────────────────────
 
         public static TextCommandResult HandleEvaluate(TextCommandCallingArgs args)
@@ -44,7 +52,7 @@ namespace RenteVo.Commands {
 
             // The stage definition is built before the player entity is checked. Nothing it
             // produces is used unless the entity is present.
-            var stageDef = SpiritJourneyDefinitionFactory.BuildStageDefinition(totem, stageNum);
+            var stageDef = StageDefinition(totem, stageNum);
             var playerRef = player.Entity;
             if (playerRef == null) return CommandFeedback.Err(args, "Player entity not found.", "sj/evaluate");
 
@@ -128,7 +136,8 @@ namespace RenteVo.Commands {
 
             // GetConditionDescriptions takes the zero-based stage index. The listing below numbers
             // conditions from 1 for display only.
-            var conditions = SpiritJourneyDefinitionFactory.GetConditionDescriptions(totem, stageNum);
+            var conditions = StageDefinition(totem, stageNum).Conditions
+                .Select(c => c.Evaluate(new JourneyEvalContext()).ConditionLabel).ToList();
             if (conditions.Count == 0)
             {
                 sb.AppendLine("  (no environmental conditions -- action-only stage)");

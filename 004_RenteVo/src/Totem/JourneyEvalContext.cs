@@ -30,6 +30,8 @@ public sealed class JourneyEvalContext
     public bool IsTemporalStormActive { get; init; }
     public float TemporalStormStrength { get; init; }
     public bool IsSitting { get; init; }
+    /// <summary>Current health over max health (1 when the entity has no health).</summary>
+    public float HealthFraction { get; init; } = 1f;
     public string HeldItemCode { get; init; }
     public string HeldItemFirstCode { get; init; }
     public string NearestStructureCode { get; init; }

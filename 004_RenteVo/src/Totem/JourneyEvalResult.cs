@@ -21,11 +21,12 @@ public sealed class JourneyEvalResult
     /// Failures and AllPassed are computed once here and keep the order of the results. An empty
     /// list gives AllPassed true.
     /// </summary>
-    public JourneyEvalResult(IReadOnlyList<ConditionResult> results)
+    public JourneyEvalResult(IReadOnlyList<ConditionResult> results, bool conditionsAreDimmers = false)
     {
         Results = results;
         Failures = results.Where(r => !r.Passed).ToList();
-        AllPassed = Failures.Count == 0;
+        // Dimmer conditions pass the stage while any one of them passes.
+        AllPassed = Failures.Count == 0 || (conditionsAreDimmers && Failures.Count < results.Count);
     }
 
     /// <summary>Special "pass" result for empty condition lists.</summary>

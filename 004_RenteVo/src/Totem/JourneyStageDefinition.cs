@@ -19,6 +19,12 @@ public sealed class JourneyStageDefinition
     public IReadOnlyList<IJourneyCondition> Conditions { get; }
 
     /// <summary>
+    /// When true the conditions are dimmers: one failing dims the stage rather than switching it
+    /// off, so the stage passes while at least one of them passes.
+    /// </summary>
+    public bool ConditionsAreDimmers { get; init; }
+
+    /// <summary>
     /// Construct a stage with an explicit condition list.
     /// </summary>
     public JourneyStageDefinition(string label, IReadOnlyList<IJourneyCondition> conditions)

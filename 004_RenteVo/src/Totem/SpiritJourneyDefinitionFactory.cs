@@ -58,20 +58,34 @@ public static class SpiritJourneyDefinitionFactory
         },
     };
 
+    /// <summary>
+    /// The damage conditions a stage adds when its probe includes them: barkskin's trials are
+    /// borne wounded, fletchwind's need an unhurt body.
+    /// </summary>
+    private static readonly Dictionary<string, Func<IJourneyCondition>> DamageConditions = new()
+    {
+        ["barkskin"] = () => new HealthCondition { MaxFraction = 0.99f },
+        ["fletchwind"] = () => new HealthCondition { MinFraction = 1f },
+    };
+
     public static void Initialize(int worldSeed) => _seed = worldSeed;
 
     public static bool IsValidTotemType(string totemType) => totemType != null && Pools.ContainsKey(totemType);
 
-    public static JourneyStageDefinition BuildStageDefinition(string totemType, int stageIndex)
+    public static JourneyStageDefinition BuildStageDefinition(string totemType, int stageIndex,
+        bool includeDamageConditions = false, bool conditionsAreDimmers = false)
     {
         string label = $"{totemType} stage {stageIndex + 1}";
-        if (!IsValidTotemType(totemType) || stageIndex <= 0 || stageIndex >= StagesPerJourney)
+        if (!IsValidTotemType(totemType) || stageIndex < 0 || stageIndex >= StagesPerJourney)
             return new JourneyStageDefinition(label);
         var pool = Pools[totemType];
         int stableHash = totemType.Aggregate(17, (h, c) => unchecked(h * 31 + c));
         var rand = new Random(unchecked(_seed * 397 ^ stableHash * 31 + stageIndex));
         var picked = Enumerable.Range(0, pool.Length).OrderBy(_ => rand.Next()).Take(Math.Min(stageIndex, 2));
-        return new JourneyStageDefinition(label, picked.Select(i => pool[i]()).ToArray());
+        var conditions = picked.Select(i => pool[i]()).ToList();
+        if (includeDamageConditions && DamageConditions.TryGetValue(totemType, out var damage))
+            conditions.Add(damage());
+        return new JourneyStageDefinition(label, conditions) { ConditionsAreDimmers = conditionsAreDimmers };
     }
 
     public static IReadOnlyList<string> GetConditionDescriptions(string totemType, int stageIndex)

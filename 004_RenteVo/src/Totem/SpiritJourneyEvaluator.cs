@@ -22,7 +22,7 @@ public static class SpiritJourneyEvaluator
         var ctx = BuildContext(entity, world);
         var results = new List<ConditionResult>(definition.Conditions.Count);
         foreach (IJourneyCondition c in definition.Conditions) results.Add(c.Evaluate(ctx));
-        return new JourneyEvalResult(results);
+        return new JourneyEvalResult(results, definition.ConditionsAreDimmers);
     }
 
     public static JourneyEvalContext BuildContext(EntityPlayer entity, IWorldAccessor world)
@@ -36,6 +36,7 @@ public static class SpiritJourneyEvaluator
         var weather = world.Api.ModLoader.GetModSystem<WeatherSystemBase>();
         string held = entity.RightHandItemSlot?.Itemstack?.Collectible?.Code?.Path;
         var (structureCode, structureDistance) = NearestStructure(world, pos);
+        var health = entity.GetBehavior<EntityBehaviorHealth>();
         return new JourneyEvalContext
         {
             PlayerPos = pos,
@@ -58,6 +59,7 @@ public static class SpiritJourneyEvaluator
             IsTemporalStormActive = storm?.StormData?.nowStormActive == true,
             TemporalStormStrength = storm?.StormData?.nowStormActive == true ? storm.StormData.stormGlitchStrength : 0f,
             IsSitting = IsSeated(entity),
+            HealthFraction = health != null && health.MaxHealth > 0 ? health.Health / health.MaxHealth : 1f,
             HeldItemCode = held,
             HeldItemFirstCode = held?.Split('-')[0],
             NearestStructureCode = structureCode,

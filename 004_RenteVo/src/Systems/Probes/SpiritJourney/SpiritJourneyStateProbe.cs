@@ -43,6 +43,12 @@ namespace RenteVo.Systems.Probes.SpiritJourney
         public bool IsInitialTrigger { get; }
         public bool RequiresTick { get; }
 
+        /// <summary>The stage adds its totem's damage conditions.</summary>
+        public bool IncludeDamageConditions { get; }
+
+        /// <summary>The stage's conditions are dimmers (any one passing passes the stage).</summary>
+        public bool ConditionsAreDimmers { get; }
+
         /// <summary>
         /// ClueId and RitualId are built from the totem type, so every stage probe of one totem
         /// shares both IDs and differs only by StageNumber.
@@ -57,6 +63,8 @@ namespace RenteVo.Systems.Probes.SpiritJourney
             StageNumber = System.Math.Max(stageNumber, System.Math.Max(stageIndex, stage));
             RequiresTick = requiresTick || requiresTickSampling;
             IsInitialTrigger = isInitialTrigger;
+            IncludeDamageConditions = includeDamageConditions;
+            ConditionsAreDimmers = conditionsAreDimmers;
             ClueId = totemType + "-journey";
             RitualId = "totem-journey-" + totemType;
         }
@@ -70,8 +78,14 @@ namespace RenteVo.Systems.Probes.SpiritJourney
         {
             // The definition is rebuilt on every call, so each tick evaluates the stage as the
             // factory defines it at that moment.
-            var def = SpiritJourneyDefinitionFactory.BuildStageDefinition(TotemType, StageNumber);
-            return SpiritJourneyEvaluator.Evaluate(entity, world, def);
+            return SpiritJourneyEvaluator.Evaluate(entity, world, BuildStageDefinition());
+        }
+
+        /// <summary>This stage's definition, with the damage conditions and dimmers its probe asks for.</summary>
+        public JourneyStageDefinition BuildStageDefinition()
+        {
+            return SpiritJourneyDefinitionFactory.BuildStageDefinition(TotemType, StageNumber,
+                IncludeDamageConditions, ConditionsAreDimmers);
         }
 
         /// <summary>
@@ -173,8 +187,7 @@ namespace RenteVo.Systems.Probes.SpiritJourney
         public virtual IReadOnlyList<SurveyReading> GetSurveyReadings(
             IServerPlayer player, IWorldAccessor world)
         {
-            var definition = SpiritJourneyDefinitionFactory
-                .BuildStageDefinition(TotemType, StageNumber);
+            var definition = BuildStageDefinition();
             var ctx = SpiritJourneyEvaluator.BuildContext(player.Entity, world);
             return SpiritJourneySurvey.BuildRows(TotemType, definition, ctx);
         }
