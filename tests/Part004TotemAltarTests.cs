@@ -159,6 +159,14 @@ namespace Tests
         }
 
         [Fact]
+        public void LookTurnsThePlayerToFaceWestAndSitSeatsIt()
+        {
+            var h = Boot();
+            Assert.Contains("[PASS] Facing west", h.Run("tp 0.5 111 0.5", "/ra sj advance fletchwind 2", "look -5 111 0", "/ra sj evaluate fletchwind 2"));
+            Assert.Contains("[PASS] Player is sitting", h.Run("sit on", "/ra sj advance stoneshear 2", "/ra sj evaluate stoneshear 2"));
+        }
+
+        [Fact]
         public void SeekPicksTheRegionWhoseClimateMeetsTheStageAndGoesThere()
         {
             var h = Boot();

@@ -41,6 +41,7 @@ namespace ModsHost
                 case "use": Use(a.Length > 0 ? F(a[0]) : 0); return true;
                 case "break": Break(); return true;
                 case "sneak": ServerPlayer.Entity.Controls.Sneak = ClientPlayer.Entity.Controls.Sneak = a[0] == "on"; Out("Sneak " + a[0]); return true;
+                case "sit": ServerPlayer.Entity.Controls.FloorSitting = ClientPlayer.Entity.Controls.FloorSitting = a[0] == "on"; Out("Sit " + a[0]); return true;
                 case "tp": foreach (var e in new[] { ServerPlayer.Entity, ClientPlayer.Entity }) e.Pos.SetPos(F(a[0]), F(a[1]), F(a[2])); Out($"Teleported to {a[0]} {a[1]} {a[2]}"); return true;
                 case "wait": Advance(F(a[0])); Out($"Waited {a[0]} s"); return true;
                 case "info": Info(); return true;
@@ -115,6 +116,8 @@ namespace ModsHost
             var d = pos.ToVec3d_Center().Sub(ClientPlayer.Entity.CameraPos).Normalize();
             Capi.Platform.MousePitch = (float)-Math.Asin(d.Y);
             Capi.Platform.MouseYaw = (float)Math.Atan2(-d.X, -d.Z);
+            // The player entity turns with it on both sides (its view vector is the mouse's).
+            foreach (var e in new[] { ServerPlayer.Entity, ClientPlayer.Entity }) { e.Pos.Yaw = Capi.Platform.MouseYaw; e.Pos.Pitch = Capi.Platform.MousePitch; }
             Out(block.Id == 0 ? $"Looking at air at {pos}" : $"Looking at {block.Code} at {pos}");
         }
 

@@ -40,7 +40,9 @@ public static class SpiritJourneyEvaluator
         return new JourneyEvalContext
         {
             PlayerPos = pos,
-            PlayerYaw = (float)GameMath.Mod(entity.Pos.Yaw, 2 * Math.PI),
+            // The entity's yaw is 0 facing north (-Z) and a quarter turn faces west; the facing
+            // conditions count from east, north at a quarter turn.
+            PlayerYaw = (float)GameMath.Mod(entity.Pos.Yaw + Math.PI / 2, 2 * Math.PI),
             SeaLevel = world.SeaLevel,
             AltitudeAboveSeaLevel = pos.Y - world.SeaLevel,
             HourOfDay = world.Calendar.HourOfDay,
