@@ -70,7 +70,7 @@ namespace Tests
             Assert.Contains("Tier: NoviceReady", status);
             Assert.Contains("Barrier activated at (0,111,0)", h.Run("/ra totem altar barrier on"));
             Assert.Contains("Unknown action 'up'", h.Run("/ra totem altar barrier up"));
-            Assert.Contains("No totem stood beside the altar", h.Run("/ra totem altar recharge novice", "wait 21"));
+            Assert.Contains("No totem stood beside the altar", h.Run("/ra totem altar recharge novice", "sit on", "wait 21"));
             Assert.Contains("Phase: RitualActive", h.Run("/ra totem altar consecrate master", "/ra totem altar status"));
             Assert.Contains("already active", h.Run("/ra totem altar consecrate novice"));
         }
@@ -164,6 +164,16 @@ namespace Tests
             var h = Boot();
             Assert.Contains("[PASS] Facing west", h.Run("tp 0.5 111 0.5", "/ra sj advance fletchwind 2", "look -5 111 0", "/ra sj evaluate fletchwind 2"));
             Assert.Contains("[PASS] Player is sitting", h.Run("sit on", "/ra sj advance stoneshear 2", "/ra sj evaluate stoneshear 2"));
+        }
+
+        [Fact]
+        public void RechargeCompletesAfterSittingAtTheDiasAndEarnsAMasteryCredit()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "/ra totem altar setup", "wait 21", "/ra totem give", "look 1 110 0", "use", "/ra totem drain 50");
+            Assert.Contains("charge=50.0/100", h.Run("/ra totem altar recharge novice", "wait 21", "/ra totem info"));
+            Assert.Contains("The totem is recharged.", h.Run("sit on", "wait 21"));
+            Assert.Contains("ironfang tier=novice credits=1", h.Run("/ra totem mastery list"));
         }
 
         [Fact]

@@ -994,7 +994,7 @@ namespace RenteVo.Totem.Altar
         }
 
         /// <summary>Check if a player is within 1 block of dias in XZ, 2 in Y, and sitting (EntityControls.FloorSitting).</summary>
-        private bool IsPlayerSittingNearDias(IPlayer player)
+        internal bool IsPlayerSittingNearDias(IPlayer player)
         {
             if (player.Entity == null) return false;
 
