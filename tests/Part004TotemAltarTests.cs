@@ -106,9 +106,26 @@ namespace Tests
             Assert.Contains("Phase: AwaitingSit", h.Run("/ra totem altar status"));
             Assert.Contains("dormant", h.Run("hold rentevo:powderedphosphorite 2", "look -1 110 3", "use"));
             h.Run("hold game:gear-temporal 5");
-            foreach (var v in vertices) h.Run("look " + v, "use");
+            foreach (int n in RenteVo.RenteVoModSystem.JourneyManager.Sequences.GetSequence("ironfang")) h.Run("look " + vertices[n - 1], "use");
             Assert.Contains("The ironfang totem is consecrated.", h.Run("hold rentevo:powderedphosphorite 2", "look -1 110 3", "use"));
             Assert.Contains("charge=100.0/100", h.Run("/ra totem info"));
+        }
+
+        [Fact]
+        public void TheJourneyScrollShowsTheVertexOrderAndTheRiteRefusesAnotherOrder()
+        {
+            var h = Boot();
+            h.Run("/ra sj advance ironfang 5", "/ra givescroll ironfang-journey", "use", "wait 1");
+            int[] order = RenteVo.RenteVoModSystem.JourneyManager.Sequences.GetSequence("ironfang");
+            Assert.Contains(string.Join("  →  ", order), h.Run("gui"));
+            h.Run("hold nothing", "tp 0.5 111 0.5", "/ra totem altar setup", "wait 21", "/ra totem altar prime", "wait 2", "/ra totem give", "look 1 110 0", "use");
+            var vertices = new[] { "7 111 -1", "3 111 6", "-5 111 5", "-6 111 -4", "2 111 -7" };
+            var gems = new[] { "diamond", "emerald", "ruby", "peridot", "olivine" };
+            for (int i = 0; i < 5; i++) h.Run("hold game:gem-" + gems[i], "look " + vertices[i], "use");
+            int wrong = order[0] % 5 + 1;
+            Assert.Contains($"Vertex {wrong} answers out of turn", h.Run("hold game:gear-temporal 6", "look " + vertices[wrong - 1], "use"));
+            foreach (int n in order) h.Run("look " + vertices[n - 1], "use");
+            Assert.Contains("The ironfang totem is consecrated.", h.Run("hold rentevo:powderedphosphorite 2", "look -1 110 3", "use"));
         }
 
         [Fact]

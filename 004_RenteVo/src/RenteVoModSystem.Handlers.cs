@@ -88,6 +88,10 @@ public partial class RenteVoModSystem : ModSystem
                 TotemTypeId = totemType, CurrentStage = JourneyManager.GetCurrentStage(uid, totemType),
                 MaxStages = SpiritJourneyDefinitionFactory.StagesPerJourney, IsComplete = JourneyManager.IsJourneyComplete(uid, totemType),
                 HintTier = JourneyManager.GetUnlockedHintTier(uid, totemType, nowHours),
+                // Each completed stage reveals one more vertex of the totem's activation order.
+                ActivationCode = JourneyManager.Sequences.GetGenerator(totemType)?.RevealSequenceElements(
+                    JourneyManager.IsJourneyComplete(uid, totemType) ? TotemSequenceGenerator.VERTEX_COUNT
+                        : JourneyManager.GetCurrentStage(uid, totemType)) ?? Array.Empty<int>(),
             });
         }
         RitualNet.SendJourneyStateTo(player, packet);

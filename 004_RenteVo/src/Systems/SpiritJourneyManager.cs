@@ -20,6 +20,9 @@ namespace RenteVo.Systems
         /// <summary>Per-player, per-totem spirit journey progression tracker.</summary>
         public SpiritJourneyProgressionTracker Progression { get; }
 
+        /// <summary>Each totem type's vertex activation order for this world, revealed by its journey.</summary>
+        public TotemSequenceRegistry Sequences { get; }
+
         /// <summary>
         /// This key and SCHEMA_VERSION must match between Save and Load; changing either makes
         /// existing saves load as fresh state.
@@ -44,6 +47,10 @@ namespace RenteVo.Systems
             // given world across restarts.
             SpiritJourneyDefinitionFactory.Initialize(
                 sapi.World.Seed);
+            Sequences = new TotemSequenceRegistry(sapi.World.Seed);
+            foreach (var totemType in SpiritJourneyDefinitionFactory.TotemTypes)
+                Sequences.Register(totemType);
+            Sequences.Resolve();
             sapi.Logger.Notification(
                 "[RenteVo] " +
                 "SpiritJourneyManager created. " +

@@ -283,6 +283,13 @@ namespace RenteVo.Totem.Altar
             MarkDirty(true);
         }
 
+        /// <summary>The gem loses its charge (a vertex charged out of order); the gem stays.</summary>
+        public void Discharge()
+        {
+            this.isCharged = false;
+            MarkDirty(true);
+        }
+
         /// <summary>
         /// Reset gem, charge and activation state at the start of a ritual. Keeps
         /// parentDiasPos and vertexIndex intact.

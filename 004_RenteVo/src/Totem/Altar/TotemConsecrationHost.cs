@@ -20,6 +20,7 @@ public sealed class TotemConsecrationHost : ILocatableRitualHost, IDisposable
     private readonly string _playerUid;
     private readonly string _totemTypeId;
     private readonly HashSet<int> _chargedVertices = new HashSet<int>();
+    private readonly List<int> _activationOrder = new List<int>();
     private MasteryTier _tier = MasteryTier.Novice;
 
     public RitualState State { get; } = new RitualState();
@@ -50,6 +51,15 @@ public sealed class TotemConsecrationHost : ILocatableRitualHost, IDisposable
     public void OnVertexCharged(int vertexIndex, IServerPlayer player)
     {
         if (State.Phase != RitualPhase.Charging || !_chargedVertices.Add(vertexIndex)) return;
+        // The vertices must be charged in the totem's activation order (numbered from 1).
+        _activationOrder.Add(vertexIndex + 1);
+        var sequence = RenteVoModSystem.JourneyManager?.Sequences.GetGenerator(_totemTypeId);
+        if (sequence != null && !sequence.ValidateOrder(_activationOrder.ToArray()))
+        {
+            DischargeVertices();
+            Tell("Vertex " + (vertexIndex + 1) + " answers out of turn; the gems go dark. Charge them again in the " + _totemTypeId + " order.");
+            return;
+        }
         if (_chargedVertices.Count < 5)
         {
             Tell("Vertex " + (vertexIndex + 1) + " hums (" + _chargedVertices.Count + "/5).");
@@ -58,6 +68,16 @@ public sealed class TotemConsecrationHost : ILocatableRitualHost, IDisposable
         State.Phase = RitualPhase.Climax;
         IsAwaitingDeposit = true;
         Tell("All five gems burn. Deposit phosphorite on a star-line intersection to seal the rite.");
+    }
+
+    /// <summary>A wrong order undoes the charges so far.</summary>
+    private void DischargeVertices()
+    {
+        foreach (var v in _dias.GetVertexPositions() ?? Array.Empty<BlockPos>())
+            if (v != null && _sapi.World.BlockAccessor.GetBlockEntity(new BlockPos(v.X, _dias.Pos.Y, v.Z)) is BETotemDiasVertex vertex)
+                vertex.Discharge();
+        _chargedVertices.Clear();
+        _activationOrder.Clear();
     }
 
     public void OnPhosphoriteDeposited(BlockPos intersectionPos, IServerPlayer player)
