@@ -198,7 +198,11 @@ namespace Tests
         {
             var h = Boot();
             var regions = h.Session.Sapi.server.MapRegions;
-            Assert.Contains("No loaded map regions", h.Run("/ra sj seek ironfang 2"));
+            // The stand-in world's regions around the player carry the climate the host sets.
+            Assert.Contains("(0/1 conditions)", h.Run("/ra sj seek ironfang 2"));
+            Assert.Contains("(1/1 conditions)", h.Run("climate -10", "/ra sj seek ironfang 2"));
+            Assert.Equal(256.0, h.Session.ServerPlayer.Entity.Pos.X);
+            h.Run("climate 15");
             // Temperature byte 230 is about 34 C, byte 40 about -11 C (stage 2 wants 5 C or less).
             regions[(0, 0)] = new MapRegion { ClimateMap = new IntDataMap2D { Size = 1, Data = new[] { 230 << 16 } } };
             regions[(3, 0)] = new MapRegion { ClimateMap = new IntDataMap2D { Size = 1, Data = new[] { 40 << 16 } } };

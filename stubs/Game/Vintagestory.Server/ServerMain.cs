@@ -67,7 +67,7 @@ namespace Vintagestory.Server
         public ISaveGame SaveGame { get; }
         public ServerWorldMap WorldMap { get; } = new ServerWorldMap();
         public IMapChunk GetMapChunk(int chunkX, int chunkZ) => new MapChunk();
-        public Dictionary<long, IMapRegion> AllLoadedMapRegions => MapRegions.ToDictionary(kv => ((long)kv.Key.Item2 << 32) | (uint)kv.Key.Item1, kv => (IMapRegion)kv.Value);
+        public Dictionary<long, IMapRegion> AllLoadedMapRegions => LoadedRegions().ToDictionary(kv => ((long)kv.Key.Item2 << 32) | (uint)kv.Key.Item1, kv => (IMapRegion)kv.Value);
         public Vintagestory.API.MathTools.Vec3i MapRegionPosFromIndex2D(long index) => new Vintagestory.API.MathTools.Vec3i((int)(index & 0xFFFFFFFF), 0, (int)(index >> 32));
         public int? GetSurfacePosY(int posX, int posZ) => Accessor.GetRainMapHeightAt(posX, posZ);
         public int MapSizeX => Accessor.MapSizeX;
@@ -76,7 +76,8 @@ namespace Vintagestory.Server
         public int Seed => SaveGame.Seed;
         public int RegionSize => 512;
         public readonly Dictionary<(int, int), MapRegion> MapRegions = new();
-        public IMapRegion GetMapRegion(int regionX, int regionZ) => MapRegions.TryGetValue((regionX, regionZ), out var r) ? r : null;
+        public IMapRegion GetMapRegion(int regionX, int regionZ) => LoadedRegions().TryGetValue((regionX, regionZ), out var r) ? r : null;
+        Dictionary<(int, int), MapRegion> LoadedRegions() { ServerMapRegions.LoadAround(this); return MapRegions; }
         public IServerPlayer[] Players_ => Players.Cast<IServerPlayer>().ToArray();
         IServerPlayer[] IServerAPI.Players => Players_;
         public void LogNotification(string message, params object[] args) => Logger.Notification(message, args);
