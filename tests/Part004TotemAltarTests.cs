@@ -194,6 +194,15 @@ namespace Tests
         }
 
         [Fact]
+        public void IdolSetupPlacesFourCarvedIdolsAndMaterialsGiveTheCopperTools()
+        {
+            var h = Boot();
+            Assert.Contains("Idols: 4 at novice quality", h.Run("place game:rock-granite 0 110 3", "look 0 110 3", "/ra idol setup novice"));
+            Assert.Contains("+ 1 copper hammer", h.Run("/ra idol materials"));
+            Assert.Contains("hotbar 0*: 1x game:chisel-copper", h.Run("inv"));
+        }
+
+        [Fact]
         public void SeekPicksTheRegionWhoseClimateMeetsTheStageAndGoesThere()
         {
             var h = Boot();
