@@ -158,7 +158,9 @@ namespace Tests
         public void MiningStoneAfterReadingTheJourneyScrollAdvancesTheJourney()
         {
             var h = Boot();
-            h.Run("/ra sj discover stoneshear", "use", "wait 1", "place game:rock-granite 1 110 1", "look 1 110 1", "wait 2", "break", "wait 1");
+            h.Run("/ra configset ClueAdvancementCooldownHours 0", "/ra sj discover stoneshear", "use", "wait 1");
+            for (int i = 0; i < 2; i++) h.Run("place game:rock-granite 1 110 1", "look 1 110 1", "wait 2", "break", "wait 1");
+            // The second stone counts for nothing: the stage-1 probe counts only on stage 1.
             Assert.Contains("stoneshear-journey  stage 1/5", h.Run("/ra clueprogress"));
             Assert.Contains("Current stage: 2 of 5", h.Run("/ra sj status stoneshear"));
         }
