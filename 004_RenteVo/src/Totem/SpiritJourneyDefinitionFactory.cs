@@ -6,8 +6,9 @@ using Vintagestory.API.Common;
 namespace RenteVo.Totem;
 
 /// <summary>
-/// The five spirit journeys, five stages each. Stage 1 is action-only; each later stage asks for
-/// one or two conditions drawn from the totem's themed pool. The draw is seeded by the world seed,
+/// The five spirit journeys, five stages each. Stage 1 asks nothing of the pool; each later stage asks
+/// for one or two conditions drawn from the totem's themed pool. A stage whose probe includes damage
+/// conditions adds its totem's one. The draw is seeded by the world seed,
 /// so one world always asks the same, and another world asks otherwise.
 /// </summary>
 public static class SpiritJourneyDefinitionFactory
