@@ -70,7 +70,7 @@ namespace Tests
             Assert.Contains("Tier: NoviceReady", status);
             Assert.Contains("Barrier activated at (0,111,0)", h.Run("/ra totem altar barrier on"));
             Assert.Contains("Unknown action 'up'", h.Run("/ra totem altar barrier up"));
-            Assert.Contains("No totem stood beside the altar", h.Run("/ra totem altar recharge novice", "wait 21"));
+            Assert.Contains("No totem stood beside the altar", h.Run("/ra totem altar recharge novice", "sit on", "wait 21"));
             Assert.Contains("Phase: RitualActive", h.Run("/ra totem altar consecrate master", "/ra totem altar status"));
             Assert.Contains("already active", h.Run("/ra totem altar consecrate novice"));
         }
@@ -106,9 +106,26 @@ namespace Tests
             Assert.Contains("Phase: AwaitingSit", h.Run("/ra totem altar status"));
             Assert.Contains("dormant", h.Run("hold rentevo:powderedphosphorite 2", "look -1 110 3", "use"));
             h.Run("hold game:gear-temporal 5");
-            foreach (var v in vertices) h.Run("look " + v, "use");
+            foreach (int n in RenteVo.RenteVoModSystem.JourneyManager.Sequences.GetSequence("ironfang")) h.Run("look " + vertices[n - 1], "use");
             Assert.Contains("The ironfang totem is consecrated.", h.Run("hold rentevo:powderedphosphorite 2", "look -1 110 3", "use"));
             Assert.Contains("charge=100.0/100", h.Run("/ra totem info"));
+        }
+
+        [Fact]
+        public void TheJourneyScrollShowsTheVertexOrderAndTheRiteRefusesAnotherOrder()
+        {
+            var h = Boot();
+            h.Run("/ra sj advance ironfang 5", "/ra givescroll ironfang-journey", "use", "wait 1");
+            int[] order = RenteVo.RenteVoModSystem.JourneyManager.Sequences.GetSequence("ironfang");
+            Assert.Contains(string.Join("  →  ", order), h.Run("gui"));
+            h.Run("hold nothing", "tp 0.5 111 0.5", "/ra totem altar setup", "wait 21", "/ra totem altar prime", "wait 2", "/ra totem give", "look 1 110 0", "use");
+            var vertices = new[] { "7 111 -1", "3 111 6", "-5 111 5", "-6 111 -4", "2 111 -7" };
+            var gems = new[] { "diamond", "emerald", "ruby", "peridot", "olivine" };
+            for (int i = 0; i < 5; i++) h.Run("hold game:gem-" + gems[i], "look " + vertices[i], "use");
+            int wrong = order[0] % 5 + 1;
+            Assert.Contains($"Vertex {wrong} answers out of turn", h.Run("hold game:gear-temporal 6", "look " + vertices[wrong - 1], "use"));
+            foreach (int n in order) h.Run("look " + vertices[n - 1], "use");
+            Assert.Contains("The ironfang totem is consecrated.", h.Run("hold rentevo:powderedphosphorite 2", "look -1 110 3", "use"));
         }
 
         [Fact]
@@ -138,11 +155,65 @@ namespace Tests
         }
 
         [Fact]
+        public void MiningStoneAfterReadingTheJourneyScrollAdvancesTheJourney()
+        {
+            var h = Boot();
+            h.Run("/ra configset ClueAdvancementCooldownHours 0", "/ra sj discover stoneshear", "use", "wait 1");
+            for (int i = 0; i < 2; i++) h.Run("place game:rock-granite 1 110 1", "look 1 110 1", "wait 2", "break", "wait 1");
+            // The second stone counts for nothing: the stage-1 probe counts only on stage 1.
+            Assert.Contains("stoneshear-journey  stage 1/5", h.Run("/ra clueprogress"));
+            Assert.Contains("Current stage: 2 of 5", h.Run("/ra sj status stoneshear"));
+        }
+
+        [Fact]
+        public void StageProbesAddTheirDamageConditionsAndDimmersPassOnAnyCondition()
+        {
+            var h = Boot();
+            Assert.Contains("[PASS] Health at least 100%", h.Run("/ra sj advance fletchwind", "/ra sj evaluate fletchwind 1"));
+            Assert.Contains("3. Health at most 99%", h.Run("/ra sj conditions barkskin 3"));
+            // Barkskin stage 3 asks rainfall (met) and sitting (not met): as dimmers the stage passes.
+            var def = RenteVo.Totem.SpiritJourneyDefinitionFactory.BuildStageDefinition("barkskin", 2, conditionsAreDimmers: true);
+            var result = RenteVo.Totem.SpiritJourneyEvaluator.Evaluate(h.Session.ServerPlayer.Entity, h.Session.Sapi.World, def);
+            Assert.True(result.AllPassed && result.Failures.Count == 1);
+        }
+
+        [Fact]
+        public void LookTurnsThePlayerToFaceWestAndSitSeatsIt()
+        {
+            var h = Boot();
+            Assert.Contains("[PASS] Facing west", h.Run("tp 0.5 111 0.5", "/ra sj advance fletchwind 2", "look -5 111 0", "/ra sj evaluate fletchwind 2"));
+            Assert.Contains("[PASS] Player is sitting", h.Run("sit on", "/ra sj advance stoneshear 2", "/ra sj evaluate stoneshear 2"));
+        }
+
+        [Fact]
+        public void RechargeCompletesAfterSittingAtTheDiasAndEarnsAMasteryCredit()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "/ra totem altar setup", "wait 21", "/ra totem give", "look 1 110 0", "use", "/ra totem drain 50");
+            Assert.Contains("charge=50.0/100", h.Run("/ra totem altar recharge novice", "wait 21", "/ra totem info"));
+            Assert.Contains("The totem is recharged.", h.Run("sit on", "wait 21"));
+            Assert.Contains("ironfang tier=novice credits=1", h.Run("/ra totem mastery list"));
+        }
+
+        [Fact]
+        public void IdolSetupPlacesFourCarvedIdolsAndMaterialsGiveTheCopperTools()
+        {
+            var h = Boot();
+            Assert.Contains("Idols: 4 at novice quality", h.Run("place game:rock-granite 0 110 3", "look 0 110 3", "/ra idol setup novice"));
+            Assert.Contains("+ 1 copper hammer", h.Run("/ra idol materials"));
+            Assert.Contains("hotbar 0*: 1x game:chisel-copper", h.Run("inv"));
+        }
+
+        [Fact]
         public void SeekPicksTheRegionWhoseClimateMeetsTheStageAndGoesThere()
         {
             var h = Boot();
             var regions = h.Session.Sapi.server.MapRegions;
-            Assert.Contains("No loaded map regions", h.Run("/ra sj seek ironfang 2"));
+            // The stand-in world's regions around the player carry the climate the host sets.
+            Assert.Contains("(0/1 conditions)", h.Run("/ra sj seek ironfang 2"));
+            Assert.Contains("(1/1 conditions)", h.Run("climate -10", "/ra sj seek ironfang 2"));
+            Assert.Equal(256.0, h.Session.ServerPlayer.Entity.Pos.X);
+            h.Run("climate 15");
             // Temperature byte 230 is about 34 C, byte 40 about -11 C (stage 2 wants 5 C or less).
             regions[(0, 0)] = new MapRegion { ClimateMap = new IntDataMap2D { Size = 1, Data = new[] { 230 << 16 } } };
             regions[(3, 0)] = new MapRegion { ClimateMap = new IntDataMap2D { Size = 1, Data = new[] { 40 << 16 } } };
