@@ -46,12 +46,8 @@ namespace Tests
         static EntityChunkyShip Launch(TestHost h)
         {
             // The ritual: a drink in the yard, three jumps, then into the water.
-            var pe = h.Session.ServerPlayer.Entity;
-            h.Run("tp 10.5 111 10.5");
-            pe.WatchedAttributes.SetFloat("intoxication", 0.5f);
-            h.Run("wait 0.5");
-            for (int j = 0; j < 3; j++) { pe.OnGround = false; h.Run("wait 0.3"); pe.OnGround = true; h.Run("wait 0.3"); }
-            h.Run("tp 9.5 105 9.5", "wait 0.5");
+            Assert.Contains("intoxication: 0.3", h.Run("tp 10.5 111 10.5", "hold game:jug-cider", "use 1", "watched intoxication"));
+            h.Run("jump", "jump", "jump", "tp 9.5 105 9.5", "wait 0.5");
             return ((IServerWorldAccessor)h.Session.Sapi.World).LoadedEntities.Values.OfType<EntityChunkyShip>().Single();
         }
 

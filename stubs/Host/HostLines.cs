@@ -60,6 +60,7 @@ namespace ModsHost
                 case "wear": Wear(a[0], a.Length > 1 ? F(a[1]) : 1); return true;
                 case "chisel": Chisel(a); return true;
                 case "wheel": Wheel(I(a[0])); return true;
+                case "jump": Jump(); return true;
                 case "watched": Out(a[0] + ": " + (ServerPlayer.Entity.WatchedAttributes[a[0]]?.ToString() ?? "(none)")); return true;
                 default: return false;
             }

@@ -303,6 +303,7 @@ namespace Vintagestory.API.Common
         public EnumFoodCategory FoodCategory;
         public float Satiety;
         public float Health;
+        public float Intoxication;
         public JsonItemStack EatenStack;
         public FoodNutritionProperties Clone() => (FoodNutritionProperties)MemberwiseClone();
     }

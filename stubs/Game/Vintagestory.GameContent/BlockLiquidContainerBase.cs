@@ -56,8 +56,32 @@ namespace Vintagestory.GameContent
             containerStack.Attributes.SetFloat("litres", litres - taken);
             return content;
         }
-        /// <summary>A finished drink from the held container (the game calls it when the held use stops).</summary>
-        protected virtual void tryEatStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity) { }
+        /// <summary>A finished drink from the held container (the game calls it when the held use stops): on the server one
+        /// litre of the content goes, and its nutrition's intoxication per litre adds to the drinker's watched "intoxication".</summary>
+        protected virtual void tryEatStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity)
+        {
+            var props = DrinkProps(slot);
+            if (props == null || secondsUsed < DrinkSeconds - 0.05f || byEntity.World.Side != EnumAppSide.Server) return;
+            float litres = Math.Min(1, GetCurrentLitres(slot.Itemstack));
+            slot.Itemstack.Attributes.SetFloat("litres", GetCurrentLitres(slot.Itemstack) - litres);
+            var wa = byEntity.WatchedAttributes;
+            wa.SetFloat("intoxication", Math.Min(1.1f, wa.GetFloat("intoxication") + props.Intoxication * litres));
+            slot.MarkDirty();
+        }
+        const float DrinkSeconds = 1f;
+        FoodNutritionProperties DrinkProps(ItemSlot slot) => slot?.Itemstack == null ? null : GetContent(slot.Itemstack)?.Collectible.NutritionProps;
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            if (DrinkProps(slot) != null) { handling = EnumHandHandling.PreventDefault; return; }
+            base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
+        }
+        public override bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) =>
+            DrinkProps(slot) != null ? secondsUsed < DrinkSeconds : base.OnHeldInteractStep(secondsUsed, slot, byEntity, blockSel, entitySel);
+        public override void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
+        {
+            if (DrinkProps(slot) != null) tryEatStop(secondsUsed, slot, byEntity);
+            else base.OnHeldInteractStop(secondsUsed, slot, byEntity, blockSel, entitySel);
+        }
         public virtual bool TryFillFromBlock(ItemSlot itemslot, EntityAgent byEntity, BlockPos pos) => false;
     }
 }
