@@ -86,12 +86,11 @@ namespace Tests
             var (h, _) = Yard();
             var ship = Launch(h);
             int sub = ship.Dimension.subDimensionId;
-            ShipFixtureRegistry.GetAnchors(sub).OfType<BlockEntitySailAnchor>().Single().ToggleRaised();
-            var seat = ShipFixtureRegistry.GetAnchors(sub).OfType<BlockEntityWheelAnchor>().Single().GetCachedSeat();
-            var pe = h.Session.ServerPlayer.Entity;
-            Assert.True(pe.TryMount(seat));
-            pe.Controls.Left = true;
-            h.Run("wait 3");
+            // The helm by hand: look at the ship's sails and wheel (blocks of its sub-dimension), raise, take the helm, steer.
+            Assert.Contains("You raise the sails", h.Run("tp 10.5 112 12.5", "look 11 112 10", "use"));
+            Assert.Contains("You take the helm", h.Run("look 10 112 10", "use"));
+            h.Run("steer left", "wait 3");
+            Assert.Contains($"Ship #{ship.EntityId} CLIENT-side pose", h.Run("/ra ship pose-dump-client"));
             Assert.True(ship.Pos.Z > 8.5);
             Assert.True(ship.Pos.Yaw > 0.1f);
             Assert.True(ShipRoomCache.Instance.SnapshotForDiagnostics().ContainsKey(sub));

@@ -61,6 +61,7 @@ namespace ModsHost
                 case "chisel": Chisel(a); return true;
                 case "wheel": Wheel(I(a[0])); return true;
                 case "jump": Jump(); return true;
+                case "steer": Steer(a[0]); return true;
                 case "watched": Out(a[0] + ": " + (ServerPlayer.Entity.WatchedAttributes[a[0]]?.ToString() ?? "(none)")); return true;
                 default: return false;
             }
@@ -112,11 +113,12 @@ namespace ModsHost
         {
             var block = Sapi.server.Accessor.GetBlock(pos);
             PlayerState.BlockSelection = block.Id == 0 ? null : new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5), Block = block };
+            if (block.Id == 0 && LookAtShip(pos) is BlockSelection onShip) { PlayerState.BlockSelection = onShip; Out($"Looking at {onShip.Block.Code} at {onShip.Position} on a ship"); pos = null; }
             // The client's view turns to the block's centre (pitch and yaw as the mouse gives them).
-            var d = pos.ToVec3d_Center().Sub(ClientPlayer.Entity.CameraPos).Normalize();
+            var d = (pos ?? PlayerState.BlockSelection.Position).ToVec3d_Center().Sub(ClientPlayer.Entity.CameraPos).Normalize();
             Capi.Platform.MousePitch = (float)-Math.Asin(d.Y);
             Capi.Platform.MouseYaw = (float)Math.Atan2(-d.X, -d.Z);
-            Out(block.Id == 0 ? $"Looking at air at {pos}" : $"Looking at {block.Code} at {pos}");
+            if (pos != null) Out(block.Id == 0 ? $"Looking at air at {pos}" : $"Looking at {block.Code} at {pos}");
         }
 
         /// <summary>Puts count of the named collectible into a slot (empties it for an unknown name).</summary>

@@ -181,6 +181,7 @@ namespace ModsHost
                 }
             }
             ClientPlayer.PlayerEntity.WatchedAttributes.CopyFrom(ServerPlayer.PlayerEntity.WatchedAttributes);
+            SyncChunkyEntities();
         }
 
         void SyncBlockEntity(BlockPos pos)
