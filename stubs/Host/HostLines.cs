@@ -103,9 +103,14 @@ namespace ModsHost
             string failure = null;
             if (ServerEvents.TestBlockAccess(ServerPlayer, sel, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted) { Out("Could not place " + block.Code + ": access denied"); return; }
             int oldBlockId = Sapi.server.Accessor.GetBlock(pos).Id;
-            var stack = new ItemStack(block);
+            // The held stack of that block is placed (with its attributes) and one is taken from it; else a fresh one.
+            var held = PlayerState.Inventory.ActiveHotbarSlot;
+            bool fromHand = held.Itemstack?.Collectible == block;
+            var stack = fromHand ? held.Itemstack.Clone() : new ItemStack(block);
+            if (fromHand) stack.StackSize = 1;
             bool ok = block.TryPlaceBlock(Sapi.server, ServerPlayer, stack, sel, ref failure);
             if (ok) ServerEvents.TriggerDidPlaceBlock(ServerPlayer, oldBlockId, sel, stack);
+            if (ok && fromHand) { held.TakeOut(1); held.MarkDirty(); }
             Out(ok ? $"Placed {block.Code} at {pos}" : $"Could not place {block.Code}: {failure}");
         }
 
