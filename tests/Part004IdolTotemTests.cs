@@ -98,7 +98,7 @@ namespace Tests
             var h = new TestHost("004");
             var sapi = h.Session.Sapi;
             var templates = new IdolTemplateRegistry();
-            Assert.Equal(3, templates.LoadFromAssets(sapi, "rentevo"));
+            Assert.Equal(7, templates.LoadFromAssets(sapi, "rentevo"));
             var manifests = new MultiblockManifestRegistry();
             manifests.Register(MultiblockManifestLoader.FromJson(JObject.Parse(sapi.Assets.Get(
                 new Vintagestory.API.Common.AssetLocation("rentevo:config/idoltemplates/multiblock/shipwright-wheel.json")).ToText()), "wheel"));

@@ -81,6 +81,20 @@ namespace Tests
         }
 
         [Fact]
+        public void CarvedOarsArePlacedLaunchedAndRowed()
+        {
+            var (h, zone) = Yard();
+            (zone.CentroidY, zone.HalfExtentY) = (112, 2);
+            Assert.Contains("Shipwright's Oars pops off into your hands", h.Run("tp 0.5 111 0.5", "place game:planks-oak-ud 3 110 0", "look 3 110 0",
+                "/ra idol placeshape shipwright-oars master", "wait 3"));
+            h.Run("place rentevo:shipwright-dormant-oars 11 111 12");
+            var ship = Launch(h);
+            Assert.Contains("You take the oar", h.Run("tp 10.5 112 10.5", "hold nothing", "look 11 112 12", "use"));
+            for (int i = 0; i < 3; i++) h.Run("steer forward", "wait 1.9", "steer none", "wait 0.1");
+            Assert.True(ship.Pos.Z > 9);
+        }
+
+        [Fact]
         public void ShipSailsSteersSeatsHasRoomsAndKeepsItsPosition()
         {
             var (h, _) = Yard();

@@ -68,13 +68,15 @@ namespace Vintagestory.API.Common
         public virtual void OnExchanged(Block block) { Block = block; }
         public virtual void ToTreeAttributes(ITreeAttribute tree)
         {
-            tree.SetInt("posx", Pos.X); tree.SetInt("posy", Pos.Y); tree.SetInt("posz", Pos.Z);
+            tree.SetInt("posx", Pos.X); tree.SetInt("posy", Pos.InternalY); tree.SetInt("posz", Pos.Z);
             tree.SetString("blockCode", Block?.Code?.ToString());
             foreach (var b in Behaviors) b.ToTreeAttributes(tree);
         }
         public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
         {
-            Pos = new BlockPos(tree.GetInt("posx"), tree.GetInt("posy"), tree.GetInt("posz"));
+            // posy is the internal Y: a mini-dimension's blocks sit 32768 above the ground's per dimension.
+            int y = tree.GetInt("posy");
+            Pos = new BlockPos(tree.GetInt("posx"), y % 32768, tree.GetInt("posz"), y / 32768);
             foreach (var b in Behaviors) b.FromTreeAttributes(tree, worldAccessForResolve);
         }
         public virtual void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc) { foreach (var b in Behaviors) b.GetBlockInfo(forPlayer, dsc); }
