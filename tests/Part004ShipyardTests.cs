@@ -51,6 +51,9 @@ namespace Tests
             return ((IServerWorldAccessor)h.Session.Sapi.World).LoadedEntities.Values.OfType<EntityChunkyShip>().Single();
         }
 
+        /// <summary>The world Y where the cells one above the ship's deck (local y 1) show now.</summary>
+        static int DeckUp(EntityChunkyShip ship) => (int)Math.Floor(ship.Pos.Y + 1.5);
+
         [Fact]
         public void ReadinessAndSurveyReadTheYard()
         {
@@ -89,7 +92,7 @@ namespace Tests
                 "/ra idol placeshape shipwright-oars master", "wait 3"));
             h.Run("place rentevo:shipwright-dormant-oars 11 111 12");
             var ship = Launch(h);
-            Assert.Contains("You take the oar", h.Run("tp 10.5 112 10.5", "hold nothing", "look 11 112 12", "use"));
+            Assert.Contains("You take the oar", h.Run("tp 10.5 112 10.5", "hold nothing", $"look 11 {DeckUp(ship)} 12", "use"));
             for (int i = 0; i < 3; i++) h.Run("steer forward", "wait 1.9", "steer none", "wait 0.1");
             Assert.True(ship.Pos.Z > 9);
         }
@@ -101,8 +104,8 @@ namespace Tests
             var ship = Launch(h);
             int sub = ship.Dimension.subDimensionId;
             // The helm by hand: look at the ship's sails and wheel (blocks of its sub-dimension), raise, take the helm, steer.
-            Assert.Contains("You raise the sails", h.Run("tp 10.5 112 12.5", "look 11 112 10", "use"));
-            Assert.Contains("You take the helm", h.Run("look 10 112 10", "use"));
+            Assert.Contains("You raise the sails", h.Run("tp 10.5 112 12.5", $"look 11 {DeckUp(ship)} 10", "use"));
+            Assert.Contains("You take the helm", h.Run($"look 10 {DeckUp(ship)} 10", "use"));
             h.Run("steer left", "wait 3");
             Assert.Contains($"Ship #{ship.EntityId} CLIENT-side pose", h.Run("/ra ship pose-dump-client"));
             Assert.True(ship.Pos.Z > 8.5);
