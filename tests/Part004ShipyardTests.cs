@@ -46,14 +46,13 @@ namespace Tests
         static EntityChunkyShip Launch(TestHost h)
         {
             // The ritual: a drink in the yard, three jumps, then into the water.
-            var pe = h.Session.ServerPlayer.Entity;
-            h.Run("tp 10.5 111 10.5");
-            pe.WatchedAttributes.SetFloat("intoxication", 0.5f);
-            h.Run("wait 0.5");
-            for (int j = 0; j < 3; j++) { pe.OnGround = false; h.Run("wait 0.3"); pe.OnGround = true; h.Run("wait 0.3"); }
-            h.Run("tp 9.5 105 9.5", "wait 0.5");
+            Assert.Contains("intoxication: 0.3", h.Run("tp 10.5 111 10.5", "hold game:jug-cider", "use 1", "watched intoxication"));
+            h.Run("jump", "jump", "jump", "tp 9.5 105 9.5", "wait 0.5");
             return ((IServerWorldAccessor)h.Session.Sapi.World).LoadedEntities.Values.OfType<EntityChunkyShip>().Single();
         }
+
+        /// <summary>The world Y where the cells one above the ship's deck (local y 1) show now.</summary>
+        static int DeckUp(EntityChunkyShip ship) => (int)Math.Floor(ship.Pos.Y + 1.5);
 
         [Fact]
         public void ReadinessAndSurveyReadTheYard()
@@ -87,17 +86,30 @@ namespace Tests
         }
 
         [Fact]
+        public void CarvedOarsArePlacedLaunchedAndRowed()
+        {
+            var (h, zone) = Yard();
+            (zone.CentroidY, zone.HalfExtentY) = (112, 2);
+            Assert.Contains("Shipwright's Oars pops off into your hands", h.Run("tp 0.5 111 0.5", "place game:planks-oak-ud 3 110 0", "look 3 110 0",
+                "/ra idol placeshape shipwright-oars master", "wait 3"));
+            h.Run("place held 11 111 12");
+            var ship = Launch(h);
+            Assert.Contains("You take the oar", h.Run("tp 10.5 112 10.5", "hold nothing", $"look 11 {DeckUp(ship)} 12", "use"));
+            for (int i = 0; i < 3; i++) h.Run("steer forward", "wait 1.9", "steer none", "wait 0.1");
+            Assert.True(ship.Pos.Z > 9);
+        }
+
+        [Fact]
         public void ShipSailsSteersSeatsHasRoomsAndKeepsItsPosition()
         {
             var (h, _) = Yard();
             var ship = Launch(h);
             int sub = ship.Dimension.subDimensionId;
-            ShipFixtureRegistry.GetAnchors(sub).OfType<BlockEntitySailAnchor>().Single().ToggleRaised();
-            var seat = ShipFixtureRegistry.GetAnchors(sub).OfType<BlockEntityWheelAnchor>().Single().GetCachedSeat();
-            var pe = h.Session.ServerPlayer.Entity;
-            Assert.True(pe.TryMount(seat));
-            pe.Controls.Left = true;
-            h.Run("wait 3");
+            // The helm by hand: look at the ship's sails and wheel (blocks of its sub-dimension), raise, take the helm, steer.
+            Assert.Contains("You raise the sails", h.Run("tp 10.5 112 12.5", $"look 11 {DeckUp(ship)} 10", "use"));
+            Assert.Contains("You take the helm", h.Run($"look 10 {DeckUp(ship)} 10", "use"));
+            h.Run("steer left", "wait 3");
+            Assert.Contains($"Ship #{ship.EntityId} CLIENT-side pose", h.Run("/ra ship pose-dump-client"));
             Assert.True(ship.Pos.Z > 8.5);
             Assert.True(ship.Pos.Yaw > 0.1f);
             Assert.True(ShipRoomCache.Instance.SnapshotForDiagnostics().ContainsKey(sub));

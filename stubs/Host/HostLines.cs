@@ -62,6 +62,8 @@ namespace ModsHost
                 case "wear": Wear(a[0], a.Length > 1 ? F(a[1]) : 1); return true;
                 case "chisel": Chisel(a); return true;
                 case "wheel": Wheel(I(a[0])); return true;
+                case "jump": Jump(); return true;
+                case "steer": Steer(a[0]); return true;
                 case "watched": Out(a[0] + ": " + (ServerPlayer.Entity.WatchedAttributes[a[0]]?.ToString() ?? "(none)")); return true;
                 default: return false;
             }
@@ -105,7 +107,8 @@ namespace ModsHost
             string failure = null;
             if (ServerEvents.TestBlockAccess(ServerPlayer, sel, EnumBlockAccessFlags.BuildOrBreak) != EnumWorldAccessResponse.Granted) { Out("Could not place " + block.Code + ": access denied"); return; }
             int oldBlockId = Sapi.server.Accessor.GetBlock(pos).Id;
-            var stack = held?.Itemstack ?? new ItemStack(block);
+            var stack = held != null ? held.Itemstack.Clone() : new ItemStack(block);
+            stack.StackSize = 1;
             bool ok = block.TryPlaceBlock(Sapi.server, ServerPlayer, stack, sel, ref failure);
             if (ok) ServerEvents.TriggerDidPlaceBlock(ServerPlayer, oldBlockId, sel, stack);
             if (ok && held != null) { held.TakeOut(1); held.MarkDirty(); }
@@ -118,13 +121,14 @@ namespace ModsHost
             var block = Sapi.server.Accessor.GetBlock(pos);
             var n = face.Normalf;
             PlayerState.BlockSelection = block.Id == 0 ? null : new BlockSelection { Position = pos, Face = face, HitPosition = new Vec3d(0.5 + n.X / 2, 0.5 + n.Y / 2, 0.5 + n.Z / 2), Block = block };
+            if (block.Id == 0 && LookAtShip(pos) is BlockSelection onShip) { PlayerState.BlockSelection = onShip; Out($"Looking at {onShip.Block.Code} at {onShip.Position} on a ship"); pos = null; }
             // The client's view turns to the block's centre (pitch and yaw as the mouse gives them).
-            var d = pos.ToVec3d_Center().Sub(ClientPlayer.Entity.CameraPos).Normalize();
+            var d = (pos ?? PlayerState.BlockSelection.Position).ToVec3d_Center().Sub(ClientPlayer.Entity.CameraPos).Normalize();
             Capi.Platform.MousePitch = (float)-Math.Asin(d.Y);
             Capi.Platform.MouseYaw = (float)Math.Atan2(-d.X, -d.Z);
             // The player entity turns with it on both sides (its view vector is the mouse's).
             foreach (var e in new[] { ServerPlayer.Entity, ClientPlayer.Entity }) { e.Pos.Yaw = Capi.Platform.MouseYaw; e.Pos.Pitch = Capi.Platform.MousePitch; }
-            Out(block.Id == 0 ? $"Looking at air at {pos}" : $"Looking at {block.Code} at {pos}");
+            if (pos != null) Out(block.Id == 0 ? $"Looking at air at {pos}" : $"Looking at {block.Code} at {pos}");
         }
 
         /// <summary>Puts count of the named collectible into a slot (empties it for an unknown name).</summary>
