@@ -68,8 +68,9 @@ namespace Vintagestory.GameContent
         {
             base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
             var content = GetContent(slot.Itemstack);
-            if (handling != EnumHandHandling.NotHandled || blockSel == null || content == null ||
-                byEntity.World.BlockAccessor.GetBlock(blockSel.Position) is not BlockLiquidContainerBase target) return;
+            if (handling != EnumHandHandling.NotHandled || content == null) return;
+            // Used on a placed container the liquid is poured into it; else a drinkable content is drunk.
+            if (PourTarget(byEntity, blockSel) is not BlockLiquidContainerBase target) { if (DrinkProps(slot) != null) handling = EnumHandHandling.PreventDefault; return; }
             handling = EnumHandHandling.PreventDefault;
             if (byEntity.World.Side != EnumAppSide.Server) return;
             int moved = target.TryPutLiquid(blockSel.Position, content, GetCurrentLitres(slot.Itemstack));
@@ -99,16 +100,13 @@ namespace Vintagestory.GameContent
         }
         const float DrinkSeconds = 1f;
         FoodNutritionProperties DrinkProps(ItemSlot slot) => slot?.Itemstack == null ? null : GetContent(slot.Itemstack)?.Collectible.NutritionProps;
-        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
-        {
-            if (DrinkProps(slot) != null) { handling = EnumHandHandling.PreventDefault; return; }
-            base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
-        }
+        static Block PourTarget(EntityAgent byEntity, BlockSelection blockSel) => blockSel == null ? null : byEntity.World.BlockAccessor.GetBlock(blockSel.Position);
+        bool Drinks(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel) => DrinkProps(slot) != null && PourTarget(byEntity, blockSel) is not BlockLiquidContainerBase;
         public override bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) =>
-            DrinkProps(slot) != null ? secondsUsed < DrinkSeconds : base.OnHeldInteractStep(secondsUsed, slot, byEntity, blockSel, entitySel);
+            Drinks(slot, byEntity, blockSel) ? secondsUsed < DrinkSeconds : base.OnHeldInteractStep(secondsUsed, slot, byEntity, blockSel, entitySel);
         public override void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
         {
-            if (DrinkProps(slot) != null) tryEatStop(secondsUsed, slot, byEntity);
+            if (Drinks(slot, byEntity, blockSel)) tryEatStop(secondsUsed, slot, byEntity);
             else base.OnHeldInteractStop(secondsUsed, slot, byEntity, blockSel, entitySel);
         }
         public virtual bool TryFillFromBlock(ItemSlot itemslot, EntityAgent byEntity, BlockPos pos) => false;
