@@ -65,6 +65,7 @@ namespace Tests
             Assert.Contains("Right-click to read.", h.Run("/ra givescroll shipwright-wheel", "tooltip"));
             Assert.Contains("turn yourself round and round to the left", h.Run("use 1", "wait 1", "gui"));
             Assert.Contains("Sink to the seabed", h.Run("/ra setcluestage shipwright-wheel 1", "wait 1", "use 1", "wait 1", "gui"));
+            Assert.Contains("while its signs are upon you", h.Run("drop", "/ra sj advance ironfang 2", "/ra givescroll ironfang-journey", "use 1", "wait 1", "gui"));
         }
 
         [Fact]
