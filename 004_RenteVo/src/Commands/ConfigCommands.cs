@@ -13,20 +13,20 @@ namespace RenteVo.Commands
 
         private static System.Collections.Generic.List<ConfigField> _sortedFields;
         private static System.Collections.Generic.Dictionary<string, ConfigField> _fieldsByPath;
+        private static RitualConfig _cachedConfig;
 
         private const string ConfigFileName = "rentevo.json";
 
 
         /// <summary>
-        /// Built once, from the config object held at first call. Fields are sorted
-        /// case-insensitively for listing, and the lookup is case-insensitive to match.
+        /// Built from the config object held now, and again when a loaded world replaces it. Fields
+        /// are sorted case-insensitively for listing, and the lookup is case-insensitive to match.
         /// </summary>
         private static void EnsureCaches()
         {
-            if (_sortedFields != null) return;
+            if (_sortedFields != null && _cachedConfig == RenteVoModSystem.Config) return;
 
-            // If Config is later replaced with a new object, these cached fields would still point
-            // at the old one.
+            _cachedConfig = RenteVoModSystem.Config;
             _sortedFields = ConfigFieldModel.Enumerate(RenteVoModSystem.Config)
                 .OrderBy(f => f.Path, System.StringComparer.OrdinalIgnoreCase)
                 .ToList();
