@@ -32,12 +32,17 @@ namespace ModsHost
             var stack = new ItemStack(c, count);
             if (!ServerPlayer.Entity.TryGiveItemStack(stack.Clone())) { Out("No room for " + stack); return; }
             c.OnCollected(stack, ServerPlayer.Entity);
-            // The server's event bus tells its listeners what was collected and by whom.
-            var collected = new Vintagestory.API.Datastructures.TreeAttribute();
-            collected.SetItemstack("itemstack", stack.Clone());
-            collected.SetLong("byentityid", ServerPlayer.Entity.EntityId);
-            Sapi.server.Events.PushEvent("onitemcollected", collected);
+            PushItemEvent("onitemcollected", stack);
             Out("Picked up " + stack);
+        }
+
+        /// <summary>The server's event bus tells its listeners which stack the player collected or crafted.</summary>
+        void PushItemEvent(string eventName, ItemStack stack)
+        {
+            var data = new Vintagestory.API.Datastructures.TreeAttribute();
+            data.SetItemstack("itemstack", stack.Clone());
+            data.SetLong("byentityid", ServerPlayer.Entity.EntityId);
+            Sapi.server.Events.PushEvent(eventName, data);
         }
 
         /// <summary>Crafts a grid recipe (recipes/grid/&lt;name&gt;.json) from the hotbar and backpack; the server's event bus then sends `onitemcrafted`.</summary>
@@ -60,11 +65,7 @@ namespace ModsHost
             output.Itemstack.Collectible.OnCreatedByCrafting(inputs.Values.ToArray(), output, recipe);
             foreach (var (key, slot) in inputs) { slot.TakeOut(recipe.Ingredients[key].Quantity); slot.MarkDirty(); }
             ServerPlayer.Entity.TryGiveItemStack(output.Itemstack.Clone());
-            // The server's event bus tells its listeners what was crafted and by whom.
-            var crafted = new Vintagestory.API.Datastructures.TreeAttribute();
-            crafted.SetItemstack("itemstack", output.Itemstack.Clone());
-            crafted.SetLong("byentityid", ServerPlayer.Entity.EntityId);
-            Sapi.server.Events.PushEvent("onitemcrafted", crafted);
+            PushItemEvent("onitemcrafted", output.Itemstack);
             Out("Crafted " + output.Itemstack);
         }
 

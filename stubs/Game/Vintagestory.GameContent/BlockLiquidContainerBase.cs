@@ -93,7 +93,7 @@ namespace Vintagestory.GameContent
             var props = DrinkProps(slot);
             if (props == null || secondsUsed < DrinkSeconds - 0.05f || byEntity.World.Side != EnumAppSide.Server) return;
             float litres = Math.Min(1, GetCurrentLitres(slot.Itemstack));
-            slot.Itemstack.Attributes.SetFloat("litres", GetCurrentLitres(slot.Itemstack) - litres);
+            TryTakeLiquid(slot.Itemstack, litres);
             var wa = byEntity.WatchedAttributes;
             wa.SetFloat("intoxication", Math.Min(1.1f, wa.GetFloat("intoxication") + props.Intoxication * litres));
             slot.MarkDirty();
