@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Xunit;
 
 namespace Tests
@@ -10,10 +8,7 @@ namespace Tests
         public void GrimoireOpensByKeyAndHudIconAndComposesEveryTabFromTheClientCaches()
         {
             // The /ra dev commands (givescroll, maxout) need DevMode in the mod config.
-            var data = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{\"DevMode\": true}");
-            var h = new TestHost(new[] { "004" }, data);
+            var h = TestHost.WithModConfig(new[] { "004" }, null, ("rentevo.json", "{\"DevMode\": true}"));
 
             // Until a clue is known the G key passes through.
             Assert.DoesNotContain("GuiDialogGrimoire", h.Run("key rentevo-grimoire", "gui"));

@@ -58,10 +58,7 @@ namespace Tests
         [Fact]
         public void ScrollsShowTheirClueTextsAndTheReadHint()
         {
-            var data = Path.Combine(Path.GetTempPath(), "modshost-test-" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{\"DevMode\": true}");
-            var h = new TestHost(new[] { "004" }, data);
+            var h = TestHost.WithModConfig(new[] { "004" }, null, ("rentevo.json", "{\"DevMode\": true}"));
             Assert.Contains("Right-click to read.", h.Run("/ra givescroll shipwright-wheel", "tooltip"));
             Assert.Contains("turn yourself round and round to the left", h.Run("use 1", "wait 1", "gui"));
             Assert.Contains("Sink to the seabed", h.Run("/ra setcluestage shipwright-wheel 1", "wait 1", "use 1", "wait 1", "gui"));

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using RenteVo;
 using RenteVo.Idol;
 using Vintagestory.API.MathTools;
@@ -11,13 +10,7 @@ namespace Tests
     /// <summary>Idol and multiblock jobs of 004 run from host lines, dev commands on.</summary>
     public class Part004IdolJobsTests
     {
-        static TestHost Boot(string data = null)
-        {
-            data ??= Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{\"DevMode\": true}");
-            return new TestHost(new[] { "004" }, data);
-        }
+        static TestHost Boot(string data = null) => TestHost.WithModConfig(new[] { "004" }, data, ("rentevo.json", "{\"DevMode\": true}"));
 
         /// <summary>A ward idol primed one voxel short of novice at 3 111 0, looked at.</summary>
         static TestHost Primed(params string[] before)

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Xunit;
 
 namespace Tests
@@ -7,13 +5,7 @@ namespace Tests
     /// <summary>Jobs of 004 run from host lines, with the dev commands on (DevMode in the mod config).</summary>
     public class Part004JobsTests
     {
-        static TestHost Boot(string config = "{\"DevMode\": true}")
-        {
-            string data = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), config);
-            return new TestHost(new[] { "004" }, data);
-        }
+        static TestHost Boot(string config = "{\"DevMode\": true}") => TestHost.WithModConfig(new[] { "004" }, null, ("rentevo.json", config));
 
         [Fact]
         public void SpawnedWaygateIdolPlacesARegisteredAnchorThatIsSaved()

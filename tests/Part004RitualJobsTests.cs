@@ -1,7 +1,6 @@
 // Part 004 (RenteVo) clues, rituals, ley lines and drops, run through the start as the program joins it:
 // the /ra dev commands (DevMode in the mod config), host lines and the handlers the start wires.
-using System;
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using RenteVo;
 using RenteVo.Systems;
@@ -17,11 +16,9 @@ namespace Tests
     {
         static TestHost Boot(string config = "", string clientPrefs = null)
         {
-            string data = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{\"DevMode\": true" + config + "}");
-            if (clientPrefs != null) File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo-client.json"), clientPrefs);
-            return new TestHost(new[] { "004" }, data);
+            var configs = new List<(string, string)> { ("rentevo.json", "{\"DevMode\": true" + config + "}") };
+            if (clientPrefs != null) configs.Add(("rentevo-client.json", clientPrefs));
+            return TestHost.WithModConfig(new[] { "004" }, null, configs.ToArray());
         }
 
         [Fact]

@@ -8,13 +8,7 @@ namespace Tests
 {
     public class Part004ShipCommandTests
     {
-        static TestHost Boot()
-        {
-            string data = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{ \"DevMode\": true }");
-            return new TestHost(new[] { "004" }, data);
-        }
+        static TestHost Boot() => TestHost.WithModConfig(new[] { "004" }, null, ("rentevo.json", "{ \"DevMode\": true }"));
 
         static string Spawn(TestHost h)
         {

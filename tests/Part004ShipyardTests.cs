@@ -1,7 +1,6 @@
 // Part 004 shipyard and ship: readiness and survey of a yard over water, the Sanctification
 // launching it into a ship entity, and the ship sailing, steering, seating, rooms and its saved position.
 using System;
-using System.IO;
 using System.Linq;
 using RenteVo;
 using RenteVo.Shipwright;
@@ -22,10 +21,7 @@ namespace Tests
         /// and sails over ten blocks of water, registered as a shipyard zone.</summary>
         static (TestHost h, ProtectedZone zone) Yard()
         {
-            var dp = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(dp, "ModConfig"));
-            File.WriteAllText(Path.Combine(dp, "ModConfig", "rentevo.json"), "{ \"DevMode\": true }");
-            var h = new TestHost(new[] { "004" }, dp);
+            var h = TestHost.WithModConfig(new[] { "004" }, null, ("rentevo.json", "{ \"DevMode\": true }"));
             var sapi = h.Session.Sapi;
             var ba = sapi.World.BlockAccessor;
             int Id(string code) => sapi.World.GetBlock(new AssetLocation(code)).Id;

@@ -47,10 +47,8 @@ namespace Tests
         [Fact]
         public void ConfigCommandsSetAndSaveAndRefuseAnUnknownField()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "modshost-test-" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(dir, "ModConfig"));
-            File.WriteAllText(Path.Combine(dir, "ModConfig", "rentevo.json"), "{ \"DevMode\": true }");
-            var h = new TestHost(new[] { "004" }, dir);
+            var h = TestHost.WithModConfig(new[] { "004" }, null, ("rentevo.json", "{ \"DevMode\": true }"));
+            string dir = h.DataPath;
             Assert.Contains("PassiveDecodeHours", h.Run("/ra config"));
             Assert.Contains("Error: Unknown config field 'NoSuchField'", h.Run("/ra configset NoSuchField 3"));
             h.Run("/ra configset PassiveDecodeHours 700", "/ra configsave");

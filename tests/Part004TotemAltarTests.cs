@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Vintagestory.API.Datastructures;
 using Vintagestory.Common;
 using Xunit;
@@ -9,13 +7,7 @@ namespace Tests
     /// <summary>Battle totems, the totem altar and spirit journeys, run from host lines with the dev commands on.</summary>
     public class Part004TotemAltarTests
     {
-        static TestHost Boot()
-        {
-            string data = Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
-            File.WriteAllText(Path.Combine(data, "ModConfig", "rentevo.json"), "{\"DevMode\": true}");
-            return new TestHost(new[] { "004" }, data);
-        }
+        static TestHost Boot() => TestHost.WithModConfig(new[] { "004" }, null, ("rentevo.json", "{\"DevMode\": true}"));
 
         [Fact]
         public void PlacedTotemDeploysItsAuraAndIsDrainedAndRecharged()

@@ -22,10 +22,21 @@ namespace Tests
         /// <summary>Boots on a given data folder (e.g. one holding mod configs), else a new one.</summary>
         public TestHost(string[] parts, string dataPath)
         {
-            DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
+            DataPath = dataPath ?? NewDataPath();
             last?.Session.Shutdown();
             last = this;
             Session = HostSession.Boot(HostSession.FindRepoRoot(AppContext.BaseDirectory), DataPath, Lines.Add, parts);
+        }
+
+        static string NewDataPath() => Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>Boots the parts on a data folder (a new one unless given) whose ModConfig holds the given files.</summary>
+        public static TestHost WithModConfig(string[] parts, string dataPath, params (string file, string json)[] configs)
+        {
+            dataPath ??= NewDataPath();
+            Directory.CreateDirectory(Path.Combine(dataPath, "ModConfig"));
+            foreach (var (file, json) in configs) File.WriteAllText(Path.Combine(dataPath, "ModConfig", file), json);
+            return new TestHost(parts, dataPath);
         }
 
         /// <summary>Runs lines and returns what they printed.</summary>
