@@ -62,10 +62,8 @@ public static class ShipFindCommand
         // - find (no arg) = registry-wide info listing of every
         //   recorded ship-id + last-known position.
         // The id arrives as a word (the argument is registered with OptionalWord).
-        bool haveShipId = args.ArgCount >= 1 && args[0] is string word && long.TryParse(word, out _);
-        if (haveShipId)
+        if (args.ArgCount >= 1 && args[0] is string word && long.TryParse(word, out long shipId))
         {
-            long shipId = long.Parse((string)args[0]);
             return HandleFindOne(sapi, player, shipId);
         }
         return HandleFindAll(sapi, player);

@@ -26,11 +26,12 @@ public class SubDimensionIdAllocator
     public int Next()
     {
         var save = sapi.WorldManager.SaveGame;
-        int id = freed.Count > 0 ? freed.Min : System.Math.Max(FirstId, save.GetData(NextKey, FirstId));
+        int next = System.Math.Max(FirstId, save.GetData(NextKey, FirstId));
+        int id = freed.Count > 0 ? freed.Min : next;
         while (freed.Count == 0 && (allocated.Contains(id) || sapi.Server.GetMiniDimension(id) != null)) id++;
         freed.Remove(id);
         allocated.Add(id);
-        if (id >= save.GetData(NextKey, FirstId)) save.StoreData(NextKey, id + 1);
+        if (id >= next) save.StoreData(NextKey, id + 1);
         return id;
     }
 
