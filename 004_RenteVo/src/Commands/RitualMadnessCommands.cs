@@ -356,7 +356,7 @@ namespace RenteVo.Commands
             }
             else
             {
-                sb.AppendLine($"  [FAIL] Ley-line cooldown: {cdRemaining:F1}s remaining.");
+                sb.AppendLine($"  [FAIL] Ley-line cooldown: {cdRemaining:F1} days remaining.");
             }
 
             // 7) Unimplemented gates
