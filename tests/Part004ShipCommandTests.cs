@@ -1,5 +1,6 @@
 // Part 004 /ra ship commands, typed by the player as the start registers them (DevMode on in rentevo.json).
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -51,6 +52,39 @@ namespace Tests
             var h = Boot();
             string id = Spawn(h);
             Assert.Contains($"Ship #{id} is currently loaded", h.Run($"/ra ship find {id}"));
+        }
+
+        [Fact]
+        public void SmoothingInfoReportsTheVisualSmoothingFedByServerPositions()
+        {
+            var h = Boot();
+            string id = Spawn(h);
+            string reply = h.Run("wait 1", $"/ra ship smoothing-info {id}");
+            Assert.Contains($"EntityBehaviorShipVisualSmoothing for ship #{id}", reply);
+            Assert.True(int.Parse(Regex.Match(reply, @"TotalPushes:\s+(\d+)").Groups[1].Value) > 1, reply);
+        }
+
+        [Fact]
+        public void AShipSpawnedAfterARestartGetsANewId()
+        {
+            // Two runs of the program on one data folder, as a user starts it twice.
+            var data = TestHost.WithModConfig(new[] { "004" }, null, ("rentevo.json", "{ \"DevMode\": true }")).DataPath;
+            string Start(string lines)
+            {
+                var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+                psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
+                psi.ArgumentList.Add(data);
+                using var p = Process.Start(psi)!;
+                p.StandardInput.Write(lines);
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+            string first = Regex.Match(Start("/ra ship spawn 3\nsave\n"), @"spawned ship #(\d+)").Groups[1].Value;
+            string reply = Start("/ra ship spawn 3\n/ra ship find\n");
+            Assert.NotEqual(first, Regex.Match(reply, @"spawned ship #(\d+)").Groups[1].Value);
+            Assert.Contains("Ship-position index: 2 ship(s)", reply);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // The host's mirror of chunky entities (the ships of 004): each one the server holds is spawned on the
 // client with its own view of the same mini-dimension, follows the server's position and watched
-// attributes, and leaves the client when the server's goes. `look` at a spot where a ship's block is
+// attributes (its behaviours hear of each position, as of a position packet), and leaves the client when
+// the server's goes. `look` at a spot where a ship's block is
 // selects that block (its position in the ship's sub-dimension) through the client's selection ray.
 // `steer left|right|forward|none` holds the movement keys a seated player steers or rows with.
 using System;
@@ -44,6 +45,7 @@ namespace ModsHost
                 {
                     ce.Pos.SetFrom(se.Pos);
                     ce.WatchedAttributes.CopyFrom(se.WatchedAttributes);
+                    ce.OnReceivedServerPos(false);
                     continue;
                 }
                 var mirror = (EntityChunky)Activator.CreateInstance(se.GetType());

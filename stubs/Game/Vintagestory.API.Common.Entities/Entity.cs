@@ -76,7 +76,8 @@ namespace Vintagestory.API.Common.Entities
 
     public class Entity
     {
-        static long nextId = 1;
+        /// <summary>The world's next entity id; the save data keeps it (Universe.SaveFile).</summary>
+        internal static long nextId = 1;
         public long EntityId = nextId++;
         public IWorldAccessor World;
         public ICoreAPI Api;
