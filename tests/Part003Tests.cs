@@ -182,6 +182,27 @@ namespace Tests
         }
 
         [Fact]
+        public void SecondThrownCanLandsTooAndBothArePickedUp()
+        {
+            var h = new TestHost("003");
+            var o = h.Run("tp 0.5 1 8.2", "place rock-granite 0 0 3", "hold can-empty 2", "use", "wait 1", "use", "wait 1", "pickup can-empty", "pickup can-empty", "inv");
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(o, "Dropped 1x gardario:can-empty at").Count);
+            Assert.Contains("hotbar 0*: 2x gardario:can-empty", o);
+            Assert.DoesNotContain(h.Session.Sapi.server.Entities.Values, e => e is EntityItem { Itemstack.Collectible.Code.Path: "can-empty" });
+        }
+
+        [Fact]
+        public void BrokenPlacedCanIsPickedUpWithItsMealInTheTooltip()
+        {
+            var h = new TestHost("003");
+            Assert.Contains("Raw red meat x4", Bench(h) + h.Run("tooltip"));
+            Press(h, true); Cook(h, "canningtongs");
+            var o = h.Run("place held 7 0 1", "look 7 0 1", "break", "pickup can-preserved-redmeat", "tooltip");
+            Assert.Contains("4 servings of Meaty stew", o);
+            Assert.Contains("- Protein: 60 sat", o);
+        }
+
+        [Fact]
         public void ConfigValuesAreClampedAndApplied()
         {
             var h = new TestHost("003");

@@ -24,13 +24,16 @@ namespace ModsHost
                 Out($"[{(wi.HotKeyCode != null ? wi.HotKeyCode + " + " : "")}{wi.MouseButton} click] {Lang.Get(wi.ActionLangCode)}");
         }
 
-        /// <summary>The player picks up a dropped stack: it goes into the inventory, then the collectible's OnCollected runs.</summary>
+        /// <summary>The player picks up a dropped stack (one lying near, else a fresh one): it goes into the inventory, then the collectible's OnCollected runs.</summary>
         void Pickup(string code, int count)
         {
             var c = Find(Sapi.server, code);
             if (c == null) { Out("No such collectible: " + code); return; }
-            var stack = new ItemStack(c, count);
+            // A dropped stack of that code lying near the player is taken whole (attributes and all), else a fresh one.
+            var dropped = Sapi.server.GetNearestEntity(ServerPlayer.Entity.Pos.XYZ, 8, 8, e => e is EntityItem { Alive: true } d && d.Itemstack?.Collectible.Code == c.Code) as EntityItem;
+            var stack = dropped?.Itemstack.Clone() ?? new ItemStack(c, count);
             if (!ServerPlayer.Entity.TryGiveItemStack(stack.Clone())) { Out("No room for " + stack); return; }
+            if (dropped != null) Sapi.server.DespawnEntity(dropped, new Vintagestory.API.Common.Entities.EntityDespawnData { Reason = EnumDespawnReason.PickedUp });
             c.OnCollected(stack, ServerPlayer.Entity);
             PushItemEvent("onitemcollected", stack);
             Out("Picked up " + stack);

@@ -65,6 +65,8 @@ namespace Vintagestory.API.Common
         public ItemSlot Slot;
         public ItemStack Itemstack { get => Slot?.Itemstack; set { Slot ??= new ItemSlot(null); Slot.Itemstack = value; } }
         public long itemSpawnedMilliseconds;
+        /// <summary>A dropped item is not an entity that can be hit or interacted with.</summary>
+        public override bool IsInteractable => false;
         public void MarkShapeModified() { }
     }
 

@@ -20,7 +20,7 @@ namespace Vintagestory.GameContent
             foreach (var s in GetNonEmptyContents(world, inSlotorFirstSlot.Itemstack))
             {
                 var p = GetIngredientStackNutritionProperties(world, s, forEntity);
-                if (p != null) sb.AppendLine(Lang.Get("- {0} {1} sat", p.FoodCategory, p.Satiety));
+                if (p != null) sb.AppendLine(Lang.Get("nutrition-facts-line-satiety", Lang.Get("foodcategory-" + p.FoodCategory.ToString().ToLowerInvariant()), System.Math.Round(p.Satiety)));
             }
             return sb.ToString();
         }
