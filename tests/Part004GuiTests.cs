@@ -20,7 +20,10 @@ namespace Tests
         public void ConfigDialogFromThePauseMenuSavesClientAndWorldSettings()
         {
             var h = new TestHost("004");
-            Assert.Contains("GuiDialogRitualConfig", h.Run("key escapemenudialog", "click RenteVo: Mod Config", "wait 0.1", "gui"));
+            string opened = h.Run("key escapemenudialog", "click RenteVo: Mod Config", "wait 0.1", "gui");
+            Assert.Contains("GuiDialogRitualConfig", opened);
+            // A slider at rest shows its value (the Grimoire's width, 38 %), not its notch.
+            Assert.Contains("[slider] 38", opened);
             var dlg = Open<GuiDialogRitualConfig>(h);
             dlg.SingleComposer.GetSwitch("f_My_AutoRowAtOars_sw").OnToggled(true);
             h.Run("click save", "wait 0.1", "click sectionWorld", "wait 0.1");

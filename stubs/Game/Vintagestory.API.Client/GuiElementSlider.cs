@@ -13,6 +13,6 @@ namespace Vintagestory.API.Client
         public Func<int, string> OnSliderTooltip;
         public GuiElementSlider(ICoreClientAPI capi, ActionConsumable<int> onNewSliderValue, ElementBounds bounds) : base(capi, bounds) { this.onNewSliderValue = onNewSliderValue; }
         public void SetValues(int currentValue, int minValue, int maxValue, int step, string unit = "") => current = currentValue;
-        public override string Text => "[slider] " + (OnSliderRestingText?.Invoke(current) ?? current.ToString());
+        public override string Text => "[slider] " + (OnSliderRestingText?.Invoke(current) ?? (ShowTextWhenResting ? OnSliderTooltip?.Invoke(current) : null) ?? current.ToString());
     }
 }
