@@ -21,7 +21,9 @@ namespace Tests
             h.Run("/ra maxout", "wait 1");
             Assert.Contains("Ward Idol of Madness", h.Run("click Patterns", "gui"));
             Assert.Contains("Mastery: master", h.Run("click Mastery", "gui"));
-            Assert.Contains("The journey is complete.", h.Run("click Journeys", "gui"));
+            string journeys = h.Run("click Journeys", "gui");
+            Assert.Contains("The journey is complete.", journeys);
+            Assert.Contains("Ironfang Totem [5/5]", journeys);
             Assert.Contains("Knowledge revealed: 5 of 5", h.Run("click Altars", "gui"));
             Assert.Contains("Your knowledge: Attuned", h.Run("click Constellations", "gui"));
             Assert.Contains("Of the Hours", h.Run("click Hours", "gui"));

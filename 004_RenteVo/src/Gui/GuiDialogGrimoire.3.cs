@@ -354,7 +354,7 @@ public partial class GuiDialogGrimoire
         foreach (SpiritJourneyEntry j in entries)
         {
             string id = j.TotemTypeId;
-            cy += AddSidebarRowButton(composer, $"{JourneyName(id)} [{j.CurrentStage}/{j.MaxStages}]",
+            cy += AddSidebarRowButton(composer, $"{JourneyName(id)} [{(j.IsComplete ? j.MaxStages : j.CurrentStage)}/{j.MaxStages}]",
                 id == _selectedJourneyTypeId ? StatusIcon.HourglassAmber : j.IsComplete ? StatusIcon.CheckGreen : StatusIcon.Hourglass,
                 new ActionConsumable(() => Select(() => { _selectedJourneyTypeId = id; _viewingJourneyClueStage = null; })),
                 10, cy, _sidebarWidth - 20, 28) + 4;
