@@ -83,6 +83,16 @@ namespace Tests
         }
 
         [Fact]
+        public void OpenedJarWhoseContentsRottedIsRinsedInWater()
+        {
+            var h = new TestHost("003");
+            Jar(h);
+            var o = h.Run("place groundstorage 2 0 4", "look 2 0 4", "use", "wait 1600", "sneak on", "use", "sneak off", "hold nothing", "use",
+                "look 0 5 0", "use 2.5", "wait 24000", "place water-still-7 8 0 8", "tp 8.5 0 8.5", "drop", "wait 16");
+            Assert.Contains("Dropped 4x game:rot", o);
+        }
+
+        [Fact]
         public void CanningBenchOpensGuiAndPacksACan()
         {
             var h = new TestHost("003");

@@ -55,11 +55,12 @@ namespace Vintagestory.API.Common
 
     public class EntityItem : Entities.Entity
     {
-        /// <summary>Swims while its block is a liquid; the stack's collectible then idles on the ground.</summary>
+        /// <summary>Swims while its block is a liquid; the stack perishes (on the server), then its collectible idles on the ground.</summary>
         public override void OnGameTick(float dt)
         {
             base.OnGameTick(dt);
             Swimming = FeetInLiquid = World.BlockAccessor.GetBlock(Pos.AsBlockPos).IsLiquid();
+            if (Alive && World.Side == EnumAppSide.Server) Itemstack?.Collectible?.UpdateAndGetTransitionStates(World, Slot);
             if (Alive) Itemstack?.Collectible?.OnGroundIdle(this);
         }
         public ItemSlot Slot;
