@@ -373,7 +373,7 @@ public partial class GuiDialogGrimoire
         }
         y = AddScrollableText(composer, JourneyName(j.TotemTypeId), GrimoireTheme.Title(), x, y, w) + 6;
         y = AddScrollableText(composer, j.IsComplete ? LangOr("grimoire-journey-complete", "The journey is complete.")
-            : string.Format(LangOr("grimoire-journey-stage", "Stage {0} of {1}"), j.CurrentStage, j.MaxStages), GrimoireTheme.Banner(17), x, y, w) + 10;
+            : string.Format(LangOr("grimoire-journey-stage", "Stage {0} of {1}"), j.CurrentStage + 1, j.MaxStages), GrimoireTheme.Banner(17), x, y, w) + 10;
         // The journey's own clues (its ritual's clues, hidden from the Clues tab) are read here.
         foreach (ClueStateEntry clue in _cache.GetCluesForRitual(JOURNEY_RITUAL_PREFIX + j.TotemTypeId))
         {
