@@ -68,7 +68,7 @@ namespace Tests
         public void AShipSpawnedAfterARestartGetsANewId()
         {
             // Two runs of the program on one data folder, as a user starts it twice.
-            var data = TestHost.WithModConfig(new[] { "004" }, null, ("rentevo.json", "{ \"DevMode\": true }")).DataPath;
+            var data = TestHost.ModConfigFolder(null, ("rentevo.json", "{ \"DevMode\": true }"));
             string Start(string lines)
             {
                 var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };

@@ -31,12 +31,16 @@ namespace Tests
         static string NewDataPath() => Path.Combine(Path.GetTempPath(), "modshost-test-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>Boots the parts on a data folder (a new one unless given) whose ModConfig holds the given files.</summary>
-        public static TestHost WithModConfig(string[] parts, string dataPath, params (string file, string json)[] configs)
+        public static TestHost WithModConfig(string[] parts, string dataPath, params (string file, string json)[] configs) =>
+            new TestHost(parts, ModConfigFolder(dataPath, configs));
+
+        /// <summary>A data folder (a new one unless given) whose ModConfig holds the given files.</summary>
+        public static string ModConfigFolder(string dataPath, params (string file, string json)[] configs)
         {
             dataPath ??= NewDataPath();
             Directory.CreateDirectory(Path.Combine(dataPath, "ModConfig"));
             foreach (var (file, json) in configs) File.WriteAllText(Path.Combine(dataPath, "ModConfig", file), json);
-            return new TestHost(parts, dataPath);
+            return dataPath;
         }
 
         /// <summary>Runs lines and returns what they printed.</summary>
