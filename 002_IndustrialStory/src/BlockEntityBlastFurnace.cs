@@ -379,6 +379,7 @@ public class BlockEntityBlastFurnace : BlockEntity, IMultiblockCore, IBellowsAir
         int units = Math.Min(UnitsPerBatch, OreUnits);
         if (units < MinChargeUnits) return false;
         if (moltenUnits + units > MoltenUnitCapacity) return false;
+        if (moltenUnits > 0 && moltenMetal != null && moltenMetal != recipe.OutputMetal) return false;
         if (fuelCount < BatchFuelItems(units)) return false;
         if (fluxCount < BatchFluxItems(units)) return false;
 
