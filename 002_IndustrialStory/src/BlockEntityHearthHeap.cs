@@ -40,6 +40,7 @@ public partial class BlockEntityHearthHeap : BlockEntity
     private float puddleHours;
     private float temperature;
     private double lastHeatHours = -1;
+    private float lastHeatSpan;
     private double lastCoolHours = -1;
 
     private ICoreClientAPI capi;
@@ -217,6 +218,7 @@ public partial class BlockEntityHearthHeap : BlockEntity
         if (hoursHeatReceived <= 0f || Api.Side != EnumAppSide.Server)
             return;
         lastHeatHours = Api.World.Calendar.TotalHours;
+        lastHeatSpan = hoursHeatReceived;
         // Temperature rises 500° per hour of heat, capped at 1400; from cold, two hours reach
         // 1000°.
         temperature = Math.Min(MaxItemTemperature, temperature + hoursHeatReceived * ItemTemperatureGainPerHour);
@@ -341,8 +343,8 @@ public partial class BlockEntityHearthHeap : BlockEntity
     {
         var now = Api.World.Calendar.TotalHours;
         if (temperature <= 0f) { lastCoolHours = now; return; }
-        // Heat that arrived just now keeps the heap from cooling.
-        if ((lastHeatHours < 0 ? double.MaxValue : now - lastHeatHours) <= 0.001) { lastCoolHours = now; return; }
+        // Heat that arrived within the span the last delivery covered keeps the heap from cooling.
+        if ((lastHeatHours < 0 ? double.MaxValue : now - lastHeatHours) <= Math.Max(0.001, lastHeatSpan)) { lastCoolHours = now; return; }
         // The first tick after load only records the time, so no cooling is charged for an unknown
         // gap.
         float elapsed = lastCoolHours < 0 ? 0 : (float)(now - lastCoolHours);
