@@ -151,21 +151,19 @@ namespace RenteVo.Commands
                     "Template '" + tpl.TemplateId + "' has no materials to place with.",
                     "idol/prep");
             }
-            // Codes that cannot be resolved are skipped, which shifts every later entry down one
-            // index. Material indices in the voxels then point at different blocks, or past the
-            // end of the list.
+            // A code that cannot be resolved keeps its slot as air (id 0), so every material index
+            // in the voxels keeps pointing at its own palette entry.
             var paletteBlockIds = new List<int>();
             foreach (var matCode in palette)
             {
                 var blk = api.World.GetBlock(new AssetLocation(matCode));
                 if (blk == null)
                 {
-                    api.Logger.Warning("[RenteVo] /ra idol prep: cannot resolve material '" + matCode + "'; skipping.");
-                    continue;
+                    api.Logger.Warning("[RenteVo] /ra idol prep: cannot resolve material '" + matCode + "'; its slot is left as air.");
                 }
-                paletteBlockIds.Add(blk.BlockId);
+                paletteBlockIds.Add(blk?.BlockId ?? 0);
             }
-            if (paletteBlockIds.Count == 0)
+            if (!paletteBlockIds.Exists(id => id != 0))
             {
                 return CommandFeedback.Err(args,
                     "Could not resolve any material block IDs for template '" + tpl.TemplateId + "'. " +
