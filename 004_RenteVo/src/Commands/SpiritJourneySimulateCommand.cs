@@ -211,7 +211,7 @@ public static class SpiritJourneySimulateCommand
         int actionStages = GetActionStages(progression, uid, clueId);
 
         // Fresh probe state
-        var state = probeMgr.GetProbeState(clueId, probeIndex);
+        var state = probeMgr.GetProbeState(probe.ClueId, probeIndex);
         if (state == null)
         {
             return SimResult.Fail($"No probe state for {totem} stage {stageIndex + 1}.");
