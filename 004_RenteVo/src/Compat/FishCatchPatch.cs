@@ -178,6 +178,11 @@ namespace RenteVo.Compat
         public static void Install(Vintagestory.API.Common.ILogger? logger = null)
         {
             if (harmony != null) return;
+            if (FishCatchPatch.TargetMethod() == null)
+            {
+                logger?.Notification("[RenteVo] FishCatchPatch install: " + FishCatchPatch.installLog);
+                return;
+            }
             harmony = new HarmonyLib.Harmony(HarmonyId);
             harmony.CreateClassProcessor(typeof(FishCatchPatch)).Patch();
             // Logged after Patch so the message records what TargetMethod actually resolved.
