@@ -182,10 +182,10 @@ namespace RenteVo.Compat
         }
 
         // Search the hotbar, backpack and character inventories (in that
-        // order) for the first stack with the crafted code, stamp crafterUid
-        // on that stack's own attributes and mark its slot dirty so the change
-        // syncs to the client. Falls back to the crafted stack when no
-        // inventory entry matches.
+        // order) for the first not-yet-stamped stack with the crafted code,
+        // stamp crafterUid on that stack's own attributes and mark its slot
+        // dirty so the change syncs to the client. Falls back to stamping the
+        // crafted stack when no inventory entry matches.
         private static ItemStack StampInInventory(IServerPlayer player, ItemStack template)
         {
             IInventory hotbar = player.InventoryManager.GetHotbarInventory();
@@ -200,6 +200,7 @@ namespace RenteVo.Compat
                 ?? ResolveInSlots(backpack, "backpack")
                 ?? ResolveInSlots(charInv, "characterInv")
                 ?? template;
+            if (stamped == template) template.Attributes.SetString(CRAFTER_UID_ATTR, player.PlayerUID);
 
             string stampedPath = template.Collectible?.Code?.ToShortString() ?? "<null>";
             string hfNull = hotbar != null ? "exists" : "null";
@@ -221,9 +222,10 @@ namespace RenteVo.Compat
                     if (slot == null) continue;
                     ItemStack s = slot.Itemstack;
                     if (s == null) continue;
-                    // The first stack with the same collectible code is stamped, even if that
-                    // stack was already in the inventory before this craft.
+                    // The first not-yet-stamped stack with the same collectible code is stamped,
+                    // even if that stack was already in the inventory before this craft.
                     if (s.Collectible?.Code != template.Collectible?.Code) continue; // identity by collectible code
+                    if (s.Attributes.HasAttribute(ClothingCraftStampPatch.CRAFTER_UID_ATTR)) continue;
                     s.Attributes.SetString(
                         ClothingCraftStampPatch.CRAFTER_UID_ATTR,
                         player.PlayerUID);
