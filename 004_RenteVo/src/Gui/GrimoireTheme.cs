@@ -199,8 +199,8 @@ public static class GrimoireTheme
     {
         // Height defaults to 80, enough room for a wrapped line or two in the disabled style.
         var bounds = ElementBounds.Fixed(x, y, width, height);
-        // Lang.Get is given the fallback as an argument; the key itself comes from the caller.
-        composer.AddStaticText(Lang.Get(langKey, fallback), Disabled(), bounds);
+        // The fallback is shown when the caller's key has no translation.
+        composer.AddStaticText(Lang.HasTranslation(langKey) ? Lang.Get(langKey, fallback) : fallback, Disabled(), bounds);
     }
 
     /// <summary>
@@ -213,6 +213,6 @@ public static class GrimoireTheme
         // The prompt sits 40 units below y in a 60-high band, using an 18-point disabled font
         // slightly larger than the default 17.
         var bounds = ElementBounds.Fixed(x, y + 40, width, 60);
-        composer.AddStaticText(Lang.Get(langKey, fallback), Disabled(18f), bounds);
+        composer.AddStaticText(Lang.HasTranslation(langKey) ? Lang.Get(langKey, fallback) : fallback, Disabled(18f), bounds);
     }
 }
