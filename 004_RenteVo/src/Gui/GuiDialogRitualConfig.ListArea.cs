@@ -197,7 +197,7 @@ public partial class GuiDialogRitualConfig
         }
         total = TopInset + yAccum + TailMargin;
 
-        _maxTopRow = ComputeMaxTop(model, viewportH);
+        _maxTopRow = ComputeMaxTop(model, viewportH - TopInset);
         // Clamped so a shrunk list can't leave blank space below the last row.
         if (_scrollTopRow > _maxTopRow) _scrollTopRow = _maxTopRow;
         if (_scrollTopRow < 0) _scrollTopRow = 0;
