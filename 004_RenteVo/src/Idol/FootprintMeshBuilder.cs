@@ -70,17 +70,17 @@ namespace RenteVo.Idol
             int[] faceQuadIndices = new int[]
             {
                 // back (-Z): z bit=0
-                0, 1, 3, 2,
+                0, 2, 3, 1,
                 // front (+Z): z bit=1
-                4, 6, 7, 5,
+                4, 5, 7, 6,
                 // left (-X): x bit=0
-                0, 2, 6, 4,
+                0, 4, 6, 2,
                 // right (+X): x bit=1
-                1, 5, 7, 3,
+                1, 3, 7, 5,
                 // bottom (-Y): y bit=0
-                0, 4, 5, 1,
+                0, 1, 5, 4,
                 // top (+Y): y bit=1
-                2, 3, 7, 6
+                2, 6, 7, 3
             };
 
             // Quads (4 verts per 4 indices) → split to 6 triangle indices.
