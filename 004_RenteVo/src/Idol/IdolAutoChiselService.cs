@@ -35,6 +35,7 @@ namespace RenteVo.Idol
             if (sapi == null || registry == null || player == null || packet == null) return;
 
             BlockPos pos = new BlockPos(packet.X, packet.Y, packet.Z);
+            if (!sapi.World.Claims.TryAccess(player, pos, EnumBlockAccessFlags.BuildOrBreak)) return;
             BlockEntityMicroBlock beMicro = sapi.World.BlockAccessor.GetBlockEntity(pos) as BlockEntityMicroBlock;
             if (beMicro == null)
             {
