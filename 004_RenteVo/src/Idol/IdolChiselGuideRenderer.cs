@@ -468,7 +468,8 @@ public class IdolChiselGuideRenderer : IRenderer, IDisposable
         shader.Stop();
 
         rpi.LineWidth = fadeAlpha;
-        rpi.GLDepthMask(false);
+        rpi.GLEnableDepthTest();
+        rpi.GLDepthMask(true);
     }
 
     // === Material palette + tier-aware mesh regeneration ===
