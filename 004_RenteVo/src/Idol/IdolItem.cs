@@ -434,7 +434,7 @@ public class IdolItem : Item
         var existingBlock = api.World.BlockAccessor.GetBlock(placePos);
         // Only air (id 0) or a replaceable block can be overwritten. Any other block returns to
         // the default handling without using up the idol.
-        if (existingBlock.Id != 0 && !existingBlock.IsReplacableBy(api.World.BlockAccessor.GetBlock(placePos)))
+        if (existingBlock.Id != 0 && !existingBlock.IsReplacableBy(api.World.GetBlock(new AssetLocation("game", "chiseledblock"))))
         {
             base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
             return;
