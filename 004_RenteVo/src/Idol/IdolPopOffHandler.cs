@@ -1154,6 +1154,9 @@ namespace RenteVo.Idol
                 }
             }
 
+            // No tier's geometry was ever matched: the vanilla chiseled drop applies.
+            if (string.IsNullOrEmpty(behavior.LastPopOffTier) && !isAdvance) return false;
+
             ModLog.RitualEvent(_sapi.Logger, "idol-break-pop",
                 $"v3 break-pop at {pos}: " +
                 $"template={template.TemplateId}, tier={tier}, " +
