@@ -83,8 +83,8 @@ namespace RenteVo.Idol
             {
                 beMicro.VoxelCuboids.Add(it);
             }
-            // Each cuboid's top-byte material indexes into this array, so its order must follow
-            // RequiredMaterials once unresolved codes are removed.
+            // Each cuboid's top-byte material indexes into this array, so its order follows
+            // RequiredMaterials, with unresolved codes held as air (id 0).
             beMicro.BlockIds = blockIds;
 
             var displayName = Lang.GetIfExists(template.DisplayNameLangKey) ?? template.TemplateId;
@@ -116,7 +116,7 @@ namespace RenteVo.Idol
 
         /// <summary>
         /// Resolve the template's RequiredMaterials to block IDs. Codes that
-        /// do not resolve are logged and skipped; returns null if none resolve.
+        /// do not resolve are logged and kept as air (id 0); returns null if none resolve.
         /// </summary>
         private static int[] ResolveMaterialBlockIds(ICoreServerAPI sapi, IdolTemplate template)
         {
@@ -126,20 +126,22 @@ namespace RenteVo.Idol
             }
 
             var ids = new System.Collections.Generic.List<int>(template.RequiredMaterials.Length);
+            int resolved = 0;
             foreach (var mat in template.RequiredMaterials)
             {
                 // A code with no domain is resolved by AssetLocation's default domain rules.
                 var b = sapi.World.GetBlock(new AssetLocation(mat));
-                if (b != null) ids.Add(b.BlockId);
+                ids.Add(b?.BlockId ?? 0);
+                if (b != null) resolved++;
                 else sapi.Logger.Warning(
                     $"[RenteVo][IdolWorldPlacer] Could not resolve " +
                     $"material code '{mat}' to block ID (template " +
                     $"'{template.TemplateId}').");
             }
 
-            // Skipped codes shift later indices down, so cuboid material indices may point at a
-            // different block than the template intended.
-            return ids.Count > 0 ? ids.ToArray() : null;
+            // Unresolved codes keep their slot, so cuboid material indices still line up with
+            // RequiredMaterials.
+            return resolved > 0 ? ids.ToArray() : null;
         }
     }
 }
