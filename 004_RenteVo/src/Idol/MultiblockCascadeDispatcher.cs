@@ -281,8 +281,8 @@ namespace RenteVo.Idol
                     "[RenteVo] Multiblock pop-off at ", anchorPos, ": ",
                     "manifest '", manifest.MultiblockId, "' Dormant item code ",
                     "'", manifest.DormantItemCode, "' did not resolve to a ",
-                    "registered item. Blocks broken, FX played, no item spawned. ",
-                    "Register the item in assets/rentevo/itemtypes/ ",
+                    "registered block. Blocks broken, FX played, no item spawned. ",
+                    "Register the block in assets/rentevo/blocktypes/ ",
                     "to complete the pipeline."));
             }
 
