@@ -53,7 +53,7 @@ public partial class RenteVoModSystem : ModSystem
 
         // Game tick bridge: drives the ritual action loop every 50 ms.
         ritualTickListenerId = sapi.Event.RegisterGameTickListener(
-            dtMs => RitualTicks?.RunTick(dtMs / 1000.0),
+            dt => RitualTicks?.RunTick(dt),
             50);
 
         // The network channel is created here and wired before RegisterServerSide, so the
