@@ -327,8 +327,8 @@ namespace RenteVo.Shipwright.Behaviors
             if (LatestSurface != null && HullBounds != null)
             {
                 var cavityResult = EnclosedCavityIntegrator.IntegrateAirPockets(LatestSurface, HullBounds, depthBelowWater);
-                // Sealed air-pocket displacement is weighted 3× before being added to buoyancy.
-                cavityContribution = cavityResult.DisplacedVolumeM3 * 3.0;
+                // Sealed air-pocket displacement is added to buoyancy unweighted.
+                cavityContribution = cavityResult.DisplacedVolumeM3;
                 sealedCells = cavityResult.SealedCellCount;
                 floodedContribution = cavityResult.FloodedVolumeM3;
                 floodedCells = cavityResult.FloodedCellCount;
