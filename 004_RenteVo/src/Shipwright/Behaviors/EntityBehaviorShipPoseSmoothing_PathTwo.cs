@@ -109,8 +109,8 @@ namespace RenteVo.Shipwright.Behaviors
             long currentTime = entity.World.ElapsedMilliseconds;
             _buffer.PushSnapshot(
                 currentTime,
-                new Vec3d(entity.Pos.X, entity.Pos.Y, entity.Pos.Z),
-                entity.Pos.Yaw);
+                new Vec3d(entity.ServerPos.X, entity.ServerPos.Y, entity.ServerPos.Z),
+                entity.ServerPos.Yaw);
 
             if (!isTeleport)
             {
