@@ -80,8 +80,8 @@ namespace RenteVo.Shipwright.Behaviors
             long nowMs = entity.World.ElapsedMilliseconds;
             _buffer.PushSnapshot(
                 nowMs,
-                new Vec3d(entity.Pos.X, entity.Pos.Y, entity.Pos.Z),
-                entity.Pos.Yaw);
+                new Vec3d(entity.ServerPos.X, entity.ServerPos.Y, entity.ServerPos.Z),
+                entity.ServerPos.Yaw);
             TotalPushes++;
         }
 
