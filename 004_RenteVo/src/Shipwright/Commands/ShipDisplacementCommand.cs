@@ -346,6 +346,9 @@ namespace RenteVo.Shipwright.Commands
                             // Cells still holding any fluid are not carved; only empty fluid cells
                             // can be stuck.
                             if (fluid != 0) continue;
+                            // Rows at or above sea level are naturally dry, and cells with a solid
+                            // block never held sea water, so neither can be a carved cell.
+                            if (y >= seaLevel || ba.GetBlock(scratch, BlockLayersAccess.Solid).BlockId != 0) continue;
                             if (liveSet.Contains(scratch)) continue;
                             stuck++;
                             if (sample.Count < StuckCellListLimit)
