@@ -142,6 +142,10 @@ namespace RenteVo.Shipwright.Commands
                         if (blk is null || blk.BlockId != 0) continue;   // cells already holding fluid — skip
                         airCount++;
 
+                        // Cells occupied by a solid block are not carve remains.
+                        var solidBlk = fluidLayer.GetBlock(bpos, BlockLayersAccess.Solid);
+                        if (solidBlk is null || solidBlk.BlockId != 0) continue;
+
                         // This lookup must run before the neighbour loop moves bpos;
                         // ownedCells.Contains relies on bpos still holding the candidate's
                         // coordinates.
