@@ -37,7 +37,7 @@ namespace RenteVo.Shipwright.Patches
 
         /// <summary>
         /// Checks the block under placePos with the dimension forced to 1. Air or an unloaded spot
-        /// (null or id 0) counts as ground, so placement passes.
+        /// (null or id 0) counts as no ground, so placement fails.
         /// </summary>
         internal static bool GroundCheckDim1(
             IWorldAccessor world, Block placedBlock, BlockPos placePos, Cuboidi? attachmentArea = null)
@@ -46,7 +46,7 @@ namespace RenteVo.Shipwright.Patches
             var posBelow = placePos.DownCopy();
             posBelow.SetDimension(1);
             var blockBelow = world.BlockAccessor.GetBlock(posBelow);
-            if (blockBelow == null || blockBelow.Id == 0) return true;
+            if (blockBelow == null || blockBelow.Id == 0) return false;
             return attachmentArea != null
                 ? blockBelow.CanAttachBlockAt(world.BlockAccessor, placedBlock, posBelow, BlockFacing.UP, attachmentArea)
                 : blockBelow.CanAttachBlockAt(world.BlockAccessor, placedBlock, posBelow, BlockFacing.UP);
