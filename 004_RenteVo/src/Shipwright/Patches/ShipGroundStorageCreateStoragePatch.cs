@@ -62,7 +62,7 @@ namespace RenteVo.Shipwright.Patches
                 }
 
                 // Claim check; refresh the hotbar slot on refusal.
-                if (!world.Claims.TryAccess(player, blockSel.Position, EnumBlockAccessFlags.Use))
+                if (!world.Claims.TryAccess(player, blockSel.Position, EnumBlockAccessFlags.BuildOrBreak))
                 {
                     // Marking the slot dirty resyncs the held stack, which may already have been
                     // changed on one side before the refusal.
