@@ -31,7 +31,7 @@ public static class ShipLiquidFlowGate
 
             // Skipping the original with a false result makes liquid placement fail inside ship
             // space.
-            handling = EnumHandling.PassThrough;
+            handling = EnumHandling.PreventSubsequent;
             __result = false;
             return false;
         }
