@@ -69,6 +69,8 @@ namespace RenteVo.Shipwright.Patches
             public float FracX;
             public float FracY;
             public float FracZ;
+            public bool HasShipYaw;
+            public float ShipYaw;
         }
 
         // Diagnostic counters (ResetDiagnostics is the single point of truth).
@@ -355,6 +357,7 @@ namespace RenteVo.Shipwright.Patches
 
             // Shift the translation column by the yaw-rotated axis point minus the axis point.
             float yawRad = ReadStashedShipYaw();
+            if (!float.IsNaN(yawRad) && st.HasShipYaw) yawRad = st.ShipYaw;
             // Without a stashed yaw only the fractional bias is applied.
             if (!float.IsNaN(yawRad))
             {
@@ -402,14 +405,21 @@ namespace RenteVo.Shipwright.Patches
         /// <summary>
         /// Postfix yaw correction: premultiplies the matrix at values[index*20+4..+19]
         /// by T(+pivot) · Ry(yaw) · T(-pivot). Skipped when the stashed yaw is NaN
-        /// (no active mini-dim frame).
+        /// (no active mini-dim frame) and for world-frame devices.
         /// </summary>
         internal static void ApplyShipYawPostRotation(float[] values, int index, float pivotX, float pivotY, float pivotZ)
         {
             float yawRad = ReadStashedShipYaw();
+            if (!float.IsNaN(yawRad))
+            {
+                // Each device turns by its own ship's yaw; a world-frame device is not turned.
+                var st = ReadPerIndexState(index);
+                if (st.HasShipYaw) yawRad = st.ShipYaw;
+                else if (!st.IsMiniDim) yawRad = float.NaN;
+            }
             LastReadShipYawByPostfix = yawRad;
-            // NaN means no mini-dim frame is active on this thread, so vanilla matrices stay
-            // untouched.
+            // NaN means no mini-dim frame is active on this thread or the device is world-frame,
+            // so vanilla matrices stay untouched.
             if (float.IsNaN(yawRad)) return;
             // Near-zero yaw still rotates; it is only counted.
             if (Math.Abs(yawRad) < 0.0001f) ZeroYawPostfixCalls++;
@@ -626,8 +636,8 @@ namespace RenteVo.Shipwright.Patches
                         if (ReferenceEquals(earlier.Value, dev)) break;
                         replaced[earlier.Key] = earlier.Value;
                     }
-                    // Only the first mini-dim device's yaw is stashed, so every device in this
-                    // renderer call is rotated by that one yaw.
+                    // The first mini-dim device's yaw is stashed to mark the frame active; each
+                    // mini-dim device's own yaw is kept in its per-index state.
                     firstShipYaw = shipYaw;
                 }
 
@@ -643,7 +653,7 @@ namespace RenteVo.Shipwright.Patches
 
                 // Indices past the array's end get no stored state and read as not mini-dim.
                 if (idx < _perIndexState!.Length) // Defensive — sized by EnsurePerIndexStateCapacity.
-                    _perIndexState[idx] = new PerIndexState { IsMiniDim = true, FracX = fracX, FracY = fracY, FracZ = fracZ };
+                    _perIndexState[idx] = new PerIndexState { IsMiniDim = true, FracX = fracX, FracY = fracY, FracZ = fracZ, HasShipYaw = true, ShipYaw = shipYaw };
 
                 var newDev = new MiniDimDeviceWrapper(dev, newPos, shipYaw);
                 replaced[kvp.Key] = newDev;
