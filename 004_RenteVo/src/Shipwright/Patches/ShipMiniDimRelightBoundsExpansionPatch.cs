@@ -42,6 +42,10 @@ public static class ShipMiniDimRelightBoundsExpansionPatch
     [ThreadStatic]
     private static bool didMutate;
 
+    // Held from the prefix's save until the finalizer's restore, so mini-dim tasks never
+    // save bounds that another task has already expanded.
+    private static readonly object BoundsLock = new();
+
     private static readonly FieldInfo? MapSizeXField =
         AccessTools.Field(typeof(ChunkIlluminator), "mapsizex");
     private static readonly FieldInfo? MapSizeYField =
@@ -108,14 +112,15 @@ public static class ShipMiniDimRelightBoundsExpansionPatch
             return true;
         }
 
-        // Thread-static saves do not guard the shared ChunkIlluminator: while one task has it
-        // expanded, another thread's task sees int.MaxValue bounds too.
+        // Thread-static saves alone do not guard the shared ChunkIlluminator, so mini-dim tasks
+        // hold BoundsLock until restore; dim-0 tasks on other threads still see int.MaxValue meanwhile.
         ChunkIlluminator? illum = ChunkIlluminatorField.GetValue(__instance) as ChunkIlluminator;
         if (illum is null)
         {
             return true; // nothing to mutate; vanilla will work as before
         }
 
+        Monitor.Enter(BoundsLock);
         try
         {
             // All three are saved before any is written, so a throw during the reads leaves the
@@ -158,6 +163,7 @@ public static class ShipMiniDimRelightBoundsExpansionPatch
             // A throw between writes can leave some fields already at int.MaxValue, and with the
             // flag false the finalizer does not restore them.
             didMutate = false;
+            Monitor.Exit(BoundsLock);
             Diag_PrefixMutationThrew++;
             switch (PrefixThrewBudget.Next())
             {
@@ -234,9 +240,14 @@ public static class ShipMiniDimRelightBoundsExpansionPatch
                     break;
             }
         }
+        finally
+        {
+            // Clearing the flag keeps a later call on this thread from restoring with these values;
+            // the lock is released even when the logging above throws.
+            didMutate = false;
+            Monitor.Exit(BoundsLock);
+        }
 
-        // Clearing the flag keeps a later call on this thread from restoring with these values.
-        didMutate = false;
         // The original exception is passed on unchanged, so the restore never swallows vanilla's
         // errors.
         return __exception;
