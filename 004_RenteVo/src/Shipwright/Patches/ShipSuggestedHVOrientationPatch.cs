@@ -45,9 +45,10 @@ namespace RenteVo.Shipwright.Patches
                 // Adding π/2 rotates the atan2 angle into the frame HorizontalFromAngle expects;
                 // the -π/2 example above lands on angle 0.
                 BlockFacing b0 = BlockFacing.HorizontalFromAngle((float)yaw + (float)(Math.PI / 2));
-                // Only the first entry is filled; the second slot is null, so callers that read
-                // index 1 get null on mini-dims.
-                __result = new[] { b0, null! };
+                // The second entry is the vertical facing: the clicked face when it is vertical,
+                // otherwise chosen from the hit height inside the block.
+                BlockFacing b1 = blockSel.Face.IsVertical ? blockSel.Face : (blockSel.HitPosition.Y < 0.5 ? BlockFacing.DOWN : BlockFacing.UP);
+                __result = new[] { b0, b1 };
                 return false;
             }
             catch (Exception)
