@@ -78,8 +78,9 @@ namespace RenteVo.Shipwright.Patches
 
             ItemSlot sourceslot = bec.Inventory[slotid];
             ItemStack? owherecontents = sourceslot?.Itemstack;
-            Block? nowherecontents = owherecontents?.Block;
-            if (nowherecontents?.LiquidCode != "water") return true;
+            // Water in a container is the waterportion item, not a block.
+            CollectibleObject? nowherecontents = owherecontents?.Collectible;
+            if (nowherecontents?.Code?.Path != "waterportion") return true;
 
             WaterTightContainableProps? props =
                 nowherecontents.Attributes?["waterTightContainerProps"]
@@ -90,7 +91,7 @@ namespace RenteVo.Shipwright.Patches
             // Items per litre decide how many items make up 5 litres; at 100 items per litre,
             // maxTake is 500. If one item is more than 5 litres, maxTake truncates to 0 and
             // vanilla runs.
-            int maxTake = (int)(5f / props.ItemsPerLitre);
+            int maxTake = (int)(5f * props.ItemsPerLitre);
             if (maxTake <= 0) return true;
 
             // Take is capped by what the slot holds, so a partly filled container gives a partial
@@ -103,9 +104,9 @@ namespace RenteVo.Shipwright.Patches
             if (owherecontents.StackSize <= 0) sourceslot!.Itemstack = null;
             sourceslot!.MarkDirty();
             bec.MarkDirty(true);
-            // Watering seconds scale with litres taken: take × ItemsPerLitre is litres, so 500
+            // Watering seconds scale with litres taken: take ÷ ItemsPerLitre is litres, so 500
             // items at 100 per litre gives 5 litres and the full CapacitySeconds.
-            __instance.SetRemainingWateringSeconds(slot.Itemstack, __instance.CapacitySeconds * take * props.ItemsPerLitre);
+            __instance.SetRemainingWateringSeconds(slot.Itemstack, __instance.CapacitySeconds * (take / props.ItemsPerLitre) / 5f);
             slot.Itemstack.TempAttributes.SetInt("refilled", 1);
             slot.MarkDirty();
 
