@@ -26,10 +26,11 @@ public static class BoatBlockGraceTracker
     private const string FloorYKey = "ra_boat_block_grace_floor_y";
     private const string InitiatorKey = "ra_boat_block_grace_initiator";
     /// <summary>
-    /// Process-wide flag: once set it is never cleared, so a second RegisterServerListener in the
-    /// same process never adds another tick listener.
+    /// Process-wide flag: set once a listener is installed, so a second RegisterServerListener
+    /// with the same server API never adds another tick listener.
     /// </summary>
     private static bool _serverListenerRegistered;
+    private static ICoreServerAPI? _registeredSapi;
 
     // Per-tick listener diagnostics. Bumped by EnforceGraceForAllPlayers.
     // Non-zero ListenerInvocations confirms the server tick listener is
@@ -153,11 +154,12 @@ public static class BoatBlockGraceTracker
     public static void RegisterServerListener(ICoreServerAPI sapi)
     {
         if (sapi is null) return;
-        if (_serverListenerRegistered) return;  // idempotent: one shared listener per server process
+        if (_serverListenerRegistered && ReferenceEquals(_registeredSapi, sapi)) return;  // idempotent: one shared listener per server
         _serverListenerRegistered = true;
+        _registeredSapi = sapi;
 
-        // The lambda captures this sapi. Later calls pass a different sapi but are ignored, so the
-        // first server API stays the one that is enforced.
+        // The lambda captures this sapi. A later call with a different sapi (a new server in the
+        // same process) installs a listener on that server.
         sapi.Event.RegisterGameTickListener(dt => EnforceGraceForAllPlayers(sapi), 30, 0);
     }
 
