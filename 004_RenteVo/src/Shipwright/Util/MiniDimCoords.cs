@@ -34,25 +34,22 @@ namespace RenteVo.Shipwright.Util
             double gameDy = worldPos.Y - shipCenterY;
             double gameDz = worldPos.Z - shipCenterZ;
 
-            // The inverse is built by negating each angle while keeping the yaw, pitch, roll order
-            // of the forward transform, not by reversing it, so it only undoes
-            // LocalArrayToWorldUsing exactly when at most one angle is nonzero.
+            // The inverse is built by negating each angle and applying them in roll, pitch, yaw
+            // order, the reverse of the forward transform, so it undoes LocalArrayToWorldUsing.
             float invYaw = -poseYaw, invPitch = -posePitch, invRoll = -poseRoll;
-            double ry = GameMath.Cos(invYaw) * gameDx + GameMath.Sin(invYaw) * gameDz;
-            double rp = gameDy;
-            double rr = -GameMath.Sin(invYaw) * gameDx + GameMath.Cos(invYaw) * gameDz;
+            // Roll mixes Y and Z only.
+            double ry = GameMath.Cos(invRoll) * gameDy - GameMath.Sin(invRoll) * gameDz;
+            double rr = GameMath.Sin(invRoll) * gameDy + GameMath.Cos(invRoll) * gameDz;
 
-            // The pitch step mixes the yaw-rotated X with Y, so its Y result feeds roll while its
-            // X result is final.
-            double rpx = GameMath.Cos(invPitch) * ry - GameMath.Sin(invPitch) * rp;
-            double rpy = GameMath.Sin(invPitch) * ry + GameMath.Cos(invPitch) * rp;
-            double rpz = rr;
+            // The pitch step mixes X with the roll-rotated Y, so its Y result is final.
+            double rpx = GameMath.Cos(invPitch) * gameDx - GameMath.Sin(invPitch) * ry;
+            double rpy = GameMath.Sin(invPitch) * gameDx + GameMath.Cos(invPitch) * ry;
 
-            // Roll mixes Y and Z only, leaving X as set by pitch.
-            double tx = GameMath.Cos(invRoll) * rpy - GameMath.Sin(invRoll) * rpz;
-            double ty = GameMath.Sin(invRoll) * rpy + GameMath.Cos(invRoll) * rpz;
+            // Yaw mixes X and Z only, leaving Y as set by pitch.
+            double tx = GameMath.Cos(invYaw) * rpx + GameMath.Sin(invYaw) * rr;
+            double ty = -GameMath.Sin(invYaw) * rpx + GameMath.Cos(invYaw) * rr;
 
-            return new Vec3d(rpx + shipCenterX, tx + shipCenterY, ty + shipCenterZ);
+            return new Vec3d(tx + shipCenterX, rpy + shipCenterY, ty + shipCenterZ);
         }
 
         public static Vec3d WorldToLocal(Vec3d worldPos, IMiniDimension dim)
@@ -362,8 +359,8 @@ namespace RenteVo.Shipwright.Util
 
 
         /// <summary>
-        /// Player position minus the exact hit point, both in ship-local axes. The player is only
-        /// translated by the pose origin, not by center of mass, before inverse rotation.
+        /// Player position minus the exact hit point, both in ship-local axes. The player is
+        /// inverse rotated about the ship centre, pose origin plus center of mass.
         /// </summary>
         public static (double playerAbsX, double playerAbsY, double playerAbsZ)
             ComputeShipLocalDeltas(Vec3d playerWorldPos, BlockPos targetOffsetPos, Vec3d hitPosition, IMiniDimension dim)
@@ -377,20 +374,19 @@ namespace RenteVo.Shipwright.Util
             double targetLocalZ = targetOffsetPos.Z - (8192 + gridIdZ * 16384);
 
             var pos = dim.CurrentPos;
-            double rX = playerWorldPos.X - pos.X;
-            double rY = playerWorldPos.Y - pos.Y;
-            double rZ = playerWorldPos.Z - pos.Z;
+            var com = ((BlockAccessorMovable)dim).CenterOfMass ?? new Vec3d(0, 0, 0);
+            double rX = playerWorldPos.X - pos.X - com.X;
+            double rY = playerWorldPos.Y - pos.Y - com.Y;
+            double rZ = playerWorldPos.Z - pos.Z - com.Z;
 
             float invYaw = -pos.Yaw, invPitch = -pos.Pitch, invRoll = -pos.Roll;
-            double ry = GameMath.Cos(invYaw) * rX + GameMath.Sin(invYaw) * rZ;
-            double rp = rY;
-            double rr = -GameMath.Sin(invYaw) * rX + GameMath.Cos(invYaw) * rZ;
-            double rpx = GameMath.Cos(invPitch) * ry - GameMath.Sin(invPitch) * rp;
-            double rpy = GameMath.Sin(invPitch) * ry + GameMath.Cos(invPitch) * rp;
-            double rpz = rr;
-            double playerLocalX = rpx;
-            double playerLocalY = GameMath.Cos(invRoll) * rpy - GameMath.Sin(invRoll) * rpz;
-            double playerLocalZ = GameMath.Sin(invRoll) * rpy + GameMath.Cos(invRoll) * rpz;
+            double ry = GameMath.Cos(invRoll) * rY - GameMath.Sin(invRoll) * rZ;
+            double rr = GameMath.Sin(invRoll) * rY + GameMath.Cos(invRoll) * rZ;
+            double rpx = GameMath.Cos(invPitch) * rX - GameMath.Sin(invPitch) * ry;
+            double rpy = GameMath.Sin(invPitch) * rX + GameMath.Cos(invPitch) * ry;
+            double playerLocalX = GameMath.Cos(invYaw) * rpx + GameMath.Sin(invYaw) * rr + com.X;
+            double playerLocalY = rpy + com.Y;
+            double playerLocalZ = -GameMath.Sin(invYaw) * rpx + GameMath.Cos(invYaw) * rr + com.Z;
 
             double absX = playerLocalX - (targetLocalX + hitPosition.X);
             double absY = playerLocalY - (targetLocalY + hitPosition.Y);
