@@ -163,7 +163,7 @@ namespace RenteVo.Shipwright.Util
                 // The stored position must match the new cell, or the restored entity would refer
                 // to its old location.
                 tree.SetInt("posx", targetPos.X);
-                tree.SetInt("posy", targetPos.Y);
+                tree.SetInt("posy", targetPos.InternalY);
                 tree.SetInt("posz", targetPos.Z);
 
                 // Only microblock shapes are rotated; other entity data is restored unchanged and
