@@ -309,13 +309,13 @@ namespace RenteVo.Shipwright.Util
         private static string FormatTimeSpan(TimeSpan ts)
         {
             // Under a minute, seconds are shown to one decimal. From a minute up, whole minutes
-            // are rounded, so 90.6 s prints as "2m 30s".
+            // are truncated, so 90.6 s prints as "1m 30s".
             if (ts.TotalSeconds < 1)
                 return $"{ts.TotalMilliseconds:F0}ms";
             else if (ts.TotalMinutes < 1)
                 return $"{ts.TotalSeconds:F1}s";
             else
-                return $"{ts.TotalMinutes:F0}m {ts.Seconds}s";
+                return $"{(int)ts.TotalMinutes}m {ts.Seconds}s";
         }
     }
 }
