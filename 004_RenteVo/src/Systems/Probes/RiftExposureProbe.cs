@@ -36,7 +36,7 @@ namespace RenteVo.Systems.Probes
         public long Diag_Accumulated;  // bumped once per tick that actually adds seconds
 
         // Rift spatial hash: approximate position hash avoids a full scan per tick.
-        // Rebuilt whenever rift count changes or on first tick.
+        // Rebuilt whenever the set of rifts changes or on first tick.
         private const int SpatialCellSize = 64; // 64-block cells ≈ proximity
         /// <summary>
         /// Cell key to the live rifts whose position floors into that 64-block square in X and Z; Y
@@ -47,6 +47,10 @@ namespace RenteVo.Systems.Probes
         /// -1 never equals a real rift count, so the first call always builds the hash.
         /// </summary>
         private int _cachedRiftCount = -1;
+        /// <summary>
+        /// Every rift present at the last rebuild, dead or alive, compared by reference.
+        /// </summary>
+        private HashSet<Rift> _cachedRifts;
 
         // One budget per verdict, so one verdict repeating every tick cannot starve the others.
         private readonly LogBudget _rejectNoStabilityBudget = new LogBudget(3, 4000L);
@@ -211,8 +215,8 @@ namespace RenteVo.Systems.Probes
             var rifts = modSys.riftsById;
             if (rifts == null || rifts.Count == 0) return false;
 
-            // Rebuild spatial hash if rift count changed.
-            if (_riftSpatialHash == null || rifts.Count != _cachedRiftCount)
+            // Rebuild spatial hash if the set of rifts changed.
+            if (_riftSpatialHash == null || rifts.Count != _cachedRiftCount || !RiftsUnchanged(rifts))
             {
                 RebuildRiftSpatialHash(rifts);
             }
@@ -272,6 +276,17 @@ namespace RenteVo.Systems.Probes
             // Count is taken over all rifts, including the dead and position-less ones skipped
             // above, so it matches riftsById.Count on the next call.
             _cachedRiftCount = rifts.Count;
+            _cachedRifts = new HashSet<Rift>(rifts.Values);
+        }
+
+        private bool RiftsUnchanged(Dictionary<int, Rift> rifts)
+        {
+            if (_cachedRifts == null) return false;
+            foreach (var rift in rifts.Values)
+            {
+                if (!_cachedRifts.Contains(rift)) return false;
+            }
+            return true;
         }
 
         /// <summary>
