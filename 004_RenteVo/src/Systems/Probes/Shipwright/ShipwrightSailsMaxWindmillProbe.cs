@@ -70,6 +70,8 @@ namespace RenteVo.Systems.Probes.Shipwright
             int maxCX = (playerPos.X + SCAN_RADIUS_BLOCKS) >> 5;
             int minCZ = (playerPos.Z - SCAN_RADIUS_BLOCKS) >> 5;
             int maxCZ = (playerPos.Z + SCAN_RADIUS_BLOCKS) >> 5;
+            int minCY = (playerPos.Y - SCAN_RADIUS_BLOCKS) >> 5;
+            int maxCY = (playerPos.Y + SCAN_RADIUS_BLOCKS) >> 5;
 
             bool found = false;
             string? nearest = null;
@@ -78,12 +80,13 @@ namespace RenteVo.Systems.Probes.Shipwright
             for (int cx = minCX; cx <= maxCX; cx++)
             {
                 for (int cz = minCZ; cz <= maxCZ; cz++)
+                for (int cy = minCY; cy <= maxCY; cy++)
                 {
                     // The position sampled is an offset inside the chunk rather than a corner, and
                     // it is used only to select that chunk.
                     var chunkPos = new BlockPos(
                         cx * 32 + SCAN_RADIUS_BLOCKS,
-                        playerPos.Y,
+                        cy * 32 + SCAN_RADIUS_BLOCKS,
                         cz * 32 + SCAN_RADIUS_BLOCKS,
                         dimension);
                     IWorldChunk? chunk = world.BlockAccessor.GetChunkAtBlockPos(chunkPos);
