@@ -46,9 +46,10 @@ public static class WorldRegionProbe
         var placed = blockCodesOfInterest is null ? null : new Dictionary<(int, int, int), string>();
         var lit = new HashSet<string>();
         var extinguished = new HashSet<string>();
-        // Running set of interest codes seen so far. The walk stops the moment every
-        // interest code has been seen at least once.
+        // Running set of interest codes seen so far. Interest recording stops the moment every
+        // interest code has been seen at least once; the walk continues for lit/extinguished codes.
         var seenInterestCodes = blockCodesOfInterest is null ? null : new HashSet<string>();
+        bool interestComplete = false;
         // An empty interest set gives a target of 0, so the first matching code can never occur
         // and the walk runs to the end.
         int interestTargetCount = blockCodesOfInterest?.Count ?? 0;
@@ -70,28 +71,24 @@ public static class WorldRegionProbe
                 if (ContainsAny(code, LitSubstrings)) lit.Add(code);
                 if (ContainsAny(code, ExtinguishedSubstrings)) extinguished.Add(code);
 
-                if (placed is not null && blockCodesOfInterest!.Contains(code))
+                if (placed is not null && !interestComplete && blockCodesOfInterest!.Contains(code))
                 {
                     // Keys are offsets from the epicentre, not world coordinates; a later block
                     // with the same offset cannot occur, but each new position of a known code
                     // adds an entry.
                     placed[(x - ox, y - oy, z - oz)] = code;
-                    // Only the first sighting of a code grows the seen set, so the early exit
-                    // fires once every distinct interest code has one position, leaving later
+                    // Only the first sighting of a code grows the seen set, so interest recording
+                    // stops once every distinct interest code has one position, leaving later
                     // positions unrecorded.
                     if (seenInterestCodes is not null && seenInterestCodes.Add(code)
                         && seenInterestCodes.Count >= interestTargetCount)
                     {
-                        // All interest codes have at least one positional rep. Bail out of the
-                        // visitor via a typed exception the catch below swallows.
-                        throw new EarlyExitSignal();
+                        // All interest codes have at least one positional rep. Stop recording
+                        // interest positions but keep walking for lit/extinguished codes.
+                        interestComplete = true;
                     }
                 }
             });
-        }
-        catch (EarlyExitSignal)
-        {
-            // Designed early-out.
         }
         catch (System.Exception)
         {
@@ -99,8 +96,8 @@ public static class WorldRegionProbe
             // throwing to the caller.
         }
 
-        // The player sweep runs after the walk, even after an early exit or failure, so
-        // participants are always filled.
+        // The player sweep runs after the walk, even after a failure, so participants are always
+        // filled.
         var participants = SweepParticipants(world, epicentre, radius);
 
         return new WorldRegionSnapshot(loadedComponents, lastFailureTimestampSeconds, placed, lit, extinguished, participants);
@@ -309,10 +306,4 @@ public static class WorldRegionProbe
 
         return LanternLineFinder.FindTriple(outer, inner);
     }
-
-    /// <summary>
-    /// Marker exception used to leave the visitor lambda early. Kept private —
-    /// nothing outside this class knows the early-exit mechanism.
-    /// </summary>
-    private sealed class EarlyExitSignal : System.Exception { }
 }
