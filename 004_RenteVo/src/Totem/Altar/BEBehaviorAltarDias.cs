@@ -326,9 +326,23 @@ namespace RenteVo.Totem.Altar
             if (_readinessTier == ReadinessTier.Watching)
                 StartZoneWatching(sapi);
 
-            // Restore the lifecycle tick for a NoviceReady altar in a post-priming phase.
+            // Rebuild the pentagram geometry from the seed and centre for a transformed floor.
+            if (_readinessTier >= ReadinessTier.Transformed && _geometry == null)
+            {
+                var floorCenter = Pos.Copy();
+                floorCenter.Y -= 1;
+                _geometry = PentagramGeometryComputer.Compute(
+                    sapi.World.Seed, floorCenter, pentagramRadius: 7);
+            }
+
+            // A FirstReveal whose return callback was lost on unload goes back to Dormant.
+            if (_readinessTier >= ReadinessTier.NoviceReady && _altarPhase == AltarPhase.FirstReveal)
+                SetPhase(AltarPhase.Dormant, "reloaded during FirstReveal");
+
+            // Restore the lifecycle tick for a NoviceReady altar in Dormant or a post-priming phase.
             if (_readinessTier >= ReadinessTier.NoviceReady
-                && (_altarPhase >= AltarPhase.Primed && _altarPhase <= AltarPhase.RitualActive))
+                && (_altarPhase == AltarPhase.Dormant
+                    || (_altarPhase >= AltarPhase.Primed && _altarPhase <= AltarPhase.RitualActive)))
                 StartLifecycleTick();
         }
 
