@@ -192,6 +192,14 @@ namespace RenteVo.Totem.Altar
                 return true;
             }
 
+            if (activeSlot.Itemstack?.Collectible?.Code?.ToString() != PhosphoriteCode)
+            {
+                SendMessage(byPlayer,
+                    "The insulation ring requires phosphorite powder.");
+                handling = EnumHandling.PreventDefault;
+                return true;
+            }
+
             activeSlot.TakeOut(1);
             activeSlot.MarkDirty();
 
