@@ -508,10 +508,11 @@ namespace RenteVo.Totem
                                 // the seconds-valued config into hours before
                                 // adding so the deadline matches the timebase
                                 // of every later comparison (which is in hours).
-                                double graceHours = config.TotemGracePeriodSeconds / 3600.0;
-                                // Worked example: a grace period of 30 seconds is 30 / 3600 ≈
-                                // 0.00833 game hours added to TotalHours. Because of this, the
-                                // deadline follows the game calendar, not wall-clock time.
+                                double graceHours = config.TotemGracePeriodSeconds
+                                    * sapi.World.Calendar.SpeedOfTime
+                                    * sapi.World.Calendar.CalendarSpeedMul / 3600.0;
+                                // The real seconds are scaled by the calendar's time speed into
+                                // game hours, so the deadline lasts the configured real duration.
                                 graceTimers[graceKey] = totalHours + graceHours;
                                 ModLog.Debug(sapi.Logger,
                                     $"Aura sweep: grace started for {player.PlayerName} " +
@@ -748,6 +749,8 @@ namespace RenteVo.Totem
             }
             foreach (var key in graceToRemove)
                 graceTimers.Remove(key);
+
+            InvalidateResonanceHash(playerUid);
 
             if (removedCount > 0)
             {
