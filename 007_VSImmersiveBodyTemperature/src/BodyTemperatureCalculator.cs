@@ -33,6 +33,7 @@ public class BodyTemperatureCalculator
 
     public float CalculateBodyTemp(float currentBodyTemperature, double hoursSinceLastChange, float temperatureMod)
     {
+        _currentBodyTemperature = currentBodyTemperature;
         var isOverheated = (_options.IsSwimming || _options.HasFeetInWater) && currentBodyTemperature > _options.NormalBodyTemperature + 0.1f;
         var isUnderheated = (_options.NearHeatSource || _options.IsOnFire) && currentBodyTemperature < _options.NormalBodyTemperature - 0.1f;
 
