@@ -238,10 +238,10 @@ public class BodyTemperatureManager
                     _entity.World.Calendar.TotalDays
                 ).Temperature;
                 
-                // The alpha uses the date's temperature clamped at zero, then scales (t - 30) / 10
-                // into 0..1 by the freezing strength. For example, 35 and a strength of 1 gives
-                // 0.5.
-                var frostAlpha = (float)GameMath.Clamp((Math.Max(0f, temperature) - 30d) / 10d, 0d, 1d) * FreezingEffectStrength;
+                // The alpha uses how far the date's temperature is below zero, scales it by 1 / 10
+                // into 0..1, then by the freezing strength. For example, -5 and a strength of 1
+                // gives 0.5.
+                var frostAlpha = (float)GameMath.Clamp(Math.Max(0f, -temperature) / 10d, 0d, 1d) * FreezingEffectStrength;
                 
                 return frostAlpha;
             };
