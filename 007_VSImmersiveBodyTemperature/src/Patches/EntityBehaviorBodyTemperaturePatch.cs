@@ -49,18 +49,20 @@ public static class EntityBehaviorBodyTemperaturePatch
             return true;
 
         Key key = new(entity.EntityId, entity.Api.Side);
-        if (!_bodyTemperatureManagers.ContainsKey(key))
+        BodyTemperatureManager bodyTemperatureManager;
+        lock (_bodyTemperatureManagers)
         {
-            _bodyTemperatureManagers.Add(
-                key,
-                new BodyTemperatureManager(entity, ___blockAccess, __instance.NormalBodyTemperature)
-            );
+            if (!_bodyTemperatureManagers.TryGetValue(key, out bodyTemperatureManager!))
+            {
+                bodyTemperatureManager = new BodyTemperatureManager(entity, ___blockAccess, __instance.NormalBodyTemperature);
+                _bodyTemperatureManagers.Add(key, bodyTemperatureManager);
+            }
         }
 
-        _bodyTemperatureManagers[key].UpdateAnimations();
+        bodyTemperatureManager.UpdateAnimations();
         // Animations are updated before the temperature step, so they reflect the state from the
         // previous tick.
-        _bodyTemperatureManagers[key].CalculateBodyTemperature(deltaTime, ___bodyTemperatureResistance);
+        bodyTemperatureManager.CalculateBodyTemperature(deltaTime, ___bodyTemperatureResistance);
         // Returning false skips the vanilla tick, so the manager alone moves body temperature for
         // this entity.
         return false;
@@ -208,7 +210,12 @@ public static class EntityBehaviorBodyTemperaturePatch
         __instance.CurBodyTemperature = __instance.NormalBodyTemperature;
 
         Key key = new(__instance.entity.EntityId, __instance.entity.Api.Side);
-        if (_bodyTemperatureManagers.TryGetValue(key, out var bodyTemperatureManager))
+        BodyTemperatureManager? bodyTemperatureManager;
+        lock (_bodyTemperatureManagers)
+        {
+            _bodyTemperatureManagers.TryGetValue(key, out bodyTemperatureManager);
+        }
+        if (bodyTemperatureManager is not null)
         {
             // Reviving clears the health penalty the manager has built up.
             bodyTemperatureManager.MaxHealthDamage = 0;
@@ -221,7 +228,10 @@ public static class EntityBehaviorBodyTemperaturePatch
     public static bool OnEntityDespawnPrefix(EntityBehaviorBodyTemperature __instance)
     {
         Key key = new(__instance.entity.EntityId, __instance.entity.Api.Side);
-        _bodyTemperatureManagers.Remove(key);
+        lock (_bodyTemperatureManagers)
+        {
+            _bodyTemperatureManagers.Remove(key);
+        }
 
         // Vanilla despawn still runs after the manager is dropped.
         return true;
