@@ -47,7 +47,9 @@ namespace Tests
             h.Run("/ra totem give stoneshear", "place game:rock-granite 2 110 2", "look 2 110 2", "use");
             Assert.Contains("charge=99.8/100", h.Run("place game:rock-granite 3 110 3", "look 3 110 3", "break", "/ra totem info"));
             Assert.Contains("ra-totem-stoneshear", h.Run("wait 2", "/ra totem stats"));
-            Assert.DoesNotContain("ra-totem-stoneshear", h.Run("tp 100.5 111 100.5", "wait 5", "/ra totem stats"));
+            // The buff lingers for the 4 s grace (real seconds) after leaving the aura.
+            Assert.Contains("ra-totem-stoneshear", h.Run("tp 100.5 111 100.5", "wait 3", "/ra totem stats"));
+            Assert.DoesNotContain("ra-totem-stoneshear", h.Run("wait 2", "/ra totem stats"));
         }
 
         [Fact]
