@@ -70,6 +70,25 @@ namespace Tests
         }
 
         [Fact]
+        public void AReloadedDormantAltarPrimesAndTransformsItsFloor()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "/ra totem altar setup", "wait 21");
+            // The dias is saved and loaded again, as after a restart.
+            var acc = h.Session.Sapi.server.Accessor;
+            var pos = new Vintagestory.API.MathTools.BlockPos(0, 111, 0);
+            var tree = new TreeAttribute();
+            acc.GetBlockEntity(pos).ToTreeAttributes(tree);
+            acc.GetBlockEntity(pos).OnBlockUnloaded();
+            var loaded = acc.CreateBlockEntity(acc.GetBlock(pos).EntityClass, pos);
+            loaded.FromTreeAttributes(tree, h.Session.Sapi.server);
+            loaded.Initialize(h.Session.Sapi);
+            var primed = h.Run("/ra totem altar prime", "wait 2", "/ra totem altar status");
+            Assert.Contains("Phase: Primed", primed);
+            Assert.Contains("Animated altar transformation started", primed);
+        }
+
+        [Fact]
         public void AltarFilledByHandThenTransformedKeepsItsVertices()
         {
             var h = Boot();
