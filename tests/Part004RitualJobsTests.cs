@@ -77,6 +77,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ARiftSpawnedWhereAnotherDiedCountsForRiftExposure()
+        {
+            var h = Boot();
+            var rifts = h.Session.Sapi.ModLoader.GetModSystem<ModSystemRifts>().riftsById;
+            rifts[1] = new Rift { RiftId = 1, Position = new Vec3d(300, 20, 0), Size = 1 };
+            h.Session.ServerPlayer.Entity.GetBehavior<EntityBehaviorTemporalStabilityAffected>().OwnStability = 0.05;
+            h.Run("tp 0 20 0", "/ra givescroll madness-outcome", "use 1", "wait 2");
+            // The far rift dies and one spawns beside the player; the count stays one.
+            rifts.Remove(1);
+            rifts[2] = new Rift { RiftId = 2, Position = new Vec3d(1, 20, 0), Size = 1 };
+            Assert.Contains("One of your scrolls reveals more.", h.Run("wait 7"));
+        }
+
+        [Fact]
         public void TheSecondSealOpensOnlyWhenSixSiblingCluesReachTheirLastStage()
         {
             var h = Boot();
