@@ -39,6 +39,14 @@ namespace Tests
         }
 
         [Fact]
+        public void BreakingAnIdolBeforeAnyTierIsCarvedGivesNoIdol()
+        {
+            var h = Primed();
+            h.Run("break");
+            Assert.DoesNotContain("rentevo:idol", h.Run("inv"));
+        }
+
+        [Fact]
         public void AutoCarveFromTheLegendCarvesTheIdolOnTheServer()
         {
             var h = Primed("/ra idol grant madness-ward-idol", "/ra idol mastery set skilled madness-ward-idol");
