@@ -342,13 +342,13 @@ namespace RenteVo.Commands
             mbe.VoxelCuboids.Clear();
             foreach (uint c in rotated) mbe.VoxelCuboids.Add(c);
 
-            // Material names that do not resolve to a block are skipped. The block id array can
-            // therefore be shorter than RequiredMaterials, or empty.
+            // Material names that do not resolve to a block keep their slot as air (id 0), so
+            // cuboid material indices still line up with RequiredMaterials.
             var materialIds = new List<int>();
             foreach (string mat in template.RequiredMaterials)
             {
                 var b = sapi.World.GetBlock(new AssetLocation(mat));
-                if (b != null) materialIds.Add(b.BlockId);
+                materialIds.Add(b?.BlockId ?? 0);
             }
             mbe.BlockIds = materialIds.ToArray();
             mbe.MarkDirty(true);
@@ -484,7 +484,7 @@ namespace RenteVo.Commands
             foreach (string mat in step.Template.RequiredMaterials)
             {
                 var b = sapi.World.GetBlock(new AssetLocation(mat));
-                if (b != null) materialIds.Add(b.BlockId);
+                materialIds.Add(b?.BlockId ?? 0);
             }
             mbe.BlockIds = materialIds.ToArray();
             mbe.MarkDirty(true);
