@@ -123,13 +123,13 @@ namespace RenteVo.Commands
             if (microBlock == null)
                 return TextCommandResult.Error("Cannot find game:microblock.");
 
-            // Unlike the give command, materials that fail to resolve are silently skipped here,
-            // so BlockIds may end up shorter than the template's material list.
+            // Unlike the give command, materials that fail to resolve do not abort here; each keeps
+            // its slot as air (id 0), so cuboid material indices still line up with the list.
             var materialIds = new List<int>();
             foreach (string mat in template.RequiredMaterials)
             {
                 var block = sapi.World.GetBlock(new AssetLocation(mat));
-                if (block != null) materialIds.Add(block.BlockId);
+                materialIds.Add(block?.BlockId ?? 0);
             }
 
             // Pre-built voxel grid at the target quality
