@@ -653,18 +653,17 @@ public class IdolItem : Item
 
         // Fallback: resolve raw material block names from template
         var blockIds = new List<int>();
-        // Unresolvable names are logged and skipped. If none resolve, the result is null and
-        // placement is refused.
+        // Unresolvable names are logged and kept as air (id 0), so cuboid material indices still
+        // line up. If none resolve, the result is null and placement is refused.
         foreach (string matName in template.RequiredMaterials)
         {
             var block = api.World.GetBlock(new AssetLocation(matName));
-            if (block != null)
-                blockIds.Add(block.BlockId);
-            else
+            blockIds.Add(block?.BlockId ?? 0);
+            if (block == null)
                 api.Logger.Warning($"[RenteVo] Cannot resolve material '{matName}' to block ID.");
         }
         // Null rather than an empty array is returned, which the caller treats as a failure.
-        return blockIds.Count > 0 ? blockIds.ToArray() : null;
+        return blockIds.Exists(id => id != 0) ? blockIds.ToArray() : null;
     }
 
     #endregion
