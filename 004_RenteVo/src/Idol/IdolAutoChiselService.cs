@@ -493,14 +493,14 @@ namespace RenteVo.Idol
             foreach (string code in codes)
             {
                 Block b = sapi.World.GetBlock(new AssetLocation(code));
-                // A code that can't be resolved is dropped instead of kept as a gap. Every later
-                // palette index shifts down by one, which the warning below reports.
-                if (b != null) resolved.Add(b.BlockId);
-                else sapi.Logger.Warning("[RenteVo] Auto-chisel could not resolve material '{0}' for template '{1}'. Palette will be missing this index.", code, template.TemplateId);
+                // A code that can't be resolved keeps its slot as air (id 0), so later palette
+                // indices do not shift.
+                resolved.Add(b?.BlockId ?? 0);
+                if (b == null) sapi.Logger.Warning("[RenteVo] Auto-chisel could not resolve material '{0}' for template '{1}'. Its palette slot is left as air.", code, template.TemplateId);
             }
             // If no code resolves, the result is null rather than an empty array, and callers
             // treat that as "no materials".
-            return resolved.Count > 0 ? resolved.ToArray() : null;
+            return resolved.Exists(id => id != 0) ? resolved.ToArray() : null;
         }
 
         private static void Notify(IServerPlayer player, string langKey, params object[] args)
