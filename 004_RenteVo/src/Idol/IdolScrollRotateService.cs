@@ -73,6 +73,8 @@ namespace RenteVo.Idol
             // nothing whatever the client claims.
             if (!ShipAwareProximity.IsWithin(sapi, player, pos, 8.0))
                 return;
+            if (!sapi.World.Claims.TryAccess(player, pos, EnumBlockAccessFlags.BuildOrBreak))
+                return;
 
             // Shipwright fixtures, screen, dormant platform: rotate as one placed-prefab assembly.
             var dormant = beMicro.GetBehavior<BEBehaviorDormantMultiblockMember>();
