@@ -74,7 +74,8 @@ namespace Vintagestory.API.Common
         public string LiquidCode;
         public int LiquidLevel;
         public int Replaceable;
-        public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000;
+        /// <summary>A block of replaceable 6000 or more gives way to a block less replaceable than itself.</summary>
+        public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000 && block.Replaceable < Replaceable;
         public float Resistance = 1;
         /// <summary>Seconds of breaking the block at pos takes (before tool speed); -1 makes it unbreakable.</summary>
         public virtual float GetResistance(IBlockAccessor blockAccessor, BlockPos pos) => Resistance;
