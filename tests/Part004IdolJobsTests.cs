@@ -110,6 +110,14 @@ namespace Tests
         }
 
         [Fact]
+        public void AnIdolUsedOnAFaceBelowTallGrassIsPlacedOverTheGrass()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "place game:rockpolished-granite 3 110 0", "place game:tallgrass-medium-free 3 111 0", "look 3 110 0", "/ra idol give madness-ward-idol novice", "use");
+            Assert.Contains("game:chiseledblock", h.Run("look 3 111 0"));
+        }
+
+        [Fact]
         public void ACapturedTierKeepsTheTemplatesFormationAfterARestart()
         {
             var h = Boot();
