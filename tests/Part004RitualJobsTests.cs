@@ -245,6 +245,16 @@ namespace Tests
         }
 
         [Fact]
+        public void CraftingASecondPieceStampsTheNewOne()
+        {
+            var h = Boot();
+            // The first hat stays in hotbar 0; the second is crafted from grass picked up into hotbar 1.
+            h.Run("hold game:drygrass 4", "craft strawhat", "pickup game:drygrass 4", "craft strawhat");
+            Assert.Equal("game:clothes-head-strawhat", h.Session.PlayerState.Inventory.Hotbar[1].Itemstack.Collectible.Code.ToString());
+            Assert.Equal(h.Session.ServerPlayer.PlayerUID, h.Session.PlayerState.Inventory.Hotbar[1].Itemstack.Attributes.GetString("crafterUid"));
+        }
+
+        [Fact]
         public void MobDropsRollTheRegisteredTableAtTheConfigsChance()
         {
             var h = Boot(", \"BlueprintDropChance\": 1, \"EligibleMobEntityCodes\": [\"game:drifter-normal\", \"game:wolf-male\"]");
