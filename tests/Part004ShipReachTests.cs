@@ -77,5 +77,30 @@ namespace Tests
             Assert.Equal(stored, sel?.Position);
             Assert.Equal(BlockFacing.NORTH, sel.Face);
         }
+
+        [Fact]
+        public void LookingAtAYawedPitchedAndRolledShipSelectsTheBlockAimedAt()
+        {
+            var h = new TestHost("004");
+            var world = h.Session.Capi.client;
+            var dim = world.BlockAccessor.CreateMiniDimension(new Vec3d(10, 112, 12));
+            dim.SetSubDimensionId(SubId);
+            var ship = new EntityChunkyShip();
+            ship.Pos.SetPos(10, 112, 12);
+            ship.AssociateWithDimension(dim);
+            world.LoadedEntities[ship.EntityId] = ship;
+            // Two stone blocks, local (0, 0, 0) and (4, 0, 0); the ship is turned about all three axes.
+            int stone = world.GetBlock(new AssetLocation("game:stonebricks-granite")).BlockId;
+            BlockPos Stored(int x) { var p = new BlockPos(x, 0, 0, 0); dim.AdjustPosForSubDimension(p); p.SetDimension(1); return p; }
+            dim.SetBlock(stone, Stored(0));
+            dim.SetBlock(stone, Stored(4));
+            dim.CurrentPos.Yaw = 0.7f; dim.CurrentPos.Pitch = 0.4f; dim.CurrentPos.Roll = -0.3f;
+            // Aim from three blocks away at where the centre of block (4, 0, 0) is.
+            Vec3d target = RenteVo.Shipwright.Util.MiniDimCoords.LocalArrayToWorld(4.5, 0.5, 0.5, dim);
+            var ray = new Ray { origin = new Vec3d(target.X, target.Y, target.Z - 3), dir = new Vec3d(0, 0, 4) };
+            BlockSelection sel = null; EntitySelection esel = null;
+            new GameMain(world).RayTraceForSelection(new Supplier { blockAccessor = world.BlockAccessor }, ray, ref sel, ref esel);
+            Assert.Equal(Stored(4), sel?.Position);
+        }
     }
 }
