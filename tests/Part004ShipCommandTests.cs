@@ -132,6 +132,30 @@ namespace Tests
         }
 
         [Fact]
+        public void AHullWithASealedAirPocketFloatsAtItsWaterline()
+        {
+            var h = Boot();
+            string id = Regex.Match(h.Run("/ra ship spawn-at 0 120 10 3 game:planks-oak-ud"), @"spawned ship #(\d+)").Groups[1].Value;
+            // A closed 3x3x3 plank box: the deck, a ring of eight planks round one air cell, and a 3x3 roof.
+            var ship = (RenteVo.Shipwright.EntityChunkyShip)h.Session.Sapi.World.GetEntityById(long.Parse(id));
+            int planks = h.Session.Sapi.World.GetBlock(new Vintagestory.API.Common.AssetLocation("game:planks-oak-ud")).Id;
+            for (int y = 1; y <= 2; y++)
+                for (int x = 0; x < 3; x++)
+                    for (int z = 0; z < 3; z++)
+                    {
+                        if (y == 1 && x == 1 && z == 1) continue;
+                        var pos = new Vintagestory.API.MathTools.BlockPos(x, y, z, 0);
+                        ship.Dimension.AdjustPosForSubDimension(pos);
+                        pos.SetDimension(1);
+                        ship.Dimension.SetBlock(planks, pos);
+                    }
+            string info = h.Run("tp 200 111 200", "wait 40", $"/ra ship info {id}");
+            // 26 planks weigh 18200 kg: deck, ring and the air cell (18 m3) go under and the roof 0.02 deep.
+            Assert.Contains("Mass 18200 kg", info);
+            Assert.Contains("Pos (0.00, 107.98, 10.00)", info);
+        }
+
+        [Fact]
         public void ThrottleSpinFreezeAndStopMoveAndHoldTheShip()
         {
             var h = Boot();
