@@ -362,9 +362,9 @@ public class EntityChunkyShip : EntityChunky, ISeatInstSupplier
         {
             AuthoritativePos = new EntityPos();
         }
-        // This is a copy, so later local changes to Pos do not alter the captured authoritative
-        // pose.
-        AuthoritativePos.SetFrom(Pos);
+        // This is a copy of the received ServerPos, so the client's smoothed Pos and later changes
+        // to it do not alter the captured authoritative pose.
+        AuthoritativePos.SetFrom(ServerPos);
 
         EnumHandling handling = EnumHandling.PassThrough;
         foreach (EntityBehavior behavior in SidedProperties.Behaviors)
