@@ -162,6 +162,20 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void BlockEditGraceHoldsThePlayerOnItsFloorInALaterWorldToo()
+        {
+            new TestHost("004");
+            // A second world started in the same process, as after leaving the first.
+            var h = new TestHost("004");
+            var player = h.Session.ServerPlayer.Entity;
+            BoatBlockGraceTracker.MarkGrace(player, h.Session.Sapi.World.ElapsedMilliseconds);
+            double floor = player.Pos.Y;
+            player.Pos.Y = floor - 1;
+            h.Run("wait 0.2");
+            Assert.Equal(floor, player.Pos.Y);
+        }
+
         class RotatableEntity : BlockEntity, IRotatablePlaceable { public float MeshAngleRad { get; set; } }
 
         [Fact]
