@@ -28,5 +28,15 @@ namespace Tests
             Assert.True(Patches(typeof(BEBehaviorTrapDoor), "ToggleDoorState") > 1);
             Assert.True(Patches(typeof(BlockSign), "TryPlaceBlock") > 0);
         }
+
+        [Fact]
+        public void ACrucibleOnAShipDeckNeedsSolidGroundBelow()
+        {
+            var h = new TestHost("004");
+            // A cell in the ship slots (sub-dimension id 1228800) with air below it.
+            Assert.Contains("Could not place game:crucible-burned: requiresolidground", h.Run("place game:crucible-burned 100 5 4915200"));
+            h.Run("place game:rock-granite 100 4 4915200");
+            Assert.Contains("Placed game:crucible-burned", h.Run("place game:crucible-burned 100 5 4915200"));
+        }
     }
 }
