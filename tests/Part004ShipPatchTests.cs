@@ -2,6 +2,7 @@
 using System.Reflection;
 using HarmonyLib;
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using Xunit;
 
@@ -27,6 +28,30 @@ namespace Tests
             Assert.True(Patches(typeof(ForgeContentsRenderer), "OnRenderFrame") > 1);
             Assert.True(Patches(typeof(BEBehaviorTrapDoor), "ToggleDoorState") > 1);
             Assert.True(Patches(typeof(BlockSign), "TryPlaceBlock") > 0);
+        }
+
+        [Fact]
+        public void AWateringCanRefillsFromABucketOfWaterOnAShip()
+        {
+            var h = new TestHost("004");
+            var sapi = h.Session.Sapi;
+            var dim = sapi.World.BlockAccessor.CreateMiniDimension(new Vec3d(10, 112, 12));
+            sapi.Server.SetMiniDimension(dim, 1_000_001);
+            var pos = new BlockPos(0, 0, 0, 0);
+            dim.AdjustPosForSubDimension(pos);
+            pos.SetDimension(1);
+            dim.SetBlock(sapi.World.GetBlock(new AssetLocation("game:bucket-empty")).BlockId, pos);
+            var bucket = (BlockEntityBucket)dim.GetBlockEntity(pos);
+            bucket.Inventory[0].Itemstack = new ItemStack(sapi.World.GetItem(new AssetLocation("game:waterportion")), 1000);
+            var can = new BlockWateringCan { Code = new AssetLocation("rentevo:testwateringcan") };
+            sapi.server.AddBlock(can);
+            var slot = h.Session.ServerPlayer.InventoryManager.ActiveHotbarSlot;
+            slot.Itemstack = new ItemStack(can);
+            var handling = EnumHandHandling.NotHandled;
+            can.OnHeldInteractStart(slot, h.Session.ServerPlayer.Entity, new BlockSelection { Position = pos, Face = BlockFacing.UP }, null, true, ref handling);
+            // A full can is 5 litres (500 items at 100 a litre) and its whole watering time.
+            Assert.Equal(500, bucket.Inventory[0].Itemstack.StackSize);
+            Assert.Equal(can.CapacitySeconds, slot.Itemstack.Attributes.GetFloat("wateringSeconds"));
         }
 
         [Fact]
