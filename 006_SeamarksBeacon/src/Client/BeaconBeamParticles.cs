@@ -7,7 +7,7 @@ using Vintagestory.API.MathTools;
 namespace Seamarks.Beacon.Client;
 
 /// <summary>
-/// Client-side dust motes drifting in the beacon beams (PRD FR-27). Motes are spawned along each beam's
+/// Client-side dust motes drifting in the beacon beams. Motes are spawned along each beam's
 /// cone, spread uniformly over its cross-section.
 /// </summary>
 public sealed partial class BeaconBeamParticles : IDisposable

@@ -8,7 +8,7 @@ namespace Seamarks.Beacon.Client;
 
 /// <summary>
 /// Draws beacon blips in the world via <see cref="EnumRenderStage.AfterOIT"/> using a quad mesh and the
-/// "beacon" shader (PRD FR-25/FR-26). Beam visibility is distance-falloff only (§3.3).
+/// "beacon" shader. Beam visibility is distance-falloff only.
 /// </summary>
 public sealed partial class BeaconBlipRenderer : IRenderer, IDisposable
 {
@@ -78,7 +78,7 @@ public sealed partial class BeaconBlipRenderer : IRenderer, IDisposable
 
     private static float FadeNearMaxRange(double dist, float maxRange, float falloffStartFraction)
     {
-        // FR-27 §3.3 band: full strength out to falloffStartFraction·maxRange, then a linear taper
+        // Full strength out to falloffStartFraction·maxRange, then a linear taper
         // to 0 at maxRange.
         float start = maxRange * falloffStartFraction;
         if (dist <= start)

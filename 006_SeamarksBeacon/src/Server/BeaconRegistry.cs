@@ -5,7 +5,7 @@ using Vintagestory.API.MathTools;
 namespace Seamarks.Beacon.Server;
 
 /// <summary>
-/// Server-side authoritative store of placed beacons (PRD §5.2). Keyed by block position.
+/// Server-side authoritative store of placed beacons. Keyed by block position.
 /// Visibility/placement subsystems hook into the events.
 /// </summary>
 public sealed class BeaconRegistry

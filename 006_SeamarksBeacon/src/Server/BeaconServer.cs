@@ -8,7 +8,7 @@ using Vintagestory.API.Server;
 namespace Seamarks.Beacon.Server;
 
 /// <summary>
-/// Server bootstrap for beacon networking (PRD §5.5, FR-12..14). Syncs visible beacons to connecting players,
+/// Server bootstrap for beacon networking. Syncs visible beacons to connecting players,
 /// re-syncs when break/relight/fuel-out changes a beacon, and tracks which beacons each player has been shown.
 /// </summary>
 public sealed class BeaconServer : IDisposable
@@ -34,12 +34,11 @@ public sealed class BeaconServer : IDisposable
         registry.BeaconRemoved += NotifyBeaconRemoved;
         sapi.Event.SaveGameLoaded += OnSaveGameLoaded;
 
-        sapi.Event.RegisterGameTickListener(OnTick, 2000); // FR-13: re-check visible sets every two seconds.
+        sapi.Event.RegisterGameTickListener(OnTick, 2000); // Re-check visible sets every two seconds.
     }
 
     /// <summary>When a world loads, the registry starts empty. Rehydrate it from the snapshot persisted by the
-    /// last run so beacons that were still lit across a restart are still known and can be sent to players
-    /// (PRD §5.2).</summary>
+    /// last run so beacons that were still lit across a restart are still known and can be sent to players.</summary>
     private void OnSaveGameLoaded()
     {
         // A world with no stored key yields an empty packet, so a fresh world starts with no
@@ -54,7 +53,7 @@ public sealed class BeaconServer : IDisposable
         }
     }
 
-    /// <summary>Persist the current registry so it survives a restart (PRD §5.2). Called after every
+    /// <summary>Persist the current registry so it survives a restart. Called after every
     /// add/change/remove from <see cref="NotifyBeaconChanged"/>/<see cref="NotifyBeaconRemoved"/>.</summary>
     private void PersistSnapshot()
     {
@@ -71,7 +70,7 @@ public sealed class BeaconServer : IDisposable
 
         // Tuning goes out before the beacon list so the client has range and falloff values when
         // the first beacons arrive.
-        channel.SendPacket(BeaconTuningPacket.FromCurrent(), player); // FR-20: push tuning on login.
+        channel.SendPacket(BeaconTuningPacket.FromCurrent(), player); // Push tuning on login.
 
         EntityPlayer entity = player.Entity;
         // A player without an entity yet gets an empty initial sync; the two-second tick fills the
@@ -148,7 +147,7 @@ public sealed class BeaconServer : IDisposable
         // rely on NotifyBeaconChanged instead.
         if (tracked.LastCheckedEyePos != null && tracked.LastCheckedEyePos.DistanceTo(eyePos) < RecheckMoveThreshold)
         {
-            return; // Player hasn't moved far enough since the last check (FR-13).
+            return; // Player hasn't moved far enough since the last check.
         }
         // Cloned because eyePos must not follow later changes to the vector it came from.
         tracked.LastCheckedEyePos = eyePos.Clone();
@@ -186,7 +185,7 @@ public sealed class BeaconServer : IDisposable
         }
     }
 
-    /// <summary>Called when a beacon is added or its state changes (PRD §5.5).</summary>
+    /// <summary>Called when a beacon is added or its state changes.</summary>
     public void NotifyBeaconChanged(BeaconInfo info)
     {
         PersistSnapshot();

@@ -6,7 +6,7 @@ using Vintagestory.API.Common;
 namespace Seamarks.Beacon.Server;
 
 /// <summary>
-/// Server config for the beacon tiers (PRD FR-21: ranges, falloff, fuel) and the accepted oils.
+/// Server config for the beacon tiers (ranges, falloff, fuel) and the accepted oils.
 /// Stored as <see cref="FileName"/> and applied to the archetype statics.
 /// </summary>
 public class SeamarksConfig
@@ -88,7 +88,7 @@ public class SeamarksConfig
     {
         /// <summary>Range extension of the beam's falloff tail (no physics).</summary>
         public float RangeBonus;
-        /// <summary>§3.3 band: falloff tail starts at this fraction of the max range.</summary>
+        /// <summary>Falloff tail starts at this fraction of the max range.</summary>
         public float FalloffStartFraction;
         /// <summary>Hours of burn per litre of oil.</summary>
         public float FuelHoursPerLitre;
