@@ -50,53 +50,52 @@ public sealed partial class BeaconPointLights : IDisposable
 	private void UpdateLights(BeaconInfo info, in BeaconArchetypeData archetype, float baseHeading, float brightnessFactor)
 	{
 		// Beam count is held to 1..3; beams are spread evenly, e.g. 3 beams are 120 degrees apart.
-		int num = Math.Clamp(info.BeamCount, 1, 3);
-		int num2 = num * 2;
+		int beamCount = Math.Clamp(info.BeamCount, 1, MaxBeamCount);
+		int lightCount = beamCount * LightsPerBeam;
 		// The light array is rebuilt only when the beam count changed; old lights are removed from
 		// the renderer first so none stay orphaned.
-		if (!lights.TryGetValue(info.Pos, out var value) || value.Length != num2)
+		if (!lights.TryGetValue(info.Pos, out var beamLights) || beamLights.Length != lightCount)
 		{
-			if (value != null)
+			if (beamLights != null)
 			{
-				BeaconPointLight[] array = value;
-				foreach (BeaconPointLight light in array)
+				foreach (BeaconPointLight light in beamLights)
 				{
 					capi.Render.RemovePointLight(light);
 				}
 			}
-			value = new BeaconPointLight[num2];
-			for (int j = 0; j < num2; j++)
+			beamLights = new BeaconPointLight[lightCount];
+			for (int j = 0; j < lightCount; j++)
 			{
-				value[j] = new BeaconPointLight();
-				capi.Render.AddPointLight(value[j]);
+				beamLights[j] = new BeaconPointLight();
+				capi.Render.AddPointLight(beamLights[j]);
 			}
-			lights[info.Pos] = value;
+			lights[info.Pos] = beamLights;
 		}
-		float num3 = BeamTuning.PointLightBrightness * brightnessFactor;
-		float num4 = BeamTuning.PointLightOffset;
-		float num5 = BeamTuning.PointLightDownPitch * ((float)Math.PI / 180f);
-		float num6 = num4 * MathF.Cos(num5);
-		float num7 = num4 * MathF.Sin(num5);
-		double x = (double)info.Pos.X + 0.5;
-		double num8 = (double)info.Pos.Y + archetype.BlipOffsetY;
-		double num9 = (double)info.Pos.Z + 0.5;
-		float num10 = (float)Math.PI * 2f / (float)num;
-		for (int k = 0; k < num; k++)
+		float brightness = BeamTuning.PointLightBrightness * brightnessFactor;
+		float offset = BeamTuning.PointLightOffset;
+		float downPitch = BeamTuning.PointLightDownPitch * ((float)Math.PI / 180f);
+		float downOffset = offset * MathF.Cos(downPitch);
+		float downDrop = offset * MathF.Sin(downPitch);
+		double centerX = info.Pos.X + 0.5;
+		double lightY = info.Pos.Y + archetype.BlipOffsetY;
+		double centerZ = info.Pos.Z + 0.5;
+		float beamSpacing = (float)Math.PI * 2f / beamCount;
+		for (int k = 0; k < beamCount; k++)
 		{
-			float num11 = baseHeading + (float)k * num10;
-			float num12 = MathF.Sin(num11);
-			float num13 = MathF.Cos(num11);
+			float heading = baseHeading + k * beamSpacing;
+			float sin = MathF.Sin(heading);
+			float cos = MathF.Cos(heading);
 			BeamColor.Resolve(info, k, in archetype, out var r, out var g, out var b);
 			// The resolved colour is stored in reversed channel order, blue first.
-			float num14 = b * num3;
-			float num15 = g * num3;
-			float num16 = r * num3;
-			BeaconPointLight beaconPointLight = value[k * 2];
-			beaconPointLight.Color.Set(num14, num15, num16);
-			beaconPointLight.Pos.Set(x + (double)(num12 * num4), num8, num9 + (double)(num13 * num4));
-			BeaconPointLight beaconPointLight2 = value[k * 2 + 1];
-			beaconPointLight2.Color.Set(num14, num15, num16);
-			beaconPointLight2.Pos.Set(x + (double)(num12 * num6), num8 - (double)num7, num9 + (double)(num13 * num6));
+			float blue = b * brightness;
+			float green = g * brightness;
+			float red = r * brightness;
+			BeaconPointLight straightLight = beamLights[k * LightsPerBeam];
+			straightLight.Color.Set(blue, green, red);
+			straightLight.Pos.Set(centerX + (double)(sin * offset), lightY, centerZ + (double)(cos * offset));
+			BeaconPointLight downLight = beamLights[k * LightsPerBeam + 1];
+			downLight.Color.Set(blue, green, red);
+			downLight.Pos.Set(centerX + (double)(sin * downOffset), lightY - (double)downDrop, centerZ + (double)(cos * downOffset));
 		}
 	}
 
@@ -114,14 +113,13 @@ public sealed partial class BeaconPointLights : IDisposable
 				stale.Add(key);
 			}
 		}
-		foreach (BlockPos item in stale)
+		foreach (BlockPos pos in stale)
 		{
-			BeaconPointLight[] array = lights[item];
-			foreach (BeaconPointLight light in array)
+			foreach (BeaconPointLight light in lights[pos])
 			{
 				capi.Render.RemovePointLight(light);
 			}
-			lights.Remove(item);
+			lights.Remove(pos);
 		}
 	}
 
@@ -131,10 +129,9 @@ public sealed partial class BeaconPointLights : IDisposable
 		{
 			return;
 		}
-		foreach (BeaconPointLight[] value in lights.Values)
+		foreach (BeaconPointLight[] beamLights in lights.Values)
 		{
-			BeaconPointLight[] array = value;
-			foreach (BeaconPointLight light in array)
+			foreach (BeaconPointLight light in beamLights)
 			{
 				capi.Render.RemovePointLight(light);
 			}
@@ -144,16 +141,16 @@ public sealed partial class BeaconPointLights : IDisposable
 
 	public string DescribeState()
 	{
-		int num = 0;
-		foreach (BeaconPointLight[] value in lights.Values)
+		int lightCount = 0;
+		foreach (BeaconPointLight[] beamLights in lights.Values)
 		{
-			num += value.Length;
+			lightCount += beamLights.Length;
 		}
 		int maxDynamicLights = ClientSettings.MaxDynamicLights;
 		// Night factor is the inverse of daylight strength, held to 0..1.
-		float num2 = GameMath.Clamp(1f - capi.World.Calendar.DayLightStrength, 0f, 1f);
-		string text = ((maxDynamicLights <= 0) ? " -- DYNAMIC LIGHTS ARE OFF: raise Settings / Graphics / Dynamic Lights above zero or the sweeping light can never render." : "");
-		return $"Beacon point lights: {num} active across {lights.Count} beacon(s), MaxDynamicLights={maxDynamicLights}{text}, nightFactor={num2:0.00} (gate {0.05f}), registryBeacons={modSystem.Client?.Registry.All.Count ?? 0}.";
+		float nightFactor = GameMath.Clamp(1f - capi.World.Calendar.DayLightStrength, 0f, 1f);
+		string dynamicLightsWarning = ((maxDynamicLights <= 0) ? " -- DYNAMIC LIGHTS ARE OFF: raise Settings / Graphics / Dynamic Lights above zero or the sweeping light can never render." : "");
+		return $"Beacon point lights: {lightCount} active across {lights.Count} beacon(s), MaxDynamicLights={maxDynamicLights}{dynamicLightsWarning}, nightFactor={nightFactor:0.00} (gate {MinNightFactor}), registryBeacons={modSystem.Client?.Registry.All.Count ?? 0}.";
 	}
 
 	public void Dispose()

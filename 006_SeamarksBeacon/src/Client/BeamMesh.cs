@@ -15,31 +15,31 @@ public static class BeamMesh
 	{
 		// 25 rings of two vertices each gives 50 vertices; 24 quads of two triangles gives 144
 		// indices.
-		int num = (24 + 1) * 2;
-		int num2 = 24 * 6;
-		MeshData meshData = new MeshData(num, num2, false, true, false, false);
-		for (int i = 0; i <= 24; i++)
+		int vertexCount = (RadialSegments + 1) * 2;
+		int indexCount = RadialSegments * 6;
+		MeshData meshData = new MeshData(vertexCount, indexCount, false, true, false, false);
+		for (int i = 0; i <= RadialSegments; i++)
 		{
-			float num3 = (float)i / 24f;
-			float num4 = num3 * ((float)Math.PI * 2f);
-			float num5 = MathF.Cos(num4);
-			float num6 = MathF.Sin(num4);
-			meshData.AddVertex(nearRadius * num5 * hScale, nearRadius * num6 * vScale, 0f, num3, 0f);
-			meshData.AddVertex(farRadius * num5 * hScale, farRadius * num6 * vScale, length, num3, 1f);
+			float u = (float)i / RadialSegments;
+			float angle = u * ((float)Math.PI * 2f);
+			float cos = MathF.Cos(angle);
+			float sin = MathF.Sin(angle);
+			meshData.AddVertex(nearRadius * cos * hScale, nearRadius * sin * vScale, 0f, u, 0f);
+			meshData.AddVertex(farRadius * cos * hScale, farRadius * sin * vScale, length, u, 1f);
 		}
-		for (int j = 0; j < 24; j++)
+		for (int j = 0; j < RadialSegments; j++)
 		{
 			// Each quad uses near/far vertex pairs of this segment and the next.
-			int num7 = j * 2;
-			int num8 = num7 + 1;
-			int num9 = num7 + 2;
-			int num10 = num7 + 3;
-			meshData.AddIndex(num7);
-			meshData.AddIndex(num8);
-			meshData.AddIndex(num10);
-			meshData.AddIndex(num7);
-			meshData.AddIndex(num10);
-			meshData.AddIndex(num9);
+			int near = j * 2;
+			int far = near + 1;
+			int nextNear = near + 2;
+			int nextFar = near + 3;
+			meshData.AddIndex(near);
+			meshData.AddIndex(far);
+			meshData.AddIndex(nextFar);
+			meshData.AddIndex(near);
+			meshData.AddIndex(nextFar);
+			meshData.AddIndex(nextNear);
 		}
 		return meshData;
 	}
