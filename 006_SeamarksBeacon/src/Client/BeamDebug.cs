@@ -26,21 +26,21 @@ public sealed partial class BeamDebug
 	/// </summary>
 	public string Describe()
 	{
-		List<string> list = new List<string>();
+		List<string> lines = new List<string>();
 		float dayLightStrength = capi.World.Calendar.DayLightStrength;
-		float num = BeamState.DayFadeFactor(dayLightStrength);
+		float dayFade = BeamState.DayFadeFactor(dayLightStrength);
 		float blendedFogDensity = capi.Ambient.BlendedFogDensity;
-		float num2 = GameMath.Clamp(blendedFogDensity * BeamTuning.FogScale, 0f, 1f);
-		list.Add($"Env: dayLight={dayLightStrength:0.00}, beam dayFade={num:0.00} (full at {BeamTuning.DayFadeLow:0.00}, gone by {BeamTuning.DayFadeHigh:0.00}), fogDensity={blendedFogDensity:0.0000} (x{BeamTuning.FogScale:0} = {num2:0.00} fog visibility).");
+		float fogVisibility = GameMath.Clamp(blendedFogDensity * BeamTuning.FogScale, 0f, 1f);
+		lines.Add($"Env: dayLight={dayLightStrength:0.00}, beam dayFade={dayFade:0.00} (full at {BeamTuning.DayFadeLow:0.00}, gone by {BeamTuning.DayFadeHigh:0.00}), fogDensity={blendedFogDensity:0.0000} (x{BeamTuning.FogScale:0} = {fogVisibility:0.00} fog visibility).");
 		// Dust is only shown once the day fade reaches 0.8.
-		list.Add($"Dust gate: {((num >= 0.8f) ? "open" : "closed")}, needs dayFade >= {0.8f:0.00}.");
+		lines.Add($"Dust gate: {((dayFade >= BeaconBeamParticles.MinBeamBrightness) ? "open" : "closed")}, needs dayFade >= {BeaconBeamParticles.MinBeamBrightness:0.00}.");
 		// Uses the same 2..16 clamp as the renderer, so the report shows the band counts actually
 		// built before and after detail scaling.
-		int cap = Math.Clamp((int)BeamTuning.Unfocused.RadialBands, 2, 16);
-		int cap2 = Math.Clamp((int)BeamTuning.Focused.RadialBands, 2, 16);
-		list.Add($"Quality: detail={BeamQuality.DetailFactor:0.00} (particleLevel), bands no-lens {cap} to {BeamQuality.RadialBands(cap)} / lens {cap2} to {BeamQuality.RadialBands(cap2)}, " + $"dust={(BeamQuality.DustEnabled ? "on" : "off")}, dynLights={(BeamQuality.DynamicLightsEnabled ? "on" : "off")}.");
-		list.Add(pointLights.DescribeState());
-		list.Add(DescribeNearestBeacon());
-		return string.Join("\n", list);
+		int unfocusedBands = Math.Clamp((int)BeamTuning.Unfocused.RadialBands, 2, 16);
+		int focusedBands = Math.Clamp((int)BeamTuning.Focused.RadialBands, 2, 16);
+		lines.Add($"Quality: detail={BeamQuality.DetailFactor:0.00} (particleLevel), bands no-lens {unfocusedBands} to {BeamQuality.RadialBands(unfocusedBands)} / lens {focusedBands} to {BeamQuality.RadialBands(focusedBands)}, " + $"dust={(BeamQuality.DustEnabled ? "on" : "off")}, dynLights={(BeamQuality.DynamicLightsEnabled ? "on" : "off")}.");
+		lines.Add(pointLights.DescribeState());
+		lines.Add(DescribeNearestBeacon());
+		return string.Join("\n", lines);
 	}
 }

@@ -100,13 +100,13 @@ public sealed partial class BeamRenderer : IRenderer, IDisposable
 		// Tuned band count is held to 2..16, then reduced by graphics detail but never below 2,
 		// e.g. 10 bands at particleLevel 50 gives 5.
 		int cap = BeamQuality.RadialBands(Math.Clamp((int)look.RadialBands, 2, 16));
-		MeshRef[] meshs = new MeshRef[cap];
+		MeshRef[] meshes = new MeshRef[cap];
 		for (int i = 0; i < cap; i++)
 		{
-			float num = BandRadiusFraction(i, cap);
-			meshs[i] = capi.Render.UploadMesh(BeamMesh.BuildFrustum(look.NearRadius * num, look.FarRadius * num, look.Length, look.HScale, look.VScale));
+			float fraction = BandRadiusFraction(i, cap);
+			meshes[i] = capi.Render.UploadMesh(BeamMesh.BuildFrustum(look.NearRadius * fraction, look.FarRadius * fraction, look.Length, look.HScale, look.VScale));
 		}
-		return meshs;
+		return meshes;
 	}
 
 	/// <summary>
@@ -120,19 +120,19 @@ public sealed partial class BeamRenderer : IRenderer, IDisposable
 		{
 			return 1f;
 		}
-		return GameMath.Lerp(0.05f, 1f, (float)band / (float)(bandCount - 1));
+		return GameMath.Lerp(MinBandRadiusFraction, 1f, (float)band / (bandCount - 1));
 	}
 
 	private void DisposeMeshes()
 	{
-		foreach (var (_, refs2) in meshesByTier)
+		foreach (var (_, refs) in meshesByTier)
 		{
-			MeshRef[] focusedBands = refs2.FocusedBands;
+			MeshRef[] focusedBands = refs.FocusedBands;
 			for (int i = 0; i < focusedBands.Length; i++)
 			{
 				focusedBands[i].Dispose();
 			}
-			MeshRef[] unfocusedBands = refs2.UnfocusedBands;
+			MeshRef[] unfocusedBands = refs.UnfocusedBands;
 			for (int i = 0; i < unfocusedBands.Length; i++)
 			{
 				unfocusedBands[i].Dispose();
@@ -170,12 +170,12 @@ public sealed partial class BeamRenderer : IRenderer, IDisposable
 	private float BeamClipFraction(BlockPos beaconPos, double lampX, double lampY, double lampZ, float heading, float length)
 	{
 		occludeExceptPos = beaconPos;
-		float num = MathF.Sin(heading);
-		float num2 = MathF.Cos(heading);
+		float sin = MathF.Sin(heading);
+		float cos = MathF.Cos(heading);
 		fromRay.Set(lampX, lampY, lampZ);
 		// The ray is horizontal at lamp height, so blocks above or below the beam line do not clip
 		// it.
-		toRay.Set(lampX + (double)(num * length), lampY, lampZ + (double)(num2 * length));
+		toRay.Set(lampX + (double)(sin * length), lampY, lampZ + (double)(cos * length));
 		BlockSelection blockSel = null;
 		EntitySelection entitySel = null;
 		capi.World.RayTraceForSelection(fromRay, toRay, ref blockSel, ref entitySel, beamOcclusionFilter, null);
@@ -184,11 +184,11 @@ public sealed partial class BeamRenderer : IRenderer, IDisposable
 			return 1f;
 		}
 		Vec3d fullPosition = blockSel.FullPosition;
-		double num3 = fullPosition.X - lampX;
-		double num4 = fullPosition.Y - lampY;
-		double num5 = fullPosition.Z - lampZ;
+		double hitDx = fullPosition.X - lampX;
+		double hitDy = fullPosition.Y - lampY;
+		double hitDz = fullPosition.Z - lampZ;
 		// E.g. a hit 12 blocks away on a 48-block beam gives 0.25.
-		return GameMath.Clamp((float)Math.Sqrt(num3 * num3 + num4 * num4 + num5 * num5) / length, 0f, 1f);
+		return GameMath.Clamp((float)Math.Sqrt(hitDx * hitDx + hitDy * hitDy + hitDz * hitDz) / length, 0f, 1f);
 	}
 
 	/// <summary>
@@ -204,8 +204,8 @@ public sealed partial class BeamRenderer : IRenderer, IDisposable
 		}
 		// A core fraction of 1 or more would divide by zero, so the curve is pinned to 0; softness
 		// is floored at 0.05 to keep Pow well behaved.
-		float num = MathF.Pow(GameMath.Clamp((radialCoreFraction >= 1f) ? 0f : ((t - radialCoreFraction) / (1f - radialCoreFraction)), 0f, 1f), MathF.Max(look.RadialSoftness, 0.05f));
-		return GameMath.Lerp(look.CoreIntensity, look.HaloIntensity, num);
+		float eased = MathF.Pow(GameMath.Clamp((radialCoreFraction >= 1f) ? 0f : ((t - radialCoreFraction) / (1f - radialCoreFraction)), 0f, 1f), MathF.Max(look.RadialSoftness, 0.05f));
+		return GameMath.Lerp(look.CoreIntensity, look.HaloIntensity, eased);
 	}
 
 	public void Dispose()

@@ -23,7 +23,7 @@ public sealed class GuiDialogBeamTuning : GuiDialog
 
 	private readonly string[] keys;
 
-	public override string ToggleKeyCombinationCode => "seamarkstunepanel";
+	public override string ToggleKeyCombinationCode => HotkeyCode;
 
 	public GuiDialogBeamTuning(ICoreClientAPI capi)
 		: base(capi)
@@ -31,8 +31,8 @@ public sealed class GuiDialogBeamTuning : GuiDialog
 		// Key list is fixed at construction, so knobs added to BeamTuning later only appear in a
 		// new dialog.
 		keys = BeamTuning.KnobKeys.ToArray();
-		capi.Input.RegisterHotKey("seamarkstunepanel", "Seamarks: beam tuning panel", GlKeys.B, HotkeyType.CharacterControls, false, true, false);
-		capi.Input.SetHotKeyHandler("seamarkstunepanel", delegate
+		capi.Input.RegisterHotKey(HotkeyCode, "Seamarks: beam tuning panel", GlKeys.B, HotkeyType.CharacterControls, false, true, false);
+		capi.Input.SetHotKeyHandler(HotkeyCode, delegate
 		{
 			Toggle();
 			return true;
@@ -52,38 +52,36 @@ public sealed class GuiDialogBeamTuning : GuiDialog
 	{
 		// Knobs are split into two columns, the first taking the extra row when the count is odd,
 		// e.g. 7 keys give 4 rows.
-		int num = (keys.Length + 1) / 2;
-		double num2 = (double)num * 30.0;
+		int rowsPerColumn = (keys.Length + 1) / 2;
+		double columnHeight = rowsPerColumn * RowH;
 		ElementBounds bounds = ElementBounds.Fill.WithFixedPadding(GuiStyle.ElementToDialogPadding);
 		bounds.BothSizing = ElementSizing.FitToChildren;
 		ElementBounds dialog = ElementStdBounds.AutosizedMainDialog.WithAlignment(EnumDialogArea.RightMiddle).WithFixedAlignmentOffset(0.0 - GuiStyle.DialogToScreenPadding, 0.0);
 		GuiComposer guiComposer = capi.Gui.CreateCompo("seamarksbeamtuning", dialog).AddShadedDialogBG(bounds).AddDialogTitleBar("Seamarks Beam Tuning", OnTitleBarClose)
 			.BeginChildElements(bounds);
-		double num3 = 30.0;
+		double top = 30.0;
 		for (int i = 0; i < keys.Length; i++)
 		{
 			string key = keys[i];
 			BeamTuning.TryGet(key, out var value, out var min, out var max);
-			string text = key;
-			bool flag = i >= num;
-			int num4 = ((i < num) ? i : (i - num));
-			// 306 is column width 276 plus the 30 gap.
-			double num5 = (double)(flag ? 1 : 0) * 306.0;
-			double num6 = num3 + (double)num4 * 30.0;
-			ElementBounds bounds2 = ElementBounds.Fixed(num5, num6 + 3.0, 118.0, 22.0);
-			ElementBounds bounds3 = ElementStdBounds.Slider(num5 + 118.0 + 8.0, num6, 150.0);
-			GuiElementSlider guiElementSlider = new GuiElementSlider(capi, MakeHandler(key, min, max), bounds3)
+			bool secondColumn = i >= rowsPerColumn;
+			int row = ((i < rowsPerColumn) ? i : (i - rowsPerColumn));
+			double x = (secondColumn ? 1 : 0) * (ColW + ColGap);
+			double y = top + row * RowH;
+			ElementBounds labelBounds = ElementBounds.Fixed(x, y + 3.0, LabelW, 22.0);
+			ElementBounds sliderBounds = ElementStdBounds.Slider(x + LabelW + 8.0, y, SliderW);
+			GuiElementSlider guiElementSlider = new GuiElementSlider(capi, MakeHandler(key, min, max), sliderBounds)
 			{
 				ShowTextWhenResting = true,
 				OnSliderRestingText = ((int cur) => FloatFor(cur, min, max).ToString("0.###"))
 			};
-			guiComposer.AddStaticText(text, CairoFont.WhiteSmallText(), bounds2).AddInteractiveElement(guiElementSlider, "slider-" + text);
+			guiComposer.AddStaticText(key, CairoFont.WhiteSmallText(), labelBounds).AddInteractiveElement(guiElementSlider, "slider-" + key);
 			// Sliders run 0..100 ticks; ToTick maps the current value into that range.
-			guiElementSlider.SetValues(ToTick(value, min, max), 0, 100, 1);
+			guiElementSlider.SetValues(ToTick(value, min, max), 0, Steps, 1);
 		}
-		double num7 = num3 + num2 + 8.0;
-		string value2 = (BeamTuning.EditingFocused ? "Editing: WITH LENS" : "Editing: NO LENS");
-		guiComposer.AddSmallButton(value2, OnToggleLook, ElementBounds.Fixed(0.0, num7, 276.0, 24.0)).AddSmallButton("Reset", OnReset, ElementBounds.Fixed(0.0, num7 + 30.0, 90.0, 24.0)).AddSmallButton("Dump to chat", OnDump, ElementBounds.Fixed(100.0, num7 + 30.0, 130.0, 24.0))
+		double buttonsTop = top + columnHeight + 8.0;
+		string lookButtonText = (BeamTuning.EditingFocused ? "Editing: WITH LENS" : "Editing: NO LENS");
+		guiComposer.AddSmallButton(lookButtonText, OnToggleLook, ElementBounds.Fixed(0.0, buttonsTop, ColW, 24.0)).AddSmallButton("Reset", OnReset, ElementBounds.Fixed(0.0, buttonsTop + 30.0, 90.0, 24.0)).AddSmallButton("Dump to chat", OnDump, ElementBounds.Fixed(100.0, buttonsTop + 30.0, 130.0, 24.0))
 			.EndChildElements();
 		base.SingleComposer = guiComposer.Compose(readFromStoredValues: true);
 	}
@@ -102,7 +100,7 @@ public sealed class GuiDialogBeamTuning : GuiDialog
 	/// </summary>
 	private static float FloatFor(int tick, float min, float max)
 	{
-		return min + (float)tick / 100f * (max - min);
+		return min + (float)tick / Steps * (max - min);
 	}
 
 	private static int ToTick(float value, float min, float max)
@@ -112,7 +110,7 @@ public sealed class GuiDialogBeamTuning : GuiDialog
 		{
 			return 0;
 		}
-		return Math.Clamp((int)Math.Round((value - min) / (max - min) * 100f), 0, 100);
+		return Math.Clamp((int)Math.Round((value - min) / (max - min) * Steps), 0, Steps);
 	}
 
 	private bool OnToggleLook()

@@ -54,7 +54,7 @@ public sealed class ReflectorRenderer : IRenderer, IDisposable
 		}
 		IRenderAPI render = capi.Render;
 		Vec3d cameraPos = entityPlayer.CameraPos;
-		float num = beacon.CurrentReflectorHeadingRad() + 0f;
+		float heading = beacon.CurrentReflectorHeadingRad() + ForwardOffsetRad;
 		// Culling is off so the reflector's inside faces show while it turns; it is turned back on
 		// after drawing.
 		render.GlDisableCullFace();
@@ -63,8 +63,8 @@ public sealed class ReflectorRenderer : IRenderer, IDisposable
 		standardShaderProgram.Tex2D = capi.BlockTextureAtlas.AtlasTextures[0].TextureId;
 		// Rotation happens about the model pivot rather than the block corner: move to the pivot,
 		// rotate, move back.
-		standardShaderProgram.ModelMatrix = modelMat.Identity().Translate((float)((double)pos.X - cameraPos.X), (float)((double)pos.Y - cameraPos.Y), (float)((double)pos.Z - cameraPos.Z)).Translate(Pivot.X, Pivot.Y, Pivot.Z)
-			.RotateY(num)
+		standardShaderProgram.ModelMatrix = modelMat.Identity().Translate((float)(pos.X - cameraPos.X), (float)(pos.Y - cameraPos.Y), (float)(pos.Z - cameraPos.Z)).Translate(Pivot.X, Pivot.Y, Pivot.Z)
+			.RotateY(heading)
 			.Translate(0f - Pivot.X, 0f - Pivot.Y, 0f - Pivot.Z)
 			.Values;
 		standardShaderProgram.ViewMatrix = render.CameraMatrixOriginf;
