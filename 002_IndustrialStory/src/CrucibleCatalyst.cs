@@ -21,7 +21,7 @@ namespace IndustrialStory
             if (PerUnits <= 0) return Quantity;
             // Worked example: Quantity 2, PerUnits 100, 250 units gives 2 * ceil(2.5) = 6; zero
             // units still needs 2 because of the max(1, ...) floor.
-            return Quantity * Math.Max(1, (int)Math.Ceiling((double)totalMetalUnits / (double)PerUnits));
+            return Quantity * Math.Max(1, (int)Math.Ceiling((double)totalMetalUnits / PerUnits));
         }
 
         public CollectibleObject ResolvedCollectible { get; private set; }

@@ -258,7 +258,7 @@ public class BlockEntityCanningBench : BlockEntityContainer
             ICoreClientAPI capi = api as ICoreClientAPI;
             if (capi != null)
             {
-                benchSound = ((IClientWorldAccessor)capi.World).LoadSound(new SoundParams
+                benchSound = capi.World.LoadSound(new SoundParams
                 {
                     Location = new AssetLocation("gardario", "sounds/blocks/canning-bench"),
                     ShouldLoop = false,

@@ -977,13 +977,13 @@ namespace GardaRio.BlockEntities
             var containable = BlockLiquidContainerBase.GetContainableProps(waterStack);
             if (containable != null && containable.ItemsPerLitre > 0f)
             {
-                return (float)waterStack.StackSize / containable.ItemsPerLitre;
+                return waterStack.StackSize / containable.ItemsPerLitre;
             }
 
             AssetLocation? code = waterStack.Collectible?.Code;
             if (code?.Domain == "game" && code.Path == "waterportion")
             {
-                return (float)waterStack.StackSize;
+                return waterStack.StackSize;
             }
 
             return 0f;

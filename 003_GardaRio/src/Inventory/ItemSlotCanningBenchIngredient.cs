@@ -72,10 +72,9 @@ public class ItemSlotCanningBenchIngredient : ItemSlotWatertight
             return base.GetRemainingSlotSpace(forItemstack);
         }
 
-        // StackSize is truncated to int; if the slot already holds more than the maximum, the
-        // remaining space is zero, never negative.
-        var stackSize = (int)StackSize;
-        var remaining = MaxSlotStackSize - stackSize;
+        // If the slot already holds more than the maximum, the remaining space is zero, never
+        // negative.
+        var remaining = MaxSlotStackSize - StackSize;
         return remaining >= 0 ? remaining : 0;
     }
 

@@ -675,7 +675,7 @@ namespace GardaRio.Items
                         float itemsPerLitre = props?.ItemsPerLitre ?? 1f;
                         // Liquids are shown in litres; a zero or missing items-per-litre value
                         // shows 0 L instead of dividing by zero.
-                        float litres = itemsPerLitre > 0 ? (float)ingr.StackSize / itemsPerLitre : 0f;
+                        float litres = itemsPerLitre > 0 ? ingr.StackSize / itemsPerLitre : 0f;
                         dsc.AppendLine($"• {ingr.GetName()} {litres:0.#}L");
                     }
                     else
