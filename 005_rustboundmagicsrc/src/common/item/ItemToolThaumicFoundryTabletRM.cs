@@ -43,7 +43,6 @@ public class ItemToolThaumicFoundryTabletRM : Item {
     }
     public override void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) {
         string ItemCodeplace1          = inSlot.Itemstack.Collectible.FirstCodePart(0);
-        string ItemCodeplace2          = inSlot.Itemstack.Collectible.FirstCodePart(1);
         dsc.AppendLine(Lang.Get("rustboundmagic:tooltip-item-" + ItemCodeplace1 + "-2"));
         dsc.AppendLine(" ");
         dsc.AppendLine("===============================");

@@ -45,10 +45,10 @@ public class ItemEssenceLacrimaRM : Item {
         string ItemCodeplace2          = inSlot.Itemstack.Collectible.FirstCodePart(1);
         // The tooltip reads the local player's watched attributes through capi, so it is built on
         // the client only.
-        if (((TreeAttribute)capi.World.Player.Entity.WatchedAttributes).HasAttribute("entitybehavior-player-ismagicunlocked_rm")) {
+        if (capi.World.Player.Entity.WatchedAttributes.HasAttribute("entitybehavior-player-ismagicunlocked_rm")) {
             // Players without the unlocked flag, or with it set to false, see only the
             // incomprehension message.
-            if (((TreeAttribute)capi.World.Player.Entity.WatchedAttributes).GetBool("entitybehavior-player-ismagicunlocked_rm", false)) {
+            if (capi.World.Player.Entity.WatchedAttributes.GetBool("entitybehavior-player-ismagicunlocked_rm", false)) {
                 dsc.AppendLine(Lang.Get("rustboundmagic:tooltip-item-" + ItemCodeplace1 + "-" + ItemCodeplace2 + "-1"));
                 dsc.AppendLine("");
                 int currentDV              = 0;

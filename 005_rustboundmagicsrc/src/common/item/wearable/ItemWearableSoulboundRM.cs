@@ -214,7 +214,7 @@ public class ItemWearableSoulboundRM : Item {
                 else {
                     // The addition reads the stored "durability" attribute, while the overflow
                     // check used GetRemainingDurability.
-                    outputSlot.Itemstack.Attributes.SetInt("durability", (int)(howMuchDur + outputSlot.Itemstack.Attributes.GetInt("durability")));
+                    outputSlot.Itemstack.Attributes.SetInt("durability", howMuchDur + outputSlot.Itemstack.Attributes.GetInt("durability"));
                 }
             }
         }
