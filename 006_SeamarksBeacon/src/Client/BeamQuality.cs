@@ -16,7 +16,7 @@ public static class BeamQuality
 
 	public static int RadialBands(int tunedBands)
 	{
-		return GameMath.Clamp((int)MathF.Round((float)tunedBands * DetailFactor), 2, tunedBands);
+		return GameMath.Clamp((int)MathF.Round(tunedBands * DetailFactor), 2, tunedBands);
 	}
 
 	public static bool DustEnabled => capi?.Settings.Int.Get("particleLevel", 100) > 0;

@@ -120,7 +120,7 @@ public sealed class BeaconServer : IDisposable
         }
         // Observer height is measured from sea level, so an eye below sea level gives a negative
         // height passed to MaxRange.
-        float observerHeightAboveSea = (float)eyePos.Y - (float)sapi.World.SeaLevel;
+        float observerHeightAboveSea = (float)eyePos.Y - sapi.World.SeaLevel;
         float maxRange = BeaconVisibility.MaxRange(info, sapi.World.SeaLevel, observerHeightAboveSea);
         return info.Pos.DistanceTo(eyePos) <= maxRange;
     }
