@@ -14,7 +14,7 @@ namespace ModsHost
         {
             var held = PlayerState.Inventory.ActiveHotbarSlot;
             if (held.Empty) { Out("Holding nothing"); return; }
-            var stack = new ItemStack(Capi.client.GetCollectibleObject(held.Itemstack.Collectible.Code), held.StackSize) { Attributes = held.Itemstack.Attributes.Clone() as Vintagestory.API.Datastructures.ITreeAttribute };
+            var stack = new ItemStack(Capi.client.GetCollectibleObject(held.Itemstack.Collectible.Code), held.StackSize) { Attributes = held.Itemstack.Attributes.Clone() };
             var slot = new DummySlot(stack);
             Out(stack.GetName());
             var sb = new StringBuilder();
@@ -64,7 +64,7 @@ namespace ModsHost
                 inputs[key] = slot;
             }
             var output = new ItemSlot(null) { Itemstack = new ItemStack(Find(Sapi.server, recipe.Output.Code), recipe.Output.Quantity) };
-            if (recipe.CopyAttributesFrom != null) output.Itemstack.Attributes = inputs[recipe.CopyAttributesFrom].Itemstack.Attributes.Clone() as Vintagestory.API.Datastructures.ITreeAttribute;
+            if (recipe.CopyAttributesFrom != null) output.Itemstack.Attributes = inputs[recipe.CopyAttributesFrom].Itemstack.Attributes.Clone();
             output.Itemstack.Collectible.OnCreatedByCrafting(inputs.Values.ToArray(), output, recipe);
             foreach (var (key, slot) in inputs) { slot.TakeOut(recipe.Ingredients[key].Quantity); slot.MarkDirty(); }
             ServerPlayer.Entity.TryGiveItemStack(output.Itemstack.Clone());
