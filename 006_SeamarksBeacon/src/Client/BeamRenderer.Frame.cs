@@ -53,7 +53,7 @@ public sealed partial class BeamRenderer
 			BeamTuning.Look look = BeamTuning.ShapeFor(info.HasPrism);
 			MeshRef[] bands = info.HasPrism ? refs.FocusedBands : refs.UnfocusedBands;
 			float heading = BeamState.CurrentHeadingRad(info, nowHours);
-			int count = Math.Clamp(info.BeamCount, 1, 3);
+			int count = Math.Clamp(info.BeamCount, 1, BEBehaviorBeaconBeam.MaxBeamCount);
 			for (int k = 0; k < count; k++)
 			{
 				float h = heading + k * GameMath.TWOPI / count;
