@@ -1380,7 +1380,7 @@ namespace GardaRio.Blocks
 
             ITreeAttribute contentsAttr = stack.Attributes["contents"] as ITreeAttribute;
             if (contentsAttr == null) return;
-            ItemStack[] contentStacks2 = ExtractContentsStacks(contentsAttr, world);
+            ItemStack[] ingredientStacks = ExtractContentsStacks(contentsAttr, world);
 
             if (isWoodPreserved || isMetalPreserved || isOpened)
             {
@@ -1396,7 +1396,7 @@ namespace GardaRio.Blocks
                     }
                 }
 
-                string nutritionBlock = BuildNutritionFacts(world, contentStacks2);
+                string nutritionBlock = BuildNutritionFacts(world, ingredientStacks);
                 if (!string.IsNullOrEmpty(nutritionBlock))
                     dsc.AppendLine(nutritionBlock.TrimEnd());
 
@@ -1406,7 +1406,7 @@ namespace GardaRio.Blocks
             else
             {
                 dsc.AppendLine(Lang.Get("Ingredients:"));
-                foreach (ItemStack s in contentStacks2)
+                foreach (ItemStack s in ingredientStacks)
                 {
                     if (s == null) continue;
                     if (s.Collectible?.IsLiquid() == true)
