@@ -191,17 +191,17 @@ namespace ModsHost
             if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStart(slot, ServerPlayer.Entity, sSel, null, true, ref hs);
             Pump();
             if (hc == EnumHandHandling.NotHandled && hs == EnumHandHandling.NotHandled) { Out($"{coll.Code} does nothing here"); return; }
-            float u = 0; bool c2 = true, s2 = true;
-            while (u < seconds && (c2 || s2))
+            float secondsUsed = 0; bool clientHolding = true, serverHolding = true;
+            while (secondsUsed < seconds && (clientHolding || serverHolding))
             {
-                Step(); u += StepMs / 1000f;
+                Step(); secondsUsed += StepMs / 1000f;
                 if (slot.Empty) break;
-                if (c2) c2 = ClientColl(slot).OnHeldInteractStep(u, slot, ClientPlayer.Entity, SelFor(Capi.client), null);
-                if (s2 && !slot.Empty) s2 = slot.Itemstack.Collectible.OnHeldInteractStep(u, slot, ServerPlayer.Entity, SelFor(Sapi.server), null);
+                if (clientHolding) clientHolding = ClientColl(slot).OnHeldInteractStep(secondsUsed, slot, ClientPlayer.Entity, SelFor(Capi.client), null);
+                if (serverHolding && !slot.Empty) serverHolding = slot.Itemstack.Collectible.OnHeldInteractStep(secondsUsed, slot, ServerPlayer.Entity, SelFor(Sapi.server), null);
             }
-            if (!slot.Empty) ClientColl(slot).OnHeldInteractStop(u, slot, ClientPlayer.Entity, SelFor(Capi.client), null);
-            if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStop(u, slot, ServerPlayer.Entity, SelFor(Sapi.server), null);
-            Out($"Used {coll.Code} for {u:0.#} s");
+            if (!slot.Empty) ClientColl(slot).OnHeldInteractStop(secondsUsed, slot, ClientPlayer.Entity, SelFor(Capi.client), null);
+            if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStop(secondsUsed, slot, ServerPlayer.Entity, SelFor(Sapi.server), null);
+            Out($"Used {coll.Code} for {secondsUsed:0.#} s");
         }
 
         CollectibleObject ClientColl(ItemSlot slot) => Capi.client.GetCollectibleObject(slot.Itemstack.Collectible.Code) ?? slot.Itemstack.Collectible;
