@@ -52,11 +52,11 @@ public class BodyTemperatureParameters(
         IsOnFire = _entity.IsOnFire;
         IsSwimming = _entity.Swimming;
         HasFeetInWater = _entity.FeetInLiquid;
-        var treeAttribute = (TreeAttribute)_entity.WatchedAttributes;
-        var objA = treeAttribute?.GetTreeAttribute("tiredness");
+        var treeAttribute = _entity.WatchedAttributes;
+        var tiredness = treeAttribute?.GetTreeAttribute("tiredness");
         // The entity counts as sleeping only when the tiredness tree exists and its isSleeping
         // value is above zero.
-        IsSleeping = objA is not null && objA.GetInt("isSleeping") > 0;
+        IsSleeping = tiredness is not null && tiredness.GetInt("isSleeping") > 0;
         var blockPos = _entity.Pos?.AsBlockPos;
         if (blockPos is null)
             return;
