@@ -24,8 +24,8 @@ namespace GardaRio.BlockEntities
     public class BlockEntityPressureCooker : BlockEntityContainer, IHeatSource
     {
         private InventoryPressureCooker inv;
-        public float FurnaceTemperature = 20f;
-        public float ClientTemperature { get; set; } = 20f;
+        public float FurnaceTemperature = AmbientTemperature;
+        public float ClientTemperature { get; set; } = AmbientTemperature;
         private float maxTemperature = 0f;
 
         private float fuelBurnTime = 0f; // Current fuel remaining
