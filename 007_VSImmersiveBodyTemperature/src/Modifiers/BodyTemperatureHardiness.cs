@@ -11,7 +11,7 @@ namespace VS_ImmersiveBodyTemperature.Modifiers;
 public class BodyTemperatureHardiness
 {
     private readonly float _normalBodyTemp;
-    private float v;
+    private float _bodyTemperatureResistance;
 
     public float ComfortTemperature => ModConfigServer.Instance.ComfyTemperatureOffset + 25;
 
@@ -28,10 +28,10 @@ public class BodyTemperatureHardiness
 
     public float BodyTemperatureResistance
     {
-        get => v;
+        get => _bodyTemperatureResistance;
         set
         {
-            v = value;
+            _bodyTemperatureResistance = value;
             // The factor is |(r+40)/100 − 1|, e.g. r = −6 gives |0.34 − 1| = 0.66, the default.
             _bodyTemperatureHardinessFactor = Math.Abs((value + 40f) / 100f - 1);
         }
