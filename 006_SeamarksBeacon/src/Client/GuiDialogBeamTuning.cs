@@ -56,7 +56,7 @@ public sealed class GuiDialogBeamTuning : GuiDialog
 		double columnHeight = rowsPerColumn * RowH;
 		ElementBounds bounds = ElementBounds.Fill.WithFixedPadding(GuiStyle.ElementToDialogPadding);
 		bounds.BothSizing = ElementSizing.FitToChildren;
-		ElementBounds dialog = ElementStdBounds.AutosizedMainDialog.WithAlignment(EnumDialogArea.RightMiddle).WithFixedAlignmentOffset(0.0 - GuiStyle.DialogToScreenPadding, 0.0);
+		ElementBounds dialog = ElementStdBounds.AutosizedMainDialog.WithAlignment(EnumDialogArea.RightMiddle).WithFixedAlignmentOffset(-GuiStyle.DialogToScreenPadding, 0.0);
 		GuiComposer guiComposer = capi.Gui.CreateCompo("seamarksbeamtuning", dialog).AddShadedDialogBG(bounds).AddDialogTitleBar("Seamarks Beam Tuning", OnTitleBarClose)
 			.BeginChildElements(bounds);
 		double top = 30.0;

@@ -65,7 +65,7 @@ public sealed class ReflectorRenderer : IRenderer, IDisposable
 		// rotate, move back.
 		standardShaderProgram.ModelMatrix = modelMat.Identity().Translate((float)(pos.X - cameraPos.X), (float)(pos.Y - cameraPos.Y), (float)(pos.Z - cameraPos.Z)).Translate(Pivot.X, Pivot.Y, Pivot.Z)
 			.RotateY(heading)
-			.Translate(0f - Pivot.X, 0f - Pivot.Y, 0f - Pivot.Z)
+			.Translate(-Pivot.X, -Pivot.Y, -Pivot.Z)
 			.Values;
 		standardShaderProgram.ViewMatrix = render.CameraMatrixOriginf;
 		standardShaderProgram.ProjectionMatrix = render.CurrentProjectionMatrix;
