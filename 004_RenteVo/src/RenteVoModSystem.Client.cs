@@ -222,7 +222,7 @@ namespace RenteVo {
             RenteVo.Shipwright.Patches.ShipBeRendererAnchorE3Installer.Install(capi);
             RenteVo.Shipwright.Patches.ShipBeRendererAnchorE4Installer.Install(capi);
             RenteVo.Shipwright.Patches.ShipBeRendererAnchorE5Installer.Install(capi);
-            RenteVo.Shipwright.Patches.ShipMechBlockRendererAnchorM5_16_AInstaller.Install(capi);
+            RenteVo.Shipwright.Patches.ShipMechBlockRendererAnchorInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipMechSubclassPrefixInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipWindmillWindReadPatchInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipMiniDimSoundAnchorInstaller.Install(capi);
@@ -232,7 +232,7 @@ namespace RenteVo {
             RenteVo.Shipwright.Patches.ShipHelveHammerAnvilLookupInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipMechRegistrationProbeInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipCameraCompensationInstaller.Install(capi);
-            RenteVo.Shipwright.Patches.ShipBeRendererSubBlockTranslateM5_16_DInstaller.Install(capi);
+            RenteVo.Shipwright.Patches.ShipBeRendererSubBlockTranslateInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipDialogRangeAnchorPatchInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipDoorCollisionPatchClientInstaller.Install(capi);
             RenteVo.Shipwright.Patches.ShipTrapDoorAudioPatchInstaller.Install(capi);

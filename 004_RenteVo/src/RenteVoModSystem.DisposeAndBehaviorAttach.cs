@@ -179,7 +179,7 @@ public partial class RenteVoModSystem : ModSystem
         global::RenteVo.Shipwright.Patches.ShipBeRendererAnchorE3Installer.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipBeRendererAnchorE4Installer.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipBeRendererAnchorE5Installer.Uninstall();
-        global::RenteVo.Shipwright.Patches.ShipMechBlockRendererAnchorM5_16_AInstaller.Uninstall();
+        global::RenteVo.Shipwright.Patches.ShipMechBlockRendererAnchorInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipMechSubclassPrefixInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipWindmillWindReadPatchInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipWaterWheelMiniDimPatchInstaller.Uninstall();
@@ -191,7 +191,7 @@ public partial class RenteVoModSystem : ModSystem
         global::RenteVo.Shipwright.Patches.ShipHelveHammerAnvilLookupInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipMechRegistrationProbeInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipCameraCompensationInstaller.Uninstall();
-        global::RenteVo.Shipwright.Patches.ShipBeRendererSubBlockTranslateM5_16_DInstaller.Uninstall();
+        global::RenteVo.Shipwright.Patches.ShipBeRendererSubBlockTranslateInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipDialogRangeAnchorPatchInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipDoorCollisionPatchServerInstaller.Uninstall();
         global::RenteVo.Shipwright.Patches.ShipDoorCollisionPatchClientInstaller.Uninstall();

@@ -141,7 +141,7 @@ public static class ShipDumpSubBlockIlCommand
         // 3) Count ApplyPendingFracAndRotate call sites, once by signature and
         //    once by reference equality against the patch's cached handle.
         MethodInfo? applyHelper =
-            ShipBeRendererSubBlockTranslateM5_16_D.ApplyPendingFracAndRotateMethod;
+            ShipBeRendererSubBlockTranslatePatch.ApplyPendingFracAndRotateMethod;
         int spliceMatchesBySig = 0;
         var spliceSigSites = new List<int>();
         // A site counts here when DeclaringType, Name and parameter count match the helper,
@@ -259,7 +259,7 @@ public static class ShipDumpSubBlockIlCommand
         sb.AppendLine("  Per-method transpiler-run counts (counts inserted on the LAST run for each method):");
         // Keys are MethodInfo handles, sorted by declaring-type name for stable output. Methods on
         // the same type keep no guaranteed order between them.
-        var byMethod = ShipBeRendererSubBlockTranslateM5_16_D.InstallTimeSpliceCountByMethod;
+        var byMethod = ShipBeRendererSubBlockTranslatePatch.InstallTimeSpliceCountByMethod;
         if (byMethod.Count == 0)
         {
             sb.AppendLine("    (empty -- transpiler hasn't run yet, or install was skipped)");
@@ -273,7 +273,7 @@ public static class ShipDumpSubBlockIlCommand
         }
         sb.AppendLine();
         sb.AppendLine($"  Rolled-up InstallTimeSpliceCount: " +
-            $"{ShipBeRendererSubBlockTranslateM5_16_D.InstallTimeSpliceCount}");
+            $"{ShipBeRendererSubBlockTranslatePatch.InstallTimeSpliceCount}");
         sb.AppendLine( "    (sum of all transpiler-run insertions across all installs; if this");
         sb.AppendLine( "     exceeds the sum of the per-method values above, our transpiler has");
         sb.AppendLine( "     been re-invoked by Harmony on subsequent patch installs -- a strong");

@@ -12,13 +12,13 @@ public static class ShipVerifySubBlockTranslateCommand
     public static TextCommandResult HandleVerifySubBlockTranslate(TextCommandCallingArgs args)
     {
         string msg = "M5.16-D sub-block translate counters:\n" +
-                     $"  Install splice count: {ShipBeRendererSubBlockTranslateM5_16_D.InstallTimeSpliceCount}\n" +
-                     $"  FracStashes:          {BeRendererAnchorHelper.FracStashesM5_16_D}\n" +
-                     $"  ApplyPendingFracHits: {BeRendererAnchorHelper.ApplyPendingFracHitsM5_16_D}\n" +
-                     $"  SkippedNoStashHits:   {BeRendererAnchorHelper.SkippedNoStashHitsM5_16_D}";
+                     $"  Install splice count: {ShipBeRendererSubBlockTranslatePatch.InstallTimeSpliceCount}\n" +
+                     $"  FracStashes:          {BeRendererAnchorHelper.FracStashes}\n" +
+                     $"  ApplyPendingFracHits: {BeRendererAnchorHelper.ApplyPendingFracHits}\n" +
+                     $"  SkippedNoStashHits:   {BeRendererAnchorHelper.SkippedNoStashHits}";
         if ((args[0] as string)?.ToLowerInvariant() == "reset")
         {
-            BeRendererAnchorHelper.ResetDiagnosticsM5_16_D();
+            BeRendererAnchorHelper.ResetSubBlockFracCounters();
             msg += "\n  (runtime counters reset)";
         }
         return TestOutput.Success(msg);

@@ -12,7 +12,7 @@ namespace RenteVo.Shipwright.Patches;
 /// place so it is measured from the device's anchored ship position, then
 /// records the per-index render state and the ship yaw for the helper.
 /// </summary>
-internal static class M5_16_U_SubclassPrefixCommon
+internal static class ShipMechSubclassPrefixCommon
 {
     public static void ApplyPrefix(
         MechBlockRenderer instance,
@@ -63,7 +63,7 @@ public static class PulverizerUpdateLightAndTransformMatrix4ArgPrefix
     {
         // The prefix writes into the distToCamera object in place and keeps the vanilla body, so
         // vanilla's own device type checks still see the real device.
-        M5_16_U_SubclassPrefixCommon.ApplyPrefix(__instance, index, distToCamera, dev);
+        ShipMechSubclassPrefixCommon.ApplyPrefix(__instance, index, distToCamera, dev);
     }
 }
 
@@ -78,7 +78,7 @@ public static class AngledCageGearUpdateLightAndTransformMatrix4ArgPrefix
     [HarmonyPrefix]
     public static void Prefix(MechBlockRenderer __instance, int index, Vec3f distToCamera, float rotation, IMechanicalPowerRenderable dev)
     {
-        M5_16_U_SubclassPrefixCommon.ApplyPrefix(__instance, index, distToCamera, dev);
+        ShipMechSubclassPrefixCommon.ApplyPrefix(__instance, index, distToCamera, dev);
     }
 }
 
@@ -93,7 +93,7 @@ public static class TransmissionUpdateLightAndTransformMatrix4ArgPrefix
     [HarmonyPrefix]
     public static void Prefix(MechBlockRenderer __instance, int index, Vec3f distToCamera, float rotation, IMechanicalPowerRenderable dev)
     {
-        M5_16_U_SubclassPrefixCommon.ApplyPrefix(__instance, index, distToCamera, dev);
+        ShipMechSubclassPrefixCommon.ApplyPrefix(__instance, index, distToCamera, dev);
     }
 }
 
@@ -108,7 +108,7 @@ public static class ClutchUpdateLightAndTransformMatrix4ArgPrefix
     [HarmonyPrefix]
     public static void Prefix(MechBlockRenderer __instance, int index, Vec3f distToCamera, float rotation, IMechanicalPowerRenderable dev)
     {
-        M5_16_U_SubclassPrefixCommon.ApplyPrefix(__instance, index, distToCamera, dev);
+        ShipMechSubclassPrefixCommon.ApplyPrefix(__instance, index, distToCamera, dev);
     }
 }
 

@@ -137,7 +137,7 @@ namespace RenteVo.Shipwright.Util
                     float shipYaw = dim?.CurrentPos?.Yaw ?? 0f;
                     // The sub-block remainder and yaw must be stashed before the renderer draws so
                     // ApplyPendingFracAndRotate can restore the exact offset lost by flooring.
-                    StashSubBlockFracM5_16_D(anchored, flooredX, flooredY, flooredZ, shipYaw);
+                    StashSubBlockFrac(anchored, flooredX, flooredY, flooredZ, shipYaw);
                     posField.SetValue(renderer, worldRounded);
 
                     EmitTraceRow(capi, renderer, worldPosRef, worldRounded, wasRewritten: true, ship, pathTaken: "smooth", smoothingOffsetY: smoothingOffsetY, 
@@ -165,7 +165,7 @@ namespace RenteVo.Shipwright.Util
                     int flooredZ = (int)Math.Floor(anchored.Z);
                     var worldRounded = new BlockPos(flooredX, flooredY, flooredZ, 0);
                     float shipYaw = dim?.CurrentPos?.Yaw ?? 0f;
-                    StashSubBlockFracM5_16_D(anchored, flooredX, flooredY, flooredZ, shipYaw);
+                    StashSubBlockFrac(anchored, flooredX, flooredY, flooredZ, shipYaw);
                     posField.SetValue(renderer, worldRounded);
 
                     EmitTraceRow(capi, renderer, worldPosRef, worldRounded, wasRewritten: true, ship, pathTaken: "ship_pose_underrun",
@@ -192,7 +192,7 @@ namespace RenteVo.Shipwright.Util
                 int flooredZ = (int)Math.Floor(anchored.Z);
                 var worldRounded = new BlockPos(flooredX, flooredY, flooredZ, 0);
                 float shipYaw = dim?.CurrentPos?.Yaw ?? 0f;
-                StashSubBlockFracM5_16_D(anchored, flooredX, flooredY, flooredZ, shipYaw);
+                StashSubBlockFrac(anchored, flooredX, flooredY, flooredZ, shipYaw);
                 posField.SetValue(renderer, worldRounded);
 
                 EmitTraceRow(capi, renderer, worldPosRef, worldRounded, wasRewritten: true, ship, pathTaken: "ship_pose", 
@@ -219,7 +219,7 @@ namespace RenteVo.Shipwright.Util
                 int flooredZ = (int)Math.Floor(anchored.Z);
                 var worldRounded = new BlockPos(flooredX, flooredY, flooredZ, 0);
                 float shipYaw = dim?.CurrentPos?.Yaw ?? 0f;
-                StashSubBlockFracM5_16_D(anchored, flooredX, flooredY, flooredZ, shipYaw);
+                StashSubBlockFrac(anchored, flooredX, flooredY, flooredZ, shipYaw);
                 posField.SetValue(renderer, worldRounded);
 
                 EmitTraceRow(capi, renderer, worldPosRef, worldRounded, wasRewritten: true, ship, pathTaken: "dim_currentpos", 
@@ -279,7 +279,7 @@ namespace RenteVo.Shipwright.Util
         /// </summary>
         public static void RestorePos(object renderer, FieldInfo posField, BlockPos originalPos)
         {
-            ClearSubBlockFracStashM5_16_D();
+            ClearSubBlockFracStash();
             if (subBlockCameraPos != null) subBlockCameraPos = null;
             // A null originalPos, returned by CapturePos when nothing was rewritten, leaves the
             // field as it is.
@@ -344,41 +344,41 @@ namespace RenteVo.Shipwright.Util
         /// same thread.
         /// </summary>
         [ThreadStatic]
-        private static double pendingSubBlockFracXM5_16_D;
+        private static double pendingSubBlockFracX;
 
         [ThreadStatic]
-        private static double pendingSubBlockFracYM5_16_D;
+        private static double pendingSubBlockFracY;
 
         [ThreadStatic]
-        private static double pendingSubBlockFracZM5_16_D;
+        private static double pendingSubBlockFracZ;
 
         [ThreadStatic]
-        private static bool pendingSubBlockFracHasValueM5_16_D;
+        private static bool pendingSubBlockFracHasValue;
 
         [ThreadStatic]
-        private static float pendingShipYawM5_16_D;
+        private static float pendingShipYaw;
 
-        public static long FracStashesM5_16_D;
+        public static long FracStashes;
 
-        public static long ApplyPendingFracHitsM5_16_D;
+        public static long ApplyPendingFracHits;
 
-        public static long SkippedNoStashHitsM5_16_D;
+        public static long SkippedNoStashHits;
 
         /// <summary>
         /// Stores the remainder of each axis in [0, 1); e.g. world X 12.75 floored to 12 leaves
         /// 0.75.
         /// </summary>
-        internal static void StashSubBlockFracM5_16_D(Vec3d worldVec, int flooredX, int flooredY, int flooredZ, float shipYaw)
+        internal static void StashSubBlockFrac(Vec3d worldVec, int flooredX, int flooredY, int flooredZ, float shipYaw)
         {
-            pendingSubBlockFracXM5_16_D = worldVec.X - flooredX;
-            pendingSubBlockFracYM5_16_D = worldVec.Y - flooredY;
-            pendingSubBlockFracZM5_16_D = worldVec.Z - flooredZ;
-            pendingShipYawM5_16_D = shipYaw;
-            pendingSubBlockFracHasValueM5_16_D = true;
-            FracStashesM5_16_D++;
+            pendingSubBlockFracX = worldVec.X - flooredX;
+            pendingSubBlockFracY = worldVec.Y - flooredY;
+            pendingSubBlockFracZ = worldVec.Z - flooredZ;
+            pendingShipYaw = shipYaw;
+            pendingSubBlockFracHasValue = true;
+            FracStashes++;
         }
 
-        internal static void ClearSubBlockFracStashM5_16_D() => pendingSubBlockFracHasValueM5_16_D = false;
+        internal static void ClearSubBlockFracStash() => pendingSubBlockFracHasValue = false;
 
         /// <summary>
         /// Translates by the stashed remainder, then rotates by ship yaw; matrix order matters,
@@ -387,24 +387,24 @@ namespace RenteVo.Shipwright.Util
         public static Matrixf ApplyPendingFracAndRotate(Matrixf m)
         {
             if (m == null) return null!;
-            if (pendingSubBlockFracHasValueM5_16_D)
+            if (pendingSubBlockFracHasValue)
             {
-                ApplyPendingFracHitsM5_16_D++;
-                m.Translate(pendingSubBlockFracXM5_16_D, pendingSubBlockFracYM5_16_D, pendingSubBlockFracZM5_16_D);
-                m.RotateY(pendingShipYawM5_16_D);
+                ApplyPendingFracHits++;
+                m.Translate(pendingSubBlockFracX, pendingSubBlockFracY, pendingSubBlockFracZ);
+                m.RotateY(pendingShipYaw);
             }
             else
             {
-                SkippedNoStashHitsM5_16_D++;
+                SkippedNoStashHits++;
             }
             return m;
         }
 
-        public static void ResetDiagnosticsM5_16_D()
+        public static void ResetSubBlockFracCounters()
         {
-            FracStashesM5_16_D = 0L;
-            ApplyPendingFracHitsM5_16_D = 0L;
-            SkippedNoStashHitsM5_16_D = 0L;
+            FracStashes = 0L;
+            ApplyPendingFracHits = 0L;
+            SkippedNoStashHits = 0L;
         }
     }
 }

@@ -18,7 +18,7 @@ namespace RenteVo.Shipwright.Patches
     /// remainder and the ship's yaw (the forge draws two models, so it gets two splices).
     /// </summary>
     [HarmonyPatch]
-    public static class ShipBeRendererSubBlockTranslateM5_16_D
+    public static class ShipBeRendererSubBlockTranslatePatch
     {
         public static readonly MethodInfo ApplyPendingFracAndRotateMethod =
             AccessTools.Method(typeof(BeRendererAnchorHelper), nameof(BeRendererAnchorHelper.ApplyPendingFracAndRotate));
@@ -64,7 +64,7 @@ namespace RenteVo.Shipwright.Patches
         }
     }
 
-    public static class ShipBeRendererSubBlockTranslateM5_16_DInstaller
+    public static class ShipBeRendererSubBlockTranslateInstaller
     {
         private const string HarmonyId = "rentevo.shipwright.berenderersubblocktranslate.m5_16_d";
         private static Harmony? harmony;
@@ -75,8 +75,8 @@ namespace RenteVo.Shipwright.Patches
             try
             {
                 harmony = new Harmony(HarmonyId);
-                harmony.CreateClassProcessor(typeof(ShipBeRendererSubBlockTranslateM5_16_D)).Patch();
-                capi.Logger.Notification("[shipwright] M5.16-D sub-block translate installed: {0} splice(s) in the block-entity renderers.", ShipBeRendererSubBlockTranslateM5_16_D.InstallTimeSpliceCount);
+                harmony.CreateClassProcessor(typeof(ShipBeRendererSubBlockTranslatePatch)).Patch();
+                capi.Logger.Notification("[shipwright] M5.16-D sub-block translate installed: {0} splice(s) in the block-entity renderers.", ShipBeRendererSubBlockTranslatePatch.InstallTimeSpliceCount);
             }
             catch (Exception ex)
             {

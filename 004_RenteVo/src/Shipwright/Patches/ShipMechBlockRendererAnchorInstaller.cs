@@ -67,7 +67,7 @@ public static class PulverizerRendererUpdateLightAndTransformMatrixPostfix
 /// <summary>
 /// Activation hook for the M5.16-A mech block renderer patches.
 /// </summary>
-public static class ShipMechBlockRendererAnchorM5_16_AInstaller
+public static class ShipMechBlockRendererAnchorInstaller
 {
     private const string HarmonyId = "rentevo.shipwright.mechblockrenderer.m5_16_a";
 
