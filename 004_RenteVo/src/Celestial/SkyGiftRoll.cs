@@ -11,7 +11,7 @@ public static class SkyGiftRoll {
         void MixLong(long v){for(int i=0;i<8;i++) MixByte(unchecked((byte)(v>>(i*8))));}
         // A null string mixes nothing in. Each char adds its low byte and then its high byte.
         void MixString(string? s){if(s is null) return; foreach(char c in s){ushort u=c; MixByte((byte)(u&0xff)); MixByte((byte)(u>>8));}}
-        MixLong(worldSeed); MixLong((long)nightId); MixString(playerUid); MixString(triggerCode);
+        MixLong(worldSeed); MixLong(nightId); MixString(playerUid); MixString(triggerCode);
         // A Murmur3-style finalizer spreads the bits so that near-equal inputs give unrelated
         // rolls.
         unchecked{hash^=hash>>16;hash*=0x85ebca6bu;hash^=hash>>13;hash*=0xc2b2ae35u;hash^=hash>>16;}

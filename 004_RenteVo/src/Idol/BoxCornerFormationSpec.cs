@@ -175,9 +175,9 @@ namespace RenteVo.Idol
                 // Adding 0.5 moves from block corners to block centers; corners at X 10, 10, 15,
                 // 15 give 13.0.
                 Vec3d centroid = new Vec3d(
-                    (double)(placedPos.X + peerAPos.X + peerBPos.X + peerCPos.X) / 4.0 + 0.5,
-                    (double)(placedPos.Y + peerAPos.Y + peerBPos.Y + peerCPos.Y) / 4.0 + 0.5,
-                    (double)(placedPos.Z + peerAPos.Z + peerBPos.Z + peerCPos.Z) / 4.0 + 0.5);
+                    (placedPos.X + peerAPos.X + peerBPos.X + peerCPos.X) / 4.0 + 0.5,
+                    (placedPos.Y + peerAPos.Y + peerBPos.Y + peerCPos.Y) / 4.0 + 0.5,
+                    (placedPos.Z + peerAPos.Z + peerBPos.Z + peerCPos.Z) / 4.0 + 0.5);
 
                 results.Add(new FormationDetectionResult
                 {

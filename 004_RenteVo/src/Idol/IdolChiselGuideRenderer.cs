@@ -621,7 +621,7 @@ public class IdolChiselGuideRenderer : IRenderer, IDisposable
     /// material at `matIdx`, or null if the index is out of range.</summary>
     private static string GetMaterialAssetCodeForIndex(string[] palette, byte matIdx)
     {
-        if (palette == null || (int)matIdx >= palette.Length) return null;
+        if (palette == null || matIdx >= palette.Length) return null;
         string code = palette[matIdx];
         return string.IsNullOrEmpty(code) ? null : code;
     }
@@ -890,7 +890,7 @@ public class IdolChiselGuideRenderer : IRenderer, IDisposable
     {
         // The material index selects from the block's own BlockIds, so a voxel pointing past that
         // table yields null and is never reported as a material mismatch.
-        if (blockIds == null || (int)matIdx >= blockIds.Length) return null;
+        if (blockIds == null || matIdx >= blockIds.Length) return null;
         Block b = _capi.World.GetBlock(blockIds[matIdx]);
         return b?.Code == null ? null : b.Code.ToString();
     }

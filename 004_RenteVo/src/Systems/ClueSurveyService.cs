@@ -131,7 +131,7 @@ public sealed class ClueSurveyService
         var stage = probeManager.GetSurveyStage(player, clueId);
         var rows = stage.HasValue
             ? probeManager.GetSurveyRowsForStage(player, clueId, stage.Value)
-            : (IReadOnlyList<SurveyReading>)Array.Empty<SurveyReading>();
+            : Array.Empty<SurveyReading>();
 
         var hasStage = rows.Count > 0;
         // Opt-ins are tied to the stage, so a new stage needs a new opt-in. hasStage implies stage

@@ -80,7 +80,7 @@ namespace RenteVo.Systems
                 _byBlueprintId = BuildBlueprintIndex();
             }
             // Returns the cached list itself. An unknown blueprint gives an empty list, not null.
-            return _byBlueprintId.TryGetValue(blueprintId, out var list) ? list : (IReadOnlyList<string>)Array.Empty<string>();
+            return _byBlueprintId.TryGetValue(blueprintId, out var list) ? list : Array.Empty<string>();
         }
 
         private Dictionary<string, List<string>> BuildBlueprintIndex()

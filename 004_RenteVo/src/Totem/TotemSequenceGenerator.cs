@@ -111,7 +111,7 @@ namespace RenteVo.Totem
             {
                 // Each UTF-16 unit is XORed in whole, not split into bytes; the multiply wraps as
                 // the project builds unchecked.
-                hash ^= (int)input[i];
+                hash ^= input[i];
                 hash *= FNV_32_PRIME;
             }
             return hash;

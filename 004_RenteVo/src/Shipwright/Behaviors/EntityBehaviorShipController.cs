@@ -100,7 +100,7 @@ public class EntityBehaviorShipController : EntityBehavior
         if (ship is null) return;
         // Stored as the enum's byte value widened to int. GetForwardBow narrows it back through
         // byte, so both ends must keep the same cast.
-        ship.WatchedAttributes.SetInt(KEY_FRONT_BOW, (int)(byte)bow);
+        ship.WatchedAttributes.SetInt(KEY_FRONT_BOW, (byte)bow);
     }
 
     public static BowDirection GetForwardBow(Entity? ship)

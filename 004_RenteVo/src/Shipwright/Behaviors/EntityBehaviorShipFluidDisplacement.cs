@@ -446,11 +446,11 @@ public class EntityBehaviorShipFluidDisplacement : EntityBehavior,
     {
         // The masks wrap out-of-range values silently, so callers must check CanPackWorldCell
         // first.
-        long sx = (long)(wx & 0x1FFFFFF);
-        long sz = (long)(wz & 0x1FFFFFF);
+        long sx = wx & 0x1FFFFFF;
+        long sz = wz & 0x1FFFFFF;
         // The Y bias maps -8192..8191 to 0..16383 in the 14 low bits. Example: y = 62 is stored as
         // 8254.
-        long sy = (long)((wy + WorldCellYBias) & 0x3FFF);  // [0, 16383]
+        long sy = (wy + WorldCellYBias) & 0x3FFF;  // [0, 16383]
         return (sx << 39) | (sz << 14) | sy;
     }
 

@@ -340,7 +340,7 @@ namespace RenteVo.Shipwright.Commands
         {
             object v = ShardDReflectionHelpers.ReadProperty(instance, propertyName);
             // Only a boxed int counts. Any other type or null yields null.
-            return v is int ? (int)v : (int?)null;
+            return v is int ? (int)v : null;
         }
     }
 }

@@ -177,7 +177,7 @@ namespace RenteVo.Shipwright.Commands
                         int cy = cyOrigin + dY;
                         int cz = czOrigin + dZ;
 
-                        long chunkIndexLong = ((long)cy * mulZ + (long)cz) * mulX + (long)cx;
+                        long chunkIndexLong = (cy * mulZ + cz) * mulX + cx;
 
                         // The key is boxed as long, so Contains only matches dictionaries keyed by
                         // long.

@@ -133,7 +133,7 @@ namespace RenteVo.Shipwright.Commands
                         if (be is null) continue;
 
                         // Dedup by position hash.
-                        long beHash = ((long)be.Pos.X * 73856093L) ^ ((long)be.Pos.Y * 19349663L) ^ ((long)be.Pos.Z * 83492791L);
+                        long beHash = (be.Pos.X * 73856093L) ^ (be.Pos.Y * 19349663L) ^ (be.Pos.Z * 83492791L);
                         // Keys can collide, so two distinct containers could in principle share a
                         // key and the second would be skipped.
                         if (!seen.Add(beHash)) continue;

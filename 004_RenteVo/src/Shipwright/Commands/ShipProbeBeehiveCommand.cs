@@ -142,7 +142,7 @@ namespace RenteVo.Shipwright.Commands
                             // different hives could hash to the same key, in which case the second
                             // is skipped. Both halves of a multiblock hive report the same
                             // hive.Pos, so that hive is listed once.
-                            long posKey = (long)hive.Pos.X * 73856093L ^ (long)hive.Pos.Y * 19349663L ^ (long)hive.Pos.Z * 83492791L;
+                            long posKey = hive.Pos.X * 73856093L ^ hive.Pos.Y * 19349663L ^ hive.Pos.Z * 83492791L;
                             if (!seen.Add(posKey)) continue;
                             found++;
                             AppendHiveBlock(sb, hive, sapi, totalHours, totalDays);

@@ -231,9 +231,9 @@ namespace RenteVo.Shipwright.Commands
                         // Deduplicate per-XYZ — multiple parts of a multi-block
                         // mesh could each own their own BE in some defensive
                         // implementations; in practice every windmill is single-BE.
-                        long packedKey = ((long)be.Pos.X * 73856093L) ^
-                                         ((long)be.Pos.Y * 19349663L) ^
-                                         ((long)be.Pos.Z * 83492791L);
+                        long packedKey = (be.Pos.X * 73856093L) ^
+                                         (be.Pos.Y * 19349663L) ^
+                                         (be.Pos.Z * 83492791L);
                         if (!seenPackedPositions.Add(packedKey))
                         {
                             continue;

@@ -202,7 +202,7 @@ public static class ShipVerifyPersistenceCommand
         double? totalMass = ShipBlockAccessorReflection.TryReadTotalMass(accessor);
         // Scaled by 1000 to put the engine total on the same scale as the MaterialDensity walk
         // sum.
-        double? totalMassGrams = totalMass.HasValue ? totalMass.Value * 1000.0 : (double?)null;
+        double? totalMassGrams = totalMass.HasValue ? totalMass.Value * 1000.0 : null;
 
         // Vec3d center of mass for sanity: if we're near the hull's middle it's
         // healthy; if we're drifting toward an AABB corner, blocks probably got
@@ -214,7 +214,7 @@ public static class ShipVerifyPersistenceCommand
         // field doesn't exist (different shard or test environment).
         bool? hullBoundsInitialized = behavior != null
             ? ShipBlockAccessorReflection.TryReadHullBoundsInitialized(behavior)
-            : (bool?)null;
+            : null;
 
         // Read again here because the report prints the stored id alongside the live dimension's
         // data.

@@ -107,8 +107,8 @@ namespace RenteVo.Shipwright.Fixtures
                 key = (key * 31) + count;
                 // Cuboids are packed uints; widening to long keeps large values positive in the
                 // sum.
-                key = (key * 31) + (count > 0 ? (long)cell.Cuboids[0] : 0);
-                key = (key * 31) + (count > 0 ? (long)cell.Cuboids[count - 1] : 0);
+                key = (key * 31) + (count > 0 ? cell.Cuboids[0] : 0);
+                key = (key * 31) + (count > 0 ? cell.Cuboids[count - 1] : 0);
                 key = (key * 31) + (cell.BlockIds?.Length ?? 0);
                 key = (key * 31) + (cell.BlockIds != null && cell.BlockIds.Length > 0 ? cell.BlockIds[0] : 0);
                 // The offsets are in the key so that a rotation that moves cells without changing

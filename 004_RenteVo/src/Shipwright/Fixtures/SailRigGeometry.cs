@@ -116,7 +116,7 @@ namespace RenteVo.Shipwright.Fixtures
             // The underside of the yard in anchor-relative blocks; e.g. dy 2 with ySpanMin 8 gives
             // 2.5. It is the stretch anchor, not the cloth top.
             float topAnchorY = bestDy + ySpanMin / (float)SailYardReader.VoxelsPerBlock;
-            float topY = bestDy + (ySpanMin + ySpanMax) / (2f * (float)SailYardReader.VoxelsPerBlock);
+            float topY = bestDy + (ySpanMin + ySpanMax) / (2f * SailYardReader.VoxelsPerBlock);
 
             var band = SailMastGeometry.StretchBandOrigin(topAnchorY);
             float anchorStretch = band.Item1;

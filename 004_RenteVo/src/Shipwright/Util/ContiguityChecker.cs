@@ -167,9 +167,9 @@ namespace RenteVo.Shipwright.Util
             // 1048575 round-trip exactly. Values outside that range wrap and can collide with
             // other positions. Example: x = -1 packs to 1048575.
             const long MASK = 0x1FFFFF; // 21 bits
-            return ((long)(x + 1048576) & MASK)
-                 | (((long)(y + 1048576) & MASK) << 21)
-                 | (((long)(z + 1048576) & MASK) << 42);
+            return ((x + 1048576) & MASK)
+                 | (((y + 1048576) & MASK) << 21)
+                 | (((z + 1048576) & MASK) << 42);
         }
 
         private static void UnpackCoord(long key, out int x, out int y, out int z)

@@ -24,7 +24,7 @@ namespace RenteVo.Shipwright.Util
         public static long PackCoord(int x, int y, int z)
         {
             const long MASK = 0x1FFFFF;
-            return ((long)(x + 1048576) & MASK) | (((long)(y + 1048576) & MASK) << 21) | (((long)(z + 1048576) & MASK) << 42);
+            return ((x + 1048576) & MASK) | (((y + 1048576) & MASK) << 21) | (((z + 1048576) & MASK) << 42);
         }
 
         public static Result Analyze(IWorldAccessor world, int minX, int maxX, int minZ, int maxZ, int entryY, int topY,

@@ -81,7 +81,7 @@ namespace RenteVo.Shipwright.Util
 
             // Capped at one tick, e.g. 50 ms gives 1.5, clamped to 1.0, so a stalled ship moves at
             // most one tick's delta past its last position.
-            double frac = (double)dtMs / ServerTickMs;
+            double frac = dtMs / ServerTickMs;
             if (frac > MaxExtrapolationTickFraction) frac = MaxExtrapolationTickFraction;
 
             x = ship.Pos.X + ship.HorizontalDeltaX * frac;

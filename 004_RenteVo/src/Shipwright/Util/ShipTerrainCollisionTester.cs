@@ -119,7 +119,7 @@ namespace RenteVo.Shipwright.Util
             // The set is copied to a list so the result does not share the live set; duplicate
             // positions from several probes are already merged by the set.
             IReadOnlyList<BlockPos> breakable = breakableSet == null
-                ? (IReadOnlyList<BlockPos>)Array.Empty<BlockPos>()
+                ? Array.Empty<BlockPos>()
                 : new List<BlockPos>(breakableSet);
 
             bool anyContact = kindX != ContactKind.None
@@ -147,8 +147,8 @@ namespace RenteVo.Shipwright.Util
             // Only one anchor is reported even when several axes clamped, and it can be empty if
             // every clamped axis lacked a point.
             IReadOnlyList<Vec3d> contactPoints = chosenContact != null
-                ? (IReadOnlyList<Vec3d>)new List<Vec3d>(1) { chosenContact }
-                : (IReadOnlyList<Vec3d>)Array.Empty<Vec3d>();
+                ? new List<Vec3d>(1) { chosenContact }
+                : Array.Empty<Vec3d>();
 
             return new CollisionResult(kX, kY, kZ, kYaw,
                 kindX, kindY, kindZ, kindYaw,

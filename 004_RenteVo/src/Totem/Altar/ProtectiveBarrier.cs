@@ -130,12 +130,12 @@ namespace RenteVo.Totem.Altar
             var rand = _sapi.World.Rand;
             double floorY = _zoneMin.Y;
 
-            double minX = (double)_zoneMin.X;
+            double minX = _zoneMin.X;
             // One is added to the max corner so the edge lies on the far face of the last block.
             // For example, blocks 10 to 14 span x 10.0 to 15.0.
-            double maxX = (double)_zoneMax.X + 1.0;
-            double minZ = (double)_zoneMin.Z;
-            double maxZ = (double)_zoneMax.Z + 1.0;
+            double maxX = _zoneMax.X + 1.0;
+            double minZ = _zoneMin.Z;
+            double maxZ = _zoneMax.Z + 1.0;
 
             // Random edge burst — one burst per edge per tick when active
             // North edge (-Z = min Z)
