@@ -54,32 +54,32 @@ namespace RenteVo {
             // Anchor-contract client receivers.
             Anchor.AnchorSubsystem.InitClient(capi, RitualNet);
 
-            // v5.0 Phase 1 entry 3: register the Ritual Altar HUD.
+            // Register the Ritual Altar HUD.
             hudRitualAltar = new HudRitualAltar(capi, RitualNet);
             capi.Gui.RegisterDialog(hudRitualAltar);
-            // v5.0 Phase 4c: unified sanctification HUD.
+            // Unified sanctification HUD.
             hudSanctificationRitual = new HudSanctificationRitual(capi, RitualNet);
             capi.Gui.RegisterDialog(hudSanctificationRitual);
 
-            // v5.0 Phase 4e part 1: boat-block-grace HUD.
+            // Boat-block-grace HUD.
             hudBoatBlockGrace = new HudBoatBlockGrace(capi);
             capi.Gui.RegisterDialog(hudBoatBlockGrace);
 
-            // v5.0 Phase 4e part 2: oar-rowing HUD.
+            // Oar-rowing HUD.
             hudOarRowing = new HudOarRowing(capi, RitualNet);
             capi.Gui.RegisterDialog(hudOarRowing);
 
-            // v5.0 Phase 4e part 3: wheel-rudder HUD.
+            // Wheel-rudder HUD.
             hudWheelRudder = new HudWheelRudder(capi, RitualNet);
             capi.Gui.RegisterDialog(hudWheelRudder);
 
             // Blackout overlay; registered with the GUI further down.
             hudBlackoutOverlay = new HudBlackoutOverlay(capi, RitualNet);
 
-            // v5.0 Phase 4d: ward zone overlay; registered with the GUI further down.
+            // Ward zone overlay; registered with the GUI further down.
             hudWardZoneOverlay = new HudWardZoneOverlay(capi, RitualNet);
 
-            // v5.0 Phase 5 Part C Track 6: totem buff HUD.
+            // Totem buff HUD.
             hudTotemBuffBar = new HudTotemBuffBar(capi, RitualNet);
             capi.Gui.RegisterDialog(hudTotemBuffBar);
 
@@ -522,7 +522,7 @@ namespace RenteVo {
             EscapeMenuConfigButtonInstaller.Install(capi);
             GrimoireVtml.Install(capi);
 
-            // v5.0 Phase 3 Track A: always-on persistent HUD button.
+            // Always-on persistent HUD button.
             hudGrimoireIcon = new HudGrimoireIcon(capi, ClueCache, IdolCache, () => ToggleGrimoire(capi));
             capi.Gui.RegisterDialog(hudGrimoireIcon);
 

@@ -900,7 +900,7 @@ public static class RitualTestCommands
                     .WithArgs(parsers.OptionalWord("shipid"), parsers.OptionalWord("reset"))
                     .HandleWith(ShipSmoothingInfoCommand.HandleSmoothingInfo)
                 .EndSubCommand()
-                // M5.19 SmoothCamera toggle.
+                // SmoothCamera toggle.
                 .BeginSubCommand("camera-comp")
                     .WithDescription("M5.19 toggle: on|off|status|reset. Camera compensation for on-deck rider vibration during ship motion. Default OFF; turn on to test.")
                     .WithArgs(parsers.OptionalWord("subcommand"))
@@ -934,7 +934,7 @@ public static class RitualTestCommands
                     .WithArgs(parsers.OptionalWord("note"))
                     .HandleWith(ShipLurchCommand.HandleLurch)
                 .EndSubCommand()
-                // M5.5: structural integrity + sealed-cavity buoyancy tests.
+                // Structural integrity + sealed-cavity buoyancy tests.
                 .BeginSubCommand("test-collision")
                     .WithDescription("M5.5 Shard D: dump ship-vs-terrain collision state. Cached LastCollision if available, else a fresh probe with (0.1, 0, 0) motion. <shipid>. Use /ra ship list to find ship ids.")
                     .WithArgs(parsers.Word("shipid"))
@@ -950,7 +950,7 @@ public static class RitualTestCommands
                     .WithArgs(parsers.Word("shipid"))
                     .HandleWith(ShipCavityTestCommand.HandleTestCavities)
                 .EndSubCommand()
-                // M5.7 Shard E: world-fluid carving / water displacement.
+                // World-fluid carving / water displacement.
                 .BeginSubCommand("displacement")
                     .WithDescription("M5.7 Shard E: report world-fluid carve set for a chunky-ship. Surfaces applied count, world-Y range, last-tick entrants/exits, sample cells, and a global stuck-cell scan. <shipid>. Use /ra ship list to find ship ids.")
                     .WithArgs(parsers.Word("shipid"))

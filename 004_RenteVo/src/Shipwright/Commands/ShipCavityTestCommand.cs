@@ -338,7 +338,7 @@ public static class ShipCavityTestCommand
             + $"{(double.IsNaN(sealedVolume) ? "?" : sealedVolume.ToString("F2"))} m^3 "
             + $"at waterlineY={waterlineY:F2}");
 
-        // M5.6: report flooding so the operator can see whether seawater has
+        // Report flooding so the operator can see whether seawater has
         // breached the hull envelope. Only printed when the fields exist on
         // this build of Shard E (backward-compat with the M4 result shape).
         if (floodedCount >= 0)

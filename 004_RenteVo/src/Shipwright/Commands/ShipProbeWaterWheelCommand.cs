@@ -36,7 +36,7 @@ namespace RenteVo.Shipwright.Commands
     /// </summary>
     public static class ShipProbeWaterWheelCommand
     {
-        // M5.26.a: nearest-ship search radius (squared distance). 64^2 = 4096.
+        // Nearest-ship search radius (squared distance). 64^2 = 4096.
         private const double NearestShipRangeSquared = 4096.0;
 
         public static TextCommandResult HandleProbeWaterWheel(TextCommandCallingArgs args)
@@ -55,7 +55,7 @@ namespace RenteVo.Shipwright.Commands
                 return TestOutput.Error("Could not resolve server API.");
             }
 
-            // M5.26.a: args are `[shipid] [reset]` — peel `reset` out first so
+            // Args are `[shipid] [reset]` — peel `reset` out first so
             // it never reaches the shipid resolver. The token can land in
             // either position: `shipprobewaterwheel reset` (arg0) OR
             // `shipprobewaterwheel 12 reset` (arg1). `reset` resets the global
@@ -98,7 +98,7 @@ namespace RenteVo.Shipwright.Commands
             }
             else
             {
-                // M5.21: snap to nearest EntityChunkyShip within 64 blocks.
+                // Snap to nearest EntityChunkyShip within 64 blocks.
                 ship = FindNearestShip(sapi, p.Entity.Pos.XYZ);
                 if (ship is null)
                 {
@@ -243,7 +243,7 @@ namespace RenteVo.Shipwright.Commands
         private static readonly FieldInfo F_RequiresMinFlow =
             AccessTools.Field(typeof(BEBehaviorMPWaterWheel), "requiresMinFlowSpeed");
 
-        // M5.24: plank-completion probe. The construction behavior is read
+        // Plank-completion probe. The construction behavior is read
         // through reflection so its IsComplete state can be reported.
         private static readonly FieldInfo F_BebConstructable =
             AccessTools.Field(typeof(BEBehaviorMPWaterWheel), "bebconstructable");
@@ -292,7 +292,7 @@ namespace RenteVo.Shipwright.Commands
                 $"({localPos.X}, {localPos.Y}, {localPos.Z})  local-array ({localX}, {localY}, {localZ})  " +
                 $"pos.dimension={localPos.dimension}");
 
-            // M5.24: IsComplete reflection. We surface this as a clear
+            // IsComplete reflection. We surface this as a clear
             // "incomplete" line so the diagnostic doesn't look like the
             // detection failed when really the wheel just hasn't been
             // finished yet.
@@ -416,7 +416,7 @@ namespace RenteVo.Shipwright.Commands
         }
 
         // ------------------------------------------------------------------
-        //  M5.26.a: nearest-ship lookup for the no-arg path.
+        // Nearest-ship lookup for the no-arg path.
         // ------------------------------------------------------------------
         /// <summary>
         /// Linear scan of <c>world.LoadedEntities</c> for the nearest

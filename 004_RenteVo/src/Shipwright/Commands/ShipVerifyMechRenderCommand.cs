@@ -66,7 +66,7 @@ public static class ShipVerifyMechRenderCommand
         long yawApplied = ShipMechBlockRendererAnchorHelper.YawPostRotationsApplied;
         long smoothing = ShipMechBlockRendererAnchorHelper.SmoothingFallback;
 
-        // M5.16-Q: read back the last-stashed yaw + last read yaw to confirm
+        // Read back the last-stashed yaw + last read yaw to confirm
         // the prefix stash and postfix matrix-rotation are correlated.
         // Both at 0 with MiniDimRewrites > 0 = stash read nothing (zero-yaw
         // skip path). Stash non-zero + read 0 = postfix didn't observe the
@@ -91,7 +91,7 @@ public static class ShipVerifyMechRenderCommand
         sb.AppendLine($"  YawPostRotationsApplied: {yawApplied}");
         sb.AppendLine($"  ShipResolveFailed:       {failed}");
         sb.AppendLine($"  SmoothingFallback:       {smoothing}");
-        // M5.16-Q: empirical correlation readings.
+        // Empirical correlation readings.
         sb.AppendLine($"  LastStashedShipYaw:      {lastStashed:F4} rad   (M5.16-Q: what PrepareFrame last stashed)");
         sb.AppendLine($"  LastReadShipYawByPostfix: {lastRead:F4} rad   (M5.16-Q: what matrix postfix last read)");
         sb.AppendLine($"  ZeroYawPostfixCalls:     {zeroYawSkips}   (M5.16-Q: postfix calls with |yaw| < 0.0001)");
@@ -286,7 +286,7 @@ public static class ShipVerifyMechRenderCommand
             sb.AppendLine($"    [{i}] {type}: renderedDevices.Count = {dictSize}");
         }
 
-        // M5.16-K: method enumeration per distinct subclass type. Lets the
+        // Method enumeration per distinct subclass type. Lets the
         // architect confirm whether the subclass declares (or overrides) an
         // `UpdateLightAndTransformMatrix` method anywhere in its
         // declared-methods chain.

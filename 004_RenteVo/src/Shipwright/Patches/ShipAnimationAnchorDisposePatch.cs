@@ -4,7 +4,7 @@ using Vintagestory.API.Common;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// M5.9 Shard A-3 -- dispose-time cache eviction for the
+/// Dispose-time cache eviction for the
 /// <see cref="ShipAnimationAnchorOnRenderFramePatch"/> offset cache.
 ///
 /// Postfix on <see cref="AnimatableRenderer.Dispose"/> that drops the

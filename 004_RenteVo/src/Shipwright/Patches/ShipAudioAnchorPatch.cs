@@ -10,7 +10,7 @@ using Vintagestory.Client.NoObf;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// M5.8 Shard A -- audio anchor rewrite. Without the patch, sounds emitted
+/// Audio anchor rewrite. Without the patch, sounds emitted
 /// at mini-dim coords through <c>ClientMain.PlaySoundAtInternal</c> are
 /// positioned at the offset coord, far from where the hull is drawn.
 ///

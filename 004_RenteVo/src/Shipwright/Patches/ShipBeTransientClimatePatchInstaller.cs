@@ -9,7 +9,7 @@ using RenteVo.Shipwright.Util;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.9-B -- installer for the BlockEntityTransient mini-dim climate timer
+    /// Installer for the BlockEntityTransient mini-dim climate timer
     /// rewrite.
     ///
     /// BlockEntityTransient drives torches, candles, oil lamps, cheese mold and

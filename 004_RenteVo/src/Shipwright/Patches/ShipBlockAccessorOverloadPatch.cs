@@ -356,7 +356,7 @@ namespace RenteVo.Shipwright.Patches
                 clientHarmony = new Harmony("rentevo.shipwright.blockaccessoroverload.client");
                 clientHarmony.CreateClassProcessor(typeof(ShipBlockAccessorOverloadPatches)).Patch();
 
-                // M5.11-J: client also needs the GetBlockEntity(BlockPos) patch.
+                // Client also needs the GetBlockEntity(BlockPos) patch.
                 var gbeNonGeneric = ShipBlockAccessorOverloadPatches.GetBlockEntityNonGenericMethod();
                 if (gbeNonGeneric is not null)
                 {

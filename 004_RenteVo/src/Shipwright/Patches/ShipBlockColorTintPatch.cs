@@ -85,7 +85,7 @@ namespace RenteVo.Shipwright.Patches
 
             int col = capi.BlockTextureAtlas.GetRandomColor(tex.Baked.TextureSubId, rndIndex);
 
-            // M5.11-F.2: pos.InternalY (NOT pos.Y) is handed to
+            // pos.InternalY (NOT pos.Y) is handed to
             // OffsetToWorld, which maps the mini-dim coordinates to the
             // rendered hull's world position.
             Vec3d translated = MiniDimCoords.OffsetToWorld(
@@ -123,7 +123,7 @@ namespace RenteVo.Shipwright.Patches
             // translated.
             int col = __instance.GetColorWithoutTint(capi, pos);
 
-            // M5.11-F.2: pos.InternalY (see Prefix_GetRandomColor above).
+            // pos.InternalY (see Prefix_GetRandomColor above).
             Vec3d translated = MiniDimCoords.OffsetToWorld(
                 pos.X + 0.5, pos.InternalY + 0.5, pos.Z + 0.5, dim!);
             __result = capi.World.ApplyColorMapOnRgba(
@@ -142,7 +142,7 @@ namespace RenteVo.Shipwright.Patches
             BlockPos pos,
             out IMiniDimension? dim)
         {
-            // M5.15-C: this is the chunk-mesh-rebuild hot path -- it runs for
+            // This is the chunk-mesh-rebuild hot path -- it runs for
             // every block being re-tessellated (placement, edit, chunk reload).
             // A fault here would propagate up through the vanilla mesher.
             // A tint lookup failure is cosmetic: fail soft to the vanilla tint read.

@@ -12,7 +12,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.20-C: BlockEntityPacketDim transpiler (SERVER).
+    /// BlockEntityPacketDim transpiler (SERVER).
     ///
     /// ServerSystemBlockSimulation.HandleBlockEntityPacket constructs a 3-arg
     /// BlockPos(int x, int y, int z) from the client-supplied packet coords

@@ -6,7 +6,7 @@ namespace RenteVo.Shipwright.Patches {
     using Vintagestory.API.MathTools;
     using Vintagestory.Common;
     /// <summary>
-    /// M5.17-J diagnostic. Counts the cells written by ChunkIlluminator.RecalcBlockLightAtPos
+    /// Diagnostic. Counts the cells written by ChunkIlluminator.RecalcBlockLightAtPos
     /// during a mini-dim PlaceBlockLight call and tracks the maximum and total brightness
     /// read from each cell's light data. The first 5 mini-dim PlaceBlockLight calls
     /// per session log CELLS_WRITTEN; subsequent placements log nothing.

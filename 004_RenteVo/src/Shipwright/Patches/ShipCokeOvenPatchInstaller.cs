@@ -6,7 +6,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// Shipwright M5.10-C install/uninstall lifecycle for the coke-oven
+/// Install/uninstall lifecycle for the coke-oven
 /// TestCokable mini-dim rewrite. Mirrors the M5.17.K cadence:
 /// PatchAll is intentionally NOT used so the patch cannot leak into
 /// vanilla if the chunky-ships companion mod is absent.

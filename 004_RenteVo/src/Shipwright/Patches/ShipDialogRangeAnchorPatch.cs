@@ -9,7 +9,7 @@ using Vintagestory.API.MathTools;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// Shipwright M5.8.3 Sub-shard B: range-check anchor for BE-bound GUI dialogs
+/// Range-check anchor for BE-bound GUI dialogs
 /// over mini-dim sub-dim coordinates. The base class
 /// <c>GuiDialogGeneric.IsInRangeOfBlock</c> compares the dim-0 BE position
 /// (which for chunky ships is at <c>intended + Y_story * 32 768</c>) against

@@ -12,7 +12,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.9-C: shared transpiler + helper for redirecting climate / rainmap /
+    /// Shared transpiler + helper for redirecting climate / rainmap /
     /// precipitation arguments on Vintagestory's <see cref="BlockEntityFastForwardGrowth"/>
     /// and <see cref="BlockEntitySoilNutrition"/> methods.
     ///

@@ -7,7 +7,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.9-C: installer for the 6 farmland climate / moisture /
+    /// Installer for the 6 farmland climate / moisture /
     /// rainmap / precipitation Harmony patches
     /// (<see cref="ShipFarmlandFastForwardGrowthUpdatePatch"/>,
     ///  <see cref="ShipFarmlandSendFullUpdateToClientPatch"/>,

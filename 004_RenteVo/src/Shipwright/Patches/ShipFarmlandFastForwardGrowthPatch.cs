@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.9-C: redirects farmland climate / rainmap / precipitation queries
+    /// Redirects farmland climate / rainmap / precipitation queries
     /// on 2 tick methods of <see cref="BlockEntityFastForwardGrowth"/>.
     /// Crops standing on a chunky ship's mini-dim deck cell would otherwise
     /// see Pos-keyed (mini-dim) coordinates instead of the rendered world
@@ -37,7 +37,7 @@ namespace RenteVo.Shipwright.Patches
     }
 
     /// <summary>
-    /// M5.9-C: SendFullUpdateToClient transpile. See parent class doc for rationale.
+    /// SendFullUpdateToClient transpile. See parent class doc for rationale.
     /// </summary>
     [HarmonyPatch(typeof(BlockEntityFastForwardGrowth), "SendFullUpdateToClient")]
     public static class ShipFarmlandSendFullUpdateToClientPatch

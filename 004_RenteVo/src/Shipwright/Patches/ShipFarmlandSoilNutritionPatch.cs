@@ -12,7 +12,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.9-C: redirects farmland soil-moisture / climate queries on the
+    /// Redirects farmland soil-moisture / climate queries on the
     /// 4 internal climate-query methods of
     /// <see cref="BlockEntitySoilNutrition"/>. Without the transpile,
     /// crops on a chunky ship deck read moisture and climate data at the
@@ -65,7 +65,7 @@ namespace RenteVo.Shipwright.Patches
     }
 
     /// <summary>
-    /// M5.9-C: <c>updateMoistureLevel(double, float, bool, ClimateCondition)</c>.
+    /// <c>updateMoistureLevel(double, float, bool, ClimateCondition)</c>.
     /// See <see cref="ShipFarmlandSoilNutritionUpdateMoistureLevel2ArgPatch"/>.
     /// </summary>
     [HarmonyPatch]
@@ -99,7 +99,7 @@ namespace RenteVo.Shipwright.Patches
     }
 
     /// <summary>
-    /// M5.9-C: <c>ShortUpdate</c> transpile (resolved by name).
+    /// <c>ShortUpdate</c> transpile (resolved by name).
     /// </summary>
     [HarmonyPatch(typeof(BlockEntitySoilNutrition), "ShortUpdate")]
     public static class ShipFarmlandSoilNutritionShortUpdatePatch
@@ -113,7 +113,7 @@ namespace RenteVo.Shipwright.Patches
     }
 
     /// <summary>
-    /// M5.9-C: <c>beginIntervalledUpdate</c> transpile (resolved by name).
+    /// <c>beginIntervalledUpdate</c> transpile (resolved by name).
     /// </summary>
     [HarmonyPatch(typeof(BlockEntitySoilNutrition), "beginIntervalledUpdate")]
     public static class ShipFarmlandSoilNutritionBeginIntervalledUpdatePatch

@@ -10,7 +10,7 @@ using Vintagestory.Server;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.9-H: installer for <see cref="ShipMiniDimIsFullyLoadedChunkPatch"/>
+    /// Installer for <see cref="ShipMiniDimIsFullyLoadedChunkPatch"/>
     /// and <see cref="ShipFastForwardGrowthLightPatch"/>.
     /// Fail-soft: if anything in the install path throws (e.g. vanilla
     /// renamed <c>ServerMain.IsFullyLoadedChunk</c>), we log the full

@@ -11,7 +11,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.9-H: redirects
+    /// Redirects
     /// <c>BlockEntityFastForwardGrowth.Update</c>'s sunlight query for BEs
     /// on a chunky ship so it is answered by the ship's own Dimension
     /// accessor instead of the world accessor.

@@ -8,7 +8,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.10-A diagnostics for firepit cookware behaviour on ships: a
+    /// Diagnostics for firepit cookware behaviour on ships: a
     /// shared diagnostic log written to <c>firepit-cookware-debug.log</c>.
     /// </summary>
     public static class ShipFirepitCookwareDebugLogPatches

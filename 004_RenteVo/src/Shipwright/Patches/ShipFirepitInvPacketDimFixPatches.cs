@@ -12,7 +12,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// M5.16-F: Client-side Harmony patch that rewrites the GuiDialogBlockEntity.SendInvPacket
+/// Client-side Harmony patch that rewrites the GuiDialogBlockEntity.SendInvPacket
 /// target Y from WorldY to InternalY for firepit BEs in dim 1000000+ subs.
 ///
 /// Vanilla SendInvPacket sends the BE's raw BlockEntityPosition.Y. For firepits on ship
@@ -29,7 +29,7 @@ public static class ShipFirepitInvPacketDimFixPatches
 }
 
 /// <summary>
-/// M5.16-F prefix on GuiDialogBlockEntityFirepit.SendInvPacket(object).
+/// Prefix on GuiDialogBlockEntityFirepit.SendInvPacket(object).
 ///
 /// Prefix returns FALSE (skip vanilla) for firepit-mini-dim sends, TRUE (run vanilla) otherwise.
 /// On the patched path we send the packet ourselves via the captured ICoreClientAPI instance.
@@ -81,7 +81,7 @@ public static class ShipFirepitSendInvPacketDimFixPatch
 }
 
 /// <summary>
-/// M5.16-F installer. Safe to call multiple times (idempotent guard).
+/// Installer. Safe to call multiple times (idempotent guard).
 /// </summary>
 public static class ShipFirepitInvPacketDimFixPatchInstaller
 {

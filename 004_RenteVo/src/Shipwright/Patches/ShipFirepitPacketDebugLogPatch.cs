@@ -12,7 +12,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// M5.16-B: Server-side Harmony postfix patch on BlockEntityOpenableContainer.OnReceivedClientPacket
+/// Server-side Harmony postfix patch on BlockEntityOpenableContainer.OnReceivedClientPacket
 /// that emits a per-packet diagnostic line ONLY for container BEs in mini-dimensions (subId >= 1_000_000).
 ///
 /// Each line records the BE type, position, sub-dim id, packet id, player, whether the chunk at the

@@ -10,7 +10,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// M5.16-C slot-operation instrumentation: shared parse/log helpers plus an observe-only Harmony
+/// Slot-operation instrumentation: shared parse/log helpers plus an observe-only Harmony
 /// postfix on InventoryBase.ActivateSlot. Every line gets a subId derived from the position encoded
 /// in the InventoryID so the operator can read off directly which dim the patched inventory belongs to.
 /// </summary>

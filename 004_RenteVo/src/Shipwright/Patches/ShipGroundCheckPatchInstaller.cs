@@ -10,7 +10,7 @@ using static RenteVo.Shipwright.Patches.ShipGroundCheckPatches;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.11-I: installs the seven ground-check Harmony patches for
+    /// Installs the seven ground-check Harmony patches for
     /// placement / pour-into-mold / cooking-container / knapping / sticks-input
     /// on dim-1 mini-dim mounted ships.
     ///

@@ -9,7 +9,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.8.5 ground-check redirect for block placement on mini-dim hulls.
+    /// Ground-check redirect for block placement on mini-dim hulls.
     /// For placement positions inside a mini-dim (sub-dim id at or above the threshold),
     /// the block below is read with the dimension pinned to 1 and checked with
     /// CanAttachBlockAt, instead of the original ground check.

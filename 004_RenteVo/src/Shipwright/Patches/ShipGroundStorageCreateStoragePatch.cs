@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.11-II: replaces <c>BlockGroundStorage.CreateStorage</c> for positions
+    /// Replaces <c>BlockGroundStorage.CreateStorage</c> for positions
     /// inside mini-dimensions (sub-dim id &gt;= 1,000,000). Other positions run
     /// vanilla unchanged.
     ///

@@ -12,7 +12,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.19-B: dim-aware transpiler for ServerSystemBlockSimulation.HandleBlockInteract.
+    /// Dim-aware transpiler for ServerSystemBlockSimulation.HandleBlockInteract.
     /// Routes the <c>IBlockAccessor.GetBlock(BlockPos)</c> call in that method
     /// through <see cref="GetBlockDimAware"/>.
     ///

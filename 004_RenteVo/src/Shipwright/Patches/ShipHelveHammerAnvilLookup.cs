@@ -12,7 +12,7 @@ using Vintagestory.GameContent.Mechanics;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.19-D: Harmony postfix on
+    /// Harmony postfix on
     /// <c>BEHelveHammer.CheckValidToggleAndNotObstructed()</c> that retries the
     /// anvil lookup through the mini-dimension when vanilla found no anvil.
     /// </summary>
@@ -108,7 +108,7 @@ namespace RenteVo.Shipwright.Patches
     }
 
     /// <summary>
-    /// M5.19-D install helper. Can be called from the server side and the
+    /// Install helper. Can be called from the server side and the
     /// client side; only the first call installs the postfix.
     /// </summary>
     public static class ShipHelveHammerAnvilLookupInstaller

@@ -9,7 +9,7 @@ namespace RenteVo.Shipwright.Patches {
     using Vintagestory.API.Server;
     using Vintagestory.Common;
     /// <summary>
-    /// M5.17-G diagnostic: hooks ChunkIlluminator.PlaceBlockLight via
+    /// Diagnostic: hooks ChunkIlluminator.PlaceBlockLight via
     /// Harmony postfix and reports (a) the touched-chunk count (the FastSetOfLongs
     /// returned from PlaceBlockLight) and (b) the lightHsv[2] value passed by the
     /// caller, for each mini-dim PlaceBlockLight invocation. Only the first

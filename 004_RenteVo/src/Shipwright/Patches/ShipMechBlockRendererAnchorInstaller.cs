@@ -7,7 +7,7 @@ using Vintagestory.GameContent.Mechanics;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// M5.16-A: anchor mech-power-driven BLOCK ANIMATIONS (rotating gears, axles,
+/// Anchor mech-power-driven BLOCK ANIMATIONS (rotating gears, axles,
 /// spinning windmill rotors, grinder arms, clutch fingers) onto a ship.
 ///
 /// <para><strong>Why a postfix (not a Prefix that skips the vanilla body
@@ -86,10 +86,10 @@ public static class ShipMechBlockRendererAnchorInstaller
         try
         {
             harmony = new Harmony(HarmonyId);
-            // M5.16-E: prefix on UpdateCustomFloatBuffer.
+            // Prefix on UpdateCustomFloatBuffer.
             harmony.CreateClassProcessor(
                 typeof(MechBlockRendererUpdateCustomFloatBufferPrefix)).Patch();
-            // M5.16-A: postfix on UpdateLightAndTransformMatrix.
+            // Postfix on UpdateLightAndTransformMatrix.
             harmony.CreateClassProcessor(
                 typeof(MechBlockRendererUpdateLightAndTransformMatrixPostfix)).Patch();
             // M5.16-A companion: same postfix shape on PulverizerRenderer's

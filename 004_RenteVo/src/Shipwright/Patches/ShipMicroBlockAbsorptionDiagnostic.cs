@@ -13,7 +13,7 @@ using Vintagestory.Server;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// M5.17-H diagnostic: logs calls to <c>BlockEntityMicroBlock.GetLightAbsorption()</c>
+/// Diagnostic: logs calls to <c>BlockEntityMicroBlock.GetLightAbsorption()</c>
 /// with the position, mini-dim subDimId, BlockIds.Length, and the computed
 /// return value.
 ///

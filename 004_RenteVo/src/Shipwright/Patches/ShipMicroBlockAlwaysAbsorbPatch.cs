@@ -9,7 +9,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// M5.17-N: replaces <c>BlockEntityMicroBlock.GetLightAbsorption()</c> for
+/// Replaces <c>BlockEntityMicroBlock.GetLightAbsorption()</c> for
 /// microblocks inside a mini-dimension (subDimId &ge; 1_000_000). All other
 /// microblocks are left to vanilla.
 ///
@@ -82,7 +82,7 @@ public static class ShipMicroBlockAlwaysAbsorbPatch
 }
 
 /// <summary>
-/// M5.17-U: prefix on
+/// Prefix on
 /// <c>BlockMicroBlock.GetLightAbsorption(IWorldChunk, BlockPos)</c> for
 /// mini-dimension positions. When the chunk hosts a
 /// <see cref="BlockEntityMicroBlock"/> at the query pos, its

@@ -9,7 +9,7 @@ using Vintagestory.Server;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.9-H: forces
+    /// Forces
     /// <c>Vintagestory.Server.ServerMain.IsFullyLoadedChunk(Pos)</c> to
     /// return true for any pos that lands in a mini-dim sub-dimension.
     ///

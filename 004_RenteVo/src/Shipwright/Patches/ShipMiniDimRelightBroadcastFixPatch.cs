@@ -13,7 +13,7 @@ using RenteVo.Util;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// Shipwright M5.17-I: postfix on ServerSystemRelight.ProcessLightingTask.
+/// Postfix on ServerSystemRelight.ProcessLightingTask.
 ///
 /// <para>
 /// For lighting tasks whose position lies in a mini-dim (subDimId at or

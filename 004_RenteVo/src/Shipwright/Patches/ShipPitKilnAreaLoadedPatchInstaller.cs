@@ -8,7 +8,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// M5.10-A: installs the Harmony patch that lets pit kilns parked on a
+/// Installs the Harmony patch that lets pit kilns parked on a
 /// chunky-ship deck at the +8 km offset coord answer "area loaded" from the
 /// host ship's lifecycle instead of querying world chunks.
 /// </summary>

@@ -90,7 +90,7 @@ public static class ShipPlacementGatesPatch
 }
 
 /// <summary>
-/// M5.9-D helpers called from the plant BE transpilers: berry bushes and
+/// Helpers called from the plant BE transpilers: berry bushes and
 /// fruit-tree roots/branches on a chunky-ship deck sample climate and the
 /// rain map at the ship's rendered overworld position instead of the
 /// +8 km offset coord.

@@ -13,7 +13,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// M5.9-D plant-BE climate transpilers: each routes the patched method's
+/// Plant-BE climate transpilers: each routes the patched method's
 /// climate and rain-map calls through the shared transpiler.
 /// </summary>
 [HarmonyPatch(typeof(BlockEntityBerryBush), "CheckGrow")]

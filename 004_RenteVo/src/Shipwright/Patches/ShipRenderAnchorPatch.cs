@@ -14,7 +14,7 @@ using Vintagestory.Client.NoObf;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// M5.8 Shard D -- animation anchor rewrite. Mini-dim BlockEntity
+/// Animation anchor rewrite. Mini-dim BlockEntity
 /// animations driven by <see cref="AnimatableRenderer"/> compute their
 /// pose from <c>AnimatableRenderer.pos</c>, which holds the offset coord.
 ///

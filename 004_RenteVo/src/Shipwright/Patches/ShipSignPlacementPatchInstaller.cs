@@ -4,7 +4,7 @@ using Vintagestory.API.Server;
 
 namespace RenteVo.Shipwright.Patches;
 
-// M5.11-B bootstrap installer. Wall-sign / freestanding-sign placement on a
+// Bootstrap installer. Wall-sign / freestanding-sign placement on a
 // chunky-ship cell.
 public static class ShipSignPlacementPatchInstaller
 {

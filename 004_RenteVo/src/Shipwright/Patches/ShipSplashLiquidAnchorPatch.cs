@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 
 namespace RenteVo.Shipwright.Patches
 {
-    // M5.8.3 visual-parity: prefix BlockLiquidContainerBase.splashLiquid(ItemStack, Vec3d)
+    // Visual-parity: prefix BlockLiquidContainerBase.splashLiquid(ItemStack, Vec3d)
     // to rewrite the caller's `pos` from mini-dim coords to rendered-hull coords for any
     // pos inside a chunky-ship mini-dim. Rewriting before the body runs makes every
     // consumer of `pos` anchor at the rendered hull:

@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.18-B audio anchor fix. BEBehaviorTrapDoor.ToggleDoorState reads BlockPos.Y for its
+    /// Audio anchor fix. BEBehaviorTrapDoor.ToggleDoorState reads BlockPos.Y for its
     /// PlaySoundAt call, which places the open/close click far below the ship on dim-1. The
     /// transpiler replaces every BlockPos.Y field load in that method with the BlockPos.InternalY
     /// getter so the sound plays at the rendered hull pose.

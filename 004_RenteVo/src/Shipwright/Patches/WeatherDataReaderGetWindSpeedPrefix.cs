@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// M5.16-V: Prefix on VS's WeatherDataReader.GetWindSpeed that
+    /// Prefix on VS's WeatherDataReader.GetWindSpeed that
     /// rewrites *pos* in place for mini-dimension positions to the
     /// mini-dimension's CurrentPos, so wind is sampled at the ship's
     /// world location instead of the mini-dim's internal coordinates.
