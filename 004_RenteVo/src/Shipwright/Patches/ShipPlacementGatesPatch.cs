@@ -230,8 +230,7 @@ public static class ShipPlantBeClimateHelpers
         bool skyExposed = RenteVo.Shipwright.Util.MiniDimSampleHelper.IsBeSkyExposed(world, pos, "");
         // The result is only placed relative to the block's Y: one below marks it as under open
         // sky, one above as sheltered. For Y 100 that gives 99 or 101.
-        var result = skyExposed ? pos.Y - 1 : pos.Y + 1;
-        return result;
+        return skyExposed ? pos.Y - 1 : pos.Y + 1;
     }
 }
 

@@ -32,11 +32,10 @@ public static class ShipSendBlockEntityPacketChokepointDimFixPatch
         Type nativeType = AccessTools.TypeByName("Vintagestory.Client.NoObf.NetworkAPI")
             ?? throw new InvalidOperationException(
                 "[shipwright] M5.16-F-chokepoint: Vintagestory.Client.NoObf.NetworkAPI type not found -- vanilla rename?");
-        MethodInfo mi = AccessTools.Method(nativeType, "SendBlockEntityPacket",
+        return AccessTools.Method(nativeType, "SendBlockEntityPacket",
             new Type[] { typeof(int), typeof(int), typeof(int), typeof(object) })
             ?? throw new InvalidOperationException(
                 "[shipwright] M5.16-F-chokepoint: NetworkAPI.SendBlockEntityPacket(int, int, int, object) not found -- vanilla rename?");
-        return mi;
     }
 
     [HarmonyPrefix]
