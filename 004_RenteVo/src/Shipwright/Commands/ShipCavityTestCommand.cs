@@ -189,9 +189,9 @@ public static class ShipCavityTestCommand
             $"  Bounded volume: {(long)searchBounds.SizeX * searchBounds.SizeY * searchBounds.SizeZ:N0} cells");
 
         // ---- Step 1: surface integrator (Shard A) ----
-        Type? surfaceType = ShardDReflectionHelpers.ResolveType(
+        Type? surfaceType = ShipReflectionHelpers.ResolveType(
             "RenteVo.Shipwright.Util.HullSurfaceIntegrator")
-            ?? ShardDReflectionHelpers.ResolveType(
+            ?? ShipReflectionHelpers.ResolveType(
                 "Vintagestory.Mods.Shipwright.Util.HullSurfaceIntegrator");
         // A missing integrator is treated as a partial report and returns Success rather than
         // Error, so the header lines still reach the operator.
@@ -212,7 +212,7 @@ public static class ShipCavityTestCommand
         {
             // Only InvalidOperationException is caught here. Any other exception type escapes the
             // command handler.
-            body = ShardDReflectionHelpers.InvokeStatic(
+            body = ShipReflectionHelpers.InvokeStatic(
                 surfaceType, "Build", new object[] { imd, searchBounds });
         }
         catch (InvalidOperationException ex)
@@ -236,9 +236,9 @@ public static class ShipCavityTestCommand
 
         // VoxelizedBody.SolidVoxelCount is a property on Shard A's class;
         // VoxelizedBody.ChiselBeCount likewise.
-        object? solidCountRaw = ShardDReflectionHelpers.ReadProperty(
+        object? solidCountRaw = ShipReflectionHelpers.ReadProperty(
             body, "SolidVoxelCount");
-        object? chiselCountRaw = ShardDReflectionHelpers.ReadProperty(
+        object? chiselCountRaw = ShipReflectionHelpers.ReadProperty(
             body, "ChiselBeCount");
         // -1 marks a property that is missing or not an int, and prints as "?". A real count is
         // never negative, so the sentinel cannot collide with a real value.
@@ -250,9 +250,9 @@ public static class ShipCavityTestCommand
             + $"chisel BEs: {(chiselBeCount >= 0 ? chiselBeCount.ToString("N0") : "?")}");
 
         // ---- Step 2: cavity integrator (Shard E) ----
-        Type? cavityType = ShardDReflectionHelpers.ResolveType(
+        Type? cavityType = ShipReflectionHelpers.ResolveType(
             "RenteVo.Shipwright.Util.EnclosedCavityIntegrator")
-            ?? ShardDReflectionHelpers.ResolveType(
+            ?? ShipReflectionHelpers.ResolveType(
                 "Vintagestory.Mods.Shipwright.Util.EnclosedCavityIntegrator");
         // The new namespace is tried first and the old flat one second, matching the Shard A
         // lookup above.
@@ -273,7 +273,7 @@ public static class ShipCavityTestCommand
         {
             // The argument order and types must match the IntegrateAirPockets signature exactly:
             // body, Cuboidi, double. Passing waterlineY as a float or int would fail to bind.
-            cavityResult = ShardDReflectionHelpers.InvokeStatic(
+            cavityResult = ShipReflectionHelpers.InvokeStatic(
                 cavityType, "IntegrateAirPockets",
                 new object[] { body, searchBounds, waterlineY });
         }
@@ -301,14 +301,14 @@ public static class ShipCavityTestCommand
         // corresponding reads null and get echoed as '?' in the output
         // rather than throwing, so a partial signature drift degrades
         // gracefully instead of crashing the diagnostic command.
-        object? rSealedCount = ShardDReflectionHelpers.ReadProperty(cavityResult, "SealedCellCount");
-        object? rDisplacedVolM3 = ShardDReflectionHelpers.ReadProperty(cavityResult, "DisplacedVolumeM3");
-        object? rSealedMinY = ShardDReflectionHelpers.ReadProperty(cavityResult, "SealedMinArrayY");
-        object? rSealedMaxY = ShardDReflectionHelpers.ReadProperty(cavityResult, "SealedMaxArrayY");
-        object? rFloodedCount = ShardDReflectionHelpers.ReadProperty(cavityResult, "FloodedCellCount");
-        object? rFloodedVolM3 = ShardDReflectionHelpers.ReadProperty(cavityResult, "FloodedVolumeM3");
-        object? rFloodedMinY = ShardDReflectionHelpers.ReadProperty(cavityResult, "FloodedMinArrayY");
-        object? rFloodedMaxY = ShardDReflectionHelpers.ReadProperty(cavityResult, "FloodedMaxArrayY");
+        object? rSealedCount = ShipReflectionHelpers.ReadProperty(cavityResult, "SealedCellCount");
+        object? rDisplacedVolM3 = ShipReflectionHelpers.ReadProperty(cavityResult, "DisplacedVolumeM3");
+        object? rSealedMinY = ShipReflectionHelpers.ReadProperty(cavityResult, "SealedMinArrayY");
+        object? rSealedMaxY = ShipReflectionHelpers.ReadProperty(cavityResult, "SealedMaxArrayY");
+        object? rFloodedCount = ShipReflectionHelpers.ReadProperty(cavityResult, "FloodedCellCount");
+        object? rFloodedVolM3 = ShipReflectionHelpers.ReadProperty(cavityResult, "FloodedVolumeM3");
+        object? rFloodedMinY = ShipReflectionHelpers.ReadProperty(cavityResult, "FloodedMinArrayY");
+        object? rFloodedMaxY = ShipReflectionHelpers.ReadProperty(cavityResult, "FloodedMaxArrayY");
 
         int sealedCount = rSealedCount is int sr ? sr : -1;
         double sealedVolume = rDisplacedVolM3 is double sv ? sv : double.NaN;

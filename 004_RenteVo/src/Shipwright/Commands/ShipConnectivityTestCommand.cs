@@ -128,9 +128,9 @@ namespace RenteVo.Shipwright.Commands
                 $"  Bounded volume: {((long)bounds.SizeX*(long)bounds.SizeY*bounds.SizeZ):N0} cells");
 
             // ----- Shard A: surface envelope -----
-            Type integratorType = ShardDReflectionHelpers.ResolveType(
+            Type integratorType = ShipReflectionHelpers.ResolveType(
                   "RenteVo.Shipwright.Util.HullSurfaceIntegrator")
-                ?? ShardDReflectionHelpers.ResolveType(
+                ?? ShipReflectionHelpers.ResolveType(
                   "Vintagestory.Mods.Shipwright.Util.HullSurfaceIntegrator");
 
             // A missing integrator is not an error. The report still succeeds, showing only the
@@ -154,7 +154,7 @@ namespace RenteVo.Shipwright.Commands
             object surfaceEnvelope;
             try
             {
-                surfaceEnvelope = ShardDReflectionHelpers.InvokeStatic(
+                surfaceEnvelope = ShipReflectionHelpers.InvokeStatic(
                     integratorType, "Build", new object[] { dim, bounds });
             }
             catch (InvalidOperationException ex)
@@ -182,14 +182,14 @@ namespace RenteVo.Shipwright.Commands
 
             // ReadCollectionCount results below zero are shown as "?" by FormatCount, so a missing
             // face collection does not stop the report.
-            int faceMinusXCount = ShardDReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FaceMinusX");
-            int facePlusXCount = ShardDReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FacePlusX");
-            int faceMinusYCount = ShardDReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FaceMinusY");
-            int facePlusYCount = ShardDReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FacePlusY");
-            int faceMinusZCount = ShardDReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FaceMinusZ");
-            int facePlusZCount = ShardDReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FacePlusZ");
-            object svcObj = ShardDReflectionHelpers.ReadProperty(surfaceEnvelope, "SolidVoxelCount");
-            object cbeObj = ShardDReflectionHelpers.ReadProperty(surfaceEnvelope, "ChiselBeCount");
+            int faceMinusXCount = ShipReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FaceMinusX");
+            int facePlusXCount = ShipReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FacePlusX");
+            int faceMinusYCount = ShipReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FaceMinusY");
+            int facePlusYCount = ShipReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FacePlusY");
+            int faceMinusZCount = ShipReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FaceMinusZ");
+            int facePlusZCount = ShipReflectionHelpers.ReadCollectionCount(surfaceEnvelope, "FacePlusZ");
+            object svcObj = ShipReflectionHelpers.ReadProperty(surfaceEnvelope, "SolidVoxelCount");
+            object cbeObj = ShipReflectionHelpers.ReadProperty(surfaceEnvelope, "ChiselBeCount");
             // Anything other than a boxed int, including null, becomes -1, and -1 is printed as
             // "?".
             int solidVoxels = svcObj is int ? (int)svcObj : -1;
@@ -204,9 +204,9 @@ namespace RenteVo.Shipwright.Commands
                 $"chisel BEs: {(chiselBeCount >= 0 ? chiselBeCount.ToString("N0") : "?")}");
 
             // ----- Shard C: orphan walk -----
-            Type checkerType = ShardDReflectionHelpers.ResolveType(
+            Type checkerType = ShipReflectionHelpers.ResolveType(
                   "RenteVo.Shipwright.Util.HullConnectivityChecker")
-                ?? ShardDReflectionHelpers.ResolveType(
+                ?? ShipReflectionHelpers.ResolveType(
                   "Vintagestory.Mods.Shipwright.Util.HullConnectivityChecker");
 
             // With the envelope printed and no checker, the report is still returned as a success.
@@ -226,7 +226,7 @@ namespace RenteVo.Shipwright.Commands
             object orphanListObj;
             try
             {
-                orphanListObj = ShardDReflectionHelpers.InvokeStatic(
+                orphanListObj = ShipReflectionHelpers.InvokeStatic(
                     checkerType, "FindOrphans", new object[] { surfaceEnvelope, dim });
             }
             catch (InvalidOperationException ex)
@@ -338,7 +338,7 @@ namespace RenteVo.Shipwright.Commands
 
         private static int? ReadIntProperty(object instance, string propertyName)
         {
-            object v = ShardDReflectionHelpers.ReadProperty(instance, propertyName);
+            object v = ShipReflectionHelpers.ReadProperty(instance, propertyName);
             // Only a boxed int counts. Any other type or null yields null.
             return v is int ? (int)v : null;
         }

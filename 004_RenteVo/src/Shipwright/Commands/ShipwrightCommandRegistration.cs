@@ -232,25 +232,25 @@ namespace RenteVo.Shipwright.Commands {
                 $"sub-dim={dimIndex}");
 
             // 1) Cached contact snapshot from Shard B's per-ship behavior.
-            var collisionBehavior = ShardDReflectionHelpers.FindBehaviorByName(
+            var collisionBehavior = ShipReflectionHelpers.FindBehaviorByName(
                 ship, "shipterraincollision");
 
             // 2) Shard A integrator + Shard B tester presence.
             var integratorType =
-                ShardDReflectionHelpers.ResolveType("RenteVo.Shipwright.Util.HullSurfaceIntegrator")
-                ?? ShardDReflectionHelpers.ResolveType("Vintagestory.Mods.Shipwright.Util.HullSurfaceIntegrator");
+                ShipReflectionHelpers.ResolveType("RenteVo.Shipwright.Util.HullSurfaceIntegrator")
+                ?? ShipReflectionHelpers.ResolveType("Vintagestory.Mods.Shipwright.Util.HullSurfaceIntegrator");
             // Each type is looked up under two namespaces, first this mod's and then the alternate
             // one. Presence is resolved before any branch so that every later step depends only on
             // these lookups.
             var testerType =
-                ShardDReflectionHelpers.ResolveType("RenteVo.Shipwright.Util.ShipTerrainCollisionTester")
-                ?? ShardDReflectionHelpers.ResolveType("Vintagestory.Mods.Shipwright.Util.ShipTerrainCollisionTester");
+                ShipReflectionHelpers.ResolveType("RenteVo.Shipwright.Util.ShipTerrainCollisionTester")
+                ?? ShipReflectionHelpers.ResolveType("Vintagestory.Mods.Shipwright.Util.ShipTerrainCollisionTester");
 
             if (collisionBehavior != null) {
                 sb.AppendLine($"  Behavior: {collisionBehavior.GetType().Name} = attached");
 
-                object cached = ShardDReflectionHelpers.ReadProperty(collisionBehavior, "LastCollision");
-                object cachedAxes = ShardDReflectionHelpers.ReadProperty(collisionBehavior, "LastContactAxes");
+                object cached = ShipReflectionHelpers.ReadProperty(collisionBehavior, "LastCollision");
+                object cachedAxes = ShipReflectionHelpers.ReadProperty(collisionBehavior, "LastContactAxes");
                 // Anything that is not a byte, including null, becomes 0, which is shown as
                 // "(none)".
                 byte cachedAxesByte = cachedAxes is byte b ? b : (byte)0;
@@ -321,7 +321,7 @@ namespace RenteVo.Shipwright.Commands {
             // Only InvalidOperationException is caught here, and the same holds for the Probe
             // call. Any other exception type from the reflected call is not caught here.
             try {
-                integrator = ShardDReflectionHelpers.InvokeStatic(
+                integrator = ShipReflectionHelpers.InvokeStatic(
                     integratorType,
                     "Build",
                     dim,
@@ -343,12 +343,12 @@ namespace RenteVo.Shipwright.Commands {
 
             // ReadCollectionCount results are passed through FormatCount, which prints "?" for a
             // negative count.
-            int countMinusX = ShardDReflectionHelpers.ReadCollectionCount(integrator, "FaceMinusX");
-            int countPlusX = ShardDReflectionHelpers.ReadCollectionCount(integrator, "FacePlusX");
-            int countMinusY = ShardDReflectionHelpers.ReadCollectionCount(integrator, "FaceMinusY");
-            int countPlusY = ShardDReflectionHelpers.ReadCollectionCount(integrator, "FacePlusY");
-            int countMinusZ = ShardDReflectionHelpers.ReadCollectionCount(integrator, "FaceMinusZ");
-            int countPlusZ = ShardDReflectionHelpers.ReadCollectionCount(integrator, "FacePlusZ");
+            int countMinusX = ShipReflectionHelpers.ReadCollectionCount(integrator, "FaceMinusX");
+            int countPlusX = ShipReflectionHelpers.ReadCollectionCount(integrator, "FacePlusX");
+            int countMinusY = ShipReflectionHelpers.ReadCollectionCount(integrator, "FaceMinusY");
+            int countPlusY = ShipReflectionHelpers.ReadCollectionCount(integrator, "FacePlusY");
+            int countMinusZ = ShipReflectionHelpers.ReadCollectionCount(integrator, "FaceMinusZ");
+            int countPlusZ = ShipReflectionHelpers.ReadCollectionCount(integrator, "FacePlusZ");
 
             sb.AppendLine($"  Surface envelope: -X={FormatCount(countMinusX)} +X={FormatCount(countPlusX)} " +
                 $"-Y={FormatCount(countMinusY)} +Y={FormatCount(countPlusY)} " +
@@ -356,8 +356,8 @@ namespace RenteVo.Shipwright.Commands {
 
             // 4) Fresh probe at the ship's current pose, +0.1 m east.
             var motionType =
-                ShardDReflectionHelpers.ResolveType("RenteVo.Shipwright.Util.ProposedMotion")
-                ?? ShardDReflectionHelpers.ResolveType("Vintagestory.Mods.Shipwright.Util.ProposedMotion");
+                ShipReflectionHelpers.ResolveType("RenteVo.Shipwright.Util.ProposedMotion")
+                ?? ShipReflectionHelpers.ResolveType("Vintagestory.Mods.Shipwright.Util.ProposedMotion");
 
             if (motionType == null) {
                 sb.Append("  Shard B: ProposedMotion struct NOT FOUND. Cannot construct the probe payload; " +
@@ -386,7 +386,7 @@ namespace RenteVo.Shipwright.Commands {
             try {
                 // The arguments are passed positionally as (world, ship, integrator, motion), so
                 // their order must match Probe's parameters.
-                collisionResult = ShardDReflectionHelpers.InvokeStatic(
+                collisionResult = ShipReflectionHelpers.InvokeStatic(
                     testerType,
                     "Probe",
                     sapi.World,
@@ -408,7 +408,7 @@ namespace RenteVo.Shipwright.Commands {
                 return TestOutput.Error(nullProbeDump);
             }
 
-            object freshAxes = ShardDReflectionHelpers.ReadProperty(collisionResult, "ContactAxes");
+            object freshAxes = ShipReflectionHelpers.ReadProperty(collisionResult, "ContactAxes");
             // The fresh result carries its axes as the ContactAxes property, while the cached path
             // reads LastContactAxes from the behavior.
             byte freshAxesByte = freshAxes is byte b2 ? b2 : (byte)0;
@@ -438,11 +438,11 @@ namespace RenteVo.Shipwright.Commands {
             object collisionResult,
             byte contactAxes
         ) {
-            object fractionObj = ShardDReflectionHelpers.ReadProperty(collisionResult, "ResolvedFraction");
+            object fractionObj = ShipReflectionHelpers.ReadProperty(collisionResult, "ResolvedFraction");
             // Any non-double value becomes NaN. It is then printed as "?" and gets no
             // contact/no-contact label.
             double resolvedFraction = fractionObj is double d ? d : double.NaN;
-            object contactsObj = ShardDReflectionHelpers.ReadProperty(collisionResult, "ContactPoints");
+            object contactsObj = ShipReflectionHelpers.ReadProperty(collisionResult, "ContactPoints");
 
             sb.AppendLine($"  {label}:");
             sb.AppendLine(

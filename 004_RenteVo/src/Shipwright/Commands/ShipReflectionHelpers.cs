@@ -11,7 +11,7 @@ namespace RenteVo.Shipwright.Commands
     /// Reflection helpers for reaching game code by name, operating on plain object
     /// references.
     /// </summary>
-    internal static class ShardDReflectionHelpers
+    internal static class ShipReflectionHelpers
     {
         /// <summary>
         /// Not thread safe; concurrent callers could race on this plain dictionary.
@@ -34,7 +34,7 @@ namespace RenteVo.Shipwright.Commands
 
             // Only this mod's assembly is tried by qualified name; other assemblies fall through
             // to the scan below.
-            Type? result = Type.GetType($"{fullName}, {typeof(ShardDReflectionHelpers).Assembly.GetName().Name}", throwOnError: false);
+            Type? result = Type.GetType($"{fullName}, {typeof(ShipReflectionHelpers).Assembly.GetName().Name}", throwOnError: false);
 
             if (result is null)
             {
