@@ -386,9 +386,7 @@ namespace RenteVo.Shipwright
             switch (state.Step)
             {
                 case RitualStep.AwaitingJumps: phase = SanctificationHudPhase.AwaitingJumps; budget = DrinkToJumpWindowSec; break;
-                // This literal has the same value as JumpToWaterWindowSec, which OnTick uses for
-                // expiry. Keep the two equal, or the HUD bar will not match the real window.
-                case RitualStep.AwaitingWater: phase = SanctificationHudPhase.AwaitingWater; budget = 5.0; break;
+                case RitualStep.AwaitingWater: phase = SanctificationHudPhase.AwaitingWater; budget = JumpToWaterWindowSec; break;
                 default: SendHiddenHudPacket(player); return;
             }
             double nowSec = _sapi.World.ElapsedMilliseconds / 1000.0;

@@ -158,12 +158,12 @@ namespace RenteVo.Shipwright.Commands
             // --- Read minted-id range ---
             // A never-minted world reports an empty range.
             int next = sapi.WorldManager.SaveGame.GetData<int>(
-                "rentevo:shipwright-subdimid-next",
-                1_000_000);
+                SubDimensionIdAllocator.NextKey,
+                SubDimensionIdAllocator.FirstId);
             // Clamping to the floor makes a missing or corrupt counter give an empty range instead
             // of a negative loop.
-            if (next < 1_000_000)
-                next = 1_000_000;
+            if (next < SubDimensionIdAllocator.FirstId)
+                next = SubDimensionIdAllocator.FirstId;
 
             // --- 2-3. Probe each candidate id that's NOT in inUse ---
             // For each id in [1_000_000, next), if id is in inUse → keep (read-only path).
@@ -173,7 +173,7 @@ namespace RenteVo.Shipwright.Commands
             int skippedInUse = 0;
             // The probe cost grows with the number of ids ever minted; each id not in use costs 3
             // x 2 x 3 = 18 GetChunk reads.
-            for (int id = 1_000_000; id < next; id++)
+            for (int id = SubDimensionIdAllocator.FirstId; id < next; id++)
             {
                 if (inUse.Contains(id)) { skippedInUse++; continue; }
                 probedPhantoms++;
@@ -211,9 +211,9 @@ namespace RenteVo.Shipwright.Commands
             sb.Append(apply ? "[APPLY] " : "[DRY-RUN] ");
             sb.Append("purge-orphan-subdims scanned ");
             // With next = 1,000,050 the report says 50 ids were scanned, in [1000000, 1000050).
-            sb.Append(next - 1_000_000);
+            sb.Append(next - SubDimensionIdAllocator.FirstId);
             sb.Append(" sub-dim id(s) in [");
-            sb.Append(1_000_000);
+            sb.Append(SubDimensionIdAllocator.FirstId);
             sb.Append(", ");
             sb.Append(next);
             sb.AppendLine($"). Referenced (preserved): {skippedInUse}. "
