@@ -96,7 +96,7 @@ namespace RenteVo.Shipwright.Commands
             sb.AppendLine($"  Append for Player:    NonZero={appendForPlayerNonZero}  Zero={appendForPlayerZero}  (M5.12-D follow-up: did the postfix actually push voxels?)");
             sb.AppendLine($"  Append for NonPlayer: NonZero={appendForNonPlayerNonZero}  Zero={appendForNonPlayerZero}  (Zero high = items/falling-blocks postfix runs but finds no deck voxel in sweep)");
             sb.AppendLine($"  Cumulative slabs appended: {cumulativeAppend}  (sum of LastAppendCount across all postfix fires)");
-            // M5.20 chisel-block collision partition.
+            // Chisel-block collision partition.
             long chiselEncounters   = CollisionTesterShipAppend.Diag_ChiselEncounters;
             long chiselBeFound      = CollisionTesterShipAppend.Diag_ChiselBeFound;
             long chiselBeNull       = CollisionTesterShipAppend.Diag_ChiselBeNull;

@@ -12,7 +12,7 @@ namespace RenteVo.Shipwright.Commands;
 
 /// <summary>
 /// <c>/ra ship test-cavities &lt;shipid&gt;</c> -- diagnostic dump of a ship's
-/// Shard E cavity-pass results, side-by-side with its existing M2 buoyancy
+/// cavity-pass results, side-by-side with its existing physics buoyancy
 /// state so operators can sanity-check the buoyant differential without
 /// reading log files.
 ///
@@ -26,15 +26,15 @@ namespace RenteVo.Shipwright.Commands;
 ///   1. Resolves the shipid via <see cref="ShipIdResolver"/> (numeric or
 ///      blueprint name).
 ///   2. Finds the loaded <see cref="T:RenteVo.Shipwright.EntityChunkyShip"/>.
-///   3. Reads M2's hull bounds from its <see cref="EntityBehaviorShipPhysics"/>
+///   3. Reads the hull bounds from its <see cref="EntityBehaviorShipPhysics"/>
 ///      (or falls back to a constant 65x33x65 window for a quick diagnostic).
-///   4. Calls Shard A's <c>RenteVo.Shipwright.Util.HullSurfaceIntegrator.Build(imd, searchBounds)</c>
-///      via reflection to obtain Shard A's <c>VoxelizedBody</c>.
-///   5. Calls Shard E's <c>RenteVo.Shipwright.Util.EnclosedCavityIntegrator.IntegrateAirPockets(body, searchBounds, waterlineY)</c>
+///   4. Calls <c>RenteVo.Shipwright.Util.HullSurfaceIntegrator.Build(imd, searchBounds)</c>
+///      via reflection to obtain its <c>VoxelizedBody</c>.
+///   5. Calls <c>RenteVo.Shipwright.Util.EnclosedCavityIntegrator.IntegrateAirPockets(body, searchBounds, waterlineY)</c>
 ///      via reflection to obtain its <c>EnclosedCavityResult</c>.
-///   6. Reads M2 behavior fields and prints a human-readable summary.
+///   6. Reads the physics behavior's fields and prints a human-readable summary.
 ///
-/// REFLECTION: groundwork delivered Shard A and Shard D in flat namespaces
+/// REFLECTION: older builds hold these types in flat namespaces
 /// (Vintagestory.Mods.Shipwright.Util.*); the apotheosis-tech integration
 /// intent per docs/shipwright/INTEGRATION_TASK.md section 5.4 moves everything under
 /// RenteVo.Shipwright.Util.* and renames the entry point from Compute(...)
@@ -42,7 +42,7 @@ namespace RenteVo.Shipwright.Commands;
 /// to the old one if the type isn't found, so a half-integrated tree still
 /// produces useful diagnostics during the transition window.
 ///
-/// SHARD E EXPECTATIONS (per docs/shipwright/INTEGRATION_TASK.md section 4.5):
+/// CAVITY INTEGRATOR EXPECTATIONS (per docs/shipwright/INTEGRATION_TASK.md section 4.5):
 ///
 ///     static RenteVo.Shipwright.Util.EnclosedCavityResult
 ///     EnclosedCavityIntegrator.IntegrateAirPockets(
@@ -57,7 +57,7 @@ namespace RenteVo.Shipwright.Commands;
 ///     int SealedCellCount;
 ///     int SealedMinArrayY / SealedMaxArrayY;
 ///     double DisplacedVolumeM3;          // m^3 of sealed-below-waterline air
-///     int FloodedCellCount;              // M5.6: water ingress
+///     int FloodedCellCount;              // water ingress
 ///     int FloodedMinArrayY / FloodedMaxArrayY;
 ///     double FloodedVolumeM3;
 ///
@@ -144,7 +144,7 @@ public static class ShipCavityTestCommand
                 + "Run /ra ship verify-persistence <id> first.");
         }
 
-        // Read M2's hull bounds if the behavior is attached; otherwise fall
+        // Read the physics behavior's hull bounds if the behavior is attached; otherwise fall
         // through to a fixed 65x33x65 window.
         EntityBehaviorShipPhysics? physics = ship.GetBehavior<EntityBehaviorShipPhysics>();
         Cuboidi searchBounds;
@@ -188,7 +188,7 @@ public static class ShipCavityTestCommand
         sb.AppendLine(
             $"  Bounded volume: {(long)searchBounds.SizeX * searchBounds.SizeY * searchBounds.SizeZ:N0} cells");
 
-        // ---- Step 1: surface integrator (Shard A) ----
+        // ---- Step 1: surface integrator ----
         Type? surfaceType = ShipReflectionHelpers.ResolveType(
             "RenteVo.Shipwright.Util.HullSurfaceIntegrator")
             ?? ShipReflectionHelpers.ResolveType(
@@ -234,7 +234,7 @@ public static class ShipCavityTestCommand
             return TestOutput.Success(msgC);
         }
 
-        // VoxelizedBody.SolidVoxelCount is a property on Shard A's class;
+        // VoxelizedBody.SolidVoxelCount is a property;
         // VoxelizedBody.ChiselBeCount likewise.
         object? solidCountRaw = ShipReflectionHelpers.ReadProperty(
             body, "SolidVoxelCount");
@@ -249,13 +249,13 @@ public static class ShipCavityTestCommand
             $"  Solid voxel count: {(solidCount >= 0 ? solidCount.ToString("N0") : "?")}; "
             + $"chisel BEs: {(chiselBeCount >= 0 ? chiselBeCount.ToString("N0") : "?")}");
 
-        // ---- Step 2: cavity integrator (Shard E) ----
+        // ---- Step 2: cavity integrator ----
         Type? cavityType = ShipReflectionHelpers.ResolveType(
             "RenteVo.Shipwright.Util.EnclosedCavityIntegrator")
             ?? ShipReflectionHelpers.ResolveType(
                 "Vintagestory.Mods.Shipwright.Util.EnclosedCavityIntegrator");
-        // The new namespace is tried first and the old flat one second, matching the Shard A
-        // lookup above.
+        // The new namespace is tried first and the old flat one second, matching the surface
+        // integrator lookup above.
         if (cavityType is null)
         {
             sb.Append(
@@ -340,7 +340,7 @@ public static class ShipCavityTestCommand
 
         // Report flooding so the operator can see whether seawater has
         // breached the hull envelope. Only printed when the fields exist on
-        // this build of Shard E (backward-compat with the M4 result shape).
+        // this build of the cavity integrator (older result shapes lack them).
         if (floodedCount >= 0)
         {
             sb.AppendLine(
@@ -356,10 +356,10 @@ public static class ShipCavityTestCommand
             }
         }
 
-        // Read M2's own buoyancy state for side-by-side comparison. M2 owns
+        // Read the physics behavior's own buoyancy state for side-by-side comparison. It owns
         // LastDisplacedVolumeBlocks (solid only) and
         // LastChiselDisplacementCorrectionM3 (the chisel-detail correction);
-        // the cavity term is the new bit Shard E adds.
+        // the cavity term is what the cavity integrator adds.
         if (physics is not null)
         {
             double solid = physics.LastDisplacedVolumeBlocks;
@@ -384,8 +384,8 @@ public static class ShipCavityTestCommand
 
         // Hint about the geometric relationship between cavity rows and
         // sea level, so the operator can sanity-check that 'sealed' reads
-        // only count air volume that's actually below the waterline. M5.6:
-        // also check the flooded-cell range, which makes leak diagnostics
+        // only count air volume that's actually below the waterline. Also
+        // check the flooded-cell range, which makes leak diagnostics
         // visible without having to open a log file.
         if (floodedCount > 0)
         {

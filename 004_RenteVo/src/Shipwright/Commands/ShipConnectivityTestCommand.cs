@@ -13,7 +13,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Commands
 {
     /// <summary>
-    /// M5.5 Shard A — <c>/ra ship test-connectivity &lt;shipid&gt;</c>.
+    /// <c>/ra ship test-connectivity &lt;shipid&gt;</c>.
     ///
     /// <para>For a given loaded ship, reports the hull's surface envelope and
     /// which solid voxels are orphaned, i.e. no longer 6-connected to a
@@ -88,7 +88,7 @@ namespace RenteVo.Shipwright.Commands
                     "Run /ra ship verify-persistence <id> first.");
             }
 
-            // Search bounds: ship's M2 HullBounds when available (cuboidi of the
+            // Search bounds: ship's HullBounds when available (cuboidi of the
             // hull voxels in mini-dim local-array space). Otherwise fall back to
             // a fixed window around the origin.
             EntityBehaviorShipPhysics physics = ship.GetBehavior<EntityBehaviorShipPhysics>();
@@ -127,7 +127,7 @@ namespace RenteVo.Shipwright.Commands
             sb.AppendLine(
                 $"  Bounded volume: {((long)bounds.SizeX*(long)bounds.SizeY*bounds.SizeZ):N0} cells");
 
-            // ----- Shard A: surface envelope -----
+            // ----- Surface envelope -----
             Type integratorType = ShipReflectionHelpers.ResolveType(
                   "RenteVo.Shipwright.Util.HullSurfaceIntegrator")
                 ?? ShipReflectionHelpers.ResolveType(
@@ -203,7 +203,7 @@ namespace RenteVo.Shipwright.Commands
                 $"  Solid voxel count: {(solidVoxels >= 0 ? solidVoxels.ToString("N0") : "?")}; " +
                 $"chisel BEs: {(chiselBeCount >= 0 ? chiselBeCount.ToString("N0") : "?")}");
 
-            // ----- Shard C: orphan walk -----
+            // ----- Orphan walk -----
             Type checkerType = ShipReflectionHelpers.ResolveType(
                   "RenteVo.Shipwright.Util.HullConnectivityChecker")
                 ?? ShipReflectionHelpers.ResolveType(

@@ -12,7 +12,7 @@ using Vintagestory.Server;
 namespace RenteVo.Shipwright.Commands
 {
     /// <summary>
-    /// M10 Level-3 diagnostic: <c>/ra ship debug-chunks &lt;shipid&gt;</c>.
+    /// Level-3 diagnostic: <c>/ra ship debug-chunks &lt;shipid&gt;</c>.
     ///
     /// <para>Prints, for a given loaded ship:</para>
     /// <list type="bullet">

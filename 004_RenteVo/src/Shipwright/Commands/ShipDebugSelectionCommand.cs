@@ -7,7 +7,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Commands
 {
     /// <summary>
-    /// <c>/ra ship debug-selection</c> — M5.5 diagnostic. Reports what
+    /// <c>/ra ship debug-selection</c> — diagnostic. Reports what
     /// <see cref="Vintagestory.API.Common.IPlayer.CurrentBlockSelection"/> currently
     /// holds, plus the running count of RayTraceForSelection patch invocations
     /// since startup. Helps diagnose why a ship-interaction sneak-probe is

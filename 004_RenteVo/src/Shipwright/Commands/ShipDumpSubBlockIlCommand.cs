@@ -286,7 +286,7 @@ public static class ShipDumpSubBlockIlCommand
 
     /// <summary>
     /// Signature-match (DeclaringType + Name + ParameterCount) instead of
-    /// reference equality - the M5.16-B pitfall on persistent-cache lookups.
+    /// reference equality, a known pitfall on persistent-cache lookups.
     /// </summary>
     private static bool IsCallTo(CodeInstruction ci, MethodInfo target)
     {

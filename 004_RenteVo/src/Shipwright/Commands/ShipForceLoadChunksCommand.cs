@@ -10,7 +10,7 @@ namespace RenteVo.Shipwright.Commands
     /// <summary>
     /// /ra ship force-load-chunks &lt;shipid&gt;
     ///
-    /// Diagnostic for Phase A.7.5.0. Probes whether explicitly calling
+    /// Diagnostic. Probes whether explicitly calling
     /// <c>sapi.WorldManager.LoadChunkColumnForDimension</c> for the 3x3
     /// region around a ship's sub-dim loads those chunks into server memory.
     /// If the columns show up as loaded after the engine ticks them

@@ -8,7 +8,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Commands
 {
     /// <summary>
-    /// Phase A.7.6 diagnostic: sets or clears the IsFrozen flag on a single
+    /// Diagnostic: sets or clears the IsFrozen flag on a single
     /// ship.
     ///
     ///   /ra ship freeze         -> nearest ship, freeze ON

@@ -8,11 +8,9 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Commands
 {
     /// <summary>
-    /// Developer commands that exercise the M2 multi-deck substrate
-    /// without requiring CSBE, Valkyrien Skies, or any other mod. Eyeball
-    /// testing the substrate landmine is the acceptance criterion for
-    /// the M2 Task 2 prototype; these commands make that test trivially
-    /// reproducible.
+    /// Developer commands that exercise the multi-deck substrate
+    /// without requiring CSBE, Valkyrien Skies, or any other mod. They make
+    /// eyeball testing of the substrate landmine trivially reproducible.
     /// </summary>
     public static class ShipMultiDeckCommand
     {

@@ -7,7 +7,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Commands
 {
     /// <summary>
-    /// Live switch for how oar thrust is delivered. M5.31. No argument reports
+    /// Live switch for how oar thrust is delivered. No argument reports
     /// the current mode; <c>spread</c> or <c>burst</c> flips it. Takes effect
     /// from the next stroke and reverts on restart.
     /// </summary>

@@ -10,7 +10,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Commands
 {
     /// <summary>
-    /// Shard D -- developer-only place-test escape hatch.
+    /// Developer-only place-test escape hatch.
     /// <c>/ra ship place &lt;shipid&gt; &lt;localx&gt; &lt;localy&gt; &lt;localz&gt; &lt;blockcode&gt;</c>
     /// drops a block on a live chunky ship without going through the
     /// normal player-keyboard interaction path, which is still tangled
@@ -18,15 +18,15 @@ namespace RenteVo.Shipwright.Commands
     /// for vanilla blocks.
     ///
     /// <para>
-    /// Why this exists: smoke-testing shards A (cursor reach for
-    /// chunked blocks), B (wireframe authority), and C (dispatch
-    /// authority) needs a deterministic way to (a) get a block onto
+    /// Why this exists: smoke-testing cursor reach for
+    /// chunked blocks, wireframe authority, and dispatch
+    /// authority needs a deterministic way to (a) get a block onto
     /// the ship, and (b) inspect whether the server-side reach check
     /// and BE lookup succeed. Right-clicking in-game produces six
     /// candidate failure modes that have to be eliminated one at a
     /// time; this command short-circuits the placement layer so the
-    /// reach/lookup layers can be tested in isolation. Once shards
-    /// A-C are confirmed end-to-end the keyboard path can be retried;
+    /// reach/lookup layers can be tested in isolation. Once those
+    /// are confirmed end-to-end the keyboard path can be retried;
     /// this command stays as a "force placement" debugging affordance
     /// regardless.
     /// </para>

@@ -9,7 +9,6 @@ namespace RenteVo.Shipwright.Commands
 {
     /// <summary>
     /// `/ra ship pose-mode [lerped|tick]` — flip Shipwright pose-driver mode.
-    /// 2026-05-18.
     ///
     /// Flips the runtime Render-thread parenting source between:
     ///  - Lerped (ship.Pos, per-frame smooth, current convention)

@@ -17,22 +17,21 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Commands
 {
     /// <summary>
-    /// `/ra ship probe-beehive &lt;shipid&gt;` — M5.17-M bee-tracking abandonment, 2026-05-18.
+    /// `/ra ship probe-beehive &lt;shipid&gt;`.
     ///
     /// Deep on-demand reflection dump of every BlockEntityBeehive inside the ship's
-    /// mini-dimension. Closes the verification gap left by M5.17-L v2: bee popping
-    /// still doesn't fire despite arch + overload-collision fixes, so we need to
-    /// read the in-game state to decide if it's:
+    /// mini-dimension, for when bee popping doesn't fire on a ship: it reads the
+    /// in-game state to decide if it's:
     ///
     /// - timing issue (lastCheckedAtTotalHours in future, harvestableAt still future,
     ///   cooldownUntilTotalHours preventing pop)
     /// - wood-source provider result issue (TryGetHarvestable returning null because
     ///   skepToPop never got populated by OnScanComplete)
-    /// - climate source issue (M5.17-B helper says warm enough but actual TemperatureC ≤ 0)
+    /// - climate source issue (MiniDimSampleHelper says warm enough but actual TemperatureC ≤ 0)
     /// - empty-skep scan-radius issue (HivePopSize &le; 0 because nearby deck doesn't have
     ///   the bee-shop physical block)
     ///
-    /// Output covers all of: cached climate (vanilla GetClimateAt vs M5.17-B wrapper),
+    /// Output covers all of: cached climate (vanilla GetClimateAt vs MiniDimSampleHelper wrapper),
     /// scan timing state, hive population state, harvestable target, nearby-flower counts.
     /// </summary>
     public static class ShipProbeBeehiveCommand
@@ -102,9 +101,9 @@ namespace RenteVo.Shipwright.Commands
             // Walk every block in the ship's hull box at dim=1; AdjustPosForSubDimension
             // translates the local-array iteration coord to the actual overworld address
             // the world stores, then SetDimension(1) signals mini-dim addressing.
-            // (Bug fix 2026-05-18 evening: previous version iterated localArray coords
-            // with AdjustPosForSubDimension WITHOUT SetDimension(1), so the world
-            // treated them as overworld coords and never found the BE.)
+            // (Iterating localArray coords with AdjustPosForSubDimension WITHOUT
+            // SetDimension(1) makes the world treat them as overworld coords and never
+            // find the BE.)
             var cuboid = ship.GetBehavior<EntityBehaviorShipPhysics>()?.HullBounds;
             // Without a physics behaviour or hull bounds, a 32x16x32 box from the origin is
             // scanned instead.
@@ -189,9 +188,9 @@ namespace RenteVo.Shipwright.Commands
                           $"local-array ({localX}, {localY}, {localZ})  " +
                           $"pos.dimension={pos.dimension}");
 
-            // Climate cache comparison — the M5.17-H bug.
+            // Climate cache comparison.
             // (a) Raw vanilla GetClimateAt — has the bug for sub-dim BEs
-            // (b) M5.17-B routed helper (what BEs actually use as of M5.17-L v2)
+            // (b) Routed helper (what BEs actually use)
             var rawClimate = sapi.World.BlockAccessor.GetClimateAt(pos, EnumGetClimateMode.ForSuppliedDate_TemperatureOnly, totalDays);
             // Both climate readings use the same date and mode, so any difference between them
             // comes only from how the position is routed.

@@ -14,10 +14,9 @@ using Vintagestory.GameContent.Mechanics;
 namespace RenteVo.Shipwright.Commands
 {
     /// <summary>
-    /// <c>/ship probewaterwheel [shipid]</c> (M5.20 diagnostic, M5.21 /
-    /// M5.26.a) — reports the state of every <see cref="BEBehaviorMPWaterWheel"/>
+    /// <c>/ship probewaterwheel [shipid]</c> — reports the state of every <see cref="BEBehaviorMPWaterWheel"/>
     /// block placed on a chunky ship's hull. Without an id, snaps to the
-    /// nearest EntityChunkyShip within 64 blocks (M5.21 behaviour); with
+    /// nearest EntityChunkyShip within 64 blocks; with
     /// an id (numeric entity EntityId OR Shipwright shipId), probes
     /// that specific ship.
     /// Reports per wheel:
@@ -59,7 +58,7 @@ namespace RenteVo.Shipwright.Commands
             // it never reaches the shipid resolver. The token can land in
             // either position: `shipprobewaterwheel reset` (arg0) OR
             // `shipprobewaterwheel 12 reset` (arg1). `reset` resets the global
-            // M5.20 counters after printing them. Without it, the counters
+            // counters after printing them. Without it, the counters
             // accumulate across probes.
             string argAt(int i) => args.ArgCount > i ? args[i] as string : null;
             string a0 = argAt(0);
@@ -148,7 +147,7 @@ namespace RenteVo.Shipwright.Commands
             // The scan extends 20 blocks above the hull's max Y so that blocks placed above the
             // recorded hull bounds are still checked. With no physics behavior, the fallback scan
             // is 0..32 by 0..36 by 0..32.
-            int maxY = (hull?.MaxY ?? 16) + 20; // M5.5 convention
+            int maxY = (hull?.MaxY ?? 16) + 20;
             int maxZ = hull?.MaxZ ?? 32;
 
             sb.AppendLine();

@@ -11,7 +11,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Commands;
 
 /// <summary>
-/// <c>/ra ship raytest &lt;shipid&gt; [maxRange=10]</c> — diagnostic for the M5.11
+/// <c>/ra ship raytest &lt;shipid&gt; [maxRange=10]</c> — diagnostic for the
 /// ray-walker hypothesis that <c>IBlockAccessor.GetBlock(BlockPos, layer)</c> on a
 /// mini-dim sub-accessor reads air where
 /// <c>IBlockAccessor.GetBlockOrNull(int X, int Y, int Z, layer)</c> finds blocks.
@@ -21,7 +21,7 @@ namespace RenteVo.Shipwright.Commands;
 /// <list type="bullet">
 ///   <item><description><b>(prod)</b> what <c>ShipLocalRayWalker.WalkShipLocal</c> reads
 ///     today: <c>dim.GetBlock(new BlockPos(cx, cy, cz), 2)</c>.</description></item>
-///   <item><description><b>(fix)</b> what the M5.9-style corrected path would return:
+///   <item><description><b>(fix)</b> what the corrected path would return:
 ///     <c>dim.GetBlockOrNull(cx, InternalY, cz, 2)</c> with sub-dim-origin translation.</description></item>
 /// </list>
 /// <para>The command aggregates the count of non-air cells each path returns. If

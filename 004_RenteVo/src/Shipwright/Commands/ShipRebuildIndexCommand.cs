@@ -19,7 +19,7 @@ namespace RenteVo.Shipwright.Commands;
 ///
 /// <para><b>What this does NOT do:</b> ships in unloaded chunks remain invisible
 /// to the index until the player physically teleports / walks them into a
-/// re-load. M3.6-5 reserved-chunk pre-staging is the structural fix for that;
+/// re-load. Reserved-chunk pre-staging would be the structural fix for that;
 /// this command is the tester-side handshake to make diagnostic /raytest readouts
 /// possible without a full server soak.</para>
 /// </summary>

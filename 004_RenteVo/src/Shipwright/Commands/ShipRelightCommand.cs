@@ -16,7 +16,7 @@ namespace RenteVo.Shipwright.Commands;
 /// <c>/ra ship relight [shipid]</c>
 ///
 /// <para>
-/// M5.17-D step 15. Assembles the sky-light columns covering the ship's hull
+/// Assembles the sky-light columns covering the ship's hull
 /// footprint in the mini-dim's world-frame chunk grid.
 /// </para>
 ///

@@ -11,7 +11,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Commands
 {
     /// <summary>
-    /// <c>/ra ship smoothing-info &lt;shipid&gt;</c>: subcommand for Shard C. Resolves
+    /// <c>/ra ship smoothing-info &lt;shipid&gt;</c>: resolves
     /// the target ship's <see cref="EntityBehaviorShipVisualSmoothing"/> instance
     /// and dumps its diagnostic counters + the per-frame sample outputs so we can
     /// observe end-to-end smoothing behavior in-game (no second client required --

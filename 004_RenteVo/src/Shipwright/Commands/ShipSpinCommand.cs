@@ -1,7 +1,7 @@
 // ============================================================================
 // /ra ship spin <rate_deg_per_sec> [shipid]
 //
-// SP-host calibration tool, Shard B (Task #42) companion. Continuously applies
+// SP-host calibration tool for ship visual smoothing. Continuously applies
 // a yaw step of rate_rad_per_sec * dt_sec on every game tick so the operator
 // can independently verify the smoothing client's shortest-arc dYaw match
 // (RenteVo/Shipwright/Behaviors/EntityBehaviorShipVisualSmoothing.cs)

@@ -11,7 +11,7 @@ using Vintagestory.GameContent.Mechanics;
 namespace RenteVo.Shipwright.Commands;
 
 /// <summary>
-/// M5.16-A RUNTIME PROBE -- dumps the per-tick counters from the
+/// RUNTIME PROBE -- dumps the per-tick counters from the
 /// <c>MechBlockRenderer.UpdateLightAndTransformMatrix</c> Harmony postfix
 /// (<see cref="ShipMechBlockRendererAnchorHelper"/>) so the architect can
 /// confirm:
@@ -30,7 +30,7 @@ namespace RenteVo.Shipwright.Commands;
 ///
 /// If <c>PrefixFireCount</c> stays at zero on a known chunky-ship, the patch
 /// didn't actually install -- restart with a fresh server log, look for the
-/// M5.16-A install line, and verify the VS dll hash hasn't drifted.
+/// mech block renderer patch install line, and verify the VS dll hash hasn't drifted.
 /// </summary>
 public static class ShipVerifyMechRenderCommand
 {
@@ -70,7 +70,7 @@ public static class ShipVerifyMechRenderCommand
         // the prefix stash and postfix matrix-rotation are correlated.
         // Both at 0 with MiniDimRewrites > 0 = stash read nothing (zero-yaw
         // skip path). Stash non-zero + read 0 = postfix didn't observe the
-        // stash (eg. wrong field name -- M5.16-P symptom).
+        // stash (eg. wrong field name).
         float lastStashed = ShipMechBlockRendererAnchorHelper.LastStashedShipYaw;
         float lastRead = ShipMechBlockRendererAnchorHelper.LastReadShipYawByPostfix;
         long zeroYawSkips = ShipMechBlockRendererAnchorHelper.ZeroYawPostfixCalls;
@@ -178,7 +178,7 @@ public static class ShipVerifyMechRenderCommand
     /// <summary>
     /// Walks the cached <c>MechanicalPowerMod.Renderer.MechBlockRenderer</c>
     /// list via reflection and reports per-renderer dictionary count + type
-    /// name. M5.16-K evidence: confirms whether CustomMechBlockRenderer (or
+    /// name. Confirms whether CustomMechBlockRenderer (or
     /// any subclass) populates its per-shape dict on a chunky-ship in real
     /// mp client session.
     /// </summary>

@@ -108,7 +108,7 @@ public static class ShipVerifyPersistenceCommand
             return TestOutput.Error(noDimReport);
         }
 
-        // Read M2 HullBounds if attached; fall back to a fixed window if not.
+        // Read the physics behavior's HullBounds if attached; fall back to a fixed window if not.
         EntityBehaviorShipPhysics? behavior = ship.GetBehavior<EntityBehaviorShipPhysics>();
         // HullBounds is null when the physics behavior is absent or has not produced bounds yet,
         // and the walk then uses the fixed window below.
@@ -210,8 +210,8 @@ public static class ShipVerifyPersistenceCommand
         // walk doesn't reach.
         Vec3d? centerOfMass = accessor?.CenterOfMass;
 
-        // _hullBoundsInitialized from M2 if attached; null means behavior or
-        // field doesn't exist (different shard or test environment).
+        // _hullBoundsInitialized from the physics behavior if attached; null means behavior or
+        // field doesn't exist (different build or test environment).
         bool? hullBoundsInitialized = behavior != null
             ? ShipBlockAccessorReflection.TryReadHullBoundsInitialized(behavior)
             : null;

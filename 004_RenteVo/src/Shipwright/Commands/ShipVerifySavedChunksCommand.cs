@@ -29,7 +29,7 @@ namespace RenteVo.Shipwright.Commands;
 ///
 /// <para>Outcome interpretation:</para>
 /// <list type="bullet">
-/// <item>If chunks ARE present on disk: the dirty-marker shard landed real
+/// <item>If chunks ARE present on disk: the dirty-marker path landed real
 /// chunks. The bug is on the LOAD side -- world load doesn't read the chunks
 /// back. Fix is to wire up a load-side path that pulls these chunk bytes and
 /// reconstructs them into the wrapper's local chunks dict (and, ideally, into

@@ -14,7 +14,7 @@ using Vintagestory.API.Server;
 
 namespace RenteVo.Shipwright.Commands;
 /// <summary>
-/// <c>/ra ship verify-sound [reset]</c> -- M5.19 diagnostic. Reads against the
+/// <c>/ra ship verify-sound [reset]</c> -- diagnostic. Reads against the
 /// static counters on <see cref="ShipMiniDimSoundAnchor"/> and reports how many
 /// mini-dim sound calls the postfix has remapped so far, plus the captured
 /// "last" input and output coordinates of the most recent successful remap.

@@ -166,9 +166,9 @@ namespace RenteVo.Shipwright.Commands {
     /// <summary>
     /// /ra ship test-collision handler.
     ///
-    /// Diagnostic dump for Shard B's terrain-collision system. Reads the
+    /// Diagnostic dump for the terrain-collision system. Reads the
     /// per-ship behavior's cached contact snapshot plus the per-axis
-    /// surface envelope, and (when Shard A + B are both present) runs a
+    /// surface envelope, and (when the surface integrator and collision tester are both present) runs a
     /// fresh probe one-tick east at the ship's current pose so the
     /// shipwright can see what a real move WOULD do today.
     /// </summary>
@@ -231,11 +231,11 @@ namespace RenteVo.Shipwright.Commands {
                 $"yaw={ship.Pos.Yaw * (float)(180.0 / Math.PI):F1}deg " +
                 $"sub-dim={dimIndex}");
 
-            // 1) Cached contact snapshot from Shard B's per-ship behavior.
+            // 1) Cached contact snapshot from the per-ship collision behavior.
             var collisionBehavior = ShipReflectionHelpers.FindBehaviorByName(
                 ship, "shipterraincollision");
 
-            // 2) Shard A integrator + Shard B tester presence.
+            // 2) Surface integrator + collision tester presence.
             var integratorType =
                 ShipReflectionHelpers.ResolveType("RenteVo.Shipwright.Util.HullSurfaceIntegrator")
                 ?? ShipReflectionHelpers.ResolveType("Vintagestory.Mods.Shipwright.Util.HullSurfaceIntegrator");
@@ -297,7 +297,7 @@ namespace RenteVo.Shipwright.Commands {
                 return TestOutput.Success(noTesterDump);
             }
 
-            // 3) Both Shard A and Shard B are present: surface the envelope
+            // 3) Integrator and tester both present: surface the envelope
             //    counts and run a fresh probe one tick east at the current pose.
             var physicsBehavior = ship.GetBehavior<EntityBehaviorShipPhysics>();
             Cuboidi searchBounds;
