@@ -27,10 +27,10 @@ public static class GetRenderOffsetSubBlockPostfix
     /// <summary>Diagnostic: count of Prefix calls that BAILED at the ship null guard (distinguishes "not firing" from "firing but no ship resolved").</summary>
     public static long NoShipBailCount;
 
-    /// <summary>Shard A diagnostic: count of behavior.TryGetLerpedPos attempts on the Lerped path (only counted when a smoothing behavior is present).</summary>
+    /// <summary>Diagnostic: count of behavior.TryGetLerpedPos attempts on the Lerped path (only counted when a smoothing behavior is present).</summary>
     public static long ShardASampleReads;
 
-    /// <summary>Shard A diagnostic: count of behavior.TryGetLerpedPos attempts that returned false, so the Prefix fell through to the ship entity's Pos.</summary>
+    /// <summary>Diagnostic: count of behavior.TryGetLerpedPos attempts that returned false, so the Prefix fell through to the ship entity's Pos.</summary>
     public static long ShardASampleUnderruns;
 
     /// <summary>Reset all diagnostic counters.</summary>

@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Wave E2 -- neutralise <see cref="AnvilWorkItemRenderer.OnRenderFrame"/>'s
+    /// Neutralise <see cref="AnvilWorkItemRenderer.OnRenderFrame"/>'s
     /// ship-relative position mutation for the anvil's HOT-IRON ingot mesh.
     /// </summary>
     [HarmonyPatch(typeof(AnvilWorkItemRenderer), "OnRenderFrame")]

@@ -4,7 +4,7 @@ using Vintagestory.API.Client;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Client installer of the wave E1 block-entity renderer anchor patches (their docs name the wave):
+    /// Client installer, under its own Harmony id, of the forge, firepit and bloomery renderer anchor patches:
     /// ShipForgeContentsRendererAnchorPatch, ShipFirepitContentsRendererAnchorPatch, ShipBloomeryContentsRendererAnchorPatch.
     /// </summary>
     public static class ShipBeRendererAnchorE1Installer

@@ -4,7 +4,7 @@ using Vintagestory.API.Client;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Client installer of the wave E2 block-entity renderer anchor patches (their docs name the wave):
+    /// Client installer, under its own Harmony id, of the anvil, helve hammer and quern renderer anchor patches:
     /// ShipAnvilWorkItemRendererAnchorPatch, ShipHelveHammerRendererAnchorPatch, ShipQuernTopRendererAnchorPatch.
     /// </summary>
     public static class ShipBeRendererAnchorE2Installer

@@ -4,7 +4,7 @@ using Vintagestory.API.Client;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Client installer of the wave E3 block-entity renderer anchor patches (their docs name the wave):
+    /// Client installer, under its own Harmony id, of the fruit press, ingot mold and tool mold renderer anchor patches:
     /// ShipFruitpressContentsRendererAnchorPatch, ShipIngotMoldRendererAnchorPatch, ShipToolMoldRendererAnchorPatch.
     /// </summary>
     public static class ShipBeRendererAnchorE3Installer

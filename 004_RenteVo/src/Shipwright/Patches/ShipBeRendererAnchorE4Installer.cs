@@ -4,8 +4,8 @@ using Vintagestory.API.Client;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Client installer of the wave E4 block-entity renderer anchor patches, in the shape of waves E1 to E3.
-    /// Every renderer anchor patch the part holds belongs to waves E1 to E3, so this wave's Harmony id patches nothing yet.
+    /// Client installer of block-entity renderer anchor patches, in the shape of ShipBeRendererAnchorE1Installer to E3.
+    /// Those three install every renderer anchor patch the part holds, so this Harmony id patches nothing yet.
     /// </summary>
     public static class ShipBeRendererAnchorE4Installer
     {

@@ -11,7 +11,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// The E-wave anchor patches hand the block-entity renderers a floored world position, so a
+    /// The renderer anchor patches hand the block-entity renderers a floored world position, so a
     /// deck-mounted renderer would sit up to a block off the hull. This transpiler splices
     /// <see cref="BeRendererAnchorHelper.ApplyPendingFracAndRotate"/> after the first Translate that follows
     /// each model-matrix Identity() in the renderers' draw methods, which adds the stashed sub-block

@@ -3,7 +3,7 @@ namespace RenteVo.Shipwright.Patches {
     using HarmonyLib;
     using Vintagestory.API.Server;
     /// <summary>
-    /// Installer for the M5.17-J diagnostic (ShipBlockLightCellWriteDiagnosticPatch).
+    /// Installer for the block-light cell-write diagnostic (ShipBlockLightCellWriteDiagnosticPatch).
     /// 
     /// Patches ChunkIlluminator.RecalcBlockLightAtPos (a postfix that counts written
     /// cells via LightStabilityAndBrightness reflection field access) and

@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Wave E1 -- same shape, applied to the Bloomery multiblock renderer.
+    /// Same shape, applied to the Bloomery multiblock renderer.
     /// </summary>
     [HarmonyPatch(typeof(BloomeryContentsRenderer), "OnRenderFrame")]
     public static class ShipBloomeryContentsRendererAnchorPatch

@@ -8,7 +8,7 @@ using Vintagestory.GameContent;
 
 namespace RenteVo.Shipwright.Patches
 {
-    // Per-type chest rotation on mini-dim placement (M5.16-D).
+    // Per-type chest rotation on mini-dim placement.
     //
     // After BlockGenericTypedContainer.DoPlaceBlock succeeds at a position inside a
     // chunky-ship mini-dim, the chest's MeshAngle is recomputed from

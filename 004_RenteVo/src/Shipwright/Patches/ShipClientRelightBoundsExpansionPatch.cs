@@ -13,17 +13,16 @@ using Vintagestory.Common;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// Shipwright M5.17.K (beta): client-side half of the relight bounds-expansion
+/// Shipwright client-side half of the relight bounds-expansion
 /// fix. Closes the in-session bug where a torch placed or extinguished inside
 /// a chunky ship did not update the per-frame visible light, until the ship
 /// moved far enough for vanilla's <c>TryChunksAtWorldPosLoaded</c> bail at
 /// <c>ClientStoryDimensionManager.cs:78</c> to finally fire.
 ///
 /// <para>
-/// Empirical diagnostic (after the server-side <c>SimpleVoxelPhysics.cs:404</c>
-/// bounds-check bypass shipped in M5.17.E + M5.17.F):
-/// 2026-05-07 in-session logs ([shipwright-relight-2026-05-07_132712.txt])
-/// showed the server-side handoff completing properly &mdash; the new lit
+/// Empirical diagnostic (with the server-side <c>SimpleVoxelPhysics.cs:404</c>
+/// bounds-check bypass in place): in-session logs showed the server-side
+/// handoff completing properly &mdash; the new lit
 /// voxels were correctly placed in the ship's interior chunk, GPU-resident
 /// chunk regenerated, server's <c>BFSInc</c> spread BlockLight (sunLight
 /// confirmed at 6 for a specific voxel) &mdash; but the player-observable
@@ -89,7 +88,7 @@ namespace RenteVo.Shipwright.Patches;
 /// invocations of <c>ClientSystemRelight.LightChunk</c>: that path reads
 /// <c>updateQueue</c> via <c>BlockingCollection.TryTake</c> and the same
 /// dequeued task is not visible across calls, so sequential per-thread
-/// state is sufficient. <c>[ThreadStatic]</c> matches the M5.17.A.2 server
+/// state is sufficient. <c>[ThreadStatic]</c> matches the server
 /// <c>SimpleVoxelPhysicsBoundsExpansionPatch</c>'s thread-safety strategy.
 /// </para>
 /// </summary>

@@ -6,7 +6,7 @@ using Vintagestory.API.Common;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// Shipwright M5.17.K install/uninstall lifecycle for the client-side relight
+/// Shipwright install/uninstall lifecycle for the client-side relight
 /// bounds-expansion patch. PatchAll is intentionally NOT used so the patch
 /// cannot leak into vanilla if the chunky-ships companion mod is absent.
 /// </summary>

@@ -7,7 +7,7 @@ namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
 /// Install/uninstall lifecycle for the coke-oven
-/// TestCokable mini-dim rewrite. Mirrors the M5.17.K cadence:
+/// TestCokable mini-dim rewrite. Mirrors the client relight bounds-expansion installer:
 /// PatchAll is intentionally NOT used so the patch cannot leak into
 /// vanilla if the chunky-ships companion mod is absent.
 /// </summary>

@@ -8,7 +8,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// Shipwright M5.10-C Sub-shard C server-side cokeOven TestCokable mini-dim
+/// Shipwright server-side cokeOven TestCokable mini-dim
 /// rewrite. Vanilla <c>BlockEntityCoalPile.TestCokable</c> reads every
 /// horizontal-neighbour and 3x3x3 ring block from the project's
 /// <c>Api.World.BlockAccessor</c>, which resolves positions in dim 0
@@ -31,7 +31,7 @@ namespace RenteVo.Shipwright.Patches;
 /// <para>
 /// Patch shape: Prefix-only replacement of <c>TestCokable</c>, returning
 /// <c>false</c> from the prefix when the pile is mini-dim and the host
-/// ship resolves. Mirrors the M5.17.K belt-and-braces pattern of
+/// ship resolves. Mirrors the belt-and-braces pattern of
 /// <c>[HarmonyPatch(typeof(SimpleVoxelPhysics), "HandleHit")]</c>: instance-method
 /// patch with explicit types list, no <c>[HarmonyArgument]</c> magic, no
 /// reflection on protected fields, fail-soft fallthrough on any

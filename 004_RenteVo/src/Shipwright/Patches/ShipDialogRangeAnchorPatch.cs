@@ -14,9 +14,9 @@ namespace RenteVo.Shipwright.Patches;
 /// <c>GuiDialogGeneric.IsInRangeOfBlock</c> compares the dim-0 BE position
 /// (which for chunky ships is at <c>intended + Y_story * 32 768</c>) against
 /// the dim-0 player eye position (which doesn't include the ship's hull
-/// translation or orientation). After the M5.8.2 system's hull pose was
-/// applied on the visual side, this dim-0 distance stays at iteration-35's
-/// pre-load-bearing-plate value (110.89 m for the locked tour-deck lectern)
+/// translation or orientation). After the hull pose was
+/// applied on the visual side, this dim-0 distance stays at its earlier
+/// value (110.89 m for the locked tour-deck lectern)
 /// while the on-hull visual distance has moved to ~107-111 m &mdash; close
 /// enough to play, but the 4-decimal flicker (110.89 -> 111.17 -> 110.90)
 /// across regenerations is the in-game symptom: dialog open on the close

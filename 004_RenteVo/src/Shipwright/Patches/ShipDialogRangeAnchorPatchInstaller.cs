@@ -6,7 +6,7 @@ using Vintagestory.API.Common;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// Shipwright M5.8.3 Sub-shard B install/uninstall lifecycle. PatchAll is
+/// Shipwright install/uninstall lifecycle for the dialog-range anchor patch. PatchAll is
 /// intentionally NOT used so the patch cannot leak into vanilla if the
 /// chunky-ships companion mod is absent. Patch is a no-op for non-mini-dim
 /// positions (path <c>SubDimensionIdForPos(pos) &lt; 1,000,000</c>), so the

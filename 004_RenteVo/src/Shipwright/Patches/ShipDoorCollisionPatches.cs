@@ -12,7 +12,7 @@ using Vintagestory.GameContent;
 
 namespace RenteVo.Shipwright.Patches;
 
-// M5.11 Sub-shard E (2026-05-06): Vintage Story door behavior
+// Vintage Story door behavior
 // never registers collision on doors placed on a chunky-ship
 // mini-dim deck. Players stand on the deck and "look at the door
 // but there's no collision" — the player ghosts straight through.

@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 
 namespace RenteVo.Shipwright.Patches;
 
-// Sub-shard E (2026-05-07): source-correlated door-state-change trace (/ra ship
+// Source-correlated door-state-change trace (/ra ship
 // trace-events close-out instrumentation). Pairs with the
 // ShipDoorCollisionPatches per-collision probe: this one explains WHY
 // collision state shifts (door toggled open/closed by player or

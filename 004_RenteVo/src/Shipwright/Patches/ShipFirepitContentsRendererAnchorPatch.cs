@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Wave E1 -- same shape as the Forge patch, applied to the Firepit
+    /// Same shape as the Forge patch, applied to the Firepit
     /// renderer.
     /// </summary>
     [HarmonyPatch(typeof(FirepitContentsRenderer), "OnRenderFrame")]

@@ -102,7 +102,7 @@ public static class ShipFirepitPacketDebugLogPatchInstaller
     private const string HarmonyId = "rentevo.shipwright.firepitpacketdebug";
     private static Harmony? harmony = null;
 
-    /// <summary>Install M5.16-B server-side Harmony patch. Safe to call multiple times (idempotent guard).</summary>
+    /// <summary>Install the server-side Harmony patch. Safe to call multiple times (idempotent guard).</summary>
     public static void Install(ICoreServerAPI sapi)
     {
         if (harmony != null) return;

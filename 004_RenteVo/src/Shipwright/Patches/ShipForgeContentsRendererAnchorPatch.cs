@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Wave E1 -- neutralise <see cref="ForgeContentsRenderer.OnRenderFrame"/>'s
+    /// Neutralise <see cref="ForgeContentsRenderer.OnRenderFrame"/>'s
     /// ship-relative position mutation for the Forge multiblock coal-bed
     /// renderer.
     /// </summary>

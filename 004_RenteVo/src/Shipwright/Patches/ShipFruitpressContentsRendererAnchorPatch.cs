@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Wave E3 -- same shape, applied to the Fruit Press contents renderer.
+    /// Same shape, applied to the Fruit Press contents renderer.
     /// </summary>
     [HarmonyPatch(typeof(FruitpressContentsRenderer), "OnRenderFrame")]
     public static class ShipFruitpressContentsRendererAnchorPatch

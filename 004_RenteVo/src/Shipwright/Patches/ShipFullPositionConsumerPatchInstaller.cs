@@ -8,7 +8,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Installs the M5.8.3 Harmony patch under its own Harmony instance.
+    /// Installs the Harmony patch under its own Harmony instance.
     ///
     /// Single-patch surface: BlockLiquidContainerBase.splashLiquid -- the universal
     /// splash entry point for liquid containers. One patch covers bowl, waterskin,

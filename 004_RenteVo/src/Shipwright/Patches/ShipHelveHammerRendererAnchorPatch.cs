@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Wave E2 -- neutralise <see cref="HelveHammerRenderer.OnRenderFrame"/>'s
+    /// Neutralise <see cref="HelveHammerRenderer.OnRenderFrame"/>'s
     /// position mutation for the helve hammer's moving head.
     /// </summary>
     [HarmonyPatch(typeof(HelveHammerRenderer), "OnRenderFrame")]

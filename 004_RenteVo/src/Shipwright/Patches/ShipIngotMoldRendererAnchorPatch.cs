@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Wave E3 -- same shape, applied to the ingot-mold renderer.
+    /// Same shape, applied to the ingot-mold renderer.
     /// </summary>
     [HarmonyPatch(typeof(IngotMoldRenderer), "OnRenderFrame")]
     public static class ShipIngotMoldRendererAnchorPatch

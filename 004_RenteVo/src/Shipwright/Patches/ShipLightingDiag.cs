@@ -19,7 +19,7 @@ namespace RenteVo.Shipwright.Patches {
     public static class ShipPlaceBlockLightDiagnosticPatch {
         const int MiniDimSubIdThreshold = 1000000;
         /// <summary>
-        /// Separate from the M5.17-J cap of 5, so this postfix can keep logging after that one goes
+        /// Separate from the block-light cell-write diagnostic's cap of 5, so this postfix can keep logging after that one goes
         /// quiet.
         /// </summary>
         const int LogCap = 10;
@@ -54,7 +54,7 @@ namespace RenteVo.Shipwright.Patches {
         }
     }
     /// <summary>
-    /// Standalone installer for the M5.17-G diagnostic patch.
+    /// Standalone installer for the PlaceBlockLight diagnostic patch.
     /// Idempotent: subsequent calls no-op (the Harmony instance is cached).
     /// </summary>
     public static class ShipPlaceBlockLightDiagnosticPatchInstaller {

@@ -65,7 +65,7 @@ public static class PulverizerRendererUpdateLightAndTransformMatrixPostfix
 }
 
 /// <summary>
-/// Activation hook for the M5.16-A mech block renderer patches.
+/// Activation hook for the mech block renderer patches.
 /// </summary>
 public static class ShipMechBlockRendererAnchorInstaller
 {
@@ -73,7 +73,7 @@ public static class ShipMechBlockRendererAnchorInstaller
 
     private static Harmony? harmony;
 
-    /// <summary>Installs the M5.16-E + M5.16-A patch classes. Idempotent.</summary>
+    /// <summary>Installs the mech block renderer patch classes. Idempotent.</summary>
     public static void Install(ICoreClientAPI capi)
     {
         // A second Install returns early, so the three patch classes are never applied twice under
@@ -92,7 +92,7 @@ public static class ShipMechBlockRendererAnchorInstaller
             // Postfix on UpdateLightAndTransformMatrix.
             harmony.CreateClassProcessor(
                 typeof(MechBlockRendererUpdateLightAndTransformMatrixPostfix)).Patch();
-            // M5.16-A companion: same postfix shape on PulverizerRenderer's
+            // Same postfix shape on PulverizerRenderer's
             // 8-arg UpdateLightAndTransformMatrix.
             harmony.CreateClassProcessor(
                 typeof(PulverizerRendererUpdateLightAndTransformMatrixPostfix)).Patch();
@@ -118,7 +118,7 @@ public static class ShipMechBlockRendererAnchorInstaller
         }
     }
 
-    /// <summary>Removes the M5.16-E + M5.16-A patches (used at uninstall).</summary>
+    /// <summary>Removes those patches (used at uninstall).</summary>
     public static void Uninstall()
     {
         // UnpatchAll with this id removes only patches owned by this id, leaving other Harmony

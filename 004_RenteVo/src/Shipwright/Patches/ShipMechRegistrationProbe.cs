@@ -6,7 +6,7 @@ using Vintagestory.GameContent.Mechanics;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// Shared probe state for M5.16-G. Plain <c>static long</c> counters,
+/// Shared mech-registration probe state. Plain <c>static long</c> counters,
 /// incremented from the Harmony postfixes below.
 ///
 /// <para>The <c>CachedCapi</c> field caches the client API at install time.</para>
@@ -95,7 +95,7 @@ public static class MechBlockRendererAddDevicePostfix
 }
 
 /// <summary>
-/// Activation hook for the M5.16-G mech-registration probe.
+/// Activation hook for the mech-registration probe.
 /// </summary>
 public static class ShipMechRegistrationProbeInstaller
 {

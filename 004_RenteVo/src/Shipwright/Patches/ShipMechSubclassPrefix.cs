@@ -147,7 +147,7 @@ public static class ClutchUpdateLightAndTransformMatrix9ArgPostfix
 }
 
 /// <summary>
-/// Activation hook for the M5.16-U subclass prefixes. Separate Harmony id
+/// Activation hook for the subclass prefixes. Separate Harmony id
 /// from the base patches so they can be uninstalled on their own.
 /// </summary>
 public static class ShipMechSubclassPrefixInstaller

@@ -13,7 +13,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches;
 
 /// <summary>
-/// Installs the M5.9-D plant-BE transpilers
+/// Installs the plant-BE transpilers
 /// <see cref="ShipBerryBushClimatePatch"/> /
 /// <see cref="ShipFruitTreeRootTickPatch"/> /
 /// <see cref="ShipFruitTreeGreenhousePatch"/> /

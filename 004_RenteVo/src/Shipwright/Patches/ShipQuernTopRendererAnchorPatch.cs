@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Wave E2 -- neutralise <see cref="QuernTopRenderer.OnRenderFrame"/>'s
+    /// Neutralise <see cref="QuernTopRenderer.OnRenderFrame"/>'s
     /// position mutation for the quern's rotating top stone.
     /// </summary>
     [HarmonyPatch(typeof(QuernTopRenderer), "OnRenderFrame")]

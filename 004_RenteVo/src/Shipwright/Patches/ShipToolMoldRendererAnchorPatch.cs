@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Wave E3 -- neutralise <see cref="ToolMoldRenderer.OnRenderFrame"/>'s
+    /// Neutralise <see cref="ToolMoldRenderer.OnRenderFrame"/>'s
     /// position mutation for the filled tool-mold mesh.
     /// </summary>
     [HarmonyPatch(typeof(ToolMoldRenderer), "OnRenderFrame")]

@@ -8,7 +8,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Shipwright.Patches
 {
     /// <summary>
-    /// Installs the M5.16-V WeatherDataReader.GetWindSpeed mini-dim position
+    /// Installs the WeatherDataReader.GetWindSpeed mini-dim position
     /// prefix. Install in both client and server entrypoints.
     /// </summary>
     public static class ShipWindmillWindReadPatchInstaller
