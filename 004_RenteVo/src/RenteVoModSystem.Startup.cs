@@ -463,7 +463,7 @@ namespace RenteVo
             api.RegisterBlockBehaviorClass("DormantMultiblockBreak", typeof(BehaviorDormantMultiblock));
             api.RegisterBlockClass("BlockTotemDiasVertex", typeof(BlockTotemDiasVertex));
             api.RegisterBlockEntityClass("BETotemDiasVertex", typeof(BETotemDiasVertex));
-            // Shipwright Wave 1 (block + BE), Wave 2 (shipyard markers), Wave 3 (ship entity + physics).
+            // Shipwright: block + BE, shipyard markers, ship entity + physics.
             api.RegisterBlockClass("BlockShipyardMarker", typeof(RenteVo.Shipwright.Blocks.BlockShipyardMarker));
             api.RegisterBlockEntityClass("BlockEntityShipyardMarker", typeof(RenteVo.Shipwright.BlockEntities.BlockEntityShipyardMarker));
             api.RegisterBlockClass("BlockShipWheel", typeof(RenteVo.Shipwright.Blocks.BlockShipWheel));
@@ -483,7 +483,7 @@ namespace RenteVo
             // Hull marker chiseled-block behavior -- attached at AssetsFinalize
             // to the customblockname="Hull Marker" chiseled block.
             api.RegisterBlockEntityBehaviorClass("ShipwrightHullMarker", typeof(RenteVo.Shipwright.BlockEntities.BEBehaviorHullMarker));
-            // Shipwright Wave 3 -- enlarged ship entity + per-entity behaviors.
+            // Shipwright enlarged ship entity + per-entity behaviors.
             api.RegisterEntity("EntityChunkyShip", typeof(RenteVo.Shipwright.EntityChunkyShip));
             // Entity behaviour codes are lowercase strings used by the ship entity's JSON. They
             // must match exactly.

@@ -10,7 +10,7 @@ using Vintagestory.GameContent;
 namespace RenteVo.Commands
 {
     /// <summary>
-    /// Phase 1 totem-altar construction test commands under
+    /// Totem-altar construction test commands under
     /// <c>/ra totem altar</c>.
     /// </summary>
     public static class AltarTestCommands

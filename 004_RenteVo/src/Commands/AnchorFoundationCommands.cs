@@ -12,7 +12,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Commands
 {
     /// <summary>
-    /// AT-1 dev-harness console commands (<c>/ra anchor ...</c>), only registered
+    /// Dev-harness console commands (<c>/ra anchor ...</c>), only registered
     /// when <c>DevMode</c> is on.
     /// </summary>
     public static class AnchorFoundationCommands

@@ -18,14 +18,14 @@ namespace RenteVo.Commands;
 ///   /ra astral reset pool &lt;pool&gt; [player]     -- a constellation GROUP (its members)
 ///   /ra astral reset shape &lt;code&gt; [player]    -- one constellation
 /// </code>
-/// Reconciliation (AB-F-i2): SETTING progress forward is now legitimately
+/// Reconciliation: SETTING progress forward is now legitimately
 /// PLAYER-FACING -- the shipping UI does it from astral lore (banishing the
 /// named constellation or a whole group advances/satisfies the witness chain;
 /// witnessing gives the star back), authorised by the act. Resets stay here:
 /// re-exposure / test tooling, and they must wipe ALL the state each feed
 /// arms from (witness rungs AND banks AND latches AND overlays), or the next
-/// feed instantly re-satisfies a re-loaded pool's recipe (the 2026-07-10
-/// mid-test finding: she-th was left marked+banked, so stranding her then
+/// feed instantly re-satisfies a re-loaded pool's recipe (e.g. with
+/// she-th left marked+banked, stranding her then
 /// banishing left her recipe satisfied -- needing NEW witnessing, not just a
 /// feed, to unstrand). Recipes themselves are never touched -- the number are
 /// content; only the state each feed arms from is clear. Each reset prints an
@@ -229,7 +229,7 @@ public static class AstralProgressCommands
         sb.AppendLine($"  witness/rung states removed: {rungs}");
         sb.AppendLine($"  gaze latches cleared tonight: {latches}");
         sb.AppendLine($"  banked answer for '{pool}': {answer}");
-        // Shared-shape warning: a reset target can span pools (AB-F-i2: a
+        // Shared-shape warning: a reset target can span pools (a
         // banked answer is per-pool) -- say which other pools' progress wipes.
         foreach (var code in codes)
         {

@@ -8,18 +8,18 @@ using Vintagestory.API.Server;
 namespace RenteVo.Commands;
 
 /// <summary>
-/// Astral Witness mastery-rung and recipe TEST commands (AW-D-i1) --
+/// Astral Witness mastery-rung and recipe TEST commands --
 /// /ra rungs list / set / recipes. DevMode-gated exactly like the other /ra
 /// tools: outside DevMode the whole tree is absent (Register no-ops past the
-/// log line). AW-R2: each star advances in its OWN lane -- the old
-/// must-climb rungXofY shortcut names are gone. Wiring only: this file
+/// log line). Each star advances in its OWN lane; there are no
+/// must-climb rungXofY shortcut names. Wiring only: this file
 /// computes nothing, owns no rung rules, and invents no progress API --
 /// list reads IAstralWitnessStore.GetState/GetAllStates and the evaluator's
 /// own ShouldAdvance/MissingPieces; set goes through the store's SetRung
-/// (the single authorised advance path, live since AW-C-i1; it never lowers);
-/// recipes leans on ConstellationLore.HasFiredThisSession (new, AW-D-i1 --
-/// the sole once-per-session touch this surface makes). The recipe registry
-/// data is constellation-recipes.json (AW-D-i2); until it lands Recipes is an
+/// (the single authorised advance path; it never lowers);
+/// recipes leans on ConstellationLore.HasFiredThisSession (the sole
+/// once-per-session touch this surface makes). The recipe registry
+/// data is constellation-recipes.json; until it lands Recipes is an
 /// honestly-empty registry and the recipes read says so.
 /// </summary>
 public static class AstralRungsCommands

@@ -11,7 +11,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Commands
 {
     /// <summary>
-    /// DEV-ONLY gameplay harness for the Astral Witness store (Phase 3.0 AW-C).
+    /// DEV-ONLY gameplay harness for the Astral Witness store.
     /// </summary>
     public static class AstralWitnessStoreCommands
     {

@@ -14,11 +14,11 @@ using Vintagestory.GameContent;
 namespace RenteVo.Commands
 {
     /// <summary>
-    /// V6 Madness Shipyard build-capture commands — lets authors bake a real voxel shape
+    /// Madness Shipyard build-capture commands — lets authors bake a real voxel shape
     /// into <see cref="IdolTemplate"/> data.
     ///
     /// Subcommands:
-    ///  - <see cref="HandleStage2"/>: dry-run the V6 Stage 2 completion evaluator. Runs
+    ///  - <see cref="HandleStage2"/>: dry-run the Stage 2 completion evaluator. Runs
     ///    the Stage 2 evaluator, returns the diagnostic (success or failure reason),
     ///    and logs it to the server console. Use this to verify what the formation
     ///    scanner thinks about the player's current build.
@@ -46,7 +46,7 @@ namespace RenteVo.Commands
         // -------------------------------------------------------------- /ra idol stage2
 
         /// <summary>
-        /// Dry-run the V6 Stage 2 formation evaluator
+        /// Dry-run the Stage 2 formation evaluator
         /// (<see cref="MadnessConsecrationStage2.TryComplete"/>),
         /// returns the diagnostic, and dumps it to the chat + log.
         /// </summary>

@@ -6,7 +6,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Commands
 {
     /// <summary>
-    /// Convention alias for the V11 "wireframe walkthrough" capture workflow.
+    /// Convention alias for the "wireframe walkthrough" capture workflow.
     ///
     /// Each subcomponent is captured as its own template with the id
     /// <c>{templateId}-{subcomponentId}</c>, and a wireframe step number

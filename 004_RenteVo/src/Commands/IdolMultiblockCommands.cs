@@ -9,8 +9,7 @@ using RenteVo.Idol;
 namespace RenteVo.Commands
 {
     /// <summary>
-    /// Dev-tooling commands for the v3.0 multi-block Idol system. Phase E of the v3.0 multi-block
-    /// refactor.
+    /// Dev-tooling commands for the multi-block Idol system.
     ///
     /// Handlers:
     ///
@@ -276,8 +275,8 @@ namespace RenteVo.Commands
             int priorRotation = behavior.Rotation;
             int priorStep = behavior.WireframeStep;
 
-            // Authoritative write using same-commit-for-all-fields rule
-            // (v3.0 Session 3.6): all four baked fields set together so
+            // Authoritative write using same-commit-for-all-fields rule:
+            // all four baked fields set together so
             // IsCommitted flips true atomically.
             behavior.MultiblockTemplateId = manifest.MultiblockId;
             behavior.MultiblockSubcomponentId = match.SubcomponentId;

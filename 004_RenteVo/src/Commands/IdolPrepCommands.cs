@@ -15,12 +15,12 @@ using RenteVo.Systems;
 namespace RenteVo.Commands
 {
     /// <summary>
-    /// P2a V3 helper for smoke-testing the pop-off trigger end-to-end
+    /// Helper for smoke-testing the pop-off trigger end-to-end
     /// without requiring the player to mentally pattern-match a grid
     /// of chisel strokes. Spawns a chiseled block one step off the
     /// face the player is looking at, filled with the template's
     /// canonical voxels for the requested tier MINUS one or more
-    /// voxels (defaults to 1 — the "close by one voxel" A4/V3 case).
+    /// voxels (defaults to 1 — the "close by one voxel" case).
     /// After /ra idol prep, player adds the missing voxel(s) with the
     /// chisel; the per-voxel pop-off gate then fires as a natural
     /// chisel-strike event.

@@ -9,7 +9,7 @@ using Vintagestory.API.Config;
 namespace RenteVo.Commands
 {
     /// <summary>
-    /// P2c V3 helpers for forcing an idol BE into / out of the ruined
+    /// Helpers for forcing an idol BE into / out of the ruined
     /// state without grinding pop-off + advance to get there. Both
     /// commands target the BE block the player is looking at and flip
     /// BEBehaviorIdolTier.IsRuined, then rewrite the block's name to

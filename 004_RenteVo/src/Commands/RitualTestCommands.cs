@@ -806,7 +806,7 @@ public static class RitualTestCommands
                         .HandleWith(ShipTestCommands.HandleTestYawStart)
                     .EndSubCommand()
                 .EndSubCommand()
-                // test-translate (M5 Shard D helper): paste velocity injection.
+                // test-translate: paste velocity injection.
                 // Pass a (vx, vy, vz) vector in blocks/sec; the ship carries that
                 // constant velocity for the duration (default 5s, max 60s) and
                 // then stops cleanly. Used to validate that player-placed mini-dim
@@ -829,7 +829,7 @@ public static class RitualTestCommands
                     .WithArgs(parsers.Float("forward"), parsers.OptionalFloat("strafe"), parsers.OptionalWord("shipid"))
                     .HandleWith(ShipThrottleCommand.HandleThrottle)
                 .EndSubCommand()
-                // SW-RA-5: Awakened fixture placement (wheel/oar/sails).
+                // Awakened fixture placement (wheel/oar/sails).
                 .BeginSubCommand("fixture")
                     .WithDescription("SW-RA-5 admin placement for Awakened fixtures. Sub-commands: place <type> [face].")
                     .BeginSubCommand("place")

@@ -11,7 +11,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Commands;
 
 /// <summary>
-/// Celestial / Astral Communion PoC diagnostic commands (architecture spec step 5.b.1).
+/// Celestial / Astral Communion PoC diagnostic commands.
 /// Registered only when RitualConfig.DevMode is on. Everything targets the
 /// calling player as the viewer.
 ///
@@ -25,8 +25,8 @@ namespace RenteVo.Commands;
 ///                             probe); 'roll' previews tonight's weighted trigger draw
 ///   /ra sky mark               alignment check: 24 brightest vanilla stars in magenta
 ///   /ra sky phase              location-true sky clock readout (what the phase IS)
-///   /ra sky year               live year almanac at your latitude (GRIMOIRE_STEP2_PLAN)
-///   /ra sky probe [on|off|reset|status]  PoC gear-pickup trigger (spec 5.b.2)
+///   /ra sky year               live year almanac at your latitude
+///   /ra sky probe [on|off|reset|status]  PoC gear-pickup trigger
 ///   /ra sky clearclouds [s]    banish weather fast -- this server's clouds, rain and
 ///                              thunderstorms -- back to clear skies (weather then
 ///                              resumes changing naturally)
@@ -354,7 +354,7 @@ public static class SkyTestCommands
         if (sapi == null) return TestOutput.Error("Server API unavailable.");
 
         var calendar = sapi.World.Calendar;
-        double exact = calendar.MoonPhaseExact; // [0,8), advances +1 per night (OQ-27)
+        double exact = calendar.MoonPhaseExact; // [0,8), advances +1 per night
         var phase = calendar.MoonPhase;
         int halo = RenteVoModSystem.Config.SkyClock.MoonPhaseHalo;
 

@@ -14,7 +14,7 @@ using Vintagestory.API.Server;
 namespace RenteVo.Commands;
 
 /// <summary>
-/// Testing commands for battle totems (Phase 08 Task 8.1).
+/// Testing commands for battle totems.
 /// All commands live under /ra totem.
 /// All commands require gamemode privilege.
 ///
@@ -83,7 +83,7 @@ public static class TotemTestCommands
                     .HandleWith(CommandFeedback.Wrap(HandleResonance, "totem/resonance"))
                 .EndSubCommand()
 
-                // ---- mastery sub-command group (Phase 12 Task 12.6) ----
+                // ---- mastery sub-command group ----
                 .BeginSubCommand("mastery")
                     .WithDescription("Inspect or override per-totem-type mastery progression.")
 
@@ -115,7 +115,7 @@ public static class TotemTestCommands
                     .EndSubCommand()
                 .EndSubCommand()  // end mastery
 
-                // ---- stat introspection (Phase 12 post-audit diagnostics) ----
+                // ---- stat introspection (diagnostics) ----
                 .BeginSubCommand("stats")
                     .WithDescription(
                         "Dump the calling player's blended entity stats for all " +
