@@ -5,7 +5,7 @@ namespace RenteVo.Compat
     using Vintagestory.API.Config;
 
     /// <summary>
-    /// DEP-05: runtime game-version guard. A single named compat point RA can call to log how
+    /// Runtime game-version guard. A single named compat point RA can call to log how
     /// the running game version compares with the tested one.
     /// </summary>
     public static class VsVersion

@@ -9,7 +9,7 @@ namespace RenteVo.Compat
     using Vintagestory.API.Util;
 
     /// <summary>
-    /// CP-10 fix -- heal RA's world-map waypoint icons after a texture reload.
+    /// Heal RA's world-map waypoint icons after a texture reload.
     ///
     /// Instead of removing the CustomIcons entries on reload (which left the vanilla waypoint
     /// icon picker looking up entries that no longer existed), every ReloadTextures pass walks

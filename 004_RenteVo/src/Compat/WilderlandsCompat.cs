@@ -5,7 +5,7 @@ namespace RenteVo.Compat
     using Vintagestory.API.Server;
 
     /// <summary>
-    /// CP-03 -- Wilderlands Rustbound clue-economy compatibility.
+    /// Wilderlands Rustbound clue-economy compatibility.
     ///
     /// When the Wilderlands Rustbound mod is detected, this module re-tunes RA's own config
     /// values in memory.

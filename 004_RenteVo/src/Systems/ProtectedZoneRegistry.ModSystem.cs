@@ -60,7 +60,7 @@ namespace RenteVo.Systems
         private long graceTickListenerId;
         private long transitionTickListenerId;
 
-        // v10.8: per-region and global density caps are enforced via a linear scan over the
+        // Per-region and global density caps are enforced via a linear scan over the
         // registry (`zonesById` is small in practice — tens of entries). `zonesByCornerKey`
         // stays for O(1) deactivation lookup.
         private readonly Dictionary<long, ProtectedZone> zonesById = new Dictionary<long, ProtectedZone>();
@@ -70,7 +70,7 @@ namespace RenteVo.Systems
         // Transition tracker: player UID -> zone id they are currently inside of (0 = none)
         private readonly Dictionary<string, long> playerCurrentZoneId = new Dictionary<string, long>();
 
-        // v10.9.3 (task 5): spatial index keyed by XZ cell.
+        // Spatial index keyed by XZ cell.
         // Cell key packs (cellX, cellZ) into a single long:
         //   key = ((long)cellX << 32) | (uint)cellZ
         // Each zone is registered under EVERY cell its XZ footprint overlaps, so a lookup
@@ -177,7 +177,7 @@ namespace RenteVo.Systems
             // teardown can come up to a minute late.
             graceTickListenerId = sapi.Event.RegisterGameTickListener(OnGraceSweep, GRACE_SWEEP_INTERVAL_MS);
 
-            // v10.8: player zone enter/exit tracker
+            // Player zone enter/exit tracker
             transitionTickListenerId = sapi.Event.RegisterGameTickListener(OnPlayerTransitionSweep, TRANSITION_SWEEP_INTERVAL_MS);
             sapi.Event.PlayerDisconnect += OnPlayerDisconnect;
 
@@ -300,7 +300,7 @@ namespace RenteVo.Systems
             // be found again on deactivation.
             if (detection.CornerPositions == null || detection.CornerPositions.Count == 0) return;
 
-            // v10.8: idempotency check. If a zone already registered with the same corner footprint
+            // Idempotency check. If a zone already registered with the same corner footprint
             // and is intact (still within grace cycle), update in place rather than creating a duplicate.
             long existingZoneId = FindZoneByCorners(detection.CornerPositions);
             if (existingZoneId != 0)
@@ -322,7 +322,7 @@ namespace RenteVo.Systems
                 zonesById.Remove(existingZoneId);
             }
 
-            // v10.8: density cap check. Reject the formation if either the per-region cap or
+            // Density cap check. Reject the formation if either the per-region cap or
             // the global cap would be exceeded by adding this zone.
             int cx = (int)Math.Floor(detection.Centroid.X);
             int cy = (int)Math.Floor(detection.Centroid.Y);
@@ -352,7 +352,7 @@ namespace RenteVo.Systems
                 return;
             }
 
-            // v11.2 (Bridge C-A): thread the FormationSpec's declared ZoneKind
+            // Thread the FormationSpec's declared ZoneKind
             // through to the ProtectedZone instance. Defaults to Ward for
             // specs that don't override.
             var producesZoneKind = args.Template?.FormationSpec?.ProducesZoneKind
@@ -609,7 +609,7 @@ namespace RenteVo.Systems
         }
 
         /// <summary>
-        /// v11.2 (Bridge C-D): derive bow direction from the two most-recently
+        /// Derive bow direction from the two most-recently
         /// placed corner idols (by PlacementGameHours).
         /// If both share the same edge of the rectangle, the bow is
         /// (-Z, +Z, -X, +X) -> (North, South, West, East) respectively.
@@ -742,7 +742,7 @@ namespace RenteVo.Systems
             // handler above is also subscribed to these events.
             foreach (var result in results)
             {
-                // v11.4: thread args.Reason through.
+                // Thread args.Reason through.
                 RitualFormationEvents.RaiseCompleted(new FormationCompletedEventArgs(
                     sapi,
                     template,
@@ -755,7 +755,7 @@ namespace RenteVo.Systems
         }
 
         /// <summary>
-        /// v10.9.2 (spec Section 4, step 4): arm the grace timer on all zones with a
+        /// Arm the grace timer on all zones with a
         /// corner within 5 blocks vertically of <paramref name="args.Pos"/>.
         /// ShipyardBuild zones are removed immediately. The grace sweep will
         /// tear down expired zones once a minute.
@@ -791,7 +791,7 @@ namespace RenteVo.Systems
             {
                 if (!zonesById.TryGetValue(zoneId, out var zone)) continue;
 
-                // v10.9.3 BUG HUNT (Bug 2): ShipyardBuild zones must NOT enter the
+                // ShipyardBuild zones must NOT enter the
                 // ward grace-sweep window. Tear ShipyardBuild zones down immediately
                 // on deactivation.
                 if (zone.Kind == ZoneKind.ShipyardBuild)
@@ -873,7 +873,7 @@ namespace RenteVo.Systems
                 if (!list.Contains(zone.Id)) list.Add(zone.Id);
             }
 
-            // v10.9.3 (task 5): register into the spatial XZ cell index
+            // Register into the spatial XZ cell index
             IndexZoneSpatial(zone);
         }
 
@@ -894,7 +894,7 @@ namespace RenteVo.Systems
         }
 
         // ==================================================================================
-        // v10.9.3 (task 5): spatial cell index helpers
+        // Spatial cell index helpers
         // ==================================================================================
 
         /// <summary>Register the zone under every XZ cell its footprint overlaps.</summary>
@@ -1174,7 +1174,7 @@ namespace RenteVo.Systems
         }
 
         /// <summary>
-        /// v10.9.3 audit: after Load, scan all non-grace zone corners for idol presence.
+        /// After Load, scan all non-grace zone corners for idol presence.
         /// If any corner lacks a valid Idol BE, arm grace.
         /// Runs once via a post-load callback so the world is fully hydrated.
         /// </summary>
@@ -1285,7 +1285,7 @@ namespace RenteVo.Systems
             => Util.BlockPosUtil.PackBlockPos(x, y, z);
 
         // ==================================================================================
-        // v10.9.2 (spec Section 8): public point-query API
+        // Public point-query API
         // ==================================================================================
 
         /// <summary>
@@ -1294,7 +1294,7 @@ namespace RenteVo.Systems
         /// </summary>
         public bool IsInsideWardZone(BlockPos pos)
         {
-            // v10.9.3 (task 5): fetch candidates from the same spatial cell only.
+            // Fetch candidates from the same spatial cell only.
             long key = SpatialCellKeyFor(pos.X, pos.Z);
             // A cell with no zones means no zone can contain the point, because every zone is
             // indexed under every cell it covers.
@@ -1356,7 +1356,7 @@ namespace RenteVo.Systems
             int yi = (int)System.Math.Floor(y);
             int zi = (int)System.Math.Floor(z);
 
-            // v10.9.3 (task 5): only zones registered under this XZ cell are checked.
+            // Only zones registered under this XZ cell are checked.
             long key = SpatialCellKeyFor(xi, zi);
             if (!zonesByCellKey.TryGetValue(key, out var cell)) return stability;
 
@@ -1378,7 +1378,7 @@ namespace RenteVo.Systems
         private void OnGraceSweep(float _dt)
         {
             if (sapi == null) return;
-            if (zonesById.Count == 0) return;   // v10.9.2 degraded-world guard
+            if (zonesById.Count == 0) return;   // degraded-world guard
 
             double now = sapi.World.Calendar.TotalHours;
             List<long> expired = null;

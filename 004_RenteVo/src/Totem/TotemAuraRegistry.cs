@@ -280,7 +280,7 @@ namespace RenteVo.Totem
                 $"Deployed {totemType} totem at {pos} " +
                 $"(charge={charge:F1}, owner={ownerUid ?? "unknown"})");
 
-            // Resonance threshold warning (Milestone 3): notify the
+            // Resonance threshold warning: notify the
             // player once when they cross into ≥3 deployed totems,
             // i.e. their resonance computation actually starts
             // contributing. Suppress on chunk-load reattach replays —
@@ -838,7 +838,7 @@ namespace RenteVo.Totem
         }
 
         // ════════════════════════════════════════════════════════
-        //  Stability Penalty (Milestone 3)
+        //  Stability Penalty
         // ════════════════════════════════════════════════════════
 
         /// <summary>
