@@ -8,7 +8,7 @@ namespace RenteVo.Compat
     using Vintagestory.GameContent;
 
     /// <summary>
-    /// Harmony Postfix for BlockBed.OnBlockInteractStart, the hook the SHIP-10 roster needs to
+    /// Harmony Postfix for BlockBed.OnBlockInteractStart, the hook the roster needs to
     /// learn that a player successfully used a bed. Postfix target signature mirrors BlockBed
     /// exactly: (IWorldAccessor, IPlayer, BlockSelection).
     /// </summary>

@@ -9,7 +9,7 @@ namespace RenteVo.Compat
 
     /// <summary>
     /// Harmony Postfix for EntityPlayer.TryGiveItemStack, surfacing the deterministic 'inventory
-    /// full / could not be picked up' silent-fail as a SHIP-06 OnPickupFailed event.
+    /// full / could not be picked up' silent-fail as an OnPickupFailed event.
     /// </summary>
     [HarmonyPatch]
     public static class ItemPickupFailedPatch

@@ -3,7 +3,7 @@ namespace RenteVo.Compat
     using Vintagestory.API.Common;
 
     /// <summary>
-    /// Umbrella installer for the SHIP-06 / SHIP-10 Harmony Postfix patches and the fish-catch
+    /// Umbrella installer for the pickup-failed / bed Harmony Postfix patches and the fish-catch
     /// patch, so callers need exactly one Install and one Uninstall call.
     /// </summary>
     public static class ShipwrightSanctificationEventPatchesInstaller

@@ -10,7 +10,7 @@ namespace RenteVo.Compat
     using Vintagestory.GameContent;
 
     /// <summary>
-    /// Harmony Postfix for BlockEntityStaticTranslocator.didTeleport, the hook the SHIP-12 roster
+    /// Harmony Postfix for BlockEntityStaticTranslocator.didTeleport, the hook the roster
     /// needs to learn that a player travelled through a functional translocator. Only player
     /// entities raise OnPlayerTranslocated.
     /// </summary>

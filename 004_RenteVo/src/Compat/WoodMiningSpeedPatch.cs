@@ -6,7 +6,7 @@ using Vintagestory.API.Common;
 namespace RenteVo.Compat
 {
     /// <summary>
-    /// WILD-03: applies the woodMiningSpeedMul stat to the mining speed of wood and plant blocks.
+    /// Applies the woodMiningSpeedMul stat to the mining speed of wood and plant blocks.
     /// </summary>
     [HarmonyPatch(typeof(CollectibleObject), "GetMiningSpeed")]
     public static class WoodMiningSpeedPatch
