@@ -35,14 +35,13 @@ namespace RenteVo.Shipwright.Commands;
 ///   6. Reads the physics behavior's fields and prints a human-readable summary.
 ///
 /// REFLECTION: older builds hold these types in flat namespaces
-/// (Vintagestory.Mods.Shipwright.Util.*); the apotheosis-tech integration
-/// intent per docs/shipwright/INTEGRATION_TASK.md section 5.4 moves everything under
-/// RenteVo.Shipwright.Util.* and renames the entry point from Compute(...)
-/// to Build(...). This command tries the new namespace first and falls back
+/// (Vintagestory.Mods.Shipwright.Util.*); current ones hold them under
+/// RenteVo.Shipwright.Util.*, with the entry point Build(...) in place of
+/// Compute(...). This command tries the new namespace first and falls back
 /// to the old one if the type isn't found, so a half-integrated tree still
 /// produces useful diagnostics during the transition window.
 ///
-/// CAVITY INTEGRATOR EXPECTATIONS (per docs/shipwright/INTEGRATION_TASK.md section 4.5):
+/// CAVITY INTEGRATOR EXPECTATIONS:
 ///
 ///     static RenteVo.Shipwright.Util.EnclosedCavityResult
 ///     EnclosedCavityIntegrator.IntegrateAirPockets(
