@@ -26,10 +26,9 @@ public static class BoatBlockGraceTracker
     private const string FloorYKey = "ra_boat_block_grace_floor_y";
     private const string InitiatorKey = "ra_boat_block_grace_initiator";
     /// <summary>
-    /// Process-wide flag: set once a listener is installed, so a second RegisterServerListener
-    /// with the same server API never adds another tick listener.
+    /// The server API whose listener is installed, so a second RegisterServerListener with the
+    /// same server API never adds another tick listener.
     /// </summary>
-    private static bool _serverListenerRegistered;
     private static ICoreServerAPI? _registeredSapi;
 
     // Per-tick listener diagnostics. Bumped by EnforceGraceForAllPlayers.
@@ -154,8 +153,7 @@ public static class BoatBlockGraceTracker
     public static void RegisterServerListener(ICoreServerAPI sapi)
     {
         if (sapi is null) return;
-        if (_serverListenerRegistered && ReferenceEquals(_registeredSapi, sapi)) return;  // idempotent: one shared listener per server
-        _serverListenerRegistered = true;
+        if (ReferenceEquals(_registeredSapi, sapi)) return;  // idempotent: one shared listener per server
         _registeredSapi = sapi;
 
         // The lambda captures this sapi. A later call with a different sapi (a new server in the
