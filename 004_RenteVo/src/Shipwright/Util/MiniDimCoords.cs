@@ -373,20 +373,12 @@ namespace RenteVo.Shipwright.Util
             double targetLocalY = targetOffsetPos.InternalY - 32768 - 8192;
             double targetLocalZ = targetOffsetPos.Z - (8192 + gridIdZ * 16384);
 
+            // WorldToLocal keeps the pose position added; subtracting it leaves ship-local axes.
             var pos = dim.CurrentPos;
-            var com = ((BlockAccessorMovable)dim).CenterOfMass ?? new Vec3d(0, 0, 0);
-            double rX = playerWorldPos.X - pos.X - com.X;
-            double rY = playerWorldPos.Y - pos.Y - com.Y;
-            double rZ = playerWorldPos.Z - pos.Z - com.Z;
-
-            float invYaw = -pos.Yaw, invPitch = -pos.Pitch, invRoll = -pos.Roll;
-            double ry = GameMath.Cos(invRoll) * rY - GameMath.Sin(invRoll) * rZ;
-            double rr = GameMath.Sin(invRoll) * rY + GameMath.Cos(invRoll) * rZ;
-            double rpx = GameMath.Cos(invPitch) * rX - GameMath.Sin(invPitch) * ry;
-            double rpy = GameMath.Sin(invPitch) * rX + GameMath.Cos(invPitch) * ry;
-            double playerLocalX = GameMath.Cos(invYaw) * rpx + GameMath.Sin(invYaw) * rr + com.X;
-            double playerLocalY = rpy + com.Y;
-            double playerLocalZ = -GameMath.Sin(invYaw) * rpx + GameMath.Cos(invYaw) * rr + com.Z;
+            var playerLocal = WorldToLocal(playerWorldPos, dim);
+            double playerLocalX = playerLocal.X - pos.X;
+            double playerLocalY = playerLocal.Y - pos.Y;
+            double playerLocalZ = playerLocal.Z - pos.Z;
 
             double absX = playerLocalX - (targetLocalX + hitPosition.X);
             double absY = playerLocalY - (targetLocalY + hitPosition.Y);
