@@ -93,7 +93,7 @@ namespace Tests
         {
             var h = Boot();
             h.Run("tp 0.5 111 0.5", "/ra totem altar prep");
-            Assert.Contains("Placed: 224", h.Run("/ra totem altar fill"));
+            Assert.Contains("Placed: 225", h.Run("/ra totem altar fill"));
             Assert.Contains("Transformed blocks:", h.Run("/ra totem altar transform"));
             Assert.Contains("Placed 5/5 vertex dias blocks", h.Run("/ra totem altar vertices"));
         }
@@ -104,6 +104,14 @@ namespace Tests
             var h = Boot();
             Assert.Contains("Tier: Watching", h.Run("tp 0.5 111 0.5", "/ra totem altar prep", "/ra totem altar status"));
             Assert.Contains("Tier: NoviceReady", h.Run("place game:sand-chalk 7 110 7", "wait 20", "/ra totem altar status"));
+        }
+
+        [Fact]
+        public void FillLaysTheWholeWatchedFloorOfAClearedAltar()
+        {
+            var h = Boot();
+            h.Run("tp 0.5 111 0.5", "/ra totem altar prep", "/ra totem altar reset", "/ra totem altar fill", "/ra totem altar vertices");
+            Assert.Contains("Animated altar transformation started", h.Run("wait 31"));
         }
 
         [Fact]

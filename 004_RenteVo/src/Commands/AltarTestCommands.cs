@@ -243,9 +243,8 @@ namespace RenteVo.Commands
             {
                 for (int dz = -FILL_RADIUS; dz <= FILL_RADIUS; dz++)
                 {
-                    // The column under the dias is skipped, so this places 224 blocks, not 225.
-                    // The setup and prep commands, by contrast, fill all 225 positions.
-                    if (dx == 0 && dz == 0) continue;
+                    // The column under the dias is filled too, so this places all 225 watched
+                    // positions.
                     BlockPos fillPos = new BlockPos(diasPos.X + dx, floorY, diasPos.Z + dz);
                     sapi.World.BlockAccessor.SetBlock(sandBlock.BlockId, fillPos);
                     placed++;
@@ -450,7 +449,7 @@ namespace RenteVo.Commands
                 return CommandFeedback.Err(args, "Could not resolve air block.", "");
             }
 
-            // Unlike fill, this includes the position under the dias, so cleared is always 225.
+            // As in fill, this includes the position under the dias, so cleared is always 225.
             for (int dx = -RADIUS; dx <= RADIUS; dx++)
             {
                 for (int dz = -RADIUS; dz <= RADIUS; dz++)
