@@ -2,12 +2,15 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection.Emit;
+using HarmonyLib;
 using ModsHost;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using VS_ImmersiveBodyTemperature;
+using VS_ImmersiveBodyTemperature.Patches;
 using Xunit;
 
 namespace Tests
@@ -77,6 +80,20 @@ namespace Tests
             var acc = h.Session.Sapi.World.BlockAccessor;
             Assert.Equal(10f, acc.GetClimateAt(new BlockPos(0, 5, 0), EnumGetClimateMode.NowValues).Temperature);
             Assert.Equal(-10f, acc.GetClimateAt(new BlockPos(0, 111, 0), EnumGetClimateMode.NowValues).Temperature);
+        }
+
+        [Fact]
+        public void MealWarmthIsCappedAtHalfWhenConsumablesAffectTemperatureAndAtZeroOtherwise()
+        {
+            // The stand-in's BlockMeal.Consume has no Clamp, so the transpiler is fed the game's pair.
+            var clamp = AccessTools.Method(typeof(GameMath), nameof(GameMath.Clamp), new[] { typeof(float), typeof(float), typeof(float) });
+            float Cap(bool enabled)
+            {
+                ModConfigServer.Instance.ConsumablesAffectBodyTemperature = enabled;
+                var code = new[] { new CodeInstruction(OpCodes.Ldc_R4, 5f), new CodeInstruction(OpCodes.Call, clamp) };
+                return (float)BlockMealConsumePatch.Transpiler(code).First().operand;
+            }
+            Assert.Equal((0.5f, 0f), (Cap(true), Cap(false)));
         }
 
         [Fact]

@@ -70,11 +70,11 @@ namespace VS_ImmersiveBodyTemperature.Patches
                 // the first such site is changed.
                 if (lst[i].opcode == OpCodes.Ldc_R4 && lst[i].operand is float f && f == 5f && lst[i + 1].Calls(methodInfoClamp))
                 {
-                    // Caps the warmth duration from a meal at 0 when enabled and at 0.5 otherwise.
+                    // Caps the warmth duration from a meal at 0.5 when enabled and at 0 otherwise.
                     if (ModConfigServer.Instance.ConsumablesAffectBodyTemperature)
-                        lst[i].operand = 0f;
-                    else
                         lst[i].operand = 0.5f;
+                    else
+                        lst[i].operand = 0f;
                     break; // once
                 }
             }
