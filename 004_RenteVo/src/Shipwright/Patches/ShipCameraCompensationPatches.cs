@@ -41,14 +41,12 @@ namespace RenteVo.Shipwright.Patches
         private static long _lastPushMs = 0L;
 
         /// <summary>
-        /// Player offset from the ship origin, taken on the first frame aboard. It stays fixed
-        /// until the player leaves the deck, so the camera keeps a steady place relative to the
-        /// ship.
+        /// Player offset from the ship origin, taken on each frame aboard, so the camera follows
+        /// the player across the deck.
         /// </summary>
         private static double _cachedDeckLocalX;
         private static double _cachedDeckLocalY;
         private static double _cachedDeckLocalZ;
-        private static bool _cachedDeckLocalValid;
 
         public static long Diag_PrefixFires = 0L;
         public static long Diag_DisabledSkips = 0L;
@@ -60,14 +58,12 @@ namespace RenteVo.Shipwright.Patches
         public static double Diag_LastShiftMagnitude = 0.0;
 
         /// <summary>
-        /// Called on uninstall so a later install does not inherit old samples, a stale deck offset
-        /// or old counters.
+        /// Called on uninstall so a later install does not inherit old samples or old counters.
         /// </summary>
         public static void Reset()
         {
             _playerBuffer.Clear();
             _lastPushMs = 0L;
-            _cachedDeckLocalValid = false;
             Diag_PrefixFires = 0L;
             Diag_DisabledSkips = 0L;
             Diag_NotOnDeckSkips = 0L;
@@ -102,7 +98,7 @@ namespace RenteVo.Shipwright.Patches
         }
 
         /// <summary>
-        /// Computed position = ship position + the ship's render offset at this time + the cached
+        /// Computed position = ship position + the ship's render offset at this time + the player's
         /// deck offset, with the player's dimension Y adjustment added to Y. Example: ship X 100,
         /// render offset X -0.2, deck offset X 3 gives a camera X of 102.8.
         /// </summary>
@@ -125,23 +121,16 @@ namespace RenteVo.Shipwright.Patches
                 playerEntity.Pos.X, playerEntity.Pos.Y, playerEntity.Pos.Z,
                 playerEntity.Pos.Yaw, isTeleport: false);
 
-            // Leaving the ship invalidates the cached offset, so the next boarding takes a fresh
-            // one.
             var carry = ClientSideRiderCarry.LocalPlayerCurrentShip;
             if (carry == null)
             {
-                _cachedDeckLocalValid = false;
                 Diag_NotOnDeckSkips++;
                 return;
             }
 
-            if (!_cachedDeckLocalValid)
-            {
-                _cachedDeckLocalX = playerEntity.Pos.X - carry.Pos.X;
-                _cachedDeckLocalY = playerEntity.Pos.Y - carry.Pos.Y;
-                _cachedDeckLocalZ = playerEntity.Pos.Z - carry.Pos.Z;
-                _cachedDeckLocalValid = true;
-            }
+            _cachedDeckLocalX = playerEntity.Pos.X - carry.Pos.X;
+            _cachedDeckLocalY = playerEntity.Pos.Y - carry.Pos.Y;
+            _cachedDeckLocalZ = playerEntity.Pos.Z - carry.Pos.Z;
 
             var visualSmoothing = carry.GetBehavior<EntityBehaviorShipVisualSmoothing>();
             // Without the smoothing behaviour there is no render offset, so the vanilla camera
