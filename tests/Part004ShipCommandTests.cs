@@ -26,6 +26,8 @@ namespace Tests
             Assert.Contains($"Ship #{id}", h.Run($"/ra ship info {id}"));
             Assert.Contains($"entity-id {id}", h.Run("/ra ship list"));
             Assert.DoesNotContain("rror", h.Run($"/ra ship tp {id}"));
+            Assert.Contains($"broke block on ship #{id}", h.Run($"/ra ship break-deck {id} 0 0 0"));
+            Assert.Contains("is already empty", h.Run($"/ra ship break-deck {id} 0 0 0"));
             Assert.Contains($"Deleted ship #{id}", h.Run($"/ra ship delete {id}"));
             Assert.Contains("No EntityChunkyShip", h.Run("wait 0.1", "/ra ship list"));
         }
