@@ -40,14 +40,6 @@ namespace RenteVo.Shipwright.Patches
             new ShipPoseSmoothingBuffer(PlayerBufferRingSize);
         private static long _lastPushMs = 0L;
 
-        /// <summary>
-        /// Player offset from the ship origin, taken on each frame aboard, so the camera follows
-        /// the player across the deck.
-        /// </summary>
-        private static double _cachedDeckLocalX;
-        private static double _cachedDeckLocalY;
-        private static double _cachedDeckLocalZ;
-
         public static long Diag_PrefixFires = 0L;
         public static long Diag_DisabledSkips = 0L;
         public static long Diag_NotOnDeckSkips = 0L;
@@ -128,9 +120,11 @@ namespace RenteVo.Shipwright.Patches
                 return;
             }
 
-            _cachedDeckLocalX = playerEntity.Pos.X - carry.Pos.X;
-            _cachedDeckLocalY = playerEntity.Pos.Y - carry.Pos.Y;
-            _cachedDeckLocalZ = playerEntity.Pos.Z - carry.Pos.Z;
+            // Player offset from the ship origin, taken on each frame aboard, so the camera follows
+            // the player across the deck.
+            double deckLocalX = playerEntity.Pos.X - carry.Pos.X;
+            double deckLocalY = playerEntity.Pos.Y - carry.Pos.Y;
+            double deckLocalZ = playerEntity.Pos.Z - carry.Pos.Z;
 
             var visualSmoothing = carry.GetBehavior<EntityBehaviorShipVisualSmoothing>();
             // Without the smoothing behaviour there is no render offset, so the vanilla camera
@@ -139,10 +133,10 @@ namespace RenteVo.Shipwright.Patches
 
             var renderOffset = visualSmoothing.GetRenderOffset(nowMs);
 
-            double expectedX = carry.Pos.X + renderOffset.X + _cachedDeckLocalX;
-            double expectedY = carry.Pos.Y + renderOffset.Y + _cachedDeckLocalY
+            double expectedX = carry.Pos.X + renderOffset.X + deckLocalX;
+            double expectedY = carry.Pos.Y + renderOffset.Y + deckLocalY
                 + playerEntity.Pos.DimensionYAdjustment;
-            double expectedZ = carry.Pos.Z + renderOffset.Z + _cachedDeckLocalZ;
+            double expectedZ = carry.Pos.Z + renderOffset.Z + deckLocalZ;
 
             double currentX = camera.CamSourcePosition.X;
             double currentY = camera.CamSourcePosition.Y;
